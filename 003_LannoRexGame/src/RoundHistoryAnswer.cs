@@ -1,0 +1,10 @@
+namespace LannoRex.Game
+{
+    public enum RoundHistoryAnswer
+    {
+        None,
+        Stored,
+        Dropped,
+        SignInEnded,
+    }
+}

@@ -1,0 +1,13 @@
+namespace LannoRex.Game
+{
+    /// <summary>
+    /// None is the zero member, so an unset value asks no confirmation.
+    /// </summary>
+    public enum SaveConfirm
+    {
+        None,
+        ReplaceClash,
+        UpdatePublished,
+        ReplaceNewer,
+    }
+}

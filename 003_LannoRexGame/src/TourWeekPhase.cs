@@ -1,0 +1,14 @@
+namespace LannoRex.Game
+{
+    /// <summary>
+    /// NoEvent is the zero member, so an unset phase means no event.
+    /// </summary>
+    public enum TourWeekPhase
+    {
+        NoEvent,
+        BeforeOpen,
+        RoundOpen,
+        BetweenRounds,
+        Closed,
+    }
+}

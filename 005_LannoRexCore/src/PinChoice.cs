@@ -1,0 +1,100 @@
+namespace LannoRex.Core;
+
+/// <summary>
+/// How a round places its flags: walk the hole's sheet one spot per day, or take the
+/// easiest, middle or hardest spot by the sheet's difficulty ratings.
+/// </summary>
+public enum PinChoice
+{
+    Daily,
+
+    Easy,
+
+    Medium,
+
+    Hard,
+}
+
+/// <summary>
+/// How a penalty area is marked under Rules 17/18: a water hazard is yellow, a lateral
+/// one red.
+/// </summary>
+public enum PenaltyAreaMarking
+{
+    /// <summary>Lateral — red.</summary>
+    Red,
+
+    /// <summary>Standard — yellow.</summary>
+    Yellow,
+}
+
+/// <summary>Display names for pin choices and placements.</summary>
+public static class PinChoices
+{
+    public static string Name(PinChoice choice)
+    {
+        switch (choice)
+        {
+            case PinChoice.Daily:
+            {
+                return "DAILY";
+            }
+
+            case PinChoice.Easy:
+            {
+                return "EASY";
+            }
+
+            case PinChoice.Medium:
+            {
+                return "MEDIUM";
+            }
+
+            case PinChoice.Hard:
+            {
+                return "HARD";
+            }
+
+            default:
+            {
+                return "USUAL";
+            }
+        }
+    }
+
+    public static string Where(PinPlace place)
+    {
+        switch (place)
+        {
+            case PinPlace.Front:
+            {
+                return "Front";
+            }
+
+            case PinPlace.Middle:
+            {
+                return "Middle";
+            }
+
+            case PinPlace.Back:
+            {
+                return "Back";
+            }
+
+            case PinPlace.Left:
+            {
+                return "Left";
+            }
+
+            case PinPlace.Right:
+            {
+                return "Right";
+            }
+
+            default:
+            {
+                return "Usual";
+            }
+        }
+    }
+}
