@@ -215,7 +215,7 @@ namespace LannoRex.Game
             _focusRowsPending = false;
             // A stop outside the panel always moves focus to the target, even when the helper
             // returns the same stop.
-            if (focused.Zone == OnlineZone.Nowhere || !Same(focused, target))
+            if (focused.Zone == OnlineZone.None || !Same(focused, target))
                 FocusStop(target);
         }
 

@@ -188,7 +188,7 @@ namespace LannoRex.Game
             var app = controller != null ? controller.App : null;
             // Path and face angles are mirrored for left-handed players, so a positive value
             // always means IN-OUT or OPEN in the player's own terms.
-            _leftHanded = app != null && app.ActivePlayer.handedness == Handedness.LeftHanded;
+            _leftHanded = app != null && app.ActivePlayer.handedness == Handedness.Left;
             _impactUnits = app != null && app.Settings != null ? app.Settings.faceImpactUnits : ImpactUnit.Millimeters;
 
             var found = app == null || app.Settings == null || app.Settings.showClubData;
@@ -196,7 +196,7 @@ namespace LannoRex.Game
             ImpactUnitMemory.Observe(shot);
             // Chip shots and hidden club data give a null insight, which hides the card below.
             var insight = found && shot != null && shot.Kind != ShotKind.Chip
-                ? ClubInsight.Of(shot, _leftHanded ? Handedness.LeftHanded : Handedness.RightHanded,
+                ? ClubInsight.Of(shot, _leftHanded ? Handedness.Left : Handedness.Right,
                     ImpactUnitMemory.MillimetersPerUnit(shot.Source, _impactUnits))
                 : null;
             var units = app != null && app.Settings != null ? app.Settings.units : DistanceUnit.Yards;

@@ -92,7 +92,7 @@ namespace LannoRex.Game
                 return;
             ActivePlayerIndex = index;
             var who = ActivePlayer;
-            GolfLog.Info(LogCategory, "Now playing: " + who.name + (who.handedness == Handedness.LeftHanded ? " (left-handed)" : string.Empty) + ".");
+            GolfLog.Info(LogCategory, "Now playing: " + who.name + (who.handedness == Handedness.Left ? " (left-handed)" : string.Empty) + ".");
             // Subscribers only hear of a real switch; asking for the player already at the tee
             // returns early, and any index is first clamped into range.
             ActivePlayerChanged?.Invoke();

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using LannoRex.Cloud;
-using LannoRex.Editor;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,5 +1,4 @@
 using LannoRex.Cloud;
-using LannoRex.Editor;
 using UnityEngine.UIElements;
 
 namespace LannoRex.Game

@@ -4,65 +4,6 @@ using UnityEngine.UIElements;
 namespace LannoRex.Game
 {
     /// <summary>
-    /// A place the Online panel can put the controller's highlight.
-    /// </summary>
-    public enum OnlineZone
-    {
-        /// <summary>One of the panel's two tabs.</summary>
-        Tab,
-        /// <summary>The search box.</summary>
-        Query,
-        /// <summary>The Search button.</summary>
-        Search,
-        /// <summary>A catalogue entry.</summary>
-        Row,
-        /// <summary>The panel's footer.</summary>
-        Footer
-    }
-
-    /// <summary>
-    /// One place the Online panel can put the controller's highlight: which
-    /// zone it is in and which of that zone's buttons or entries.
-    /// </summary>
-    public struct OnlineStop
-    {
-        /// <summary>
-        /// Index counts within the zone: tab 0 or 1, row number, or footer button 0 to 3; the field
-        /// and the button always use 0.
-        /// </summary>
-        public OnlineZone Zone;
-        public int Index;
-
-        public OnlineStop(OnlineZone zone, int index)
-        {
-            Zone = zone;
-            Index = index;
-        }
-    }
-
-    /// <summary>
-    /// Which parts of the Online panel exist right now, so the focus rules
-    /// can be tested without a panel. The footer has four buttons and the
-    /// panel two tabs.
-    /// </summary>
-    public sealed class OnlineFocusLayout
-    {
-        public int SelectedTab;
-        public bool Query;
-        public bool Search;
-        public int Rows;
-        /// <summary>
-        /// The entry the highlight last sat on; -1, or any value past Rows, means the first entry
-        /// is used instead.
-        /// </summary>
-        public int LastRow = -1;
-        /// <summary>
-        /// One flag per footer button, set when that button is there; four, to match FooterButtons.
-        /// </summary>
-        public readonly bool[] Footer = new bool[4];
-    }
-
-    /// <summary>
     /// What up, down, left and right mean on the Online panel, as pure
     /// rules so the panel's own behaviour can be tested without a panel.
     /// </summary>
