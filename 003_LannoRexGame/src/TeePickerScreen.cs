@@ -732,9 +732,9 @@ namespace LannoRex.Game
             {
                 // For one hole the offered span is the choice's current hole; every other kind
                 // runs over the whole course from hole 0.
-                var offered = kind == RoundHolesKind.OneHole ? choice.OneHoleHoles
+                var offered = kind == RoundHolesKind.One ? choice.OneHoleHoles
                     : RoundHoles.Of(kind, 0, choice.CourseHoles);
-                if (kind == RoundHolesKind.OneHole) _teeHolesChoices.Add(HoleArrow("tee-holes-earlier", "‹", -1));
+                if (kind == RoundHolesKind.One) _teeHolesChoices.Add(HoleArrow("tee-holes-earlier", "‹", -1));
                 string name = "tee-holes-" + kind.ToString().ToLowerInvariant();
                 var button = new Button(() => { if (_teeHolesChoice != null && _teeHolesChoice.Choose(kind)) HolesChosen(name); }) { name = name };
                 button.AddToClassList("tee-choice");
@@ -753,7 +753,7 @@ namespace LannoRex.Game
                 detail.AddToClassList("tee-choice-length");
                 button.Add(detail);
                 _teeHolesChoices.Add(button);
-                if (kind == RoundHolesKind.OneHole) _teeHolesChoices.Add(HoleArrow("tee-holes-later", "›", 1));
+                if (kind == RoundHolesKind.One) _teeHolesChoices.Add(HoleArrow("tee-holes-later", "›", 1));
             }
 
             string back = _teeHolesFocus;

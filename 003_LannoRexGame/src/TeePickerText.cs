@@ -282,7 +282,7 @@ namespace LannoRex.Game
             {
                 case RoundHolesKind.FrontNine: return "Lengths are for the front nine.";
                 case RoundHolesKind.BackNine:  return "Lengths are for the back nine.";
-                case RoundHolesKind.OneHole:
+                case RoundHolesKind.One:
                     // First is zero-based, so First 9 reads "hole 10".
                     return "Lengths are for hole " + (holes.First + 1).ToString(CultureInfo.InvariantCulture) + ".";
             }
