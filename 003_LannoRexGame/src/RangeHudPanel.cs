@@ -213,7 +213,7 @@ namespace LannoRex.Game
             // A ball that is on no green and has no grade gets no toast.
             if (grade == null) return;
             var shaped = controller.App != null && controller.App.Settings != null &&
-                controller.App.Settings.shotGrades == ShotGrading.Shaped;
+                controller.App.Settings.shotGrades == ShotGrading.Scratch;
             // Right-handed is assumed when there is no App to say whose shot it was.
             var handedness = controller.App != null
                 ? controller.App.ActivePlayer.handedness

@@ -1027,7 +1027,7 @@ namespace LannoRex.Game
             var row = new VisualElement();
             row.AddToClassList("stats-shot");
             row.EnableInClassList("stats-shot--out", !counts);
-            row.Add(Cell("#" + shot.Number + (shot.Grade != ShotGrade.Unscored ? "  " + ShotGrades.Letter(shot.Grade) : string.Empty), "stats-shot-number"));
+            row.Add(Cell("#" + shot.Number + (shot.Grade != ShotGrade.None ? "  " + ShotGrades.Letter(shot.Grade) : string.Empty), "stats-shot-number"));
             row.Add(Cell(Number(shot.CarryMeters, unit), "stats-shot-carry"));
             row.Add(Cell(Side(shot.CarryOfflineMeters, unit), "stats-shot-side"));
             // Clean and Unknown strikes are not flagged. Any other strike replaces the speed with
