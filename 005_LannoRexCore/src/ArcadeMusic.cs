@@ -131,9 +131,9 @@ namespace LannoRex.Core
             switch (kind)
             {
                 case SkillsGameKind.InflatableTargets:
-                case SkillsGameKind.GitRebase:
-                case SkillsGameKind.CodeComplete:
-                case SkillsGameKind.RubberDuckDebug:
+                case SkillsGameKind.SkeeBall:
+                case SkillsGameKind.Darts:
+                case SkillsGameKind.Battleship:
                 case SkillsGameKind.BlockBlast:
                     return true;
                 default:

@@ -117,9 +117,9 @@ public sealed class BlastLevel
             {
                 int i = targets[ordinal];
                 var piece = p.Pieces[i];
-                var tier = ordinal < treasure ? BlastCharacterTier.Treasure
-                    : ordinal < treasure + middle ? BlastCharacterTier.Important
-                    : BlastCharacterTier.Ordinary;
+                var tier = ordinal < treasure ? BlastCharacterTier.Captain
+                    : ordinal < treasure + middle ? BlastCharacterTier.Bruiser
+                    : BlastCharacterTier.Raider;
                 // Pieces are rebuilt rather than changed so the tier can be passed to the
                 // constructor; the full sizes are recovered by doubling the half sizes. Topple is
                 // not passed here, so it must not be set on a target before this point.

@@ -72,7 +72,7 @@ namespace LannoRex.Core
                 double nearest = double.MaxValue;
                 for (int j = 0; j < PieceCount; j++)
                 {
-                    if (Layout.Pieces[j].Material != BlastMaterial.Standard) continue;
+                    if (Layout.Pieces[j].Material != BlastMaterial.Stone) continue;
                     if (_pickups.ContainsKey(j)) continue;
                     double d = (PieceCenter(j) - aim).Magnitude;
                     if (d < nearest) { b = j; nearest = d; }

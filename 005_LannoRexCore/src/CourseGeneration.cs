@@ -114,7 +114,7 @@ namespace LannoRex.Core {
                 // A par-3's water crosses the line more often.
                 double cross = par == 3 ? 0.5 : 0.25;
                 // The water that does not cross the hole is split evenly between left and right.
-                hole.water = pick < cross ? WaterKind.Crossing : (pick < cross + (1 - cross) * 0.5 ? WaterKind.LeftSide : WaterKind.RightSide);
+                hole.water = pick < cross ? WaterKind.Front : (pick < cross + (1 - cross) * 0.5 ? WaterKind.Left : WaterKind.Right);
             }
             return hole;
         }

@@ -194,7 +194,7 @@ namespace LannoRex.Core
             }
             line.Position = (tied ? "T" : String.Empty) + (above + 1).ToString(CultureInfo.InvariantCulture);
             line.Score = scoring == EventScoring.Points ? entry.Points.ToString(CultureInfo.InvariantCulture) : ToPar(entry.ToPar);
-            line.UnderPar = scoring == EventScoring.StrokesToPar && entry.ToPar < 0;
+            line.UnderPar = scoring == EventScoring.ToPar && entry.ToPar < 0;
             line.Thru = entry.Finished ? "F" : entry.Thru.ToString(CultureInfo.InvariantCulture);
             return line;
         }

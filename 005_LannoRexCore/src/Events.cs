@@ -61,7 +61,6 @@ namespace LannoRex.Core
     public enum OutOfBoundsRule { StrokeAndDistance, FairwayDrop }
     public enum OutOfBoundsRules { MapOutline, PropertyLine }
     public enum OutfitCategory { Appearance, Hair, Clothing, Accessories }
-    public enum PenaltyAreaMarking { Red, Yellow }
     public enum PinChoice { Usual, Daily, Easy, Medium, Hard }
     public enum PinPlace { Usual, Front, Middle, Back, Left, Right }
 
@@ -71,7 +70,6 @@ namespace LannoRex.Core
     public enum PuttCamera { OnTop, Selected, Off }
     public enum PuttGuide { AimPole, Line, Off }
     public enum RoundFormat { StrokePlay, Skins, Stableford, MatchPlay, Scramble, BestBall, AlternateShot, Shamble }
-    public enum RoundHolesKind { All, Front, Back, One }
     public enum RoundScoring { Gross, Net }
     public enum ShapeSpeedBand { Slower, Medium, Faster }
     public enum ShortGameFinish { NextBall, PlayItOut }

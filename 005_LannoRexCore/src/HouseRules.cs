@@ -94,7 +94,7 @@ namespace LannoRex.Core
         public static bool RestartAllowed(MulliganRule rule, bool started)
         {
             // An undefined rule is treated like Free here, as it is in AllowsMulligan.
-            return !started || rule == MulliganRule.Free || !Enum.IsDefined(typeof(MulliganRule), rule);
+            return !started || rule == MulliganRule.On || !Enum.IsDefined(typeof(MulliganRule), rule);
         }
 
         /// <summary>

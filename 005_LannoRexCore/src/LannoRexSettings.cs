@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using LannoRex.Protocol;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using LannoRex.Audio;
-using LannoRex.Rng;
 
 namespace LannoRex.Core {
     [System.Serializable]
@@ -183,7 +180,7 @@ namespace LannoRex.Core {
         /// <summary>The level of blast games, 0-7.</summary>
         public int blastLevel = 0;
         [JsonConverter(typeof(StringEnumConverter))]
-        public KeyLayout keyLayout = KeyLayout.ObnoRel;
+        public KeyLayout keyLayout = KeyLayout.HomeNine;
         /// <summary>
         /// Saved overrides replace the empty default list instead of being added to it.
         /// </summary>
@@ -483,7 +480,7 @@ namespace LannoRex.Core {
             }
             changed |= swingCamera.Sanitize();
             if (!Enum.IsDefined(typeof(KeyLayout), keyLayout)) {
-                keyLayout = KeyLayout.ObnoRel;
+                keyLayout = KeyLayout.HomeNine;
                 changed = true;
             }
             if (controlOverrides == null) { controlOverrides = new List<ControlOverride>(); changed = true; }

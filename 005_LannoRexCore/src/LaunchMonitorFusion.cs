@@ -134,21 +134,6 @@ namespace LannoRex.Core
     }
 
     /// <summary>
-    /// Which unit a monitor's impact-location numbers are in.
-    /// </summary>
-    public enum ImpactUnit
-    {
-        /// <summary>Not known; the unit is guessed from the size of the values.</summary>
-        Unknown,
-
-        /// <summary>The values are in inches.</summary>
-        Inches,
-
-        /// <summary>The values are in millimeters.</summary>
-        Millimeters,
-    }
-
-    /// <summary>
     /// Guesses whether a monitor's impact locations are in inches or millimeters from the
     /// largest value it has reported.
     /// </summary>

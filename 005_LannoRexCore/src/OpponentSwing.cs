@@ -44,7 +44,7 @@ namespace LannoRex.Core
                 club.BallSpeedMph * speedFactor * power,
                 launchDeg,
                 0,
-                spinRpm * (0.3 + 0.7 * power));
+                spinRpm * (0.3 + 0.7 * power), 0);
         }
 
         static void LaunchFor(Club club, double speedFactor, out double launchDeg, out double spinRpm)
@@ -235,7 +235,7 @@ namespace LannoRex.Core
                 Math.Max(0, spin),
                 axis);
 
-            var shot = new Shot(launchData, SourceName, shotNumber, ShotKind.Swing, delivery);
+            var shot = new Shot(launchData, SourceName, shotNumber, ShotKind.Full, delivery);
             return new OpponentStrike(shot, strike, hooks, carryMiss, startLine, faceToPath);
         }
 

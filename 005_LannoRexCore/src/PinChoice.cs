@@ -1,21 +1,6 @@
 namespace LannoRex.Core;
 
 /// <summary>
-/// How a round places its flags: walk the hole's sheet one spot per day, or take the
-/// easiest, middle or hardest spot by the sheet's difficulty ratings.
-/// </summary>
-public enum PinChoice
-{
-    Daily,
-
-    Easy,
-
-    Medium,
-
-    Hard,
-}
-
-/// <summary>
 /// How a penalty area is marked under Rules 17/18: a water hazard is yellow, a lateral
 /// one red.
 /// </summary>

@@ -552,7 +552,7 @@ namespace LannoRex.Core {
             }
         }
         public string TemperatureText(DistanceUnit units) {
-            return units == DistanceUnit.Imperial
+            return units == DistanceUnit.Yards
                 ? UnitConversion.CelsiusToFahrenheit(temperatureCelsius).ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + "°F"
                 : temperatureCelsius.ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + "°C";
         }

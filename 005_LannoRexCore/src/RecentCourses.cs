@@ -135,7 +135,7 @@ namespace LannoRex.Core
                     // A selection that parses as the whole course is cleared, since the whole
                     // course is saved as null.
                     if (!RoundHoles.TryParse(entry.holes, out kind, out count)
-                        || kind == RoundHolesKind.Course)
+                        || kind == RoundHolesKind.All)
                         entry.holes = null;
                 }
                 if (entry.oneHole.HasValue && (entry.oneHole.Value < 1 || entry.oneHole.Value > 36))

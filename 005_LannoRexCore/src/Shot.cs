@@ -95,7 +95,7 @@ namespace LannoRex.Core
             }
             // Outside casual play a synthetic shot is refused even for developers; this is checked
             // before the developer flag so it wins.
-            if (context != PlayContext.Casual)
+            if (context != PlayContext.Offline)
             {
                 return ShotEntryVerdict.SyntheticNeverCounts;
             }
@@ -132,7 +132,7 @@ namespace LannoRex.Core
             }
             // A measured shot with neither a declared nor a recognised monitor is refused outside
             // casual play; casual play lets it through.
-            if (context != PlayContext.Casual && provenance.IsMeasured && string.Equals(provenance.EffectiveMonitorId, "unknown", StringComparison.OrdinalIgnoreCase))
+            if (context != PlayContext.Offline && provenance.IsMeasured && string.Equals(provenance.EffectiveMonitorId, "unknown", StringComparison.OrdinalIgnoreCase))
             {
                 return ShotEntryVerdict.MonitorNotDeclared;
             }

@@ -40,7 +40,7 @@ namespace LannoRex.Core
             get
             {
                 // None is not a mishit, so a shot that was never read is never flagged.
-                return Kind != StrikeKind.Clean && Kind != StrikeKind.None;
+                return Kind != StrikeKind.Clean && Kind != StrikeKind.Unknown;
             }
         }
 

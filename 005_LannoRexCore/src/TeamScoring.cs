@@ -46,7 +46,7 @@ namespace LannoRex.Core
             if (handicaps == null) throw new ArgumentNullException("handicaps");
             bool teamFormat = (format == RoundFormat.BestBall && sides != null && sides.SideCount == 2)
                            || (format == RoundFormat.Shamble && sides != null && sides.SideCount >= 1);
-            bool allowanced = teamFormat && play == TeamPlay.FourBall && sides.SideCount == 2;
+            bool allowanced = teamFormat && play == TeamPlay.Match && sides.SideCount == 2;
             // Allowances apply only to partnered team play: four-ball match play between two sides
             // takes 90 percent, other partnered team formats 85 percent, and everything else plays
             // full handicap.
