@@ -103,7 +103,7 @@ namespace LannoRex.Physics
     /// what it would cost, the lie it carries, and whether a drop is what produces it.</summary>
     public readonly struct DropOption
     {
-        public DropOption(DropKind kind, Vec3 spot, int penalty, SurfaceType lie, bool teedUp)
+        public DropOption(DropKind kind, Vec3 spot, int penalty, SurfaceType lie, bool teedUp = false)
         {
             Kind = kind;
             Spot = spot;
@@ -153,7 +153,7 @@ namespace LannoRex.Physics
         /// <summary>How many extra strokes the player is charged for taking relief: one for a
         /// penalty area or out of bounds, otherwise none.</summary>
         public int PenaltyCounted =>
-            Situation == ReliefSituation.AnyPenaltyArea || Situation == ReliefSituation.OutOfBounds ? 1 : 0;
+            Situation == ReliefSituation.PenaltyArea || Situation == ReliefSituation.OutOfBounds ? 1 : 0;
 
         public ReliefOffer(
             ReliefSituation situation,

@@ -517,9 +517,9 @@ namespace LannoRex.Physics
                 if (solid) _result.SolidHits++;
                 if (flagstick) _result.FlagstickHits++;
                 TrajectoryEventType type = flagstick ? TrajectoryEventType.Flagstick
-                    : solid ? TrajectoryEventType.SolidHit : TrajectoryEventType.FoliageHit;
+                    : solid ? TrajectoryEventType.Obstacle : TrajectoryEventType.Knock;
                 _events.Add(new TrajectoryEvent(type, _time, contact.Position,
-                    flagstick ? SurfaceType.Flagstick : SurfaceType.Rough, contact.SpeedBefore));
+                    flagstick ? SurfaceType.Green : SurfaceType.Rough, contact.SpeedBefore));
             }
 
             /// <summary>Rolls the ball along the ground until it comes to rest.</summary>

@@ -42,7 +42,7 @@ public sealed class BlockBlastField : IObstacleField
         double t = 0; Vec3 normal = default;
         // The segment is tested in board coordinates, and t is the fraction along the segment
         // where the first block is met.
-        int hit = Board.FirstHit(Player, Local(previousPosition), Local(state.Position), ref t, ref normal);
+        int hit = Board.FirstHit(Player, Local(previousPosition), Local(state.Position), out t, out normal);
         if (hit < 0) return false;
         // The board-frame normal is turned back into the world through the same basis that Local
         // uses.
@@ -63,10 +63,10 @@ public sealed class BlockBlastField : IObstacleField
         Vec3 v = Local(world);
         double t = 0; Vec3 normal = default;
         // Probe through the point along each axis in turn.
-        int hit = Board.FirstHit(Player, v + Vec3.Forward * 0.01, v - Vec3.Forward * 0.01, ref t, ref normal);
+        int hit = Board.FirstHit(Player, v + Vec3.Forward * 0.01, v - Vec3.Forward * 0.01, out t, out normal);
         if (hit >= 0) return hit;
-        hit = Board.FirstHit(Player, v + Vec3.Up * 0.01, v - Vec3.Up * 0.01, ref t, ref normal);
-        return hit >= 0 ? hit : Board.FirstHit(Player, v + Vec3.Right * 0.01, v - Vec3.Right * 0.01, ref t, ref normal);
+        hit = Board.FirstHit(Player, v + Vec3.Up * 0.01, v - Vec3.Up * 0.01, out t, out normal);
+        return hit >= 0 ? hit : Board.FirstHit(Player, v + Vec3.Right * 0.01, v - Vec3.Right * 0.01, out t, out normal);
     }
 
     /// <summary>A surface set for the block board. Every surface but water is made hard, rigid

@@ -24,7 +24,7 @@ namespace LannoRex.Physics
         public static double LieCarryShare(SurfaceType lie, double ballSpeedMps, bool liePenalties)
         {
             if (!liePenalties) return 1.0;
-            LieEffect effect = LieModel.Expected(lie, ShotKind.FullSwing, ballSpeedMps, 1.0);
+            LieEffect effect = LieModel.Expected(lie, ShotKind.Full, ballSpeedMps, 1.0);
             // The exponent 1.35 makes carry drop faster than ball speed. A speed factor of 0.9
             // keeps about 0.867 of the carry.
             return effect.IsNone ? 1.0 : Math.Pow(effect.SpeedFactor, 1.35);
@@ -105,7 +105,7 @@ namespace LannoRex.Physics
             {
                 if (c.IsPutter) continue;
                 if (!driver && c.Category == ClubCategory.Wood) continue;
-                foreach (SwingLength length in new[] { SwingLength.Threequarter, SwingLength.Half })
+                foreach (SwingLength length in new[] { SwingLength.ThreeQuarter, SwingLength.Half })
                 {
                     double rough;
                     // Missing or non-positive carries for a swing length are skipped, so an empty

@@ -90,7 +90,7 @@ namespace LannoRex.Physics
             // Entry also needs the ball's height at the crossing within one ball radius of the rim
             // height.
             return fraction >= 0.0 && fraction <= 1.0
-                && Math.Abs(before.Y + (after.Y - before.Y) * fraction - cup.Y) < ShotScene.BallRadius;
+                && Math.Abs(before.Y + (after.Y - before.Y) * fraction - cup.Y) < GolfBall.Radius;
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace LannoRex.Physics
         public static Result Trace(GroundState incoming, Vec3 cup, double gravity, double timeStep, double sampleInterval)
         {
             var result = new Result();
-            double b = ShotScene.BallRadius;
+            double b = GolfBall.Radius;
             // Step is clamped to 0.1 to 1 ms whatever the caller's timeStep is, so the rim contact
             // is resolved finely enough.
             double dt = Math.Min(1.0 / 1000.0, Math.Max(1.0 / 10000.0, timeStep));
@@ -144,7 +144,7 @@ namespace LannoRex.Physics
             double crossing = gravity - b * phi * phi;
             if (crossing <= 0.0)
                 falling = true;
-            Record(result, 0, incoming.Position, incoming.Velocity, falling ? BallPhase.Flight : BallPhase.CupLip);
+            Record(result, 0, incoming.Position, incoming.Velocity, falling ? BallPhase.Flight : BallPhase.CupRim);
             while (time < MaxCupTime)
             {
                 time += dt;
@@ -338,7 +338,7 @@ namespace LannoRex.Physics
                             : (outward * (b * phi * Math.Sin(angle)) - across * (b * theta)
                                + Vec3.Up * (b * phi * Math.Cos(angle)));
                         Record(result, time, cup + outward * radial + Vec3.Up * (height - b),
-                            sampleVelocity, onRim ? BallPhase.CupWall : BallPhase.CupLip);
+                            sampleVelocity, onRim ? BallPhase.CupWall : BallPhase.CupRim);
                         nextSample += sampleInterval;
                     }
                 }
@@ -413,7 +413,7 @@ namespace LannoRex.Physics
         /// </summary>
         private static RimState RimDerivative(RimState s, double g)
         {
-            double b = ShotScene.BallRadius;
+            double b = GolfBall.Radius;
             double sin = Math.Sin(s.B);
             double cos = Math.Cos(s.B);
             double r = Radius - b * cos;

@@ -21,8 +21,8 @@ namespace LannoRex.Physics
             _environment = environment;
             // Drag and lift per unit mass share 0.5 * density * area / mass; the coefficients
             // multiply it.
-            _forceFactor = 0.5 * environment.Atmosphere.Density * ShotScene.BallArea
-                / ShotScene.BallMass;
+            _forceFactor = 0.5 * environment.Atmosphere.Density * GolfBall.CrossSectionArea
+                / GolfBall.Mass;
             _gravity = new Vec3(0, -environment.Gravity, 0);
             _wind = environment.WindAt(_height);
         }
@@ -79,7 +79,7 @@ namespace LannoRex.Physics
             }
             if (spinRate < 0)
                 spinRate = 0;
-            double spinRatio = (ShotScene.BallRadius * spinRate) / speed;
+            double spinRatio = (GolfBall.Radius * spinRate) / speed;
             double reynolds = _environment.Atmosphere.ReynoldsNumber(speed);
             _aero.GetCoefficients(spinRatio, reynolds, out double cd, out double cl);
             Vec3 drag = relative * (-_forceFactor * cd * speed);

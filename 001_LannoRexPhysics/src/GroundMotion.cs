@@ -51,7 +51,7 @@ namespace LannoRex.Physics
             Vec3 downhill = new Vec3(0, -gravity, 0);
             Vec3 gravityTangential = downhill - n * Vec3.Dot(downhill, n);
 
-            Vec3 contactVelocity = velocity - Vec3.Cross(state.Spin, n) * ShotScene.BallRadius;
+            Vec3 contactVelocity = velocity - Vec3.Cross(state.Spin, n) * GolfBall.Radius;
             Vec3 slide = contactVelocity + gravityTangential * dt;
             double slideSpeed = slide.Magnitude;
             double maxBrake = Math.Max(0, p.friction) * normalAccel * dt;
@@ -67,7 +67,7 @@ namespace LannoRex.Physics
                 if (ploughed > PloughOnset)
                     velocity -= velocity * (Math.Min(ploughed - PloughOnset,
                         Ploughing(p, ploughed) * dt) / ploughed);
-                state.Spin += Vec3.Cross(n, slipDir) * (2.5 * maxBrake / ShotScene.BallRadius);
+                state.Spin += Vec3.Cross(n, slipDir) * (2.5 * maxBrake / GolfBall.Radius);
             }
             else
             {
@@ -104,7 +104,7 @@ namespace LannoRex.Physics
                 velocity = next;
                 double spin = Vec3.Dot(state.Spin, n) * Math.Max(0, 1.0 - 2.0 * dt);
                 // Spin is reset to pure rolling, keeping only the decaying spin about the normal.
-                state.Spin = Vec3.Cross(n, velocity) / ShotScene.BallRadius + n * spin;
+                state.Spin = Vec3.Cross(n, velocity) / GolfBall.Radius + n * spin;
             }
 
             Vec3 moved = state.Position + velocity * dt;

@@ -63,7 +63,7 @@ namespace LannoRex.Physics {
             contact = default;
             // Positions are at the ball's bottom; collision maths works on its centre, one radius
             // higher.
-            Vec3 ball = state.Position + new Vec3(0, Ball.Radius, 0);
+            Vec3 ball = state.Position + new Vec3(0, GolfBall.Radius, 0);
             double deepestOverlap = 0;
             Vec3 nearest = Vec3.Zero, normal = Vec3.Zero, inward = Vec3.Zero;
             double partReach = 0;
@@ -71,7 +71,7 @@ namespace LannoRex.Physics {
             foreach (Ring candidate in _rings) {
                 double dx = ball.X - candidate.X, dz = ball.Z - candidate.Z;
                 double radialDistance = Math.Sqrt(dx * dx + dz * dz);
-                double ballReach = candidate.Tube + Ball.Radius;
+                double ballReach = candidate.Tube + GolfBall.Radius;
                 // A ball right over a target's centre has no radial direction and is skipped; so
                 // is one farther from the tube circle than tube plus ball radius.
                 if (radialDistance < 1e-6 || Math.Abs(radialDistance - candidate.Core) > ballReach) continue;
@@ -87,7 +87,7 @@ namespace LannoRex.Physics {
                 double dx = ball.X - arch.X, dz = ball.Z - arch.Z;
                 double across = dx * arch.RightX + dz * arch.RightZ;
                 double rise = ball.Y - (arch.BaseY + arch.Tube);
-                double ballReach = arch.Tube + Ball.Radius;
+                double ballReach = arch.Tube + GolfBall.Radius;
                 if (Math.Abs(dx * arch.RightZ - dz * arch.RightX) > ballReach) continue;
                 // Below the arch's base tube height the angle is clamped to the ground line,
                 // treating the legs as the nearest part.
@@ -111,7 +111,7 @@ namespace LannoRex.Physics {
                 if (!hardHit && normal.Y > RollOffLevel) state.Velocity += inward * RollOffPush;
                 // The ball is moved out to exactly touching distance from the nearest core point.
                 Vec3 centerAfter = nearest + normal * partReach;
-                state.Position = centerAfter - new Vec3(0, Ball.Radius, 0);
+                state.Position = centerAfter - new Vec3(0, GolfBall.Radius, 0);
                 contact = new ObstacleContact(ObstacleKind.Inflatable, obstacleId, state.Position, speedBefore);
                 return true;
             }
@@ -159,14 +159,14 @@ namespace LannoRex.Physics {
         /// ball rather than under the tube.
         /// </summary>
         public bool TryFind(Vec3 position, out int target, out InflatablePart part, out int ring) {
-            Vec3 ball = position + new Vec3(0, Ball.Radius, 0);
+            Vec3 ball = position + new Vec3(0, GolfBall.Radius, 0);
             target = -1; part = InflatablePart.Ring; ring = -1;
             double best = double.MaxValue;
             foreach (Ring candidate in _rings) {
                 double dx = ball.X - candidate.X, dz = ball.Z - candidate.Z;
                 double radial = Math.Sqrt(dx * dx + dz * dz);
                 double rise = ball.Y - (_groundHeight(ball.X, ball.Z) + candidate.Tube);
-                double needsPutter = Math.Sqrt((radial - candidate.Core) * (radial - candidate.Core) + rise * rise) - candidate.Tube - Ball.Radius;
+                double needsPutter = Math.Sqrt((radial - candidate.Core) * (radial - candidate.Core) + rise * rise) - candidate.Tube - GolfBall.Radius;
                 // Negative gaps (overlap) count as closer than any positive gap.
                 if (needsPutter >= RefusalReach || needsPutter >= best) continue;
                 best = needsPutter;
@@ -178,7 +178,7 @@ namespace LannoRex.Physics {
                 double sideways = dx * arch.RightZ - dz * arch.RightX;
                 double tubeHeight = Math.Max(0, ball.Y - (arch.BaseY + arch.Tube));
                 double legWall = Math.Sqrt(across * across + tubeHeight * tubeHeight) - arch.Radius;
-                double needsPutter = Math.Sqrt(legWall * legWall + sideways * sideways) - arch.Tube - Ball.Radius;
+                double needsPutter = Math.Sqrt(legWall * legWall + sideways * sideways) - arch.Tube - GolfBall.Radius;
                 if (needsPutter >= RefusalReach || needsPutter >= best) continue;
                 best = needsPutter;
                 target = arch.Target; part = InflatablePart.Arch; ring = -1;

@@ -237,7 +237,7 @@ namespace LannoRex.Physics
             BallLaunch launch)
         {
             return simulator.Simulate(
-                new Shot(launch, "Computer", 0, ShotKind.FullSwing, null),
+                new Shot(launch, "Computer", 0, ShotKind.Full, null),
                 ShotSetup.Default, air, ground, null);
         }
 

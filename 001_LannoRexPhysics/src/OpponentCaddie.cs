@@ -102,7 +102,7 @@ namespace LannoRex.Physics
             bool onTee,
             FlightEnvironment environment,
             bool liePenalties = true,
-            Handedness handedness = Handedness.RightHanded,
+            Handedness handedness = Handedness.Right,
             bool unevenLies = false)
         {
             if (hole == null)
@@ -135,7 +135,7 @@ namespace LannoRex.Physics
         public OpponentStrike Play(
             OpponentPlan plan,
             OpponentDice dice,
-            Handedness handedness = Handedness.RightHanded,
+            Handedness handedness = Handedness.Right,
             int shotNumber = 0,
             double millimetersPerImpactUnit = 1.0)
         {
@@ -277,7 +277,7 @@ namespace LannoRex.Physics
 
             // The putt's expected strokes come from the distance on green regardless of the actual
             // lie, so fringe putts are scored as green putts.
-            double expected = OpponentStrokes.Expected(distance, SurfaceType.Green, Skill.Handicap, teedUp: false);
+            double expected = OpponentStrokes.Expected(distance, SurfaceType.Green, Skill.Handicap, fromTee: false);
 
             // The aim includes the read's break, and BreakRad keeps that offset separately for the
             // swing.
@@ -360,9 +360,9 @@ namespace LannoRex.Physics
                 _liePenalties = liePenalties;
                 // Plus one for right-handed, minus one for left, used to mirror shanks and shot
                 // shape.
-                _side = handedness == Handedness.LeftHanded ? -1.0 : 1.0;
+                _side = handedness == Handedness.Left ? -1.0 : 1.0;
                 _handedness = handedness;
-                _stance = unevenLies && StanceModel.AppliesTo(lie, onTee, ShotKind.Normal);
+                _stance = unevenLies && StanceModel.AppliesTo(lie, onTee, ShotKind.Full);
                 _distance = (hole.Cup - ball).HorizontalMagnitude;
                 // Strokes expected from where the ball lies now, also charged when a candidate
                 // goes out of bounds (stroke and distance).
@@ -454,13 +454,13 @@ namespace LannoRex.Physics
                 if (_distance >= 35.0)
                 {
                     holeArc = Math.Max(0.7, Math.Min(1.5,
-                        PlaysLike.Distance(_distance, hole.Y - _ball.Y, _environment, toCup, terrain: null) / _distance));
+                        PlaysLike.Distance(_distance, hole.Y - _ball.Y, _environment, toCup, reference: null) / _distance));
                 }
 
                 // The lie's speed factor, raised to 1.35, scales how far every club is expected to
                 // go; with lie penalties off it is 1.
                 double scale = _liePenalties
-                    ? Math.Pow(LieModel.Expected(_lie, ShotKind.Normal, 40.0, 1.0).SpeedFactor, 1.35)
+                    ? Math.Pow(LieModel.Expected(_lie, ShotKind.Full, 40.0, 1.0).SpeedFactor, 1.35)
                     : 1.0;
 
                 // The slope under the stance along the line to the cup, when the lies are uneven.
@@ -564,13 +564,13 @@ namespace LannoRex.Physics
                 double lateralSigma = distance * Math.Tan(UnitConversion.DegToRad(lateralDeg));
 
                 double lateralSigmaAcross = Math.Sqrt(
-                    OpponentCaddie.Square(reach.LateralSigmaMeters(power, withHighWinds: false) * spread)
+                    OpponentCaddie.Square(reach.LateralSigmaMeters(power, wide: false) * spread)
                     + OpponentCaddie.Square(lateralSigma)
                     + OpponentCaddie.Square(knowledgeSigma));
                 // The wide-miss spread uses the club's high-wind lateral sigma; both share the
                 // same across offsets.
                 double lateralSigmaAlong = Math.Sqrt(
-                    OpponentCaddie.Square(reach.LateralSigmaMeters(power, withHighWinds: true) * spread)
+                    OpponentCaddie.Square(reach.LateralSigmaMeters(power, wide: true) * spread)
                     + OpponentCaddie.Square(lateralSigma)
                     + OpponentCaddie.Square(knowledgeSigma));
                 // Wide misses are only counted for swings of 0.6 power and over.
@@ -653,7 +653,7 @@ namespace LannoRex.Physics
 
             private double Strokes(Vec3 from, SurfaceType lie)
             {
-                return OpponentStrokes.Expected((_hole.Cup - from).HorizontalMagnitude, lie, _skill.Handicap, teedUp: false);
+                return OpponentStrokes.Expected((_hole.Cup - from).HorizontalMagnitude, lie, _skill.Handicap, fromTee: false);
             }
 
             /// <summary>
@@ -830,10 +830,10 @@ namespace LannoRex.Physics
 
                 if (_liePenalties)
                 {
-                    launch = LieModel.Apply(launch, LieModel.Expected(_lie, ShotKind.Normal, launch.SpeedMps, 1.0));
+                    launch = LieModel.Apply(launch, LieModel.Expected(_lie, ShotKind.Full, launch.SpeedMps, 1.0));
                 }
 
-                var shot = new Shot(launch, "Computer", 0, ShotKind.Normal, null);
+                var shot = new Shot(launch, "Computer", 0, ShotKind.Full, null);
 
                 // Without obstacles the ball is pictured flying over everything.
                 return _simulator.Simulate(shot, new ShotSetup(_ball, heading), _environment, _hole.Ground, obstacles);

@@ -217,11 +217,11 @@ namespace LannoRex.Physics
             shot != null && shot.Player == player && shot.CleanLie && !shot.Excluded
             && !IsMishit(shot.Strike) && string.Equals(shot.ClubCode, club.Code,
                                                        StringComparison.OrdinalIgnoreCase) &&
-            ShotProvenance.OriginOf(shot.Source) == ShotOrigin.Flight;
+            ShotProvenance.OriginOf(shot.Source) == ShotOrigin.Monitor;
 
         private static bool IsMishit(StrikeKind strike) =>
             strike == StrikeKind.Thin || strike == StrikeKind.Fat ||
-            strike == StrikeKind.Toe || strike == StrikeKind.Shank;
+            strike == StrikeKind.Toe || strike == StrikeKind.Heel;
 
         // Lateral scatter in meters: the start line and the face-to-path miss added in
         // quadrature, the face-to-path miss widened 2.5 times on wide misses, scaled by the

@@ -54,11 +54,11 @@ namespace LannoRex.Physics {
                 double radial = Math.Sqrt(dx * dx + dz * dz);
                 // Gap between ball surface and post surface horizontally; up to 5 cm still counts
                 // as found.
-                double needsPutter = radial - candidate.Radius - Ball.Radius;
+                double needsPutter = radial - candidate.Radius - GolfBall.Radius;
                 if (needsPutter > RefusalReach || needsPutter >= best) continue;
                 // The vertical window also allows 5 cm slack past the post's base and top, plus a
                 // ball radius below the base.
-                if (position.Y < candidate.Base.Y - Ball.Radius - RefusalReach) continue;
+                if (position.Y < candidate.Base.Y - GolfBall.Radius - RefusalReach) continue;
                 if (position.Y > candidate.Base.Y + candidate.Height + RefusalReach) continue;
                 best = needsPutter;
                 post = i;

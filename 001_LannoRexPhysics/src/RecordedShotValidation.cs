@@ -16,7 +16,7 @@ using System; using System.Collections.Generic; using LannoRex.Core; namespace L
   var env=new FlightEnvironment(Atmosphere.FromWeather(s.AltitudeM,s.TemperatureC,s.HumidityPercent,s.SurfacePressureHpa),new Vec3(s.WindRightMps,0,s.WindForwardMps),9.80665);
   var shot=new Shot(BallLaunch.FromLaunchMonitorUnits(s.BallSpeedMph,s.LaunchDeg,s.AzimuthDeg,s.SpinRpm,s.SpinAxisDeg),"Recorded validation");
   if(s.Mode=="putt") shot=shot.WithKind(ShotKind.Putt);
-  var sim=new BallSimulator(surface:surface).Simulate(shot,ShotSetup.Default,env,new ReferencePlane(s));
+  var sim=new BallSimulator(surfaces:surface).Simulate(shot,ShotSetup.Default,env,new ReferencePlane(s));
   // This throws instead of recording a failed comparison, because a ball that never stops leaves
   // no rest values to compare.
   if(sim.GroundTimeLimitReached) throw new ArgumentException(s.Id+": ball did not stop within the simulation limit; an infinite downhill plane cannot represent this recording.");

@@ -47,10 +47,10 @@ public static class StanceModel
     /// degree downhill adds the same amount.</summary>
     private const double BelowFeetCarryPerDegUphill = 0.00007;
 
-    /// <summary>Whether a stance slope bears on a stroke: not a punch, not a tee shot, and not
+    /// <summary>Whether a stance slope bears on a stroke: not a putt, not a tee shot, and not
     /// played from the tee or the green.</summary>
     public static bool AppliesTo(SurfaceType lie, bool teeShot, ShotKind kind)
-        => kind != ShotKind.Punch && !teeShot && lie is not (SurfaceType.Tee or SurfaceType.Green);
+        => kind != ShotKind.Putt && !teeShot && lie is not (SurfaceType.Tee or SurfaceType.Green);
 
     /// <summary>The loft a club swings at: its catalogue value, or
     /// <see cref="UnknownClubLoftDeg"/> for a code the catalogue does not hold.</summary>

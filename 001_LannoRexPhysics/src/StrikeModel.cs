@@ -18,7 +18,7 @@ public static class StrikeModel
     {
         // Null, a non-graze strike, a missing efficiency or a non-positive severity all give no
         // effect.
-        if (strike is null || strike.Kind != StrikeKind.Grazing || strike.Efficiency is null
+        if (strike is null || strike.Kind != StrikeKind.Fat || strike.Efficiency is null
             || severity <= 0) return LieEffect.None;
         // How hard a graze bites, by the ground under it.
         double exponent = lie switch

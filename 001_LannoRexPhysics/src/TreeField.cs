@@ -44,7 +44,7 @@ namespace LannoRex.Physics {
             _trees.Add(tree);
             // Reach uses the wider of crown and trunk so either part is found from any overlapping
             // cell.
-            double reach = Math.Max(tree.CrownRadius, tree.TrunkRadius) + Ball.Radius;
+            double reach = Math.Max(tree.CrownRadius, tree.TrunkRadius) + GolfBall.Radius;
             for (int cellZ = CellOf(z - reach), high = CellOf(z + reach); cellZ <= high; cellZ++) {
                 for (int cellX = CellOf(x - reach), right = CellOf(x + reach); cellX <= right; cellX++) {
                     long key = Key(cellX, cellZ);
@@ -143,7 +143,7 @@ namespace LannoRex.Physics {
                 Tree t = _trees[i];
                 double dx = position.X - t.X, dz = position.Z - t.Z;
                 double lateralSquared = dx * dx + dz * dz;
-                double trunkReach = t.TrunkRadius + Ball.Radius;
+                double trunkReach = t.TrunkRadius + GolfBall.Radius;
                 if (lateralSquared < trunkReach * trunkReach && position.Y >= t.BaseY && position.Y <= t.TrunkTop) {
                     double speedBefore = state.Velocity.Magnitude;
                     double distance = Math.Sqrt(lateralSquared);

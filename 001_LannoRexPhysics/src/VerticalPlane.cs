@@ -35,7 +35,7 @@ public static class VerticalPlane
         {
             // Steps that begin rolling or bouncing are skipped, so only airborne passes through
             // the plane count.
-            if (points[i - 1].Phase != FlightPhase.Flight) continue;
+            if (points[i - 1].Phase != BallPhase.Flight) continue;
             if (Crosses(points[i - 1].Position, points[i].Position, origin, forward, out where))
                 return true;
         }
