@@ -1,0 +1,51 @@
+// Part of the stand-in for the Unity engine: what a panel would show, as text (for a host without a screen).
+using System.Globalization;
+using System.Text;
+
+namespace UnityEngine.UIElements
+{
+    /// <summary>Writes the shown elements beneath a root that carry text or a value, one a line, indented
+    /// under the shown elements above them: a button as [TEXT] #name, a field as label: value.</summary>
+    public static class VisibleTree
+    {
+        public static string Print(VisualElement root)
+        {
+            var text = new StringBuilder();
+            if (root != null) Walk(root, 0, text);
+            return text.ToString();
+        }
+
+        static void Walk(VisualElement element, int depth, StringBuilder text)
+        {
+            if (element.resolvedStyle.display == DisplayStyle.None) return;
+            string line = element.resolvedStyle.visibility == Visibility.Visible ? LineOf(element) : null;
+            if (line != null) text.Append(' ', depth * 2).AppendLine(line);
+            if (element is IValueField) return;
+            if (element is Foldout foldout) element = foldout.contentContainer;
+            foreach (var child in element.hierarchy.Children()) Walk(child, line != null ? depth + 1 : depth, text);
+        }
+
+        static string LineOf(VisualElement element)
+        {
+            string id = string.IsNullOrEmpty(element.name) ? "" : " #" + element.name;
+            string off = element.enabledInHierarchy ? "" : " (disabled)";
+            switch (element)
+            {
+                case Button button: return "[" + button.text + "]" + id + off;
+                case TextElement label: return string.IsNullOrEmpty(label.text) ? null : label.text;
+                case Toggle toggle: return (toggle.value ? "[x] " : "[ ] ") + (toggle.label + " " + toggle.text).Trim() + id + off;
+                case TextField field: return Field(field.label, field.value, id + off);
+                case FloatField field: return Field(field.label, field.text, id + off);
+                case IntegerField field: return Field(field.label, field.text, id + off);
+                case BaseField<float> slider: return Field(slider.label, slider.value.ToString("0.##", CultureInfo.InvariantCulture), id + off);
+                case BaseField<int> slider: return Field(slider.label, slider.value.ToString(CultureInfo.InvariantCulture), id + off);
+                case DropdownField dropdown: return Field(dropdown.label, dropdown.value, id + off);
+                case Foldout foldout: return (foldout.value ? "v " : "> ") + foldout.text + id;
+                default: return null;
+            }
+        }
+
+        static string Field(string label, string value, string tail) =>
+            (string.IsNullOrEmpty(label) ? "" : label + ": ") + "<" + value + ">" + tail;
+    }
+}
