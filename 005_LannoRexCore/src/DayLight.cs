@@ -30,8 +30,8 @@ namespace LannoRex.Core {
                 / (Math.Cos(latitude) * Math.Cos(declination));
             double fallback = sunsetHour > sunriseHour ? Math.Max(sunriseHour, sunsetHour - 1.0) : sunsetHour;
             if (sunsetHour <= sunriseHour || cosHour <= -1.0 || cosHour >= 1.0) return fallback;
-            // Example: latitude 40 on day 172 puts 6° at about 7.3 h after solar noon, so sunrise
-            // 6 and sunset 20 give 19.3.
+            // Example: latitude 40 on day 172 puts 6° at about 6.8 h after solar noon, so sunrise
+            // 6 and sunset 20 give 19.8.
             double solar = 12.0 + Math.Acos(cosHour) / DegToRad / 15.0;
             double clock = solar + (sunriseHour + sunsetHour) / 2.0 - 12.0;
             return Math.Max(sunriseHour, Math.Min(sunsetHour, clock));
