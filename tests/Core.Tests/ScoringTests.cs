@@ -97,5 +97,21 @@ namespace LannoRex.Core.Tests
             Assert.Equal(8.0, HandicapIndex.Compute(rounds.GetRange(0, 3)));
             Assert.Equal(13.3, HandicapIndex.CourseHandicap(10, 150));
         }
+
+        [Fact]
+        public void RoundHandicapsGiveStrokesOnTheHardestHolesOfTheHolesPlayed()
+        {
+            var index = new[] { 3, 1, 4, 2 };
+            var round = new RoundHandicaps(index, RoundHoles.All(4), new[] { 5, 2 });
+            Assert.Equal(new[] { 1, 2, 1, 1 }, new[] { round.ReceivedOn(0, 0), round.ReceivedOn(0, 1), round.ReceivedOn(0, 2), round.ReceivedOn(0, 3) });
+            Assert.Equal(new[] { 0, 1, 0, 1 }, new[] { round.ReceivedOn(1, 0), round.ReceivedOn(1, 1), round.ReceivedOn(1, 2), round.ReceivedOn(1, 3) });
+            Assert.Equal(3, round.MatchStrokesOf(0));
+            Assert.Equal(0, round.MatchStrokesOf(1));
+            Assert.Equal(new[] { 1, 1, 0, 1 }, new[] { round.MatchReceivedOn(0, 0), round.MatchReceivedOn(0, 1), round.MatchReceivedOn(0, 2), round.MatchReceivedOn(0, 3) });
+
+            var front = new RoundHandicaps(index, RoundHoles.Front(4), new[] { 1 });
+            Assert.Equal(1, front.ReceivedOn(0, 1));
+            Assert.Equal(0, front.ReceivedOn(0, 3));
+        }
     }
 }
