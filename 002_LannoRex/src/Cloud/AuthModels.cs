@@ -369,7 +369,7 @@ namespace LannoRex.Cloud
         public string displayName = string.Empty;
 
         [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-        public TeeSet tees = TeeSet.Mens;
+        public TeeSet tees = TeeSet.Middle;
 
         public string monitorId = "unknown";
 

@@ -245,7 +245,7 @@ namespace LannoRex.Cloud
         [JsonConverter(typeof(StringEnumConverter))]
         public Handedness handedness;
         [JsonConverter(typeof(StringEnumConverter))]
-        public TeeSet tees = TeeSet.White;
+        public TeeSet tees = TeeSet.Middle;
         public string conditions = "";
         public DateTime finishedUtc;
         public bool watchable;
@@ -453,7 +453,7 @@ namespace LannoRex.Cloud
         [JsonConverter(typeof(StringEnumConverter))]
         public Handedness handedness;
         [JsonConverter(typeof(StringEnumConverter))]
-        public TeeSet tees = TeeSet.White;
+        public TeeSet tees = TeeSet.Middle;
         /// <summary>The launch monitor that produced these shots, self-declared.</summary>
         public string monitorId = "unknown";
         /// <summary>Set when the round was played as part of a competition.</summary>

@@ -127,6 +127,9 @@ namespace LannoRex.Cloud
         /// round-tripping with <see cref="FromSeconds"/> from drifting.</summary>
         public static long ToSeconds(DateTime utc) => (long)Math.Floor((utc.ToUniversalTime() - Epoch).TotalSeconds);
 
+        /// <summary>The UTC moment a count of <see cref="ToSeconds"/> seconds stands for.</summary>
+        public static DateTime FromSeconds(long seconds) => Epoch.AddSeconds(seconds);
+
         /// <summary>How long after a purchase a refund may be asked for.</summary>
         public static readonly TimeSpan RefundWindow = TimeSpan.FromDays(14);
 

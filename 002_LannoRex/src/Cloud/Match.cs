@@ -131,19 +131,19 @@ namespace LannoRex.Cloud
         {
             return new EventRules
             {
-                wind = conditions == "windy" ? WindLevel.Windy
+                wind = conditions == "windy" ? WindLevel.Strong
                     : conditions == "breezy" ? WindLevel.Breezy
                     : WindLevel.Calm,
                 windSeed = windSeed,
                 sky = SkyCondition.Clear,
                 dayTime = DayTime.Afternoon,
                 greens = greens == "fast" ? GreenSpeed.Fast : GreenSpeed.Medium,
-                firmness = Firmness.Medium,
+                firmness = Firmness.Normal,
                 gimmeMeters = 0.9144,
                 liePenalties = true,
                 fatShotPenalty = true,
                 temperatureCelsius = 20,
-                rulesVersion = EventRules.VersionFor(PinChoice.RouletteWheel),
+                rulesVersion = EventRules.VersionFor(PinChoice.Daily),
             };
         }
 

@@ -44,7 +44,7 @@ namespace LannoRex.Cloud
                 {
                     // A shot that is null or not Measured stops ranking; a round with no shots
                     // list skips this check.
-                    if (shot == null || shot.origin != ShotOrigin.Measured) return RankingRefusal.NotMeasured;
+                    if (shot == null || shot.origin != ShotOrigin.Monitor) return RankingRefusal.NotMeasured;
                 }
             }
             // "unknown", the field's default, counts as undeclared in any case.
@@ -69,9 +69,9 @@ namespace LannoRex.Cloud
             foreach (CloudShot shot in round.shots)
             {
                 // A null shot is skipped here, though Judge treats it as not measured.
-                if (shot != null && shot.origin != ShotOrigin.Measured)
+                if (shot != null && shot.origin != ShotOrigin.Monitor)
                 {
-                    refusal = ShotEntryPolicy.Explain(ShotEntryVerdict.NotMeasured);
+                    refusal = ShotEntryPolicy.Explain(ShotEntryVerdict.SyntheticNotAllowed);
                     return false;
                 }
             }
@@ -193,7 +193,7 @@ namespace LannoRex.Cloud
         public static bool HasDropsAndPropertyLine(EventRules? rules) => rules != null && rules.rulesVersion >= DropsRulesVersion;
 
         public static LannoRex.Core.OutOfBoundsRules OutOfBoundsRulesFor(int version)
-            => version >= PropertyLineRulesVersion ? LannoRex.Core.OutOfBoundsRules.Measured : LannoRex.Core.OutOfBoundsRules.Season;
+            => version >= PropertyLineRulesVersion ? LannoRex.Core.OutOfBoundsRules.PropertyLine : LannoRex.Core.OutOfBoundsRules.MapOutline;
 
         /// <summary>The rules version a pin choice needs.</summary>
         public static int VersionFor(PinChoice pins) => pins == PinChoice.Usual ? DropsRulesVersion : PinRulesVersion;
@@ -240,7 +240,7 @@ namespace LannoRex.Cloud
         [JsonConverter(typeof(StringEnumConverter))]
         public GreenSpeed greens = GreenSpeed.Medium;
         [JsonConverter(typeof(StringEnumConverter))]
-        public Firmness firmness = Firmness.Medium;
+        public Firmness firmness = Firmness.Normal;
         /// <summary>
         /// Three feet, the same as RoundIntegrity.MaxRankedGimmeMeters, so a default event allows
         /// ranked gimmes.
@@ -256,7 +256,7 @@ namespace LannoRex.Cloud
             if (settings is null) throw new ArgumentNullException(nameof(settings));
             // The player's own settings are left untouched; only the clone is changed.
             LannoRexSettings rules = settings.Clone();
-            rules.weather = WeatherSource.RandomDaily;
+            rules.weather = WeatherSource.Chosen;
             rules.wind = wind;
             rules.sky = sky;
             rules.dayTime = dayTime;
@@ -274,7 +274,7 @@ namespace LannoRex.Cloud
             // otherwise the usual pins are played.
             rules.pins = rulesVersion >= PinRulesVersion && Enum.IsDefined(typeof(PinChoice), pins) ? pins : PinChoice.Usual;
             // A format where players do not play their own ball is replaced by Individual.
-            if (!RoundFormats.OwnBall(rules.roundFormat)) rules.roundFormat = RoundFormat.Individual;
+            if (!RoundFormats.OwnBall(rules.roundFormat)) rules.roundFormat = RoundFormat.StrokePlay;
             if (rules.players != null)
             {
                 foreach (LannoRex.Core.PlayerProfile profile in rules.players)
