@@ -70,6 +70,8 @@ namespace CloudService
             On("POST", "v1/auth/signout", SignOut, false);
             On("POST", "v1/auth/forgot", Forgot, false);
             On("POST", "v1/auth/verify/resend", Resend, false);
+            On("GET", "health", call => Ok(new object()), false);
+            On("GET", "v1/me", call => Ok(call.Account.Summary));
             On("GET", "v1/site", call => Ok(Site), false);
             On("POST", "v1/reports", Report, false);
             On("POST", "v1/license", License);
