@@ -32,18 +32,15 @@ namespace Cloud.Tests
         [Fact]
         public async Task SignInAndOut()
         {
-            await _cloud.Member("Bob");
-            CloudSession session = _cloud.Client().Session;
-            Assert.Equal("invalid_credentials", (await session.SignInAsync("bob@example.test", "wrong password", "Laptop")).Code);
-            Assert.True((await session.SignInAsync("bob@example.test", StandIn.Password, "Laptop")).Ok);
-            SessionSnapshot before = session.Snapshot();
-            await session.SignOutAsync();
-            Assert.False(session.IsSignedIn);
-            // The cloud was told: the signed-out sign-in can't be brought back.
-            CloudApiClient again = _cloud.Client();
-            Assert.True(again.Session.Restore(before));
-            Assert.Equal("not_signed_in", (await again.SessionsAsync()).Result.Code);
-            Assert.False(again.Session.IsSignedIn);
+            CloudApiClient desk = await _cloud.Member("Bob");
+            CloudSession laptop = _cloud.Client().Session;
+            Assert.Equal("invalid_credentials", (await laptop.SignInAsync("bob@example.test", "wrong password", "Laptop")).Code);
+            Assert.True((await laptop.SignInAsync("bob@example.test", StandIn.Password, "Laptop")).Ok);
+            Assert.Equal(2, (await desk.SessionsAsync()).Value.sessions.Count);
+            await laptop.SignOutAsync();
+            Assert.False(laptop.IsSignedIn);
+            // The cloud was told: only the desk is still signed in.
+            Assert.Single((await desk.SessionsAsync()).Value.sessions);
         }
 
         [Fact]
@@ -151,6 +148,9 @@ namespace Cloud.Tests
             LicenseAccess access = book.Evaluate(device, DateTime.UtcNow, LicenseKeys.Accepted(false));
             Assert.False(access.Open);
             Assert.Equal(LicenseLock.NoLicense, access.Lock);
+            // A token the keys never signed is held but opens nothing.
+            book.Put("someone", "HN1.e30.AA");
+            Assert.Equal(LicenseLock.NoLicense, book.Evaluate(device, DateTime.UtcNow, LicenseKeys.Accepted(true)).Lock);
 
             CloudValue<LicenseResponse> renewed = await client.RenewLicenseAsync(new LicenseRenewRequest { license = "HN1.e30.AA", deviceId = device });
             Assert.Equal(LicenseRules.ErrorCode, renewed.Result.Code);
