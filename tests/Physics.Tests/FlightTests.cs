@@ -100,4 +100,20 @@ public class FlightTests
         Assert.Contains(r.Events, e => e.Type == TrajectoryEventType.Splash);
         Assert.Equal(r.CarryPosition, r.RestPosition);
     }
+    [Fact]
+    public void PuttHopsOnlyWithATrustedLaunchAndTooFastIsRefused()
+    {
+        var green = new FlatGround(SurfaceType.Green);
+        var hop = new Shot(BallLaunch.FromLaunchMonitorUnits(5, 3, 0, 0, 0), "test", 0, ShotKind.Putt);
+        Assert.Contains(Simulator.Simulate(hop, ShotSetup.Default, Still, green).Events, e => e.Type == TrajectoryEventType.Bounce);
+        var skied = new Shot(BallLaunch.FromLaunchMonitorUnits(5, 30, 0, 0, 0), "test", 0, ShotKind.Putt);
+        ShotResult rolled = Simulator.Simulate(skied, ShotSetup.Default, Still, green);
+        Assert.DoesNotContain(rolled.Events, e => e.Type == TrajectoryEventType.Bounce);
+        Assert.Equal(0, rolled.CarryDistance);
+
+        Assert.Null(PuttRules.Refusal(BallLaunch.FromLaunchMonitorUnits(8, 0, 0, 0, 0)));
+        Assert.NotNull(PuttRules.Refusal(BallLaunch.FromLaunchMonitorUnits(60, 0, 0, 0, 0)));
+        Assert.True(PuttRules.IsPutt(SurfaceType.Green, false, BallLaunch.FromLaunchMonitorUnits(60, 20, 0, 0, 0)));
+        Assert.False(PuttRules.IsPutt(SurfaceType.Fairway, true, BallLaunch.FromLaunchMonitorUnits(20, 20, 0, 0, 0)));
+    }
 }
