@@ -72,4 +72,15 @@ public class CaddieTests
         Assert.NotNull(r.CupCaptureTime);
         Assert.Null(PuttReader.Read(cup, cup, Still, ground, null));
     }
+    [Fact]
+    public void PlayerCaddieSaysToCarryTheWaterInFrontOfTheGreen()
+    {
+        var ground = new FlatGround().AddCircle(0, 80, 40, SurfaceType.Water).AddCircle(0, 150, 12, SurfaceType.Green);
+        var hole = new OpponentHole(ground, new Vec3(0, 0, 150));
+        OpponentPlan plan = PlayerCaddie.CaddieFor(OpponentSkill.ForHandicap(10)).Plan(hole, Vec3.Zero, onTee: false, Still);
+        CaddieAdvice advice = PlayerCaddie.Advise(plan, hole, Vec3.Zero);
+        Assert.Equal(CaddieAdviceKind.CarryTheWater, advice.Kind);
+        Assert.True(PlayerCaddie.WorthSaying(advice, plan.Club));
+        Assert.True(PlayerCaddie.Advise(new OpponentCaddie(OpponentSkill.ForHandicap(10)).Plan(hole, new Vec3(0, 0, 146), false, Still), hole, new Vec3(0, 0, 146)).IsNone);
+    }
 }
