@@ -263,7 +263,7 @@ namespace LannoRex.Game
             int player,
             string name,
             string accountId,
-            TournamentFormat format = TournamentFormat.Stroke,
+            TournamentFormat format = TournamentFormat.StrokePlay,
             double? handicapIndex = null)
         {
             var strokes = new List<int>(card.Holes.Count);

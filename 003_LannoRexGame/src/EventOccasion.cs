@@ -61,7 +61,7 @@ namespace LannoRex.Game
             // The exhibition has an empty Id and is always scored as stroke play.
             return drill || watched != null || !SignatureHole.Is(course)
                 ? null
-                : new EventOccasion { Name = ExhibitionName, IsExhibition = true, Format = TournamentFormat.Stroke };
+                : new EventOccasion { Name = ExhibitionName, IsExhibition = true, Format = TournamentFormat.StrokePlay };
         }
 
         /// <summary>True when any occasion applies, the exhibition included.</summary>
@@ -171,7 +171,7 @@ namespace LannoRex.Game
                 Name = tournamentSummary?.name?.Trim() ?? string.Empty,
                 IsMatch = match,
                 Round = match ? 0 : System.Math.Max(0, round),
-                Format = tournamentSummary?.format ?? TournamentFormat.Stroke,
+                Format = tournamentSummary?.format ?? TournamentFormat.StrokePlay,
             };
         }
     }

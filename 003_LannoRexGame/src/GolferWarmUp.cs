@@ -4,6 +4,7 @@ using LannoRex.Connectors;
 using LannoRex.Core;
 using LannoRex.Physics;
 using UnityEngine;
+using Random = System.Random;
 
 namespace LannoRex.Game
 {

@@ -350,7 +350,7 @@ namespace LannoRex.Game
         public static void Follow(LannoRexSettings settings)
         {
             // With no settings, no green edges are wanted and sand raking is shown.
-            TerrainPainting.EdgesWanted = settings != null ? settings.greenEdges : GreenEdges.Off;
+            TerrainPainting.EdgesWanted = settings != null ? settings.greenEdges : GreenEdges.Soft;
             SandRaking.Shown = settings == null || settings.groundDetail == GroundDetail.Full;
         }
     }

@@ -28,7 +28,7 @@ namespace LannoRex.Game
         /// guide (RANGE-4). Empty for the putter or a carry under a meter.
         /// </summary>
         public static string ClubLine(Club club, double carryMeters, DistanceUnit unit,
-                                      SwingLength swing = SwingLength.Normal)
+                                      SwingLength swing = SwingLength.Full)
         {
             // The negated comparison also rejects NaN, which a plain carryMeters < 1.0 would let
             // through.

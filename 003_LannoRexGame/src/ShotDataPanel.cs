@@ -1,4 +1,5 @@
 using LannoRex.Core;
+using LannoRex.Physics;
 using UnityEngine;
 using UnityEngine.UIElements;
 

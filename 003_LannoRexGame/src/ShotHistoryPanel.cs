@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using LannoRex.Core;
+using LannoRex.Physics;
 using UnityEngine;
 using UnityEngine.UIElements;
 

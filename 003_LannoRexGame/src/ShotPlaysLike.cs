@@ -61,7 +61,7 @@ namespace LannoRex.Game {
         /// carries when known, with the stance's share when there is a stance.
         /// </summary>
         public static ClubSuggestion SuggestSwing(HoleController hole, LannoRexApp app) {
-            if (hole.Lie == SurfaceType.Green) { return new ClubSuggestion(ClubSet.Putter, SwingLength.Short); }
+            if (hole.Lie == SurfaceType.Green) { return new ClubSuggestion(ClubSet.Putter, SwingLength.Half); }
             // Without settings no carries are passed and the pick uses none.
             var carries = app != null && app.Settings != null ? app.ActivePlayer.carries : null;
             // A shot from the tee is marked as withheld for the pick.

@@ -582,7 +582,7 @@ namespace LannoRex.Game
         }
 
         /// <summary>One line for the hole card: the name, the index, the bunkers, the fall and whether the green is surveyed.</summary>
-        public string Describe(DistanceUnit unit = DistanceUnit.Metres)
+        public string Describe(DistanceUnit unit = DistanceUnit.Meters)
         {
             var parts = new List<string>();
             if (!string.IsNullOrWhiteSpace(_hole.name)) parts.Add("\"" + _hole.name.Trim() + "\"");

@@ -206,7 +206,6 @@ namespace LannoRex.Game
             return new DetailPrototype
             {
                 prototypeTexture = texture,
-                renderMode = DetailRenderMode.GrassBillboard,
                 minHeight = lowest,
                 maxHeight = highest,
                 minWidth = lowest,

@@ -46,7 +46,7 @@ namespace LannoRex.Game
         /// <summary>
         /// Painting itself reads the edges argument of BuildAlphamaps, not this field.
         /// </summary>
-        private static volatile GreenEdges s_edgesWanted = GreenEdges.Blocky;
+        private static volatile GreenEdges s_edgesWanted = GreenEdges.Soft;
 
         /// <summary>Which surface kind each layer renders as.</summary>
         public static SurfaceType[] LayerSurfaces
@@ -81,7 +81,7 @@ namespace LannoRex.Game
         /// must be a SurfaceType value below the enum's count, since it indexes the weights buffer.
         /// </summary>
         public static float[,,] BuildAlphamaps(byte[,] surfaces, int resolution, float sizeX, float sizeZ,
-            float[,] relief = null, GreenEdges edges = GreenEdges.Blocky)
+            float[,] relief = null, GreenEdges edges = GreenEdges.Soft)
         {
             // Indexed [z, x, layer]. Each cell's layers sum to 1.
             var alphas = new float[resolution, resolution, LayerCount];

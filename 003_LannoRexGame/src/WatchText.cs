@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using LannoRex.Core;
 
 namespace LannoRex.Game
 {
