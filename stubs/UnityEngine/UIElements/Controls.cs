@@ -22,8 +22,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
 
         string INotifyValueChanged<string>.value
         {
@@ -93,7 +91,6 @@ namespace UnityEngine.UIElements
         public Sprite sprite { get; set; }
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
         public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
-        public Color tintColor { get; set; } = Color.white;
     }
 
     /// <summary>A labelled control holding a value; setting the value sends a change event when it differs.</summary>
@@ -158,8 +155,6 @@ namespace UnityEngine.UIElements
         protected TextInputBaseField(string label) : base(label) { }
         public int maxLength { get; set; } = -1;
         public bool isDelayed { get; set; }
-        public bool isReadOnly { get; set; }
-        public bool isPasswordField { get; set; }
         public abstract string text { get; }
     }
 
@@ -202,13 +197,10 @@ namespace UnityEngine.UIElements
             _low = start;
             _high = end;
             this.direction = direction;
-            this.pageSize = pageSize;
         }
 
         public SliderDirection direction { get; set; }
-        public float pageSize { get; set; }
         public bool showInputField { get; set; }
-        public bool inverted { get; set; }
 
         public TValueType lowValue
         {
@@ -316,7 +308,6 @@ namespace UnityEngine.UIElements
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public float mouseWheelScrollSize { get; set; } = 18f;
 
         public Vector2 scrollOffset
         {

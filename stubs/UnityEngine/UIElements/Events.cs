@@ -6,11 +6,9 @@ using System.Linq;
 namespace UnityEngine.UIElements
 {
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
     public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
 
     public interface IEventHandler
     {
@@ -35,21 +33,7 @@ namespace UnityEngine.UIElements
             _callbacks.Add(new Entry { EventType = typeof(TEventType), Key = callback, Invoke = e => callback((TEventType)e), Phase = useTrickleDown });
         }
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) return;
-            var found = Find(typeof(TEventType), callback, useTrickleDown);
-            if (found != null) _callbacks.Remove(found);
-            _callbacks.Add(new Entry { EventType = typeof(TEventType), Key = callback, Invoke = e => callback((TEventType)e, userArgs), Phase = useTrickleDown });
-        }
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-        {
-            var found = Find(typeof(TEventType), callback, useTrickleDown);
-            if (found != null) _callbacks.Remove(found);
-        }
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
         {
             var found = Find(typeof(TEventType), callback, useTrickleDown);
             if (found != null) _callbacks.Remove(found);
@@ -58,15 +42,12 @@ namespace UnityEngine.UIElements
         Entry Find(Type type, Delegate key, TrickleDown phase) =>
             _callbacks.FirstOrDefault(c => c.EventType == type && Equals(c.Key, key) && c.Phase == phase);
 
-        internal bool Has(Type type, TrickleDown phase) => _callbacks.Any(c => c.EventType == type && c.Phase == phase);
-
         /// <summary>Runs this handler's callbacks of one phase for the event.</summary>
         internal void Invoke(EventBase evt, TrickleDown phase)
         {
             var type = evt.GetType();
             foreach (var entry in _callbacks.Where(c => c.EventType == type && c.Phase == phase).ToArray())
             {
-                if (evt.isImmediatePropagationStopped) return;
                 entry.Invoke(evt);
             }
         }
@@ -77,8 +58,6 @@ namespace UnityEngine.UIElements
     public abstract class Focusable : CallbackEventHandler
     {
         public bool focusable { get; set; }
-        public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable;
         public abstract FocusController focusController { get; }
 
@@ -113,13 +92,11 @@ namespace UnityEngine.UIElements
             {
                 focusedElement = null;
                 before.SendEvent(new FocusOutEvent { relatedTarget = next });
-                before.SendEvent(new BlurEvent { relatedTarget = next });
             }
             focusedElement = next;
             if (next != null)
             {
                 next.SendEvent(new FocusInEvent { relatedTarget = before });
-                next.SendEvent(new FocusEvent { relatedTarget = before });
             }
         }
 
@@ -143,22 +120,11 @@ namespace UnityEngine.UIElements
         public long timestamp { get; } = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
         public virtual bool bubbles => true;
         public virtual bool tricklesDown => true;
-        public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
+        internal bool isPropagationStopped { get; private set; }
 
         public void StopPropagation() => isPropagationStopped = true;
-
-        public void StopImmediatePropagation()
-        {
-            isPropagationStopped = true;
-            isImmediatePropagationStopped = true;
-        }
-
-        public void PreventDefault() => isDefaultPrevented = true;
 
         public void Dispose() { }
     }
@@ -180,30 +146,20 @@ namespace UnityEngine.UIElements
             for (var at = target.parent; at != null; at = at.parent) path.Insert(0, at);
             if (evt.tricklesDown)
             {
-                evt.propagationPhase = PropagationPhase.TrickleDown;
                 foreach (var element in path)
                 {
                     if (evt.isPropagationStopped) break;
                     Deliver(evt, element, TrickleDown.TrickleDown);
                 }
             }
-            if (evt.isPropagationStopped) { evt.propagationPhase = PropagationPhase.None; return; }
-            evt.propagationPhase = PropagationPhase.AtTarget;
+            if (evt.isPropagationStopped) return;
             Deliver(evt, target, TrickleDown.TrickleDown);
-            if (!evt.isImmediatePropagationStopped) Deliver(evt, target, TrickleDown.NoTrickleDown);
-            if (!evt.isImmediatePropagationStopped && !evt.isDefaultPrevented)
-            {
-                evt.propagationPhase = PropagationPhase.DefaultActionAtTarget;
-                evt.currentTarget = target;
-                target.ExecuteDefaultAction(evt);
-            }
+            Deliver(evt, target, TrickleDown.NoTrickleDown);
+            evt.currentTarget = target;
+            target.ExecuteDefaultAction(evt);
             if (evt.bubbles)
-            {
-                evt.propagationPhase = PropagationPhase.BubbleUp;
                 for (int i = path.Count - 1; i >= 0 && !evt.isPropagationStopped; i--) Deliver(evt, path[i], TrickleDown.NoTrickleDown);
-            }
-            if (evt is NavigationMoveEvent move && !evt.isDefaultPrevented) target.focusController?.Navigate(move);
-            evt.propagationPhase = PropagationPhase.None;
+            if (evt is NavigationMoveEvent move && !evt.isPropagationStopped) target.focusController?.Navigate(move);
         }
 
         static void Deliver(EventBase evt, VisualElement element, TrickleDown phase)
@@ -224,10 +180,7 @@ namespace UnityEngine.UIElements
     public abstract class PointerEventBase<T> : EventBase<T>, IInputEvent, IPointerPosition where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; set; }
-        public string pointerType { get; set; } = "mouse";
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; }
-        public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
         public Vector3 deltaPosition { get; set; }
@@ -266,8 +219,6 @@ namespace UnityEngine.UIElements
     public sealed class WheelEvent : EventBase<WheelEvent>, IInputEvent
     {
         public Vector3 delta { get; set; }
-        public Vector2 mousePosition { get; set; }
-        public Vector2 localMousePosition { get; set; }
     }
 
     public abstract class KeyboardEventBase<T> : EventBase<T>, IInputEvent where T : KeyboardEventBase<T>, new()
@@ -284,7 +235,6 @@ namespace UnityEngine.UIElements
     }
 
     public sealed class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
-    public sealed class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
     public sealed class NavigationMoveEvent : EventBase<NavigationMoveEvent>, IInputEvent
     {
@@ -323,16 +273,6 @@ namespace UnityEngine.UIElements
 
     public sealed class FocusInEvent : FocusEventBase<FocusInEvent> { }
     public sealed class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
-
-    public sealed class FocusEvent : FocusEventBase<FocusEvent>
-    {
-        public override bool bubbles => false;
-    }
-
-    public sealed class BlurEvent : FocusEventBase<BlurEvent>
-    {
-        public override bool bubbles => false;
-    }
 
     public abstract class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
     {

@@ -33,12 +33,8 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public UQueryBuilder<T> Build() => this;
         public List<T> ToList() => Matches().ToList();
-        public void ToList(List<T> results) => results.AddRange(Matches());
         public T First() => Matches().FirstOrDefault();
-        public T Last() => Matches().LastOrDefault();
-        public T AtIndex(int index) => Matches().ElementAtOrDefault(index);
 
         public void ForEach(Action<T> funcCall)
         {

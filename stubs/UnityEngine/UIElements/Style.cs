@@ -47,15 +47,10 @@ namespace UnityEngine.UIElements
         public float value { get; set; }
         public AngleUnit unit { get; set; }
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
-
-        public float ToDegrees() =>
-            unit == AngleUnit.Radian ? value * 180f / (float)Math.PI : unit == AngleUnit.Gradian ? value * 0.9f : unit == AngleUnit.Turn ? value * 360f : value;
-
         public static implicit operator Angle(float degrees) => new Angle(degrees);
-        public bool Equals(Angle other) => ToDegrees().Equals(other.ToDegrees());
+        public bool Equals(Angle other) => value.Equals(other.value) && unit == other.unit;
         public override bool Equals(object obj) => obj is Angle other && Equals(other);
-        public override int GetHashCode() => ToDegrees().GetHashCode();
+        public override int GetHashCode() => HashCode.Combine(value, unit);
     }
 
     public struct TimeValue : IEquatable<TimeValue>
@@ -89,26 +84,13 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() => angle.GetHashCode();
     }
 
-    public struct Scale : IEquatable<Scale>
-    {
-        public Scale(Vector3 scale) { value = scale; }
-        public Scale(Vector2 scale) { value = new Vector3(scale.x, scale.y, 1f); }
-        public Vector3 value { get; set; }
-        public bool Equals(Scale other) => value == other.value;
-        public override bool Equals(object obj) => obj is Scale other && Equals(other);
-        public override int GetHashCode() => value.GetHashCode();
-    }
-
     /// <summary>An image a style draws behind an element; it only holds the picture, nothing is drawn.</summary>
     public struct Background : IEquatable<Background>
     {
         public Texture2D texture { get; set; }
         public Sprite sprite { get; set; }
         public RenderTexture renderTexture { get; set; }
-        public static Background FromTexture2D(Texture2D texture) => new Background { texture = texture };
-        public static Background FromSprite(Sprite sprite) => new Background { sprite = sprite };
         public static Background FromRenderTexture(RenderTexture texture) => new Background { renderTexture = texture };
-        public bool IsEmpty() => texture == null && sprite == null && renderTexture == null;
         public bool Equals(Background other) => texture == other.texture && sprite == other.sprite && renderTexture == other.renderTexture;
         public override bool Equals(object obj) => obj is Background other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(texture, sprite, renderTexture);
@@ -146,19 +128,6 @@ namespace UnityEngine.UIElements
         public static bool operator !=(StyleFloat a, StyleFloat b) => !a.Equals(b);
     }
 
-    public struct StyleInt : IStyleValue<int>, IEquatable<StyleInt>
-    {
-        public StyleInt(int value) { this.value = value; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword keyword) { value = 0; this.keyword = keyword; }
-        public int value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public static implicit operator StyleInt(int value) => new StyleInt(value);
-        public static implicit operator StyleInt(StyleKeyword keyword) => new StyleInt(keyword);
-        public bool Equals(StyleInt other) => keyword == other.keyword && value == other.value;
-        public override bool Equals(object obj) => obj is StyleInt other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(keyword, value);
-    }
-
     public struct StyleColor : IStyleValue<Color>, IEquatable<StyleColor>
     {
         public StyleColor(Color value) { this.value = value; keyword = StyleKeyword.Undefined; }
@@ -193,8 +162,8 @@ namespace UnityEngine.UIElements
     public struct StyleBackground : IStyleValue<Background>, IEquatable<StyleBackground>
     {
         public StyleBackground(Background value) { this.value = value; keyword = StyleKeyword.Undefined; }
-        public StyleBackground(Texture2D texture) : this(Background.FromTexture2D(texture)) { }
-        public StyleBackground(Sprite sprite) : this(Background.FromSprite(sprite)) { }
+        public StyleBackground(Texture2D texture) : this(new Background { texture = texture }) { }
+        public StyleBackground(Sprite sprite) : this(new Background { sprite = sprite }) { }
         public StyleBackground(StyleKeyword keyword) { value = default; this.keyword = keyword; }
         public Background value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -226,16 +195,6 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleRotate(StyleKeyword keyword) => new StyleRotate(keyword);
     }
 
-    public struct StyleScale : IStyleValue<Scale>
-    {
-        public StyleScale(Scale value) { this.value = value; keyword = StyleKeyword.Undefined; }
-        public StyleScale(StyleKeyword keyword) { value = default; this.keyword = keyword; }
-        public Scale value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public static implicit operator StyleScale(Scale value) => new StyleScale(value);
-        public static implicit operator StyleScale(StyleKeyword keyword) => new StyleScale(keyword);
-    }
-
     public struct StyleList<T> : IStyleValue<List<T>>
     {
         public StyleList(List<T> value) { this.value = value; keyword = StyleKeyword.Undefined; }
@@ -256,7 +215,6 @@ namespace UnityEngine.UIElements
         public StyleEnum<Wrap> flexWrap { get; set; } = StyleKeyword.Null;
         public StyleEnum<Align> alignItems { get; set; } = StyleKeyword.Null;
         public StyleEnum<Align> alignSelf { get; set; } = StyleKeyword.Null;
-        public StyleEnum<Align> alignContent { get; set; } = StyleKeyword.Null;
         public StyleEnum<Justify> justifyContent { get; set; } = StyleKeyword.Null;
         public StyleEnum<Overflow> overflow { get; set; } = StyleKeyword.Null;
         public StyleEnum<WhiteSpace> whiteSpace { get; set; } = StyleKeyword.Null;
@@ -297,7 +255,6 @@ namespace UnityEngine.UIElements
         public StyleFloat opacity { get; set; } = StyleKeyword.Null;
         public StyleColor color { get; set; } = StyleKeyword.Null;
         public StyleColor backgroundColor { get; set; } = StyleKeyword.Null;
-        public StyleColor unityBackgroundImageTintColor { get; set; } = StyleKeyword.Null;
         public StyleColor borderTopColor { get; set; } = StyleKeyword.Null;
         public StyleColor borderBottomColor { get; set; } = StyleKeyword.Null;
         public StyleColor borderLeftColor { get; set; } = StyleKeyword.Null;
@@ -305,9 +262,7 @@ namespace UnityEngine.UIElements
         public StyleBackground backgroundImage { get; set; } = StyleKeyword.Null;
         public StyleTranslate translate { get; set; } = StyleKeyword.Null;
         public StyleRotate rotate { get; set; } = StyleKeyword.Null;
-        public StyleScale scale { get; set; } = StyleKeyword.Null;
         public StyleList<TimeValue> transitionDelay { get; set; } = StyleKeyword.Null;
-        public StyleList<TimeValue> transitionDuration { get; set; } = StyleKeyword.Null;
     }
 
     /// <summary>What an element's style comes to: the inline value where one is set, else the default
@@ -328,14 +283,10 @@ namespace UnityEngine.UIElements
                 return Visibility.Visible;
             }
         }
-        public Position position => Pick(Inline.position, Position.Relative);
-        public FlexDirection flexDirection => Pick(Inline.flexDirection, FlexDirection.Column);
         public float opacity => Inline.opacity.keyword == StyleKeyword.Undefined ? Inline.opacity.value : 1f;
         public float flexGrow => Inline.flexGrow.keyword == StyleKeyword.Undefined ? Inline.flexGrow.value : 0f;
         public float width => _owner.layout.width;
         public float height => _owner.layout.height;
-        public float left => _owner.layout.x;
-        public float top => _owner.layout.y;
         public WhiteSpace whiteSpace => Pick(Inline.whiteSpace, WhiteSpace.Normal);
         public TextAnchor unityTextAlign => Pick(Inline.unityTextAlign, TextAnchor.UpperLeft);
         public TextOverflow textOverflow => Pick(Inline.textOverflow, TextOverflow.Clip);

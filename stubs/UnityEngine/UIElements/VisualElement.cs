@@ -7,7 +7,7 @@ namespace UnityEngine.UIElements
 {
     public enum PickingMode { Position, Ignore }
 
-    public class VisualElement : Focusable, ITransform
+    public class VisualElement : Focusable
     {
         public enum MeasureMode { Undefined, Exactly, AtMost }
 
@@ -31,10 +31,6 @@ namespace UnityEngine.UIElements
         public ElementStyle style { get; }
         public ResolvedStyle resolvedStyle { get; }
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
-        public ITransform transform => this;
-        public Vector3 position { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 scale { get; set; } = Vector3.one;
 
         // ---- hierarchy ----
         public VisualElement parent => _parent;
@@ -86,25 +82,11 @@ namespace UnityEngine.UIElements
             _parent._children.Add(this);
         }
 
-        public void SendToBack()
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(0, this);
-        }
-
         public void PlaceBehind(VisualElement sibling)
         {
             if (_parent == null || sibling?._parent != _parent) return;
             _parent._children.Remove(this);
             _parent._children.Insert(_parent._children.IndexOf(sibling), this);
-        }
-
-        public void PlaceInFront(VisualElement sibling)
-        {
-            if (_parent == null || sibling?._parent != _parent) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(_parent._children.IndexOf(sibling) + 1, this);
         }
 
         /// <summary>True when the element is this one or lies anywhere beneath it.</summary>
@@ -127,7 +109,6 @@ namespace UnityEngine.UIElements
             readonly VisualElement _owner;
             internal Hierarchy(VisualElement owner) { _owner = owner; }
             public int childCount => _owner._children.Count;
-            public VisualElement parent => _owner._parent;
             public VisualElement this[int index] => _owner._children[index];
             public void Add(VisualElement child) => Insert(_owner._children.Count, child);
 
@@ -149,8 +130,6 @@ namespace UnityEngine.UIElements
                 child.SetPanel(null);
             }
 
-            public void RemoveAt(int index) => Remove(_owner._children[index]);
-            public int IndexOf(VisualElement child) => _owner._children.IndexOf(child);
             public IEnumerable<VisualElement> Children() => _owner._children.ToArray();
 
             internal void Detach(VisualElement child)
@@ -185,11 +164,9 @@ namespace UnityEngine.UIElements
         }
 
         // ---- classes ----
-        public IEnumerable<string> GetClasses() => _classes.ToArray();
         public bool ClassListContains(string className) => _classes.Contains(className);
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) _classes.Add(className); }
         public void RemoveFromClassList(string className) => _classes.Remove(className);
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public void ClearClassList() => _classes.Clear();
 
         public void EnableInClassList(string className, bool enable)
@@ -225,7 +202,6 @@ namespace UnityEngine.UIElements
         // ---- geometry (no layout engine: the rectangle comes from the inline pixel styles) ----
         public Rect layout => new Rect(Pixels(style.left), Pixels(style.top), Pixels(style.width), Pixels(style.height));
         public Rect contentRect => new Rect(0, 0, layout.width, layout.height);
-        public Rect localBound => layout;
 
         public Rect worldBound
         {
@@ -239,10 +215,7 @@ namespace UnityEngine.UIElements
 
         public Vector2 WorldToLocal(Vector2 point) => point - worldBound.position;
         public Rect WorldToLocal(Rect rect) => new Rect(WorldToLocal(rect.position), rect.size);
-        public Vector2 LocalToWorld(Vector2 point) => point + worldBound.position;
-        public Rect LocalToWorld(Rect rect) => new Rect(LocalToWorld(rect.position), rect.size);
-        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
-        public bool ContainsPoint(Vector2 localPoint) => contentRect.Contains(localPoint);
+        public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(point + worldBound.position);
 
         static float Pixels(StyleLength length) =>
             length.keyword == StyleKeyword.Undefined && length.value.unit == LengthUnit.Pixel ? length.value.value : 0f;
@@ -266,19 +239,10 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public interface ITransform
-    {
-        Vector3 position { get; set; }
-        Quaternion rotation { get; set; }
-        Vector3 scale { get; set; }
-    }
-
     public class TemplateContainer : VisualElement
     {
         public TemplateContainer() { }
         public TemplateContainer(string templateId) { this.templateId = templateId; }
         public string templateId { get; }
     }
-
-    public class Box : VisualElement { }
 }
