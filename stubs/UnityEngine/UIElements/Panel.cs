@@ -16,11 +16,11 @@ namespace UnityEngine.UIElements
 
     /// <summary>The panel a document's tree hangs in: it owns the focus, the pointer captures and runs the
     /// scheduled items of the elements attached to it.</summary>
-    public sealed class Panel : IPanel
+    sealed class Panel : IPanel
     {
         readonly Dictionary<int, VisualElement> _captures = new Dictionary<int, VisualElement>();
 
-        public Panel()
+        internal Panel()
         {
             visualTree = new VisualElement { name = "panel-root" };
             focusController = new FocusController(visualTree);
