@@ -64,7 +64,7 @@ namespace LannoRex.Game
         public void Paint(Color32[] canvas, int pixels, CourseInspectionLayer layer)
         {
             // These layers are not painted from the grids, so the canvas is left untouched.
-            if (layer == CourseInspectionLayer.None || layer == CourseInspectionLayer.Aerial)
+            if (layer == CourseInspectionLayer.Surfaces || layer == CourseInspectionLayer.Aerial)
             {
                 return;
             }

@@ -291,7 +291,7 @@ namespace LannoRex.Game
         private static Vector2 Approach(IHoleLayout layout)
         {
             var line = layout.LineOfPlay;
-            Vector2 from = line != null && line.Length >= 2 ? line[line.Length - 2] : layout.TeePosition(TeeSet.White);
+            Vector2 from = line != null && line.Length >= 2 ? line[line.Length - 2] : layout.TeePosition(TeeSet.Middle);
             Vector2 d = layout.GreenCenter - from;
             return d.sqrMagnitude > 0.01f ? d.normalized : Vector2.up;
         }

@@ -44,6 +44,9 @@ namespace LannoRex.Game
 
         public bool IsRunning => _running;
 
+        // Why the last Start could not open the port, or "" when it could.
+        public string LastError { get; private set; } = string.Empty;
+
         // The service's clock, in seconds.
         public double Now => _clock();
 
@@ -61,9 +64,11 @@ namespace LannoRex.Game
             }
             catch (SocketException ex)
             {
-                LannoRex.Core.GolfLog.Warn(PhoneRemoteService.LogCategory, "Port " + _port + " could not be opened: " + ex.Message);
+                LastError = "Port " + _port + " could not be opened: " + ex.Message;
+                LannoRex.Core.GolfLog.Warn(PhoneRemoteService.LogCategory, LastError);
                 return false;
             }
+            LastError = string.Empty;
             _listener = listener;
             Service.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             _running = true;
