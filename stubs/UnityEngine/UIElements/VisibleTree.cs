@@ -5,7 +5,7 @@ using System.Text;
 namespace UnityEngine.UIElements
 {
     /// <summary>Writes the shown elements beneath a root that carry text or a value, one a line, indented
-    /// under the shown elements above them: a button as [TEXT] #name, a field as label: value.</summary>
+    /// under the shown elements above them (not hidden, not see-through): a button as [TEXT] #name, a field as its label and its value in angle brackets.</summary>
     public static class VisibleTree
     {
         public static string Print(VisualElement root)
@@ -17,7 +17,7 @@ namespace UnityEngine.UIElements
 
         static void Walk(VisualElement element, int depth, StringBuilder text)
         {
-            if (element.resolvedStyle.display == DisplayStyle.None) return;
+            if (element.resolvedStyle.display == DisplayStyle.None || element.resolvedStyle.opacity <= 0f) return;
             string line = element.resolvedStyle.visibility == Visibility.Visible ? LineOf(element) : null;
             if (line != null) text.Append(' ', depth * 2).AppendLine(line);
             if (element is IValueField) return;
