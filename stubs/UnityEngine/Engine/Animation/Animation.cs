@@ -196,6 +196,7 @@ namespace UnityEngine.Animations
         public double GetTime() => _node.time;
         public void SetTime(double value) => _node.time = value;
         public void SetApplyFootIK(bool value) { }
+        public void SetSpeed(double value) { }
         public AnimationClip GetAnimationClip() => _node.clip;
     }
 

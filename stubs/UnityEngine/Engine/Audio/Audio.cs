@@ -25,10 +25,12 @@ namespace UnityEngine
 
         public bool LoadAudioData() => true;
 
-        public bool SetData(float[] data, int offsetSamples)
+        public bool SetData(float[] data, int offsetSamples) => SetData(new ReadOnlySpan<float>(data), offsetSamples);
+
+        public bool SetData(ReadOnlySpan<float> data, int offsetSamples)
         {
             int start = offsetSamples * channels;
-            Array.Copy(data, 0, _data, start, Math.Min(data.Length, _data.Length - start));
+            data.Slice(0, Math.Max(0, Math.Min(data.Length, _data.Length - start))).CopyTo(new Span<float>(_data, start, _data.Length - start));
             return true;
         }
 

@@ -123,16 +123,9 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        bool _isDone;
+        volatile bool _isDone;
         public bool isDone => _isDone;
-        public float progress => _isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
 
-        internal void Complete()
-        {
-            _isDone = true;
-            completed?.Invoke(this);
-        }
+        internal void Complete() => _isDone = true;
     }
 }

@@ -53,6 +53,7 @@ namespace UnityEngine
         public static void RunFrame(float deltaTime = 1f / 60f)
         {
             Time.Advance(deltaTime);
+            InputSystem.InputActionMap.UpdateAll();
             SceneManager.LoadPending();
 
             foreach (MonoBehaviour mb in Snapshot())

@@ -43,6 +43,14 @@ namespace UnityEngine
         }
 
         internal virtual Bounds LocalBounds() => new Bounds();
+
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            return false;
+        }
     }
 
     public sealed class BoxCollider : Collider

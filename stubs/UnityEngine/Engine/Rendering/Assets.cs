@@ -36,6 +36,7 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
+        public GraphicsFormat graphicsFormat => format == TextureFormat.RGBA32 ? GraphicsFormat.R8G8B8A8_SRGB : format == TextureFormat.R8 ? GraphicsFormat.R8_UNorm : GraphicsFormat.R16G16B16A16_SFloat;
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -147,6 +148,11 @@ namespace UnityEngine
     public struct RenderTextureDescriptor
     {
         public RenderTextureDescriptor(int width, int height) : this() { this.width = width; this.height = height; }
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this(width, height)
+        {
+            this.colorFormat = colorFormat;
+            this.depthBufferBits = depthBufferBits;
+        }
         public int width { get; set; }
         public int height { get; set; }
         public int depthBufferBits { get; set; }
@@ -191,6 +197,24 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture temp) { temp?.Release(); }
     }
 
+    public struct WebCamDevice
+    {
+        public string name { get; set; }
+    }
+
+    /// <summary>No cameras here: none are listed, and one asked for by name does not start.</summary>
+    public sealed class WebCamTexture : Texture
+    {
+        public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS) { }
+
+        public static WebCamDevice[] devices => new WebCamDevice[0];
+        public bool isPlaying => false;
+        public bool didUpdateThisFrame => false;
+        public bool videoVerticallyMirrored => false;
+        public void Play() { }
+        public void Stop() { }
+    }
+
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
@@ -212,6 +236,8 @@ namespace UnityEngine
         static readonly PropertyStore s_globals = new PropertyStore();
 
         public bool isSupported => true;
+
+        public Shader GetDependency(string name) => null;
 
         public static Shader Find(string name)
         {

@@ -137,10 +137,10 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public void SetIndexBufferData(int[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default)
+        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
         {
             if (_indices.Length < meshBufferStart + count) Array.Resize(ref _indices, meshBufferStart + count);
-            Array.Copy(data, dataStart, _indices, meshBufferStart, count);
+            for (int i = 0; i < count; i++) _indices[meshBufferStart + i] = Convert.ToInt32(data[dataStart + i]);
         }
 
         public NativeArray<byte> GetBonesPerVertex()

@@ -143,8 +143,7 @@ namespace UnityEngine
     /// <summary>PNG is written for real; there is no JPEG codec here, so JPEG encoding gives null and decoding fails.</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) => false;
-        public static bool LoadImage(this Texture2D tex, byte[] data) => false;
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false) => false;
 
         public static byte[] EncodeArrayToJPG(Array array, GraphicsFormat format, uint width, uint height, uint rowBytes = 0, int quality = 75) => null;
 

@@ -10,6 +10,11 @@ namespace UnityEngine
     {
         public Texture2D diffuseTexture { get; set; }
         public Texture2D normalMapTexture { get; set; }
+        public Texture2D maskMapTexture { get; set; }
+        public Vector4 maskMapRemapMin { get; set; } = Vector4.zero;
+        public Vector4 maskMapRemapMax { get; set; } = Vector4.one;
+        public float metallic { get; set; }
+        public float normalScale { get; set; } = 1f;
         public Vector2 tileSize { get; set; } = new Vector2(15f, 15f);
         public Vector2 tileOffset { get; set; }
         public float smoothness { get; set; }
@@ -96,6 +101,30 @@ namespace UnityEngine
         public int alphamapHeight => _alphaRes;
         public int alphamapLayers => _layers.Length;
         public int alphamapTextureCount => (_layers.Length + 3) / 4;
+
+        // The splat maps as textures, four layers to each (RGBA).
+        public Texture2D[] alphamapTextures
+        {
+            get
+            {
+                var textures = new Texture2D[alphamapTextureCount];
+                for (int t = 0; t < textures.Length; t++)
+                {
+                    var tex = new Texture2D(_alphaRes, _alphaRes, TextureFormat.RGBA32, false);
+                    var pixels = new Color[_alphaRes * _alphaRes];
+                    for (int y = 0; y < _alphaRes; y++)
+                        for (int x = 0; x < _alphaRes; x++)
+                        {
+                            var c = new Color(0f, 0f, 0f, 0f);
+                            for (int k = 0; k < 4 && t * 4 + k < _layers.Length; k++) c[k] = _alphas[y, x, t * 4 + k];
+                            pixels[y * _alphaRes + x] = c;
+                        }
+                    tex.SetPixels(pixels);
+                    textures[t] = tex;
+                }
+                return textures;
+            }
+        }
 
         public TerrainLayer[] terrainLayers
         {
