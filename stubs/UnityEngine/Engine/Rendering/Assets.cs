@@ -100,6 +100,9 @@ namespace UnityEngine
         internal static byte[] ToBytes<T>(T[] data) where T : struct
             => System.Runtime.InteropServices.MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data)).ToArray();
 
+        public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct
+            => new Unity.Collections.NativeArray<T>(System.Runtime.InteropServices.MemoryMarshal.Cast<byte, T>(GetRawTextureData()).ToArray());
+
         public byte[] GetRawTextureData()
         {
             if (_raw != null) return (byte[])_raw.Clone();

@@ -42,7 +42,13 @@ namespace UnityEngine
         public void ResetAspect() => _aspect = -1f;
 
         // The view matrix looks down -Z, as the drawing convention has it.
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+        Matrix4x4? _view;
+
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get => _view ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+            set => _view = value;
+        }
 
         public Matrix4x4 projectionMatrix
         {
