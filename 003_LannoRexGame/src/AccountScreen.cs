@@ -333,7 +333,7 @@ namespace LannoRex.Game
             }
             if (_badge != null)
             {
-                _badge.text = license == LicenseKind.Full
+                _badge.text = license == LicenseKind.Owned
                     ? "OWNED" : license == LicenseKind.Trial ? "TRIAL" : string.Empty;
                 _badge.EnableInClassList("account-badge--trial", license == LicenseKind.Trial);
                 SetVisible(_badge, _badge.text.Length > 0);
@@ -1161,7 +1161,7 @@ namespace LannoRex.Game
                 _accountBuy.text = Limited(access) ? "MANAGE COMPUTERS" : AccountText.BuyButton(_site);
                 // The buy button stays shown for every license except a full one. Under a computer
                 // limit it becomes the link to manage computers.
-                SetVisible(_accountBuy, access.Kind != LicenseKind.Full);
+                SetVisible(_accountBuy, access.Kind != LicenseKind.Owned);
             }
             if (_accountCheck != null)
             {

@@ -145,7 +145,7 @@ namespace LannoRex.Game
                     return (daysLeft <= 1 ? "Your free trial ends today." : "Your free trial ends in " + daysLeft + " days.") + " Everything offline is open until then. Online play needs the full game.";
                 }
 
-                case LicenseKind.Purchased:
+                case LicenseKind.Owned:
                     return string.IsNullOrWhiteSpace(access.HolderName) ? "You own Home Nine on this computer." : "You own Home Nine on this computer, licensed to " + access.HolderName.Trim().TrimEnd('.') + ".";
 
                 default:
@@ -166,7 +166,7 @@ namespace LannoRex.Game
             if (offline) return "Home Nine couldn't reach the internet to check your license. If you're on your Mevo's Wi-Fi, switch to your home network and press CHECK AGAIN.";
             if (!string.IsNullOrWhiteSpace(problem)) return "Home Nine couldn't check your license. " + problem.Trim();
 
-            return access != null && access.Kind == LicenseKind.Purchased ? "Checked. You own Home Nine." : "Checked. " + License(access, nowUtc);
+            return access != null && access.Kind == LicenseKind.Owned ? "Checked. You own Home Nine." : "Checked. " + License(access, nowUtc);
         }
 
         /// Where to buy. The web app's pricing page when the cloud offers one; the default store address otherwise.

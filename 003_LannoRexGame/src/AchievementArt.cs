@@ -294,7 +294,7 @@ internal static class AchievementArt
                     p.Stroke();
                     break;
 
-                case CosmeticKind.Trail:
+                case CosmeticKind.Tracer:
                     // A streak of the trail's colour over a soft glow, ending in the ball.
                     var trail = Dim(CosmeticLook.ColorOf(cosmetic) ?? new Color(1f, 0.88f, 0.42f), dim);
                     // The wide translucent pass goes first so the narrower solid stroke is drawn

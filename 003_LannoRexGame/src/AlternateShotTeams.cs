@@ -21,7 +21,7 @@ namespace LannoRex.Game
         public AlternateShotTeams(TeamSides sides, int hole)
         {
             // A null pairing falls back to an empty foursomes pairing.
-            _sides = sides ?? TeamSides.For(RoundFormat.Foursomes, 0, 0);
+            _sides = sides ?? TeamSides.For(RoundFormat.AlternateShot, 0, 0);
             _hole = hole;
             _balls = new PlayerHoleState[_sides.SideCount];
             _made = new int[_sides.SideCount];

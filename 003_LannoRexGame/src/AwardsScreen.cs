@@ -278,7 +278,7 @@ namespace LannoRex.Game
             if (_locker && _items.Count > 0) { NavigateLocker(direction, footer); return; }
             var focused = FocusedStop(footer);
             var next = RoundHistoryNav.Move(focused, direction, _chipButtons.Count, 0, footer.Count, _chip);
-            if (!next.Equals(focused) || focused.Zone == RoundsZone.Nowhere) FocusStop(next, footer);
+            if (!next.Equals(focused) || focused.Zone == RoundsZone.None) FocusStop(next, footer);
         }
 
         // ---------------------------------------------------------------- opening and closing
@@ -1100,13 +1100,13 @@ namespace LannoRex.Game
         {
             if (!IsOpen) return;
             var footer = FooterStops();
-            if (FocusedStop(footer).Zone == RoundsZone.Nowhere && FocusedItem() == null)
+            if (FocusedStop(footer).Zone == RoundsZone.None && FocusedItem() == null)
                 FocusStop(RoundHistoryNav.First(_chipButtons.Count, 0, footer.Count, _chip), footer);
         }
 
         private void KeepFocus(RoundsStop before)
         {
-            if (before.Zone == RoundsZone.Nowhere) return;
+            if (before.Zone == RoundsZone.None) return;
             var focused = _overlay.panel?.focusController?.focusedElement as VisualElement;
             // Focus is left alone while it still rests on a live, visible control inside.
             if (focused != null && focused.panel != null && _overlay.Contains(focused) && focused.style.display != DisplayStyle.None)
@@ -1175,7 +1175,7 @@ namespace LannoRex.Game
                 if (stop.Zone == RoundsZone.Chips && direction == NavigationMoveEvent.Direction.Down) { FocusGroup(_items[0].Group); return; }
                 if (stop.Zone == RoundsZone.Footer && direction == NavigationMoveEvent.Direction.Up) { FocusGroup(last); return; }
                 var next = RoundHistoryNav.Move(stop, direction, _chipButtons.Count, 0, footer.Count, _chip);
-                if (!next.Equals(stop) || stop.Zone == RoundsZone.Nowhere) FocusStop(next, footer);
+                if (!next.Equals(stop) || stop.Zone == RoundsZone.None) FocusStop(next, footer);
                 return;
             }
 

@@ -87,7 +87,7 @@ namespace LannoRex.Game
         {
             // Anything other than a colorway is folded to null first, so the equality check below
             // treats it as the stock look too.
-            if (colorway != null && colorway.Kind != CosmeticKind.Colorway) colorway = null;   // a club face is not a bag
+            if (colorway != null && colorway.Kind != CosmeticKind.Bag) colorway = null;   // a club face is not a bag
             // A reference compare: the same Cosmetic object returns at once, but an equal colorway
             // in a new object recolors again.
             if (colorway == _worn) return;
@@ -250,7 +250,7 @@ namespace LannoRex.Game
                 Club club = model != null ? ClubSet.Find(model.code) : null;
                 // Only drivers, fairway woods and hybrids get covers; every other slot keeps a
                 // null cover and an empty hidden-renderer list, which ShowCover ignores.
-                if (club == null || (club.Category != ClubCategory.Driver && club.Category != ClubCategory.FairwayWood && club.Category != ClubCategory.Hybrid))
+                if (club == null || (club.Category != ClubCategory.Driver && club.Category != ClubCategory.Wood && club.Category != ClubCategory.Hybrid))
                     continue;                                                    // irons, wedges, putters: bare steel
                 Transform head = model.transform.Find("Head");
                 if (head == null)

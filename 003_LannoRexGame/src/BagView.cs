@@ -413,8 +413,8 @@ namespace LannoRex.Game
             // The ball's own surface and the bag's spot are checked separately: the ball must not
             // be in sand, the bag must stand on one of the listed surfaces with a normal of Y
             // above 0.93, about 21 degrees or less of slope.
-            bool onTheCard = surface != SurfaceType.Sand && fits
-                && (stand.Surface == SurfaceType.Grass || stand.Surface == SurfaceType.RangeMat || stand.Surface == SurfaceType.Fairway || stand.Surface == SurfaceType.Tee)
+            bool onTheCard = surface != SurfaceType.Bunker && fits
+                && (stand.Surface == SurfaceType.Fairway || stand.Surface == SurfaceType.Tee || stand.Surface == SurfaceType.Fairway || stand.Surface == SurfaceType.Tee)
                 && stand.Normal.Y > 0.93;
 
             // CanOpen depends on this flag, so a hidden bag can never be opened.

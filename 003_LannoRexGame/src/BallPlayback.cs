@@ -230,7 +230,7 @@ namespace LannoRex.Game
             _time = 0.0;
             _nextEventIndex = 0;
             IsPlaying = true;
-            Phase = BallPhase.Flying;   // stale from the last shot until the first frame reports otherwise
+            Phase = BallPhase.Flight;   // stale from the last shot until the first frame reports otherwise
             // Any pending tap-in or drop is ended first, and its callback still fires even though
             // it was cut short.
             EndTapIn();
@@ -252,14 +252,14 @@ namespace LannoRex.Game
         public void PlaceAt(Vector3 contactPoint)
         {
             IsPlaying = false;
-            Phase = BallPhase.AtRest;
+            Phase = BallPhase.Rest;
             EndTapIn();
             EndDrop();
             Apply(contactPoint);
             RestartTurn();
         }
 
-        public BallPhase Phase { get; private set; } = BallPhase.AtRest;
+        public BallPhase Phase { get; private set; } = BallPhase.Rest;
 
         /// <summary>The last shot this ball flew: holed putts read where its stop and hole are.</summary>
         public ShotResult Current { get { return _result; } }
@@ -271,7 +271,7 @@ namespace LannoRex.Game
             EndTapIn();
             EndDrop();
             IsPlaying = false;
-            Phase = BallPhase.AtRest;
+            Phase = BallPhase.Rest;
             _tapFrom = from;
             _tapCup = cup;
             // The floor keeps at least 0.1 s of roll before the 0.14 s drop into the cup.
@@ -294,7 +294,7 @@ namespace LannoRex.Game
             EndTapIn();
             EndDrop();
             IsPlaying = false;
-            Phase = BallPhase.AtRest;
+            Phase = BallPhase.Rest;
             _putting = true;
             _tapFrom = from;
             _tapCup = cup;
@@ -394,7 +394,7 @@ namespace LannoRex.Game
             EndTapIn();
             EndDrop();
             IsPlaying = false;
-            Phase = BallPhase.AtRest;
+            Phase = BallPhase.Rest;
             _dropSpot = spot;
             _dropTime = 0f;
             _dropLanded = landed;
@@ -538,7 +538,7 @@ namespace LannoRex.Game
             if (_time >= _endTime)
             {
                 IsPlaying = false;
-                Phase = BallPhase.AtRest;
+                Phase = BallPhase.Rest;
                 var finished = Finished;
                 if (finished != null)
                 {
@@ -597,7 +597,7 @@ namespace LannoRex.Game
             var axis = Vector3.zero;
             // Only tap-ins, putts and shots on the ground roll; drops never turn the ball.
             if (IsTappingIn ||
-                (IsPlaying && _result != null && Phase != BallPhase.Flying))
+                (IsPlaying && _result != null && Phase != BallPhase.Flight))
             {
                 // The spot is fixed on the ball, so it turns with its centre: about the horizontal axis at right
                 // angles to where it has gone, by how far, measured against the radius actually in use.
@@ -614,7 +614,7 @@ namespace LannoRex.Game
                     var velocity = VectorConversions.ToUnity(here.Velocity);
 
                     // The spin axis is measured from the change in velocity to the next flight sample.
-                    if (sample + 1 < points.Count && points[sample + 1].Phase == BallPhase.Flying)
+                    if (sample + 1 < points.Count && points[sample + 1].Phase == BallPhase.Flight)
                     {
                         var next = points[sample + 1];
                         var secondsLater = next.Time - here.Time;

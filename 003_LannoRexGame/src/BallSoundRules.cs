@@ -80,7 +80,7 @@ namespace LannoRex.Game
                 case SurfaceType.Fairway:
                 case SurfaceType.Green:
                     return 0.4f;
-                case SurfaceType.Sand:
+                case SurfaceType.Bunker:
                     return 0.5f;
                 case SurfaceType.Rough:
                     return 0.15f;

@@ -88,7 +88,7 @@ namespace LannoRex.Game
                 if (cell == null) continue;
                 // A null view function treats every cell as empty, and a null ship function marks
                 // no ships.
-                var state = view?.Invoke(index) ?? BattleshipCellView.Empty;
+                var state = view?.Invoke(index) ?? BattleshipCellView.Unknown;
                 cell.EnableInClassList(MissClass, state == BattleshipCellView.Miss);
                 cell.EnableInClassList(HitClass, state == BattleshipCellView.Hit);
                 cell.EnableInClassList(SunkClass, state == BattleshipCellView.Sunk);

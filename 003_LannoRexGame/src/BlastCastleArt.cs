@@ -57,7 +57,7 @@ namespace LannoRex.Game {
    var model = VectorConversions.ToUnity(BlastCastle.Pieces[id].HalfSize * 2); var requested = VectorConversions.ToUnity(definition.HalfSize * 2);
    geometry.localScale = new Vector3(requested.x / model.x, requested.y / model.y, requested.z / model.z);
    switch (definition.Material) {
-    case BlastMaterial.Character:
+    case BlastMaterial.Target:
      _characters.Build(geometry, definition.CharacterTier);
      break;
     case BlastMaterial.Bomb:

@@ -107,7 +107,7 @@ namespace LannoRex.Game
             for(int i=0;i<_supports.Length;i++){
                 if(!board.Standing(player,i))continue;
                 BlastPiece piece=board.Layout.Pieces[i];
-                if(piece.Material==BlastMaterial.Creature)_creatures[i]=Creature(i,piece);
+                if(piece.Material==BlastMaterial.Target)_creatures[i]=Creature(i,piece);
                 else if(piece.Material!=BlastMaterial.Target)_supports[i]=Solid("Standing block "+i,piece.Center.ToUnity(),(piece.HalfSize*2).ToUnity());
             }
         }

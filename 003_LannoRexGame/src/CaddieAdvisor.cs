@@ -116,7 +116,7 @@ namespace LannoRex.Game
             // Drop what no longer holds rather than waiting for a press elsewhere:
             // the strip should not keep advising after the rules moved it.
             if (!Advice.IsNone && (app == null || app.Settings == null
-                || app.Settings.caddie != CaddieMode.Assistance || hole == null || hole.IsHoledOut))
+                || app.Settings.caddie != CaddieMode.Advice || hole == null || hole.IsHoledOut))
                 SetAdvice(CaddieAdvice.None);
 
             var task = _planning;
@@ -148,7 +148,7 @@ namespace LannoRex.Game
         }
 
         private static bool Wanted(LannoRexApp app, HoleController hole)
-            => app != null && app.Settings != null && app.Settings.caddie == CaddieMode.Assistance
+            => app != null && app.Settings != null && app.Settings.caddie == CaddieMode.Advice
                 && hole != null && !hole.IsHoledOut && hole.CanPlay
                 && !hole.InDrill && !CourseDrill.IsSelected && !RoundWatch.IsSelected
                 && !app.ActivePlayer.IsComputer;

@@ -28,8 +28,8 @@ namespace LannoRex.Game
             switch (advice.Kind)
             {
                 case CaddieAdviceKind.LayUp:      return "LAY UP" + Dot + club + leaves;
-                case CaddieAdviceKind.BackInPlay: return "BACK INTO PLAY" + Dot + club + leaves;
-                case CaddieAdviceKind.CarryWater: return "CARRY THE WATER" + Dot + club;
+                case CaddieAdviceKind.BackIntoPlay: return "BACK INTO PLAY" + Dot + club + leaves;
+                case CaddieAdviceKind.CarryTheWater: return "CARRY THE WATER" + Dot + club;
                 // Any other kind says nothing.
                 default:                          return string.Empty;
             }

@@ -53,7 +53,7 @@ namespace LannoRex.Game
         public static LensBlur BlurFor(LannoRexSettings settings)
         {
             if (settings == null) return GraphicsPresets.For(GraphicsQuality.Medium).LensBlur;
-            return settings.broadcastFocus ? GraphicsPresets.For(settings.graphicsQuality).LensBlur : LensBlur.Off;
+            return settings.broadcastFocus ? GraphicsPresets.For(settings.graphicsQuality).LensBlur : LensBlur.None;
         }
 
         /// <summary>Whether the blur holds: it was asked for this frame and the latest trace has faded.</summary>
@@ -84,7 +84,7 @@ namespace LannoRex.Game
             RenderPipelineManager.beginCameraRendering -= WeighForCamera;
             _tracker.Clear();
             _cut = false;
-            Apply(LensBlur.Off, 0f);
+            Apply(LensBlur.None, 0f);
         }
 
         /// <summary>Weights the volume only while its own camera is the one being drawn.</summary>
@@ -192,11 +192,11 @@ namespace LannoRex.Game
             // Without a controller or app, the settings count as null and the medium preset's blur
             // is used.
             LensBlur blur = BlurFor(_controller != null && _controller.App != null ? _controller.App.Settings : null);
-            if (blur == LensBlur.Off || _camera == null)
+            if (blur == LensBlur.None || _camera == null)
             {
                 _tracker.Clear();
                 _cut = false;
-                Apply(LensBlur.Off, 0f);
+                Apply(LensBlur.None, 0f);
                 return;
             }
 
@@ -219,7 +219,7 @@ namespace LannoRex.Game
         /// Off drops the volume's weight and switches its depth of field off.</summary>
         void Apply(LensBlur blur, float strength)
         {
-            if (blur == LensBlur.Off || strength <= 0f)
+            if (blur == LensBlur.None || strength <= 0f)
             {
                 // Runs only while a weight is still set, so repeated Off frames make no writes.
                 // The volume is never made just to be switched off.

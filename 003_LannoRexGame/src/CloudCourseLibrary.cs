@@ -499,7 +499,7 @@ namespace LannoRex.Game
             // The answer fills the listing only when it is for the same service, seat and account
             // and the listing holds nothing usable yet; a loaded listing is left alone.
             lock (_gate) if (ReferenceEquals(_service, ticket.Service) && ReferenceEquals(_seat, ticket.Seat) && _listing.IsFor(ticket.AccountId))
-                if (_listing.State == CloudListState.Failed || _listing.State == CloudListState.NotLoaded) _listing = _listing.Loaded(list.Value);
+                if (_listing.State == CloudListState.Failed || _listing.State == CloudListState.NotFetched) _listing = _listing.Loaded(list.Value);
             var courses = list.Value?.courses ?? new List<CloudCourseSummary>();
             foreach (var course in courses)
                 if (course != null && string.Equals(course.id, row.id, StringComparison.OrdinalIgnoreCase))

@@ -251,7 +251,7 @@ namespace LannoRex.Game
             // The sign-in message takes priority over every list state. Without a seat, a stale
             // failure or loading state is never shown.
             if (results == null || !results.HasSeat) return SignInToFind;
-            if (results.State == CloudListState.NeverLoaded || results.State == CloudListState.Loading)
+            if (results.State == CloudListState.NotFetched || results.State == CloudListState.Loading)
                 return Looking;
             if (results.State == CloudListState.Failed) return Failure(results);
 
@@ -276,7 +276,7 @@ namespace LannoRex.Game
         public static string YourCloudStatus(CloudCourseListing own)
         {
             if (own == null || !own.HasSeat) return SignInToFind;
-            if (own.State == CloudListState.NeverLoaded || own.State == CloudListState.Loading) return Looking;
+            if (own.State == CloudListState.NotFetched || own.State == CloudListState.Loading) return Looking;
             if (own.State == CloudListState.Failed) return Failure(own);
             // A loaded list with courses needs no status line, so the empty string means the rows
             // speak for themselves.
@@ -410,7 +410,7 @@ namespace LannoRex.Game
             }
 
             string title = RowTitle(own);
-            if (own.State == CloudListState.NeverLoaded || own.State == CloudListState.Loading)
+            if (own.State == CloudListState.NotFetched || own.State == CloudListState.Loading)
             {
                 return new CloudRowView(CloudRowCase.Checking, title, "CHECKING YOUR CLOUD…",
                     string.Empty, null, null);

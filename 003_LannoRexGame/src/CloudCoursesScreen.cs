@@ -631,7 +631,7 @@ namespace LannoRex.Game
         {
             var view = SelectedView();
             var press = CloudRowPress.ForPrimary(view);
-            if (_review || !IsShowing || _busy || press.Kind == CloudPressKind.None)
+            if (_review || !IsShowing || _busy || press.Kind == CloudPressKind.Refuse)
                 return;
 
             var confirmed = GoKey(view);

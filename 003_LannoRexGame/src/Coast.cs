@@ -303,7 +303,7 @@ namespace LannoRex.Game
         /// </summary>
         public static bool Wild(SurfaceType surface)
         {
-            return surface == SurfaceType.Wetland || surface == SurfaceType.Desert || surface == SurfaceType.Forest;
+            return surface == SurfaceType.Native || surface == SurfaceType.Native || surface == SurfaceType.Native;
         }
 
         private static float Smooth(float from, float to, float value)

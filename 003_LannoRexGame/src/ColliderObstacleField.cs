@@ -162,7 +162,7 @@ namespace LannoRex.Game
             Vector3 resting = bestPoint + bestNormal * (radius + 0.002f) - up;
             state.Position = new Vec3(resting.x, resting.y, resting.z);
             // Reported under the tree kind, with the entry's index in this field.
-            contact = new ObstacleContact(ObstacleKind.Tree, bestEntry, state.Position, speed, false, false);
+            contact = new ObstacleContact(ObstacleKind.Trunk, bestEntry, state.Position, speed, false, false);
             return true;
         }
 

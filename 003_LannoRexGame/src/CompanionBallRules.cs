@@ -223,7 +223,7 @@ namespace LannoRex.Game
             CultureInfo c = CultureInfo.InvariantCulture;
             // Negative distances are shown as zero.
             meters = Math.Max(0, meters);
-            bool imperial = unit == DistanceUnit.Imperial;
+            bool imperial = unit == DistanceUnit.Yards;
             if (onGreen)
             {
                 // Clamped to at least 1 ft or 0.1 m, so a ball that has not been holed never reads

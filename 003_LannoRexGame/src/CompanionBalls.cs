@@ -180,7 +180,7 @@ namespace LannoRex.Game
             if (_started) Refresh();
         }
 
-        DistanceUnit Units => _course != null ? _course.Units : DistanceUnit.Imperial;
+        DistanceUnit Units => _course != null ? _course.Units : DistanceUnit.Yards;
 
         /// <summary>
         /// Only flags the wait; markers are not moved until the ball is ready.

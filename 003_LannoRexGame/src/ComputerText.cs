@@ -25,11 +25,11 @@ namespace LannoRex.Game
         {
             switch (intent)
             {
-                case OpponentIntent.TeePositioning: return "OFF THE TEE";
-                case OpponentIntent.ApproachToGreen: return "AT THE GREEN";
-                case OpponentIntent.LayUpApproach: return "LAYING UP";
-                case OpponentIntent.AttackFlag: return "AT THE FLAG";
-                case OpponentIntent.RecoverToFairway: return "BACK INTO PLAY";
+                case OpponentIntent.TeeShot: return "OFF THE TEE";
+                case OpponentIntent.Approach: return "AT THE GREEN";
+                case OpponentIntent.LayUp: return "LAYING UP";
+                case OpponentIntent.Chip: return "AT THE FLAG";
+                case OpponentIntent.Recovery: return "BACK INTO PLAY";
                 // Intents without a label yield an empty string, and the separator is then
                 // dropped.
                 default: return string.Empty;

@@ -118,7 +118,7 @@ namespace LannoRex.Game
             // The machine's own shots play back faster when hurried and slower at the slower pace; everyone else's play at normal speed.
             if (_controller != null && _controller.Ball != null)
                 _controller.Ball.PlaybackSpeed = mine ? (_hurried ? 3f
-                        : _app != null && _app.Settings != null && _app.Settings.computerPace == ComputerPace.Slower ? 2f : 1f) : 1f;
+                        : _app != null && _app.Settings != null && _app.Settings.computerPace == ComputerPace.Quick ? 2f : 1f) : 1f;
             // A hurry applies to one shot only.
             _hurried = false;
         }
@@ -193,7 +193,7 @@ namespace LannoRex.Game
         /// <summary>The pause for one step of the machine's turn: the normal one, the quick one at the slower pace setting,
         /// and none at all once the player has hurried it.</summary>
         float Pause(float normal, float quick) => _hurried ? 0f
-            : _app.Settings != null && _app.Settings.computerPace == ComputerPace.Slower ? quick : normal;
+            : _app.Settings != null && _app.Settings.computerPace == ComputerPace.Quick ? quick : normal;
 
         void StartThinking(PlayerProfile active)
         {
@@ -271,7 +271,7 @@ namespace LannoRex.Game
             // The spread of this stroke is dealt from the round's seed, the player, the hole and the stroke number.
             var dice = OpponentDice.ForShot(_roundSeed, _player, _holeNumber, _hole.Strokes + 1);
             // With millimetre face-impact units the factor is 25.4, otherwise one.
-            var metres = _app.Settings != null && _app.Settings.faceImpactUnits == ImpactUnit.Millimetres ? 25.4 : 1d;
+            var metres = _app.Settings != null && _app.Settings.faceImpactUnits == ImpactUnit.Millimeters ? 25.4 : 1d;
             var strike = _caddie.Play(_plan, dice, active.handedness, ++_shotNumber, metres);
             // The plan is cleared at once so a second Swing cannot strike it again.
             _stage = Stage.Swinging; _plan = null;

@@ -88,7 +88,7 @@ namespace LannoRex.Game
                 // Sky buttons after LIVE map to SkyCondition values shifted by one: button 1 is
                 // sky 0, button 2 is sky 1. The copy in sky is captured per pass, so each closure
                 // keeps its own value rather than the loop's last.
-                Bind(_skyButtons[i], () => { Menu.Draft.weather = WeatherSource.Set; Menu.Draft.sky = sky; Menu.Settings.ShowDraft(); });
+                Bind(_skyButtons[i], () => { Menu.Draft.weather = WeatherSource.Chosen; Menu.Draft.sky = sky; Menu.Settings.ShowDraft(); });
             }
             for (var i = 0; i < _timeButtons.Length; i++)
             {

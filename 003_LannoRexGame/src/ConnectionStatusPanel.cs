@@ -244,13 +244,13 @@ namespace LannoRex.Game
                     // A monitor hint wins over the Downloading and Initialising lines below.
                     case OpenConnectStatus.Connected when monitorHint.Length > 0:
                         text = "CONNECTED"; sub = monitorHint; dotClass = "status-dot--connected"; break;
-                    case OpenConnectStatus.Connected when direct == DirectLinkState.Downloading:
+                    case OpenConnectStatus.Connected when direct == DirectLinkState.Busy:
                         text = "CONNECTED"; sub = $"SETTING UP THE {device}"; dotClass = "status-dot--connected"; break;
-                    case OpenConnectStatus.Connected when direct == DirectLinkState.Initialising:
+                    case OpenConnectStatus.Connected when direct == DirectLinkState.SettingUp:
                         text = "CONNECTED"; sub = $"THE {device} IS GETTING READY"; dotClass = "status-dot--connected"; break;
                     case OpenConnectStatus.Connected:
                         text = "CONNECTED"; dotClass = "status-dot--connected"; break;
-                    case OpenConnectStatus.Ready:
+                    case OpenConnectStatus.MonitorReady:
                         text = "MONITOR READY"; sub = BatteryLine(device, battery, monitorHint); dotClass = "status-dot--ready"; break;
                     case OpenConnectStatus.BallDetected:
                         text = "BALL DETECTED"; sub = BatteryLine(device, battery, monitorHint); dotClass = "status-dot--ball"; break;
@@ -267,7 +267,7 @@ namespace LannoRex.Game
                     // Only EachShot keeps the status line, on a second row. Every other mode
                     // replaces it with the next-shot line.
                     sub = NextShotLine(host.NextShot, nextName)
-                        + (host.NextShot == NextShotBy.EachShot && sub != null ? "\n" + sub : "");
+                        + (host.NextShot == NextShotBy.Any && sub != null ? "\n" + sub : "");
                 }
                 else if (host != null && host.ConnectionCount > 1 && !string.IsNullOrEmpty(detail))
                 {
@@ -374,8 +374,8 @@ namespace LannoRex.Game
             DirectLinkState? direct = openConnectEnabled && host != null ? host.Direct : null;
             // This relies on the enum order, so every state from Downloading upward counts as
             // live. A putting-only next shot means the monitor does not play it.
-            var monitorPlays = direct.HasValue && direct.Value != DirectLinkState.Disconnected
-                && direct.Value >= DirectLinkState.Downloading && host.NextShot != NextShotBy.Putting;
+            var monitorPlays = direct.HasValue && direct.Value != DirectLinkState.Off
+                && direct.Value >= DirectLinkState.Busy && host.NextShot != NextShotBy.Putting;
             var shown = _reviewLight ?? MonitorLight.For(openConnectEnabled, status, mock, readiness, monitorPlays);
             // A cleared _lightShown forces a repaint even when the reading is unchanged. Otherwise
             // there is one paint per change.

@@ -18,7 +18,7 @@ namespace LannoRex.Game
         /// Built from the original layout, so a settings file that cannot be read still leaves
         /// every action with its keys.
         /// </summary>
-        public static ControlSet Defaults { get; } = For(KeyLayout.Original);
+        public static ControlSet Defaults { get; } = For(KeyLayout.HomeNine);
 
         /// <summary>The ones in effect now.</summary>
         public static ControlSet Current { get; private set; } = Defaults;
@@ -60,7 +60,7 @@ namespace LannoRex.Game
             // The bindings are copied into a fresh array, so changing one set never touches the
             // layout's own list or another set.
             return new ControlSet(
-                Enum.IsDefined(typeof(KeyLayout), layout) ? layout : KeyLayout.Original,
+                Enum.IsDefined(typeof(KeyLayout), layout) ? layout : KeyLayout.HomeNine,
                 new List<ControlBinding>(ControlLayout.For(layout)).ToArray());
         }
 

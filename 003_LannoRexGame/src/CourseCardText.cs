@@ -174,7 +174,7 @@ namespace LannoRex.Game
             switch (access)
             {
                 case CourseAccess.Resort: return "RESORT";
-                case CourseAccess.PrivateClub: return "PRIVATE";
+                case CourseAccess.Private: return "PRIVATE";
                 default: return "PUBLIC";
             }
         }
@@ -226,7 +226,7 @@ namespace LannoRex.Game
             switch (kind)
             {
                 case ImportJobKind.Refresh: return "REFRESH UNDER WAY";
-                case ImportJobKind.Upgrade: return "REBUILD UNDER WAY";
+                case ImportJobKind.Rebuild: return "REBUILD UNDER WAY";
                 default: return "IMPORT UNDER WAY";
             }
         }

@@ -424,7 +424,7 @@ namespace LannoRex.Game
                 // A null reason means the text parsed as a course. Any reason makes it a damaged
                 // file, even if a course object came back.
                 if (reason == null) return course;
-                Remember(new CourseFileProblem(path, CourseFileProblemKind.Damaged, reason));
+                Remember(new CourseFileProblem(path, CourseFileProblemKind.Unreadable, reason));
             }
             catch (System.Exception ex) when (ex is JsonException || ex is IOException || ex is System.UnauthorizedAccessException)
             {
@@ -978,7 +978,7 @@ namespace LannoRex.Game
             // The note describes the resolved landscape, not the raw choice, because auto settles
             // to one of the two.
             SurveyLandscape resolved = SurveyLandscapes.Resolve(_course.survey);
-            SetNote((resolved == SurveyLandscape.OpenCountry
+            SetNote((resolved == SurveyLandscape.Open
                 ? "Open country has a collar of rough around the holes, native grass beyond and no trees but the mapped ones."
                 : "A tree-lined course has mown rough between the holes and trees around what is seen.")
                 + (_courseIsSaved ? "  SAVE keeps the choice." : string.Empty));

@@ -387,7 +387,7 @@ namespace LannoRex.Game
             }
             Furnish(lie);
             // These drills keep their markings hidden until the first shot.
-            if (Kind == DrillKind.WedgeChart || Kind == DrillKind.ToGreen)
+            if (Kind == DrillKind.WedgeMatrix || Kind == DrillKind.ApproachChallenge)
             {
                 ShowFurniture(false);
             }
@@ -535,13 +535,13 @@ namespace LannoRex.Game
             var rungs = new List<Vector2>();
             // Only the around-the-green drill has ladder rungs. Any other drill, or no game yet,
             // gives an empty list.
-            if (Kind != DrillKind.AroundTheGreen || Game == null)
+            if (Kind != DrillKind.UpAndDown || Game == null)
             {
                 return rungs;
             }
             foreach (var s in Game.Stations)
             {
-                if (s.Hole != hole || s.Drop != DrillDropKind.Fringe)
+                if (s.Hole != hole || s.Drop != DrillDropKind.Greenside)
                 {
                     continue;
                 }
@@ -624,7 +624,7 @@ namespace LannoRex.Game
             var cup = _hole.CupPosition;
             // A holed ball counts as in play on the green at zero distance.
             var outcome = holed ? HoleOutcome.InPlay : _hole.LastOutcome;
-            var lie = holed ? DrillLie.OnGreen : LieOf(outcome, _hole.Lie);
+            var lie = holed ? DrillLie.Green : LieOf(outcome, _hole.Lie);
             // A ball in water is measured from where the shot came to rest, not from the hole's
             // ball, which may already have been moved.
             double rest = holed ? 0d : (outcome == HoleOutcome.Water ? (result.RestPosition - cup).HorizontalMagnitude : _hole.DistanceToPin);
@@ -907,11 +907,11 @@ namespace LannoRex.Game
         {
             if (outcome == HoleOutcome.Water)
             {
-                return DrillLie.WaterHazard;
+                return DrillLie.Water;
             }
             if (outcome == HoleOutcome.OutOfBounds)
             {
-                return DrillLie.OutOfBounds;
+                return DrillLie.Out;
             }
             // Tee and fairway count as on the course. Sand counts as a bunker, and every other
             // surface counts as rough.
@@ -919,16 +919,16 @@ namespace LannoRex.Game
             {
                 case SurfaceType.Tee:
                 case SurfaceType.Fairway:
-                    return DrillLie.OnCourse;
+                    return DrillLie.Fairway;
                 case SurfaceType.Green:
-                    return DrillLie.OnGreen;
-                case SurfaceType.Sand:
-                    return DrillLie.InBunker;
+                    return DrillLie.Green;
+                case SurfaceType.Bunker:
+                    return DrillLie.Sand;
                 case SurfaceType.Water:
-                    return DrillLie.WaterHazard;
+                    return DrillLie.Water;
                 default:
                     // Rough and anything else: off the fairway.
-                    return DrillLie.InRough;
+                    return DrillLie.Rough;
             }
         }
     }

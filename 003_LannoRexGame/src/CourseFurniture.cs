@@ -222,7 +222,7 @@ namespace LannoRex.Game
             var type = layout.SurfaceAt(at.x, at.y);
             // Only rough, fairway and fringe are accepted. Every other surface, including any
             // added later, refuses a rake.
-            if (type != SurfaceType.Rough && type != SurfaceType.Fairway && type != SurfaceType.Fringe) return false;
+            if (type != SurfaceType.Rough && type != SurfaceType.Fairway && type != SurfaceType.Fairway) return false;
             return !layout.InWoods(at.x, at.y) && !layout.InBuilding(at.x, at.y);
         }
 

@@ -62,7 +62,7 @@ namespace LannoRex.Game
             if ((assets == null || assets.shrubs == null || assets.shrubs.Length == 0) && regionalAssets != null)
             {
                 assets = System.Array.Find(regionalAssets,
-                    item => item != null && item.region == LannoRex.Core.CourseRegion.NorthAmerica);
+                    item => item != null && item.region == LannoRex.Core.CourseRegion.Auto);
             }
             // Never returns null, so callers can iterate the result directly.
             return assets == null || assets.shrubs == null ? new UnityEngine.GameObject[0] : assets.shrubs;

@@ -251,7 +251,7 @@ namespace LannoRex.Game {
         }
         static FamousCardState StateOf(Card card,ImportJob job)=>
             CourseCardText.FamousState(card.Offer.Reference,job!=null,
-                job!=null&&job.Kind==ImportJobKind.Download,job?.Reference,job!=null&&job.IsWaiting,
+                job!=null&&job.Kind==ImportJobKind.Import,job?.Reference,job!=null&&job.IsWaiting,
                 card.Offer.Selector,job?.Selector);
         void RefreshOffers(){
             // The arm runs out even when no offer cards exist, so a stale replace prompt cannot
@@ -271,7 +271,7 @@ namespace LannoRex.Game {
             foreach(var card in _cards){
                 if(card.Offer==null||card.Import==null)continue;
                 var state=StateOf(card,job);
-                string label=state==FamousCardState.Offered&&_arm.Holds(card.ArmKey)?_arm.Label:CourseCardText.FamousButton(state,percent);
+                string label=state==FamousCardState.Offer&&_arm.Holds(card.ArmKey)?_arm.Label:CourseCardText.FamousButton(state,percent);
                 if(!string.Equals(card.Import.text,label,StringComparison.Ordinal))card.Import.text=label;
                 card.Import.SetEnabled(state!=FamousCardState.OtherWork);
                 bool shows=state==FamousCardState.OtherWork;

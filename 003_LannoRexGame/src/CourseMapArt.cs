@@ -54,7 +54,7 @@ namespace LannoRex.Game
             HoleMapRenderer.ColorOf(SurfaceType.Bunker),
             HoleMapRenderer.ColorOf(SurfaceType.Water),
             HoleMapRenderer.BuildingColor,
-            HoleMapRenderer.ColorOf(SurfaceType.Path),
+            HoleMapRenderer.ColorOf(SurfaceType.CartPath),
             new Color32(92, 92, 97, 255),
             HoleMapRenderer.ColorOf(SurfaceType.Native)
         };
@@ -153,7 +153,7 @@ namespace LannoRex.Game
             {
                 // Rivers are skipped here; streams paint as water, roads as road, and every other
                 // kind as path.
-                if (surveyed == null || surveyed.kind == SurveyLineKind.River) continue;
+                if (surveyed == null || surveyed.kind == SurveyLineKind.Stream) continue;
                 byte code = surveyed.kind == SurveyLineKind.Stream ? Water
                     : surveyed.kind == SurveyLineKind.Road ? Road : Path;
                 // Fences draw 2.5 m wide; roads are at least 5 m and other lines at least 2 m, or
@@ -343,7 +343,7 @@ namespace LannoRex.Game
             var p = new double[line.Length * 2];
             for (int i = 0; i < line.Length; i++) { p[2 * i] = line[i].x; p[2 * i + 1] = line[i].y; }
             marks.Add(Mark.Dotted(frame, p));
-            Vector2 tee = layout.TeePosition(TeeSet.Normal);
+            Vector2 tee = layout.TeePosition(TeeSet.Middle);
             marks.Add(Mark.Dot(frame.Column(tee.x), frame.Row(tee.y), 1.5f, s_line, 0.9f));
             marks.Add(Mark.Dot(frame.Column(layout.Pin.x), frame.Row(layout.Pin.y), 2.2f, s_pin, 1.0f));
         }
@@ -360,7 +360,7 @@ namespace LannoRex.Game
                 case SurfaceType.Green: return Green;
                 case SurfaceType.Bunker: return Bunker;
                 case SurfaceType.Water: return Water;
-                case SurfaceType.Path: return Path;
+                case SurfaceType.CartPath: return Path;
                 case SurfaceType.Native: return Native;
                 default: return Rough;
             }

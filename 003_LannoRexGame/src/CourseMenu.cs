@@ -63,7 +63,7 @@ namespace LannoRex.Game
                 DesignedCourses.CreateHeronBend(),
                 CourseGenerator.Create(new CourseRequest
                     { name = "Blackwood Forest", holeCount = 18,
-                      style = CourseStyle.Forest, difficulty = 0.6, lengthScale = 1.0, seed = 1894 }),
+                      style = CourseStyle.Woodland, difficulty = 0.6, lengthScale = 1.0, seed = 1894 }),
                 DesignedCourses.CreateLodgepoleRidge(),
                 CourseGenerator.Create(new CourseRequest
                     { name = "Saltmarsh Links", holeCount = 18,

@@ -181,7 +181,7 @@ namespace LannoRex.Game
             {
                 name = "Pine Valley Nine",
                 holeCount = 9,
-                style = CourseStyle.ParkLand,
+                style = CourseStyle.Parkland,
                 difficulty = 0.45,
                 seed = 1929
             });
@@ -391,8 +391,8 @@ namespace LannoRex.Game
         int _builds;
         string _couldNotStart;             // Why this scene holds no course — acted on at Update
 
-        TeeSet _tees = TeeSet.Men;
-        TeeSet _placedTees = TeeSet.Men;
+        TeeSet _tees = TeeSet.Middle;
+        TeeSet _placedTees = TeeSet.Middle;
 
         /// <summary>How long after a hole goes on the ground the next hole is
         /// planned.</summary>
@@ -720,11 +720,11 @@ namespace LannoRex.Game
                 || TourWeekEntry.IsEntering;
             // Handicaps only count in a round of the player's own, in a format that
             // takes them.
-            if (chosen != RoundScoring.HandicapNet
+            if (chosen != RoundScoring.Net
                 || !RoundFormats.TakesHandicaps(Format)
                 || Drill != null || Watcher != null
                 || at_a_tournament) return RoundScoring.Gross;
-            return RoundScoring.HandicapNet;
+            return RoundScoring.Net;
         }
 
         void ScoreCard()
@@ -741,7 +741,7 @@ namespace LannoRex.Game
             if (turns != null) turns.TeamPairing = teamPairing;
             ApplyHouseRules();
             // Handicaps are cleared when the round is gross, so the card never keeps stale ones.
-            if (Scoring != RoundScoring.HandicapNet || Course == null) { Card.Handicaps = null; return; }
+            if (Scoring != RoundScoring.Net || Course == null) { Card.Handicaps = null; return; }
 
             bool someone_has_played = false;
             for (int player = 0; player < Card.PlayerCount; player++)
@@ -799,15 +799,15 @@ namespace LannoRex.Game
             LannoRexSettings settings = controller != null && controller.App != null
                 ? controller.App.Settings : null;
             bool house_rules_apply = HouseRulesApply;
-            _mulliganRule = !house_rules_apply ? MulliganRule.None
+            _mulliganRule = !house_rules_apply ? MulliganRule.Off
                 : continued != null ? continued.mulligans
-                : settings != null ? settings.mulligans : MulliganRule.None;
-            _maxScoreRule = !house_rules_apply ? MaxScoreRule.None
+                : settings != null ? settings.mulligans : MulliganRule.Off;
+            _maxScoreRule = !house_rules_apply ? MaxScoreRule.Off
                 : continued != null ? continued.maxScore
-                : settings != null ? settings.maxScore : MaxScoreRule.None;
-            _outOfBoundsRule = !house_rules_apply ? OutOfBoundsRule.None
+                : settings != null ? settings.maxScore : MaxScoreRule.Off;
+            _outOfBoundsRule = !house_rules_apply ? OutOfBoundsRule.StrokeAndDistance
                 : continued != null ? continued.outOfBounds
-                : settings != null ? settings.outOfBounds : OutOfBoundsRule.None;
+                : settings != null ? settings.outOfBounds : OutOfBoundsRule.StrokeAndDistance;
         }
 
         /// <summary>Hands the round's rules to the card, the hole and the turns —
@@ -818,8 +818,8 @@ namespace LannoRex.Game
             Card.Mulligans = _mulliganRule;
             // A scramble plays one ball for the side, so neither the maximum score
             // nor the out-of-bounds rule applies to its card.
-            Card.MaxScore = Format == RoundFormat.Scramble ? MaxScoreRule.None : _maxScoreRule;
-            Card.OutOfBounds = Format == RoundFormat.Scramble ? OutOfBoundsRule.None : _outOfBoundsRule;
+            Card.MaxScore = Format == RoundFormat.Scramble ? MaxScoreRule.Off : _maxScoreRule;
+            Card.OutOfBounds = Format == RoundFormat.Scramble ? OutOfBoundsRule.StrokeAndDistance : _outOfBoundsRule;
             if (hole != null)
             {
                 hole.HeldByHouseRules = RestartHeld;
@@ -834,7 +834,7 @@ namespace LannoRex.Game
             // Match concessions need exactly two players; with three or more only the team route
             // can give putt concessions.
             bool match = Format == RoundFormat.MatchPlay && Card.PlayerCount == 2;
-            bool teams_let_partners = (Format == RoundFormat.FourBall
+            bool teams_let_partners = (Format == RoundFormat.BestBall
                     || Format == RoundFormat.Shamble)
                 && Card.HasSides && Card.TeamPlay == 0;
             turns.PuttConcessions = local_choices && (match || teams_let_partners);
@@ -1029,7 +1029,7 @@ namespace LannoRex.Game
             var app = controller != null ? controller.App : null;
             return app != null && app.Settings != null
                 ? app.Settings.PlayerAt(player).TeesFor(Course != null ? Course.name : null)
-                : TeeSet.Men;
+                : TeeSet.Middle;
         }
 
         /// <summary>Every player's own tees right now, in turn order — what the next
@@ -1039,7 +1039,7 @@ namespace LannoRex.Game
             var app = controller != null ? controller.App : null;
             TeeSet[] tees = new TeeSet[PlayerCount];
             for (int i = 0; i < tees.Length; i++)
-                tees[i] = app != null && app.Settings != null ? app.Settings.PlayerAt(i).tees : TeeSet.Men;
+                tees[i] = app != null && app.Settings != null ? app.Settings.PlayerAt(i).tees : TeeSet.Middle;
             return tees;
         }
 

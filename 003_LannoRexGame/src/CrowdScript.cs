@@ -201,12 +201,12 @@ namespace LannoRex.Game
                 // exactly on it.
                 if (e.Time > end + EventEpsilon) continue;
                 // Only the first lip counts. The last CupMiss wins.
-                if (e.Type == TrajectoryEventType.CupLip && lipOutAt == null) lipOutAt = e.Time;
-                else if (e.Type == TrajectoryEventType.CupMiss) pastLineAt = e.Time;
+                if (e.Type == TrajectoryEventType.CupLipOut && lipOutAt == null) lipOutAt = e.Time;
+                else if (e.Type == TrajectoryEventType.CupRim) pastLineAt = e.Time;
             }
 
             bool holed = result.CupOutcome == CupDynamics.Outcome.Holed
-                      || result.CupOutcome == CupDynamics.Outcome.HoledOnBounce;
+                      || result.CupOutcome == CupDynamics.Outcome.Holed;
             // A holed ball with no lip event borrows the last miss time as its lip time.
             if (lipOutAt == null && holed) lipOutAt = pastLineAt;
 

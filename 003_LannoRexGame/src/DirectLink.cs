@@ -55,7 +55,7 @@ namespace LannoRex.Game
         /// <summary>
         /// Which monitor the link is taking on.  None, when it is off.
         /// </summary>
-        public static DirectMonitor Kind => s_monitor == null ? DirectMonitor.None : s_kind;
+        public static DirectMonitor Kind => s_monitor == null ? DirectMonitor.Off : s_kind;
 
         /// <summary>
         /// Where the link is with it.
@@ -180,8 +180,8 @@ namespace LannoRex.Game
         public static void Follow(LannoRexSettings settings)
         {
             // A null settings object turns the link off, just as None does.
-            var kind = settings?.directMonitor ?? DirectMonitor.None;
-            if (kind == DirectMonitor.None)
+            var kind = settings?.directMonitor ?? DirectMonitor.Off;
+            if (kind == DirectMonitor.Off)
             {
                 if (s_monitor != null)
                 {
@@ -271,9 +271,9 @@ namespace LannoRex.Game
 
             // A failed monitor keeps its seat while it still has a device name, so a dropped
             // connection does not remove the player at once.
-            var live = monitor.State == DirectLinkState.Connecting
+            var live = monitor.State == DirectLinkState.Searching
                        || monitor.State == DirectLinkState.Ready
-                       || (monitor.State == DirectLinkState.Failed
+                       || (monitor.State == DirectLinkState.Off
                            && monitor.DeviceName != null);
             if (!live)
             {

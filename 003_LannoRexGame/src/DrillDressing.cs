@@ -67,8 +67,8 @@ namespace LannoRex.Game
 
         /// <summary>Which layouts this is furniture for at all.</summary>
         public static bool Furnishes(DrillKind kind) =>
-            kind == DrillKind.Target ||
-            kind == DrillKind.DistanceControl || kind == DrillKind.Ladder || kind == DrillKind.LagWall;
+            kind == DrillKind.ApproachChallenge ||
+            kind == DrillKind.WedgeMatrix || kind == DrillKind.PuttingLadder || kind == DrillKind.LagWall;
 
         /// <summary>
         /// Paints <paramref name="layout"/>'s drill. The marks lie on top of the terrain; the lines
@@ -87,13 +87,13 @@ namespace LannoRex.Game
 
             switch (kind)
             {
-                case DrillKind.Target:
+                case DrillKind.ApproachChallenge:
                     return ScoringRings(hole, layout, station, paint);
 
-                case DrillKind.DistanceControl:
+                case DrillKind.WedgeMatrix:
                     return DistanceLines(hole, layout, drop, unit, paint);
 
-                case DrillKind.Ladder:
+                case DrillKind.PuttingLadder:
                     return LadderMarks(hole, rungs, paint);
 
                 case DrillKind.LagWall:
@@ -262,7 +262,7 @@ namespace LannoRex.Game
 
         private static Vector2 Radial(float angle) => new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
 
-        private static bool IsHazard(SurfaceType surface) => surface == SurfaceType.Sand || surface == SurfaceType.Water;
+        private static bool IsHazard(SurfaceType surface) => surface == SurfaceType.Bunker || surface == SurfaceType.Water;
 
         // ------------------------------------------------------------------
 

@@ -42,13 +42,13 @@ namespace LannoRex.Game
             if (station == null) return false;
             switch (station.Drop)
             {
-                case DrillDropKind.Approach:
+                case DrillDropKind.Fairway:
                     return Approach(line, pin, station.DistanceMeters, surface, out point);
                 case DrillDropKind.Greenside:
                     return Greenside(line, pin, station.DistanceMeters, station.LeftSide, surface, out point);
                 case DrillDropKind.Bunker:
                     return InBunker(line, pin, station.DistanceMeters, station.BearingDeg, surface, out point);
-                case DrillDropKind.OnGreen:
+                case DrillDropKind.Green:
                     return OnGreen(line, pin, station.DistanceMeters, station.LeftSide, surface, out point);
                 default:
                     return false;
@@ -145,7 +145,7 @@ namespace LannoRex.Game
                     // anywhere on this ring beats a fairway found earlier on it.
                     if (kind == SurfaceType.Rough) { point = at; return true; } // rough at this distance always wins
                     if (kind == SurfaceType.Fairway && !hasFairway) { fairway = at; hasFairway = true; }
-                    else if (kind == SurfaceType.Fringe && !hasFringe) { fringe = at; hasFringe = true; }
+                    else if (kind == SurfaceType.Fairway && !hasFringe) { fringe = at; hasFringe = true; }
                 }
                 if (hasFairway) { point = fairway; return true; }
                 if (hasFringe) { point = fringe; return true; }
@@ -180,7 +180,7 @@ namespace LannoRex.Game
                     Vector2 at = new Vector2(pin.x + across, pin.y + step);
                     double distance = Vector2.Distance(at, pin);
                     if (distance > withinMeters || distance < BunkerMinMeters) continue;
-                    if (Sample(surface, at) != SurfaceType.Sand) continue;
+                    if (Sample(surface, at) != SurfaceType.Bunker) continue;
                     // Off the asked bearing, in radians, folded into half a circle.
                     Vector2 downRange = at - pin;
                     // The sign is flipped, so bearing 0 points back along the approach, short of
@@ -342,7 +342,7 @@ namespace LannoRex.Game
                 double radians = direction * Math.PI / 4.0;
                 var outward = new Vector2((float)Math.Cos(radians) * 0.5f, (float)Math.Sin(radians) * 0.5f);
                 int count = 0;
-                while (count < depth && Sample(surface, at + outward * (count + 1)) == SurfaceType.Sand) count++;
+                while (count < depth && Sample(surface, at + outward * (count + 1)) == SurfaceType.Bunker) count++;
                 depth = Math.Min(depth, count);
             }
             // Worked: 0 to 6, where 6 means sand at least 3 m out in every direction.

@@ -273,7 +273,7 @@ namespace LannoRex.Game
             }
             // Only a carry chart swaps the per-station table for club rows and offers to save
             // distances. Other drills list each station's best per player.
-            if (game.Kind == DrillKind.CarryChart)
+            if (game.Kind == DrillKind.WedgeMatrix)
             {
                 view.ChartColumns = DrillText.ChartColumns();
                 view.Stations.AddRange(ChartRows(game, view.PlayerNames, unit));

@@ -24,7 +24,7 @@ namespace LannoRex.Game
         [SerializeField] private Transform tee;
         [Tooltip("Radius of the teeing surface around the tee, meters.")]
         [SerializeField] private float teeRadius = 2.5f;
-        [SerializeField] private SurfaceType baseSurface = SurfaceType.ShortGrass;
+        [SerializeField] private SurfaceType baseSurface = SurfaceType.Fairway;
         [SerializeField] private List<TargetGreen> targetGreens = new List<TargetGreen>();
         [Tooltip("Optional terrain the range is built on. When set, ground height and surfaces come from it (its splatmap) and the list above is only informational.")]
         [SerializeField] private CourseTerrain course;
@@ -249,7 +249,7 @@ namespace LannoRex.Game
             if (enabled && _kidsTerrainData == null)
             {
                 int bunkerLayer = course.FirstLayerOf(SurfaceType.Bunker);
-                int turfLayer = course.FirstLayerOf(SurfaceType.ShortGrass);
+                int turfLayer = course.FirstLayerOf(SurfaceType.Fairway);
                 var layers = (TerrainLayer[])_adultTerrainData.terrainLayers.Clone();
                 // Returns before anything is instantiated or flagged, so a terrain with no bunker
                 // or turf layer stays adult and a later call can try again.
@@ -342,7 +342,7 @@ namespace LannoRex.Game
             // the first knock-over, and only if that comes before the shot would end anyway.
             if (!(_gameObstacles is BlockBlastField) || result == null) return null;
             foreach (var @event in result.Events)
-                if (@event.Type == TrajectoryEventType.KnockOver)
+                if (@event.Type == TrajectoryEventType.Knock)
                     return @event.Time + BlastAfterKnockSeconds < result.TotalTime ? @event.Time + BlastAfterKnockSeconds : (double?)null;
             return null;
         }

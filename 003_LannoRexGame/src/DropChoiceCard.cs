@@ -207,7 +207,7 @@ namespace LannoRex.Game
                     var option = offer.Options[i];
                     double fromBall = (cup - option.Spot).HorizontalMagnitude;
                     _names[i].text = DropText.Name(option.Kind, offer.Situation);
-                    _details[i].text = option.Kind == DropKind.WillPlay
+                    _details[i].text = option.Kind == DropKind.AsItLies
                         ? HudText.Surface(option.Lie)
                         : offer.Situation == ReliefSituation.OutOfBounds
                         ? DropText.Detail(option, fromBall, units,
@@ -383,7 +383,7 @@ namespace LannoRex.Game
                 var option = offer.Options[i];
                 // Playing it as it lies has no new spot, so it gets no mark and uses no pooled
                 // mark.
-                if (option.Kind == DropKind.WillPlay) continue;
+                if (option.Kind == DropKind.AsItLies) continue;
                 // Marks are pooled: one is made only when every existing one is in use, and spare
                 // ones are hidden below.
                 if (used == _marks.Count) _marks.Add(MakeMark(material));
@@ -522,7 +522,7 @@ namespace LannoRex.Game
             switch (situation)
             {
                 case ReliefSituation.Unplayable: return "UNPLAYABLE";
-                case ReliefSituation.FreeRelief: return "ON THE PATH";
+                case ReliefSituation.Path: return "ON THE PATH";
                 case ReliefSituation.OutOfBounds: return "OUT OF BOUNDS";
                 default: return "IN THE WATER";
             }
@@ -534,7 +534,7 @@ namespace LannoRex.Game
             switch (situation)
             {
                 case ReliefSituation.Unplayable: return "1 PENALTY STROKE";
-                case ReliefSituation.FreeRelief: return "FREE RELIEF";
+                case ReliefSituation.Path: return "FREE RELIEF";
                 case ReliefSituation.OutOfBounds: return "1 PENALTY STROKE TO PLAY AGAIN   ·   2 TO DROP";
                 default: return (marking == PenaltyAreaMarking.Yellow ? "YELLOW STAKES" : "RED STAKES") +
                                 "   ·   1 PENALTY STROKE";
@@ -546,11 +546,11 @@ namespace LannoRex.Game
             switch (kind)
             {
                 case DropKind.Lateral: return "LATERAL";
-                case DropKind.Retreat: return "BACK ON THE LINE";
+                case DropKind.BackOnTheLine: return "BACK ON THE LINE";
                 case DropKind.Replay: return "REPLAY";
                 case DropKind.TwoClubLengths: return "TWO CLUB-LENGTHS";
-                case DropKind.PathRelief: return "FREE RELIEF";
-                case DropKind.ClosestLegalSpot: return "NEAR THE FAIRWAY";
+                case DropKind.FreeRelief: return "FREE RELIEF";
+                case DropKind.FairwayDrop: return "NEAR THE FAIRWAY";
                 default: return "PLAY IT AS IT LIES";
             }
         }
@@ -612,11 +612,11 @@ namespace LannoRex.Game
             switch (option.Kind)
             {
                 case DropKind.Lateral: return "Dropped beside the water";
-                case DropKind.Retreat: return "Dropped back on the line";
+                case DropKind.BackOnTheLine: return "Dropped back on the line";
                 case DropKind.Replay: return option.TeedUp ? "Hit again from the tee" : "Replayed from the same spot";
                 case DropKind.TwoClubLengths: return "Dropped within two club-lengths";
-                case DropKind.PathRelief: return "Free relief from the path";
-                case DropKind.ClosestLegalSpot: return "Dropped near the fairway";
+                case DropKind.FreeRelief: return "Free relief from the path";
+                case DropKind.FairwayDrop: return "Dropped near the fairway";
                 default: return "Played as it lies";
             }
         }
@@ -627,7 +627,7 @@ namespace LannoRex.Game
             // With nothing taken, only the penalty is shown.
             string detail = taken == null ? string.Empty
                 : taken.Value.Kind == DropKind.Lateral ? "DROPPED BESIDE THE WATER"
-                : taken.Value.Kind == DropKind.Retreat ? "DROPPED BACK ON THE LINE"
+                : taken.Value.Kind == DropKind.BackOnTheLine ? "DROPPED BACK ON THE LINE"
                 : taken.Value.TeedUp ? "HIT AGAIN FROM THE TEE" : "REPLAY FROM THE SAME SPOT";
             return detail.Length > 0 ? "1 PENALTY STROKE   ·   " + detail : "1 PENALTY STROKE";
         }

@@ -67,7 +67,7 @@ namespace LannoRex.Game
         /// </summary>
         public static bool Wild(SurfaceType surface)
         {
-            return surface == SurfaceType.Sand || surface == SurfaceType.Deep;
+            return surface == SurfaceType.Bunker || surface == SurfaceType.Native;
         }
 
         /// <summary>

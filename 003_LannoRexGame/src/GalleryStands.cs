@@ -127,7 +127,7 @@ namespace LannoRex.Game
         /// Keeps a 2-unit margin from the terrain border and rejects water, green, sand,
         /// out-of-bounds, woods and buildings.
         /// </summary>
-        static bool Clear(IHoleLayout layout, Vector2 p) { float s = layout.TerrainSize; if (p.x < 2 || p.y < 2 || p.x > s - 2 || p.y > s - 2) return false; var k = layout.SurfaceAt(p.x, p.y); return k != SurfaceType.Outside && k != SurfaceType.Water && k != SurfaceType.Green && k != SurfaceType.Sand && !layout.InWoods(p.x, p.y) && !layout.InBuilding(p.x, p.y); }
+        static bool Clear(IHoleLayout layout, Vector2 p) { float s = layout.TerrainSize; if (p.x < 2 || p.y < 2 || p.x > s - 2 || p.y > s - 2) return false; var k = layout.SurfaceAt(p.x, p.y); return k != SurfaceType.Outside && k != SurfaceType.Water && k != SurfaceType.Green && k != SurfaceType.Bunker && !layout.InWoods(p.x, p.y) && !layout.InBuilding(p.x, p.y); }
         static bool Standable(IHoleLayout layout, List<Stand> stands, Vector2 p) { if (!Clear(layout, p)) return false; foreach (var s in stands) if ((s.position - p).sqrMagnitude < 0.8f * 0.8f) return false; return true; }
     }
 
@@ -211,7 +211,7 @@ namespace LannoRex.Game
                 float low = 0f, high = face.Width;
                 // Seven halvings resolve the sand edge to face.Width/128; this assumes sand is
                 // contiguous from the rim outward.
-                for (int step = 0; step < 7; step++) { float middle = (low + high) * .5f; var p = rim[i] + outward * middle; if (built.Layout.SurfaceAt(p.x, p.y) == SurfaceType.Sand) low = middle; else high = middle; }
+                for (int step = 0; step < 7; step++) { float middle = (low + high) * .5f; var p = rim[i] + outward * middle; if (built.Layout.SurfaceAt(p.x, p.y) == SurfaceType.Bunker) low = middle; else high = middle; }
                 // A minimum of 0.06 keeps the strip from collapsing where no sand was found.
                 outer[i] = rim[i] + outward * Mathf.Max(.06f, low); walk0[i + 1] = walk0[i] + Vector2.Distance(rim[i], rim[(i + 1) % columns]);
             }

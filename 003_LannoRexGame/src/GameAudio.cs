@@ -207,7 +207,7 @@ namespace LannoRex.Game
                 return;
             }
             LannoRexSettings? settings = Settings;
-            DayTime dayTime = settings != null ? settings.dayTime : DayTime.Noon;
+            DayTime dayTime = settings != null ? settings.dayTime : DayTime.Midday;
             sunrise = 6;
             sunset = 20;
             hour = dayTime == DayTime.GoldenHour ? AmbienceProfile.GoldenHour(sunrise, sunset) : CourseConditionValues.Hour(dayTime);
@@ -556,7 +556,7 @@ namespace LannoRex.Game
             {
                 ShotResult result = ball!.Current!;
                 double time = ball.PlaybackTime;
-                if (ball.Phase == BallPhase.Rolling)
+                if (ball.Phase == BallPhase.Roll)
                 {
                     Vec3 now = result.PositionAt(time);
                     // Ground speed by a 0.05 s forward difference in playback time, scaled by the
@@ -572,7 +572,7 @@ namespace LannoRex.Game
                     wantedRoll = BallSoundRules.Roll(speed, _rollSurface) * Attenuation(now.ToUnity());
                     rollPitch = BallSoundRules.RollPitch(speed);
                 }
-                else if (ball.Phase == BallPhase.Flying && time > 0.2f)
+                else if (ball.Phase == BallPhase.Flight && time > 0.2f)
                 {
                     aloft = true;
                     Camera? listener = Camera.main;
@@ -1039,7 +1039,7 @@ namespace LannoRex.Game
                     break;
                 case HoleOutcome.InPlay:
                     bool putt = shot != null && shot.Kind == ShotKind.Putt;
-                    bool rolledTo = result.CupOutcome == CupDynamics.Outcome.Lipped || result.CupOutcome == CupDynamics.Outcome.Banged;
+                    bool rolledTo = result.CupOutcome == CupDynamics.Outcome.RimLipOut || result.CupOutcome == CupDynamics.Outcome.HoleLipOut;
                     double into = (result.RestPosition - result.StartPosition).HorizontalMagnitude;
                     if (GolfSounds.Groans(distance, hole.DistanceToPin, rolledTo))
                     {
@@ -1321,11 +1321,11 @@ namespace LannoRex.Game
             bool open = GameInput.MenuOpen;
             // A cancel this frame counts as a back press.
             bool back = GameControls.Pressed(GameAction.Menu) || GameControls.Pressed(GameAction.Back) || _cancelFrame == Time.frameCount;
-            if (open != _menuWas) Ask(open ? UiCue.MenuOpen : UiCue.MenuClose);
+            if (open != _menuWas) Ask(open ? UiCue.Open : UiCue.Close);
             else if (open && back) Ask(UiCue.Back);
             _menuWas = open;
             bool curtain = GameInput.CurtainClosed;
-            if (curtain != _curtainWas) Ask(curtain ? UiCue.CurtainClose : UiCue.CurtainRise);
+            if (curtain != _curtainWas) Ask(curtain ? UiCue.CurtainClose : UiCue.CurtainOpen);
             _curtainWas = curtain;
             // The cue is taken and cleared each frame. At most one cue plays per frame, the
             // strongest asked.
@@ -1507,7 +1507,7 @@ namespace LannoRex.Game
             float value = Mathf.Lerp(0.3f, 1f, alpha) * level * voice.Level;
             VoiceStrike(voice);
             // The recorded strike for the club and the lie, else the synthesized one.
-            AudioClip? chosen = _recorded.Pick(GolfSounds.Strike(ShotKind.Normal, club, lie, ballSpeedMps), _strikeLoudness, out float loudness);
+            AudioClip? chosen = _recorded.Pick(GolfSounds.Strike(ShotKind.Full, club, lie, ballSpeedMps), _strikeLoudness, out float loudness);
             float pitched;
             // A recorded strike is level-matched by its makeup gain and varied ±3% in pitch.
             if (chosen != null) { value *= loudness; pitched = UnityEngine.Random.Range(0.97f, 1.03f) * voice.Pitch; }
@@ -2142,7 +2142,7 @@ namespace LannoRex.Game
             bool play = GolfSounds.PlaysStrike(settings != null ? settings.strikeSound : StrikeSound.Always, from, practising: false, advisory: preview);
             if (play) PlayStrikeOf(shot!, controller!.CurrentStrike, result);
             else _struckFrame = Time.frameCount;
-            if (from == ShotOrigin.Live) LogStrike(shot!, play);
+            if (from == ShotOrigin.Monitor) LogStrike(shot!, play);
             StartCrowd(shot, result, replay: false);
         }
 
@@ -2191,7 +2191,7 @@ namespace LannoRex.Game
                 return;
             }
             ClubCategory? club = controller != null && controller.ClubInHand != null ? controller.ClubInHand.Category : (ClubCategory?)null;
-            StrikeContact contact = strikeByContact ? GolfSounds.ContactOf(shot.Kind, strike != null ? strike.Kind : StrikeKind.Pure) : StrikeContact.Pure;
+            StrikeContact contact = strikeByContact ? GolfSounds.ContactOf(shot.Kind, strike != null ? strike.Kind : StrikeKind.Clean) : StrikeContact.Pure;
             PlayStrike(shot.Ball.SpeedMps, 1f, club, controller != null ? controller.StrikeLie : SurfaceType.Fairway, contact, result != null ? result.StartPosition : (Vec3?)null);
         }
 
@@ -2213,7 +2213,7 @@ namespace LannoRex.Game
                     if (speed < 1.2f) break; // a plop at walking pace is silent
                     AudioSource landing = GroundAt(where);
                     float volume = Mathf.Lerp(0.2f, 1f, alpha) * near;
-                    bool hardThud = ballEvent.Surface == SurfaceType.Cart;
+                    bool hardThud = ballEvent.Surface == SurfaceType.CartPath;
                     if (!PlayRecorded(landing, GolfSounds.Landing(ballEvent.Surface), hardThud ? _hardLoudness : _turfLoudness, volume, UnityEngine.Random.Range(0.96f, 1.04f)))
                     {
                         if (hardThud)
@@ -2224,12 +2224,12 @@ namespace LannoRex.Game
                             Play(landing, _turfImpact, volume, Mathf.Lerp(1.06f, 0.92f, alpha));
                     }
                     break;
-                case TrajectoryEventType.WaterEntry:
+                case TrajectoryEventType.Splash:
                     AudioSource splashing = GroundAt(where);
                     float splash = Mathf.Lerp(0.45f, 1f, alpha) * near;
                     if (!PlayRecorded(splashing, "Water", _splashLoudness, splash, UnityEngine.Random.Range(0.97f, 1.03f))) Play(splashing, _splash, splash, 1f);
                     break;
-                case TrajectoryEventType.TreeStrike:
+                case TrajectoryEventType.Obstacle:
                     AudioSource rustling = GroundAt(where);
                     float rustle = Mathf.Lerp(0.35f, 1f, Mathf.InverseLerp(3f, 45f, speed)) * near;
                     if (!PlayRecorded(rustling, "Tree", _rustleLoudness, rustle, UnityEngine.Random.Range(0.95f, 1.05f))) Play(rustling, _rustle, rustle, 1f);
@@ -2237,12 +2237,12 @@ namespace LannoRex.Game
                 case TrajectoryEventType.Sampled:
                     Play(GroundAt(where), _hardImpact, Mathf.Lerp(0.4f, 1f, Mathf.InverseLerp(3f, 45f, speed)) * near, 1f);
                     break;
-                case TrajectoryEventType.InflatableStrike:
+                case TrajectoryEventType.Inflatable:
                     if (speed < 0.6f) break;
                     if (_inflatableHit == null) _inflatableHit = Clip("InflatableHit", ProceduralSounds.InflatableHit(), out _);
                     Play(GroundAt(where), _inflatableHit, Mathf.Lerp(0.25f, 0.6f, alpha) * near, Mathf.Lerp(1.25f, 1f, alpha));
                     break;
-                case TrajectoryEventType.PolePlaqueStrike:
+                case TrajectoryEventType.Flagstick:
                     AudioSource pole = GroundAt(where);
                     float clink = Mathf.Lerp(0.5f, 1f, Mathf.InverseLerp(1f, 30f, speed)) * near;
                     if (!PlayRecorded(pole, "Flagstick", _hardLoudness, clink, UnityEngine.Random.Range(0.97f, 1.03f))) Play(pole, _hardImpact, clink, 1.7f);

@@ -201,7 +201,7 @@ namespace LannoRex.Game
 
                 // So that a clock set back still ends a trial, a time is kept that only ever
                 // rises. It is written at most once an hour, and never while the clock is behind.
-                if (a.Lock != LicenseLock.Rollback && LicenseRules.ToSeconds(nowUtc) - b.seen > 3600)
+                if (a.Lock != LicenseLock.ClockBehind && LicenseRules.ToSeconds(nowUtc) - b.seen > 3600)
                 {
                     b.See(nowUtc);
                     Save(b);
@@ -218,7 +218,7 @@ namespace LannoRex.Game
         {
             // Practice is always open, and a test unlock opens everything, without reading the
             // license at all.
-            if (feature == GameFeature.Practice || EditorUnlocked) return null;
+            if (feature == GameFeature.Range || EditorUnlocked) return null;
             LicenseAccess a = Access;
             return a.Open ? null : Reason(a);
         }
@@ -246,16 +246,16 @@ namespace LannoRex.Game
         {
             // The computer-limit message replaces the usual reason for any closed state except a
             // clock set back, which has its own remedy.
-            if (access != null && !access.Open && access.Lock != LicenseLock.Rollback && s_computerLimit != null)
+            if (access != null && !access.Open && access.Lock != LicenseLock.ClockBehind && s_computerLimit != null)
             {
                 return s_computerLimit;
             }
-            switch (access != null ? access.Lock : LicenseLock.SignIn)
+            switch (access != null ? access.Lock : LicenseLock.NoLicense)
             {
                 case LicenseLock.None: return null;
-                case LicenseLock.TrialEnded: return "Your 7-day trial is over. The range is still open. Buy Home Nine to play everything again.";
-                case LicenseLock.NeedsCheck: return "Connect to the internet so Home Nine can check your license, then press CHECK AGAIN.";
-                case LicenseLock.Rollback: return "This computer's clock is behind. Set it right, or connect to the internet so Home Nine can check your license.";
+                case LicenseLock.TrialOver: return "Your 7-day trial is over. The range is still open. Buy Home Nine to play everything again.";
+                case LicenseLock.CheckIn: return "Connect to the internet so Home Nine can check your license, then press CHECK AGAIN.";
+                case LicenseLock.ClockBehind: return "This computer's clock is behind. Set it right, or connect to the internet so Home Nine can check your license.";
                 default: return "Sign in to start your free 7-day trial. The range is open without an account.";
             }
         }
@@ -274,10 +274,10 @@ namespace LannoRex.Game
                     int left = access.DaysLeft(nowUtc);
                     // Both one day and none left read as the last day.
                     return left > 1 ? "TRIAL · " + left + " DAYS LEFT" : "TRIAL · LAST DAY";
-                case LicenseKind.Full: return "FULL GAME";
+                case LicenseKind.Owned: return "FULL GAME";
                 default:
-                    if (access.Lock == LicenseLock.TrialEnded) return "TRIAL OVER · RANGE ONLY";
-                    return access.Lock == LicenseLock.SignIn ? "RANGE ONLY" : "LICENSE CHECK NEEDED";
+                    if (access.Lock == LicenseLock.TrialOver) return "TRIAL OVER · RANGE ONLY";
+                    return access.Lock == LicenseLock.NoLicense ? "RANGE ONLY" : "LICENSE CHECK NEEDED";
             }
         }
 

@@ -54,16 +54,16 @@ namespace LannoRex.Game
             // Replays, computer shots and the Always setting always sound; otherwise
             // launch-monitor shots are silent.
             if (replay || computer || choice == StrikeSound.Always) return true;
-            return origin != ShotOrigin.LaunchMonitor;
+            return origin != ShotOrigin.Monitor;
         }
 
         /// <summary>The strike cue of one shot.</summary>
         public static string Strike(ShotKind kind, ClubCategory? club, SurfaceType lie, double ballSpeedMps)
         {
             // Order matters: putts win over the lie, and sand or rough win over the club.
-            if (kind == ShotKind.PuttCommit || club == ClubCategory.Putter) return PuttStrike;
-            if (lie == SurfaceType.Sand) return SandStrike;
-            if (lie == SurfaceType.Rough || lie == SurfaceType.SecondaryCut) return RoughStrike;
+            if (kind == ShotKind.Putt || club == ClubCategory.Putter) return PuttStrike;
+            if (lie == SurfaceType.Bunker) return SandStrike;
+            if (lie == SurfaceType.Rough || lie == SurfaceType.Rough) return RoughStrike;
             if (club != null) switch (club.Value)
                 {
                     case ClubCategory.Driver:
@@ -81,7 +81,7 @@ namespace LannoRex.Game
         /// <summary>How cleanly a shot was struck; putts are always pure.</summary>
         public static StrikeContact ContactOf(ShotKind kind, StrikeKind strike)
         {
-            if (kind == ShotKind.PuttCommit) return StrikeContact.Pure;
+            if (kind == ShotKind.Putt) return StrikeContact.Pure;
             switch (strike)
             {
                 case StrikeKind.Fat: return StrikeContact.Fat;
@@ -89,7 +89,6 @@ namespace LannoRex.Game
                 case StrikeKind.Topped: return StrikeContact.Thin;
                 case StrikeKind.Toe:
                 case StrikeKind.Heel:
-                case StrikeKind.Shank: return StrikeContact.OffCenter;
                 default: return StrikeContact.Pure;
             }
         }
@@ -111,7 +110,7 @@ namespace LannoRex.Game
         {
             if (mat) return null;
             // Any lie off a mat that is not sand uses the rough clips as the turf layer.
-            return lie == SurfaceType.Sand ? SandStrike : RoughStrike;
+            return lie == SurfaceType.Bunker ? SandStrike : RoughStrike;
         }
 
         /// <summary>The landing cue for a surface, or null for none.</summary>
@@ -123,7 +122,6 @@ namespace LannoRex.Game
                 case SurfaceType.Tee:
                 case SurfaceType.Fairway: return FairwayLanding;
                 case SurfaceType.Rough:
-                case SurfaceType.SecondaryCut: return RoughLanding;
                 case SurfaceType.CartPath: return HardLanding;
                 default: return null;
             }

@@ -63,7 +63,7 @@ namespace LannoRex.Game
 			// Putts and chips are decided before the club: a usable chip serves every shot that is
 			// not a full swing, even a putt without its own swing.
 			if ( kind == GolferShotKind.Putt && Usable( putt ) ) return putt;
-			if ( kind != GolferShotKind.FullSwing && Usable( chip ) ) return chip;
+			if ( kind != GolferShotKind.Full && Usable( chip ) ) return chip;
 			// Reached only when the chip is unusable; a chip then borrows the wedge swing before
 			// the club is looked at.
 			if ( kind == GolferShotKind.Chip && Usable( wedge ) ) return wedge;

@@ -351,7 +351,7 @@ namespace LannoRex.Game
         {
             // With no settings, no green edges are wanted and sand raking is shown.
             TerrainPainting.EdgesWanted = settings != null ? settings.greenEdges : GreenEdges.Soft;
-            SandRaking.Shown = settings == null || settings.groundDetail == GroundDetail.Full;
+            SandRaking.Shown = settings == null || settings.groundDetail == GroundDetail.Detailed;
         }
     }
 }

@@ -275,9 +275,9 @@ namespace LannoRex.Game
         {
             // Putts, and calls without a shot, count as already pitched, so their first ground
             // contact gets no landing ring.
-            _pitched = shot == null || shot.Kind == ShotKind.PUTT;
+            _pitched = shot == null || shot.Kind == ShotKind.Putt;
 
-            if (shot == null || shot.Kind == ShotKind.PUTT || controller.PlayArea == null)
+            if (shot == null || shot.Kind == ShotKind.Putt || controller.PlayArea == null)
             {
                 return;
             }
@@ -307,7 +307,7 @@ namespace LannoRex.Game
                 return;
             }
 
-            if (node.Surface == SurfaceType.Sand)
+            if (node.Surface == SurfaceType.Bunker)
             {
                 // A dark patch in the sand where the ball was struck, bigger for faster balls
                 float depth = Mathf.Lerp(0.30f, 0.55f, Mathf.InverseLerp(8f, 45f, speed));
@@ -318,7 +318,7 @@ namespace LannoRex.Game
             }
 
             if (IsGrass(node.Surface) && controller.CurrentStrike != null
-                && controller.CurrentStrike.Kind == StrikeKind.POP_UP)
+                && controller.CurrentStrike.Kind == StrikeKind.Poor)
             {
                 // The club skids across the grass, leaving a dark streak; longer for a poorer strike
                 double efficiency = controller.CurrentStrike.Efficiency ?? 0.85;
@@ -334,8 +334,8 @@ namespace LannoRex.Game
             }
 
             if (controller.CurrentStrike != null
-                && (controller.CurrentStrike.Kind == StrikeKind.THIN
-                    || controller.CurrentStrike.Kind == StrikeKind.BLADE))
+                && (controller.CurrentStrike.Kind == StrikeKind.Thin
+                    || controller.CurrentStrike.Kind == StrikeKind.Thin))
             {
                 // A thin or bladed strike skims the ground without taking a divot
                 return;
@@ -369,7 +369,7 @@ namespace LannoRex.Game
         private static bool IsGrass(SurfaceType surface)
         {
             return surface == SurfaceType.Fairway || surface == SurfaceType.Rough
-                || surface == SurfaceType.MownApron;
+                || surface == SurfaceType.Fairway;
         }
 
         private void HandleBallEvent(TrajectoryEvent ballEvent)
@@ -384,7 +384,7 @@ namespace LannoRex.Game
 
             switch (ballEvent.Type)
             {
-                case TrajectoryEventType.GROUND_CONTACT:
+                case TrajectoryEventType.Bounce:
                     GroundSample node = controller.PlayArea.Ground.Sample(position.X, position.Z);
 
                     // The landing ring is added before the style is chosen, so it appears in both
@@ -416,7 +416,7 @@ namespace LannoRex.Game
                         break;
                     }
 
-                    if (ballEvent.Surface == SurfaceType.Sand && speed > 3f)
+                    if (ballEvent.Surface == SurfaceType.Bunker && speed > 3f)
                     {
                         float size = Mathf.Lerp(0.12f, 0.34f, Mathf.InverseLerp(3f, 30f, speed));
                         Add(Texture.Dot, position, node, Vector3.forward, new Vector3(size, 1f, size),
@@ -440,12 +440,12 @@ namespace LannoRex.Game
 
                     break;
 
-                case TrajectoryEventType.TREE_WALL:
+                case TrajectoryEventType.Obstacle:
                     // The ball was stopped before it landed, so a landing ring would be misleading
                     _pitched = true;
                     break;
 
-                case TrajectoryEventType.WATER_CARRY:
+                case TrajectoryEventType.WaterSkip:
                     // Ripples and a splash where the ball went in; faster balls make wider rings
                     if (_marks != null)
                     {
@@ -495,7 +495,7 @@ namespace LannoRex.Game
             StrikeAnalysis strike = controller.CurrentStrike;
             float hard = Mathf.InverseLerp(22f, 60f, speed);
 
-            if (lie == SurfaceType.Sand)
+            if (lie == SurfaceType.Bunker)
             {
                 // A splash just ahead of the ball, bigger for faster balls, and the player's footprints
                 float depth = Mathf.Lerp(0.30f, 0.46f, Mathf.InverseLerp(8f, 45f, speed));
@@ -507,7 +507,7 @@ namespace LannoRex.Game
                 return;
             }
 
-            if (IsGrass(lie) && strike != null && strike.Kind == StrikeKind.POP_UP)
+            if (IsGrass(lie) && strike != null && strike.Kind == StrikeKind.Poor)
             {
                 // The club drags through the grass ahead of the ball; the poorer the strike, the longer
                 // and wider the cut.
@@ -522,7 +522,7 @@ namespace LannoRex.Game
                 return;
             }
 
-            if (strike != null && (strike.Kind == StrikeKind.THIN || strike.Kind == StrikeKind.BLADE))
+            if (strike != null && (strike.Kind == StrikeKind.Thin || strike.Kind == StrikeKind.Thin))
             {
                 // A thin or bladed strike takes no turf
                 return;
@@ -558,7 +558,7 @@ namespace LannoRex.Game
         {
             Club clubInHand = controller.ClubInHand;
             return clubInHand != null
-                ? clubInHand.Category == ClubCategory.IRON || clubInHand.Category == ClubCategory.HYBRID
+                ? clubInHand.Category == ClubCategory.Iron || clubInHand.Category == ClubCategory.Hybrid
                 : shot.Ball.LaunchAngleDeg > 14.0;
         }
 
@@ -570,7 +570,7 @@ namespace LannoRex.Game
             // One draw picks the divot picture. It must stay the first draw, because the chunk's
             // placement reads the draws that follow it.
             GroundMarkAtlas.Cell cell = _random.Next(2) == 0
-                ? GroundMarkAtlas.Cell.FatDamaged : GroundMarkAtlas.Cell.FatDisplaced;
+                ? GroundMarkAtlas.Cell.TornDivot : GroundMarkAtlas.Cell.TurfPiece;
             AddDetail(cell, middle, aim, width / 0.62f, length / 0.8f, depth,
                 relief: 1f, alpha: 1f, mirror: false, life: GrassLife);
 
@@ -594,7 +594,7 @@ namespace LannoRex.Game
             bool displaced = _random.NextDouble() < 0.35;
             float size = 0.85f + 0.15f * (float)_random.NextDouble();
 
-            AddDetail(displaced ? GroundMarkAtlas.Cell.ChipSand : GroundMarkAtlas.Cell.ChipDamaged,
+            AddDetail(displaced ? GroundMarkAtlas.Cell.SandSplash : GroundMarkAtlas.Cell.Divot,
                 drop, toes, width * size / 0.64f, length * size / 0.8f,
                 0.014f, relief: 1f, alpha: 1f, mirror: _random.Next(2) == 0, life: GrassLife);
         }
@@ -604,7 +604,7 @@ namespace LannoRex.Game
         private void Footprints(Vector3 ball, Vector3 aim)
         {
             PlayerProfile player = controller.App != null ? controller.App.ActivePlayer : null;
-            bool leftHanded = player != null && player.handedness == Handedness.LEFT;
+            bool leftHanded = player != null && player.handedness == Handedness.Left;
 
             var across = new Vector3(aim.z, 0f, -aim.x);
             float side = leftHanded ? 1f : -1f;
@@ -650,7 +650,7 @@ namespace LannoRex.Game
                 for (float step = 0.25f; step <= 14f; step += 0.25f)
                 {
                     Vector3 point = stance + direction * step;
-                    if (ground.Sample(point.x, point.z).Surface != SurfaceType.Sand)
+                    if (ground.Sample(point.x, point.z).Surface != SurfaceType.Bunker)
                     {
                         clear = step;
                         break;
@@ -708,7 +708,7 @@ namespace LannoRex.Game
         // One footprint - only where the ground under it is sand.
         private void Foot(Vector3 at, Vector3 toes, bool leftFoot)
         {
-            if (controller.PlayArea.Ground.Sample(at.x, at.z).Surface != SurfaceType.Sand)
+            if (controller.PlayArea.Ground.Sample(at.x, at.z).Surface != SurfaceType.Bunker)
             {
                 return;
             }
@@ -732,7 +732,7 @@ namespace LannoRex.Game
             // one before it.
             _lastDown = position;
 
-            if (ballEvent.Surface == SurfaceType.Sand && speed > 3f)
+            if (ballEvent.Surface == SurfaceType.Bunker && speed > 3f)
             {
                 float splash = Mathf.Lerp(0.16f, 0.34f, Mathf.InverseLerp(3f, 30f, speed));
                 AddDetail(GroundMarkAtlas.Cell.BallCrater, down, flown, splash, splash, 0.020f,

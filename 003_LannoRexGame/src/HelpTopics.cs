@@ -84,7 +84,7 @@ namespace LannoRex.Game
             string settingsNote = "Open Connect stays on too, on port " + port + ", for a putting connector. While one is connected, it takes your putts.";
 
             // Which launch monitor is wired in decides what the help says it does.
-            if (settings.directMonitor == DirectMonitor.GarminR10)
+            if (settings.directMonitor == DirectMonitor.R10)
             {
                 var lines = new List<HelpLine>
                 {
@@ -100,7 +100,7 @@ namespace LannoRex.Game
                 }
                 groups.Add(new HelpGroup("YOUR LAUNCH MONITOR", lines.ToArray()));
             }
-            else if (settings.directMonitor == DirectMonitor.SquareGolfOmni)
+            else if (settings.directMonitor == DirectMonitor.Omni)
             {
                 groups.Add(new HelpGroup("YOUR LAUNCH MONITOR", new[]
                 {
@@ -112,7 +112,7 @@ namespace LannoRex.Game
                         : "Club data and the strike on the face come with every shot the Omni tracks.")
                 }));
             }
-            else if (settings.directMonitor == DirectMonitor.OpenLaunchNova)
+            else if (settings.directMonitor == DirectMonitor.Nova)
             {
                 groups.Add(new HelpGroup("YOUR LAUNCH MONITOR", new[]
                 {
@@ -123,12 +123,12 @@ namespace LannoRex.Game
                         : "The Nova measures the ball only. CLUB DATA shows a club speed worked out from the ball speed.")
                 }));
             }
-            else if (settings.directMonitor == DirectMonitor.UnityMevo)
+            else if (settings.directMonitor == DirectMonitor.Mevo)
             {
                 groups.Add(new HelpGroup("YOUR LAUNCH MONITOR", new[]
                 {
                     new HelpLine(string.Empty, "DIRECT LINK is on the Mevo, so the game talks to it itself. Close FS Golf and join this computer to the Mevo's Wi-Fi."),
-                    new HelpLine(string.Empty, settings.mevoModes == MevoModes.FullSwingAndPutt
+                    new HelpLine(string.Empty, settings.mevoModes == MevoModes.Automatic
                         ? "When the light beside CLUB says READY, hit a ball. The Mevo switches to putting and chipping by itself."
                         : "When the light beside CLUB says READY, hit a ball. The Mevo stays in full-swing mode for every shot."),
                     new HelpLine(string.Empty, settings.openConnectEnabled
@@ -255,16 +255,16 @@ namespace LannoRex.Game
             };
             switch (settings.directMonitor)
             {
-                case DirectMonitor.GarminR10:
+                case DirectMonitor.R10:
                     lines.Add(new HelpLine(string.Empty, "Bluetooth must be on, and the R10 paired in Windows. Close the Garmin Golf app."));
                     break;
-                case DirectMonitor.SquareGolfOmni:
+                case DirectMonitor.Omni:
                     lines.Add(new HelpLine(string.Empty, "Bluetooth must be on in Windows. Never pair the Omni, and close the Square Golf app."));
                     break;
-                case DirectMonitor.UnityMevo:
+                case DirectMonitor.Mevo:
                     lines.Add(new HelpLine(string.Empty, "This computer must be on the Mevo's Wi-Fi while you play, and FS Golf closed."));
                     break;
-                case DirectMonitor.OpenLaunchNova:
+                case DirectMonitor.Nova:
                     lines.Add(new HelpLine(string.Empty, "The Nova and this computer must be on the same network. Type its address if the game can't find it."));
                     break;
             }
@@ -288,7 +288,7 @@ namespace LannoRex.Game
         {
             switch (caddie)
             {
-                case CaddieMode.EveryShot:
+                case CaddieMode.Advice:
                     return "The caddie hands you one for each shot.";
                 case CaddieMode.Off:
                     return "The caddie is off, so the club is yours to pick. You get the putter on the green.";

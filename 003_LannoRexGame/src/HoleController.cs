@@ -516,7 +516,7 @@ namespace LannoRex.Game
                         " m. Hole " + holeNumber + " finished in " + Strokes + " (par " + par + ").");
                 }
                 else if (!InDrill && TourWeekEntry.DropsAndPropertyLineInForce && !ComesToMaxScore &&
-                    course.Ground.SurfaceAt(rest.X, rest.Z) == SurfaceType.Cart)
+                    course.Ground.SurfaceAt(rest.X, rest.Z) == SurfaceType.CartPath)
                 {
                     // The ball finished on a path: relief from it is offered.
                     ReliefOffer path = Drops.ForPath(rest, CupPosition, DropGroundHere());
@@ -913,7 +913,7 @@ namespace LannoRex.Game
                 DropOption option = _relief.Options[_reliefChoice];
                 // A choice that keeps the ball where it lies previews the ball's current spot; any
                 // other choice previews its spot on the ground.
-                return option.Kind == DropKind.Holding ? _ball : SnapToGround(option.Spot);
+                return option.Kind == DropKind.AsItLies ? _ball : SnapToGround(option.Spot);
             }
         }
 
@@ -1029,11 +1029,11 @@ namespace LannoRex.Game
             {
                 // For an unplayable ball, declining means taking the keep-the-ball choice. This
                 // still adds any penalty it carries.
-                return TakeRelief(_relief.IndexOf(DropKind.Holding));
+                return TakeRelief(_relief.IndexOf(DropKind.AsItLies));
             }
 
             // A penalty-area or out of bounds offer cannot be declined; a choice has to be taken.
-            if (_relief.Situation != ReliefSituation.Optional)
+            if (_relief.Situation != ReliefSituation.Unplayable)
             {
                 return false;
             }
@@ -1084,14 +1084,14 @@ namespace LannoRex.Game
                 return;
             }
 
-            if (option.Kind == DropKind.FairwayPenalty)
+            if (option.Kind == DropKind.FairwayDrop)
             {
                 _fairwayDrops++;
             }
 
             // The keep-the-ball choice uses the offer's ball, not _ball. This matters when the
             // offer was made before _ball was updated.
-            _ball = option.Kind == DropKind.Holding ? SnapToGround(offer.Ball) : SnapToGround(option.Spot);
+            _ball = option.Kind == DropKind.AsItLies ? SnapToGround(offer.Ball) : SnapToGround(option.Spot);
             // A teed-up choice sends the next shot back to the tee rules, so the tee aim point
             // applies.
             _teeAgain = option.TeedUp;

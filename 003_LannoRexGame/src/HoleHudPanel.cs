@@ -286,7 +286,7 @@ namespace LannoRex.Game
             if (_hudRoot.ClassListContains("hud--cinematic") || _hudRoot.ClassListContains("hud--menu-open"))
                 return false;
             if (course != null && course.Drill != null && course.Drill.Station != null
-                && course.Drill.Station.Drop == DrillDropKind.LongDrive) return false;
+                && course.Drill.Station.Drop == DrillDropKind.Tee) return false;
             if (!_flyoverLookedUp)
             {
                 _flyoverLookedUp = true;
@@ -322,7 +322,7 @@ namespace LannoRex.Game
             // With no app the first player, index 0, is used for the tees and the card.
             int active = app != null ? app.ActivePlayerIndex : 0;
             bool drilling = course != null && course.Drill != null;
-            bool longDrive = drilling && course.Drill.Station != null && course.Drill.Station.Drop == DrillDropKind.LongDrive;
+            bool longDrive = drilling && course.Drill.Station != null && course.Drill.Station.Drop == DrillDropKind.Tee;
             // HoleNumber counts from 1; the drill and short-game names are indexed from 0.
             string hname = drilling ? CourseDrillRunner.HoleName(hole.HoleNumber - 1)
                 : (course != null && course.ShortGame != null)
@@ -471,7 +471,7 @@ namespace LannoRex.Game
                 : LieHudText.CarryLossPercent(hole.Lie, hole.DistanceToPin, liePenaltiesOn, puttingClub);
             StanceSlope? sloping = !hole.IsHoledOut && app != null
                 ? UnevenLies.For(hole, app.Settings, app.ActivePlayer.handedness,
-                    puttingClub ? ShotKind.Putt : ShotKind.Normal) : null;
+                    puttingClub ? ShotKind.Putt : ShotKind.Full) : null;
             // What the tile said holds only while the ball stays where it was said.
             if (!sloping.HasValue || !_stanceSaidAt.HasValue ||
                 (hole.BallPosition - _stanceSaidAt.Value).HorizontalMagnitude > 0.01)
@@ -533,10 +533,10 @@ namespace LannoRex.Game
             string line = current.TemperatureText(unit) + "   ·   " + current.SkyText;
             if (current.greens != GreenSpeed.Medium)
                 line = line + "   ·   GREENS " + current.greens.ToString().ToUpperInvariant();
-            if (current.firmness != Firmness.Medium)
+            if (current.firmness != Firmness.Normal)
                 line = line + "   ·   " + current.firmness.ToString().ToUpperInvariant();
-            var pins = course != null && course.Layout != null ? course.Layout.CutWith : PinChoice.Default;
-            if (pins != PinChoice.Default)
+            var pins = course != null && course.Layout != null ? course.Layout.CutWith : PinChoice.Usual;
+            if (pins != PinChoice.Usual)
                 line = line + "   ·   " + PinChoices.Name(pins) + " PINS";
             if (current.isLive) line += "   ·   LIVE";
             if (!string.IsNullOrEmpty(alt)) line = line + "   ·   " + alt;
@@ -782,7 +782,7 @@ namespace LannoRex.Game
                         ? ShotCallouts.OutOfBoundsWay(result.StartPosition, from, result.RestPosition)
                         : null;
                     var loss = ShotCallouts.OutOfBounds(way, hole.TeeAgain,
-                        hole.LastRelief.HasValue && hole.LastRelief.Value.Kind == DropKind.HazardRelief);
+                        hole.LastRelief.HasValue && hole.LastRelief.Value.Kind == DropKind.Lateral);
                     toast.Show(loss.Title, loss.Detail, 4.5f, loss.Good);
                     break;
 

@@ -122,7 +122,7 @@ namespace LannoRex.Game
                 }
                 // Sets marked Unknown supply the shrub count for sites whose region has none of
                 // its own.
-                var other = System.Array.Find(kit.regionalAssets, item => item != null && item.region == CourseRegion.Unknown);
+                var other = System.Array.Find(kit.regionalAssets, item => item != null && item.region == CourseRegion.Auto);
                 otherShrubs = other != null && other.shrubs != null ? other.shrubs.Length : 0;
             }
             var floor = ForestFloorLibrary.Load();

@@ -37,10 +37,10 @@ namespace LannoRex.Game
             if (card == null || !card.HasHouseRules) return string.Empty;
             var parts = new List<string>(3);
             // The rule's display name depends on whether the round is net.
-            if (card.MaxScore != MaxScoreRule.None) parts.Add("MAX SCORE " + HouseRules.Name(card.MaxScore, card.IsNet));
+            if (card.MaxScore != MaxScoreRule.Off) parts.Add("MAX SCORE " + HouseRules.Name(card.MaxScore, card.IsNet));
             if (card.Mulligans == MulliganRule.OnePerNine) parts.Add("ONE MULLIGAN PER NINE");
-            else if (card.Mulligans == MulliganRule.None) parts.Add("NO MULLIGANS");
-            if (card.OutOfBounds == OutOfBoundsRule.DropNearFairway) parts.Add("OUT OF BOUNDS DROP (E-5)");
+            else if (card.Mulligans == MulliganRule.Off) parts.Add("NO MULLIGANS");
+            if (card.OutOfBounds == OutOfBoundsRule.FairwayDrop) parts.Add("OUT OF BOUNDS DROP (E-5)");
             return "HOUSE RULES   " + string.Join(Separator, parts);
         }
 
@@ -48,7 +48,7 @@ namespace LannoRex.Game
         /// on.
         public static string PickedUpLine(Scorecard card, Func<int, string> nameOf)
         {
-            return PickedUpLine(card, nameOf, RoundFormat.Stroke);
+            return PickedUpLine(card, nameOf, RoundFormat.StrokePlay);
         }
 
         /// The same line for any round: a scramble, greensome or foursomes
@@ -141,10 +141,10 @@ namespace LannoRex.Game
             bool scramble = format == RoundFormat.Scramble;
             string note = Note(mulligans, maxScore, net, scramble);
             // A scramble never gets the drop sentence, even when the drop rule is on.
-            if (scramble || outOfBounds != OutOfBoundsRule.DropNearFairway) return note;
+            if (scramble || outOfBounds != OutOfBoundsRule.FairwayDrop) return note;
             // In greensomes the wording limits the drop to after the tee shots. Every other format
             // gets the unqualified sentence.
-            return note + (format == RoundFormat.Greensomes
+            return note + (format == RoundFormat.AlternateShot
                 ? " After the tee shots, a ball out of bounds may be dropped near the fairway for two penalty strokes instead of being played again (Local Rule E-5)."
                 : " A ball out of bounds may be dropped near the fairway for two penalty strokes instead of being played again (Local Rule E-5).");
         }
@@ -155,7 +155,7 @@ namespace LannoRex.Game
             // Each sentence starts with a space so sentences can be appended, which leaves a
             // leading space on the finished note.
             if (mulligans == MulliganRule.OnePerNine) note += " Each player may take one mulligan on each nine.";
-            else if (mulligans == MulliganRule.None) note += " Every shot stands: there are no mulligans.";
+            else if (mulligans == MulliganRule.Off) note += " Every shot stands: there are no mulligans.";
             // Under a scramble the max-score sentence is left out, whatever the rule.
             if (!scramble) switch (maxScore)
                 {

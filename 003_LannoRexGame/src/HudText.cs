@@ -46,7 +46,7 @@ namespace LannoRex.Game
         {
             // These two surfaces have two-word names, so they are spelled out with a space. Every
             // other surface is its enum name in capitals.
-            if (surface == SurfaceType.TallGrass)
+            if (surface == SurfaceType.Native)
             {
                 return "TALL GRASS";
             }
@@ -244,7 +244,7 @@ namespace LannoRex.Game
                 return;
             }
             string message = lie.Lie == SurfaceType.Bunker ? "Out of the sand"
-                : lie.Lie == SurfaceType.TallGrass ? "Out of the tall grass" : "Out of the rough";
+                : lie.Lie == SurfaceType.Native ? "Out of the tall grass" : "Out of the rough";
             Show(message,
                 "-" + lie.SpeedLossPercent.ToString("F0", CultureInfo.InvariantCulture) + "% BALL SPEED   ·   LESS SPIN",
                 2.6f, false);
@@ -305,11 +305,11 @@ namespace LannoRex.Game
 
         private void HandleBallEvent(TrajectoryEvent ballEvent)
         {
-            if (ballEvent.Type == TrajectoryEventType.TreeStrike)
+            if (ballEvent.Type == TrajectoryEventType.Obstacle)
             {
                 Show("Hit a tree", null, 2.2f, false);
             }
-            else if (ballEvent.Type == TrajectoryEventType.ObstacleStrike
+            else if (ballEvent.Type == TrajectoryEventType.Obstacle
                 && !(controller != null && controller.PlayArea is DrivingRange range && range.RollFromTheStart))
             {
                 // At the range a ball meeting one is shown rolling off it, silently — "hit an
@@ -317,11 +317,11 @@ namespace LannoRex.Game
                 // there is a hole on, it is — as for a tree.
                 Show("Hit an obstacle", null, 2.2f, false);
             }
-            else if (ballEvent.Type == TrajectoryEventType.FlagstickStrike)
+            else if (ballEvent.Type == TrajectoryEventType.Flagstick)
             {
                 Show("Off the flagstick!", null, 2.6f, true);
             }
-            else if (ballEvent.Type == TrajectoryEventType.RimGrab)
+            else if (ballEvent.Type == TrajectoryEventType.CupRim)
             {
                 Show("Lipped out", null, 2.4f, false);
             }
@@ -467,7 +467,7 @@ namespace LannoRex.Game
             // Hit is listed only where clubs are too, and ahead of the club keys.
             if (mock && clubKeys)
             {
-                Hint("Hit", GameAction.Shoot);
+                Hint("Hit", GameAction.Hit);
             }
             if (clubKeys)
             {
@@ -487,7 +487,7 @@ namespace LannoRex.Game
                 Hint("Mulligan", GameAction.Mulligan);
                 // These formats only apply with more than one player. A single player gets neither
                 // the extra-ball key nor the two-ball exclusion on Unplayable.
-                bool twoball = app != null && app.PlayerCount > 1 && app.Settings != null && app.Settings.roundFormat == RoundFormat.TwoBestBall;
+                bool twoball = app != null && app.PlayerCount > 1 && app.Settings != null && app.Settings.roundFormat == RoundFormat.BestBall;
                 bool skins = app != null && app.PlayerCount > 1 && app.Settings != null && app.Settings.roundFormat == RoundFormat.Skins;
                 if (!twoball && !CourseDrill.IsSelected)   // No ball to leave in the rough at the range.
                 {

@@ -259,7 +259,7 @@ namespace LannoRex.Game
             var power = (float)shot.Ball.SpeedMps;
             // Only these lies count as grass for shank divots and turf; rough and green do not.
             bool grass = lie == SurfaceType.Fairway || lie == SurfaceType.Tee
-                                                    || lie == SurfaceType.Fringe;
+                                                    || lie == SurfaceType.Fairway;
             Blow();
 
             if (lie == SurfaceType.Bunker)
@@ -282,13 +282,13 @@ namespace LannoRex.Game
             }
 
             if (grass && controller.CurrentStrike != null
-                      && controller.CurrentStrike.Kind == StrikeKind.ShankMiss)
+                      && controller.CurrentStrike.Kind == StrikeKind.Heel)
             {
                 // A shank digs the toe into the turf and throws the divot downrange.
                 Fan(_earth, at - forward * 0.12f + Vector3.up * 0.2f, forward, 8, 1.6f, 35f, 70f);
                 Fan(_turf, at - forward * 0.12f, forward, 70, 5.5f, 42f, 50f);
             }
-            else if (controller.CurrentStrike == null || controller.CurrentStrike.Kind != StrikeKind.ThinMiss)
+            else if (controller.CurrentStrike == null || controller.CurrentStrike.Kind != StrikeKind.Thin)
             {
                 // A contact that takes turf leaves a divot; a thin strike takes none.
                 if (grass && shot.Ball.LaunchAngleDeg > 9.0 && power > 22f)
@@ -341,7 +341,7 @@ namespace LannoRex.Game
                     }
                     break;
 
-                case TrajectoryEventType.Water:
+                case TrajectoryEventType.Splash:
                     {
                         float play = Mathf.InverseLerp(2f, 35f, speed);
                         // The head of mist hangs above the plume.
@@ -377,7 +377,7 @@ namespace LannoRex.Game
                         break;
                     }
 
-                case TrajectoryEventType.TreeHit:
+                case TrajectoryEventType.Obstacle:
                     Burst(_leaves, at, 14, 1.4f, 180f);
                     break;
             }

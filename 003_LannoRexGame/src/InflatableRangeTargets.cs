@@ -89,12 +89,12 @@ namespace LannoRex.Game
             Vector3 center = _centers[Mathf.Clamp(targetIndex, 0, _centers.Length - 1)];
             foreach (var e in result.Events)
             {
-                if (e.Type == TrajectoryEventType.ArrestedByInflatable)
+                if (e.Type == TrajectoryEventType.Inflatable)
                 {
-                    if (!Field.TryFind(e.Position, out int id, out InflatablePart part, out int ring) || part != InflatablePart.Cushion) continue;
+                    if (!Field.TryFind(e.Position, out int id, out InflatablePart part, out int ring) || part != InflatablePart.Floor) continue;
                     return id == targetIndex ? _radii[targetIndex] * InflatableLayout.Rings[ring].Share : Across(e.Position.ToUnity(), center);
                 }
-                if (e.Type == TrajectoryEventType.LandingBounce || e.Type == TrajectoryEventType.RollStop || e.Type == TrajectoryEventType.HoleEntered) break;
+                if (e.Type == TrajectoryEventType.Bounce || e.Type == TrajectoryEventType.Rest || e.Type == TrajectoryEventType.CupEntry) break;
                 if (e.Type == TrajectoryEventType.OutOfBounds) break;
             }
             return Across(result.CarryPosition.ToUnity(), center);

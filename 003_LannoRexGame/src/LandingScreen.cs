@@ -704,8 +704,8 @@ namespace LannoRex.Game
             if (!enabled) return true;
             // This depends on the order of DirectLinkState. Connected and every later member count
             // as connected.
-            if (direct.HasValue && direct.Value >= DirectLinkState.Connected) return false;
-            return status == OpenConnectStatus.Listening || status == OpenConnectStatus.Starting;
+            if (direct.HasValue && direct.Value >= DirectLinkState.Ready) return false;
+            return status == OpenConnectStatus.Listening || status == OpenConnectStatus.Listening;
         }
 
         /// <summary>
@@ -721,7 +721,7 @@ namespace LannoRex.Game
             if (direct.HasValue)
             {
                 string device = SentenceName(directName);
-                bool handshaking = direct.Value == DirectLinkState.Searching || direct.Value == DirectLinkState.Connected;
+                bool handshaking = direct.Value == DirectLinkState.Searching || direct.Value == DirectLinkState.SettingUp;
 
                 // What the bridge wrote under it, when it said more than one of the
                 // plain waiting lines.
@@ -782,8 +782,7 @@ namespace LannoRex.Game
                 switch (direct.Value)
                 {
                     case DirectLinkState.Ready: return new CheckState(CheckTone.Good, name + " READY");
-                    case DirectLinkState.Configuring: return new CheckState(CheckTone.Info, name + " · GETTING READY");
-                    case DirectLinkState.Connected: return new CheckState(CheckTone.Info, name + " · SETTING UP");
+                    case DirectLinkState.SettingUp: return new CheckState(CheckTone.Info, name + " · GETTING READY");
                     // Searching, or any other early state, is "looking" only while Open Connect
                     // has nothing better. Otherwise the break falls through to the status switch
                     // below.
@@ -795,8 +794,8 @@ namespace LannoRex.Game
             {
                 case OpenConnectStatus.Listening: return new CheckState(CheckTone.Pending, "LISTENING ON PORT " + Port(endpoint));
                 case OpenConnectStatus.Connected: return new CheckState(CheckTone.Info, "CONNECTED");
-                case OpenConnectStatus.Ready: return new CheckState(CheckTone.Good, "READY");
-                case OpenConnectStatus.Tracking: return new CheckState(CheckTone.Good, "BALL DETECTED");
+                case OpenConnectStatus.MonitorReady: return new CheckState(CheckTone.Good, "READY");
+                case OpenConnectStatus.BallDetected: return new CheckState(CheckTone.Good, "BALL DETECTED");
                 case OpenConnectStatus.Error: return new CheckState(CheckTone.Error, "PORT " + Port(endpoint) + " IN USE · RETRYING");
                 default: return new CheckState(CheckTone.Pending, "STARTING…");
             }
@@ -847,7 +846,7 @@ namespace LannoRex.Game
         {
             CheckState basic = Courses(builtIn, saved);
             // The editor being open bypasses the licence entirely.
-            if (editorOpen || license == null || license.Kind == Cloud.LicenseKind.Licensed) return basic;
+            if (editorOpen || license == null || license.Kind == Cloud.LicenseKind.Owned) return basic;
 
             if (license.Kind == Cloud.LicenseKind.Trial)
                 return new CheckState(basic.Tone, basic.Text + " · " + GameLicense.Words(license, nowUtc));
@@ -856,7 +855,7 @@ namespace LannoRex.Game
             // what to do next.
             return license.Lock == Cloud.LicenseLock.Trial
                 ? new CheckState(CheckTone.Warn, "RANGE ONLY · SIGN IN FOR A FREE 7-DAY TRIAL", "Sign in on the ACCOUNT screen to start your trial.")
-                : license.Lock == Cloud.LicenseLock.Expired
+                : license.Lock == Cloud.LicenseLock.TrialOver
                 ? new CheckState(CheckTone.Warn, "TRIAL OVER · RANGE ONLY", "Buy Home Nine on the ACCOUNT screen to play every course again.")
                 : new CheckState(CheckTone.Warn, "RANGE ONLY · LICENSE CHECK NEEDED", GameLicense.Reason(license));
         }

@@ -29,7 +29,7 @@ namespace LannoRex.Game
             if (!liePenalties) return 0;
             var effect = LieModel.Expected(
                 lie,
-                putt ? ShotKind.Putt : ShotKind.FullSwing,
+                putt ? ShotKind.Putt : ShotKind.Full,
                 SpeedFor(distanceToPinMeters),
                 1.0);
             if (effect.IsNone) return 0;

@@ -638,7 +638,7 @@ namespace LannoRex.Game
             _body.Add(OverlayScreen.Heading("LOBBY " + LobbyRules.FormatCode(view.code)));
             _body.Add(OverlayScreen.Line("Give friends this code, or invite them below.", "online-note"));
             if (LobbySession.LinkState == LobbyLinkState.Connecting
-                || LobbySession.LinkState == LobbyLinkState.Idle)
+                || LobbySession.LinkState == LobbyLinkState.Closed)
             {
                 _body.Add(OverlayScreen.Line("Connecting to the lobby…", "online-note"));
             }
@@ -809,7 +809,7 @@ namespace LannoRex.Game
             if (holes == 18)
             {
                 _body.Add(OverlayScreen.Heading("HOLES"));
-                _body.Add(Chips(new[] { RoundHolesKind.All, RoundHolesKind.Front9, RoundHolesKind.Back9 },
+                _body.Add(Chips(new[] { RoundHolesKind.All, RoundHolesKind.Front, RoundHolesKind.Back },
                     HolesName, h => h == view.holes, h => { _setup.holes = h; }, "lobby-holes-"));
             }
 
@@ -896,9 +896,9 @@ namespace LannoRex.Game
         {
             switch (kind)
             {
-                case RoundHolesKind.Back9:
+                case RoundHolesKind.Back:
                     return "BACK 9";
-                case RoundHolesKind.Front9:
+                case RoundHolesKind.Front:
                     return "FRONT 9";
             }
 
@@ -980,6 +980,6 @@ namespace LannoRex.Game
         }
 
         // The tee sets the host can choose from.
-        private static readonly TeeSet[] s_tees = { TeeSet.White, TeeSet.Yellow, TeeSet.Red, TeeSet.Blue };
+        private static readonly TeeSet[] s_tees = { TeeSet.Middle, TeeSet.Forward, TeeSet.Forward, TeeSet.Back };
     }
 }

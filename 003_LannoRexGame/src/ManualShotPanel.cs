@@ -50,7 +50,7 @@ namespace LannoRex.Game
         public bool IsOpen => _panel != null && _open;
 
         LannoRexApp App => controller != null ? controller.App : null;
-        DistanceUnit Units => App != null && App.Settings != null ? App.Settings.units : DistanceUnit.Mph;
+        DistanceUnit Units => App != null && App.Settings != null ? App.Settings.units : DistanceUnit.Yards;
 
         void OnEnable()
         {
@@ -105,7 +105,7 @@ namespace LannoRex.Game
         void HandleSettingsChanged()
         {
             if (_speedUnit != null)
-                _speedUnit.text = Units == DistanceUnit.Mph ? "MPH" : "KM/H";
+                _speedUnit.text = Units == DistanceUnit.Yards ? "MPH" : "KM/H";
             // The speed range is stated in the current unit, so a unit change must rebuild range
             // and default; this also resets speed to the type's default.
             SelectType(_type); // refit the speed range to the new unit
@@ -131,7 +131,7 @@ namespace LannoRex.Game
             if (!_bound) return;
             // The speed suffix follows the Settings unit preference.
             if (_speedUnit != null)
-                _speedUnit.text = Units == DistanceUnit.Mph ? "MPH" : "KM/H";
+                _speedUnit.text = Units == DistanceUnit.Yards ? "MPH" : "KM/H";
             // The driving range defaults to a knocked-down wedge — the shot
             // a range session is for — everywhere else to a putt.
             SelectType(controller != null && controller.PlayArea is DrivingRange
@@ -205,7 +205,7 @@ namespace LannoRex.Game
 
             // Speeds are kept in mph and multiplied by 1.609344 for km/h; a 46 mph pitch shows as
             // about 74.0 km/h, and the top of the range becomes about 112.7.
-            float unit = Units == DistanceUnit.Mph ? 1f : 1.609344f; // MPH <-> kph
+            float unit = Units == DistanceUnit.Yards ? 1f : 1.609344f; // MPH <-> kph
             SetRange(_speedSlider, 1f * unit, (putt ? 20f : 70f) * unit);
             SetValue(_speedSlider, _speedField, DefaultSpeedMph(type) * unit);
             // Putts keep whatever launch value was there, because BuildRequest sends no launch
@@ -287,7 +287,7 @@ namespace LannoRex.Game
         ManualShotRequest BuildRequest()
         {
             float shown = _speedField.value;
-            double mps = Units == DistanceUnit.Mph
+            double mps = Units == DistanceUnit.Yards
                 ? UnitConversion.MphToMps(shown)
                 : shown / 3.6;
             return new ManualShotRequest
@@ -333,7 +333,7 @@ namespace LannoRex.Game
             var unit = Units;
             if (shot.Kind == ShotKind.Putt)
             {
-                string rolls = unit == DistanceUnit.Mph
+                string rolls = unit == DistanceUnit.Yards
                     ? UnitConversion.MetersToFeet(result.TotalDistance).ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " FT"
                     : result.TotalDistance.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " M";
                 _preview.text = "ROLLS " + rolls + "   ·   " + HudText.Surface(result.RestSurface);

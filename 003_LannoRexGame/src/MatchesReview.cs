@@ -66,7 +66,7 @@ namespace LannoRex.Game
             var summary = new MatchSummary
             {
                 id = id, name = name, courseId = "review-" + course.Replace(' ', '-').ToLowerInvariant(),
-                courseName = course, tees = TeeSet.Tournament, format = format, conditions = conditions, greens = greens,
+                courseName = course, tees = TeeSet.Championship, format = format, conditions = conditions, greens = greens,
                 opensUtc = opens, closesUtc = closes,
                 createdBy = "review-" + by.Split(' ')[0].ToLowerInvariant(), createdByName = by, you = you,
                 youPosted = youPosted, accepted = accepted, invited = invited, posted = posted,

@@ -1445,7 +1445,7 @@ namespace LannoRex.Game
             Refocus(focusedName);
         }
 
-        private static readonly TeeSet[] s_tees = { TeeSet.Black, TeeSet.Middle, TeeSet.Red, TeeSet.Combo };
+        private static readonly TeeSet[] s_tees = { TeeSet.Championship, TeeSet.Middle, TeeSet.Forward, TeeSet.Combo };
         private static readonly TournamentFormat[] s_formats
             = { TournamentFormat.StrokePlay, TournamentFormat.MatchPlay, TournamentFormat.Scramble };
 

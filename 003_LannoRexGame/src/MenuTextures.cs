@@ -287,7 +287,7 @@ namespace LannoRex.Game
                     return Error;
                 }
 
-                if (status == OpenConnectStatus.Starting || status == OpenConnectStatus.Connecting)
+                if (status == OpenConnectStatus.Listening || status == OpenConnectStatus.Listening)
                 {
                     return Searching;
                 }
@@ -312,7 +312,7 @@ namespace LannoRex.Game
             {
                 case OpenConnectStatus.Alignment:
                     return Ready;
-                case OpenConnectStatus.Detected:
+                case OpenConnectStatus.BallDetected:
                     return Ball;
                 default:
                     return Linked;

@@ -96,7 +96,7 @@ namespace LannoRex.Game
                 // Presets are stored in inches, so in metric they are converted to centimetres.
                 // For example, 1.5 in shows as 3.81. Setting the value notifies listeners, so
                 // RefreshTeePreset re-selects the matching entry.
-                _tee.value = (float)(TeePresetInches[choice] * (settings.units == DistanceUnit.Imperial ? 1 : 2.54));
+                _tee.value = (float)(TeePresetInches[choice] * (settings.units == DistanceUnit.Yards ? 1 : 2.54));
             });
             // Typing a height re-selects the matching preset, or CUSTOM if none matches.
             _tee.RegisterValueChangedCallback(_ => RefreshTeePreset());
@@ -337,7 +337,7 @@ namespace LannoRex.Game
         {
             var settings = _draft();
             // The dialog opens only when the draft selects the Mevo and Bind has built the window.
-            if (settings == null || settings.directMonitor != DirectMonitor.Mevo2 || _dialog == null) return;
+            if (settings == null || settings.directMonitor != DirectMonitor.Mevo || _dialog == null) return;
             IsOpen = true;
             _dialog.style.display = DisplayStyle.Flex;
             _dialog.BringToFront();
@@ -350,7 +350,7 @@ namespace LannoRex.Game
             var saved = _saved();
             // The camera opens automatically only if the saved settings and the active link are
             // both the Mevo. A draft-only switch to Mevo does not connect.
-            if (saved != null && saved.directMonitor == DirectMonitor.Mevo2 && DirectLink.Kind == DirectMonitor.Mevo2 && _camera == null)
+            if (saved != null && saved.directMonitor == DirectMonitor.Mevo && DirectLink.Kind == DirectMonitor.Mevo && _camera == null)
                 ToggleCamera();
         }
 
@@ -382,11 +382,11 @@ namespace LannoRex.Game
         {
             var s = _draft();
             if (_panel == null || s == null) return;
-            bool enabled = s.directMonitor == DirectMonitor.Mevo2;
+            bool enabled = s.directMonitor == DirectMonitor.Mevo;
             _configure.style.display = enabled ? DisplayStyle.Flex : DisplayStyle.None;
             // Switching away from the Mevo hides the button and closes any open dialog.
             if (!enabled) CloseDialog();
-            bool imperial = s.units == DistanceUnit.Imperial;
+            bool imperial = s.units == DistanceUnit.Yards;
             // Inches per metre, or centimetres per metre. The tee height is rounded to 3 decimals
             // and the mat height to 2.
             double oneMeter = imperial ? 39.37007874015748 : 100;
@@ -406,7 +406,7 @@ namespace LannoRex.Game
             var s = _draft();
             if (_teePreset == null || s == null) return;
             // Compares in metres, so the same presets match in either unit.
-            double meters = _tee.value * (s.units == DistanceUnit.Imperial ? .0254 : .01);
+            double meters = _tee.value * (s.units == DistanceUnit.Yards ? .0254 : .01);
             int choice = 0;
             for (int i = 0; i < TeePresetInches.Length; i++)
                 if (Math.Abs(meters - TeePresetInches[i] * .0254) < .000005)
@@ -424,8 +424,8 @@ namespace LannoRex.Game
         public void ReadFields()
         {
             var s = _draft();
-            if (s == null || _tee == null || s.directMonitor != DirectMonitor.Mevo2) return;
-            double scale = s.units == DistanceUnit.Imperial ? .0254 : .01;
+            if (s == null || _tee == null || s.directMonitor != DirectMonitor.Mevo) return;
+            double scale = s.units == DistanceUnit.Yards ? .0254 : .01;
             s.mevoTeeHeightMeters = _tee.value * scale;
             s.mevoSurfaceHeightMeters = _surface.value * scale;
         }
@@ -453,7 +453,7 @@ namespace LannoRex.Game
             }
             if (_camera == null) return;
             // If the active link stops being the Mevo, the camera is closed.
-            if (DirectLink.Kind != DirectMonitor.Mevo2) { CloseCamera(); return; }
+            if (DirectLink.Kind != DirectMonitor.Mevo) { CloseCamera(); return; }
             var data = _camera.TakeFrame();
             if (data != null)
             {
@@ -519,7 +519,7 @@ namespace LannoRex.Game
             // The saved settings are used, not the draft, so an unsaved host edit is not used for
             // connecting.
             var s = _saved();
-            if (s == null || s.directMonitor != DirectMonitor.Mevo2 || DirectLink.Kind != DirectMonitor.Mevo2)
+            if (s == null || s.directMonitor != DirectMonitor.Mevo || DirectLink.Kind != DirectMonitor.Mevo)
             {
                 _status.text = "Select DIRECT LINK: MEVO before opening its camera.";
                 return;

@@ -289,11 +289,11 @@ namespace LannoRex.Game
 
         private void DrawSteps(MonitorTestSnapshot snapshot, OpenConnectHost host)
         {
-            var status = host != null ? host.Status : OpenConnectStatus.Off;
+            var status = host != null ? host.Status : OpenConnectStatus.Stopped;
             // Counts on the order of the status values: anything from Listening upward counts as
             // connected, except Failed.
-            var connected = status >= OpenConnectStatus.Listening && status != OpenConnectStatus.Failed;
-            var ready = status == OpenConnectStatus.Connected || status == OpenConnectStatus.Receiving;
+            var connected = status >= OpenConnectStatus.Listening && status != OpenConnectStatus.Error;
+            var ready = status == OpenConnectStatus.Connected || status == OpenConnectStatus.Connected;
             // One shot with every number is a full test, but three is how most
             // monitors behave: each one can drop a message now and then.
             const int needed = 3;

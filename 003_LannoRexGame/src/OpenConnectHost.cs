@@ -52,13 +52,13 @@ namespace LannoRex.Game
             return enabled
                 ? LaunchChecks.Monitor(true, host.Status, host.Endpoint, mock, host.Direct, host.DirectName, DirectLink.Detail,
                                        DirectLink.BatteryPercent, guide, hitKey)
-                : LaunchChecks.Monitor(false, OpenConnectStatus.Disabled, string.Empty, mock, null, "MEVO", null, null, guide, hitKey);
+                : LaunchChecks.Monitor(false, OpenConnectStatus.Stopped, string.Empty, mock, null, "MEVO", null, null, guide, hitKey);
         }
 
         // Read-throughs for the settings screen and the launch checks.
-        public OpenConnectStatus Status => AttachedServer == null ? OpenConnectStatus.Disabled : AttachedServer.Status;
+        public OpenConnectStatus Status => AttachedServer == null ? OpenConnectStatus.Stopped : AttachedServer.Status;
         public string StatusDetail => AttachedServer == null ? string.Empty : AttachedServer.StatusDetail;
-        public NextShotBy NextShot => AttachedServer == null ? NextShotBy.Manual : AttachedServer.NextShot;
+        public NextShotBy NextShot => AttachedServer == null ? NextShotBy.Any : AttachedServer.NextShot;
         public string NextShotName => AttachedServer == null ? string.Empty : AttachedServer.NextShotName;
         public int ConnectionCount => AttachedServer == null ? 0 : AttachedServer.ConnectionCount;
         public string Endpoint => AttachedServer == null ? string.Empty : AttachedServer.Host + ":" + AttachedServer.Port;

@@ -262,7 +262,7 @@ namespace LannoRex.Game
                         content.Add(card);
                     }
                 }
-                else if (session.Category == OutfitCategory.Body)
+                else if (session.Category == OutfitCategory.Appearance)
                 {
                     content.Add(Row("BODY", null, Choices(new[]
                     {

@@ -692,8 +692,7 @@ namespace LannoRex.Game
                 case SurfaceType.Rough:    return new Color32(120, 190, 100, 255);
                 case SurfaceType.Bunker:   return new Color32(232, 218, 170, 255);
                 case SurfaceType.Water:    return new Color32(66, 132, 196, 255);
-                case SurfaceType.Cart:     return new Color32(188, 186, 178, 255);
-                case SurfaceType.Collar:   return new Color32(150, 136, 78, 255);
+                case SurfaceType.CartPath:     return new Color32(188, 186, 178, 255);
                 default:                   return new Color32(46, 92, 52, 255);
             }
         }
@@ -865,7 +864,7 @@ namespace LannoRex.Game
             for (int i = 0; i < offer.Options.Count; i++)
             {
                 var option = offer.Options[i];
-                if (option.Kind == DropKind.LocalRule) continue;
+                if (option.Kind == DropKind.FairwayDrop) continue;
                 bool chosen = i == hole.ReliefChoice;
                 var at = ToMap(VectorConversions.ToUnity(option.Spot));
                 painter.strokeColor = new Color(0, 0, 0, 0.6f);

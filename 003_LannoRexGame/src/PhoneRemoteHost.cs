@@ -256,10 +256,10 @@ namespace LannoRex.Game
 
                 switch (input.Kind)
                 {
-                    case RemoteInputKind.PressStart:
+                    case RemoteInputKind.Press:
                         presses.Press(action, frame);
                         break;
-                    case RemoteInputKind.PressHold:
+                    case RemoteInputKind.Hold:
                         // The page's repeat: press if not already held, then extend the hold.
                         if (!presses.IsHolding(action, now)) presses.Press(action, frame);
                         // Each repeat moves the hold's end to now plus HoldSeconds, so a page that

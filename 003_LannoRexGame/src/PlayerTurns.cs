@@ -362,7 +362,7 @@ namespace LannoRex.Game
             // The alternate-shot sides take a zero-based hole index, so hole 1 gives 0. Team
             // formats need at least two players.
             _sides = AlternateShot && hole != null && count >= 2
-                ? new AlternateShotTeams(TeamSides.For(RoundFormat.Foursomes, count, TeamPairing), hole.HoleNumber - 1)
+                ? new AlternateShotTeams(TeamSides.For(RoundFormat.AlternateShot, count, TeamPairing), hole.HoleNumber - 1)
                 : null;
             _sidesBeforeShot = null;
             _shamble = Shamble && hole != null && count >= 2
@@ -541,7 +541,7 @@ namespace LannoRex.Game
             {
                 // MulliganRule.None gets its own message. Any other refusal by the house rule is
                 // read as the nine's allowance being used up.
-                string why = Mulligans == MulliganRule.None
+                string why = Mulligans == MulliganRule.Off
                     ? NoMulligansThisRound
                     : NinesMulliganUsed(IsMultiplayer ? NameOf(_mulliganPlayer) : null);
                 GolfLog.Info(LogCategory, "No mulligan: " + why.ToLowerInvariant());

@@ -204,7 +204,7 @@ namespace LannoRex.Game
             count = Mathf.Clamp(count, 1, 4);
             // A format that does not allow the new count falls back to stroke play before the list
             // changes.
-            if (!RoundFormats.Allows(draft.roundFormat, count)) draft.roundFormat = RoundFormat.Stroke;
+            if (!RoundFormats.Allows(draft.roundFormat, count)) draft.roundFormat = RoundFormat.StrokePlay;
             while (draft.players.Count > count) draft.players.RemoveAt(draft.players.Count - 1);
             while (draft.players.Count < count)
             {
@@ -242,7 +242,7 @@ namespace LannoRex.Game
             RoundFormat.Scramble => ScrambleNote(KeyCaps.Now(GameAction.AnotherBall)),
             RoundFormat.BestBall =>
                 "Best ball · 2–4 players play in two sides. Everyone plays their own ball, and each side counts its best score on every hole, as a match or by total strokes. Choose the sides below. Every player's own round is saved.",
-            RoundFormat.Foursomes =>
+            RoundFormat.AlternateShot =>
                 "Alternate shot · Partners share one ball and take turns hitting it; one tees off on the odd holes and the other on the even holes. Two players are one team, and three or four play in two sides chosen below. The team's score is not saved as anybody's own round.",
             RoundFormat.Shamble =>
                 "Shamble · 2–4 players tee off, and the team plays on from its best drive (O picks another). Then everyone plays their own ball into the hole, and the team counts its best score on every hole. Four players can be one team or two sides, chosen below. It is not saved as anybody's own round.",
@@ -387,7 +387,7 @@ namespace LannoRex.Game
             teesChoice.AddToClassList("setting-choice");
             teesChoice.AddToClassList("setting-choice--wide");
             var boxNames = new[] { "FORWARD", "MIDDLE", "BACK", "TIPS" };
-            var boxes = new[] { TeeSet.Forward, TeeSet.Middle, TeeSet.Back, TeeSet.Tips };
+            var boxes = new[] { TeeSet.Forward, TeeSet.Middle, TeeSet.Back, TeeSet.Championship };
             for (var i = 0; i < boxes.Length; i++)
             {
                 var box = boxes[i];

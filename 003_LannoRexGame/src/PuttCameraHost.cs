@@ -47,7 +47,7 @@ namespace LannoRex.Game
             var running = server != null && server.IsRunning && server.Listens && server.PutterInHand;
             // With no app or settings the camera mode falls back to Always and no window setting
             // is passed.
-            _director.Tick(settings != null ? settings.puttCamera : PuttCamera.Always, running,
+            _director.Tick(settings != null ? settings.puttCamera : PuttCamera.OnTop, running,
                 settings != null ? settings.puttCameraWindow : null);
             s_left = _director.Left;
             s_top = _director.Top;

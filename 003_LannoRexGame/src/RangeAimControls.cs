@@ -211,7 +211,7 @@ namespace LannoRex.Game
             _panel.style.display = hide ? DisplayStyle.None : DisplayStyle.Flex;
             // The aim line shows as the settings ask, timed from the last turn of the heading;
             // its points are only recomputed when the heading changes.
-            bool ringGame = game != null && game.Kind == SkillsGameKind.RingLander;
+            bool ringGame = game != null && game.Kind == SkillsGameKind.Windows;
             var setup = _range.GetShotSetup();
             // The first Tick only records the heading; it does not count as a turn, so the line's
             // timer starts at negative infinity.
@@ -243,11 +243,11 @@ namespace LannoRex.Game
             var rules = game.Blast; int player = game.CurrentPlayer;
             BlastBall ball = rules.LoadedBall(player);
             _ball.text = BlockBlastRules.BallName(ball) + "\n"
-                + (ball == BlastBall.Bomb ? "Pickups power your next shot" : "ONE SHOT · " + (ball == BlastBall.Firecracker ? "EXPLODES AND SHATTERS" : "SHATTERS A WIDE RING"));
+                + (ball == BlastBall.Standard ? "Pickups power your next shot" : "ONE SHOT · " + (ball == BlastBall.Fireball ? "EXPLODES AND SHATTERS" : "SHATTERS A WIDE RING"));
             _ball.tooltip = BlockBlastRules.BallHint(ball) + ". " + rules.QueuedPowers(player)
                 + " collected balls queued. A bonus special arrives on shot 3 if none is queued.";
-            _ball.style.color = ball == BlastBall.BiggerBomb ? new Color(.4f, .9f, 1f)
-                : ball == BlastBall.Firecracker ? new Color(1f, .57f, .30f) : new Color(1f, .83f, .40f);
+            _ball.style.color = ball == BlastBall.Shockwave ? new Color(.4f, .9f, 1f)
+                : ball == BlastBall.Fireball ? new Color(1f, .57f, .30f) : new Color(1f, .83f, .40f);
         }
 
         public void Dispose()

@@ -97,7 +97,7 @@ namespace LannoRex.Game
             for (int i = 0; i < _pieces.Length; i++)
             {
                 _pieces[i] = _art.BuildPiece(_root.transform, layout.Pieces[i], layout.ArtIds[i]);
-                if (layout.Pieces[i].Material == BlastMaterial.Creature) _lives[i] = _pieces[i].GetComponentInChildren<BlastCharacterLife>(true);
+                if (layout.Pieces[i].Material == BlastMaterial.Target) _lives[i] = _pieces[i].GetComponentInChildren<BlastCharacterLife>(true);
             }
             _pickups = new Transform[_pieces.Length];
             // This throwaway rules instance exists only to ask which pieces carry a pickup in this
@@ -106,11 +106,11 @@ namespace LannoRex.Game
             for(int i=0;i<_pieces.Length;i++)
             {
                 var b = preview.PickupAt(i);
-                if (b == BlastBall.Normal) continue;
+                if (b == BlastBall.Standard) continue;
                 // The pickup sits just in front of the piece face, 0.25 past its half depth toward
                 // the tee.
                 var node = new GameObject("Power pickup " + i).transform; node.SetParent(_root.transform, false); node.localPosition = VectorConversions.ToUnity(layout.Pieces[i].Center) - Vector3.forward*((float)layout.Pieces[i].HalfSize.Z+0.25f);
-                var mat = PowerMaterial(b); RangeGameProps.Part(node, "Pickup halo", _powerRing, mat); BlastCastleArt.Ball(node, "Power capsule", Vector3.zero, Vector3.one * 0.55f, mat); BlastCastleArt.Label(node, b == BlastBall.Fire ? "FIRE" : "SHOCK", new Vector3(0,0.75f,-0.12f), 0.28f, Color.white); _pickups[i]=node;
+                var mat = PowerMaterial(b); RangeGameProps.Part(node, "Pickup halo", _powerRing, mat); BlastCastleArt.Ball(node, "Power capsule", Vector3.zero, Vector3.one * 0.55f, mat); BlastCastleArt.Label(node, b == BlastBall.Fireball ? "FIRE" : "SHOCK", new Vector3(0,0.75f,-0.12f), 0.28f, Color.white); _pickups[i]=node;
             }
             _scenery = new GameObject("Level garden").transform; _scenery.SetParent(_root.transform, false); _art.Scenery(_scenery, layout);
         }
@@ -121,7 +121,7 @@ namespace LannoRex.Game
             // PendingHit reports -1 until a ground bounce lands on a piece.
             ClearEffects(); _trail.Clear(); _impact = new BlastImpact(); _fired = false; _judged = false; _animation = -1f; _popups = 0; _down.Clear(); _crushed.Clear();
             if (Field == null || result == null) return;
-            foreach (var e in result.Events) if (e.Type == TrajectoryEventType.BounceGround)
+            foreach (var e in result.Events) if (e.Type == TrajectoryEventType.Bounce)
             {
                 int hit = Field.HitAt(e.Position);
                 // Only the first ground bounce that hits a piece counts. Later bounces are
@@ -144,12 +144,12 @@ namespace LannoRex.Game
         }
         Material PowerMaterial(BlastBall power)
         {
-            if (power == BlastBall.Fire) return _art.Red;
-            return power == BlastBall.Shock ? _art.Glass : _art.Gold;
+            if (power == BlastBall.Fireball) return _art.Red;
+            return power == BlastBall.Shockwave ? _art.Glass : _art.Gold;
         }
         void DressBall()
         {
-            _projectile.GetComponent<Renderer>().sharedMaterial = PowerMaterial(_loadedBall); _trail.sharedMaterial = PowerMaterial(_loadedBall); _ballBands.gameObject.SetActive(_loadedBall != BlastBall.Normal);
+            _projectile.GetComponent<Renderer>().sharedMaterial = PowerMaterial(_loadedBall); _trail.sharedMaterial = PowerMaterial(_loadedBall); _ballBands.gameObject.SetActive(_loadedBall != BlastBall.Standard);
         }
         public void Tick(BallPlayback ball, bool moving)
         {
@@ -167,7 +167,7 @@ namespace LannoRex.Game
                 // The power bands show only in flight, and only once the ball is more than 1.2
                 // units ahead of the sling. This keeps them from appearing while the ball is still
                 // in the pouch.
-                _projectile.transform.position = moving ? _sling.FlightPosition(ball.ContactPoint, ball.PlaybackTime) : _sling.LoadedPosition; _ballBands.gameObject.SetActive(_loadedBall != BlastBall.Normal && moving && _sling.Root.InverseTransformPoint(_projectile.transform.position).z > 1.2f); _sling.Tick(moving ? (Vector3?)_projectile.transform.position : null);
+                _projectile.transform.position = moving ? _sling.FlightPosition(ball.ContactPoint, ball.PlaybackTime) : _sling.LoadedPosition; _ballBands.gameObject.SetActive(_loadedBall != BlastBall.Standard && moving && _sling.Root.InverseTransformPoint(_projectile.transform.position).z > 1.2f); _sling.Tick(moving ? (Vector3?)_projectile.transform.position : null);
                 if (moving) _projectile.transform.Rotate(60 * Time.deltaTime, 150 * Time.deltaTime, 0);
                 // The impact animation starts when playback time reaches the recorded bounce, so
                 // the castle reacts in sync with the visible ball.
@@ -213,10 +213,10 @@ namespace LannoRex.Game
             int last = 0; foreach (int n in _impact.Stages) last = Mathf.Max(last, n); _settleAt = Delay(last) + 1.2f; Vector3 hit = VectorConversions.ToUnity(_board.PieceCenter(_impact.Hit));
             // Only creatures within 9 units of the hit piece flinch.
             for (int i = 0; i < _lives.Length; i++) if (_lives[i] != null && _lives[i].isActiveAndEnabled && (VectorConversions.ToUnity(_board.PieceCenter(i)) - hit).magnitude < 9f) _lives[i].Flinch();
-            if (_impact.Ball != BlastBall.Normal)
+            if (_impact.Ball != BlastBall.Standard)
             {
-                if (_impact.Ball == BlastBall.Fire) _cartoonFx.Play("Explosion", _root.transform, hit, 1.5f);
-                Transform ring = RangeGameProps.Part(_root.transform, "Special ball shock ring", _powerRing, PowerMaterial(_impact.Ball)); ring.localRotation = Quaternion.Euler(90,0,0); _effects.Add(new Effect { Node = ring, Origin = hit, Size = Vector3.one * (_impact.Ball==BlastBall.Shock ? 7 : 5), Life = 0.9f, Puff = true });
+                if (_impact.Ball == BlastBall.Fireball) _cartoonFx.Play("Explosion", _root.transform, hit, 1.5f);
+                Transform ring = RangeGameProps.Part(_root.transform, "Special ball shock ring", _powerRing, PowerMaterial(_impact.Ball)); ring.localRotation = Quaternion.Euler(90,0,0); _effects.Add(new Effect { Node = ring, Origin = hit, Size = Vector3.one * (_impact.Ball==BlastBall.Shockwave ? 7 : 5), Life = 0.9f, Puff = true });
             }
         }
         void Reveal(int index, float delay)
@@ -233,7 +233,7 @@ namespace LannoRex.Game
             bool shattered = index < _impact.Shattered.Length && _impact.Shattered[index];
             int fallFrom = index < _impact.BlastFrom.Length ? _impact.BlastFrom[index] : -1;
             Vector3 fall = index < _impact.Falls.Length ? VectorConversions.ToUnity(_impact.Falls[index]) : Vector3.forward;
-            if (piece.Material == BlastMaterial.Creature)
+            if (piece.Material == BlastMaterial.Target)
             {
                 // A creature already down from an earlier reveal, crush or fall must not be scored
                 // or popped again.

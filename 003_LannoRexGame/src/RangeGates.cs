@@ -95,7 +95,7 @@ namespace LannoRex.Game
             acrossMeters = 0; upMeters = 0;
             // Before any round is set, or with an unknown round or no result, the shot counts as
             // Clear with zero offsets.
-            if (_round < 0 || round < 0 || round >= GatesPlan.Rounds.Length || result == null) return GateOutcome.Clear;
+            if (_round < 0 || round < 0 || round >= GatesPlan.Rounds.Length || result == null) return GateOutcome.Short;
             PostField field = Field;
             if (round != _round)
             {
@@ -107,7 +107,7 @@ namespace LannoRex.Game
             }
             // A post hit only counts when the event lies on one of this round's posts; hits
             // elsewhere are ignored.
-            bool post = false; int index; foreach (TrajectoryEvent hit in result.Events) if (hit.Type == TrajectoryEventType.PostHit && field.TryFind(hit.Position, out index)) post = true;
+            bool post = false; int index; foreach (TrajectoryEvent hit in result.Events) if (hit.Type == TrajectoryEventType.Obstacle && field.TryFind(hit.Position, out index)) post = true;
             Vec3 crossing; bool clear = VerticalPlane.FlightCrossing(result.Points, VectorConversions.ToVec3(_origin), VectorConversions.ToVec3(_forward), out crossing);
             // The ball radius of 0.021335 m is added so the height is taken to the bottom of the
             // ball's height measured above the ground at the crossing. Across is signed, negative
@@ -125,11 +125,11 @@ namespace LannoRex.Game
             string half = off < 0 ? " LEFT" : " RIGHT";
             switch (outcome)
             {
-                case GateOutcome.Scored: return SkillsChallenge.Proximity(System.Math.Abs(off),unit)+half+" OF THE MIDDLE   ·   "+Height(upMeters,unit)+" UP";
+                case GateOutcome.Through: return SkillsChallenge.Proximity(System.Math.Abs(off),unit)+half+" OF THE MIDDLE   ·   "+Height(upMeters,unit)+" UP";
                 // The distance is measured from the nearer post, never below zero. For example,
                 // with a 2 m gap and 1.4 m off centre, it reads 0.4 m outside.
-                case GateOutcome.Missed: case GateOutcome.Crossed: return SkillsChallenge.Proximity(System.Math.Max(0,System.Math.Abs(off)-gate.GapMeters/2),unit)+" OUTSIDE THE POST";
-                case GateOutcome.PostHit: return "THE"+half+" POST   ·   NO POINTS";
+                case GateOutcome.WideLeft: case GateOutcome.WideRight: return SkillsChallenge.Proximity(System.Math.Max(0,System.Math.Abs(off)-gate.GapMeters/2),unit)+" OUTSIDE THE POST";
+                case GateOutcome.Post: return "THE"+half+" POST   ·   NO POINTS";
                 default: return string.Empty;
             }
         }
@@ -157,9 +157,9 @@ namespace LannoRex.Game
             string half = off < 0 ? " LEFT" : " RIGHT";
             switch (outcome)
             {
-                case GateOutcome.Scored: return SkillsChallenge.Proximity(System.Math.Abs(off),unit)+half+" OF THE MIDDLE   ·   "+Height(upMeters,unit)+" UP";
-                case GateOutcome.Missed: case GateOutcome.Crossed: return SkillsChallenge.Proximity(System.Math.Max(0,System.Math.Abs(off)-gate.GapMeters/2),unit)+" OUTSIDE THE POST";
-                case GateOutcome.PostHit: return "THE"+half+" POST   ·   NO POINTS";
+                case GateOutcome.Through: return SkillsChallenge.Proximity(System.Math.Abs(off),unit)+half+" OF THE MIDDLE   ·   "+Height(upMeters,unit)+" UP";
+                case GateOutcome.WideLeft: case GateOutcome.WideRight: return SkillsChallenge.Proximity(System.Math.Max(0,System.Math.Abs(off)-gate.GapMeters/2),unit)+" OUTSIDE THE POST";
+                case GateOutcome.Post: return "THE"+half+" POST   ·   NO POINTS";
                 default: return string.Empty;
             }
         }
@@ -167,7 +167,7 @@ namespace LannoRex.Game
         /// Metric shows one decimal in metres; anything else shows whole feet.
         /// </summary>
         public static string Height(double meters, DistanceUnit unit)
-        { return unit==DistanceUnit.Metric?meters.ToString("F1",CultureInfo.InvariantCulture)+" M":UnitConversion.MetersToFeet(meters).ToString("F0",CultureInfo.InvariantCulture)+" FT"; }
+        { return unit==DistanceUnit.Meters?meters.ToString("F1",CultureInfo.InvariantCulture)+" M":UnitConversion.MetersToFeet(meters).ToString("F0",CultureInfo.InvariantCulture)+" FT"; }
         public void Dispose()
         { Show(false); if (_root!=null) Object.Destroy(_root); foreach (Object owned in _owned) if (owned!=null) Object.Destroy(owned); _owned.Clear(); }
     }

@@ -76,7 +76,7 @@ namespace LannoRex.Game
         /// A missing result grades as Short, without consulting the rules.
         /// </summary>
         public static StingerOutcome Judge(ShotResult result, double flagDistanceMeters)
-            => result is null ? StingerOutcome.Short : StingerRules.Judge(result.ApexHeight, result.CarryFlatDistance, flagDistanceMeters);
+            => result is null ? StingerOutcome.ShortOfTheLine : StingerRules.Judge(result.ApexHeight, result.CarryFlatDistance, flagDistanceMeters);
 
         /// <summary>
         /// The result must not be null here, unlike Judge. Carry is shown in whole units, formatted

@@ -60,7 +60,7 @@ namespace LannoRex.Game
             // Samples the range ground under the tee, so the pier's flat ground sits at that
             // height.
             var pier = _range.RangeGround.Sample(facing.x, facing.z);
-            anchor = new FlatGround(SurfaceType.MownGrass0, pier.Height);
+            anchor = new FlatGround(SurfaceType.Fairway, pier.Height);
          }
          var site = new VenueSite(facing, green.center, radius, _range.TargetGreens, anchor);
          VenueGround ground;
@@ -159,7 +159,7 @@ namespace LannoRex.Game
             // rises along it.
             var tan = System.Math.Tan(15.0 * System.Math.PI / 180.0);
             var normal = new Vec3(-b.DirX * tan, 1.0, -b.DirZ * tan).Normalized;
-            return new GroundSample(_range.Sample(b.X, b.Z).Height + SkeeBoardLayout.BoardRise(along), normal, SurfaceType.Deck);
+            return new GroundSample(_range.Sample(b.X, b.Z).Height + SkeeBoardLayout.BoardRise(along), normal, SurfaceType.CartPath);
          }
          foreach (var b in _leaning)
          {
@@ -173,7 +173,7 @@ namespace LannoRex.Game
             // The heel is the point one radius behind the centre. LeanRise at along = -radius
             // gives exactly LeanFrontLift above the heel.
             var heel = _range.Sample(b.X - b.DirX * b.Radius, b.Z - b.DirZ * b.Radius);
-            return new GroundSample(heel.Height + LeanRise(along, b.Radius), normal, SurfaceType.WoodenBoards);
+            return new GroundSample(heel.Height + LeanRise(along, b.Radius), normal, SurfaceType.CartPath);
          }
          var ground = _range.Sample(x, z);
          foreach (var l in _lanes)
@@ -187,7 +187,7 @@ namespace LannoRex.Game
             var a1 = System.Math.Min(l.Length, along + step);
             var slope = (LaneHeight(l, a1) - LaneHeight(l, a0)) / System.Math.Max(a1 - a0, 1e-6);
             var normal = new Vec3(-l.DirX * slope, 1.0, -l.DirZ * slope).Normalized;
-            return new GroundSample(LaneHeight(l, along), normal, SurfaceType.WoodenBoards);
+            return new GroundSample(LaneHeight(l, along), normal, SurfaceType.CartPath);
          }
          // Walks backwards so a patch added later wins over an earlier one that overlaps it. A
          // patch changes only the lie, never the height or normal.

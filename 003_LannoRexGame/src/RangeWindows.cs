@@ -96,7 +96,7 @@ namespace LannoRex.Game
             // A stage never placed, a round out of range, or a missing result all count as a miss,
             // with both offsets left at zero.
             if (_window < 0 || _ring is null || window < 0 || window >= WindowsPlan.Rounds.Length || result is null)
-                return WindowOutcome.Missed;
+                return WindowOutcome.Wide;
             // A judged height other than the stage's gets its own ring at that height.
             var judged = window == _window ? _ring
                 : new HoopObstacle(VectorConversions.ToVec3(_origin + Vector3.up * (float)WindowsPlan.Rounds[window].HeightMeters), VectorConversions.ToVec3(_forward), 1.6, 0.12);
@@ -105,7 +105,7 @@ namespace LannoRex.Game
             var ringFirst = false;
             foreach (var ev in result.Events)
             {
-                if (ev.Type == TrajectoryEventType.FirstRingTouch && judged.Touches(ev.Position))
+                if (ev.Type == TrajectoryEventType.Inflatable && judged.Touches(ev.Position))
                     ringFirst = true;
             }
             // First plane crossing while the ball is in flight.
@@ -116,7 +116,7 @@ namespace LannoRex.Game
             // Only segments that start while the ball is airborne are tested. A ball rolling or
             // bouncing through the plane never counts, and the loop stops at the first crossing.
             for (int i = 1; i < pts.Count && !crosses; i++)
-                if (pts[i - 1].Phase == BallPhase.InFlight)
+                if (pts[i - 1].Phase == BallPhase.Flight)
                     crosses = judged.Crosses(pts[i - 1].Position, pts[i].Position, ref crossingFlag, ref across);
             if (crosses)
             {
@@ -143,7 +143,7 @@ namespace LannoRex.Game
             var high = SkillsChallenge.Proximity(System.Math.Abs(rise), unit) + (rise < 0 ? " LOW" : " HIGH");
             switch (outcome)
             {
-                case WindowOutcome.ClearedCenter:
+                case WindowOutcome.Through:
                     return SkillsChallenge.Proximity(System.Math.Abs(acrossMeters), unit) + side + "   ·   " + high + " OF THE MIDDLE";
                 case WindowOutcome.ClearedBottom:
                 case WindowOutcome.ClearedTop:
@@ -152,7 +152,7 @@ namespace LannoRex.Game
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(rise) - 1.6), unit) + (rise < 0 ? " UNDER THE RING" : " OVER THE RING");
                 case WindowOutcome.ClearedRight:
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(acrossMeters) - 1.6), unit) + side + " OF THE RING";
-                case WindowOutcome.Touched:
+                case WindowOutcome.Rim:
                     return "THE RING   ·   NO POINTS";
                 default:
                     return "";
@@ -179,14 +179,14 @@ namespace LannoRex.Game
             var high = SkillsChallenge.Proximity(System.Math.Abs(rise), unit) + (rise < 0 ? " LOW" : " HIGH");
             switch (outcome)
             {
-                case WindowOutcome.ClearedCenter:
+                case WindowOutcome.Through:
                     return SkillsChallenge.Proximity(System.Math.Abs(acrossMeters), unit) + side + "   ·   " + high + " OF THE MIDDLE";
                 case WindowOutcome.ClearedBottom:
                 case WindowOutcome.ClearedTop:
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(rise) - 1.6), unit) + (rise < 0 ? " UNDER THE RING" : " OVER THE RING");
                 case WindowOutcome.ClearedRight:
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(acrossMeters) - 1.6), unit) + side + " OF THE RING";
-                case WindowOutcome.Touched:
+                case WindowOutcome.Rim:
                     return "THE RING   ·   NO POINTS";
                 default:
                     return "";

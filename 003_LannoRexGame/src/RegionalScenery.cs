@@ -13,7 +13,7 @@ namespace LannoRex.Game
             var rocks = palette.rocks;
             var props = (GameObject[])null;
             var ground = palette.groundCover;
-            if (palette.region == LannoRex.Core.CourseRegion.Mountain)
+            if (palette.region == LannoRex.Core.CourseRegion.RockyMountains)
             {
                 var provider = Resources.Load<MountainEnvironmentRockLibrary>("LannoRex/MountainEnvironmentRockLibrary");
                 if (provider != null && provider.rocks != null && provider.rocks.Length > 0) rocks = provider.rocks;
@@ -53,7 +53,7 @@ namespace LannoRex.Game
                     float angle = ring * Mathf.PI * 0.25f;
                     float r = rock ? 14f : environmentProp ? 6f : groundPlant ? 4f : 8f;
                     var surface = layout.SurfaceAt(x + Mathf.Cos(angle) * r, z + Mathf.Sin(angle) * r);
-                    if (surface != LannoRex.Physics.SurfaceType.Woods && surface != LannoRex.Physics.SurfaceType.Rough) { clear = false; break; }
+                    if (surface != LannoRex.Physics.SurfaceType.Native && surface != LannoRex.Physics.SurfaceType.Rough) { clear = false; break; }
                 }
 
                 if (!clear) continue;
@@ -83,7 +83,7 @@ namespace LannoRex.Game
                         float reach = 0.6f + (float)random.NextDouble() * 1.4f;
                         float cx = x + Mathf.Cos(bearing) * reach, cz = z + Mathf.Sin(bearing) * reach;
                         var beside = layout.SurfaceAt(cx, cz);
-                        if (beside != LannoRex.Physics.SurfaceType.Rough && beside != LannoRex.Physics.SurfaceType.Woods) continue;
+                        if (beside != LannoRex.Physics.SurfaceType.Rough && beside != LannoRex.Physics.SurfaceType.Native) continue;
                         if (layout.InBuilding(cx, cz)) continue;
                         var at = RuntimeHoleBuilder.OnTerrain(hole.Terrain, new Vector2(cx, cz), -0.03f);
                         UnityEngine.Object.Instantiate(prefab, at, Quaternion.Euler(0f, (float)random.NextDouble() * 360f, 0f), scenery)

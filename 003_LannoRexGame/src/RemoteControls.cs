@@ -46,13 +46,13 @@ namespace LannoRex.Game
             if (!choiceOpen && IsChoiceButton(button)) return s_none;
             // While a shot is watched, Power answers Confirm and NextHole in place of its usual
             // Confirm and GoOn.
-            if (watching && button == RemoteButton.Power) return s_goOnWatching;
+            if (watching && button == RemoteButton.GoOn) return s_goOnWatching;
             return ActionsOf(button);
         }
 
         public static bool IsChoiceButton(RemoteButton button)
         {
-            return button == RemoteButton.Rewind || button == RemoteButton.Fast || button == RemoteButton.Ok;
+            return button == RemoteButton.ChoiceUp || button == RemoteButton.ChoiceDown || button == RemoteButton.TakeIt;
         }
 
         /// <summary>Whether a command is one a remote may ever press - the name does not decide it</summary>
@@ -75,12 +75,12 @@ namespace LannoRex.Game
             a[(int)RemoteButton.GreenGrid] = new[] { GameAction.GreenGrid };
             a[(int)RemoteButton.Scorecard] = new[] { GameAction.Scorecard };
             // Power carries two commands, and a caller gets both.
-            a[(int)RemoteButton.Power] = new[] { GameAction.Confirm, GameAction.GoOn };
+            a[(int)RemoteButton.GoOn] = new[] { GameAction.Confirm, GameAction.GoOn };
             a[(int)RemoteButton.Back] = new[] { GameAction.Back };
             a[(int)RemoteButton.Menu] = new[] { GameAction.Menu };
-            a[(int)RemoteButton.Rewind] = new[] { GameAction.ChoiceUp };
-            a[(int)RemoteButton.Fast] = new[] { GameAction.ChoiceDown };
-            a[(int)RemoteButton.Ok] = new[] { GameAction.Confirm };
+            a[(int)RemoteButton.ChoiceUp] = new[] { GameAction.ChoiceUp };
+            a[(int)RemoteButton.ChoiceDown] = new[] { GameAction.ChoiceDown };
+            a[(int)RemoteButton.TakeIt] = new[] { GameAction.Confirm };
             return a;
         }
     }

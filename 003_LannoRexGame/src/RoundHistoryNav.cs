@@ -38,7 +38,7 @@ namespace LannoRex.Game
             from = Fallback(from, chips, rows, footer, selectedChip);
             // A stop with no zone, or one whose zone and all others are empty, restarts at the
             // entry stop instead of moving.
-            if (from.Zone == RoundsZone.Nowhere) return First(chips, rows, footer, selectedChip);
+            if (from.Zone == RoundsZone.None) return First(chips, rows, footer, selectedChip);
             if (direction == NavigationMoveEvent.Direction.Next
                 || direction == NavigationMoveEvent.Direction.Previous)
                 return Step(from, direction == NavigationMoveEvent.Direction.Next ? 1 : -1,
@@ -127,8 +127,8 @@ namespace LannoRex.Game
         /// </summary>
         private static RoundsStop Either(RoundsStop first, RoundsStop second, RoundsStop stay)
         {
-            if (first.Zone != RoundsZone.Nowhere) return first;
-            return second.Zone == RoundsZone.Nowhere ? stay : second;
+            if (first.Zone != RoundsZone.None) return first;
+            return second.Zone == RoundsZone.None ? stay : second;
         }
 
         private static int Clamp(int index, int count)

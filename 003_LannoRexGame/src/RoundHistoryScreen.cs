@@ -152,7 +152,7 @@ namespace LannoRex.Game
             var footer = FooterStops();
             var before = FocusedStop(footer);
             var stop = RoundHistoryNav.Move(before, direction, _chipButtons.Count, _rowButtons.Count, footer.Count, _chip, PreferredRow());
-            if (!stop.Equals(before) || before.Zone == RoundsZone.Nowhere) FocusStop(stop, footer);
+            if (!stop.Equals(before) || before.Zone == RoundsZone.None) FocusStop(stop, footer);
         }
 
         // ===== the view =====
@@ -333,13 +333,13 @@ namespace LannoRex.Game
         {
             if (!IsOpen) return;
             var footer = FooterStops();
-            if (FocusedStop(footer).Zone != RoundsZone.Nowhere) return;
+            if (FocusedStop(footer).Zone != RoundsZone.None) return;
             FocusStop(RoundHistoryNav.First(_chipButtons.Count, _rowButtons.Count, footer.Count, _chip), footer);
         }
 
         private void KeepFocus(RoundsStop before)
         {
-            if (before.Zone == RoundsZone.Nowhere) return;
+            if (before.Zone == RoundsZone.None) return;
             var focused = _overlay.panel?.focusController?.focusedElement as VisualElement;
             if (focused != null && focused.panel != null && _overlay.Contains(focused) && ShownIn(focused, _overlay)) return;
             var footer = FooterStops();

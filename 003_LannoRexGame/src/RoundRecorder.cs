@@ -1508,7 +1508,7 @@ namespace LannoRex.Game
                 return string.Empty;
             }
 
-            var unit = app.Settings != null ? app.Settings.units : DistanceUnit.Imperial;
+            var unit = app.Settings != null ? app.Settings.units : DistanceUnit.Yards;
             // Without settings the units default to imperial, so temperature and wind are shown in
             // imperial units.
             string result = conditions.SkyText + ", " + conditions.TemperatureText(unit);
@@ -1517,7 +1517,7 @@ namespace LannoRex.Game
                 return result;
             }
 
-            bool imperial = unit == DistanceUnit.Imperial;
+            bool imperial = unit == DistanceUnit.Yards;
             // The speed is formatted with no decimals in invariant culture. For example, 5 m/s
             // with imperial units becomes 11.18 mph and is written as "wind 11 mph".
             double speed = imperial

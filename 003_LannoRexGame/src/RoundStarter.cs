@@ -143,7 +143,7 @@ namespace LannoRex.Game
                 || holes.First < 0 || holes.First >= course.holes.Count) return string.Empty;
 
             // A practice run's own name, not the one the holes would give it.
-            string mode = holes.IsPractice ? RoundHoles.KindName(RoundHolesKind.Practice, course.holes.Count) : holes.Name;
+            string mode = holes.IsPractice ? RoundHoles.KindName(RoundHolesKind.One, course.holes.Count) : holes.Name;
             return "PAR " + course.holes[holes.First].par + "   ·   " + mode;
         }
 

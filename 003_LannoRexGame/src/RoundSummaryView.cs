@@ -151,7 +151,7 @@ namespace LannoRex.Game
                 Label toPar = Text(Scorecard.FormatToPar(you.ToPar), "round-summary-to-par");
                 toPar.EnableInClassList("round-summary-to-par--under", you.ToPar < 0);
                 _score.Add(toPar);
-                if (format == RoundFormat.Match)
+                if (format == RoundFormat.MatchPlay)
                 {
                     _score.Add(Text(RoundTally.MeasureText(you, format), "round-summary-points"));
                 }

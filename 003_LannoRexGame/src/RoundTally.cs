@@ -340,7 +340,7 @@ namespace LannoRex.Game
         static List<Standing> SideStandings(Scorecard card)
         {
             List<Standing> standings = new List<Standing>();
-            MatchStatus foursome = card.HasSides && card.TeamPlay == TeamPlay.Foursome
+            MatchStatus foursome = card.HasSides && card.TeamPlay == TeamPlay.Stroke
                 ? card.SideMatch() : null;
             for (int side = 0; side < card.Teams.SideCount; side++)
             {
@@ -433,7 +433,7 @@ namespace LannoRex.Game
             {
                 case RoundFormat.Stableford: return number + (standing.Measure == 1 ? " PT" : " PTS");
                 case RoundFormat.Skins: return number + (standing.Measure == 1 ? " SKIN" : " SKINS");
-                case RoundFormat.Strokes:
+                case RoundFormat.StrokePlay:
                     // A net strokes round shows the gross total beside the net score; a gross
                     // strokes round shows no measure.
                     return standing.Net
@@ -484,7 +484,7 @@ namespace LannoRex.Game
         /// <paramref name="format"/> is shown net — only a net strokes round is.
         /// </summary>
         public static bool ShowsNetStrokes(Standing standing, RoundFormat format)
-            => standing.Net && format == RoundFormat.Strokes;
+            => standing.Net && format == RoundFormat.StrokePlay;
 
         /// <summary>
         /// One sentence saying who won the round and by how much, e.g.
@@ -567,7 +567,7 @@ namespace LannoRex.Game
                 return string.Empty;
 
             TeamSides teams = card.Teams;
-            if (card.TeamPlay == TeamPlay.Foursome)
+            if (card.TeamPlay == TeamPlay.Stroke)
                 return SideMatchLine(card, nameOf);
 
             List<Standing> standings = SideStandings(card);
@@ -685,7 +685,7 @@ namespace LannoRex.Game
         /// </summary>
         public static string Subtitle(string course, RoundHoles holes, int par, RoundFormat format,
             System.DateTime day, RoundScoring scoring)
-            => Subtitle(course, holes, par, format, day, scoring, TeamPlay.Foursome, 0);
+            => Subtitle(course, holes, par, format, day, scoring, TeamPlay.Stroke, 0);
 
         /// <summary>
         /// <see cref="Subtitle(string,RoundHoles,int,RoundFormat,DateTime,RoundScoring)"/>,
@@ -703,7 +703,7 @@ namespace LannoRex.Game
             string name = RoundFormats.Name(format, scoring, play, sides);
             // A plain gross strokes round names no format; one whose scoring, team play or sides
             // change its name still shows it.
-            if (format != RoundFormat.Strokes || name != RoundFormats.Name(format))
+            if (format != RoundFormat.StrokePlay || name != RoundFormats.Name(format))
                 parts.Add(name);
 
             // Invariant culture keeps month names in English whatever the device locale,

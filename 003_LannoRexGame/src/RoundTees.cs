@@ -26,7 +26,7 @@ namespace LannoRex.Game
             // entry and Clamp always has a valid range.
             _chosen = starting != null && starting.Length > 0
                 ? (TeeSet[])starting.Clone()
-                : new[] { TeeSet.White };
+                : new[] { TeeSet.Middle };
 
             // Undefined enum values, such as a cast integer, become White.
             for (int player = 0; player < _chosen.Length; player++)
@@ -126,7 +126,7 @@ namespace LannoRex.Game
             {
                 grown[p]  = p < _chosen.Length
                     ? _chosen[p]
-                    : Valid(startingFor != null ? startingFor(p) : TeeSet.White);
+                    : Valid(startingFor != null ? startingFor(p) : TeeSet.Middle);
                 // Surviving players keep their tee-off state for the hole; new ones start as not
                 // yet teed off.
                 teedAt[p] = p < _teedOffFrom.Length ? _teedOffFrom[p] : null;
@@ -146,6 +146,6 @@ namespace LannoRex.Game
         private int Clamp(int player) => Math.Max(0, Math.Min(_chosen.Length - 1, player));
 
         private static TeeSet Valid(TeeSet tees) =>
-            Enum.IsDefined(typeof(TeeSet), tees) ? tees : TeeSet.White;
+            Enum.IsDefined(typeof(TeeSet), tees) ? tees : TeeSet.Middle;
     }
 }

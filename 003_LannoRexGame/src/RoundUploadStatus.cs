@@ -22,7 +22,7 @@ namespace LannoRex.Game
         public void Take(RoundReceipt receipt)
         {
             if (receipt == null) return;
-            state = receipt.ranked ? RoundUploadState.Entered : RoundUploadState.Recorded;
+            state = receipt.ranked ? RoundUploadState.Saved : RoundUploadState.SavedNotCounting;
             // A ranked round always clears the message; an unranked one with no reason given gets
             // an empty message, not null.
             message = receipt.ranked ? string.Empty : receipt.notRankedReason ?? string.Empty;

@@ -56,9 +56,9 @@ namespace LannoRex.Game
         {
             switch (tees)
             {
-                case TeeSet.Red: return new UnityEngine.Color(0.8f, 0.1f, 0.08f);
-                case TeeSet.White: return new UnityEngine.Color(0.93f, 0.93f, 0.9f);
-                case TeeSet.Blue: return new UnityEngine.Color(0.12f, 0.28f, 0.75f);
+                case TeeSet.Forward: return new UnityEngine.Color(0.8f, 0.1f, 0.08f);
+                case TeeSet.Middle: return new UnityEngine.Color(0.93f, 0.93f, 0.9f);
+                case TeeSet.Back: return new UnityEngine.Color(0.12f, 0.28f, 0.75f);
                 default: return new UnityEngine.Color(0.05f, 0.05f, 0.06f);
             }
         }
@@ -175,7 +175,7 @@ namespace LannoRex.Game
 
             // The kit's terrain layers; a mountain hole has its rock layer grown from the library's.
             UnityEngine.TerrainLayer[] layers = kit.terrainLayers;
-            if (region != null && region.region == CourseRegion.Mountain)
+            if (region != null && region.region == CourseRegion.RockyMountains)
             {
                 MountainEnvironmentRockLibrary native = UnityEngine.Resources.Load<MountainEnvironmentRockLibrary>(
                     "LannoRex/MountainEnvironmentRockLibrary");
@@ -772,7 +772,7 @@ namespace LannoRex.Game
             if (kit.teeMarker != null)
             {
                 var markerBlock = new UnityEngine.MaterialPropertyBlock();
-                foreach (TeeSet set in new[] { TeeSet.Red, TeeSet.White, TeeSet.Blue, TeeSet.Black })
+                foreach (TeeSet set in new[] { TeeSet.Forward, TeeSet.Middle, TeeSet.Back, TeeSet.Championship })
                 {
                     UnityEngine.Vector2 setForward = layout.TeeForwardOf(set);
                     var side = new UnityEngine.Vector2(setForward.y, -setForward.x);
@@ -811,7 +811,7 @@ namespace LannoRex.Game
                         LannoRex.Physics.SurfaceType surface = layout.SurfaceAt(spot.x, spot.y);
                         // Hazard stakes stand only in rough or deep rough, and only where the
                         // ground is more than 5 cm above the water level.
-                        if (surface == LannoRex.Physics.SurfaceType.Rough || surface == LannoRex.Physics.SurfaceType.DeepRough)
+                        if (surface == LannoRex.Physics.SurfaceType.Rough || surface == LannoRex.Physics.SurfaceType.Native)
                         {
                             if (at.y > layout.WaterLevelAt(spot.x, spot.y) + terrain.transform.position.y + 0.05f)
                             {
@@ -838,7 +838,7 @@ namespace LannoRex.Game
                 foreach (UnityEngine.Vector2 spot in boundaryStakes)
                 {
                     LannoRex.Physics.SurfaceType surface = layout.SurfaceAt(spot.x, spot.y);
-                    if (surface == LannoRex.Physics.SurfaceType.Rough || surface == LannoRex.Physics.SurfaceType.DeepRough)
+                    if (surface == LannoRex.Physics.SurfaceType.Rough || surface == LannoRex.Physics.SurfaceType.Native)
                     {
                         UnityEngine.GameObject stake = Place(kit.hazardStake, root, OnTerrain(terrain, spot), UnityEngine.Vector3.forward);
                         stake.name = "Out Of Bounds Stake";

@@ -151,7 +151,7 @@ namespace LannoRex.Game
                     accountId = profile != null && !string.IsNullOrWhiteSpace(profile.accountId)
                         ? profile.accountId.Trim() : string.Empty,
                     computer = profile != null && profile.IsComputer,
-                    tees = tees != null && p < tees.Count ? tees[p] : TeeSet.Medium,
+                    tees = tees != null && p < tees.Count ? tees[p] : TeeSet.Middle,
                 });
             }
 
@@ -178,7 +178,7 @@ namespace LannoRex.Game
                     entry.shotsUsed.Add(card.ShotsUsedOn(p, hole));
                     // The endings, the mulligans, the auto-putts and the drops: each list is kept
                     // only where somebody's hole needs it.
-                    ended |= card.EndingOn(p, hole) != HoleEnding.Played;
+                    ended |= card.EndingOn(p, hole) != HoleEnding.Holed;
                     mulliganed |= card.MulligansOn(p, hole) > 0;
                     autoPutted |= card.AutoPuttsOn(p, hole) > 0;
                     dropped |= card.FairwayDropsOn(p, hole) > 0;
@@ -385,9 +385,9 @@ namespace LannoRex.Game
             // of being cast into an unknown value.
             var card = new Scorecard(course, players.Count, Range)
             {
-                Mulligans = Enum.IsDefined(typeof(MulliganRule), mulligans) ? mulligans : MulliganRule.NoLimit,
-                MaxScore = Enum.IsDefined(typeof(MaxScoreRule), maxScore) ? maxScore : MaxScoreRule.NoMax,
-                OutOfBounds = Enum.IsDefined(typeof(OutOfBoundsRule), outOfBounds) ? outOfBounds : OutOfBoundsRule.Distance,
+                Mulligans = Enum.IsDefined(typeof(MulliganRule), mulligans) ? mulligans : MulliganRule.On,
+                MaxScore = Enum.IsDefined(typeof(MaxScoreRule), maxScore) ? maxScore : MaxScoreRule.Off,
+                OutOfBounds = Enum.IsDefined(typeof(OutOfBoundsRule), outOfBounds) ? outOfBounds : OutOfBoundsRule.StrokeAndDistance,
                 AutoPuttSeed = autoPuttSeed,
             };
             foreach (var entry in holes)
@@ -483,7 +483,7 @@ namespace LannoRex.Game
                 // With two players, places 3 and 4 take player 2's tee; with none, all four get
                 // medium.
                 tees[i] = players.Count > 0
-                    ? players[Math.Min(i, players.Count - 1)].tees : TeeSet.Medium;
+                    ? players[Math.Min(i, players.Count - 1)].tees : TeeSet.Middle;
             }
             return tees;
         }
@@ -524,8 +524,8 @@ namespace LannoRex.Game
         {
             switch (range.Kind)
             {
-                case RoundHolesKind.FrontNine: return ", front nine";
-                case RoundHolesKind.BackNine: return ", back nine";
+                case RoundHolesKind.Front: return ", front nine";
+                case RoundHolesKind.Back: return ", back nine";
                 default: return string.Empty;
             }
         }

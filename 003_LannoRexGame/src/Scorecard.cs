@@ -194,8 +194,8 @@ namespace LannoRex.Game
         public OutOfBoundsRule OutOfBounds { get; set; }
 
         /// <summary>Some house rule varies play, so the round says so on its card.</summary>
-        public bool HasHouseRules => Mulligans != MulliganRule.None || MaxScore != MaxScoreRule.None
-            || OutOfBounds != OutOfBoundsRule.Replay;
+        public bool HasHouseRules => Mulligans != MulliganRule.Off || MaxScore != MaxScoreRule.Off
+            || OutOfBounds != OutOfBoundsRule.StrokeAndDistance;
 
         /// <summary>The most strokes that count for a player on a hole (net when the round is
         /// handicapped); 0 for an unknown player or hole.</summary>

@@ -746,7 +746,7 @@ namespace LannoRex.Game
             {
                 footer = MatchPlayScoring.Describe(RoundTally.Match(card), PlayerName(0), PlayerName(1));
             }
-            else if (team && card.HasSides && card.TeamPlay == TeamPlay.BestBall)
+            else if (team && card.HasSides && card.TeamPlay == TeamPlay.Match)
             {
                 // The match between the sides, in words.
                 footer = RoundTally.SideMatchLine(card, FullName);
@@ -932,7 +932,7 @@ namespace LannoRex.Game
             MatchStatus match = card.PlayerCount == 2 && course.Format == RoundFormat.MatchPlay
                 ? RoundTally.Match(card) : null;
             MatchStatus sideMatch = sides && card.HasSides
-                && card.TeamPlay == TeamPlay.BestBall ? card.SideMatch() : null;
+                && card.TeamPlay == TeamPlay.Match ? card.SideMatch() : null;
 
             // The upload column, only when somebody is actually counting.
             bool tags = false;
@@ -1015,7 +1015,7 @@ namespace LannoRex.Game
             // Yardage only when every player shares the tees.
             if (sharedTees)
             {
-                _rows.Add(Row(unit == DistanceUnit.Yard ? "YDS" : "M", start, end, YardageCell, i => null, "scorecard-row--yards"));
+                _rows.Add(Row(unit == DistanceUnit.Yards ? "YDS" : "M", start, end, YardageCell, i => null, "scorecard-row--yards"));
             }
 
             // On a net round each hole's stroke index.
@@ -1230,7 +1230,7 @@ namespace LannoRex.Game
             // nine-at-a-time layout is used.
             if (!holes.IsWholeCourse && holes.Count > 0 && holes.CourseHoles == holeCount)
             {
-                string total = holes.Kind == RoundHolesKind.FrontNine ? "OUT" : holes.Kind == RoundHolesKind.BackNine ? "IN" : "TOT";
+                string total = holes.Kind == RoundHolesKind.Front ? "OUT" : holes.Kind == RoundHolesKind.Back ? "IN" : "TOT";
                 // End is exclusive, hence Last + 1; one block, so no per-nine sum columns are
                 // added before the total.
                 return new CardColumns(holes.First, holes.Last + 1, 1, total);
@@ -1506,7 +1506,7 @@ namespace LannoRex.Game
 
             // A two-player best-ball fourball is treated as head to head, and uses course
             // handicaps instead of match strokes.
-            bool headToHead = format == RoundFormat.Fourball && card.PlayerCount == 2 && card.TeamPlay == TeamPlay.BestBall;
+            bool headToHead = format == RoundFormat.BestBall && card.PlayerCount == 2 && card.TeamPlay == TeamPlay.Match;
             if ((format == RoundFormat.MatchPlay || headToHead) && card.PlayerCount == 2)
             {
                 // Only the first player receiving strokes is named; when neither does, the line

@@ -503,7 +503,7 @@ namespace LannoRex.Game
 
             Bind(_unevenOn, () => { Menu.Draft.unevenLies = true; ShowDraft(); });
             Bind(_unevenOff, () => { Menu.Draft.unevenLies = false; ShowDraft(); });
-            Bind(_computerNormal, () => { Menu.Draft.computerPace = ComputerPace.Realistic; ShowDraft(); });
+            Bind(_computerNormal, () => { Menu.Draft.computerPace = ComputerPace.Normal; ShowDraft(); });
             Bind(_computerQuick, () => { Menu.Draft.computerPace = ComputerPace.Quick; ShowDraft(); });
             for (var i = 0; i < _caddieButtons.Length; i++)
             {
@@ -602,8 +602,8 @@ namespace LannoRex.Game
             Bind(_reportButton, () => OpenProblemReport(_reportButton));
             Bind(_mevoBallStandard, () => { ReadFields(); Menu.Draft.mevoBall = MevoBall.Standard; ShowDraft(); });
             Bind(_mevoBallRct, () => { ReadFields(); Menu.Draft.mevoBall = MevoBall.Rct; ShowDraft(); });
-            Bind(_mevoModesAuto, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.Auto; ShowDraft(); });
-            Bind(_mevoModesFull, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.Full; ShowDraft(); });
+            Bind(_mevoModesAuto, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.Automatic; ShowDraft(); });
+            Bind(_mevoModesFull, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.FullSwingOnly; ShowDraft(); });
         }
 
         public void OpenProblemReport(VisualElement returnFocus)
@@ -973,7 +973,7 @@ namespace LannoRex.Game
             Select(_liesOff, !draft.liePenalties);
             Select(_unevenOn, draft.unevenLies);
             Select(_unevenOff, !draft.unevenLies);
-            Select(_computerNormal, draft.computerPace == ComputerPace.Realistic);
+            Select(_computerNormal, draft.computerPace == ComputerPace.Normal);
             Select(_computerQuick, draft.computerPace == ComputerPace.Quick);
             for (var i = 0; i < _caddieButtons.Length; i++)
             {
@@ -1046,8 +1046,8 @@ namespace LannoRex.Game
             }
             Select(_mevoBallStandard, draft.mevoBall == MevoBall.Standard);
             Select(_mevoBallRct, draft.mevoBall == MevoBall.Rct);
-            Select(_mevoModesAuto, draft.mevoModes == MevoModes.Auto);
-            Select(_mevoModesFull, draft.mevoModes == MevoModes.Full);
+            Select(_mevoModesAuto, draft.mevoModes == MevoModes.Automatic);
+            Select(_mevoModesFull, draft.mevoModes == MevoModes.FullSwingOnly);
             // The rows belong to the Mevo, so any other monitor greys them.
             foreach (var row in _mevoRows) row?.SetEnabled(draft.directMonitor == DirectMonitor.Mevo);
             // The distance row lives in Mevo Setup for a Mevo and in its own

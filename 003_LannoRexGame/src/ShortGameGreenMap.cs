@@ -319,23 +319,23 @@ namespace LannoRex.Game
         /// <summary>The spacing of the ring guides, which goes with the scale and the unit: closer means finer steps, further out coarser ones.</summary>
         double RingStep()
         {
-            var units = _runner != null ? _runner.Units : DistanceUnit.Feet;
-            if (_runner == null || _runner.Kind == ShortGameKind.Putt)
+            var units = _runner != null ? _runner.Units : DistanceUnit.Yards;
+            if (_runner == null || _runner.Kind == ShortGameKind.Putting)
             {
                 // _side is in metres but is compared with the arrow spacing in pixels, so this
                 // holds only for views at most 22 m across.
-                if (_side <= ArrowSpacingPixels) return units == DistanceUnit.Feet ? UnitConversion.FeetToMeters(5.0) : 1.5;
-                if (units == DistanceUnit.Feet) return UnitConversion.FeetToMeters(_side > 48f ? 20.0 : 10.0);
+                if (_side <= ArrowSpacingPixels) return units == DistanceUnit.Yards ? UnitConversion.FeetToMeters(5.0) : 1.5;
+                if (units == DistanceUnit.Yards) return UnitConversion.FeetToMeters(_side > 48f ? 20.0 : 10.0);
                 return _side <= 48f ? 3.0 : 6.0;
             }
-            if (units == DistanceUnit.Feet) return UnitConversion.YardsToMeters(_side > 110f ? 20.0 : 10.0);
+            if (units == DistanceUnit.Yards) return UnitConversion.YardsToMeters(_side > 110f ? 20.0 : 10.0);
             return _side <= 110f ? 10.0 : 20.0;
         }
 
         string RingName(double meters)
         {
-            var units = _runner != null ? _runner.Units : DistanceUnit.Feet;
-            var kind = _runner == null || _runner.Kind == ShortGameKind.Putt ? ShortGameKind.Putt : ShortGameKind.Chip;
+            var units = _runner != null ? _runner.Units : DistanceUnit.Yards;
+            var kind = _runner == null || _runner.Kind == ShortGameKind.Putting ? ShortGameKind.Putting : ShortGameKind.Chipping;
             return ShortGameText.Step(meters, kind, units);
         }
 
@@ -589,7 +589,7 @@ namespace LannoRex.Game
             double meters = (_hole.CupPosition - new Vec3(_hover.Value.x, 0, _hover.Value.z)).HorizontalMagnitude;
             SurfaceType surface = _hole.Ground.Sample(_hover.Value.x, _hover.Value.z).Surface;
             bool onGreen = surface == SurfaceType.Green;
-            _pointer.text = ShortGameText.Distance(meters, onGreen ? ShortGameKind.Putt : ShortGameKind.Chip, _runner != null ? _runner.Units : DistanceUnit.Feet) + (onGreen ? string.Empty : "   " + HudText.Surface(surface));
+            _pointer.text = ShortGameText.Distance(meters, onGreen ? ShortGameKind.Putting : ShortGameKind.Chipping, _runner != null ? _runner.Units : DistanceUnit.Yards) + (onGreen ? string.Empty : "   " + HudText.Surface(surface));
             // Kept 90 pixels in from the right so the readout stays inside the view.
             _pointer.style.left = Mathf.Min(evt.localPosition.x + 10f, _size.x - 90f);
             _pointer.style.top = Mathf.Max(0f, evt.localPosition.y - ArrowSpacingPixels);

@@ -220,16 +220,16 @@ namespace LannoRex.Game
                 ShortGameText.Range(_setup, Units),
                 ShortGameText.OrderName(_setup.Order),
             };
-            if (_setup.Kind == ShortGameKind.Putt && _setup.Slope != ShortGameSlope.Straight)
+            if (_setup.Kind == ShortGameKind.Putting && _setup.Slope != ShortGameSlope.Any)
             {
                 parts.Add(ShortGameText.SlopeName(_setup.Slope));
             }
             // Only non-default choices are listed, so the line stays short.
-            if (_setup.Kind == ShortGameKind.Chip && _setup.Lie != ShortGameLie.Left)
+            if (_setup.Kind == ShortGameKind.Chipping && _setup.Lie != ShortGameLie.Left)
             {
                 parts.Add(ShortGameText.LieName(_setup.Lie));
             }
-            if (_setup.Kind != ShortGameKind.Putt && _setup.Side != ShortGameSide.Either)
+            if (_setup.Kind != ShortGameKind.Putting && _setup.Side != ShortGameSide.Any)
             {
                 parts.Add(ShortGameText.SideName(_setup.Side) + " SIDE");
             }
@@ -256,7 +256,7 @@ namespace LannoRex.Game
             {
                 return layout.UsualPin;
             }
-            if (_setup.Pin == ShortGamePin.Custom)
+            if (_setup.Pin == ShortGamePin.OnTheMap)
             {
                 // A custom place off the green falls back to the usual pin.
                 Vector2 place = new Vector2(
@@ -292,7 +292,7 @@ namespace LannoRex.Game
             switch (pin)
             {
                 case ShortGamePin.Front: return PinPlace.Front;
-                case ShortGamePin.Center: return PinPlace.Center;
+                case ShortGamePin.Middle: return PinPlace.Center;
                 case ShortGamePin.Back: return PinPlace.Back;
                 case ShortGamePin.Left: return PinPlace.Left;
                 case ShortGamePin.Right: return PinPlace.Right;
@@ -319,7 +319,7 @@ namespace LannoRex.Game
                 return false;
             }
             ShortGameSetup next = _setup.Clone();
-            next.Pin = ShortGamePin.Custom;
+            next.Pin = ShortGamePin.OnTheMap;
             next.PinX = world.x;
             next.PinZ = world.z;
             Apply(next);
@@ -344,7 +344,7 @@ namespace LannoRex.Game
             // The hole counts as moved when the pin setting changes, or when a custom pin shifts
             // more than 0.01 in X or Z; smaller shifts are treated as the same place.
             bool holeMoved = next.Pin != _setup.Pin
-                || (next.Pin == ShortGamePin.Custom
+                || (next.Pin == ShortGamePin.OnTheMap
                     && (Math.Abs(next.PinX - _setup.PinX) > 0.01 || Math.Abs(next.PinZ - _setup.PinZ) > 0.01));
 
             _setup = next;
@@ -436,7 +436,7 @@ namespace LannoRex.Game
         {
             // OneGoAtATime keeps the current spot unless there is none yet or the settings have
             // changed.
-            if (_setup.Order != ShortGameOrder.OneGoAtATime || !_spot.HasValue || settingsChanged)
+            if (_setup.Order != ShortGameOrder.SameSpot || !_spot.HasValue || settingsChanged)
             {
                 NewSpotAt(_plan.Next());
             }
@@ -490,7 +490,7 @@ namespace LannoRex.Game
             GolfLog.Info(LogCategory, string.Format(CultureInfo.InvariantCulture,
                 "Short game spot {0:F1} m from the hole (asked {1:F1} m){2}{3}.",
                 found.Meters, meters,
-                Kind == ShortGameKind.Putt
+                Kind == ShortGameKind.Putting
                     ? ", " + ShortGameText.PuttForLog(found.Grade, found.SideFall)
                     : ", on " + found.Surface + (found.Fringe ? " (fringe)" : string.Empty),
                 found.Matched ? string.Empty : ", the nearest to what was asked"));
@@ -499,7 +499,7 @@ namespace LannoRex.Game
         /// <summary>The surface and slope of a spot as the lie board reads it.</summary>
         private string Describe(ShortGameSpots.Spot spot)
         {
-            if (Kind == ShortGameKind.Putt)
+            if (Kind == ShortGameKind.Putting)
             {
                 return ShortGameText.Putt(spot.Grade, spot.SideFall);
             }
@@ -749,7 +749,7 @@ namespace LannoRex.Game
                     mock = _shotMock,
 
                     // Only a putt left short of the hole or past it is told apart.
-                    past = Kind != ShortGameKind.Putt || holed || inTrouble
+                    past = Kind != ShortGameKind.Putting || holed || inTrouble
                         ? (bool?)null : Past(_shotFrom, _shotCup, rest),
                 };
 
@@ -871,7 +871,7 @@ namespace LannoRex.Game
             {
                 _playedFromSpot = 0;
                 // OneGoAtATime keeps the same spot for every round while one exists.
-                if (_setup.Order != ShortGameOrder.OneGoAtATime || !_spot.HasValue)
+                if (_setup.Order != ShortGameOrder.SameSpot || !_spot.HasValue)
                 {
                     NewSpotAt(_plan.Next());
                 }
@@ -937,8 +937,8 @@ namespace LannoRex.Game
                 {
                     // Once on the green, the distance left is given as for a putt, whatever kind
                     // the drill is.
-                    ShortGameKind measure = Kind == ShortGameKind.Putt || _hole.Lie == SurfaceType.Green
-                        ? ShortGameKind.Putt : Kind;
+                    ShortGameKind measure = Kind == ShortGameKind.Putting || _hole.Lie == SurfaceType.Green
+                        ? ShortGameKind.Putting : Kind;
                     return "PLAYING IT OUT   ·   " + ShortGameText.Distance(_hole.DistanceToPin, measure, Units) + " LEFT";
                 }
                 return !string.IsNullOrEmpty(_spotWhat) ? from + "   ·   " + _spotWhat : from;

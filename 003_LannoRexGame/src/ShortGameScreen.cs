@@ -15,39 +15,39 @@ namespace LannoRex.Game
         /// <summary>Stable choice order behind the fixed option rows.</summary>
         private static readonly ShortGameKind[] Kinds =
         {
-            ShortGameKind.Putts, ShortGameKind.Chips, ShortGameKind.Bunker
+            ShortGameKind.Putting, ShortGameKind.Chipping, ShortGameKind.Bunker
         };
         private static readonly ShortGameOrder[] Orders =
         {
-            ShortGameOrder.Random, ShortGameOrder.Longest, ShortGameOrder.AsSet
+            ShortGameOrder.Random, ShortGameOrder.ShortToLong, ShortGameOrder.SameSpot
         };
-        private static readonly ShortGameFinish[] Finishes = { ShortGameFinish.Together, ShortGameFinish.OneByOne };
+        private static readonly ShortGameFinish[] Finishes = { ShortGameFinish.PlayItOut, ShortGameFinish.NextBall };
         private static readonly ShortGamePin[] Pins =
         {
-            ShortGamePin.Random, ShortGamePin.Front, ShortGamePin.Middle,
+            ShortGamePin.Usual, ShortGamePin.Front, ShortGamePin.Middle,
             ShortGamePin.Back, ShortGamePin.Left, ShortGamePin.Right
         };
         private static readonly ShortGameSlope[] Slopes =
         {
-            ShortGameSlope.Random, ShortGameSlope.Uphill, ShortGameSlope.Downhill,
-            ShortGameSlope.SideLeft, ShortGameSlope.SideRight
+            ShortGameSlope.Any, ShortGameSlope.Uphill, ShortGameSlope.Downhill,
+            ShortGameSlope.RightToLeft, ShortGameSlope.LeftToRight
         };
         private static readonly ShortGameLie[] Lies =
         {
-            ShortGameLie.Random, ShortGameLie.Fairway, ShortGameLie.Light, ShortGameLie.Heavy
+            ShortGameLie.Any, ShortGameLie.Fairway, ShortGameLie.Fringe, ShortGameLie.Rough
         };
         private static readonly ShortGameSide[] Sides =
         {
-            ShortGameSide.Random, ShortGameSide.Front, ShortGameSide.Back, ShortGameSide.Left, ShortGameSide.Right
+            ShortGameSide.Any, ShortGameSide.Front, ShortGameSide.Back, ShortGameSide.Left, ShortGameSide.Right
         };
         private static readonly ShortGameGreens[] Greens =
         {
-            ShortGameGreens.Course, ShortGameGreens.Slow, ShortGameGreens.Medium,
-            ShortGameGreens.Fast, ShortGameGreens.NearStimp
+            ShortGameGreens.AsSet, ShortGameGreens.Slow, ShortGameGreens.Medium,
+            ShortGameGreens.Fast, ShortGameGreens.Tour
         };
         private static readonly ShortGameFirmness[] Firmnesses =
         {
-            ShortGameFirmness.Soft, ShortGameFirmness.Medium, ShortGameFirmness.Firm, ShortGameFirmness.VeryFirm
+            ShortGameFirmness.Soft, ShortGameFirmness.Normal, ShortGameFirmness.Firm, ShortGameFirmness.Firm
         };
         private readonly Func<bool> _midRound;
         private readonly Func<string> _courseScene;
@@ -70,7 +70,7 @@ namespace LannoRex.Game
         /// menu, so a setting made by hand lives here, and keyed by kind so flipping between
         /// kinds keeps each one its values.</summary>
         private static readonly Dictionary<ShortGameKind, ShortGameSetup> s_setups = new Dictionary<ShortGameKind, ShortGameSetup>();
-        private static ShortGameKind s_kind = ShortGameKind.Putts;
+        private static ShortGameKind s_kind = ShortGameKind.Putting;
 
         /// <summary>Whether this screen was last left set for a course. A static like the rest,
         /// and reset with them.</summary>
@@ -95,7 +95,7 @@ namespace LannoRex.Game
             // off in the editor a new play session starts on putts, the practice ground and the
             // session tab, with no setups carried over.
             s_setups.Clear();
-            s_kind = ShortGameKind.Putts;
+            s_kind = ShortGameKind.Putting;
             s_onCourse = false;
             s_allTime = false;
             s_courseName = null;
@@ -355,7 +355,7 @@ namespace LannoRex.Game
                 setup.MinMeters = ShortGameSetup.Step(setup.Kind, units, setup.MinMeters, by);
                 // Under the single-distance order the far end is hidden, so it is left where it is
                 // when the near end passes it.
-                if (setup.MinMeters > setup.MaxMeters && setup.Order != ShortGameOrder.AsSet) setup.MaxMeters = setup.MinMeters;
+                if (setup.MinMeters > setup.MaxMeters && setup.Order != ShortGameOrder.SameSpot) setup.MaxMeters = setup.MinMeters;
             }
             setup.Sanitize();
             Refresh();
@@ -535,7 +535,7 @@ namespace LannoRex.Game
                 _holeValue.text = $"HOLE {setup.Hole + 1} (PAR {course.holes[Mathf.Clamp(setup.Hole, 0, course.holes.Count - 1)].par})";
 
             // An order with a single distance shows only the near end.
-            bool constant = setup.Order == ShortGameOrder.AsSet;
+            bool constant = setup.Order == ShortGameOrder.SameSpot;
             _distanceLabel.text = SettingNames.Sentence(constant ? "DISTANCE" : "DISTANCE (SHORTEST TO LONGEST)");
             _fromValue.text = ShortGameText.Step(setup.MinMeters, s_kind, units);
             _toValue.text = ShortGameText.Step(setup.MaxMeters, s_kind, units);
@@ -557,10 +557,10 @@ namespace LannoRex.Game
 
             // Slope and putt read are for putts, lie for chips, side and firmness for chips
             // and bunker shots.
-            bool putts = s_kind == ShortGameKind.Putts;
+            bool putts = s_kind == ShortGameKind.Putting;
             SetVisible(_slopeRow, putts);
             SetVisible(_readRow, putts);
-            SetVisible(_lieRow, s_kind == ShortGameKind.Chips);
+            SetVisible(_lieRow, s_kind == ShortGameKind.Chipping);
             SetVisible(_sideRow, !putts);
             SetVisible(_firmnessRow, !putts);
             MenuCards.Sync(_rows);
@@ -643,7 +643,7 @@ namespace LannoRex.Game
         {
             switch (kind)
             {
-                case ShortGameKind.Chips: return "chip";
+                case ShortGameKind.Chipping: return "chip";
                 case ShortGameKind.Bunker: return "bunker shot";
                 default: return "putt";
             }

@@ -121,9 +121,9 @@ namespace LannoRex.Game
         public static PuttGuide Guide(LannoRexSettings settings)
         {
             if (!PuttRead(settings))
-                return PuttGuide.None;
+                return PuttGuide.Off;
             // With a read but no settings, the default guide is shown.
-            return settings == null ? PuttGuide.Default : settings.puttGuide;
+            return settings == null ? PuttGuide.AimPole : settings.puttGuide;
         }
     }
 }

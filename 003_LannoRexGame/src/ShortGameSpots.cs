@@ -87,9 +87,9 @@ namespace LannoRex.Game
                 ? approach.normalized : Vector2.up;
             switch (setup.Kind)
             {
-                case ShortGameKind.Chip:
+                case ShortGameKind.Chipping:
                     return Chip(setup, meters, cup, approach, ground, random, out spot);
-                case ShortGameKind.Sand:
+                case ShortGameKind.Bunker:
                     return Sand(setup.Side, meters, cup, approach, ground, random, out spot);
                 default:
                     return Putt(setup.Slope, meters, cup, ground, random, out spot);
@@ -134,7 +134,7 @@ namespace LannoRex.Game
                 spot = Leaning(putts, wanted);
                 // Flat wanted but no flat putt found still falls back here, and is marked as
                 // matched.
-                spot.Matched = wanted == ShortGameSlope.Flat;
+                spot.Matched = wanted == ShortGameSlope.Any;
                 return true;
             }
             return false;
@@ -240,8 +240,8 @@ namespace LannoRex.Game
                 {
                     case ShortGameSlope.Downhill: lean = p.Grade; break;
                     case ShortGameSlope.Uphill: lean = -p.Grade; break;
-                    case ShortGameSlope.BreakingLeft: lean = p.SideFall; break;
-                    case ShortGameSlope.BreakingRight: lean = -p.SideFall; break;
+                    case ShortGameSlope.RightToLeft: lean = p.SideFall; break;
+                    case ShortGameSlope.LeftToRight: lean = -p.SideFall; break;
                     default: lean = 0; break;
                 }
                 if (lean > bestLean)
@@ -262,9 +262,9 @@ namespace LannoRex.Game
         {
             // Order: wanted side with wanted lie, wanted side with any lie, then all around with
             // the wanted lie, then all around with any lie. The first that finds a spot wins.
-            foreach (ShortGameSide side in new[] { setup.Side, ShortGameSide.AllAround })
+            foreach (ShortGameSide side in new[] { setup.Side, ShortGameSide.Any })
             {
-                foreach (ShortGameLie asked in new[] { setup.Lie, ShortGameLie.Anywhere })
+                foreach (ShortGameLie asked in new[] { setup.Lie, ShortGameLie.Any })
                 {
                     if (ChipAt(asked, side, meters, cup, approach, ground, random, out spot))
                     {
@@ -344,7 +344,7 @@ namespace LannoRex.Game
             switch (lie)
             {
                 case ShortGameLie.Fringe: return fringe;
-                case ShortGameLie.Tight:
+                case ShortGameLie.Fairway:
                     // Unmarked ground counts as a tight lie, the same as fairway.
                     return !fringe && (surface == SurfaceType.Fairway ||
                                        surface == SurfaceType.Anywhere);
@@ -359,7 +359,7 @@ namespace LannoRex.Game
                                  Vector2 approach, Ground ground, Random random,
                                  out Spot spot)
         {
-            foreach (ShortGameSide tried in new[] { side, ShortGameSide.AllAround })
+            foreach (ShortGameSide tried in new[] { side, ShortGameSide.Any })
             {
                 if (SandAt(tried, meters, cup, approach, ground, random, out spot))
                 {
@@ -429,7 +429,7 @@ namespace LannoRex.Game
         // and right lie between.
         public static bool OnSide(Vector2 at, Vector2 cup, Vector2 approach, ShortGameSide side)
         {
-            if (side == ShortGameSide.AllAround)
+            if (side == ShortGameSide.Any)
                 return true;
             Vector2 fromPin = at - cup;
             // A spot on the pin has no bearing, so it is on no side.
@@ -445,7 +445,7 @@ namespace LannoRex.Game
                 Vector2.Dot(fromPin, beyond), -1f, 1f)) * 180 / Math.PI;
             switch (side)
             {
-                case ShortGameSide.Behind:
+                case ShortGameSide.Back:
                     // Within 50° of that line counts as behind.
                     return degrees <= SideHalfDegrees;
                 case ShortGameSide.Long:

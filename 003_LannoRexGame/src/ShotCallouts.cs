@@ -61,12 +61,12 @@ namespace LannoRex.Game
                     return teedProper ? new Callout("Fairway", Drive(length) + "   ·   " + pin, good: true) : (Callout?)null;
 
                 case SurfaceType.Rough:
-                case SurfaceType.TallGrass:
+                case SurfaceType.Native:
                     // An uncounted shot into the rough or tall grass gets no callout at all, not
                     // even the lie.
                     if (!counts) return null;
 
-                    string name = lie == SurfaceType.TallGrass ? "Tall grass" : "Rough";
+                    string name = lie == SurfaceType.Native ? "Tall grass" : "Rough";
                     if (!teedProper) return new Callout(name, pin, good: false);
 
                     // A drive that missed the line says which side.

@@ -715,16 +715,16 @@ namespace LannoRex.Game
                 _slowFrom = result.CupCaptureTime.Value - SlowBefore;
                 _slowTo = result.CupCaptureTime.Value + SlowAfter;
             }
-            else if (result.CupOutcome == CupDynamics.Outcome.HoledPerfectly
-                || result.CupOutcome == CupDynamics.Outcome.Detonated)
+            else if (result.CupOutcome == CupDynamics.Outcome.Holed
+                || result.CupOutcome == CupDynamics.Outcome.Holed)
             {
                 // Otherwise the first sink, firecracker or detonation event places the window,
                 // which then runs to 0.7 s after it.
                 foreach (TrajectoryEvent e in result.Events)
                 {
-                    if (e.Type == TrajectoryEventType.CupSinkStarted
-                        || e.Type == TrajectoryEventType.CupFirecrackerPopped
-                        || e.Type == TrajectoryEventType.CupDetonated)
+                    if (e.Type == TrajectoryEventType.CupEntry
+                        || e.Type == TrajectoryEventType.CupBottom
+                        || e.Type == TrajectoryEventType.CupBottom)
                     {
                         _slowFrom = e.Time - SlowBefore;
                         _slowTo = e.Time + GateHold;

@@ -104,7 +104,7 @@ namespace LannoRex.Game
             double carry = new Vector2(contact.x - teeWorld.x, contact.z - teeWorld.z).magnitude;
             DistanceUnit unit = Units;
 
-            if (_shot.Kind == ShotKind.Put)
+            if (_shot.Kind == ShotKind.Putt)
             {
                 // A putt has no carry, so its live distance goes straight to the total tile.
                 SetLive(_total, UnitFormat.ShortDistance(carry, unit));
@@ -189,7 +189,7 @@ namespace LannoRex.Game
             }
             DistanceUnit unit = Units;
             BallLaunch ball = _shot.Ball;
-            bool isPut = _shot.Kind == ShotKind.Put;
+            bool isPut = _shot.Kind == ShotKind.Putt;
 
             string source = _shot.Source;
             int sourceSeparator = source.IndexOf(':');

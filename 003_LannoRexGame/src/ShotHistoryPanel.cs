@@ -134,7 +134,7 @@ namespace LannoRex.Game
             for (int i = _entries.Count - 1; i >= oldest; i--)
             {
                 Entry e = _entries[i];
-                bool isPut = e.Shot.Kind == ShotKind.Put;
+                bool isPut = e.Shot.Kind == ShotKind.Putt;
                 // Full means hit with a known non-putter club; with no ClubSelection no shot is
                 // full.
                 bool isFull = e.Club != null && !e.Club.IsPutter;
@@ -181,7 +181,7 @@ namespace LannoRex.Game
             // The averaged club is that of the latest non-putt shot, and may be null when clubs
             // are unknown.
             for (int i = _entries.Count - 1; i >= 0 && last == null; i--)
-                if (_entries[i].Shot.Kind != ShotKind.Put) last = _entries[i].Club;
+                if (_entries[i].Shot.Kind != ShotKind.Putt) last = _entries[i].Club;
 
             int n = 0;
             double carry = 0, total = 0, offline = 0;
@@ -189,7 +189,7 @@ namespace LannoRex.Game
             {
                 // Matches by reference, so null matches null and unknown-club shots average
                 // together.
-                if (e.Shot.Kind == ShotKind.Put || !ReferenceEquals(e.Club, last)) continue;
+                if (e.Shot.Kind == ShotKind.Putt || !ReferenceEquals(e.Club, last)) continue;
                 n++;
                 carry += e.Result.CarryDistance;
                 total += e.Result.TotalDistance;

@@ -96,7 +96,7 @@ namespace LannoRex.Game
             switch (club)
             {
                 case ClubCategory.Driver: return DriverHeight;
-                case ClubCategory.FairwayWood:
+                case ClubCategory.Wood:
                 case ClubCategory.Hybrid: return WoodHeight;
                 // A putter gets no peg; zero height makes LateUpdate hide it and clear the ball's
                 // lift.

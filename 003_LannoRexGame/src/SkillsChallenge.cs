@@ -216,7 +216,7 @@ namespace LannoRex.Game
         private void OnEnable()
         {
             if (Game != null && !Game.IsOver
-                && (Game.Kind == SkillsGameKind.Balloons || Game.Blast != null))
+                && (Game.Kind == SkillsGameKind.InflatableTargets || Game.Blast != null))
             {
                 range?.SetKidsSandFree(true);
             }
@@ -357,9 +357,9 @@ namespace LannoRex.Game
             range.RestoreTarget();
 
             // Each roll starts from the tee, wherever the range last rested.
-            range.RollFromTheStart = kind == SkillsGameKind.SkeePro;
+            range.RollFromTheStart = kind == SkillsGameKind.SkeeBall;
 
-            if (kind == SkillsGameKind.SkeePro)
+            if (kind == SkillsGameKind.SkeeBall)
             {
                 // Skee Pro moves its flag onto the lane, along the straightest line from the tee.
                 rangeTarget = Mathf.Max(0, range.StraightestTarget());
@@ -385,7 +385,7 @@ namespace LannoRex.Game
             // A pin game and a board play the given flag; the others play every
             // flag out to it, nearest first.
             _order.Clear();
-            if (kind == SkillsGameKind.Pin || SkillsGame.PlaysOneTarget(kind))
+            if (kind == SkillsGameKind.ClosestToPin || SkillsGame.PlaysOneTarget(kind))
             {
                 _order.Add(rangeTarget);
             }
@@ -424,7 +424,7 @@ namespace LannoRex.Game
                 Environment.TickCount, TurnBatch, skills, blastLevel);
             _blast?.Hide(true);
             _localGameId = Guid.NewGuid().ToString("N");
-            controller.SkillsRequireSettledShot = kind == SkillsGameKind.BlastOff;
+            controller.SkillsRequireSettledShot = kind == SkillsGameKind.BlockBlast;
             _localPlayers = gameApp != null
                 ? gameApp.Settings.players.ConvertAll(p => p.Clone()).ToArray()
                 : new PlayerProfile[0];
@@ -433,9 +433,9 @@ namespace LannoRex.Game
             audio?.PrepareGames();
             audio?.PlayMusicFor(kind);
 
-            range.SetKidsSandFree(kind == SkillsGameKind.Balloons || kind == SkillsGameKind.BlastOff);
+            range.SetKidsSandFree(kind == SkillsGameKind.InflatableTargets || kind == SkillsGameKind.BlockBlast);
 
-            if (kind == SkillsGameKind.Balloons)
+            if (kind == SkillsGameKind.InflatableTargets)
             {
                 if (_inflatables == null)
                 {
@@ -662,7 +662,7 @@ namespace LannoRex.Game
 
             // The next level always starts with 50 balls, whatever the count was for the level
             // just played.
-            StartGame(SkillsGameKind.BlastOff, _chosenTarget, 50, level);
+            StartGame(SkillsGameKind.BlockBlast, _chosenTarget, 50, level);
         }
 
         public void EndGame()
@@ -848,14 +848,14 @@ namespace LannoRex.Game
                 StingerOutcome stingerOutcome = RangeStingers.Judge(result, flagMeters);
                 toast.Show(StingerRules.Call(stingerOutcome),
                     RangeStingers.Detail(result, flagMeters, HudText.UnitsOf(controller)),
-                    3.2f, stingerOutcome == StingerOutcome.High);
-                if (stingerOutcome == StingerOutcome.High && audio != null)
+                    3.2f, stingerOutcome == StingerOutcome.OverTheCeiling);
+                if (stingerOutcome == StingerOutcome.OverTheCeiling && audio != null)
                 {
                     audio.PlayGameCue(GameCue.Fanfare);
                 }
             }
 
-            if (Game.Kind != SkillsGameKind.Balloons)
+            if (Game.Kind != SkillsGameKind.InflatableTargets)
             {
                 return;
             }
@@ -916,7 +916,7 @@ namespace LannoRex.Game
             // they are pursuing instead.
             int aimedAt = Mathf.Clamp(_aimedAt, 0, _order.Count - 1);
             Vector3 target = range.TargetGreens[_order[aimedAt]].center;
-            bool balloons = Game.Kind == SkillsGameKind.Balloons;
+            bool balloons = Game.Kind == SkillsGameKind.InflatableTargets;
 
             // Carry-scored games and Balloons measure where the ball first landed; the others
             // measure where it came to rest.
@@ -948,7 +948,7 @@ namespace LannoRex.Game
 
             switch (Game.Kind)
             {
-                case SkillsGameKind.BlastOff:
+                case SkillsGameKind.BlockBlast:
                 {
                     LastAttempt = Game.RecordBlast(
                         _blast != null ? _blast.PendingHit : -1,
@@ -994,7 +994,7 @@ namespace LannoRex.Game
                     break;
                 }
 
-                case SkillsGameKind.Shape:
+                case SkillsGameKind.ShotShaper:
                 {
                     Vector3 carry = settled.CarryPosition.ToUnity() - settled.StartPosition.ToUnity();
                     Handedness hand = app != null ? app.Settings.PlayerAt(player).handedness : Handedness.Right;
@@ -1021,7 +1021,7 @@ namespace LannoRex.Game
                 {
                     GateOutcome outcome = _gates != null
                         ? _gates.Judge(settled, _roundAtLaunch, out _, out _)
-                        : GateOutcome.Over;
+                        : GateOutcome.Short;
                     int award = GatesPlan.Points(outcome, Game.TargetDistanceMeters(aimedAt), miss);
                     LastAttempt = Game.RecordAward(miss, award, _roundAtLaunch,
                         source, _clubCode, Vector3.Dot(landing - target, toward), Vector3.Dot(landing - target, along));
@@ -1062,8 +1062,8 @@ namespace LannoRex.Game
                     break;
                 }
 
-                case SkillsGameKind.Rung:
                 case SkillsGameKind.Ladder:
+                case SkillsGameKind.CashGame:
                 {
                     // Rung and Ladder measure against the flag they are pursuing, not the one the
                     // ball was aimed at, so a ball hit toward another flag still counts against
@@ -1082,7 +1082,7 @@ namespace LannoRex.Game
                     break;
                 }
 
-                case SkillsGameKind.Chip:
+                case SkillsGameKind.Darts:
                 {
                     Vector3 carry = settled.CarryPosition.ToUnity();
                     LastAttempt = Game.RecordOffset(
@@ -1093,15 +1093,15 @@ namespace LannoRex.Game
                     break;
                 }
 
-                case SkillsGameKind.SkeePro:
-                case SkillsGameKind.Precision:
+                case SkillsGameKind.SkeeBall:
+                case SkillsGameKind.Battleship:
                     LastAttempt = Game.RecordOffset(
                         Vector3.Dot(landing - target, toward),
                         Vector3.Dot(landing - target, along),
                         aimedAt, source, _clubCode);
                     SkillsGameText.Toast(Game, LastAttempt, unit, ref toastTitle, ref toastDetail);
                     _battleship?.Refresh();
-                    if (Game.Kind == SkillsGameKind.Precision)
+                    if (Game.Kind == SkillsGameKind.Battleship)
                     {
                         _battleship?.Strike(LastAttempt.Cell, LastAttempt.Outcome);
                     }
@@ -1137,7 +1137,7 @@ namespace LannoRex.Game
                             + "   ·   TOTAL " + Game.TotalPoints(player)
                         : "FIRST LANDING MISSED THE RINGS   ·   TRY AGAIN";
                 }
-                else if (Game.Kind == SkillsGameKind.Pin)
+                else if (Game.Kind == SkillsGameKind.ClosestToPin)
                 {
                     // The "nearest" comparison uses the best miss from before this shot, read
                     // before it was recorded.
@@ -1178,7 +1178,7 @@ namespace LannoRex.Game
 
             // The computer's call is timed ComputerCallDelay after the shot and made later by
             // Update, or straight away if another shot is scored first.
-            if (Game.Kind == SkillsGameKind.Precision && Game.Battleship != null
+            if (Game.Kind == SkillsGameKind.Battleship && Game.Battleship != null
                 && Game.Battleship.HasComputer && !Game.IsOver)
             {
                 _computerDue = Time.time + ComputerCallDelay;
@@ -1236,21 +1236,21 @@ namespace LannoRex.Game
 
             switch (game.Kind)
             {
-                case SkillsGameKind.Shape:
+                case SkillsGameKind.ShotShaper:
                     return attempt.Shape != null && attempt.Shape.Matched
                         ? GameCue.Through : GameCue.None;
-                case SkillsGameKind.Rung:
+                case SkillsGameKind.Ladder:
                     if (attempt.Outcome == "top") { return GameCue.Fanfare; }
                     return attempt.Outcome == "up" ? GameCue.Up : GameCue.Back;
-                case SkillsGameKind.Ladder:
+                case SkillsGameKind.CashGame:
                     if (attempt.Outcome == "done") { return GameCue.Fanfare; }
                     return attempt.Outcome == "on" ? GameCue.Through : GameCue.None;
-                case SkillsGameKind.SkeePro:
+                case SkillsGameKind.SkeeBall:
                     return attempt.Points >= 100 ? GameCue.Fanfare : GameCue.None;
-                case SkillsGameKind.Chip:
+                case SkillsGameKind.Darts:
                     return attempt.Outcome == "game" || attempt.Outcome == "bull"
                         ? GameCue.Fanfare : GameCue.None;
-                case SkillsGameKind.Precision:
+                case SkillsGameKind.Battleship:
                     // Battleship outcomes map to cues as "sunk" or "fleet" to the sinking cue,
                     // "hit" to the hit cue, and anything else to none; ComputerTurn uses the same
                     // mapping for the computer's calls.
@@ -1449,7 +1449,7 @@ namespace LannoRex.Game
             int rangeTarget = _order[Mathf.Clamp(gameTarget, 0, _order.Count - 1)];
             bool moved = range.ActiveTarget != rangeTarget;
             range.SetActiveTarget(rangeTarget);
-            _inflatables?.SetActive(Game.Kind == SkillsGameKind.Balloons ? rangeTarget : -1);
+            _inflatables?.SetActive(Game.Kind == SkillsGameKind.InflatableTargets ? rangeTarget : -1);
             ShowBeacon();
 
             // The caddie offers a club only when the flag has changed, when the game starts, or
@@ -1457,7 +1457,7 @@ namespace LannoRex.Game
             // repeated flag is kept.
             if (clubs != null && (moved || first || Game.Blast != null))
             {
-                clubs.Select(Game.Kind == SkillsGameKind.SkeePro
+                clubs.Select(Game.Kind == SkillsGameKind.SkeeBall
                     ? ClubSet.Find("PT")
                     : ClubSet.SuggestFor(Game.Blast != null
                         ? Game.Blast.Distance(Game.CurrentPlayer)
@@ -1494,7 +1494,7 @@ namespace LannoRex.Game
         /// </summary>
         private void ShowBoards(bool on)
         {
-            bool skee = on && Game != null && Game.Kind == SkillsGameKind.SkeePro;
+            bool skee = on && Game != null && Game.Kind == SkillsGameKind.SkeeBall;
             if (skee)
             {
                 if (_skee == null)
@@ -1509,7 +1509,7 @@ namespace LannoRex.Game
                 _skee?.Hide();
             }
 
-            bool darts = on && Game != null && Game.Kind == SkillsGameKind.Chip;
+            bool darts = on && Game != null && Game.Kind == SkillsGameKind.Darts;
             if (darts)
             {
                 if (_dartboard == null)
@@ -1610,7 +1610,7 @@ namespace LannoRex.Game
             }
 
             // Balloons and blocks boards mark their own targets.
-            if (Game != null && !Game.IsOver && (Game.Kind == SkillsGameKind.Balloons
+            if (Game != null && !Game.IsOver && (Game.Kind == SkillsGameKind.InflatableTargets
                 || Game.Blast != null))
             {
                 beacon.gameObject.SetActive(false);
@@ -1618,7 +1618,7 @@ namespace LannoRex.Game
             }
 
             int target = range != null ? range.ActiveTarget : -1;
-            bool skee = Game != null && Game.Kind == SkillsGameKind.SkeePro;
+            bool skee = Game != null && Game.Kind == SkillsGameKind.SkeeBall;
             // Skee marks its own lane, so the beacon is hidden for it and when no flag is active.
             beacon.gameObject.SetActive(target >= 0 && !skee);
             if (target < 0 || skee)
@@ -1628,7 +1628,7 @@ namespace LannoRex.Game
 
             // A board printed on the ground needs no ring over it.
             bool printed = Game != null && !Game.IsOver
-                && (Game.Kind == SkillsGameKind.SkeePro || Game.Kind == SkillsGameKind.Chip);
+                && (Game.Kind == SkillsGameKind.SkeeBall || Game.Kind == SkillsGameKind.Darts);
             if (_ring != null)
             {
                 _ring.gameObject.SetActive(!printed);
@@ -1806,13 +1806,13 @@ namespace LannoRex.Game
         {
             DistanceUnit unit = HudText.UnitsOf(controller);
             string each = Game.PlayerCount > 1 ? " EACH" : string.Empty;
-            if (Game.Kind == SkillsGameKind.BlastOff)
+            if (Game.Kind == SkillsGameKind.BlockBlast)
             {
                 return "KNOCK OUT EVERY CREATURE · PAR 5"
                     + each + " · EVERY BALL UNDER PAR IS A BONUS · UP TO 3 STARS";
             }
 
-            if (Game.Kind == SkillsGameKind.Shape)
+            if (Game.Kind == SkillsGameKind.ShotShaper)
             {
                 return "DRAW, THEN FADE · 6 CHALLENGES · MATCH PATH, FACE AND THE CENTER LINE · NO SPEED POINTS";
             }
@@ -1837,41 +1837,41 @@ namespace LannoRex.Game
                     + "   ·   " + Game.ShotsPerTarget + (Game.ShotsPerTarget == 1 ? " BALL" : " BALLS") + " A FLAG" + each;
             }
 
-            if (Game.Kind == SkillsGameKind.Rung)
+            if (Game.Kind == SkillsGameKind.Ladder)
             {
                 return Game.TargetCount + (Game.TargetCount == 1 ? " RUNG, " : " RUNGS, ")
                     + TargetText(0, unit) + " TO " + TargetText(Game.TargetCount - 1, unit)
                     + "   ·   " + Game.ShotsPerPlayer + (Game.ShotsPerPlayer == 1 ? " BALL" : " BALLS") + each;
             }
 
-            if (Game.Kind == SkillsGameKind.Ladder)
+            if (Game.Kind == SkillsGameKind.CashGame)
             {
                 return Game.TargetCount + (Game.TargetCount == 1 ? " FLAG, " : " FLAGS, ")
                     + TargetText(0, unit) + " TO " + TargetText(Game.TargetCount - 1, unit)
                     + "   ·   " + (Game.PlayerCount > 1 ? "FIRST ROUND THE CLOCK WINS" : "FEWEST BALLS ROUND THE CLOCK");
             }
 
-            if (Game.Kind == SkillsGameKind.SkeePro)
+            if (Game.Kind == SkillsGameKind.SkeeBall)
             {
                 return TargetText(0, unit) + "   ·   "
                     + Game.ShotsPerPlayer + (Game.ShotsPerPlayer == 1 ? " BALL" : " BALLS") + each + "   ·   PUTT IT UP THE LANE";
             }
 
-            if (Game.Kind == SkillsGameKind.Chip)
+            if (Game.Kind == SkillsGameKind.Darts)
             {
                 return TargetText(0, unit) + "   ·   301 DOWN TO 0, OUT ON A DOUBLE"
                     + "   ·   UP TO " + Game.ShotsPerPlayer + " BALLS" + each;
             }
 
-            if (Game.Kind == SkillsGameKind.Precision)
+            if (Game.Kind == SkillsGameKind.Battleship)
             {
                 return "5 BY 6 GRID TO " + TargetText(0, unit)
                     + "   ·   SHIPS HIDDEN   ·   UP TO " + Game.ShotsPerPlayer + " BALLS" + each;
             }
 
-            if (Game.Kind != SkillsGameKind.Pin)
+            if (Game.Kind != SkillsGameKind.ClosestToPin)
             {
-                string kind = Game.Kind == SkillsGameKind.Balloons ? " INFLATABLE" : " FLAG";
+                string kind = Game.Kind == SkillsGameKind.InflatableTargets ? " INFLATABLE" : " FLAG";
                 return Game.TargetCount + kind + (Game.TargetCount == 1 ? ", " : "S, ")
                     + TargetText(0, unit) + " TO " + TargetText(Game.TargetCount - 1, unit)
                     + "   ·   " + Game.ShotsPerPlayer + (Game.ShotsPerPlayer == 1 ? " BALL" : " BALLS") + each;
@@ -1891,7 +1891,7 @@ namespace LannoRex.Game
                 return string.Empty;
             }
 
-            if (Game.Kind == SkillsGameKind.SkeePro)
+            if (Game.Kind == SkillsGameKind.SkeeBall)
             {
                 return LaneText(SkeeLaneChoice, unit);
             }

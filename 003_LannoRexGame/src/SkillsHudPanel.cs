@@ -169,9 +169,9 @@ namespace LannoRex.Game
             int player = game.CurrentPlayer;
             LannoRexApp app = controller != null ? controller.App : null;
             bool multi = game.PlayerCount > 1;
-            string goalLabel = game.Kind == SkillsGameKind.Inflatables ? "INFLATABLE" : "FLAG";
+            string goalLabel = game.Kind == SkillsGameKind.InflatableTargets ? "INFLATABLE" : "FLAG";
             string goalText = HudText.WithSmallUnit(skills.TargetText(game.CurrentTargetIndex, unit));
-            if (game.Kind == SkillsGameKind.Ranges)
+            if (game.Kind == SkillsGameKind.Gates)
             {
                 goalLabel = "GATE " + (game.CurrentTargetIndex + 1)
                     + " OF " + game.TargetCount;
@@ -185,7 +185,7 @@ namespace LannoRex.Game
                 goalText = round.Name + "<size=60%><color=#B1C2CF> "
                     + RangeGates.Height(round.HeightMeters, unit) + "</color></size>";
             }
-            if (game.Kind == SkillsGameKind.Stinger)
+            if (game.Kind == SkillsGameKind.Stingers)
             {
                 // The height limit the shot is played under, shown before the shot.
                 goalLabel = "FLAG   ·   CEILING " + RangeGates.Height(
@@ -200,10 +200,10 @@ namespace LannoRex.Game
                 case SkillsGameKind.Ladder:
                     goalLabel = "RUNG " + game.Ladder.Rung(player) + " OF " + game.Ladder.Rungs;
                     break;
-                case SkillsGameKind.Clock:
+                case SkillsGameKind.CashGame:
                     goalLabel = "FLAG " + (game.Clock.FlagsDone(player) + 1) + " OF " + game.Clock.Flags;
                     break;
-                case SkillsGameKind.Corridor:
+                case SkillsGameKind.TargetChallenge:
                     goalLabel = "LANE";
                     break;
                 case SkillsGameKind.Darts:
@@ -251,11 +251,11 @@ namespace LannoRex.Game
 
             var last = skills.LastAttempt;
             string lastText = last != null
-                ? game.Kind == SkillsGameKind.Inflatables
+                ? game.Kind == SkillsGameKind.InflatableTargets
                     ? last.Points + (last.BonusPoints > 0 ? " + " + last.BonusPoints : "") + " PTS"
                     : Small(SkillsChallenge.Proximity(last.MissMeters, unit))
                 : "–";
-            if (game.Kind == SkillsGameKind.Ranges && last != null)
+            if (game.Kind == SkillsGameKind.Gates && last != null)
                 lastText = HudText.WithSmallUnit(last.Points + " PTS");
             if (game.Shape != null)
             {
@@ -264,7 +264,7 @@ namespace LannoRex.Game
             }
             if (game.Kind == SkillsGameKind.Windows && last != null)
                 lastText = HudText.WithSmallUnit(last.Points + " PTS");
-            if (game.Kind == SkillsGameKind.Stinger && last != null)
+            if (game.Kind == SkillsGameKind.Stingers && last != null)
                 lastText = HudText.WithSmallUnit(last.Points + " PTS");
             // For these kinds the best column shows game progress instead of nearest or points.
             switch (game.Kind)
@@ -274,7 +274,7 @@ namespace LannoRex.Game
                     bestText = game.Ladder.Peak(player).ToString(
                         System.Globalization.CultureInfo.InvariantCulture);
                     break;
-                case SkillsGameKind.Clock:
+                case SkillsGameKind.CashGame:
                     bestLabel = "GREENS HIT";
                     bestText = game.Clock.FlagsDone(player).ToString(
                         System.Globalization.CultureInfo.InvariantCulture);
@@ -392,7 +392,7 @@ namespace LannoRex.Game
             // from target count, farthest target and balls each.
             Set(_resultsSubtitle, BoardSubtitle(game, unit) ?? (practice
             ? skills.TargetText(0, unit)
-            : game.TargetCount + (game.Kind == SkillsGameKind.Inflatables
+            : game.TargetCount + (game.Kind == SkillsGameKind.InflatableTargets
                 ? game.TargetCount == 1 ? " INFLATABLE AT " : " INFLATABLES TO "
                 : game.TargetCount == 1 ? " FLAG AT " : " FLAGS TO ")
                 + skills.TargetText(game.TargetCount - 1, unit))
@@ -487,19 +487,19 @@ namespace LannoRex.Game
             string subject = game.ShotsPerPlayer + (game.ShotsPerPlayer == 1 ? " BALL" : " BALLS") + each;
             // The farthest target is the last index, so TargetCount must be at least one.
             string far = skills.TargetText(game.TargetCount - 1, unit);
-            if (game.Kind == SkillsGameKind.Ranges) return game.TargetCount + " GATES AT "
+            if (game.Kind == SkillsGameKind.Gates) return game.TargetCount + " GATES AT "
                 + far + "   ·   " + subject;
-            if (game.Kind == SkillsGameKind.ShotShape) return "6 SHAPES · UP TO "
+            if (game.Kind == SkillsGameKind.ShotShaper) return "6 SHAPES · UP TO "
                 + subject + " · SPEED EARNS NO POINTS";
-            if (game.Kind == SkillsGameKind.HazardRun) return "PAR " + 5 + each
+            if (game.Kind == SkillsGameKind.BlockBlast) return "PAR " + 5 + each
                 + " · PLAYED UNTIL EVERY CREATURE IS DOWN · UP TO 3 STARS";
             if (game.Kind == SkillsGameKind.Windows) return game.TargetCount + " WINDOWS AT "
                 + far + "   ·   " + subject;
             if (game.Kind == SkillsGameKind.Ladder) return game.TargetCount
                 + (game.TargetCount == 1 ? " RUNG AT " : " RUNGS TO ") + far + "   ·   " + subject;
-            if (game.Kind == SkillsGameKind.Clock) return game.TargetCount
+            if (game.Kind == SkillsGameKind.CashGame) return game.TargetCount
                 + (game.TargetCount == 1 ? " FLAG AT " : " FLAGS TO ") + far + "   ·   UP TO " + subject;
-            if (game.Kind == SkillsGameKind.Corridor) return far + " LANE   ·   " + subject;
+            if (game.Kind == SkillsGameKind.TargetChallenge) return far + " LANE   ·   " + subject;
             if (game.Kind == SkillsGameKind.Darts) return far + "   ·   "
                 + 301 + "   ·   UP TO " + subject;
             if (game.Kind == SkillsGameKind.Battleship) return 5 + " BY "

@@ -86,7 +86,7 @@ namespace LannoRex.Game
         private static readonly int[] s_manyBalls = { 5, 10, 15 };
         private static readonly int[] s_dartsBalls = { 10, 20, 30 };
         private static readonly int[] s_shapeBalls = { 12, 18, 30 };
-        private static DrillKind s_lastKind = DrillKind.ApproachSet;
+        private static DrillKind s_lastKind = DrillKind.ApproachChallenge;
         private static int s_lastBalls = 1;
         private VisualElement _rangeGroup;
         private VisualElement _courseGroup;
@@ -147,7 +147,7 @@ namespace LannoRex.Game
             ("drill-kind-fairway", "Ten drives at the fairway."),
             ("drill-kind-wedges", "Three wedges at three swing lengths."),
         };
-        private static readonly DrillKind[] DrillKinds = { DrillKind.ApproachSet, DrillKind.UpDown, DrillKind.BunkerSet, DrillKind.PuttingClock, DrillKind.LongDrive, DrillKind.FairwayHitter, DrillKind.WedgeDistances };
+        private static readonly DrillKind[] DrillKinds = { DrillKind.ApproachChallenge, DrillKind.UpAndDown, DrillKind.BunkerChallenge, DrillKind.PuttingLadder, DrillKind.LongDrive, DrillKind.FairwayFinder, DrillKind.WedgeMatrix };
 
         public SkillsScreen(PauseMenuContext menu, Func<SkillsChallenge> skills, Func<bool> midRound,
             Func<string> courseScene) : base(menu)
@@ -200,12 +200,12 @@ namespace LannoRex.Game
                 [SkillsGameKind.Gates] = root.Q<Button>("skills-kind-gates"),
                 [SkillsGameKind.Windows] = root.Q<Button>("skills-kind-windows"),
                 [SkillsGameKind.Stingers] = root.Q<Button>("skills-kind-stingers"),
-                [SkillsGameKind.TheLadder] = root.Q<Button>("skills-kind-theladder"),
-                [SkillsGameKind.Clock] = root.Q<Button>("skills-kind-clock"),
+                [SkillsGameKind.Ladder] = root.Q<Button>("skills-kind-theladder"),
+                [SkillsGameKind.CashGame] = root.Q<Button>("skills-kind-clock"),
                 [SkillsGameKind.SkeeBall] = root.Q<Button>("skills-kind-skeeball"),
                 [SkillsGameKind.Darts] = root.Q<Button>("skills-kind-darts"),
                 [SkillsGameKind.Battleship] = root.Q<Button>("skills-kind-battleship"),
-                [SkillsGameKind.ShapeIt] = root.Q<Button>("skills-kind-shaper"),
+                [SkillsGameKind.ShotShaper] = root.Q<Button>("skills-kind-shaper"),
                 [SkillsGameKind.BlockBlast] = root.Q<Button>("skills-kind-blast"),
             };
             _skillsEnd = root.Q<Button>("skills-end");
@@ -227,11 +227,11 @@ namespace LannoRex.Game
             Bind(_skillsEnd, () => Menu.Destinations.ReturnToActivities());
             Bind(_skillsClosest, () => { _skillsKind = SkillsGameKind.ClosestToPin; ShowSkillsChoice(); });
             Bind(_skillsChallenge, () => { _skillsKind = SkillsGameKind.TargetChallenge; ShowSkillsChoice(); });
-            Bind(_skillsLadder, () => { _skillsKind = SkillsGameKind.LevelLadder; ShowSkillsChoice(); });
-            Bind(_skillsRandom, () => { _skillsKind = SkillsGameKind.RandomLadder; ShowSkillsChoice(); });
+            Bind(_skillsLadder, () => { _skillsKind = SkillsGameKind.CarryLadder; ShowSkillsChoice(); });
+            Bind(_skillsRandom, () => { _skillsKind = SkillsGameKind.RandomCarry; ShowSkillsChoice(); });
             Bind(_skillsInflatable, () =>
             {
-                _skillsKind = SkillsGameKind.InflatableTarget;
+                _skillsKind = SkillsGameKind.InflatableTargets;
                 _skillsTarget = 0;
                 _skillsBallChoice = 0;
                 ShowSkillsChoice();
@@ -256,7 +256,7 @@ namespace LannoRex.Game
             // Kept in a static field so the page can still label targets after leaving the range,
             // when no SkillsChallenge exists. The built-in values are used until a range has been
             // seen.
-            if (skills != null) s_rangeDistances = skills.TargetsByDistance().ConvertAll(i => skills.Range.DistanceTo(i)).ToArray();
+            if (skills != null) s_rangeDistances = skills.TargetsByDistance().ConvertAll(i => (double)skills.Range.DistanceTo(i)).ToArray();
             SetVisible(_skillsStart, true);
             BindCourseGroup(root);
             BuildSteps(root);
@@ -460,7 +460,7 @@ namespace LannoRex.Game
         /// <summary>Opens the drills page on the up-and-down drill, past the choosing step.</summary>
         public void ShowReview()
         {
-            _drillKind = DrillKind.UpDown;
+            _drillKind = DrillKind.UpAndDown;
             _drillBallChoice = 0;
             _ground = true;
             ShowNow();
@@ -544,9 +544,9 @@ namespace LannoRex.Game
             bool closest = _skillsKind == SkillsGameKind.ClosestToPin;
             Select(_skillsClosest, closest);
             Select(_skillsChallenge, _skillsKind == SkillsGameKind.TargetChallenge);
-            Select(_skillsLadder, _skillsKind == SkillsGameKind.LevelLadder);
-            Select(_skillsRandom, _skillsKind == SkillsGameKind.RandomLadder);
-            bool inflate = _skillsKind == SkillsGameKind.InflatableTarget;
+            Select(_skillsLadder, _skillsKind == SkillsGameKind.CarryLadder);
+            Select(_skillsRandom, _skillsKind == SkillsGameKind.RandomCarry);
+            bool inflate = _skillsKind == SkillsGameKind.InflatableTargets;
             Select(_skillsInflatable, inflate);
             foreach (KeyValuePair<SkillsGameKind, Button> chosen in _skillsKindButtons)
                 Select(chosen.Value, _skillsKind == chosen.Key);
@@ -645,41 +645,41 @@ namespace LannoRex.Game
         /// </summary>
         private int[] BallChoices(SkillsGameKind kind)
             => kind == SkillsGameKind.ClosestToPin ? s_closestBalls
-            : kind == SkillsGameKind.ShapeIt ? s_shapeBalls
+            : kind == SkillsGameKind.ShotShaper ? s_shapeBalls
             : kind == SkillsGameKind.BlockBlast ? new[] { 5, 5, 5 }
             : kind == SkillsGameKind.Gates ? s_challengeBalls
             : kind == SkillsGameKind.Windows ? s_challengeBalls
             : kind == SkillsGameKind.Stingers ? s_challengeBalls
-            : kind == SkillsGameKind.TheLadder ? s_challengeBalls
-            : kind == SkillsGameKind.Clock ? s_challengeBalls
+            : kind == SkillsGameKind.Ladder ? s_challengeBalls
+            : kind == SkillsGameKind.CashGame ? s_challengeBalls
             : kind == SkillsGameKind.SkeeBall ? s_manyBalls
             : kind == SkillsGameKind.Darts ? s_dartsBalls
             : kind == SkillsGameKind.Battleship ? s_challengeBalls
             : s_challengeBalls;
         private static string TargetLabel(SkillsGameKind kind)
             => kind == SkillsGameKind.ClosestToPin ? "THE FLAG"
-            : kind == SkillsGameKind.ShapeIt ? "TARGET LINE · DISTANCE IS NOT SCORED"
+            : kind == SkillsGameKind.ShotShaper ? "TARGET LINE · DISTANCE IS NOT SCORED"
             : kind == SkillsGameKind.BlockBlast ? "EACH PLAYER'S SKILL LEVEL · SAVED WHEN YOU START"
-            : kind == SkillsGameKind.InflatableTarget ? "FARTHEST INFLATABLE"
+            : kind == SkillsGameKind.InflatableTargets ? "FARTHEST INFLATABLE"
             : kind == SkillsGameKind.Gates ? "THE FLAG"
             : kind == SkillsGameKind.Windows ? "THE FLAG"
             : kind == SkillsGameKind.Stingers ? "LONGEST FLAG"
-            : kind == SkillsGameKind.TheLadder ? "TOP RUNG"
-            : kind == SkillsGameKind.Clock ? "LAST FLAG"
+            : kind == SkillsGameKind.Ladder ? "TOP RUNG"
+            : kind == SkillsGameKind.CashGame ? "LAST FLAG"
             : kind == SkillsGameKind.SkeeBall ? "THE LANE"
             : kind == SkillsGameKind.Darts ? "THE BOARD"
             : kind == SkillsGameKind.Battleship ? "THE GRID REACHES"
             : "LONGEST FLAG";
         private static string BallsLabel(SkillsGameKind kind)
             => kind == SkillsGameKind.ClosestToPin ? "BALLS EACH"
-            : kind == SkillsGameKind.ShapeIt ? "SCORED SHOTS EACH, AT MOST"
+            : kind == SkillsGameKind.ShotShaper ? "SCORED SHOTS EACH, AT MOST"
             : kind == SkillsGameKind.BlockBlast ? "PAR · PLAYED UNTIL EVERY CREATURE IS DOWN"
-            : kind == SkillsGameKind.InflatableTarget ? "BALLS AT EACH TARGET"
+            : kind == SkillsGameKind.InflatableTargets ? "BALLS AT EACH TARGET"
             : kind == SkillsGameKind.Gates ? "BALLS AT EACH GATE"
             : kind == SkillsGameKind.Windows ? "BALLS AT EACH WINDOW"
             : kind == SkillsGameKind.Stingers ? "BALLS AT EACH FLAG"
-            : kind == SkillsGameKind.TheLadder ? "BALLS AT EACH RUNG"
-            : kind == SkillsGameKind.Clock ? "BALLS AT EACH FLAG"
+            : kind == SkillsGameKind.Ladder ? "BALLS AT EACH RUNG"
+            : kind == SkillsGameKind.CashGame ? "BALLS AT EACH FLAG"
             : kind == SkillsGameKind.SkeeBall ? "BALLS EACH"
             : kind == SkillsGameKind.Darts ? "BALLS EACH, AT MOST"
             : kind == SkillsGameKind.Battleship ? "DOZENS OF BALLS EACH"
@@ -687,19 +687,19 @@ namespace LannoRex.Game
 
         private string Note(SkillsGameKind kind)
         {
-            string game = kind == SkillsGameKind.ShapeIt
+            string game = kind == SkillsGameKind.ShotShaper
                 ? "Alternate draws and fades through six challenges. Match the club path and face-to-path guides, curve back toward the center line and land close to it to advance. Each shot scores 0–100 and compares with your own previous try. 85+ points and all three tolerances matched advances; otherwise retry. Pick a comfortable club: distance and speed earn no points. Forgiveness locks per player from their first readable shot: under 70, 70–94 or 95+ mph club speed; missing speed uses medium. Requires club path and face readings; missing data costs no turn. Targets are game exercises, not a universal ideal swing."
                 : kind == SkillsGameKind.BlockBlast
                 ? BlastIslandTheme.For(_blastStage).Name + ". Knock out every creature on the island to clear it: the level lasts until the last one falls. Par is five balls, and every ball under par is worth 1,000 when you clear it. Aim at TNT and low supports. Falling blocks knock out the creatures they land on, and a creature whose floor gives way falls too. Only FIREBALL and SHOCKWAVE balls shatter blocks; TNT throws them. Fallen blocks clear away once they settle. Teal Raiders score 500, purple horned Bruisers 1,000, and red pirate Captains 2,000. TNT crates score 250 and blocks 100. One star for clearing the island, two and three for the score. Each player keeps their own puzzle and skill distance. Choose your target in the AIM panel at the upper left."
                 : kind == SkillsGameKind.ClosestToPin ? "Everybody hits the same number of balls at one flag, in turn. The ball that finishes nearest wins. Straight is the line to the flag."
-                : kind == SkillsGameKind.LevelLadder || kind == SkillsGameKind.RandomLadder
-                ? (kind == SkillsGameKind.LevelLadder ? "Work from short to long. " : "The distances come in a balanced, repeatable shuffled sequence. ") + "Each ball is scored at first landing, not after roll. See short/long and left/right feedback. Results save automatically, including mock-shot sources. Within 1% scores 100; beyond 20% scores zero."
-                : kind == SkillsGameKind.InflatableTarget ? "Big inflatable rings replace the flags, from the nearest to the farthest one you choose. Land inside the outer ring for 25, the middle for 50, the inner for 75, or the center for 100. First landing counts; rolls do not. Sand becomes playable turf in this mode. Consecutive hits earn a growing bonus, up to 30 points. Players take turns and every ball earns a fresh try."
+                : kind == SkillsGameKind.CarryLadder || kind == SkillsGameKind.RandomCarry
+                ? (kind == SkillsGameKind.CarryLadder ? "Work from short to long. " : "The distances come in a balanced, repeatable shuffled sequence. ") + "Each ball is scored at first landing, not after roll. See short/long and left/right feedback. Results save automatically, including mock-shot sources. Within 1% scores 100; beyond 20% scores zero."
+                : kind == SkillsGameKind.InflatableTargets ? "Big inflatable rings replace the flags, from the nearest to the farthest one you choose. Land inside the outer ring for 25, the middle for 50, the inner for 75, or the center for 100. First landing counts; rolls do not. Sand becomes playable turf in this mode. Consecutive hits earn a growing bonus, up to 30 points. Players take turns and every ball earns a fresh try."
                 : kind == SkillsGameKind.Gates ? "Two posts stand fifteen yards ahead of the mat on the line to the flag you choose, and over nine rounds the gate narrows from wide to narrow to tight and moves to either side. A ball that flies between the posts is scored at the flag like the target challenge; a ball that hits a post or misses the gap scores nothing. Players take turns, with the same number of balls at each gate."
                 : kind == SkillsGameKind.Windows ? "A hoop stands thirty yards ahead of the mat on the line to the flag you choose, held low, then in the middle, then high. A ball that flies through the hoop is scored at the flag like the target challenge; a ball that touches the ring or misses it scores nothing. Players take turns, with the same number of balls at each window."
                 : kind == SkillsGameKind.Stingers ? "Play every flag from the shortest to the one you choose with a knockdown: the ball must stay under a ceiling that rises with the flag, a tenth of its distance from 20 feet up to 46, and still carry past a line at ninety percent of the flag's distance. A ball that does both is scored at the flag like the target challenge, a ball under the ceiling but short of the line scores half, and a ball over the ceiling scores nothing."
-                : kind == SkillsGameKind.TheLadder ? "The flags from the shortest to the one you choose are the rungs, and everybody starts on the first. A ball that finishes within about 9% of the distance climbs a rung; a miss drops you back to the first. You are done when you climb past the top rung or run out of balls, and the highest rung reached wins."
-                : kind == SkillsGameKind.Clock ? "Hit each flag's green in order, from the shortest to the one you choose; the ball must come to rest on the green to move on. The first player round the clock wins. On your own, the score is how many balls it takes, and the balls run out at twice the number chosen for each flag."
+                : kind == SkillsGameKind.Ladder ? "The flags from the shortest to the one you choose are the rungs, and everybody starts on the first. A ball that finishes within about 9% of the distance climbs a rung; a miss drops you back to the first. You are done when you climb past the top rung or run out of balls, and the highest rung reached wins."
+                : kind == SkillsGameKind.CashGame ? "Hit each flag's green in order, from the shortest to the one you choose; the ball must come to rest on the green to move on. The first player round the clock wins. On your own, the score is how many balls it takes, and the balls run out at twice the number chosen for each flag."
                 : kind == SkillsGameKind.SkeeBall ? "Putt up a wooden lane on a pier at sunset. The ramp at the end throws the ball up into a tilted board of wooden rings around a red cup: 100 in the cup, then 75, 50 and 25 out to the edge. Every ball is played as a putt, so it rolls from the start; a full swing doesn't count. Pace is everything: too soft and it rolls back down, too firm and it flies past the cup. A ball outside the rings scores nothing. The most points wins."
                 : kind == SkillsGameKind.Darts ? "A dartboard lies on the lawn of a pub garden, and the ball sticks where it first comes down. A wedge scores its number, the thin outer ring doubles it and the inner ring triples it; the bull is 50 and the ring round it 25. Everybody counts down from 301 and has to finish on a double or the bull. A ball that would leave you below 0, on 1, or on 0 without a double is a bust and takes nothing off. The first to 0 wins; otherwise the fewest left when the balls run out wins."
                 : kind == SkillsGameKind.Battleship ? "Out on the open sea, a grid of five columns and six rows floats in front of the flag you choose, from a quarter of the way out to the flag itself. Each player's three ships are hidden in it; where your ball comes down in the water calls a cell, and an opponent's ship there takes a hit. Sink all of their ships to win. On your own, you hunt the computer's ships. Before the first ball each player places their own ships on a chart of the grid: the arrows move a ship, the club keys turn it, Enter places it, and Esc leaves the rest to chance."

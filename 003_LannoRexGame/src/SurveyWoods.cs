@@ -364,13 +364,13 @@ namespace LannoRex.Game
                 {
                     // Tree rows are planting lines, not obstacles, so they are not stamped into
                     // the keep-off mask.
-                    if (line == null || line.kind == SurveyLineKind.Trees) continue;
+                    if (line == null || line.kind == SurveyLineKind.TreeRow) continue;
                     // Paths use a fixed 1.5 m half width; other lines use half their mapped width
                     // with at least 1 m.
-                    float half = line.kind == SurveyLineKind.Path ? 1.5f
+                    float half = line.kind == SurveyLineKind.CartPath ? 1.5f
                                                                   : Mathf.Max(1f, (float)line.width * 0.5f);
                     Stamp(_keepOff, ToCells(line.points), half / MaskCell + CellReach / MaskCell + KeepOffClearance / MaskCell);
-                    if (line.kind == SurveyLineKind.Water)
+                    if (line.kind == SurveyLineKind.Stream)
                         Stamp(water, ToCells(line.points), half / MaskCell + 0.5f);
                     else if (line.kind == SurveyLineKind.Road)
                         Stamp(town, ToCells(line.points), half / MaskCell + 0.5f);
@@ -612,7 +612,7 @@ namespace LannoRex.Game
             uint treeRow = 0;
             foreach (var line in survey.lines)
             {
-                if (line == null || line.kind != SurveyLineKind.Trees) continue;
+                if (line == null || line.kind != SurveyLineKind.TreeRow) continue;
                 treeRow++;
                 var points = SurveyPoints.Parse(line.points);
                 uint along = 0;

@@ -254,7 +254,7 @@ namespace LannoRex.Game
                     shape.Islands = holes.ToArray();
                 }
                 // The marking depends on whether the hole's line crosses this ring.
-                if (area.kind == SurveyAreaKind.PenaltyArea) shape.Marking = PenaltyAreas.Of(area.tags, PenaltyAreas.Crosses(Flat(_line), Flat(ring), true));
+                if (area.kind == SurveyAreaKind.Water) shape.Marking = PenaltyAreas.Of(area.tags, PenaltyAreas.Crosses(Flat(_line), Flat(ring), true));
                 _shapes.Add(shape);
 
                 // Only bunkers tagged with this hole's number are counted, though every bunker on
@@ -270,7 +270,7 @@ namespace LannoRex.Game
                 if (surveyLine == null) continue;
                 Vector2[] points = ToLocal(SurveyPoints.Parse(surveyLine.points));
                 if (points.Length < 2 || !OnThisGround(points, 10f)) continue;
-                if (surveyLine.kind == SurveyLineKind.Path) pathLines.Add(points);
+                if (surveyLine.kind == SurveyLineKind.CartPath) pathLines.Add(points);
                 else if (surveyLine.kind == SurveyLineKind.Road)
                 {
                     // Roads are grouped by width in tenths of a metre, clamped to 3–26 m, so only
@@ -285,7 +285,7 @@ namespace LannoRex.Game
             // Path fragments whose ends meet within 0.6 m are joined before their corners are
             // rounded, so junctions do not show seams.
             foreach (var joined in PathJunctions.Joined(pathLines, 0.6f))
-                AddPath(SurveyLineKind.Path, PathJunctions.Rounded(joined, PathCorner, 4, 10f), StreamBank);
+                AddPath(SurveyLineKind.CartPath, PathJunctions.Rounded(joined, PathCorner, 4, 10f), StreamBank);
             foreach (var metalled in roadLines)
                 foreach (var joined in PathJunctions.Joined(metalled.Value, 0.6f))
                     AddPath(SurveyLineKind.Road, PathJunctions.Rounded(joined, RoadCorner, 5, 10f), metalled.Key * 0.1f);
@@ -293,8 +293,8 @@ namespace LannoRex.Game
             // A house's own drive and walk.
             foreach (SurveyBuildings.HousePlan plan in _houses)
             {
-                if (plan.drive != null) AddPath(SurveyLineKind.Path, ToLocal(plan.drive), plan.driveWidth, true);
-                if (plan.walk != null) AddPath(SurveyLineKind.Path, ToLocal(plan.walk), 1.1f, true);
+                if (plan.drive != null) AddPath(SurveyLineKind.CartPath, ToLocal(plan.drive), plan.driveWidth, true);
+                if (plan.walk != null) AddPath(SurveyLineKind.CartPath, ToLocal(plan.walk), 1.1f, true);
             }
 
             // A coarse grid index of the shapes and paths, so each probe reads only what is near it.
@@ -307,7 +307,7 @@ namespace LannoRex.Game
                 Shape shape = _shapes[i];
                 // A shape's own reach, so its blend is in the index.
                 float reach = shape.Kind == SurveyAreaKind.Green ? GreenBlend
-                    : shape.Kind == SurveyAreaKind.PenaltyArea ? BankWidth
+                    : shape.Kind == SurveyAreaKind.Water ? BankWidth
                     : shape.Kind == SurveyAreaKind.Tee ? TeeBlend
                     : shape.Level ? PadBlend : 0.5f;
                 AddToIndex(_shapeIndex, i, shape.MinX - reach, shape.MinZ - reach, shape.MaxX + reach, shape.MaxZ + reach);
@@ -354,7 +354,7 @@ namespace LannoRex.Game
                     foreach (Vector2[] piece in Clip(path.Points, 1.5f, 2f)) _drives.Add(new RoadRun { Line = piece, Width = path.HalfWidth * 2f });
                     continue;
                 }
-                if (path.Kind == SurveyLineKind.Path)
+                if (path.Kind == SurveyLineKind.CartPath)
                 {
                     foreach (Vector2[] piece in Clip(path.Points, PathVerge, 4f)) _cartPaths.Add(piece);
                     continue;
@@ -378,7 +378,7 @@ namespace LannoRex.Game
 
             foreach (Shape shape in _shapes)
             {
-                if (shape.Kind != SurveyAreaKind.PenaltyArea) continue;
+                if (shape.Kind != SurveyAreaKind.Water) continue;
                 if (!InsideTerrain(shape, 2f)) continue;
                 var levels = new float[shape.Ring.Length];
                 // Water that follows the ground sits 0.4 m under the ground at each vertex. Other
@@ -422,7 +422,7 @@ namespace LannoRex.Game
             // Every rule other than WholeProperty reads and fills the same slot. This is
             // double-checked locking: the volatile read lets later calls skip the lock, and the
             // second read under the lock makes concurrent first callers share one result.
-            bool wholeProperty = rules == OutOfBoundsRules.WholeProperty;
+            bool wholeProperty = rules == OutOfBoundsRules.PropertyLine;
             PropertyLineOnHole line = wholeProperty ? _wholeLine : _outlineLine;
             if (line != null) return line;
             lock (_lineGate)
@@ -692,13 +692,13 @@ namespace LannoRex.Game
             foreach (int i in near)
             {
                 Shape shape = _shapes[i];
-                if (shape.Kind == SurveyAreaKind.Wood) continue;
+                if (shape.Kind == SurveyAreaKind.Woods) continue;
                 if (!shape.Contains(x, z)) continue;
                 switch (shape.Kind)
                 {
                     // Only points at least 0.4 m inside a penalty area are water, so its rim takes
                     // the surface of whatever else covers it.
-                    case SurveyAreaKind.PenaltyArea: if (shape.EdgeDistance(x, z) >= 0.4f) return SurfaceType.Water; break;
+                    case SurveyAreaKind.Water: if (shape.EdgeDistance(x, z) >= 0.4f) return SurfaceType.Water; break;
                     case SurveyAreaKind.Green: green = true; break;
                     case SurveyAreaKind.Bunker: bunker = true; break;
                     case SurveyAreaKind.Tee: tee = true; break;
@@ -730,7 +730,7 @@ namespace LannoRex.Game
             if (green) return SurfaceType.Green;
             if (bunker) return SurfaceType.Bunker;
             if (tee) return SurfaceType.Tee;
-            if (paved) return SurfaceType.Path;
+            if (paved) return SurfaceType.CartPath;
             if (fairway) return SurfaceType.Fairway;
             if (!_open || rough) return SurfaceType.Rough;
             // On open ground, rough runs a noisy collar out from the played areas.
@@ -744,12 +744,12 @@ namespace LannoRex.Game
                 if (x < played.MinX - collar || x > played.MaxX + collar || z < played.MinZ - collar || z > played.MaxZ + collar) continue;
                 if (played.EdgeDistance(x, z) <= collar) return SurfaceType.Rough;
             }
-            return SurfaceType.DeepRough;
+            return SurfaceType.Native;
         }
         private static bool IsPlayed(SurveyAreaKind kind) => kind == SurveyAreaKind.Fairway || kind == SurveyAreaKind.Green || kind == SurveyAreaKind.Tee || kind == SurveyAreaKind.Bunker;
 
         /// <summary>Whether a recorded wood covers this spot.</summary>
-        public bool InWoods(float x, float z) => InShapeOf(SurveyAreaKind.Wood, x, z);
+        public bool InWoods(float x, float z) => InShapeOf(SurveyAreaKind.Woods, x, z);
 
         private static float CanopyScale(SurveyCanopy canopy)
         {
@@ -798,7 +798,7 @@ namespace LannoRex.Game
             foreach (int i in near)
             {
                 Shape shape = _shapes[i];
-                if (shape.Kind != SurveyAreaKind.PenaltyArea) continue;
+                if (shape.Kind != SurveyAreaKind.Water) continue;
                 // Being inside an area returns its marking at once. Otherwise the nearest edge
                 // wins.
                 if (shape.Contains(x, z)) return shape.Marking;
@@ -860,7 +860,7 @@ namespace LannoRex.Game
             foreach (int i in near)
             {
                 Shape shape = _shapes[i];
-                if (shape.Kind != SurveyAreaKind.PenaltyArea) continue;
+                if (shape.Kind != SurveyAreaKind.Water) continue;
                 // The water surface is raised 0.12 m for the bed calculation.
                 float depth = (shape.FollowsGround ? ground - 0.4f : shape.Height) + 0.12f;
                 var distance = shape.EdgeDistance(x, z);
@@ -970,7 +970,7 @@ namespace LannoRex.Game
             foreach (int i in near)
             {
                 Shape shape = _shapes[i];
-                if (shape.Kind != SurveyAreaKind.PenaltyArea) continue;
+                if (shape.Kind != SurveyAreaKind.Water) continue;
                 float distance = shape.Contains(x, z) ? 0f : shape.EdgeDistance(x, z);
                 if (distance < area) { area = distance; level = shape.FollowsGround ? Ground(x, z) - 0.4f : shape.Height; }
             }
@@ -1156,7 +1156,7 @@ namespace LannoRex.Game
                     return;
                 }
 
-                case SurveyAreaKind.PenaltyArea:
+                case SurveyAreaKind.Water:
                 {
                     var levels = new List<float>();
                     foreach (Vector2 p in Densify(shape.Ring, 5f, true)) levels.Add(Ground(p.x, p.y));
@@ -1311,7 +1311,7 @@ namespace LannoRex.Game
                 // Trees stay 3 m inside the block and only on rough or deep rough.
                 if (at.x < 3f || at.y < 3f || at.x > TerrainSize - 3f || at.y > TerrainSize - 3f) return;
                 SurfaceType surface = SurfaceAt(at.x, at.y);
-                if (surface != SurfaceType.Rough && surface != SurfaceType.DeepRough) return;
+                if (surface != SurfaceType.Rough && surface != SurfaceType.Native) return;
                 // The hash is fixed by position and seed, so the same tree always gets the same
                 // kind (0 to 4) and scale (0.95 to 1.34).
                 int hash = Mathf.Abs(Mathf.RoundToInt(at.x * 73.1f) * 31 + Mathf.RoundToInt(at.y * 91.7f) + Seed);
@@ -1443,7 +1443,7 @@ namespace LannoRex.Game
             }
 
             foreach (Shape shape in _shapes)
-                if (shape.Kind == SurveyAreaKind.PenaltyArea && !shape.FollowsGround) ponds.Add(shape);
+                if (shape.Kind == SurveyAreaKind.Water && !shape.FollowsGround) ponds.Add(shape);
             var pieces = new List<Vector2[]>();
             if (ponds.Count == 0 || line.Length < 2)
             {

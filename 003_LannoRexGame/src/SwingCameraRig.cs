@@ -349,7 +349,7 @@ namespace LannoRex.Game
                 // and is never looked at again.
                 _unsaved.RemoveAt(i--);
                 SwingClipKeep keep = _session != null ? _session.Settings.keepClips : default(SwingClipKeep);
-                if (keep == SwingClipKeep.None || string.IsNullOrEmpty(_saveFolder)) continue;
+                if (keep == SwingClipKeep.Off || string.IsNullOrEmpty(_saveFolder)) continue;
                 string folder = SwingClipNames.SessionFolder(_saveFolder, u.Session);
                 SwingClip clip = u.Clip;
                 // Values are copied into locals so the background task does not read fields the

@@ -84,8 +84,8 @@ namespace LannoRex.Game
             // index 0 is always the empty OFF entry.
             _faceOn?.RegisterValueChangedCallback(_ => Choose(SwingAngle.FaceOn, _faceOn.index));
             _downTheLine?.RegisterValueChangedCallback(_ => Choose(SwingAngle.DownTheLine, _downTheLine.index));
-            MenuPart.Bind(_low, () => Change(s => s.resolution = SwingClipResolution.P360));
-            MenuPart.Bind(_high, () => Change(s => s.resolution = SwingClipResolution.P720));
+            MenuPart.Bind(_low, () => Change(s => s.resolution = SwingClipResolution.Low));
+            MenuPart.Bind(_high, () => Change(s => s.resolution = SwingClipResolution.High));
             MenuPart.Bind(_trackingOn, () => Change(s => s.bodyTracking = true));
             MenuPart.Bind(_trackingOff, () => Change(s => s.bodyTracking = false));
             for (var i = 0; i < _keepButtons.Length; i++)
@@ -165,8 +165,8 @@ namespace LannoRex.Game
             var connected = Connected(true);
             ShowDevices(_faceOn, _faceOnDevices, connected, settings.faceOnDevice);
             ShowDevices(_downTheLine, _downTheLineDevices, connected, settings.downTheLineDevice);
-            MenuPart.Select(_low, settings.resolution == SwingClipResolution.P360);
-            MenuPart.Select(_high, settings.resolution == SwingClipResolution.P720);
+            MenuPart.Select(_low, settings.resolution == SwingClipResolution.Low);
+            MenuPart.Select(_high, settings.resolution == SwingClipResolution.High);
             MenuPart.Select(_trackingOn, settings.bodyTracking);
             MenuPart.Select(_trackingOff, !settings.bodyTracking);
             for (var i = 0; i < _keepButtons.Length; i++)

@@ -31,10 +31,10 @@ namespace LannoRex.Game
             ShotOrigin origin = ShotProvenance.OriginOf(shot?.Source);
             if (origin == ShotOrigin.Derived) return SwingLink.Derived;
             if (origin == ShotOrigin.Official) return SwingLink.Official;
-            if (origin != ShotOrigin.OpenConnect) return SwingLink.Unknown;
+            if (origin != ShotOrigin.Monitor) return SwingLink.Unknown;
             // A shot from the Direct Link button comes as "OpenConnect:" with the connect screen's
             // device name, or with "Bluetooth monitor" when it has none.
-            if (direct != DirectMonitor.None)
+            if (direct != DirectMonitor.Off)
             {
                 string prefix = "OpenConnect:";
                 string named = prefix + (string.IsNullOrEmpty(directDeviceName) ? "Bluetooth monitor" : directDeviceName);

@@ -493,7 +493,7 @@ namespace LannoRex.Game
 
             // If the app or its settings cannot be found, the numbers fall back to UK and metric
             // units.
-            DistanceUnit units = _rig != null && FindFirstObjectByType<LannoRexApp>() is LannoRexApp app && app.Settings != null ? app.Settings.units : DistanceUnit.UKAndMetric;
+            DistanceUnit units = _rig != null && FindFirstObjectByType<LannoRexApp>() is LannoRexApp app && app.Settings != null ? app.Settings.units : DistanceUnit.Meters;
             _fullNumbers.text = SwingClipText.Numbers(_clip.Numbers, units);
 
             string note;

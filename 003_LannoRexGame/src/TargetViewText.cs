@@ -116,7 +116,7 @@ namespace LannoRex.Game
         /// <summary>A noun phrase: a tee set, or the tips.</summary>
         public static string Phrase(TeeSet tees)
         {
-            return tees == TeeSet.Tips ? "TIPS" : Name(tees) + " TEES";
+            return tees == TeeSet.Championship ? "TIPS" : Name(tees) + " TEES";
         }
 
         public static string InASentence(TeeSet tees)

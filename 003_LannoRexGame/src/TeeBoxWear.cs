@@ -70,7 +70,7 @@ namespace LannoRex.Game
                 {
                     // Between 12 and 19 patches, or 18 to 25 on the medium tees; this is a target,
                     // since rejected spots can leave fewer.
-                    int count = random.Next(12, 20) + (tees == TeeSet.Medium ? 6 : 0);
+                    int count = random.Next(12, 20) + (tees == TeeSet.Middle ? 6 : 0);
                     Mesh scars = ScarMesh(layout, terrain, pivot, spot, forward, right, teeSpots, count, random);
                     if (scars != null)
                     {

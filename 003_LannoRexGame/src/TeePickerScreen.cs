@@ -54,13 +54,13 @@ namespace LannoRex.Game
         bool _teeLongDrive;
         static readonly (RoundFormat Format, string Detail)[] s_formats = new[]
         {
-            (RoundFormat.Stroke,     "Every stroke counts."),
+            (RoundFormat.StrokePlay,     "Every stroke counts."),
             (RoundFormat.Stableford, "Points against par."),
-            (RoundFormat.Match,      "Win a hole outright."),
-            (RoundFormat.SkinsMatch, "Two players, hole by hole."),
+            (RoundFormat.MatchPlay,      "Win a hole outright."),
+            (RoundFormat.Skins, "Two players, hole by hole."),
             (RoundFormat.Scramble,   "The team plays its best shot."),
             (RoundFormat.BestBall,   "Each side counts its best score."),
-            (RoundFormat.Foursomes,  "Partners share one ball."),
+            (RoundFormat.AlternateShot,  "Partners share one ball."),
             (RoundFormat.Shamble,    "The best drive, then your own ball."),
         };
         Label _teeStepLabel;
@@ -95,17 +95,17 @@ namespace LannoRex.Game
             _teeDraft = new TeeSet[n];
             // With no app or settings, every player starts on the white tees.
             for (int i = 0; i < n; i++) _teeDraft[i] = app != null && app.Settings != null
-                ? app.Settings.PlayerAt(i).TeesFor(course.name) : TeeSet.White;
+                ? app.Settings.PlayerAt(i).TeesFor(course.name) : TeeSet.Middle;
             // The format, scoring, teams and house rules start where they were last left.
             _teeScoring = app != null && app.Settings != null ? app.Settings.scoring : RoundScoring.Gross;
             _teePairing = app != null && app.Settings != null ? TeamSides.PairingOf(app.Settings.teamPairing) : 0;
-            _teePlay = app != null && app.Settings != null ? app.Settings.teamPlay : TeamPlay.BestBall;
-            _teeMulligans = app != null && app.Settings != null ? app.Settings.mulligans : MulliganRule.None;
-            _teeMaxScore = app != null && app.Settings != null ? app.Settings.maxScore : MaxScoreRule.None;
-            _teeOutOfBounds = app != null && app.Settings != null ? app.Settings.outOfBounds : OutOfBoundsRule.None;
-            _teeFormat = app != null && app.Settings != null ? app.Settings.roundFormat : RoundFormat.Stroke;
+            _teePlay = app != null && app.Settings != null ? app.Settings.teamPlay : TeamPlay.Match;
+            _teeMulligans = app != null && app.Settings != null ? app.Settings.mulligans : MulliganRule.Off;
+            _teeMaxScore = app != null && app.Settings != null ? app.Settings.maxScore : MaxScoreRule.Off;
+            _teeOutOfBounds = app != null && app.Settings != null ? app.Settings.outOfBounds : OutOfBoundsRule.StrokeAndDistance;
+            _teeFormat = app != null && app.Settings != null ? app.Settings.roundFormat : RoundFormat.StrokePlay;
             // A remembered format that does not allow this many players falls back to stroke play.
-            if (!RoundFormats.Allows(_teeFormat, n)) _teeFormat = RoundFormat.Stroke;
+            if (!RoundFormats.Allows(_teeFormat, n)) _teeFormat = RoundFormat.StrokePlay;
             // The side games default to on when there are no settings to say otherwise.
             _teeClosest = app == null || app.Settings == null || app.Settings.closestToPin;
             _teeLongDrive = app == null || app.Settings == null || app.Settings.longDrive;
@@ -424,15 +424,15 @@ namespace LannoRex.Game
             // there.
             if (_teeRulesRow.parent != _teeHow.contentContainer) _teeHow.Add(_teeRulesRow);
 
-            AddRule("tee-rules-mulligans", "MULLIGANS", HouseRules.Name(_teeMulligans), _teeMulligans != MulliganRule.None,
+            AddRule("tee-rules-mulligans", "MULLIGANS", HouseRules.Name(_teeMulligans), _teeMulligans != MulliganRule.Off,
                 by => _teeMulligans = HouseRules.Step(_teeMulligans, by));
             // Max score and out of bounds are not offered under a scramble.
             if (Format != RoundFormat.Scramble)
             {
                 // The max score name depends on nett scoring as well as on the rule.
-                AddRule("tee-rules-max", "MAX SCORE", HouseRules.Name(_teeMaxScore, NetChosen), _teeMaxScore != MaxScoreRule.None,
+                AddRule("tee-rules-max", "MAX SCORE", HouseRules.Name(_teeMaxScore, NetChosen), _teeMaxScore != MaxScoreRule.Off,
                     by => _teeMaxScore = HouseRules.Step(_teeMaxScore, by));
-                AddRule("tee-rules-ob", "OUT OF BOUNDS", HouseRules.Name(_teeOutOfBounds), _teeOutOfBounds != OutOfBoundsRule.None,
+                AddRule("tee-rules-ob", "OUT OF BOUNDS", HouseRules.Name(_teeOutOfBounds), _teeOutOfBounds != OutOfBoundsRule.StrokeAndDistance,
                     by => _teeOutOfBounds = HouseRules.Step(_teeOutOfBounds, by), arrows: false);
             }
 
@@ -472,7 +472,7 @@ namespace LannoRex.Game
 
         // A round under way plays the format in the settings.
         RoundFormat Format => _teeRound != null ? (_ui.App != null && _ui.App.Settings != null
-            ? _ui.App.Settings.roundFormat : RoundFormat.Stroke) : _teeFormat;
+            ? _ui.App.Settings.roundFormat : RoundFormat.StrokePlay) : _teeFormat;
 
         bool ScoringOffered => _teeRound == null && RoundFormats.TakesHandicaps(Format);
 
@@ -519,7 +519,7 @@ namespace LannoRex.Game
 
             // How the sides play is offered only when there are exactly two sides.
             if (sides.SideCount == 2)
-                foreach (var play in new[] { TeamPlay.BestBall, TeamPlay.NetFoursomes })
+                foreach (var play in new[] { TeamPlay.Match, TeamPlay.Stroke })
                     _teeTeamsChoices.Add(TeamsButton("tee-teams-" + play.ToString().ToLowerInvariant(),
                         TeePickerText.TeamPlayName(play), TeePickerText.TeamPlayDetail(play),
                         _teePlay == play, () =>
@@ -579,8 +579,8 @@ namespace LannoRex.Game
                                                          handicaps, Covered.Count);
             // The extra detail applies only with two players: skins, or best ball played as best
             // ball with single-player sides.
-            bool extra = n == 2 && (Format == RoundFormat.SkinsMatch
-                || (Format == RoundFormat.BestBall && _teePlay == TeamPlay.BestBall
+            bool extra = n == 2 && (Format == RoundFormat.Skins
+                || (Format == RoundFormat.BestBall && _teePlay == TeamPlay.Match
                     && sides != null && !sides.HasPartners));
 
             foreach (var scoring in new[] { RoundScoring.Gross, RoundScoring.Net })

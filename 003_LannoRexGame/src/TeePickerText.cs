@@ -201,11 +201,11 @@ namespace LannoRex.Game
 
         /// <summary>The scoring shape ("MATCH PLAY" / "STROKE PLAY").</summary>
         public static string TeamPlayName(TeamPlay play)
-            => play == TeamPlay.StrokePlay ? "STROKE PLAY" : "MATCH PLAY";
+            => play == TeamPlay.Stroke ? "STROKE PLAY" : "MATCH PLAY";
 
         /// <summary>What the scoring shape counts.</summary>
         public static string TeamPlayDetail(TeamPlay play)
-            => play == TeamPlay.StrokePlay ? "TOTAL STROKES" : "HOLES WON";
+            => play == TeamPlay.Stroke ? "TOTAL STROKES" : "HOLES WON";
 
         /// <summary>
         /// The rules of the team format the group is playing. Empty for anything that is not a
@@ -280,8 +280,8 @@ namespace LannoRex.Game
         {
             switch (holes.Kind)
             {
-                case RoundHolesKind.FrontNine: return "Lengths are for the front nine.";
-                case RoundHolesKind.BackNine:  return "Lengths are for the back nine.";
+                case RoundHolesKind.Front: return "Lengths are for the front nine.";
+                case RoundHolesKind.Back:  return "Lengths are for the back nine.";
                 case RoundHolesKind.One:
                     // First is zero-based, so First 9 reads "hole 10".
                     return "Lengths are for hole " + (holes.First + 1).ToString(CultureInfo.InvariantCulture) + ".";

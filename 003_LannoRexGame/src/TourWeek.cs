@@ -627,7 +627,7 @@ namespace LannoRex.Game {
       if (day == TourWeekDayState.Used) {
         return TourWeekPlayCase.Played;
       }
-      if (day == TourWeekDayState.Checking) {
+      if (day == TourWeekDayState.Asking) {
         return TourWeekPlayCase.Checking;
       }
       // An unknown day refuses play and is never read as played, so the player is never falsely

@@ -73,8 +73,8 @@ namespace LannoRex.Game
             int count = course.holes.Count;
             // Front or back gives that side of the course's holes. Any other kind plays all of
             // them.
-            return lobby.Holes == RoundHolesKind.FrontSide ? RoundHoles.Front(count)
-                : lobby.Holes == RoundHolesKind.BackSide ? RoundHoles.Back(count)
+            return lobby.Holes == RoundHolesKind.Front ? RoundHoles.Front(count)
+                : lobby.Holes == RoundHolesKind.Back ? RoundHoles.Back(count)
                 : RoundHoles.All(count);
         }
 
@@ -91,7 +91,7 @@ namespace LannoRex.Game
                 id = lobby.id, name = "Online lobby " + LobbyRules.FormatCode(lobby.code),
                 courseId = lobby.courseId, courseName = lobby.courseName, tees = lobby.tees,
                 format = TournamentFormat.StrokePlay, kind = TournamentKind.BasicAllPlay,
-                division = Division.Recreational, roundsPlanned = 1,
+                division = Division.Open, roundsPlanned = 1,
                 opensUtc = nowUtc.AddHours(-1), closesUtc = nowUtc.AddDays(1),
                 rules = lobby.rules,
             };
@@ -666,7 +666,7 @@ namespace LannoRex.Game
             // A format the player had chosen comes back only if it was not an own-ball format and
             // the event left the round as strokeplay. Any other format the round ends with is
             // kept.
-            if (!RoundFormats.OwnBall(before.roundFormat) && current.roundFormat == RoundFormat.Strokeplay)
+            if (!RoundFormats.OwnBall(before.roundFormat) && current.roundFormat == RoundFormat.StrokePlay)
                 merged.roundFormat = before.roundFormat;
             // Each player keeps the tees they had before, where the seat is
             // still the same account.

@@ -590,7 +590,7 @@ namespace LannoRex.Game
                 return;
             }
             List<Button> footer = FooterStops();
-            if (FocusedStop(footer).Zone == RoundsZone.Nowhere)
+            if (FocusedStop(footer).Zone == RoundsZone.None)
             {
                 // Initial focus lands on a stop only when nothing in the overlay has focus yet.
                 FocusStop(RoundHistoryNav.First(_chipButtons.Count, _rowButtons.Count, footer.Count, Math.Max(0, _chip)), footer);
@@ -601,7 +601,7 @@ namespace LannoRex.Game
         // the dead overlay.
         private void KeepFocus(RoundsStop before)
         {
-            if (before.Zone == RoundsZone.Nowhere)
+            if (before.Zone == RoundsZone.None)
             {
                 return;
             }
@@ -815,7 +815,7 @@ namespace LannoRex.Game
             RoundsStop current = FocusedStop(footer);
             RoundsStop next = RoundHistoryNav.Move(current, direction, _chipButtons.Count, _rowButtons.Count, footer.Count, Math.Max(0, _chip), PreferredRow());
             // Focus moves on a real change, or from nowhere so a first key press lands somewhere.
-            if (!next.Equals(current) || current.Zone == RoundsZone.Nowhere)
+            if (!next.Equals(current) || current.Zone == RoundsZone.None)
             {
                 FocusStop(next, footer);
             }

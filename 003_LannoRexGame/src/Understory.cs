@@ -237,7 +237,7 @@ namespace LannoRex.Game
         }
 
         private static bool IsWild(LannoRex.Physics.SurfaceType surface) =>
-            surface == LannoRex.Physics.SurfaceType.Rough || surface == LannoRex.Physics.SurfaceType.Brush;
+            surface == LannoRex.Physics.SurfaceType.Rough || surface == LannoRex.Physics.SurfaceType.Native;
 
         /// <summary>
         /// The understory's spots and which prefab each one is, before any

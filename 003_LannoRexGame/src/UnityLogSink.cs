@@ -50,7 +50,7 @@ namespace LannoRex.Game
                 case LogLevel.Error:
                     Debug.LogError(line);
                     break;
-                case LogLevel.Warn:
+                case LogLevel.Warning:
                     Debug.LogWarning(line);
                     break;
                 default:

@@ -30,7 +30,7 @@ namespace LannoRex.Game
                 .Strip(site.At(-6f, 0f).x, site.At(-6f, 0f).z,
                        site.At(length, 0f).x, site.At(length, 0f).z, 5d, SurfaceType.Fairway)
                 .Disc(site.Target.x, site.Target.z, target, SurfaceType.Fairway)
-                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.TeeBox);
+                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.Tee);
             // The lane stops 0.15 short of the board's near edge, so the lane and the board never
             // overlap. For example, a distance of 20 and a radius of 3 give 16.85.
             float end = site.Distance - site.Radius - 0.15f;
@@ -170,7 +170,7 @@ namespace LannoRex.Game
             float target = site.Radius * 1.25f;
             ground = new VenueGround(range, SurfaceType.Fairway)
                 .LeaningBoard(site.Target.x, site.Target.z, site.Forward.x, site.Forward.z, target + 0.05f)
-                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.TeeBox);
+                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.Tee);
 
             // This must come after the ground is built, because the easel samples the board's
             // leaned surface from it.
@@ -338,7 +338,7 @@ namespace LannoRex.Game
             ground = new VenueGround(range, SurfaceType.Water, decked)
                 .Strip(site.At(-6f, 0f).x, site.At(-6f, 0f).z,
                        site.At(4f, 0f).x, site.At(4f, 0f).z, 4d, SurfaceType.Fairway)
-                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.TeeBox);
+                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.Tee);
 
             // The sea surface sits 0.03 below the ground's water level, so it does not flicker
             // against the dock's planks.
@@ -412,7 +412,7 @@ namespace LannoRex.Game
             IGround range, out VenueGround ground)
         {
             ground = new VenueGround(range, SurfaceType.Fairway)
-                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.TeeBox);
+                .Disc(site.Tee.x, site.Tee.z, 2.5, SurfaceType.Tee);
 
             kit.Lawn(root, site, -160f, 520f, 260f, new Color(0.34f, 0.62f, 0.26f));
             // A raised stage at the tee.

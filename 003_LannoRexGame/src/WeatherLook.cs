@@ -132,7 +132,7 @@ namespace LannoRex.Game
         (float, float, float, float, float) _strengthsOf;
 
         /// <summary>How much detail the clouds are drawn with, from the options menu.</summary>
-        public GraphicsQuality Quality { get; set; } = GraphicsQuality.Ultra;
+        public GraphicsQuality Quality { get; set; } = GraphicsQuality.High;
 
         // The day's overall colour, drawn as one more local volume — nothing outside this game.
         DayGradeVolume _grade;
@@ -264,7 +264,7 @@ namespace LannoRex.Game
             // The day's overall colour, drawn from the same hour, elevation and cover as everything
             // else so a manual hour or a cloud scrub is reflected immediately.
             Grade = DayGrade.For(elevation, overcast, rain, hour < 12.0);
-            if (_grade != null) _grade.Show(Grade, Lighting == LightingStyle.Game);
+            if (_grade != null) _grade.Show(Grade, Lighting == LightingStyle.Natural);
 
             // The sky in the three colours the renderer exposes: the zenith, a second light-coloured
             // band at the horizon, and the haze between them. Overcast greys all three.

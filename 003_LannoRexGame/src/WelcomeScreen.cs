@@ -144,7 +144,7 @@ namespace LannoRex.Game
             if (state.Tone == CheckTone.Good) return "Your launch monitor is ready. Hit a ball when the light beside CLUB says READY.";
             // Without a direct connection, a pending or informational state shows the chosen
             // monitor's setup steps.
-            string recipe = settings != null && settings.directMonitor == DirectMonitor.None
+            string recipe = settings != null && settings.directMonitor == DirectMonitor.Off
                                 ? MonitorSetup.StepsFor(settings.launchMonitorId) : null;
             if (!string.IsNullOrEmpty(recipe) && (state.Tone == CheckTone.Pending || state.Tone == CheckTone.Info))
                 return recipe;

@@ -139,7 +139,7 @@ namespace LannoRex.Game
 
         public void Draw()
         {
-            _level = app != null && app.Settings != null ? app.Settings.wind : WindLevel.Off;
+            _level = app != null && app.Settings != null ? app.Settings.wind : WindLevel.Calm;
             // The prime step per draw keeps two draws in the same clock tick from sharing a
             // generator seed.
             var ticks = Environment.TickCount + 7919 * _draws++;
