@@ -1028,7 +1028,7 @@ namespace LannoRex.Game
                     // Patches coarser than 1.5 m are blended on the first pass and finer ones on
                     // the second, so fine detail ends on top.
                     if (patch == null || !patch.IsUsable || (patch.cellSize > 1.5) != (level == 0)) continue;
-                    patch.ToGrid(mapX, mapY, ref patchColumn, ref patchRow);
+                    patch.ToGrid(mapX, mapY, out patchColumn, out patchRow);
                     // This is the distance in metres from the point to the patch's nearest edge.
                     // The patch fades in over its first 8 m.
                     var reach = (float)(Math.Min(Math.Min(patchColumn, patch.columns - 1 - patchColumn), Math.Min(patchRow, patch.rows - 1 - patchRow)) * patch.cellSize);
