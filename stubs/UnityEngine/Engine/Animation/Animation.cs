@@ -30,7 +30,6 @@ namespace UnityEngine
 
     public sealed class Avatar : Object
     {
-        public bool isValid => true;
         public bool isHuman { get; set; }
         public HumanDescription humanDescription { get; set; } = new HumanDescription { skeleton = new SkeletonBone[0], human = new HumanBone[0] };
 

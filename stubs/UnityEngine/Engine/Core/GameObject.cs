@@ -40,7 +40,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(transform.root.gameObject.sceneState);
@@ -121,8 +120,7 @@ namespace UnityEngine
         {
             if (componentType == typeof(Transform)) return transform;
             foreach (RequireComponent require in componentType.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                    if (needed != null && !needed.IsAbstract && GetComponent(needed) == null) AddComponent(needed);
+                if (!require.m_Type0.IsAbstract && GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.gameObject = this;
             components.Add(component);
@@ -192,13 +190,6 @@ namespace UnityEngine
                 if (found != null) return found;
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) t.gameObject.AddComponentsTo(found, includeInactive, false);
-            return found.ToArray();
         }
 
         internal override void DestroyNow()

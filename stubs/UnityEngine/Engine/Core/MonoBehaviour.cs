@@ -18,8 +18,6 @@ namespace UnityEngine
             order = GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
         }
 
-        public bool useGUILayout { get; set; } = true;
-
         internal override void AfterClone()
         {
             base.AfterClone();
@@ -102,22 +100,11 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine(method?.Invoke(this, null) as IEnumerator);
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine == null) return;
             routine.Stop();
             coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray()) if (c.routine == routine) StopCoroutine(c);
         }
 
         public void StopAllCoroutines()
@@ -128,14 +115,9 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) => invocations.Add(new EngineLoop.Invocation(methodName, Time.time + time, -1f));
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-            => invocations.Add(new EngineLoop.Invocation(methodName, Time.time + time, repeatRate));
-
         public void CancelInvoke() => invocations.Clear();
 
         public void CancelInvoke(string methodName) => invocations.RemoveAll(i => i.method == methodName);
-
-        public bool IsInvoking() => invocations.Count > 0;
 
         public bool IsInvoking(string methodName) => invocations.Exists(i => i.method == methodName);
 

@@ -20,13 +20,10 @@ namespace UnityEngine
 
         internal Transform[] ChildrenSnapshot() => _children.ToArray();
 
-        public bool hasChanged { get; set; }
+        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => _localScale; set => _localScale = value; }
 
-        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => _localRotation; set { _localRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
-
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
         public Vector3 position
@@ -68,7 +65,6 @@ namespace UnityEngine
 
         public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = _localPosition; localRotation = _localRotation; }
 
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
@@ -101,13 +97,6 @@ namespace UnityEngine
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion turn = Quaternion.AngleAxis(angle, axis);
-            position = point + turn * (position - point);
-            rotation = turn * rotation;
-        }
-
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -134,18 +123,6 @@ namespace UnityEngine
 
         public Transform GetChild(int index) => _children[index];
 
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : 0;
-
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(Mathf.Clamp(index, 0, _parent._children.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; t != null; t = t._parent) if (t == parent) return true;
@@ -163,11 +140,6 @@ namespace UnityEngine
                 current = next;
             }
             return current;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in ChildrenSnapshot()) child.SetParent(null, true);
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -207,7 +179,7 @@ namespace UnityEngine
             go.sceneState = null;
             _parent = p;
             p?._children.Add(this);
-            hasChanged = true;
+           
         }
 
         internal void DetachFromParent()

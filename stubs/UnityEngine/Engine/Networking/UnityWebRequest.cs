@@ -21,13 +21,9 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest(string url) { _url = url; }
 
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri);
-
         /// <summary>Seconds before the request gives up; 0 waits for ever.</summary>
         public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
-        public string error { get; private set; }
-        public long responseCode { get; private set; }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -38,15 +34,13 @@ namespace UnityEngine.Networking
                 try
                 {
                     using HttpResponseMessage response = await s_client.GetAsync(_url, _cancel.Token);
-                    responseCode = (long)response.StatusCode;
                     data = await response.Content.ReadAsByteArrayAsync(_cancel.Token);
-                    if (!response.IsSuccessStatusCode) { error = "HTTP/1.1 " + responseCode; result = Result.ProtocolError; }
-                    else if (wantsTexture) { error = "Unable to decode the image."; result = Result.DataProcessingError; }
+                    if (!response.IsSuccessStatusCode) result = Result.ProtocolError;
+                    else if (wantsTexture) result = Result.DataProcessingError;
                     else result = Result.Success;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    error = e is OperationCanceledException ? "Request aborted or timed out" : e.Message;
                     result = Result.ConnectionError;
                 }
                 operation.Complete();

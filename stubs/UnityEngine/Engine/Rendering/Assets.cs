@@ -42,14 +42,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
-        public bool Reinitialize(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color[width * height];
-            return true;
-        }
-
         public Color[] GetPixels() => (Color[])_pixels.Clone();
 
         public Color32[] GetPixels32()
@@ -170,7 +162,6 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(new RenderTextureDescriptor(width, height) { depthBufferBits = depth, colorFormat = format }) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(new RenderTextureDescriptor(width, height) { depthBufferBits = depth, graphicsFormat = format }) { }
 
         public RenderTexture(RenderTextureDescriptor desc)
@@ -183,15 +174,11 @@ namespace UnityEngine
 
         public RenderTextureDescriptor descriptor { get; }
         public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => created;
-        bool created;
 
         public static RenderTexture active { get; set; }
 
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
+        public bool Create() => true;
+        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
@@ -337,22 +324,16 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _properties.Set(nameID, value);
-        public float GetFloat(string name) => _properties.Get(Shader.PropertyToID(name), 0f);
-        public float GetFloat(int nameID) => _properties.Get(nameID, 0f);
         public void SetColor(string name, Color value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _properties.Set(nameID, value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => _properties.Get(nameID, Color.white);
         public void SetVector(string name, Vector4 value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => _properties.Set(nameID, value);
-        public Vector4 GetVector(string name) => _properties.Get(Shader.PropertyToID(name), Vector4.zero);
-        public Vector4 GetVector(int nameID) => _properties.Get(nameID, Vector4.zero);
         public void SetTexture(string name, Texture value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => _properties.Set(nameID, value);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => _properties.Get<Texture>(nameID, null);
-        public void SetMatrix(string name, Matrix4x4 value) => _properties.Set(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => _properties.Set(nameID, value);
         public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) => _offsets[nameID] = value;
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
@@ -360,7 +341,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
         public void SetShaderPassEnabled(string passName, bool enabled) => _tags["pass:" + passName] = enabled ? "on" : "off";
     }

@@ -77,12 +77,6 @@ namespace UnityEngine
             return new Vector3(clip.x / clip.w * 0.5f + 0.5f, clip.y / clip.w * 0.5f + 0.5f, -view.z);
         }
 
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 viewport = WorldToViewportPoint(position);
-            return new Vector3(viewport.x * pixelWidth, viewport.y * pixelHeight, viewport.z);
-        }
-
         public static float VerticalToHorizontalFieldOfView(float verticalFieldOfView, float aspectRatio)
             => 2f * Mathf.Atan(Mathf.Tan(verticalFieldOfView * Mathf.Deg2Rad * 0.5f) * aspectRatio) * Mathf.Rad2Deg;
 
@@ -263,11 +257,9 @@ namespace UnityEngine
         {
             this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
             this.renderers = renderers;
-            fadeTransitionWidth = 0f;
         }
 
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
     }
 

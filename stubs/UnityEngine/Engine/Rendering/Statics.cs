@@ -9,17 +9,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public struct RefreshRate
-    {
-        public uint numerator, denominator;
-        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
-    }
-
     public struct Resolution
     {
         public int width { get; set; }
         public int height { get; set; }
-        public RefreshRate refreshRateRatio { get; set; }
     }
 
     public struct DisplayInfo
@@ -36,7 +29,7 @@ namespace UnityEngine
         public static int height { get; private set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
 
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        public static Resolution currentResolution => new Resolution { width = width, height = height };
         public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = 1920, height = 1080, name = "Display" };
 
         public static Resolution[] resolutions => new[]
@@ -216,10 +209,9 @@ namespace UnityEngine
     public sealed class GUIStyle
     {
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; alignment = other.alignment; wordWrap = other.wordWrap; }
+        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; alignment = other.alignment; }
         public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool wordWrap { get; set; }
         public GUIStyleState normal { get; } = new GUIStyleState();
     }
 

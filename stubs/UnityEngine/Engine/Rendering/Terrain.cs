@@ -29,7 +29,6 @@ namespace UnityEngine
 
     public sealed class DetailPrototype
     {
-        public GameObject prototype { get; set; }
         public Texture2D prototypeTexture { get; set; }
         public float minWidth { get; set; } = 1f;
         public float maxWidth { get; set; } = 2f;
@@ -37,8 +36,6 @@ namespace UnityEngine
         public float maxHeight { get; set; } = 2f;
         public Color healthyColor { get; set; } = Color.white;
         public Color dryColor { get; set; } = Color.white;
-        public bool usePrototypeMesh { get; set; }
-        public bool useInstancing { get; set; }
     }
 
     public struct TreeInstance

@@ -11,8 +11,7 @@ namespace UnityEngine.SceneManagement
 
     public struct CreateSceneParameters
     {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
+        public CreateSceneParameters(LocalPhysicsMode physicsMode) { }
     }
 
     internal sealed class SceneState
@@ -32,7 +31,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneState state) { _state = state; }
 
         public string name => _state?.name ?? "";
-        public bool isLoaded => _state != null && _state.loaded;
         public int handle => _state?.handle ?? 0;
 
         public bool IsValid() => _state != null;
