@@ -241,8 +241,7 @@ namespace UnityEngine
             foreach (Component c in source.components)
             {
                 if (c.destroyed) continue;
-                var cc = (Component)c.ShallowCopy();
-                cc.AfterClone();
+                var cc = (Component)c.CopyForInstantiate();
                 cc.gameObject = copy;
                 if (cc is Transform ct) { copy.transform = ct; ct.ResetTree(); }
                 copy.components.Add(cc);
@@ -264,9 +263,9 @@ namespace UnityEngine
                 {
                     object value = field.GetValue(c);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) field.SetValue(c, mapped);
-                    else if (value is Object[] array)
-                        for (int i = 0; i < array.Length; i++)
-                            if (array[i] != null && map.TryGetValue(array[i], out Object m)) array[i] = m;
+                    else if (value is System.Collections.IList list && !(value is string))
+                        for (int i = 0; i < list.Count; i++)
+                            if (list[i] is Object item && map.TryGetValue(item, out Object m)) list[i] = m;
                 }
             }
         }

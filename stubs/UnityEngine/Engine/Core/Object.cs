@@ -24,7 +24,7 @@ namespace UnityEngine
 
         public Object()
         {
-            _id = ++s_nextId;
+            _id = System.Threading.Interlocked.Increment(ref s_nextId);
             s_all.Add(this, null);
         }
 
@@ -69,10 +69,59 @@ namespace UnityEngine
             }
         }
 
+        // The game's own scripts are copied as the engine's serializer copies them: a fresh instance (its initializers
+        // run), then its public and [SerializeField] fields, lists and arrays copied; engine objects are copied whole.
+        internal Object CopyForInstantiate()
+        {
+            if (GetType().Assembly == typeof(Object).Assembly)
+            {
+                Object whole = ShallowCopy();
+                whole.AfterClone();
+                return whole;
+            }
+            var copy = (Object)Activator.CreateInstance(GetType(), true);
+            CopyFields(this, copy, GetType(), 0);
+            return copy;
+        }
+
+        static readonly object s_unserialized = new object();
+
+        static void CopyFields(object from, object to, Type type, int depth)
+        {
+            for (Type t = type; t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.IsInitOnly || field.IsNotSerialized || !field.IsPublic && !field.IsDefined(typeof(SerializeField))) continue;
+                    object value = CopyValue(field.GetValue(from), depth);
+                    if (value != s_unserialized) field.SetValue(to, value);
+                }
+        }
+
+        static object CopyValue(object value, int depth)
+        {
+            switch (value)
+            {
+                case null: case Object _: case string _: case ValueType _: return value;
+                case Array array:
+                    var arrayCopy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
+                    for (int i = 0; i < array.Length; i++) { object v = CopyValue(array.GetValue(i), depth + 1); arrayCopy.SetValue(v == s_unserialized ? null : v, i); }
+                    return arrayCopy;
+                case System.Collections.IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                    var listCopy = (System.Collections.IList)Activator.CreateInstance(value.GetType());
+                    foreach (object item in list) { object v = CopyValue(item, depth + 1); listCopy.Add(v == s_unserialized ? null : v); }
+                    return listCopy;
+            }
+            Type type = value.GetType();
+            if (!type.IsSerializable || depth > 7 || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return s_unserialized;
+            object copy = Activator.CreateInstance(type, true);
+            CopyFields(value, copy, type, depth + 1);
+            return copy;
+        }
+
         internal Object ShallowCopy()
         {
             var copy = (Object)MemberwiseClone();
-            copy._id = ++s_nextId;
+            copy._id = System.Threading.Interlocked.Increment(ref s_nextId);
             s_all.Add(copy, null);
             return copy;
         }
@@ -96,8 +145,7 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null)
             {
-                Object copy = original.ShallowCopy();
-                copy.AfterClone();
+                Object copy = original.CopyForInstantiate();
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
