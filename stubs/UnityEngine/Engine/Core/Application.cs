@@ -54,7 +54,7 @@ namespace UnityEngine
 
         public static event Action quitting;
 
-        internal static void RaiseQuitting() => quitting?.Invoke();
+        internal static void RaiseQuitting() => Debug.Each(quitting, handler => handler());
 
         public static void Quit() => EngineLoop.Quit();
 
@@ -79,6 +79,17 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write("Error: ", message);
         public static void LogException(Exception exception) => Write("Exception: ", exception);
         public static void LogException(Exception exception, Object context) => Write("Exception: ", exception);
+
+        // Calls each handler of an event in turn; one that throws is logged and the rest still run, as in the engine.
+        internal static void Each<T>(T handlers, Action<T> call) where T : Delegate
+        {
+            if (handlers == null) return;
+            foreach (Delegate handler in handlers.GetInvocationList())
+            {
+                try { call((T)handler); }
+                catch (Exception e) { LogException(e); }
+            }
+        }
 
         // To standard error and the player log, so the host's screen on standard output stays clear.
         static void Write(string level, object message)

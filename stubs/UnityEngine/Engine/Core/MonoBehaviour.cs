@@ -94,6 +94,11 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) return null;
+            if (!gameObject.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
+                return null;
+            }
             var coroutine = new Coroutine(this, routine);
             coroutines.Add(coroutine);
             coroutine.Step();

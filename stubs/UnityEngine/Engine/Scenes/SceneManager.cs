@@ -125,7 +125,7 @@ namespace UnityEngine.SceneManagement
             finally { s_building = false; }
             ActiveState = mode == LoadSceneMode.Single ? state : before;
             Wake(state);
-            sceneLoaded?.Invoke(new Scene(state), mode);
+            Debug.Each(sceneLoaded, handler => handler(new Scene(state), mode));
         }
 
         // Awake and OnEnable for a fresh scene's behaviours, in execution order.
