@@ -93,7 +93,7 @@ namespace LannoRex.Game
             _gridBox = root.Q<VisualElement>("battleship-place-grid");
             // The grid is optional; without its box, labels still update but no cells are drawn or
             // pressed.
-            _grid = _gridBox == null ? null : new BattleshipHudGrid(_gridBox, interactive: true);
+            _grid = _gridBox == null ? null : new BattleshipHudGrid(_gridBox, pickable: true);
             if (_grid != null)
             {
                 _grid.CellEntered += MoveTo;
@@ -523,7 +523,7 @@ namespace LannoRex.Game
             // later.
             int fleet = _player;
             _placedSeen = board.ShipsPlaced(fleet);
-            _grid.Show(null, cell => board.HasShip(fleet, cell));
+            _grid.Show(null, cell => board.HasShip(fleet, cell), -1);
 
             // The preview is drawn even when illegal, marked as such, with the reason shown
             // beneath.

@@ -106,9 +106,9 @@ namespace LannoRex.Game
                 storageLimitBytes = 2147483648,
                 storageUsedBytes = 146800640
             });
-            return new LocalCourseInputs(reviewLoaded: true, reviewUnreadable: false,
-                record: name, downloadedFrom: course?.downloadedFrom,
-                link: link, server: Server, listing: listing);
+            return new LocalCourseInputs(cloudConfigured: true, builtIn: false,
+                courseName: name, downloadedFrom: course?.downloadedFrom,
+                link: link, serverUrl: Server, listing: listing);
         }
 
         /// <summary>An account already holding courses, for the edges and the harness.</summary>

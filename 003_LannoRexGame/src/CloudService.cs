@@ -433,7 +433,7 @@ namespace LannoRex.Game
                 return Task.FromResult(CloudValue<RegisterPending>.Failed(CloudResult.Failed(FullMessage(), "server_error")));
             // This session is never seated; the account is signed in only later, through
             // ConfirmRegistrationSeatAsync.
-            var session = new CloudSession(_transport) { DeviceId = _deviceId, DeviceName = _deviceName };
+            var session = new CloudSession(_transport, null) { DeviceId = _deviceId, DeviceName = _deviceName };
             return Task.Run(() => session.RegisterAsync(email, password, displayName, monitorId, cancellation), cancellation);
         }
 
@@ -1345,7 +1345,7 @@ namespace LannoRex.Game
 
             // Every attempt gets a fresh session, so a refused sign-in never touches a seat that
             // is already signed in.
-            var seat = new CloudSeat(new CloudSession(_transport) { DeviceId = _deviceId, DeviceName = _deviceName });
+            var seat = new CloudSeat(new CloudSession(_transport, null) { DeviceId = _deviceId, DeviceName = _deviceName });
 
             // Shared transport; the session keeps its own token.
             var result = await signIn(seat.Session).ConfigureAwait(false);

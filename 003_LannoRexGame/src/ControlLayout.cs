@@ -301,7 +301,7 @@ namespace LannoRex.Game
         /// </summary>
         private static ControlBinding Button(GameAction action, string[] keys, string[] pad = null)
         {
-            return new ControlBinding(action, ControlKind.Button, keys, pad, rebindable: true, normalized: false);
+            return new ControlBinding(action, ControlKind.Button, keys, pad, changeable: true, normalized: false);
         }
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace LannoRex.Game
         /// </summary>
         private static ControlBinding Fixed(GameAction action, string[] keys, string[] pad = null)
         {
-            return new ControlBinding(action, ControlKind.Button, keys, pad, rebindable: false, normalized: false);
+            return new ControlBinding(action, ControlKind.Button, keys, pad, changeable: false, normalized: false);
         }
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace LannoRex.Game
         private static ControlBinding Stick(GameAction action, string[] upDownLeftRight, string stick, bool normalized)
         {
             return new ControlBinding(action, ControlKind.Stick, upDownLeftRight, new[] { stick },
-                rebindable: true, normalized: normalized);
+                changeable: true, normalized: normalized);
         }
 
         // The Controls card, in the order it reads in.

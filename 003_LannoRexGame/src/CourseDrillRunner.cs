@@ -208,7 +208,7 @@ namespace LannoRex.Game
                 toast.Show(DrillText.Title(Kind),
                     Game.Stations.Count + (Game.Stations.Count == 1 ? " STATION" : " STATIONS") + "   ·   " +
                     DrillText.Rule(Kind).Replace(" · ", "   ·   ").ToUpperInvariant(),
-                    tone: true);
+                    highlight: true);
             }
             GolfLog.Info(LogCategory, DrillText.Title(Kind) + " on the " + HoleName(FirstHole).ToLowerInvariant() + ": " +
                          Game.Stations.Count + " stations, " + Game.PlayerCount +
@@ -283,7 +283,7 @@ namespace LannoRex.Game
                 var t = Toast;
                 if (t != null)
                 {
-                    t.Show("Players changed", "THE DRILL STARTS AGAIN.", seconds: 2.6f, tone: false);
+                    t.Show("Players changed", "THE DRILL STARTS AGAIN.", seconds: 2.6f, highlight: false);
                 }
                 StartGame();
                 return;
@@ -653,7 +653,7 @@ namespace LannoRex.Game
             if (toast != null)
             {
                 var who = _turns != null && _turns.IsMultiplayer ? _turns.NameOf(player).ToUpperInvariant() + "   ·   " : string.Empty;
-                toast.Show(who + DrillText.Points(Kind, Game.TotalPoints(player), Units), LastFeedback, 3.2f, tone: true);
+                toast.Show(who + DrillText.Points(Kind, Game.TotalPoints(player), Units), LastFeedback, 3.2f, highlight: true);
             }
             GolfLog.Info(LogCategory, "Station " + (LastAttempt.Station + 1) + ", player " + (player + 1) + ", ball " +
                                       (LastAttempt.Ball + 1) + ": " + strokesNow + (strokesNow == 1 ? " stroke, " : " strokes, ") +
@@ -761,9 +761,9 @@ namespace LannoRex.Game
             for (int p = 0; p < Game.PlayerCount; p++)
             {
                 var profile = settings.PlayerAt(p);
-                // refusedCarries is passed by ref and read after every player, so it holds what
+                // refusedCarries is filled by Save and read after every player, so it holds what
                 // was left out for that player.
-                int written = WedgeChart.Save(Game, p, profile.carries, ref refusedCarries);
+                int written = WedgeChart.Save(Game, p, profile.carries, out refusedCarries);
                 if (written > 0)
                 {
                     updatedPlayers.Add(profile.name);
@@ -833,7 +833,7 @@ namespace LannoRex.Game
                 var head = _turns != null && _turns.IsMultiplayer
                     ? _turns.NameOf(winner).ToUpperInvariant() + " WINS   ·   " + DrillText.Points(Kind, Game.TotalPoints(winner), Units)
                     : DrillText.Points(Kind, Game.TotalPoints(0), Units);
-                toast.Show("Drill over", head, tone: true);
+                toast.Show("Drill over", head, highlight: true);
             }
             GolfLog.Info(LogCategory, DrillText.Title(Kind) + " over.");
             Changed?.Invoke();
@@ -867,7 +867,7 @@ namespace LannoRex.Game
                 GolfLog.Warn(LogCategory, "Drill export failed: " + e.Message);
                 if (Toast != null)
                 {
-                    Toast.Show("The drill could not be saved.", e.Message, seconds: 5f, tone: true);
+                    Toast.Show("The drill could not be saved.", e.Message, seconds: 5f, highlight: true);
                 }
             }
         }

@@ -468,7 +468,7 @@ namespace LannoRex.Game
             GolferHat.TakeOff(person.Hat);
             GolferPolo.TakeOff(person.Polo);
             // The same hat material across rebuilds.
-            if (person.HatMaterial == null) person.HatMaterial = GolferHat.NewMaterial();
+            if (person.HatMaterial == null) person.HatMaterial = GolferHat.NewMaterial(null);
             person.Hat = person.HatMaterial != null
                 ? GolferHat.Wear(animator, wardrobe, person.Outfit, person.HatMaterial) : null;
             person.Polo = GolferPolo.Wear(animator, wardrobe, person.Outfit);

@@ -379,7 +379,7 @@ namespace LannoRex.Game
         {
             DateTime? kept = ImportKeeper.DownloadedOn(_sourceFolder);
             // The date is left out when the download date is not known.
-            string when = kept.HasValue ? " of " + CloudCourseStatus.LocalDate(kept.Value) : string.Empty;
+            string when = kept.HasValue ? " of " + CloudCourseStatus.LocalDate(kept.Value, TimeZoneInfo.Local) : string.Empty;
             return "This makes the course again from its saved map data" + when
                 + ", with no download. Your trees, pins and height changes are kept.";
         }

@@ -43,7 +43,7 @@ namespace LannoRex.Game
         /// <summary>
         /// One colour per code, in code order; woods and road have no surface colour of their own.
         /// </summary>
-        private static Color32[] Palette() => new[]
+        private static Color32[] Palette() => new Color32[]
         {
             Background,
             HoleMapRenderer.ColorOf(SurfaceType.Rough),

@@ -1541,7 +1541,7 @@ namespace LannoRex.Game
                 if (ShortGame != null && from == null)
                 {
                     Vector2? target = ShortGame.PinFor(plan.Layout, transform.position);
-                    if (target != null) plan.Layout.CutAt(target.Value);
+                    if (target != null) plan.Layout.CutAt(target.Value, plan.Layout.CutWith);
                 }
 
                 built = RuntimeHoleBuilder.Build(plan, kit, index + 1, units, first, transform, timer);

@@ -747,11 +747,11 @@ namespace LannoRex.Game
 
             if (_picking)
             {
-                string where = _spot != null
+                string place = _spot != null
                     ? HudText.Surface(PlacementGround.SurfaceAt(_spot.Value.X, _spot.Value.Z)) + "   ·   " +
                       DrillText.Proximity((_hole.CupPosition - _spot.Value).HorizontalMagnitude, unit) + " TO THE PIN"
                     : NowhereHere;
-                _strip.Show("PLACE BALL", where, PickerHelp, "PLACE   ENTER", "CANCEL   ESC", true);
+                _strip.Show("PLACE BALL", place, PickerHelp, "PLACE   ENTER", "CANCEL   ESC", true);
                 return;
             }
 

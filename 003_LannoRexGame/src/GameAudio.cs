@@ -948,7 +948,7 @@ namespace LannoRex.Game
                 _scriptGroaned = true;
                 GolfLog.Info(LogCategory, "Gallery: groan (" + (_script.Groan == GroanCause.LipOut ? "lipped out" : "slid by") + ")");
                 GalleryReacted?.Invoke(CrowdReaction.Groan, 0f, GalleryGroup.Green);
-                PlayCrowd(_greenStand, "Crowd/Aww", GolfSounds.ReactionLevel(CrowdReaction.Groan, holedOut: false, 0, driveCheer: false) * _scriptShare);
+                PlayCrowd(_greenStand, "Crowd/Aww", GolfSounds.ReactionLevel(CrowdReaction.Groan, holed: false, 0, drive: false) * _scriptShare);
             }
             if (!_oohPlayed && _script.OohAt.HasValue && time >= _script.OohAt.Value)
             {
@@ -1029,7 +1029,7 @@ namespace LannoRex.Game
                         voice = null;
                         reaction = holed || distance < 4d ? CrowdReaction.None : CrowdReaction.Applause;
                     }
-                    React(reaction, voice, _greenStand, GolfSounds.ReactionLevel(reaction, holedOut: true, distance, false));
+                    React(reaction, voice, _greenStand, GolfSounds.ReactionLevel(reaction, holed: true, distance, false));
                     break;
                 case HoleOutcome.Water:
                     React(CrowdReaction.Groan, null, StandNearest(result.RestPosition), GolfSounds.ReactionLevel(CrowdReaction.Groan, false, distance, false));
@@ -1049,7 +1049,7 @@ namespace LannoRex.Game
                     else if (GolfSounds.ApplaudsApproach(putt, hole.Lie == SurfaceType.Green, distance, hole.DistanceToPin))
                         React(CrowdReaction.Applause, null, _greenStand, GolfSounds.ReactionLevel(CrowdReaction.Applause, false, distance, false));
                     else if (GolfSounds.ApplaudsDrive(_shotFromTee, hole.Par, hole.Lie, into))
-                        React(CrowdReaction.Applause, null, _teeStand, GolfSounds.ReactionLevel(CrowdReaction.Applause, false, distance, driveCheer: true));
+                        React(CrowdReaction.Applause, null, _teeStand, GolfSounds.ReactionLevel(CrowdReaction.Applause, false, distance, drive: true));
                     break;
             }
         }
@@ -2139,7 +2139,7 @@ namespace LannoRex.Game
             bool preview = shot != null && shot.Source == "Computer";
             ShotOrigin from = ShotProvenance.OriginOf(shot != null ? shot.Source : null);
             LannoRexSettings? settings = Settings;
-            bool play = GolfSounds.PlaysStrike(settings != null ? settings.strikeSound : StrikeSound.Always, from, practising: false, advisory: preview);
+            bool play = GolfSounds.PlaysStrike(settings != null ? settings.strikeSound : StrikeSound.Always, from, replay: false, computer: preview);
             if (play) PlayStrikeOf(shot!, controller!.CurrentStrike, result);
             else _struckFrame = Time.frameCount;
             if (from == ShotOrigin.Monitor) LogStrike(shot!, play);

@@ -760,7 +760,7 @@ namespace LannoRex.Game
                     if (!hole.CountsAgainstPar)
                     {
                         toast.Show(hole.Scored(hole.Strokes), made,
-                                   duration: course != null ? 4f : 0f, good: true);
+                                   seconds: course != null ? 4f : 0f, highlight: true);
                         break;
                     }
 
@@ -769,7 +769,7 @@ namespace LannoRex.Game
                     string banner = HoleController.ScoreTone(hole.Strokes, hole.Par);
                     toast.Show(HoleController.ScoreName(hole.Strokes, hole.Par),
                                course != null ? made : made + PlayAgainLine(KeyCaps.Now(GameAction.RestartHole)),
-                               duration: course != null ? (banner == "ace" ? 6f : 4f) : 0f, good: true, scoreCard: banner);
+                               seconds: course != null ? (banner == "ace" ? 6f : 4f) : 0f, highlight: true, tone: banner);
                     break;
 
                 case HoleOutcome.OutOfBounds when !hole.ReliefPending:

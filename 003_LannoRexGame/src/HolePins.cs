@@ -273,7 +273,7 @@ namespace LannoRex.Game
             var settings = _shots.App != null ? _shots.App.Settings : null;
             var described = RoundRecorder.Describe(shot, result,
                 _clubs != null && _clubs.Current != null ? _clubs.Current.Code : string.Empty,
-                ShotProvenance.Of(shot, settings != null ? settings.launchMonitorId : string.Empty),
+                ShotProvenance.Of(shot, settings != null ? settings.launchMonitorId : string.Empty, UnityEngine.Object.FindFirstObjectByType<OpenConnectHost>()?.LastDeviceId),
                 _shots.CurrentStrike != null ? _shots.CurrentStrike.Kind : StrikeKind.Clean, _shots.CurrentStance);
             described.hole = _course.HoleIndex + 1;
             // Strokes has not yet been counted for this shot, so the stroke number is one more

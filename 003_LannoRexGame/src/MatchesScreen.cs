@@ -129,7 +129,7 @@ namespace LannoRex.Game
         {
             if (!Menu.Bound || Overlay == null) return;
             _review = null;
-            Menu.Gate.RequireSession(() => OpenOverlay(Menu.Gate.MenuSlot()), "your matches");
+            Menu.Gate.RequireSession(() => OpenOverlay(Menu.Gate.MenuSlot(), null), "your matches");
         }
 
         // ---- the cloud's Matches scene -------------------------------------------------------
@@ -144,7 +144,7 @@ namespace LannoRex.Game
             }
             if (IsOpen) Close();
             _review = scene;
-            OpenOverlay(0);
+            OpenOverlay(0, null);
             if (scene.Creating) StartForm();
             else if (scene.List?.matches != null && scene.List.matches.Count > 0)
             {

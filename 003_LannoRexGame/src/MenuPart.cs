@@ -46,7 +46,7 @@ namespace LannoRex.Game
         }
 
         // Good and not-good each turn on their own class, and null leaves the line neutral.
-        internal static void SetNote(Label note, string text, bool? good)
+        internal static void SetNote(Label note, string text, bool? good = null)
         {
             if (note == null) { return; }
             note.text = text;

@@ -468,7 +468,7 @@ namespace LannoRex.Game
         // ----- Account -----
 
         public void ShowAccount() => ShowAccountFor(0);
-        public void ShowAccountFor(int slot) => _account?.Open(slot);
+        public void ShowAccountFor(int slot) => _account?.Open(slot, null);
 
         // ----- The menu's leaderboards screen (LeaderboardsScreen.cs) -----
 

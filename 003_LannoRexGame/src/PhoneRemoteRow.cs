@@ -212,14 +212,14 @@ namespace LannoRex.Game
                 double now = server.Now;
                 double unlocksAt = 0;
                 int phones = server.Service.Pairing.Paired(now, out _);
-                bool locked = server.Service.Pairing.IsLocked(now, ref unlocksAt);
+                bool locked = server.Service.Pairing.IsLocked(now, out unlocksAt);
                 // Minutes are rounded up and never shown as zero while locked. For example, 61
                 // seconds left shows 2 and 10 seconds shows 1.
                 int minutesLeft = locked
                     ? Mathf.Max(1, Mathf.CeilToInt((float)(unlocksAt - now) / 60f))
                     : 0;
 
-                note = PhoneRemoteText.OnNote(phones, locked, minutesLeft);
+                note = PhoneRemoteText.OnNote(phones, locked, minutesLeft, server.LastError);
                 // A null value leaves the note neutral. It is shown as good only when a phone is
                 // paired and there is no lockout.
                 good = phones > 0 && !locked ? true : null;

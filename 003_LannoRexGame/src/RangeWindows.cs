@@ -117,7 +117,7 @@ namespace LannoRex.Game
             // bouncing through the plane never counts, and the loop stops at the first crossing.
             for (int i = 1; i < pts.Count && !crosses; i++)
                 if (pts[i - 1].Phase == BallPhase.Flight)
-                    crosses = judged.Crosses(pts[i - 1].Position, pts[i].Position, ref crossingFlag, ref across);
+                    crosses = judged.Crosses(pts[i - 1].Position, pts[i].Position, out crossingFlag, out across);
             if (crosses)
             {
                 var u = VectorConversions.ToUnity(across);

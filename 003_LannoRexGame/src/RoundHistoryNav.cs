@@ -26,7 +26,7 @@ namespace LannoRex.Game
             int rows,
             int footer,
             int selectedChip,
-            int preferredRow)
+            int preferredRow = 0)
         {
             // Negative counts are treated as empty zones so the sums and bounds below never go
             // below zero.

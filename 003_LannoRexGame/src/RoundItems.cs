@@ -184,7 +184,7 @@ namespace LannoRex.Game
             // Focus leaves the pause menu while the tee picker is open, and the close callback
             // gives it back.
             Menu.Rail.BlurMenuFocus();
-            cm.OpenTeesDuringRound(cp, () => Menu.Rail.RestoreFocus());
+            cm.OpenTeesDuringRound(cp, () => Menu.Rail.RestoreFocus(50));
         }
     }
 }

@@ -89,7 +89,7 @@ namespace LannoRex.Game
 
             // Resolves the actual run played, so the loading screen names its first hole: First is
             // 0-based, so First 9 reads "HOLE 10".
-            var played = CoursePlayer.HolesOf(course, CoursePlayer.SelectedHoles);
+            var played = CoursePlayer.HolesOf(course, CoursePlayer.SelectedHoles, null);
             ScreenCurtain.Load(courseSceneName,
                 course != null ? course.name : string.Empty,
                 "HOLE " + (played.First + 1),

@@ -55,7 +55,7 @@ namespace LannoRex.Game
             // Until Begin succeeds, nothing else runs; once voices exist Begin is never called
             // again, so later calls to Stand do not move them.
             if(_sources.Count==0&&!Begin())return;
-            if(_gameAudio==null)_gameAudio=Object.FindFirstObjectByType<GameAudio>();
+            if(_gameAudio==null)_gameAudio=UnityEngine.Object.FindFirstObjectByType<GameAudio>();
             float heard=(s_recorded?recordedLevel:level)*(_gameAudio!=null?_gameAudio.AmbientMasterVolume:.7f);
             for(int i=0;i<_sources.Count;i++)
             {

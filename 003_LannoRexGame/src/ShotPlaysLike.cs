@@ -42,7 +42,7 @@ namespace LannoRex.Game {
         /// </summary>
         public static StanceSlope? Stance(HoleController hole, LannoRexApp app) {
             if (app == null) { return null; }
-            return UnevenLies.For(hole, app.Settings, app.ActivePlayer.handedness);
+            return UnevenLies.For(hole, app.Settings, app.ActivePlayer.handedness, ShotKind.Full);
         }
 
         /// <summary>The club's share of a full swing's carry off a stance: 1 without one.</summary>

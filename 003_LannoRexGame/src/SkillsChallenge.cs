@@ -1078,7 +1078,7 @@ namespace LannoRex.Game
                         Vector3.Dot(landing - pursuedTarget, pursuedToward),
                         Vector3.Dot(landing - pursuedTarget, pursuedAlong),
                         pursued, source, _clubCode);
-                    SkillsGameText.Toast(Game, LastAttempt, unit, ref toastTitle, ref toastDetail);
+                    SkillsGameText.Toast(Game, LastAttempt, unit, out toastTitle, out toastDetail);
                     break;
                 }
 
@@ -1089,7 +1089,7 @@ namespace LannoRex.Game
                         Vector3.Dot(carry - target, toward),
                         Vector3.Dot(carry - target, along),
                         aimedAt, source, _clubCode);
-                    SkillsGameText.Toast(Game, LastAttempt, unit, ref toastTitle, ref toastDetail);
+                    SkillsGameText.Toast(Game, LastAttempt, unit, out toastTitle, out toastDetail);
                     break;
                 }
 
@@ -1099,7 +1099,7 @@ namespace LannoRex.Game
                         Vector3.Dot(landing - target, toward),
                         Vector3.Dot(landing - target, along),
                         aimedAt, source, _clubCode);
-                    SkillsGameText.Toast(Game, LastAttempt, unit, ref toastTitle, ref toastDetail);
+                    SkillsGameText.Toast(Game, LastAttempt, unit, out toastTitle, out toastDetail);
                     _battleship?.Refresh();
                     if (Game.Kind == SkillsGameKind.Battleship)
                     {

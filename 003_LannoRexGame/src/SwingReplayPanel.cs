@@ -251,8 +251,7 @@ namespace LannoRex.Game
             _layoutFor = cameras;
             _layoutSize = new Vector2(width, height);
 
-            Vector4 insets = LannoRexApp.Insets();
-            HudRect rect = SwingReplayLayout.Corner(width, height, cameras, out float frameWidth, out float frameHeight, insets.x, insets.y, insets.z, insets.w);
+            HudRect rect = SwingReplayLayout.Corner(width, height, cameras, out float frameWidth, out float frameHeight);
             _corner.style.left = rect.X;
             _corner.style.top = rect.Y;
             Fill(_cornerRow, _cornerPictures, cameras, frameWidth, frameHeight, false);

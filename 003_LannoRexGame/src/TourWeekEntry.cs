@@ -983,7 +983,7 @@ namespace LannoRex.Game
             }
 
             public void StartRound(CourseSpec course, TeeSet tees, RoundTie tie, string courseSceneName)
-                => RoundStarter.Start(course, RoundStarter.ForEveryPlayer(tees), tie, courseSceneName, toPlay: true);
+                => RoundStarter.Start(course, RoundStarter.ForEveryPlayer(tees), tie, courseSceneName, keepEvent: true);
 
             public void RunOnMainThread(Action action)
             {
