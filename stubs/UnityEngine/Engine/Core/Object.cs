@@ -188,6 +188,12 @@ namespace UnityEngine
             return null;
         }
 
+        public static Object FindFirstObjectByType(Type type)
+        {
+            foreach (Object found in Found<Object>(false)) if (type.IsInstanceOfType(found)) return found;
+            return null;
+        }
+
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object

@@ -162,6 +162,7 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.ARGB32) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(new RenderTextureDescriptor(width, height) { depthBufferBits = depth, colorFormat = format }) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public RenderTexture(int width, int height, int depth, GraphicsFormat format) : this(new RenderTextureDescriptor(width, height) { depthBufferBits = depth, graphicsFormat = format }) { }
 
         public RenderTexture(RenderTextureDescriptor desc)
