@@ -1133,7 +1133,7 @@ namespace LannoRex.Game
                 DropPending();
             }
             ShowCodeStep(_pending != null, canRemember);
-            SetVisible(_accountSync, signedIn && seat.Allows(PlanFeature.CloudSync));
+            SetVisible(_accountSync, signedIn && seat.Allows(PlanFeature.ProfileSync));
             // Moving needs another person to move the account to.
             SetVisible(_accountMove, signedIn && OtherPeople().Count > 0);
             if (!signedIn) HideMoveChoices();

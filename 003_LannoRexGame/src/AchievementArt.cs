@@ -84,7 +84,7 @@ internal static class AchievementArt
                 Line(p, At(0.34f, 0.74f), At(0.54f, 0.74f));
                 break;
 
-            case AchievementIcon.Birdie:
+            case AchievementIcon.Ball:
                 p.BeginPath();
                 p.Arc(At(0.50f, 0.50f), size * 0.20f, 0, 360);
                 p.Fill();
@@ -98,7 +98,7 @@ internal static class AchievementArt
                 }
                 break;
 
-            case AchievementIcon.Eagle:
+            case AchievementIcon.Star:
                 // Five-pointed star.
                 var points = new Vector2[10];
                 for (var i = 0; i < 10; i++)
@@ -113,7 +113,7 @@ internal static class AchievementArt
                 Fill(p, points);
                 break;
 
-            case AchievementIcon.Streak:
+            case AchievementIcon.Flame:
                 // A single flame: a teardrop with a hollow core.
                 p.BeginPath();
                 p.MoveTo(At(0.50f, 0.22f));
@@ -134,7 +134,7 @@ internal static class AchievementArt
                 p.Fill();
                 break;
 
-            case AchievementIcon.Bullseye:
+            case AchievementIcon.Target:
                 p.BeginPath();
                 p.Arc(At(0.50f, 0.50f), size * 0.22f, 0, 360);
                 p.Stroke();
@@ -146,7 +146,7 @@ internal static class AchievementArt
                 p.Fill();
                 break;
 
-            case AchievementIcon.Sand:
+            case AchievementIcon.Driver:
                 // A handle with a rounded head.
                 Line(p, At(0.64f, 0.24f), At(0.47f, 0.62f));
                 p.BeginPath();
@@ -158,12 +158,12 @@ internal static class AchievementArt
                 p.Fill();
                 break;
 
-            case AchievementIcon.Chip:
+            case AchievementIcon.Putter:
                 Line(p, At(0.58f, 0.24f), At(0.52f, 0.64f));
                 Fill(p, At(0.36f, 0.63f), At(0.60f, 0.63f), At(0.60f, 0.71f), At(0.36f, 0.71f));
                 break;
 
-            case AchievementIcon.Club:
+            case AchievementIcon.Calendar:
                 // A page with a header band, two rings on top and rows of dots.
                 p.BeginPath();
                 p.MoveTo(At(0.30f, 0.31f));
@@ -189,7 +189,7 @@ internal static class AchievementArt
 
                 break;
 
-            case AchievementIcon.Stripe:
+            case AchievementIcon.Globe:
                 // A globe: its outline, a meridian and the equator.
                 p.BeginPath();
                 p.Arc(At(0.50f, 0.50f), size * 0.22f, 0, 360);
@@ -313,7 +313,7 @@ internal static class AchievementArt
                     p.Fill();
                     break;
 
-                case CosmeticKind.Paint:
+                case CosmeticKind.Bag:
                     // Each of the three paint colours falls back on its own when it is missing or
                     // does not parse.
                     var primary = Dim(CosmeticLook.Parse(cosmetic?.Color) ?? new Color(0.15f, 0.21f, 0.35f), dim);

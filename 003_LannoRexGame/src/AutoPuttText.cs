@@ -96,9 +96,9 @@ namespace LannoRex.Game
             string who = string.IsNullOrWhiteSpace(name) ? "This player" : name.Trim();
             switch (choice)
             {
-                case AutoPutt.Holes:
+                case AutoPutt.Off:
                     return who + " putts every ball into the hole. No putts are given.";
-                case AutoPutt.Automatic:
+                case AutoPutt.BySkill:
                     return "Once " + who + "'s ball is on the green, each putt drops "
                         + "as often as it would for " + Golfer(handicap) + ". Rounds with "
                         + "auto-putts are not saved, and Tour Week and matches have no auto-putt.";

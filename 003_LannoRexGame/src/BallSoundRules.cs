@@ -75,7 +75,7 @@ namespace LannoRex.Game
             // makes no sound at all.
             switch (surface)
             {
-                case SurfaceType.Hole:
+                case SurfaceType.CartPath:
                     return 1f;
                 case SurfaceType.Fairway:
                 case SurfaceType.Green:

@@ -180,7 +180,7 @@ namespace LannoRex.Game
         public Task<CloudCourseOutcome> Save(CourseSpec course, SaveRequest request)
         {
             if (request == null) return Task.FromResult(Bad(CloudCourseVerb.Save, "invalid_request", "There is no course to save."));
-            var refused = RefuseUpload(CloudCourseVerb.Save, course, request.NeedsCredit, PlanFeature.CloudSync);
+            var refused = RefuseUpload(CloudCourseVerb.Save, course, request.NeedsCredit, PlanFeature.CloudCourses);
             return refused != null ? Task.FromResult(refused) : StartUpload(course, request, publish: false);
         }
 
@@ -519,7 +519,7 @@ namespace LannoRex.Game
         /// <summary>Whether Save or its confirmation is refused, and why. Uploads nothing.</summary>
         public CloudCourseOutcome CheckSave(CourseSpec course, SaveRequest request)
         {
-            return RefuseUpload(CloudCourseVerb.Save, course, request != null && request.NeedsCredit, PlanFeature.CloudSync);
+            return RefuseUpload(CloudCourseVerb.Save, course, request != null && request.NeedsCredit, PlanFeature.CloudCourses);
         }
 
         /// <summary>Whether PUBLISH TO PLAYERS is refused, and why. Uploads nothing.</summary>

@@ -80,7 +80,7 @@ namespace LannoRex.Game
 
             // The course counts as lapsed only when it is yours, not already here, and the plan no
             // longer allows online courses. A copy already on this machine still shows normally.
-            bool lapsed = yours && state != LocalCopyState.Same && !own.Allows(PlanFeature.OnlineCourses);
+            bool lapsed = yours && state != LocalCopyState.Same && !own.Allows(PlanFeature.CloudCourses);
             string body = PublishedDetail(course, course.ownerDisplayName,
                 lapsed ? " It is yours: getting it back needs the full game." : string.Empty);
             // Every button is disabled without a seat, but it is still drawn, so the row keeps its
@@ -126,7 +126,7 @@ namespace LannoRex.Game
 
             // saves gates fetching and downloading, while play (a seat) gates showing,
             // unpublishing and deleting. A downgraded account can therefore still tidy its cloud.
-            bool saves = own.Allows(PlanFeature.OnlineCourses);
+            bool saves = own.Allows(PlanFeature.CloudCourses);
             bool play = own.HasSeat;
             // Withdrawing stays possible after a downgrade: hiding a course is the one edit
             // the plan does not gate.
@@ -285,8 +285,8 @@ namespace LannoRex.Game
             string who = Named(own.DisplayName, "This account");
             // An empty list on an account without the plan explains the plan instead of inviting a
             // save that would not be allowed.
-            if (!own.Allows(PlanFeature.OnlineCourses))
-                return PlanRules.Explain(PlanFeature.OnlineCourses) + " " + who + " hasn't bought it yet.";
+            if (!own.Allows(PlanFeature.CloudCourses))
+                return PlanRules.Explain(PlanFeature.CloudCourses) + " " + who + " hasn't bought it yet.";
             return "There is nothing in " + Named(own.DisplayName, "this account")
                    + "'s cloud yet. Pick one of your courses and press SAVE TO CLOUD.";
         }
@@ -366,7 +366,7 @@ namespace LannoRex.Game
             // The caveat appears only for a loaded, non-empty list whose plan lacks online
             // courses. An empty or unloaded list says nothing about lapsing.
             if (own == null || !own.HasSeat || own.State != CloudListState.Loaded || own.Courses.Count == 0
-                || own.Allows(PlanFeature.OnlineCourses))
+                || own.Allows(PlanFeature.CloudCourses))
                 return string.Empty;
             return Named(own.DisplayName, "This account")
                    + " no longer owns the full game, so its courses online can't be opened. You can still delete them.";
@@ -513,7 +513,7 @@ namespace LannoRex.Game
             // LinkedRow is consulted only when there is a usable link, so a row without a link is
             // never treated as linked.
             CloudCourseSummary linked = link != null ? inputs.LinkedRow : null;
-            bool saves = own.Allows(PlanFeature.OnlineCourses);
+            bool saves = own.Allows(PlanFeature.CloudCourses);
 
             if (linked != null)
             {
@@ -567,7 +567,7 @@ namespace LannoRex.Game
                 return new CloudRowView(CloudRowCase.OnlyHere, title, also + "ONLY ON THIS MACHINE",
                     string.Empty, new[] { Save() }, null);
 
-            string why = PlanRules.Explain(PlanFeature.OnlineCourses) + " "
+            string why = PlanRules.Explain(PlanFeature.CloudCourses) + " "
                          + Named(own.DisplayName, "This account") + " hasn't bought it yet.";
             return new CloudRowView(CloudRowCase.NeedsPlan, title, also + why.ToUpperInvariant(),
                 string.Empty, null, null);

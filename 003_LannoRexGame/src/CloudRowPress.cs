@@ -92,7 +92,7 @@ namespace LannoRex.Game
             if (builtInName) return CloudPress.Refused(BuiltInName);
             if (!string.IsNullOrEmpty(refusal)) return CloudPress.Refused(refusal);
             // A null plan counts as needing no confirmation and acts at once.
-            if (plan != null && plan.Confirm != ConfirmKind.None) return CloudPress.Armed(plan.ArmLabel, plan.ArmNote);
+            if (plan != null && plan.Confirm != SaveConfirm.None) return CloudPress.Armed(plan.ArmLabel, plan.ArmNote);
             return CloudPress.Now;
         }
 
@@ -122,7 +122,7 @@ namespace LannoRex.Game
         public static CloudPress ForPrimary(OnlineCourseView view)
         {
             // An empty refusal note means the press does nothing and says nothing.
-            if (view == null || view.Course == null || view.Primary == OnlineButtonAction.None
+            if (view == null || view.Course == null || view.Primary == OnlineCourseAction.None
                 || !view.PrimaryVisible || !view.PrimaryEnabled) return CloudPress.Refused(string.Empty);
             if (!view.NeedsTwoPresses) return CloudPress.Now;
             return CloudPress.Armed(view.ArmLabel, view.ArmNote);

@@ -386,7 +386,7 @@ namespace LannoRex.Game
                     var seat = SeatForAccount(id);
                     // Plan permission is checked per seat, so a lower plan ahead in play order
                     // does not hide shared courses a later player's plan allows.
-                    if (seat != null && seat.Allows(PlanFeature.SharedCourses)) return seat;
+                    if (seat != null && seat.Allows(PlanFeature.CloudCourses)) return seat;
                 }
                 return MenuSeat;
             }
@@ -519,7 +519,7 @@ namespace LannoRex.Game
         /// </summary>
         public bool IsSignedIn { get { return MenuSeat != null; } }
         /// <summary>The menu's account's plan; Unpaid while nobody is signed in.</summary>
-        public PlanTier Tier { get { return MenuSeat?.Tier ?? PlanTier.Unpaid; } }
+        public PlanTier Tier { get { return MenuSeat?.Tier ?? PlanTier.Free; } }
         public AccountSummary Account { get { return MenuSeat?.Account; } }
 
         /// <summary>Whether shots may be entered by hand: only while nobody is signed in, or every
@@ -672,7 +672,7 @@ namespace LannoRex.Game
         {
             // This returns null rather than a task, so callers must check for null before
             // awaiting.
-            if (seat == null || !seat.IsSignedIn || !seat.Allows(PlanFeature.PostRounds) || round == null) return null;
+            if (seat == null || !seat.IsSignedIn || !seat.Allows(PlanFeature.CloudRounds) || round == null) return null;
             Task<CloudValue<RoundReceipt>> perform;
             lock (_gate)
             {
@@ -1205,7 +1205,7 @@ namespace LannoRex.Game
             CloudSeat seat, PlayerProfile player, string monitorId, CancellationToken cancellation = default)
         {
             // Profile sync is allowed only by the Achievements feature of the plan.
-            if (seat == null || !seat.IsSignedIn || !seat.Allows(PlanFeature.Achievements) || player == null) return null;
+            if (seat == null || !seat.IsSignedIn || !seat.Allows(PlanFeature.ProfileSync) || player == null) return null;
             var request = new ProfileSyncRequest
             {
                 displayName = player.name,

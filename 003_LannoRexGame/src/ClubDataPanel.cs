@@ -195,7 +195,7 @@ namespace LannoRex.Game
             // The impact units are observed even when club data is hidden.
             ImpactUnitMemory.Observe(shot);
             // Chip shots and hidden club data give a null insight, which hides the card below.
-            var insight = found && shot != null && shot.Kind != ShotKind.Chip
+            var insight = found && shot != null && shot.Kind != ShotKind.Putt
                 ? ClubInsight.Of(shot, _leftHanded ? Handedness.Left : Handedness.Right,
                     ImpactUnitMemory.MillimetersPerUnit(shot.Source, _impactUnits))
                 : null;

@@ -239,8 +239,8 @@ namespace LannoRex.Game
 
         private void DrawClub(Painter2D pen, Vector2 front, Vector2 forward, Vector2 across)
         {
-            var wood = _category == ClubCategory.Wood || _category == ClubCategory.Hybrid || _category == ClubCategory.Hybrid;
-            var size = _category == ClubCategory.Hybrid ? .86f : _category == ClubCategory.Hybrid ? .94f : 1f;
+            var wood = _category == ClubCategory.Wood || _category == ClubCategory.Driver || _category == ClubCategory.Hybrid;
+            var size = _category == ClubCategory.Hybrid ? .86f : _category == ClubCategory.Driver ? .94f : 1f;
             var hand = _leftHanded ? -1f : 1f;
             // Shape points are given in face units: x runs along the face and is mirrored for
             // left-handers, y runs back from the face; hybrids draw at 86 % size and utilities at

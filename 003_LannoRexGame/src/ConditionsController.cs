@@ -145,7 +145,7 @@ namespace LannoRex.Game
                 else wind.ClearReported();
             }
             // Courses in the Australia and New Zealand region are treated as southern for the sky.
-            var southern = Place != null && CourseRegions.Resolve(Place) == CourseRegion.AustraliaNewZealand;
+            var southern = Place != null && CourseRegions.Resolve(Place) == CourseRegion.Australia;
             if (app != null && app.Settings != null) { _look.Quality = app.Settings.graphicsQuality; _look.Lighting = app.Settings.lighting; }
             _look.Apply(conditions, Latitude, northing, southern);
             HandleWindChanged();

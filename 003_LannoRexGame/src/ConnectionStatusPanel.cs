@@ -262,7 +262,7 @@ namespace LannoRex.Game
             if (openConnectEnabled)
             {
                 var nextName = (host != null) ? host.NextShotName : "";
-                if (host != null && host.NextShot != NextShotBy.Nobody && !string.IsNullOrEmpty(nextName))
+                if (host != null && host.NextShot != NextShotBy.Any && !string.IsNullOrEmpty(nextName))
                 {
                     // Only EachShot keeps the status line, on a second row. Every other mode
                     // replaces it with the next-shot line.

@@ -209,7 +209,7 @@ namespace LannoRex.Game
             // The bounds and spacing checks come first, before any surface lookup.
             if (!Within(layout, at) || !Away(at, spots, pieces)) return false;
             var type = layout.SurfaceAt(at.x, at.y);
-            return type != SurfaceType.OutOfBounds && type != SurfaceType.Green &&
+            return type != SurfaceType.Native && type != SurfaceType.Green &&
                    type != SurfaceType.Bunker && type != SurfaceType.Water &&
                    !layout.InBuilding(at.x, at.y);
         }

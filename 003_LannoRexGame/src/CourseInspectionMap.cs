@@ -153,7 +153,7 @@ namespace LannoRex.Game
                 {
                     double[] polygon = SurveyPoints.Parse(area.outline);
                     Color32 tint = area.kind == SurveyAreaKind.Water ? new Color32(120, 255, 190, 255)
-                        : area.kind == SurveyAreaKind.Fringe ? new Color32(255, 215, 135, 255)
+                        : area.kind == SurveyAreaKind.Green ? new Color32(255, 215, 135, 255)
                         : new Color32(195, 215, 235, 255);
                     // The outline is a flat list of x,z pairs. The wrap in next joins the last
                     // vertex back to the first, closing the outline.

@@ -153,7 +153,7 @@ namespace LannoRex.Game
             {
                 // Rivers are skipped here; streams paint as water, roads as road, and every other
                 // kind as path.
-                if (surveyed == null || surveyed.kind == SurveyLineKind.Stream) continue;
+                if (surveyed == null || surveyed.kind == SurveyLineKind.TreeRow) continue;
                 byte code = surveyed.kind == SurveyLineKind.Stream ? Water
                     : surveyed.kind == SurveyLineKind.Road ? Road : Path;
                 // Fences draw 2.5 m wide; roads are at least 5 m and other lines at least 2 m, or

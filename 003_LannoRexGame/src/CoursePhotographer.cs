@@ -286,7 +286,7 @@ namespace LannoRex.Game
                 if (i > 0) from += Quaternion.Euler(0f, 90f * i, 0f) * Vector3.forward * 9f;
                 // Rays start 300 above the view and run 800, so they reach 500 below it.
                 from.y = position.y + 300f;
-                if (Physics.Raycast(from, Vector3.down, out var hit, 800f,
+                if (UnityEngine.Physics.Raycast(from, Vector3.down, out var hit, 800f,
                         ~0, QueryTriggerInteraction.Ignore) &&
                     hit.collider.GetComponent<BallObstacle>() != null)
                 {

@@ -883,7 +883,7 @@ namespace LannoRex.Game
                 ? controller.App.Settings : null;
             // A short game holes out its putts the automatic way, whatever the
             // player's own choice.
-            if (ShortGame != null) return AutoPutt.Auto;
+            if (ShortGame != null) return AutoPutt.BySkill;
             // A drill, a watch, a tournament round, and a format where the score is
             // not the player's own, take none.
             if (settings == null || !LocalChoicesApply || !RoundFormats.OwnScore(Format)) return AutoPutt.Off;

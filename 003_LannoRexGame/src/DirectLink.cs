@@ -120,7 +120,7 @@ namespace LannoRex.Game
         /// Whether the monitor is a Nova.
         /// </summary>
         public static bool BallOnly => s_monitor != null
-                                       && s_kind == DirectMonitor.BallFirst;
+                                       && s_kind == DirectMonitor.Nova;
 
         /// <summary>
         /// Where the monitor is - the host for a Mevo+, the address for a Nova, and
@@ -209,7 +209,7 @@ namespace LannoRex.Game
                 Begin(kind, new MevoSession(wanted));
                 s_mevoOptions = wanted;
             }
-            else if (kind == DirectMonitor.BallFirst)
+            else if (kind == DirectMonitor.Nova)
             {
                 var wanted = NovaSessionOptions.FromSettings(settings);
                 if (s_monitor != null
@@ -297,7 +297,7 @@ namespace LannoRex.Game
 
                 // Recorded per device name, under the same key the server uses, whenever the
                 // player is added.
-                if (s_kind == DirectMonitor.Bluetooth)
+                if (s_kind == DirectMonitor.Omni)
                 {
                     // This monitor's impact numbers are in millimetres.
                     ImpactUnitMemory.KnowMillimeters("OpenConnect:" + monitor.DeviceName);

@@ -68,7 +68,7 @@ namespace LannoRex.Game
         /// <summary>Which layouts this is furniture for at all.</summary>
         public static bool Furnishes(DrillKind kind) =>
             kind == DrillKind.ApproachChallenge ||
-            kind == DrillKind.WedgeMatrix || kind == DrillKind.PuttingLadder || kind == DrillKind.LagWall;
+            kind == DrillKind.WedgeMatrix || kind == DrillKind.UpAndDown || kind == DrillKind.FairwayFinder;
 
         /// <summary>
         /// Paints <paramref name="layout"/>'s drill. The marks lie on top of the terrain; the lines
@@ -93,10 +93,10 @@ namespace LannoRex.Game
                 case DrillKind.WedgeMatrix:
                     return DistanceLines(hole, layout, drop, unit, paint);
 
-                case DrillKind.PuttingLadder:
+                case DrillKind.UpAndDown:
                     return LadderMarks(hole, rungs, paint);
 
-                case DrillKind.LagWall:
+                case DrillKind.FairwayFinder:
                     return FairwayGate(hole, layout, drop, unit, kit);
 
                 default:

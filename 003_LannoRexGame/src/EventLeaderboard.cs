@@ -238,7 +238,7 @@ namespace LannoRex.Game
             // Net to par is the net total less the course par, and the par comes from the row as
             // strokes minus to-par. For example, 80 strokes at +8 gives a par of 72, and a net of
             // 74.5 then posts +3 (2.5 rounded away from zero).
-            if (format == TournamentFormat.MatchStroke && row.net.HasValue)
+            if (format == TournamentFormat.NetStrokePlay && row.net.HasValue)
             {
                 score = (int)Math.Round(row.net.Value - (row.strokes - row.toPar), MidpointRounding.AwayFromZero);
             }
@@ -277,7 +277,7 @@ namespace LannoRex.Game
             }
 
             bool traded = handicapIndex.HasValue
-                          && (format == TournamentFormat.MatchStroke || format == TournamentFormat.MatchStableford);
+                          && (format == TournamentFormat.NetStrokePlay || format == TournamentFormat.Stableford);
 
             // The slope is fixed at 113, the standard slope, so the course handicap here comes
             // from the index alone.
@@ -291,7 +291,7 @@ namespace LannoRex.Game
             {
                 Name = string.IsNullOrWhiteSpace(name) ? "Player " + (player + 1) : name,
                 AccountId = accountId ?? string.Empty,
-                ToPar = traded && format == TournamentFormat.MatchStroke
+                ToPar = traded && format == TournamentFormat.NetStrokePlay
                     ? EventHandicap.NetToPar(strokes, pars, courseHandicap)
                     : card.ToParOf(player),
                 Points = EventHandicap.Points(strokes, pars, courseHandicap),

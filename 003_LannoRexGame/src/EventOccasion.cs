@@ -31,7 +31,7 @@ namespace LannoRex.Game
 
         /// <summary>What the points on the board mean — stableford on a stableford
         /// event and a stroke line otherwise.</summary>
-        public EventScoring Scoring => Format == TournamentFormat.MatchStableford ? EventScoring.Points : EventScoring.ToPar;
+        public EventScoring Scoring => Format == TournamentFormat.Stableford ? EventScoring.Points : EventScoring.ToPar;
 
         /// <summary>The event of the round now being played or watched, or the
         /// exhibition where nothing else is in play.</summary>

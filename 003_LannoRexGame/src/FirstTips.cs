@@ -142,8 +142,8 @@ namespace LannoRex.Game
             PlayerPrefs.Save();
 
             // Counted as linked when Open Connect has a client or the direct link has reached
-            // Connected or beyond. That depends on the enum's order.
-            bool linked = _host != null && (_host.ConnectionCount > 0 || DirectLink.State >= DirectLinkState.Connected);
+            // Ready or beyond. That depends on the enum's order.
+            bool linked = _host != null && (_host.ConnectionCount > 0 || DirectLink.State >= LannoRex.Connectors.Direct.DirectLinkState.Ready);
             bool mock = _app != null && _app.MockSource != null;
             TipText.Of(tip, linked, mock, ShortGameSession.PuttRead(_app != null ? _app.Settings : null), out string title, out string detail);
             _toast.Show(title, detail, ShownSeconds);

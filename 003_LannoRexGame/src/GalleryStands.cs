@@ -127,7 +127,7 @@ namespace LannoRex.Game
         /// Keeps a 2-unit margin from the terrain border and rejects water, green, sand,
         /// out-of-bounds, woods and buildings.
         /// </summary>
-        static bool Clear(IHoleLayout layout, Vector2 p) { float s = layout.TerrainSize; if (p.x < 2 || p.y < 2 || p.x > s - 2 || p.y > s - 2) return false; var k = layout.SurfaceAt(p.x, p.y); return k != SurfaceType.Outside && k != SurfaceType.Water && k != SurfaceType.Green && k != SurfaceType.Bunker && !layout.InWoods(p.x, p.y) && !layout.InBuilding(p.x, p.y); }
+        static bool Clear(IHoleLayout layout, Vector2 p) { float s = layout.TerrainSize; if (p.x < 2 || p.y < 2 || p.x > s - 2 || p.y > s - 2) return false; var k = layout.SurfaceAt(p.x, p.y); return k != SurfaceType.Native && k != SurfaceType.Water && k != SurfaceType.Green && k != SurfaceType.Bunker && !layout.InWoods(p.x, p.y) && !layout.InBuilding(p.x, p.y); }
         static bool Standable(IHoleLayout layout, List<Stand> stands, Vector2 p) { if (!Clear(layout, p)) return false; foreach (var s in stands) if ((s.position - p).sqrMagnitude < 0.8f * 0.8f) return false; return true; }
     }
 

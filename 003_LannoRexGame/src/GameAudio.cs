@@ -2229,12 +2229,12 @@ namespace LannoRex.Game
                     float splash = Mathf.Lerp(0.45f, 1f, alpha) * near;
                     if (!PlayRecorded(splashing, "Water", _splashLoudness, splash, UnityEngine.Random.Range(0.97f, 1.03f))) Play(splashing, _splash, splash, 1f);
                     break;
-                case TrajectoryEventType.Obstacle:
+                case TrajectoryEventType.Knock:
                     AudioSource rustling = GroundAt(where);
                     float rustle = Mathf.Lerp(0.35f, 1f, Mathf.InverseLerp(3f, 45f, speed)) * near;
                     if (!PlayRecorded(rustling, "Tree", _rustleLoudness, rustle, UnityEngine.Random.Range(0.95f, 1.05f))) Play(rustling, _rustle, rustle, 1f);
                     break;
-                case TrajectoryEventType.Sampled:
+                case TrajectoryEventType.Obstacle:
                     Play(GroundAt(where), _hardImpact, Mathf.Lerp(0.4f, 1f, Mathf.InverseLerp(3f, 45f, speed)) * near, 1f);
                     break;
                 case TrajectoryEventType.Inflatable:

@@ -88,7 +88,7 @@ namespace LannoRex.Game
         {
             if (!(GraphicsSettings.currentRenderPipeline is UniversalRenderPipelineAsset pipeline))
                 return; // No Universal pipeline: nothing to scale.
-            if (quality == GraphicsQuality.Auto)
+            if (quality == GraphicsQuality.High)
             {
                 // Back to the authored pipeline values.
                 RestorePipeline();

@@ -272,7 +272,7 @@ namespace LannoRex.Game
             {
                 // The connector-program line applies only when Open Connect is itself the chosen
                 // monitor. The port clash line applies whenever Open Connect is listening.
-                if (settings.directMonitor == DirectMonitor.OpenConnect)
+                if (settings.directMonitor == DirectMonitor.Off)
                 {
                     lines.Add(new HelpLine(string.Empty, "Your monitor's connector program must be running, and pointed at this computer."));
                 }

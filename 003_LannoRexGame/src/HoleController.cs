@@ -707,7 +707,7 @@ namespace LannoRex.Game
             {
                 // Under the hole-out putting rule every putt is played in, so no distance is
                 // given.
-                if (AutoPutt == AutoPutt.HoleOut)
+                if (AutoPutt == AutoPutt.Off)
                 {
                     return 0.0;
                 }
@@ -732,7 +732,7 @@ namespace LannoRex.Game
             {
                 // The putt is due only when nothing is holding the ball: no relief, no drop being
                 // shown, no drill runner waiting.
-                if (AutoPutt != AutoPutt.Automatic || InDrill || RoundWatch.IsSelected || !CanPlay)
+                if (AutoPutt != AutoPutt.BySkill || InDrill || RoundWatch.IsSelected || !CanPlay)
                 {
                     return false;
                 }

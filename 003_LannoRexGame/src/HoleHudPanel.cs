@@ -383,7 +383,7 @@ namespace LannoRex.Game
                 if (payable.Length > 0) parts.Add(payable);
                 // The cap the round's tally carries on this hole.
                 if (hole.MaxScore > 0) parts.Add("MAX " + hole.MaxScore.ToString(CultureInfo.InvariantCulture));
-                if (hole.AutoPutt == AutoPutt.WithoutPutter) parts.Add("AUTO-PUTT");
+                if (hole.AutoPutt == AutoPutt.BySkill) parts.Add("AUTO-PUTT");
             }
             // When the conditions line below is shown it carries the altitude, so it isn't
             // repeated on this strip.

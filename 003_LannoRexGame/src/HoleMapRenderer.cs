@@ -156,7 +156,7 @@ namespace LannoRex.Game
                 case SurfaceType.Fairway: return new Color(0.50f, 0.78f, 0.40f);
                 case SurfaceType.Bunker: return new Color(0.90f, 0.84f, 0.64f);
                 case SurfaceType.Water: return new Color(0.18f, 0.42f, 0.80f);
-                case SurfaceType.OutOfBounds: return new Color(0.70f, 0.70f, 0.67f);
+                case SurfaceType.Native: return new Color(0.70f, 0.70f, 0.67f);
                 case SurfaceType.CartPath: return new Color(0.62f, 0.56f, 0.30f);
                 // Every surface not listed, rough included, gets the dark green.
                 default: return new Color(0.17f, 0.33f, 0.15f);     // rough

@@ -22,7 +22,7 @@ namespace LannoRex.Game
             switch (rule)
             {
                 case MaxScoreRule.DoublePar: return "THE MAX SCORE IS DOUBLE PAR.";
-                case MaxScoreRule.NetDoubleBogey:
+                case MaxScoreRule.TripleBogey:
                     // The same rule is worded as a triple bogey when the round is not net.
                     return net ? "THE MAX SCORE IS A NET DOUBLE BOGEY." : "THE MAX SCORE IS A TRIPLE BOGEY.";
                 default: return string.Empty;
@@ -162,7 +162,7 @@ namespace LannoRex.Game
                     case MaxScoreRule.DoublePar:
                         note += " A player who can no longer score better than double par picks up, and the hole counts double par.";
                         break;
-                    case MaxScoreRule.NetDoubleBogey:
+                    case MaxScoreRule.TripleBogey:
                         note += net
                             ? " A player who can no longer score better than a net double bogey picks up, and the hole counts that."
                             : " A player who can no longer score better than a triple bogey picks up, and the hole counts that.";

@@ -75,7 +75,7 @@ float DrawerTop()
 public static float ScaleFor(int pixelsX,int pixelsY,global::LannoRex.Core.TextSize size)=>
 Mathf.Max(
 Mathf.Clamp(Mathf.Min(pixelsX/1920f,pixelsY/1080f),1,2),
-Mathf.Min(Mathf.Clamp(Mathf.Min(pixelsX/1920f,pixelsY/1080f),1,2)*TextSizes.Scale(size),pixelsY/LeastHeight));
+Mathf.Min(Mathf.Clamp(Mathf.Min(pixelsX/1920f,pixelsY/1080f),1,2)*LannoRex.Core.TextSizes.Scale(size),pixelsY/LeastHeight));
 global::LannoRex.Core.TextSize TextSizeNow()
 {
     // The app is looked up only once; if none exists then, the default text size is used from then

@@ -305,7 +305,7 @@ namespace LannoRex.Game
 
         private void HandleBallEvent(TrajectoryEvent ballEvent)
         {
-            if (ballEvent.Type == TrajectoryEventType.Obstacle)
+            if (ballEvent.Type == TrajectoryEventType.Knock)
             {
                 Show("Hit a tree", null, 2.2f, false);
             }

@@ -242,7 +242,7 @@ namespace LannoRex.Game
 
         private void HandleShotStarted(Shot shot, ShotResult result)
         {
-            if (shot == null || shot.Kind == ShotKind.NewRack || controller.PlayArea == null)
+            if (shot == null || shot.Kind == ShotKind.Putt || controller.PlayArea == null)
             {
                 return;
             }
@@ -377,7 +377,7 @@ namespace LannoRex.Game
                         break;
                     }
 
-                case TrajectoryEventType.Obstacle:
+                case TrajectoryEventType.Knock:
                     Burst(_leaves, at, 14, 1.4f, 180f);
                     break;
             }

@@ -853,7 +853,7 @@ namespace LannoRex.Game
 
             // An unknown lock value keeps the explanation but says nothing about
             // what to do next.
-            return license.Lock == Cloud.LicenseLock.Trial
+            return license.Lock == Cloud.LicenseLock.NoLicense
                 ? new CheckState(CheckTone.Warn, "RANGE ONLY · SIGN IN FOR A FREE 7-DAY TRIAL", "Sign in on the ACCOUNT screen to start your trial.")
                 : license.Lock == Cloud.LicenseLock.TrialOver
                 ? new CheckState(CheckTone.Warn, "TRIAL OVER · RANGE ONLY", "Buy Home Nine on the ACCOUNT screen to play every course again.")

@@ -562,7 +562,7 @@ namespace LannoRex.Game
         private void RenderOutside()
         {
             var seat = Seat;
-            var entitled = seat != null && seat.Allows(PlanFeature.LobbyPlay);
+            var entitled = seat != null && seat.Allows(PlanFeature.Competition);
 
             _body.Add(OverlayScreen.Heading("MAKE A LOBBY"));
             _body.Add(OverlayScreen.Line("You choose the course and the rules, then friends join with the lobby's code.", "online-note"));
@@ -980,6 +980,6 @@ namespace LannoRex.Game
         }
 
         // The tee sets the host can choose from.
-        private static readonly TeeSet[] s_tees = { TeeSet.Middle, TeeSet.Forward, TeeSet.Forward, TeeSet.Back };
+        private static readonly TeeSet[] s_tees = { TeeSet.Middle, TeeSet.Championship, TeeSet.Forward, TeeSet.Back };
     }
 }

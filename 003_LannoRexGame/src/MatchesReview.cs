@@ -76,8 +76,8 @@ namespace LannoRex.Game
             summary.tournament = new TournamentSummary
             {
                 id = id, name = name, courseId = summary.courseId, courseName = course,
-                tees = summary.tees, format = format, monitorPolicy = MonitorPolicy.Verified,
-                opensUtc = opens, closesUtc = closes, kind = TournamentKind.Match,
+                tees = summary.tees, format = format, monitorPolicy = MonitorPolicy.PerModel,
+                opensUtc = opens, closesUtc = closes, kind = TournamentKind.Tournament,
                 division = Division.Open, rules = MatchRules.RulesFor(conditions, greens, 4242)
             };
             return summary;
@@ -94,7 +94,7 @@ namespace LannoRex.Game
         private static Leaderboard Board(string id, params LeaderboardRow[] rows)
             => new Leaderboard
             {
-                tournamentId = id, monitorPolicy = MonitorPolicy.Verified,
+                tournamentId = id, monitorPolicy = MonitorPolicy.PerModel,
                 tables = { new LeaderboardTable { title = "Everybody", rows = new List<LeaderboardRow>(rows) } }
             };
     }

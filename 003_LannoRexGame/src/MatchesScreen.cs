@@ -797,7 +797,7 @@ namespace LannoRex.Game
             MenuPart.SetVisible(_emptyText, emptyText.Length > 0);
 
             bool mayMake = _review != null ? _review.MayMake
-                : seat != null && seat.Allows(PlanFeature.OnlineScoring);
+                : seat != null && seat.Allows(PlanFeature.Competition);
 
             if (_headNote != null)
             {
@@ -1445,9 +1445,9 @@ namespace LannoRex.Game
             Refocus(focusedName);
         }
 
-        private static readonly TeeSet[] s_tees = { TeeSet.Championship, TeeSet.Middle, TeeSet.Forward, TeeSet.Combo };
+        private static readonly TeeSet[] s_tees = { TeeSet.Championship, TeeSet.Middle, TeeSet.Forward, TeeSet.Back };
         private static readonly TournamentFormat[] s_formats
-            = { TournamentFormat.StrokePlay, TournamentFormat.MatchPlay, TournamentFormat.Scramble };
+            = { TournamentFormat.StrokePlay, TournamentFormat.NetStrokePlay, TournamentFormat.Stableford };
 
         private VisualElement Chips<T>(T[] values, Func<T, string> label, Func<T, bool> picked, Action<T> pick, string namePrefix)
         {

@@ -310,7 +310,7 @@ namespace LannoRex.Game
 
             switch (status)
             {
-                case OpenConnectStatus.Alignment:
+                case OpenConnectStatus.MonitorReady:
                     return Ready;
                 case OpenConnectStatus.BallDetected:
                     return Ball;

@@ -163,7 +163,7 @@ namespace LannoRex.Game
             ShowNovas(draft, novaOn);
 
             // AWAY hides the OpenConnect rows. The server rows also need OpenConnect to be on.
-            var away = route == MonitorRoute.Away;
+            var away = route == MonitorRoute.NotYet;
             var server = !away && draft.openConnectEnabled;
             Show(_root.Q<Button>("openconnect-on")?.parent?.parent, !away);
             Show(_root.Q<IntegerField>("setting-port")?.parent, server);

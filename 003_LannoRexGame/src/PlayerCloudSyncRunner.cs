@@ -146,7 +146,7 @@ namespace LannoRex.Game
 
             // The first player's statistics come off the account first, where the seat's plan
             // allows it.
-            if (heldHere && seat.Allows(PlanFeature.CloudSync))
+            if (heldHere && seat.Allows(PlanFeature.ProfileSync))
             {
                 List<PlayerItem> taken =
                     PlayerCloudSync.Withdrawals(fromState, DateTime.UtcNow);
@@ -220,7 +220,7 @@ namespace LannoRex.Game
             // changed the indexes.
             int into = _app.Settings.players.FindIndex(
                 p => p != null && p.localId == to.localId);
-            if (into >= 0 && seat.Allows(PlanFeature.CloudSync))
+            if (into >= 0 && seat.Allows(PlanFeature.ProfileSync))
             {
                 _down = 0;
                 _up = 0;
@@ -266,7 +266,7 @@ namespace LannoRex.Game
                 // Copied, so seats signing in or out during an await don't break the enumeration.
                 foreach (CloudSeat seat in new List<CloudSeat>(cloud.SignedInSeats))
                 {
-                    if (seat == null || !seat.IsSignedIn || !seat.Allows(PlanFeature.CloudSync))
+                    if (seat == null || !seat.IsSignedIn || !seat.Allows(PlanFeature.ProfileSync))
                         continue;
                     int index = _app.Settings.players.FindIndex(
                         p => p != null && p.accountId == seat.AccountId);

@@ -397,7 +397,7 @@ namespace LannoRex.Game
             card.Add(tees);
 
             // How high the ball is teed for each club; only offered for a directly connected launch monitor.
-            if (!player.IsComputer && Menu.Draft.directMonitor == DirectMonitor.LaunchMonitor) card.Add(More(TeeHeightLine(player)));
+            if (!player.IsComputer && Menu.Draft.directMonitor == DirectMonitor.Mevo) card.Add(More(TeeHeightLine(player)));
 
             // Who plays the player's ball on a course: a person, or the computer set to a level of play.
             card.Add(More(PlayedByLine(index, player)));
@@ -486,7 +486,7 @@ namespace LannoRex.Game
 
         private DropdownField TeePicker(string name, string club, double own, double fallback, Action<double> chosen)
         {
-            var metric = Menu.Draft.units == Units.Metric;
+            var metric = Menu.Draft.units == DistanceUnit.Meters;
             // Zero or less reads NO TEE; 0.01905 m shows as "1.91 CM" in metric or "0.75 IN" in
             // imperial.
             string Label(double meters) => meters <= 0 ? "NO TEE" : metric

@@ -40,8 +40,8 @@ namespace LannoRex.Game
                 if (facts.MonitorPort == 0)
                 {
                     // Only ForeSightS2 and SkyTrak get a fallback port; any other kind keeps 0.
-                    facts.MonitorPort = DirectLink.Kind == DirectMonitor.ForeSightS2 ? 5100
-                        : DirectLink.Kind == DirectMonitor.SkyTrak ? 2921 : 0;
+                    facts.MonitorPort = DirectLink.Kind == DirectMonitor.Mevo ? 5100
+                        : DirectLink.Kind == DirectMonitor.Nova ? 2921 : 0;
                 }
                 facts.ConnectedDevice = DirectLink.DeviceName ?? string.Empty;
                 var firmware = DirectLink.Firmware;

@@ -866,7 +866,7 @@ namespace LannoRex.Game
                     GroundSample here = ground.Sample(point.x, point.z);
                     // Down below the green's level, or off the course: either way the
                     // turf ends here, a little short of where it stopped.
-                    if (here.Surface == SurfaceType.Void || here.Surface == SurfaceType.OutOfBounds ||
+                    if (here.Surface == SurfaceType.Native || here.Surface == SurfaceType.Native ||
                         here.Height < level - 0.004)
                     {
                         // The collar stops 0.3 m short of the first failing sample, but never

@@ -24,10 +24,10 @@ namespace LannoRex.Game
       /// <summary>Kinds that draw a place of their own at a named table.
       /// Others play on that table's ordinary green.</summary>
       public static bool HasVenue(SkillsGameKind kind) =>
-         kind == SkillsGameKind.Pier ||
-         kind == SkillsGameKind.PubForecourt ||
-         kind == SkillsGameKind.Fairground ||
-         kind == SkillsGameKind.MarketSquare;
+         kind == SkillsGameKind.SkeeBall ||
+         kind == SkillsGameKind.Darts ||
+         kind == SkillsGameKind.BlockBlast ||
+         kind == SkillsGameKind.Battleship;
 
       public GameObject Root => _root;
 
@@ -53,7 +53,7 @@ namespace LannoRex.Game
          var radius = green.radius > 0f ? green.radius : 9f;
          // The pier stands on a flat ground at the range's height under the tee.
          IGround anchor;
-         if (kind != SkillsGameKind.Pier)
+         if (kind != SkillsGameKind.SkeeBall)
             anchor = _range.RangeGround;
          else
          {
@@ -72,9 +72,9 @@ namespace LannoRex.Game
          VenueLook look;
          switch (kind)
          {
-            case SkillsGameKind.Pier: look = VenueScenes.Pier(_kit, _root.transform, site, anchor, out ground); break;
-            case SkillsGameKind.PubForecourt: look = VenueScenes.PubGarden(_kit, _root.transform, site, _range.RangeGround, out ground); break;
-            case SkillsGameKind.MarketSquare: look = VenueScenes.Sea(_kit, _root.transform, site, _range.RangeGround, out ground); break;
+            case SkillsGameKind.SkeeBall: look = VenueScenes.Pier(_kit, _root.transform, site, anchor, out ground); break;
+            case SkillsGameKind.Darts: look = VenueScenes.PubGarden(_kit, _root.transform, site, _range.RangeGround, out ground); break;
+            case SkillsGameKind.Battleship: look = VenueScenes.Sea(_kit, _root.transform, site, _range.RangeGround, out ground); break;
             default: look = VenueScenes.Fairground(_kit, _root.transform, site, _range.RangeGround, out ground); break;
          }
          // The range samples this ground from now on; Hide resets it to null, which brings back

@@ -145,12 +145,12 @@ namespace LannoRex.Game
             {
                 case WindowOutcome.Through:
                     return SkillsChallenge.Proximity(System.Math.Abs(acrossMeters), unit) + side + "   ·   " + high + " OF THE MIDDLE";
-                case WindowOutcome.ClearedBottom:
-                case WindowOutcome.ClearedTop:
+                case WindowOutcome.Under:
+                case WindowOutcome.Over:
                     // The gap is measured from the ring's edge, not its centre. A 2.0 m rise reads
                     // as 0.4 m over the ring, and the value never drops below zero.
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(rise) - 1.6), unit) + (rise < 0 ? " UNDER THE RING" : " OVER THE RING");
-                case WindowOutcome.ClearedRight:
+                case WindowOutcome.Wide:
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(acrossMeters) - 1.6), unit) + side + " OF THE RING";
                 case WindowOutcome.Rim:
                     return "THE RING   ·   NO POINTS";
@@ -181,10 +181,10 @@ namespace LannoRex.Game
             {
                 case WindowOutcome.Through:
                     return SkillsChallenge.Proximity(System.Math.Abs(acrossMeters), unit) + side + "   ·   " + high + " OF THE MIDDLE";
-                case WindowOutcome.ClearedBottom:
-                case WindowOutcome.ClearedTop:
+                case WindowOutcome.Under:
+                case WindowOutcome.Over:
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(rise) - 1.6), unit) + (rise < 0 ? " UNDER THE RING" : " OVER THE RING");
-                case WindowOutcome.ClearedRight:
+                case WindowOutcome.Wide:
                     return SkillsChallenge.Proximity(System.Math.Max(0, System.Math.Abs(acrossMeters) - 1.6), unit) + side + " OF THE RING";
                 case WindowOutcome.Rim:
                     return "THE RING   ·   NO POINTS";

@@ -153,7 +153,7 @@ namespace LannoRex.Game
             RoundHistoryLoad load = LoadFor(seat);
             // With nothing loaded the answer is 50. A held limit of 120 stays 120, while one of 20
             // is raised to 50.
-            return load.State == RoundHistoryState.NotLoaded
+            return load.State == RoundHistoryLoadState.NotLoaded
                 ? 50
                 : Math.Max(50, load.Limit);
         }

@@ -139,10 +139,10 @@ namespace LannoRex.Game
             }
             // The plan is checked before the load state, so a player without the plan never sees a
             // fetch or its errors.
-            if (!PlanRules.Allows(plan, PlanFeature.CloudRoundHistory))
+            if (!PlanRules.Allows(plan, PlanFeature.CloudRounds))
                 return new RoundHistoryStatus(
                     RoundHistoryCase.NeedsPlan, "KEEPING ROUNDS NEEDS THE FULL GAME",
-                    PlanRules.Explain(PlanFeature.CloudRoundHistory) + " " +
+                    PlanRules.Explain(PlanFeature.CloudRounds) + " " +
                     RoundHistoryText.Named(who) + " hasn't bought it yet.", false);
 
             switch (load.State)

@@ -367,7 +367,7 @@ namespace LannoRex.Game
                     slot < _review.Loads.Count ? _review.Loads[slot] : RoundHistoryLoad.NotLoaded);
             var seat = SeatOf(player);
             return seat != null ? new Chip(player, seat, true, seat.Tier, seat.DisplayName, _book.LoadFor(seat))
-                                : new Chip(player, null, false, PlanTier.Guest, null, RoundHistoryLoad.NotLoaded);
+                                : new Chip(player, null, false, PlanTier.Free, null, RoundHistoryLoad.NotLoaded);
         }
 
         /// <summary>The pad's own signed-in account, when its name maps to one. Null reads as a guest pad.</summary>
@@ -399,7 +399,7 @@ namespace LannoRex.Game
                 var player = pad[i];
                 var seat = SeatOf(player);
                 var who = player == null ? null : player.name + "|" + player.accountId + "|" + (seat != null ? seat.DisplayName : null);
-                var plan = seat != null ? seat.Tier : PlanTier.Guest;
+                var plan = seat != null ? seat.Tier : PlanTier.Free;
                 if (!ReferenceEquals(seat, _seenSeat[i]) || plan != _seenPlan[i] || !string.Equals(who, _seenWho[i], StringComparison.Ordinal)) changed = true;
                 _seenSeat[i] = seat;
                 _seenPlan[i] = plan;
@@ -453,7 +453,7 @@ namespace LannoRex.Game
         {
             if (!IsOpen) return;
             var chip = ChipAt(_chip);
-            if (_review == null && chip.Seat != null && chip.Seat.Allows(PlanFeature.RoundHistory) && !chip.Seat.Equals(_book.Asking))
+            if (_review == null && chip.Seat != null && chip.Seat.Allows(PlanFeature.CloudRounds) && !chip.Seat.Equals(_book.Asking))
             {
                 var limit = _book.ReloadLimit(chip.Seat);
                 _book.Forget(chip.Seat);

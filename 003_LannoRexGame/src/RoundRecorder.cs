@@ -1223,7 +1223,7 @@ namespace LannoRex.Game
             {
                 // The cloud did not take the round: the account's plan is the explanation given.
                 status.state = RoundUploadState.NeedsPlan;
-                status.message = Cloud != null ? Cloud.Explain(PlanFeature.CloudSharedOverlay, seat) : string.Empty;
+                status.message = Cloud != null ? Cloud.Explain(PlanFeature.CloudRounds, seat) : string.Empty;
                 GolfLog.Info(LogCategory, name + "'s round was not sent: " + status.message);
                 return false;
             }
@@ -1272,9 +1272,9 @@ namespace LannoRex.Game
                 return RoundUploadState.SignInAgain;
             }
 
-            if (!seat.Allows(PlanFeature.CloudSharedOverlay))
+            if (!seat.Allows(PlanFeature.CloudRounds))
             {
-                message = Cloud.Explain(PlanFeature.CloudSharedOverlay, seat);
+                message = Cloud.Explain(PlanFeature.CloudRounds, seat);
                 return RoundUploadState.NeedsPlan;
             }
 

@@ -619,9 +619,9 @@ namespace LannoRex.Game
         {
             if (card == null || !card.SideGames.Any)
                 return string.Empty;
-            string swing = SideGameText.Tally(SideGame.SwingLow, card.SideGames, card.Holes,
+            string swing = SideGameText.Tally(SideGame.ClosestToPin, card.SideGames, card.Holes,
                 card.PlayerCount, nameOf, unit);
-            string swoop = SideGameText.Tally(SideGame.SwingHigh, card.SideGames, card.Holes,
+            string swoop = SideGameText.Tally(SideGame.LongDrive, card.SideGames, card.Holes,
                 card.PlayerCount, nameOf, unit);
             // The newline is added only when both lines have text, so an empty tally leaves no
             // blank line.

@@ -636,6 +636,21 @@ namespace LannoRex.Game
             s_nativeOf = null;
         }
 
+        /// <summary>
+        /// The native layer a mountain hole grows on dry-grass ground (NativeGround): the library's
+        /// rock native tinted to the dry grass once, then kept for every later hole until Forget.
+        /// Null elsewhere, which keeps the library's own layer.
+        /// </summary>
+        private static UnityEngine.TerrainLayer GrownNative(UnityEngine.TerrainLayer native, BuiltHole built)
+        {
+            var surveyed = built.Layout as SurveyedHoleLayout;
+            if (native == null || surveyed == null || !NativeGround.IsDryGrass(surveyed.SurveyData)) return null;
+            if (ReferenceEquals(s_nativeOf, native) && s_native != null) return s_native;
+            s_native = NativeGround.InTheColorOf(native, NativeGround.DryGrass, s_nativeOwned.Add);
+            s_nativeOf = native;
+            return s_native;
+        }
+
         private static void ConfigureTerrain(UnityEngine.Terrain terrain, CourseKit kit)
         {
             UnityEngine.Material material = kit.terrainMaterial;

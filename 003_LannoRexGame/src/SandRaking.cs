@@ -304,7 +304,7 @@ namespace LannoRex.Game
             // A pin that did not move keeps no position and records Front.
             _cuts[hole] = moved
                 ? new Cut { Moved = true, X = x, Z = z, With = with }
-                : new Cut { With = LannoRex.Core.PinChoice.Front };
+                : new Cut { With = LannoRex.Core.PinChoice.Usual };
         }
 
         public bool TryRecall(int hole, out Cut cut) => _cuts.TryGetValue(hole, out cut);
@@ -355,7 +355,7 @@ namespace LannoRex.Game
                                   pin != null,
                                   pin != null ? pin[0] : 0,
                                   pin != null ? pin[2] : 0,
-                                  LannoRex.Core.PinChoice.Front);
+                                  LannoRex.Core.PinChoice.Usual);
             }
             return pins;
         }

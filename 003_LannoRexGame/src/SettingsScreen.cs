@@ -466,7 +466,7 @@ namespace LannoRex.Game
                 Bind(_crowdButtons[0], () => { Menu.Draft.crowdSounds = false; ShowDraft(); });
             if (_musicButtons.Length > 0)
                 Bind(_musicButtons[0], () => { Menu.Draft.arcadeMusic = false; ShowDraft(); });
-            Bind(_strikeMine, () => { Menu.Draft.strikeSound = StrikeSound.OnlyMine; ShowDraft(); });
+            Bind(_strikeMine, () => { Menu.Draft.strikeSound = StrikeSound.NotForMySwings; ShowDraft(); });
             Bind(_strikeAlways, () => { Menu.Draft.strikeSound = StrikeSound.Always; ShowDraft(); });
 
             Bind(_galleryOn, () => { Menu.Draft.gallery = true; ShowDraft(); });
@@ -1014,7 +1014,7 @@ namespace LannoRex.Game
             _framesRow?.SetEnabled(!draft.vSync);
             _puttGuideRow?.SetEnabled(draft.puttRead);
             // Focus needs the quality preset's lens blur.
-            _focusRow?.SetEnabled(GraphicsPresets.For(draft.graphicsQuality).LensBlur != LensBlurMode.Off);
+            _focusRow?.SetEnabled(GraphicsPresets.For(draft.graphicsQuality).LensBlur != LensBlur.None);
             ShowResolution(draft);
             Select(_mockOn, draft.mockMode);
             Select(_mockOff, !draft.mockMode);
@@ -1223,7 +1223,7 @@ namespace LannoRex.Game
                 saved += " Your launch monitor in ACCOUNT is now the " + LaunchMonitors.FindOrUnknown(app.Settings.launchMonitorId).FullName + ".";
             // While a direct monitor is still being looked for, say what helps
             // it be found.
-            if (app.Settings.directMonitor != DirectMonitor.Off && DirectLink.State <= PairingState.Searching)
+            if (app.Settings.directMonitor != DirectMonitor.Off && DirectLink.State <= LannoRex.Connectors.Direct.DirectLinkState.Searching)
                 saved += " " + SearchingNote(app.Settings.directMonitor);
 
             SetNote(_note, saved, true);
@@ -1273,7 +1273,7 @@ namespace LannoRex.Game
             // Off is button 0; an on setting is the nearest level, above it.
             SelectStep(_crowdButtons, draft.crowdSounds ? SoundMix.NearestStep(draft.crowdVolume, SoundMix.ShareSteps) + 1 : 0);
             SelectStep(_musicButtons, draft.arcadeMusic ? SoundMix.NearestStep(draft.musicVolume, SoundMix.ShareSteps) + 1 : 0);
-            Select(_strikeMine, draft.strikeSound == StrikeSound.OnlyMine);
+            Select(_strikeMine, draft.strikeSound == StrikeSound.NotForMySwings);
             Select(_strikeAlways, draft.strikeSound == StrikeSound.Always);
 
             // The whole group is off with the sound: the levels would do nothing.

@@ -225,7 +225,7 @@ namespace LannoRex.Game
                 parts.Add(ShortGameText.SlopeName(_setup.Slope));
             }
             // Only non-default choices are listed, so the line stays short.
-            if (_setup.Kind == ShortGameKind.Chipping && _setup.Lie != ShortGameLie.Left)
+            if (_setup.Kind == ShortGameKind.Chipping && _setup.Lie != ShortGameLie.Any)
             {
                 parts.Add(ShortGameText.LieName(_setup.Lie));
             }
@@ -292,7 +292,7 @@ namespace LannoRex.Game
             switch (pin)
             {
                 case ShortGamePin.Front: return PinPlace.Front;
-                case ShortGamePin.Middle: return PinPlace.Center;
+                case ShortGamePin.Middle: return PinPlace.Middle;
                 case ShortGamePin.Back: return PinPlace.Back;
                 case ShortGamePin.Left: return PinPlace.Left;
                 case ShortGamePin.Right: return PinPlace.Right;

@@ -333,7 +333,7 @@ namespace LannoRex.Game
         {
             return surface == SurfaceType.Fairway ||
                    surface == SurfaceType.Rough ||
-                   surface == SurfaceType.Anywhere;
+                   surface == SurfaceType.Tee;
         }
 
         // Does this spot answer the asked lie? Anywhere takes any; fringe
@@ -347,7 +347,7 @@ namespace LannoRex.Game
                 case ShortGameLie.Fairway:
                     // Unmarked ground counts as a tight lie, the same as fairway.
                     return !fringe && (surface == SurfaceType.Fairway ||
-                                       surface == SurfaceType.Anywhere);
+                                       surface == SurfaceType.Tee);
                 case ShortGameLie.Rough: return !fringe && surface == SurfaceType.Rough;
                 default: return true;
             }
@@ -448,7 +448,7 @@ namespace LannoRex.Game
                 case ShortGameSide.Back:
                     // Within 50° of that line counts as behind.
                     return degrees <= SideHalfDegrees;
-                case ShortGameSide.Long:
+                case ShortGameSide.Front:
                     return degrees >= 130;
                 case ShortGameSide.Right:
                     // Left and right cover 50° to 130°. At exactly 50° or 130° the spot is behind

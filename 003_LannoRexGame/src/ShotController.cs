@@ -107,7 +107,7 @@ namespace LannoRex.Game
                 // The player's own gate, with no curtain or menu pass for the computer.
                 ShotReadiness own = ReadinessFor(false);
                 // While the computer is playing, a shot that would otherwise be accepted waits its turn.
-                if (own == ShotReadiness.Play && ComputerTurns.ComputerIsPlaying) return ShotReadiness.ComputerTurn;
+                if (own == ShotReadiness.Ready && ComputerTurns.ComputerIsPlaying) return ShotReadiness.ComputerTurn;
                 return own;
             }
         }
@@ -462,7 +462,7 @@ namespace LannoRex.Game
 
         /// <summary>
         /// Whether a shot would be ignored right now, most immediate cause first: the value is the
-        /// reason, and <see cref="ShotReadiness.Play"/> means it would be accepted. Passed with
+        /// reason, and <see cref="ShotReadiness.Ready"/> means it would be accepted. Passed with
         /// <see cref="ShotIgnored"/> so <see cref="ShotSender"/> decides what to say and where.
         /// </summary>
         /// <param name="computersShot">The shot is the computer's own: it is let through a closed
@@ -546,7 +546,7 @@ namespace LannoRex.Game
             // A running replay gives way to the new shot; then the gate is asked again.
             EndReplay();
             why = ReadinessFor(computersShot);
-            if (why != ShotReadiness.Play) { Ignore(shot, why); return; }
+            if (why != ShotReadiness.Ready) { Ignore(shot, why); return; }
 
             // A held next ball is set up at once, so the shot is played from it.
             if (_resetAt >= 0f)

@@ -1481,7 +1481,7 @@ namespace LannoRex.Game
                 int player = Game.CurrentPlayer;
                 bool left = App != null
                     && App.Settings.PlayerAt(player).handedness == Handedness.Left;
-                ShapeStandard standard = Game.Shape.Target(player, left);
+                ShapeEvaluation standard = Game.Shape.Target(player, left);
                 _shapeGuide.SetLine(_chosenTarget, (float)standard.LineTolerance);
             }
 

@@ -165,7 +165,7 @@ namespace LannoRex.Game
 
         private void ShowStrip(SkillsGame game, DistanceUnit unit)
         {
-            bool practice = game.Kind == SkillsGameKind.Practice;
+            bool practice = game.Kind == SkillsGameKind.ClosestToPin;
             int player = game.CurrentPlayer;
             LannoRexApp app = controller != null ? controller.App : null;
             bool multi = game.PlayerCount > 1;
@@ -379,7 +379,7 @@ namespace LannoRex.Game
         /// <summary>The results page: everyone's shots ranked in a table, and who won.</summary>
         private void ShowResults(SkillsGame game, DistanceUnit unit)
         {
-            bool practice = game.Kind == SkillsGameKind.Practice;
+            bool practice = game.Kind == SkillsGameKind.ClosestToPin;
             LannoRexApp app = controller != null ? controller.App : null;
             if (_again != null)
                 _again.text = KeyCaps.Tagged("AGAIN", GameAction.Confirm);
@@ -444,7 +444,7 @@ namespace LannoRex.Game
         private VisualElement ResultRow(SkillsGame game, int player, int place,
             LannoRexApp app, DistanceUnit unit)
         {
-            bool practice = game.Kind == SkillsGameKind.Practice;
+            bool practice = game.Kind == SkillsGameKind.ClosestToPin;
             var row = new VisualElement();
             row.AddToClassList("skills-result-row");
             // A block blast place counts only the players who scored more, so ties share it.

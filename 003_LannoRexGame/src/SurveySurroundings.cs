@@ -290,16 +290,16 @@ namespace LannoRex.Game
             Color32 grass = new Color(0.20f, 0.33f, 0.13f);
             var colours = new Dictionary<SurveyAreaKind, Color32>
             {
-                { SurveyAreaKind.Plantation, new Color(0.10f, 0.20f, 0.08f) },
+                { SurveyAreaKind.Woods, new Color(0.10f, 0.20f, 0.08f) },
                 { SurveyAreaKind.Field, new Color(0.31f, 0.48f, 0.20f) },
                 { SurveyAreaKind.Water, new Color(0.13f, 0.25f, 0.36f) },
                 { SurveyAreaKind.Rough, new Color(0.30f, 0.47f, 0.19f) },
-                { SurveyAreaKind.HouseArea, new Color(0.84f, 0.77f, 0.60f) },
+                { SurveyAreaKind.Building, new Color(0.84f, 0.77f, 0.60f) },
                 { SurveyAreaKind.Village, new Color(0.38f, 0.56f, 0.25f) }
             };
             // Later kinds cover earlier ones where they overlap, so villages and house areas end
             // up on top.
-            var paintOrder = new[] { SurveyAreaKind.Plantation, SurveyAreaKind.Field, SurveyAreaKind.Water, SurveyAreaKind.Rough, SurveyAreaKind.HouseArea, SurveyAreaKind.Village };
+            var paintOrder = new[] { SurveyAreaKind.Woods, SurveyAreaKind.Field, SurveyAreaKind.Water, SurveyAreaKind.Rough, SurveyAreaKind.Building, SurveyAreaKind.Village };
             foreach (SurveyAreaKind kind in paintOrder)
                 foreach (SurveyArea stored in survey.areas)
                 {

@@ -326,7 +326,7 @@ namespace LannoRex.Game
                             stamp = CellReach / MaskCell;
                             break;
                         case SurveyAreaKind.Water:
-                        case SurveyAreaKind.Undeveloped:
+                        case SurveyAreaKind.Building:
                             surface = _keepOff;
                             // Water and undeveloped land are kept off with an extra 4 m margin
                             // beyond their outline.
@@ -346,14 +346,14 @@ namespace LannoRex.Game
                     // Woods get no edge stamp, so only cells whose centres lie inside a woods
                     // outline count as woods.
                     if (stamp > 0f) foreach (var ring in rings) StampRing(surface, ring, stamp);
-                    if (area.kind == SurveyAreaKind.Water || area.kind == SurveyAreaKind.Undeveloped)
+                    if (area.kind == SurveyAreaKind.Water || area.kind == SurveyAreaKind.Building)
                     {
                         bool[] marks = area.kind == SurveyAreaKind.Water ? water : town;
                         Fill(marks, rings);
                         // These marks feed the distance fields only, so a half-cell stamp is
                         // enough to catch thin shapes.
                         foreach (var ring in rings) StampRing(marks, ring, 0.5f);
-                        if (area.kind == SurveyAreaKind.Undeveloped)
+                        if (area.kind == SurveyAreaKind.Building)
                         {
                             Fill(houses, rings);
                             foreach (var ring in rings) StampRing(houses, ring, 0.5f);

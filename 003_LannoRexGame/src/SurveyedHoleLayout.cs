@@ -789,7 +789,7 @@ namespace LannoRex.Game
         /// <summary>The marking of the penalty area or stream at or nearest a spot, within a stream bank's reach.</summary>
         public PenaltyAreaMarking PenaltyAreaAt(float x, float z)
         {
-            var result = PenaltyAreaMarking.Unmarked;
+            var result = PenaltyAreaMarking.None;
             // Starting at StreamBank limits the search to markings within 2.6 m. Outside that the
             // spot is Unmarked.
             float nearest = StreamBank;

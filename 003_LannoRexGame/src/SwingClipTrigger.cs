@@ -29,8 +29,8 @@ namespace LannoRex.Game
         public static SwingLink LinkOf(Shot shot, DirectMonitor direct, string directDeviceName)
         {
             ShotOrigin origin = ShotProvenance.OriginOf(shot?.Source);
-            if (origin == ShotOrigin.Derived) return SwingLink.Derived;
-            if (origin == ShotOrigin.Official) return SwingLink.Official;
+            if (origin == ShotOrigin.Mock) return SwingLink.Mock;
+            if (origin == ShotOrigin.Manual) return SwingLink.Manual;
             if (origin != ShotOrigin.Monitor) return SwingLink.Unknown;
             // A shot from the Direct Link button comes as "OpenConnect:" with the connect screen's
             // device name, or with "Bluetooth monitor" when it has none.
@@ -45,9 +45,9 @@ namespace LannoRex.Game
                 {
                     switch (direct)
                     {
-                        case DirectMonitor.OfficialRadar: return SwingLink.OfficialRadar;
-                        case DirectMonitor.OfficialCamera: return SwingLink.OfficialCamera;
-                        case DirectMonitor.OfficialImpact: return SwingLink.OfficialImpact;
+                        case DirectMonitor.R10: return SwingLink.R10;
+                        case DirectMonitor.Omni: return SwingLink.Omni;
+                        case DirectMonitor.Mevo: return SwingLink.Mevo;
                     }
                 }
             }

@@ -392,7 +392,7 @@ namespace LannoRex.Game
                 var p = app.Settings.PlayerAt(i);
                 // Computer players are skipped, and so is anyone whose auto-putt setting is not
                 // Somewhere.
-                if (p.IsComputer || AutoPuttChoices.Known(p.autoPutt) != AutoPutt.Somewhere) continue;
+                if (p.IsComputer || AutoPuttChoices.Known(p.autoPutt) != AutoPutt.BySkill) continue;
                 names.Add(PlayerNameOf(i));
             }
             return names;

@@ -182,7 +182,7 @@ namespace LannoRex.Game {
         parts.Add(week.rules.greens.ToString().ToUpperInvariant() + " GREENS");
         // Pins appear only for a defined PinChoice other than Anywhere, and only when rulesVersion
         // is 2 or higher. Rule sets older than that never show pins, whatever value they hold.
-        if (week.rules.pins != PinChoice.Anywhere && Enum.IsDefined(typeof(PinChoice), week.rules.pins) && week.rules.rulesVersion >= 2) {
+        if (week.rules.pins != PinChoice.Usual && Enum.IsDefined(typeof(PinChoice), week.rules.pins) && week.rules.rulesVersion >= 2) {
           parts.Add(PinChoices.Name(week.rules.pins) + " PINS");
         }
       }
@@ -300,7 +300,7 @@ namespace LannoRex.Game {
 
     /// <summary>A guest's sentence on the COURSES panel (item 25.3): what the plan buys here, on the spot.</summary>
     public static string NeedsPlan(string displayName, PlanTier plan) {
-      return PlanRules.Explain(PlanFeature.TourWeek) + " " + RoundHistoryText.Named(displayName) + " hasn't bought it yet.";
+      return PlanRules.Explain(PlanFeature.Competition) + " " + RoundHistoryText.Named(displayName) + " hasn't bought it yet.";
     }
 
     /// <summary>
@@ -732,27 +732,27 @@ namespace LannoRex.Game {
     /// </summary>
     public static string Medal(AwardKind kind) {
       switch (kind) {
-        case AwardKind.FirstOf:
+        case AwardKind.TourWeekWinner:
           return "1ST";
-        case AwardKind.TopThree:
+        case AwardKind.TourWeekTop3:
           return "TOP 3";
-        case AwardKind.TopTen:
+        case AwardKind.TourWeekTop10:
           return "TOP 10";
-        case AwardKind.Ace:
+        case AwardKind.HoleInOne:
           return "ACE";
         case AwardKind.Albatross:
           return "ALB";
         case AwardKind.Eagle:
           return "EAGLE";
-        case AwardKind.ProRound:
+        case AwardKind.BeatThePro:
           return "PRO";
-        case AwardKind.LowRound:
+        case AwardKind.LowRoundOfTheDay:
           return "LOW";
-        case AwardKind.DebutRound:
+        case AwardKind.FirstTourWeek:
           return "DEBUT";
-        case AwardKind.SwingThought:
+        case AwardKind.WentTheDistance:
           return "ALL";
-        case AwardKind.Streak:
+        case AwardKind.ThreeWeeksRunning:
           return "3 WKS";
         default:
           return "AWARD";
@@ -762,14 +762,14 @@ namespace LannoRex.Game {
     /// <summary>The medal's own tile: gold, silver or bronze, or none.</summary>
     public static string MedalTier(AwardKind kind) {
       switch (kind) {
-        case AwardKind.Ace:
+        case AwardKind.HoleInOne:
         case AwardKind.Albatross:
-        case AwardKind.FirstOf:
+        case AwardKind.TourWeekWinner:
           return "awards-card--gold";
-        case AwardKind.TopThree:
-        case AwardKind.LowRound:
+        case AwardKind.TourWeekTop3:
+        case AwardKind.LowRoundOfTheDay:
           return "awards-card--silver";
-        case AwardKind.TopTen:
+        case AwardKind.TourWeekTop10:
           return "awards-card--bronze";
         default:
           return null;

@@ -90,7 +90,7 @@ namespace LannoRex.Game
             {
                 id = lobby.id, name = "Online lobby " + LobbyRules.FormatCode(lobby.code),
                 courseId = lobby.courseId, courseName = lobby.courseName, tees = lobby.tees,
-                format = TournamentFormat.StrokePlay, kind = TournamentKind.BasicAllPlay,
+                format = TournamentFormat.StrokePlay, kind = TournamentKind.Tournament,
                 division = Division.Open, roundsPlanned = 1,
                 opensUtc = nowUtc.AddHours(-1), closesUtc = nowUtc.AddDays(1),
                 rules = lobby.rules,
@@ -257,7 +257,7 @@ namespace LannoRex.Game
             if (cloud == null || !cloud.Configured) return Refused(result, "The cloud is switched off. Set the cloud address on the ACCOUNT screen.");
 
             bool match = IsMatch(week);
-            PlanFeature feature = match ? PlanFeature.MatchPlay : PlanFeature.TourWeek;
+            PlanFeature feature = match ? PlanFeature.Competition : PlanFeature.Competition;
             CloudSeat seat = cloud.MenuSeat;
             if (seat == null || !seat.IsSignedIn) return Refused(result, forLobby ? LobbySignInFirst : match ? MatchSignInFirst : SignInFirst);
             // What the plan carries is an event's. A lobby is somebody's own
@@ -717,7 +717,7 @@ namespace LannoRex.Game
                 gimmeMeters = settings.gimmeDistanceMeters, liePenalties = settings.liePenalties,
                 fatShotPenalty = settings.fatShotPenalty, temperatureCelsius = settings.temperatureCelsius,
                 rulesVersion = Math.Max(0, rulesVersion),
-                pinSheet = settings.pins == PinChoice.NoDesigner ? 0 : 1,
+                pinSheet = settings.pins == PinChoice.Usual ? 0 : 1,
                 pins = settings.pins,
             });
             // The altitude choice is written into the key, so two rounds with different altitude
@@ -725,7 +725,7 @@ namespace LannoRex.Game
             if (!settings.playAtCourseAltitude) key = key.Replace(";alt=course", ";alt=mine");
             // Only a non-brewed weather source and uneven lies are added to the key. The brewed
             // default and flat lies leave it unchanged.
-            if (settings.weather != WeatherSource.Brewed) key += ";weather=" + settings.weather;
+            if (settings.weather != WeatherSource.Chosen) key += ";weather=" + settings.weather;
             if (settings.unevenLies) key += ";uneven=1";
             return key;
         }

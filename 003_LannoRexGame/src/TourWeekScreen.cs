@@ -121,9 +121,9 @@ namespace LannoRex.Game
             // A review has no seat; it is treated as a full-plan holder so every part of the
             // screen shows.
             CloudSeat seat = _review == null ? MenuSeat : null;
-            bool allowed = _review != null || (seat != null && seat.Allows(PlanFeature.TourWeek));
+            bool allowed = _review != null || (seat != null && seat.Allows(PlanFeature.Competition));
             string holderName = _review == null ? seat?.DisplayName : _review.DisplayNames[_review.PlayerChip];
-            PlanTier tier = _review != null ? PlanTier.Full : seat?.Tier ?? PlanTier.None;
+            PlanTier tier = _review != null ? PlanTier.Pro : seat?.Tier ?? PlanTier.Free;
             if (_title != null)
             {
                 _title.text = TourWeekText.Title(week);
@@ -832,7 +832,7 @@ namespace LannoRex.Game
             CloudService cloud = Cloud;
             CloudSeat seat = cloud != null && cloud.Configured ? cloud.MenuSeat : null;
             bool signedIn = seat != null && seat.IsSignedIn;
-            if (signedIn && seat.Allows(PlanFeature.TourWeek))
+            if (signedIn && seat.Allows(PlanFeature.Competition))
             {
                 // The week is refetched for a new cloud or seat, or when the last fetch is older
                 // than five minutes.
@@ -1075,7 +1075,7 @@ namespace LannoRex.Game
                 }
                 return;
             }
-            if (seat.Allows(PlanFeature.TourWeek))
+            if (seat.Allows(PlanFeature.Competition))
             {
                 SendWeek(cloud, seat);
             }
