@@ -86,5 +86,16 @@ namespace LannoRex.Physics
             }
             return Points[Points.Count - 1].Position;
         }
+
+        /// <summary>
+        /// The ball's position at a time, as <see cref="PositionAt"/> gives it, with the phase of
+        /// the last sample at or before that time (the first sample's before the run starts).
+        /// </summary>
+        public Vec3 Evaluate(double time, out BallPhase phase)
+        {
+            phase = Points.Count > 0 ? Points[0].Phase : BallPhase.Rest;
+            for (int i = 1; i < Points.Count && Points[i].Time <= time; i++) phase = Points[i].Phase;
+            return PositionAt(time);
+        }
     }
 }

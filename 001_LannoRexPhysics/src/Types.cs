@@ -12,7 +12,7 @@ public enum DropKind { Lateral, BackOnTheLine, Replay, TwoClubLengths, FreeRelie
 
 public enum InflatablePart { Ring, Arch, Floor }
 
-public enum TrajectoryEventType { Launch, Bounce, RollStart, Rest, Splash, Obstacle, Knock, Flagstick, WaterSkip, CupRim, CupEntry, CupBottom, CupLipOut, Inflatable }
+public enum TrajectoryEventType { Launch, Bounce, RollStart, Rest, Splash, Obstacle, Knock, Flagstick, WaterSkip, CupRim, CupEntry, CupBottom, CupLipOut, Inflatable, WallImpact, PadStrike, MissileStrike, OutOfBounds }
 
 public enum ObstacleKind { Trunk, Foliage, Solid, Flagstick, Inflatable, SoftFloor }
 

@@ -20,7 +20,8 @@ namespace LannoRex.Core
     public enum CourseRegion
     {
         Auto, Northeast, GreatLakes, Southeast, Subtropical, GreatPlains, SouthwestDesert, HighDesert,
-        RockyMountains, California, PacificNorthwest, Alaska, Hawaii
+        RockyMountains, California, PacificNorthwest, Alaska, Hawaii,
+        Scotland, Ireland, Canada, Scandinavia, Australia, France, UnitedStates, England, Wales
     }
 
     public enum CourseStyle { Parkland, Woodland, Links }
@@ -104,7 +105,7 @@ namespace LannoRex.Core
     public enum StingerOutcome { Stinger, ShortOfTheLine, OverTheCeiling }
     public enum StrikeKind { Unknown, Clean, Thin, Topped, Fat, Toe, Heel, Poor }
     public enum StrikeSound { NotForMySwings, Always }
-    public enum SurveyAreaKind { Fairway, Green, Tee, Bunker, Water, Woods, Building }
+    public enum SurveyAreaKind { Fairway, Green, Tee, Bunker, Water, Woods, Building, Field, Rough, Village, Parking }
 
     /// <summary>
     /// These strings are written as they stand; changing one breaks any stored value that used the
@@ -119,7 +120,7 @@ namespace LannoRex.Core
 
     public enum SurveyLandscape { Auto, TreeLined, Open }
 
-    public enum SurveyLineKind { CartPath, TreeRow, Stream, Road }
+    public enum SurveyLineKind { CartPath, TreeRow, Stream, Road, Fence }
 
     public static class SurveyOrigin
     {
@@ -146,7 +147,7 @@ namespace LannoRex.Core
     public enum SwingLength { Half, ThreeQuarter, Full }
 
     /// <summary>How each capture device enters the shot pipeline.</summary>
-    public enum SwingLink { Mock, Manual, OpenConnect, Mevo, R10, Omni }
+    public enum SwingLink { Mock, Manual, OpenConnect, Mevo, R10, Omni, Unknown }
 
     public enum TeamPlay { Match, Stroke }
     public enum TeeSet { Forward, Middle, Back, Championship }

@@ -11,6 +11,9 @@ public enum PenaltyAreaMarking
 
     /// <summary>Standard — yellow.</summary>
     Yellow,
+
+    /// <summary>No penalty area.</summary>
+    None,
 }
 
 /// <summary>Display names for pin choices and placements.</summary>
