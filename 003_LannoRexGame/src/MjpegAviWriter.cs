@@ -11,17 +11,18 @@ namespace LannoRex.Game
     /// </summary>
     public static class MjpegAviWriter
     {
-        public static void WriteFile(string path, int width, int height, int framesPerSecond, IReadOnlyList<byte[]> jpegs)
+        public static void WriteFile(string path, int width, int height, double framesPerSecond, IReadOnlyList<byte[]> jpegs)
         {
             if (string.IsNullOrEmpty(path)) throw new ArgumentException("No file to write.", nameof(path));
             using (var file = File.Create(path))
                 Write(file, width, height, framesPerSecond, jpegs);
         }
 
-        public static void Write(Stream stream, int width, int height, int framesPerSecond, IReadOnlyList<byte[]> jpegs)
+        public static void Write(Stream stream, int width, int height, double framesPerSecond, IReadOnlyList<byte[]> jpegs)
         {
             jpegs = jpegs ?? new List<byte[]>();
-            int fps = Math.Max(1, framesPerSecond);
+            // The rate is kept to a thousandth of a frame a second.
+            double fps = Math.Max(1.0, framesPerSecond);
             int largest = 0;
             foreach (var jpeg in jpegs) largest = Math.Max(largest, jpeg?.Length ?? 0);
 
@@ -49,7 +50,7 @@ namespace LannoRex.Game
             var h = new BinaryWriter(header);
             // The main header: microseconds a frame, the frames, one stream and the picture size.
             h.Write(Ascii("avih")); h.Write(56);
-            h.Write(1000000 / fps); h.Write(largest * fps); h.Write(0); h.Write(0x10);
+            h.Write((int)Math.Round(1000000 / fps)); h.Write((int)(largest * fps)); h.Write(0); h.Write(0x10);
             h.Write(jpegs.Count); h.Write(0); h.Write(1); h.Write(largest);
             h.Write(width); h.Write(height); h.Write(0); h.Write(0); h.Write(0); h.Write(0);
             // The stream: video, MJPG, at the clip's rate.
@@ -58,7 +59,7 @@ namespace LannoRex.Game
             s.Write(Ascii("strh")); s.Write(56);
             s.Write(Ascii("vids")); s.Write(Ascii("MJPG"));
             s.Write(0); s.Write((short)0); s.Write((short)0); s.Write(0);
-            s.Write(1); s.Write(fps); s.Write(0); s.Write(jpegs.Count);
+            s.Write(1000); s.Write((int)Math.Round(fps * 1000)); s.Write(0); s.Write(jpegs.Count);
             s.Write(largest); s.Write(-1); s.Write(0);
             s.Write((short)0); s.Write((short)0); s.Write((short)width); s.Write((short)height);
             s.Write(Ascii("strf")); s.Write(40);
