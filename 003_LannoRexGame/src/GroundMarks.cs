@@ -335,7 +335,7 @@ namespace LannoRex.Game
 
             if (controller.CurrentStrike != null
                 && (controller.CurrentStrike.Kind == StrikeKind.Thin
-                    || controller.CurrentStrike.Kind == StrikeKind.Thin))
+                    || controller.CurrentStrike.Kind == StrikeKind.Topped))
             {
                 // A thin or bladed strike skims the ground without taking a divot
                 return;
@@ -522,7 +522,7 @@ namespace LannoRex.Game
                 return;
             }
 
-            if (strike != null && (strike.Kind == StrikeKind.Thin || strike.Kind == StrikeKind.Thin))
+            if (strike != null && (strike.Kind == StrikeKind.Thin || strike.Kind == StrikeKind.Topped))
             {
                 // A thin or bladed strike takes no turf
                 return;
