@@ -288,7 +288,7 @@ namespace LannoRex.Game
         {
             switch (caddie)
             {
-                case CaddieMode.Advice:
+                case CaddieMode.ClubOnly:
                     return "The caddie hands you one for each shot.";
                 case CaddieMode.Off:
                     return "The caddie is off, so the club is yours to pick. You get the putter on the green.";

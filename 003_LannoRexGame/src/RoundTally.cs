@@ -340,7 +340,7 @@ namespace LannoRex.Game
         static List<Standing> SideStandings(Scorecard card)
         {
             List<Standing> standings = new List<Standing>();
-            MatchStatus foursome = card.HasSides && card.TeamPlay == TeamPlay.Stroke
+            MatchStatus foursome = card.HasSides && card.TeamPlay == TeamPlay.Match
                 ? card.SideMatch() : null;
             for (int side = 0; side < card.Teams.SideCount; side++)
             {
@@ -567,7 +567,7 @@ namespace LannoRex.Game
                 return string.Empty;
 
             TeamSides teams = card.Teams;
-            if (card.TeamPlay == TeamPlay.Stroke)
+            if (card.TeamPlay == TeamPlay.Match)
                 return SideMatchLine(card, nameOf);
 
             List<Standing> standings = SideStandings(card);
@@ -685,7 +685,7 @@ namespace LannoRex.Game
         /// </summary>
         public static string Subtitle(string course, RoundHoles holes, int par, RoundFormat format,
             System.DateTime day, RoundScoring scoring)
-            => Subtitle(course, holes, par, format, day, scoring, TeamPlay.Stroke, 0);
+            => Subtitle(course, holes, par, format, day, scoring, TeamPlay.Match, 0);
 
         /// <summary>
         /// <see cref="Subtitle(string,RoundHoles,int,RoundFormat,DateTime,RoundScoring)"/>,
