@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using LannoRex.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UnityEngine.UIElements.Experimental;
 
 namespace LannoRex.Game
 {

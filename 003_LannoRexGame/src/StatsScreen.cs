@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using LannoRex.Core;
 using UnityEngine;
-using UnityEngine.TextCore.Text;
 using UnityEngine.UIElements;
 
 namespace LannoRex.Game

@@ -106,7 +106,7 @@ namespace LannoRex.Game
         /// </summary>
         private static bool Clear(Vector2 point, IHoleLayout layout, List<Vector2> spots)
         {
-            if (layout.SurfaceAt(point.x, point.y) != SurfaceType.Fairway)
+            if (layout.SurfaceAt(point.x, point.y) != LannoRex.Physics.SurfaceType.Fairway)
             {
                 return false;
             }
