@@ -1,0 +1,94 @@
+// The game's start, Unity's part: what the scenes hold. No scene files exist (their editor tool is not in the first
+// commit), so each scene is made here from what the code asks of it: RequireComponent, GetComponent and
+// FindFirstObjectByType calls, the serialized fields and their comments (see the README).
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using LannoRex.Game;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
+
+namespace LannoRex.GameHost
+{
+    static class Scenes
+    {
+        /// <summary>The HUD document every screen reads, copied beside the host.</summary>
+        static readonly string HudPath = Path.Combine(AppContext.BaseDirectory, "Views", "Hud.uxml");
+
+        // The panels that read the HUD document, on the HUD object (Hud.uxml's note names them).
+        static readonly Type[] HudPanels =
+        {
+            typeof(PauseMenu), typeof(HudLayout), typeof(ManualShotPanel), typeof(ShotDataPanel), typeof(ClubDataPanel),
+            typeof(ClubHudPanel), typeof(ShotHistoryPanel), typeof(ConnectionStatusPanel), typeof(HudToast),
+            typeof(KeyHintsPanel), typeof(StatsScreen), typeof(CourseMenu),
+        };
+
+        public static void Register()
+        {
+            SceneManager.Builders["DrivingRange"] = DrivingRange;
+            SceneManager.Builders["Course"] = Course;
+        }
+
+        static void DrivingRange(Scene scene)
+        {
+            Common(typeof(RangeHudPanel), typeof(SkillsHudPanel));
+            var range = new GameObject("Driving Range", typeof(DrivingRange), typeof(SkillsChallenge), typeof(MockShotInput));
+            new GameObject("Tee");
+            Wire(scene, range.GetComponent<DrivingRange>());
+        }
+
+        static void Course(Scene scene)
+        {
+            Common(typeof(HoleHudPanel), typeof(ScorecardPanel), typeof(HoleCompletePanel), typeof(OverheadMapPanel));
+            var course = new GameObject("Course", typeof(CoursePlayer), typeof(HoleController), typeof(PlayerTurns), typeof(WindController),
+                typeof(GroundMarks), typeof(RoundRecorder), typeof(ConditionsController), typeof(GreenGrid));
+            new GameObject("Aim", typeof(AimIndicator));
+            new GameObject("Flyover Camera", typeof(HoleFlyover));
+            new GameObject("Terrain", typeof(CourseTerrain));
+            new GameObject("Tee");
+            new GameObject("Pin");
+            new GameObject("TeeAimPoint");
+            Wire(scene, course.GetComponent<HoleController>());
+        }
+
+        // What every scene holds: the app first (its execution order is -1000), the HUD, the shot, the ball, the golfer,
+        // the sound, the light and the camera.
+        static void Common(params Type[] scenePanels)
+        {
+            new GameObject("LannoRex", typeof(LannoRexApp), typeof(OpenConnectHost));
+            var hud = new GameObject("HUD", typeof(UIDocument));
+            hud.GetComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.FromFile(HudPath);
+            foreach (Type panel in HudPanels.Concat(scenePanels)) hud.AddComponent(panel);
+            new GameObject("Shot", typeof(ShotController), typeof(ClubSelection));
+            new GameObject("Ball", typeof(BallPlayback), typeof(BallTracer));
+            new GameObject("Golfer", typeof(GolferAvatar));
+            new GameObject("Audio", typeof(GameAudio));
+            new GameObject("Directional Light", typeof(Light));
+            new GameObject("Main Camera", typeof(Camera), typeof(AudioListener), typeof(ShotCameraDirector)) { tag = "MainCamera" };
+        }
+
+        // The references a scene's serialized fields take: the scene's component of the field's type (the first, so the
+        // main camera for a camera), the object of the field's name for a transform, the play area for the shot, and a
+        // plain new asset for the config and the course kit (no asset files exist: blank art, the code's own defaults).
+        static void Wire(Scene scene, MonoBehaviour playArea)
+        {
+            var all = scene.GetRootGameObjects().SelectMany(root => root.GetComponentsInChildren<Component>(true)).ToList();
+            foreach (MonoBehaviour behaviour in all.OfType<MonoBehaviour>())
+                for (Type type = behaviour.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (!field.IsDefined(typeof(SerializeField)) || field.GetValue(behaviour) is object) continue;
+                        Type wanted = field.FieldType;
+                        object value =
+                            field.Name == "playAreaBehaviour" ? playArea
+                            : wanted == typeof(LannoRexConfig) || wanted == typeof(CourseKit) ? ScriptableObject.CreateInstance(wanted)
+                            : wanted == typeof(Transform) ? all.OfType<Transform>().FirstOrDefault(t => string.Equals(t.name, field.Name, StringComparison.OrdinalIgnoreCase))
+                            : typeof(Component).IsAssignableFrom(wanted) && wanted != typeof(MonoBehaviour) ? all.FirstOrDefault(wanted.IsInstanceOfType)
+                            : null;
+                        if (value != null) field.SetValue(behaviour, value);
+                    }
+        }
+    }
+}
