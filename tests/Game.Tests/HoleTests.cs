@@ -1,0 +1,66 @@
+using System;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.Physics;
+using UnityEngine;
+using Xunit;
+
+public class HoleTests
+{
+    static IHoleLayout WaterHole()
+    {
+        var course = CourseGenerator.Create(new CourseRequest { holeCount = 9, seed = 7 });
+        foreach (var hole in course.holes) hole.water = WaterKind.Left;
+        return HoleLayouts.Create(course, 0);
+    }
+
+    [Fact]
+    public void AHoleIsPlannedAndBuiltWithReedsAtItsWaterAndTreesOnlyOnWildGround()
+    {
+        IHoleLayout layout = WaterHole();
+        HolePlan plan = HolePlanner.Plan(layout, null);
+        Assert.Equal(1024, plan.Surfaces.GetLength(0));
+        Assert.NotNull(plan.Ground);
+
+        // Reeds stand on wild ground with water within a few metres.
+        Assert.NotNull(plan.Reeds);
+        float cell = layout.TerrainSize / 1024f;
+        foreach (Vector3 reed in plan.Reeds.Positions)
+        {
+            var here = (SurfaceType)plan.Surfaces[(int)(reed.z / cell), (int)(reed.x / cell)];
+            Assert.True(here == SurfaceType.Rough || here == SurfaceType.Native || here == SurfaceType.Water, here.ToString());
+        }
+
+        var trees = new HolePlanKit.Trees(new[] { "Pine", "Fir", "Oak", "Ash" }, new[] { 14f, 12f, 11f, 10f }, new[] { true, true, false, false });
+        var dressing = TerrainDressing.PlanDressing(layout, plan.Surfaces, trees, grass: true);
+        Assert.NotEmpty(dressing.Trees);
+        foreach (var tree in dressing.Trees)
+        {
+            var under = (SurfaceType)plan.Surfaces[Math.Min(1023, (int)(tree.position.z * 1024)), Math.Min(1023, (int)(tree.position.x * 1024))];
+            Assert.NotEqual(SurfaceType.Fairway, under);
+            Assert.NotEqual(SurfaceType.Green, under);
+            Assert.NotEqual(SurfaceType.Water, under);
+        }
+        Assert.NotNull(dressing.RoughGrass);
+
+        BuiltHole built = RuntimeHoleBuilder.Build(plan, ScriptableObject.CreateInstance<CourseKit>(), 1, DistanceUnit.Yards, TeeSet.Middle);
+        Assert.NotNull(built.Terrain);
+        Assert.Equal(layout, built.Layout);
+        Assert.True((new Vector2(built.Pin.x, built.Pin.z) - layout.Pin).magnitude < 1f);
+    }
+
+    [Fact]
+    public void EventPiecesKeepOffTheGreenAndStandInTheWayOnlyAcrossTheLine()
+    {
+        IHoleLayout layout = WaterHole();
+        var placement = EventDressing.Plan(layout, new TreeInstance[0], null);
+        Assert.NotNull(placement.Grandstand);
+        Assert.NotEqual(SurfaceType.Green, layout.SurfaceAt(placement.Grandstand.Center.x, placement.Grandstand.Center.y));
+        Assert.True(placement.Blocks(placement.Grandstand.Center, 0f));
+
+        var site = new EventDressing.Site { Center = new Vector2(0, 50), HalfSize = new Vector2(5, 2) };
+        Assert.True(EventDressing.InTheWay(site, new Vector2(0, 0), new Vector2(0, 100)));
+        Assert.False(EventDressing.InTheWay(site, new Vector2(30, 0), new Vector2(30, 100)));
+        Assert.True(EventDressing.InTheWay(new[] { new Vector2(-10, 40), new Vector2(10, 40) }, new Vector2(0, 0), new Vector2(0, 100)));
+    }
+}
