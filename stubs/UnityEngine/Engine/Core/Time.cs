@@ -1,11 +1,9 @@
-// Part of the stand-in for the Unity engine: Time, advanced by the player loop (EngineLoop.RunFrame).
-using System.Diagnostics;
-
+// Part of the stand-in for the Unity engine: Time, advanced by the player loop (EngineLoop.RunFrame). The host's frames
+// are the only clock, so real time is the unscaled time they add up to: a run takes as long as the host says.
 namespace UnityEngine
 {
     public static class Time
     {
-        static readonly Stopwatch s_clock = Stopwatch.StartNew();
         static double s_time, s_unscaledTime;
 
         public static float timeScale { get; set; } = 1f;
@@ -16,8 +14,8 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_unscaledTime;
         public static double unscaledTimeAsDouble => s_unscaledTime;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
+        public static float realtimeSinceStartup => (float)s_unscaledTime;
+        public static double realtimeSinceStartupAsDouble => s_unscaledTime;
 
         internal static void Advance(float unscaledDelta)
         {
