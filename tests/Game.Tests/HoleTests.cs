@@ -63,4 +63,32 @@ public class HoleTests
         Assert.False(EventDressing.InTheWay(site, new Vector2(30, 0), new Vector2(30, 100)));
         Assert.True(EventDressing.InTheWay(new[] { new Vector2(-10, 40), new Vector2(10, 40) }, new Vector2(0, 0), new Vector2(0, 100)));
     }
+
+    [Fact]
+    public void AMappedHouseStandsLevelWithADriveToTheNearestRoad()
+    {
+        int n = 101; var heights = new float[n, n];
+        for (int r = 0; r < n; r++) for (int c = 0; c < n; c++) heights[r, c] = 20 + c * 0.1f;
+        var survey = new CourseSurvey { terrain = SurveyTerrain.FromHeights(0, 0, 5, heights) };
+        survey.areas.Add(new SurveyArea { kind = SurveyAreaKind.Green, outline = "0,0 10,0 10,10" });
+        survey.areas.Add(new SurveyArea { kind = SurveyAreaKind.Building, outline = "200,200 212,200 212,210 200,210" });
+        survey.lines.Add(new SurveyLine { kind = SurveyLineKind.Road, points = "150,240 260,240" });
+
+        var plans = SurveyBuildings.PlansOf(survey, 3, 2);
+        var house = Assert.Single(plans);
+        Assert.Equal(1, house.area);
+        // Level at its highest corner: the ground rises eastward, 0.1 m a 5 m cell.
+        Assert.Equal(SurveyedHoleLayout.SurveyHeightAt(survey, 212, 205), house.floor, 1);
+        Assert.True(house.pitched);
+        // The drive runs from the wall facing the road to the road itself.
+        Assert.NotNull(house.drive);
+        Assert.Equal(240, house.drive[house.drive.Length - 1].y, 3);
+        Assert.True(house.drive[0].y > 205);
+        Assert.Equal(2, house.trees.Length);
+        Assert.All(house.trees, tree => Assert.True(tree.y < 205));
+
+        var prepared = SurveyBuildings.Prepare(survey, 3, 2);
+        Assert.NotEmpty(Assert.Single(prepared.Houses).Roof);
+        SurveyBuildings.Forget();
+    }
 }
