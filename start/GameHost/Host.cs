@@ -117,6 +117,9 @@ namespace LannoRex.GameHost
                 ?? Shown().FirstOrDefault(e => Names(e, what));
             if (target == null) return "No shown button or element is named \"" + what + "\".";
             if (!target.enabledInHierarchy) return "\"" + what + "\" is disabled.";
+            // A click as the pointer gives it: down, up, then the click.
+            target.SendEvent(new PointerDownEvent());
+            target.SendEvent(new PointerUpEvent());
             target.SendEvent(new ClickEvent());
             Frames(SettleFrames);
             return null;
