@@ -213,8 +213,14 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
 
-        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
+        // An index out of range is reported and ignored, as the engine does.
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (index >= 0 && index < _positions.Length) _positions[index] = position;
+            else Debug.LogError($"LineRenderer.SetPosition index {index} is out of bounds.");
+        }
+
+        public Vector3 GetPosition(int index) => index >= 0 && index < _positions.Length ? _positions[index] : Vector3.zero;
 
         public void SetPositions(Vector3[] positions)
         {

@@ -112,6 +112,11 @@ namespace UnityEngine
 
         public int[] GetTriangles(int submesh, bool applyBaseVertex)
         {
+            if (submesh < 0 || submesh >= _subMeshes.Count)
+            {
+                Debug.LogError("Failed getting triangles. Submesh index is out of bounds.");
+                return new int[0];
+            }
             SubMeshDescriptor sub = _subMeshes[submesh];
             var result = new int[sub.indexCount];
             Array.Copy(_indices, sub.indexStart, result, 0, sub.indexCount);
