@@ -115,7 +115,7 @@ namespace LannoRex.Connectors
 
             OpenConnectMessageKind kind = isHeartbeat
                 ? OpenConnectMessageKind.Heartbeat
-                : (containsBall ? OpenConnectMessageKind.Shot : OpenConnectMessageKind.PlayReport);
+                : (containsBall ? OpenConnectMessageKind.Shot : OpenConnectMessageKind.Status);
 
             var message = new OpenConnectMessage(kind)
             {

@@ -858,7 +858,7 @@ namespace LannoRex.Connectors
                 GolfLog.Debug(LogCategory, "Tolerated: " + note);
             }
 
-            if (message.Kind == OpenConnectMessageKind.Unknown)
+            if (message.Kind == OpenConnectMessageKind.Invalid)
             {
                 GolfLog.Warn(LogCategory, "Rejected message: " + message.Error);
                 Send(connection, OpenConnectResponses.Failure(message.Error, 501));
@@ -1109,8 +1109,8 @@ namespace LannoRex.Connectors
                         continue;
                     }
                     OpenConnectStatus each1 = each.MonitorReady
-                        ? (each.BallDetected ? OpenConnectStatus.ReadyForSwing : OpenConnectStatus.SensorReady)
-                        : OpenConnectStatus.SensorNotReady;
+                        ? (each.BallDetected ? OpenConnectStatus.BallDetected : OpenConnectStatus.MonitorReady)
+                        : OpenConnectStatus.Connected;
                     // Relies on the enum order: the best state among the counted connections wins,
                     // and the status never drops below Listening.
                     if (each1 > status) status = each1;
@@ -1124,7 +1124,7 @@ namespace LannoRex.Connectors
                 {
                     // The putter in hand means the putting program plays next. Otherwise the first
                     // bundled monitor does.
-                    nextShot = playsPutts ? NextShotBy.ThisGame : NextShotBy.GsPro;
+                    nextShot = playsPutts ? NextShotBy.Putting : NextShotBy.FullSwing;
                     nextShotName = playsPutts ? putter.Name
                         : (_connections.Find(each => each.Local != null)?.Name ?? string.Empty);
                 }

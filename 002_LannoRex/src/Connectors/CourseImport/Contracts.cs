@@ -1,27 +1,6 @@
 namespace LannoRex.Connectors.CourseImport
 {
     /// <summary>
-    /// The folder course files are kept in, at the byte level.
-    /// </summary>
-    public interface ISourceFolder
-    {
-        /// <summary>The file's bytes, or null when it isn't there.</summary>
-        byte[] Read(string name);
-
-        /// <summary>Creates the folder when absent, then writes the file complete.</summary>
-        void Write(string name, byte[] data);
-
-        /// <summary>Removes the file; removing one that is not there succeeds.</summary>
-        void Delete(string name);
-
-        /// <summary>The names in the folder, in no particular order.</summary>
-        System.Collections.Generic.IEnumerable<string> Names();
-
-        /// <summary>Removes every file under the folder.</summary>
-        void DeleteAll();
-    }
-
-    /// <summary>
     /// The web requests course import makes.
     /// </summary>
     public interface IWebClient

@@ -237,10 +237,10 @@ namespace LannoRex.Connectors.CourseImport
                 {
                     // The playing number passed in is the hole's place in its round, starting at
                     // 1.
-                    PlannedHole made = PlanHole(hole, planned.Count + 1, greens, pins, drafts, plan);
+                    PlannedHole plannedHole = PlanHole(hole, planned.Count + 1, greens, pins, drafts, plan);
                     // A hole named after the course itself, or any hole when plain names are asked for, keeps no name.
-                    if (plan.PlainNames || plan.Course != null && MapCourses.NameIsTheCourses(hole.Element, plan.Course)) made.Name = string.Empty;
-                    planned.Add(made);
+                    if (plan.PlainNames || plan.Course != null && MapCourses.NameIsTheCourses(hole.Element, plan.Course)) plannedHole.Name = string.Empty;
+                    planned.Add(plannedHole);
                 }
                 if (planned.Count > 0) plan.Rounds.Add(planned);
             }
@@ -323,7 +323,7 @@ namespace LannoRex.Connectors.CourseImport
                 plan.Areas.Add(new SurveyArea
                 {
                     kind = area.Kind,
-                    hole = area.Hole > 0 ? area.Hole : area.Kind == SurveyAreaKind.Wood || area.Other ? 0 : NearestHole(allHoles, cx, cy, within: 90),
+                    hole = area.Hole > 0 ? area.Hole : area.Kind == SurveyAreaKind.Woods || area.Other ? 0 : NearestHole(allHoles, cx, cy, within: 90),
                     outline = SurveyPoints.Format(area.Ring),
                     islands = area.Islands.Count > 0 ? area.Islands.Select(island => SurveyPoints.Format(island)).ToList() : null,
                     tags = area.Tags
@@ -404,7 +404,7 @@ namespace LannoRex.Connectors.CourseImport
         {
             // Rings with fewer than three points and rows with fewer than two are skipped because
             // they cannot contain or lie near anything.
-            var woods = (areas ?? new List<SurveyArea>()).Where(area => area != null && area.kind == SurveyAreaKind.Wood).Select(area => SurveyPoints.Parse(area.outline)).Where(ring => ring.Length >= 6).ToList();
+            var woods = (areas ?? new List<SurveyArea>()).Where(area => area != null && area.kind == SurveyAreaKind.Woods).Select(area => SurveyPoints.Parse(area.outline)).Where(ring => ring.Length >= 6).ToList();
             var rows = (lines ?? new List<SurveyLine>()).Where(line => line != null && line.kind == SurveyLineKind.TreeRow).Select(line => SurveyPoints.Parse(line.points)).Where(points => points.Length >= 4).ToList();
             trees = trees ?? new List<double>();
             int sampled = 0, mapped = 0;
@@ -467,7 +467,7 @@ namespace LannoRex.Connectors.CourseImport
             // then 0.
             double? sea = plan.HasCoast ? (double?)(double.IsNaN(flatWater) ? 0.0 : flatWater) : null;
             // Trees count as mapped when there is a wood, a tree row or at least five single trees.
-            bool treesMapped = plan.Areas.Any(area => area.kind == SurveyAreaKind.Wood) || plan.Lines.Any(line => line.kind == SurveyLineKind.TreeRow) || plan.Trees.Count >= 10;
+            bool treesMapped = plan.Areas.Any(area => area.kind == SurveyAreaKind.Woods) || plan.Lines.Any(line => line.kind == SurveyLineKind.TreeRow) || plan.Trees.Count >= 10;
             double share = MappedTreeShare(plan);
             // The density falls linearly to nought as the mapped share reaches 35%. At a 10% share
             // it is (1 - 0.1 / 0.35) × 0.8 ≈ 0.571. From 35% on it is 0 and no note is written.
@@ -497,7 +497,7 @@ namespace LannoRex.Connectors.CourseImport
                 };
                 var spec = new CourseSpec
                 {
-                    name = courseName, style = plan.HasCoast ? CourseStyle.Coastal : CourseStyle.Parkland,
+                    name = courseName, style = plan.HasCoast ? CourseStyle.Links : CourseStyle.Parkland,
                     seed = StableHash(courseName), survey = survey
                 };
                 var report = new SurveyImportReport();
@@ -800,7 +800,7 @@ namespace LannoRex.Connectors.CourseImport
             {
                 // Woods are shared ground, and greens and tees were settled above. Only the other
                 // kinds are given to whichever course's line is nearer their centroid.
-                if (draft.Other || draft.Kind == SurveyAreaKind.Wood || draft.Kind == SurveyAreaKind.Green || draft.Kind == SurveyAreaKind.Tee) continue;
+                if (draft.Other || draft.Kind == SurveyAreaKind.Woods || draft.Kind == SurveyAreaKind.Green || draft.Kind == SurveyAreaKind.Tee) continue;
                 double cx, cy;
                 Planar.Centroid(draft.Ring, out cx, out cy);
                 double theirs = theirLines.Min(line => { double along; return Planar.DistanceToLine(line, cx, cy, out along); });
@@ -1063,7 +1063,7 @@ namespace LannoRex.Connectors.CourseImport
 
         private static double[] MadeUpGreen(double[] line, bool parThree, List<SurveyAreaDraft> drafts)
         {
-            return MadeUpGreen(line, parThree, drafts.Where(draft => draft.Kind == SurveyAreaKind.Water || draft.Kind == SurveyAreaKind.Sand).Select(draft => draft.Ring));
+            return MadeUpGreen(line, parThree, drafts.Where(draft => draft.Kind == SurveyAreaKind.Water || draft.Kind == SurveyAreaKind.Bunker).Select(draft => draft.Ring));
         }
 
         /// <summary>An ellipse of <paramref name="points"/> outline points, <paramref name="along"/> metres along direction (<paramref name="ax"/>, <paramref name="ay"/>) and <paramref name="across"/> across it.</summary>
@@ -1142,7 +1142,7 @@ namespace LannoRex.Connectors.CourseImport
         {
             var obstacles = new List<double[]>();
             foreach (SurveyAreaDraft draft in drafts)
-                if (draft.Kind == SurveyAreaKind.Sand || draft.Kind == SurveyAreaKind.Water || draft.Kind == SurveyAreaKind.Green || draft.Kind == SurveyAreaKind.Tee)
+                if (draft.Kind == SurveyAreaKind.Bunker || draft.Kind == SurveyAreaKind.Water || draft.Kind == SurveyAreaKind.Green || draft.Kind == SurveyAreaKind.Tee)
                     obstacles.Add(draft.Ring);
             foreach (SurveyArea area in areas)
                 if (area != null && area.kind == SurveyAreaKind.Tee)
@@ -1429,8 +1429,8 @@ namespace LannoRex.Connectors.CourseImport
             string head = plan.Rounds.Count == 1 ? holes : Many(plan.Rounds.Count, "course", "courses") + ", " + holes;
             plan.Notes.Insert(0, "The import has " + head
                 + ": " + Many(Count(plan, SurveyAreaKind.Green), "green", "greens") + ", " + Many(Count(plan, SurveyAreaKind.Tee), "tee", "tees") + ", "
-                + Many(Count(plan, SurveyAreaKind.Fairway), "fairway", "fairways") + ", " + Many(Count(plan, SurveyAreaKind.Sand), "bunker", "bunkers") + ", "
-                + Many(Count(plan, SurveyAreaKind.Water), "water", "waters") + ", " + Many(Count(plan, SurveyAreaKind.Wood), "wood", "woods") + ", "
+                + Many(Count(plan, SurveyAreaKind.Fairway), "fairway", "fairways") + ", " + Many(Count(plan, SurveyAreaKind.Bunker), "bunker", "bunkers") + ", "
+                + Many(Count(plan, SurveyAreaKind.Water), "water", "waters") + ", " + Many(Count(plan, SurveyAreaKind.Woods), "wood", "woods") + ", "
                 + Many(plan.Trees.Count / 2, "tree", "trees") + ", " + Many(plan.Lines.Count, "path or stream", "paths and streams")
                 + (plan.HasCoast ? ", by the sea" : string.Empty) + ".");
         }
@@ -1451,25 +1451,25 @@ namespace LannoRex.Connectors.CourseImport
                 case "fairway": kind = SurveyAreaKind.Fairway; return true;
                 case "green": kind = SurveyAreaKind.Green; return true;
                 case "tee": kind = SurveyAreaKind.Tee; return true;
-                case "bunker": kind = SurveyAreaKind.Sand; return true;
+                case "bunker": kind = SurveyAreaKind.Bunker; return true;
                 // A water hazard that is also tagged natural=water is plain water, not an outline.
                 case "water_hazard": case "lateral_water_hazard": kind = SurveyAreaKind.Water; hazardOutline = !element.Is("natural", "water"); return true;
                 default:
                     if (element.Is("natural", "water")) { kind = SurveyAreaKind.Water; return true; }
                     break;
             }
-            if (element.Is("natural", "sand")) { kind = SurveyAreaKind.Sand; return true; }
-            if (element.Is("natural", "wood") || element.Is("landuse", "forest")) { kind = SurveyAreaKind.Wood; return true; }
+            if (element.Is("natural", "sand")) { kind = SurveyAreaKind.Bunker; return true; }
+            if (element.Is("natural", "wood") || element.Is("landuse", "forest")) { kind = SurveyAreaKind.Woods; return true; }
             kind = SurveyAreaKind.Fairway; return false;
         }
 
         private static bool TryLineKind(OsmElement element, out SurveyLineKind kind, out double width)
         {
-            kind = SurveyLineKind.Path; width = 0;
+            kind = SurveyLineKind.CartPath; width = 0;
             // Only ways can be lines; relations are left to the area kinds.
             if (element.Type != "way") return false;
             if (element.Is("golf", "cartpath") || element.Is("golf", "path") || (element.Has("highway") && (element.Is("golf_cart", "yes") || element.Is("golf_cart", "designated"))))
-            { kind = SurveyLineKind.Path; return true; }
+            { kind = SurveyLineKind.CartPath; return true; }
             if (element.Is("natural", "tree_row")) { kind = SurveyLineKind.TreeRow; return true; }
             string w = (element.Tag("waterway") ?? string.Empty).ToLowerInvariant();
             if (w == "stream" || w == "ditch" || w == "drain" || w == "river" || w == "canal")

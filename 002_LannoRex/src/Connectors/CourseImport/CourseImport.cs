@@ -36,7 +36,7 @@ namespace LannoRex.Connectors.CourseImport
             ParsOnMap = chosen.Count(hole => hole.ParOnMap);
             // This counts tagged teeing grounds in the plan's areas, not holes with tees, so it
             // can differ from TeesOnMap; a null area or one without tags is left out.
-            TeeAreasOnMap = plan.Areas.Count(area => area != null && area.kind == SurveyAreaKind.TeeArea && area.tags != null);
+            TeeAreasOnMap = plan.Areas.Count(area => area != null && area.kind == SurveyAreaKind.Tee && area.tags != null);
 
             string Many(int count, string one, string many)
             {
@@ -223,7 +223,7 @@ namespace LannoRex.Connectors.CourseImport
             SurveyImportReport recorded = survey.report;
             report.Recorded = recorded != null;
             List<double[]> greens = Rings(survey, SurveyAreaKind.Green);
-            List<double[]> tees = Rings(survey, SurveyAreaKind.TeeArea);
+            List<double[]> tees = Rings(survey, SurveyAreaKind.Tee);
             bool anyFineSurvey = survey.detail != null && survey.detail.Count > 0;
             for (int index = 0; index < survey.holes.Count; index++)
             {

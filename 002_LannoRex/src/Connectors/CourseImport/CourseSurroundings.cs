@@ -331,7 +331,7 @@ namespace LannoRex.Connectors.CourseImport
 
                     roads.Add(new SurveyLine
                     {
-                        kind = SurveyLineKind.Path,
+                        kind = SurveyLineKind.Road,
                         width = width,
                         points = SurveyPoints.Format(part),
                         tags = MapTags.ForLine(element)
@@ -357,7 +357,7 @@ namespace LannoRex.Connectors.CourseImport
             }
             if (roadsAnswered)
             {
-                survey.lines.RemoveAll(line => line != null && line.kind == SurveyLineKind.Path);
+                survey.lines.RemoveAll(line => line != null && line.kind == SurveyLineKind.Road);
                 survey.lines.AddRange(roads);
             }
 
@@ -366,7 +366,7 @@ namespace LannoRex.Connectors.CourseImport
             // Counts are taken from the survey after the merge, so they include whatever it kept
             // from before.
             int buildingCount = survey.areas.Count(area => area != null && area.kind == SurveyAreaKind.Building);
-            int roadCount = survey.lines.Count(line => line != null && line.kind == SurveyLineKind.Path);
+            int roadCount = survey.lines.Count(line => line != null && line.kind == SurveyLineKind.Road);
 
             if (buildingCount == 0 && roadCount == 0)
             {

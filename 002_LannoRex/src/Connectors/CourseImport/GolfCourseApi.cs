@@ -7,6 +7,7 @@ using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using LannoRex.Core;
 
 namespace LannoRex.Connectors.CourseImport
 {

@@ -119,8 +119,8 @@ namespace LannoRex.Connectors.CourseImport
 
             // Unknown in the earlier survey means the player never set it, so the fresh copy's
             // value stays.
-            if (before.landscape != SurveyLandscape.Unknown) after.landscape = before.landscape;
-            if (before.region != CourseRegion.Unknown) after.region = before.region;
+            if (before.landscape != SurveyLandscape.Auto) after.landscape = before.landscape;
+            if (before.region != CourseRegion.Auto) after.region = before.region;
 
             double[] taken = SurveyPoints.Parse(before.trees);
             double[] present = SurveyPoints.Parse(after.trees);

@@ -361,7 +361,7 @@ namespace LannoRex.Connectors.CourseImport
         public bool Written
         {
             // Unchanged, Left, Skipped and Failed never count as written.
-            get { return Outcome == PropertyLineOutcome.FromMap || Outcome == PropertyLineOutcome.Approximate; }
+            get { return Outcome == PropertyLineOutcome.Added || Outcome == PropertyLineOutcome.Approximate; }
         }
 
         /// <summary>One line for the log: the course, the reason and the requests made.</summary>

@@ -282,8 +282,8 @@ namespace LannoRex.Connectors.CourseImport
                         added.Add(band);
                     }
                 }
-                // State ground is passed on to what is given between the holes.
-                var open = areas.Where(area => area.kind == SurveyAreaKind.State).Select(area => SurveyPoints.Parse(area.outline)).ToList();
+                // Buildings are passed on, so ground between the holes that holds a block of them is left out.
+                var open = areas.Where(area => area.kind == SurveyAreaKind.Building).Select(area => SurveyPoints.Parse(area.outline)).ToList();
                 // The corridors and the areas added to them are passed on together, so the ground
                 // between holes is worked out from everything added so far.
                 added.AddRange(GroundBetweenHoles.Of(added, open));
@@ -638,7 +638,7 @@ namespace LannoRex.Connectors.CourseImport
                 foreach (var survey in surveys)
                 {
                     var asSettled = WithLine(survey, settled, line);
-                    var rule = OutOfBounds.For(asSettled, OutOfBoundsRules.Decided);
+                    var rule = OutOfBounds.For(asSettled, OutOfBoundsRules.PropertyLine);
                     if (rule == null)
                     {
                         // Without a rule the rest of the surveys are skipped too, since each reads

@@ -22,7 +22,7 @@ namespace LannoRex.Connectors.Direct
         {
             return new LinkHelperOptions
             {
-                Device = settings.directMonitor == DirectMonitor.ForeseeMonitor ? "omni" : "r10",
+                Device = settings.directMonitor == DirectMonitor.Omni ? "omni" : "r10",
                 ExecutablePath = executablePath ?? string.Empty,
                 DeviceName = settings.bluetoothDeviceName ?? string.Empty,
                 DistanceMeters = settings.directMonitor == DirectMonitor.R10 ? (double?)settings.r10DistanceMeters : null

@@ -460,7 +460,7 @@ namespace LannoRex.Connectors.Mevo
             double teeChangedAt = now0;
 
             // Nothing to switch to when Standard is the chosen camera.
-            bool cameraSettled = _options.Camera == MevoCamera.Standard;
+            bool cameraSettled = _options.Camera == MevoCamera.BallOnly;
             bool previewApplied = false;
             var runningCamera = MevoCameraConfig.Standard();
 
@@ -594,13 +594,13 @@ namespace LannoRex.Connectors.Mevo
         {
             switch (_options.Camera)
             {
-                case MevoCamera.Standard:
+                case MevoCamera.BallOnly:
                     return null;
 
                 case MevoCamera.Fusion:
                     return MevoCameraConfig.Fusion();
 
-                case MevoCamera.PlainFusion:
+                case MevoCamera.RawFusion:
                     return MevoCameraConfig.RawFusion();
 
                 default:

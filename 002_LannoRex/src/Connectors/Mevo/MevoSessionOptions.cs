@@ -40,7 +40,7 @@ namespace LannoRex.Connectors.Mevo
             }
             o.Avr = new MevoAvrSettings
             {
-                BallType = settings.mevoBall == MevoBall.Practice ? (byte)1 : (byte)0,
+                BallType = settings.mevoBall == MevoBall.Rct ? (byte)1 : (byte)0,
                 MinTrackFraction = settings.mevoMinTrackPercent / 100.0,
                 TeeHeightMeters = settings.mevoTeeHeightMeters,
                 RangeMeters = settings.mevoDistanceMeters,

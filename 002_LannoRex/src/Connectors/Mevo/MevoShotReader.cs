@@ -64,7 +64,7 @@ namespace LannoRex.Connectors.Mevo
             // A carry of 0 or less was not measured and is not passed on.
             double? carry = flight.CarryMeters > 0.0 ? flight.CarryMeters : (double?)null;
 
-            return new Shot(launch, source, shotNumber, ShotKind.GolfBall, ClubOf(data, flight), carry);
+            return new Shot(launch, source, shotNumber, ShotKind.Full, ClubOf(data, flight), carry);
         }
 
         /// <summary>

@@ -469,7 +469,7 @@ namespace LannoRex.Connectors.Nova
                 StateChanged?.Invoke();
             }
 
-            if (parsed.Kind == OpenConnectMessageKind.Error)
+            if (parsed.Kind == OpenConnectMessageKind.Invalid)
             {
                 GolfLog.Warn(LogCategory, "Passed over a message from the Nova: " + parsed.Error);
                 return;

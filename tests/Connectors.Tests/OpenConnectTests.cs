@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Text;
+using LannoRex.Connectors;
+using LannoRex.Core;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace LannoRex.Connectors.Tests
+{
+    public class OpenConnectTests
+    {
+        // A launch monitor's end of the link: writes JSON, reads the server's replies one object at a time.
+        sealed class Sender : IDisposable
+        {
+            readonly TcpClient _client;
+            readonly NetworkStream _stream;
+            readonly JsonObjectFramer _framer = new JsonObjectFramer();
+            readonly Queue<string> _replies = new Queue<string>();
+
+            public Sender(int port)
+            {
+                _client = new TcpClient("127.0.0.1", port);
+                _stream = _client.GetStream();
+                _stream.ReadTimeout = 5000;
+            }
+
+            public void Send(string json)
+            {
+                var bytes = Encoding.UTF8.GetBytes(json);
+                _stream.Write(bytes, 0, bytes.Length);
+            }
+
+            public JObject Reply()
+            {
+                var buffer = new byte[4096];
+                var found = new List<string>();
+                while (_replies.Count == 0)
+                {
+                    int n = _stream.Read(buffer, 0, buffer.Length);
+                    if (n <= 0) throw new InvalidOperationException("closed");
+                    _framer.Append(Encoding.UTF8.GetString(buffer, 0, n), found);
+                    foreach (var one in found) _replies.Enqueue(one);
+                    found.Clear();
+                }
+                return JObject.Parse(_replies.Dequeue());
+            }
+
+            public void Dispose() { _client.Dispose(); }
+        }
+
+        const string ShotJson = "{\"DeviceID\":\"Sender\",\"Units\":\"Yards\",\"ShotNumber\":7,\"APIversion\":\"1\","
+            + "\"BallData\":{\"Speed\":150.0,\"SpinAxis\":-3.0,\"TotalSpin\":2600.0,\"HLA\":1.5,\"VLA\":12.0},"
+            + "\"ShotDataOptions\":{\"ContainsBallData\":true,\"ContainsClubData\":false}}";
+
+        static Shot WaitForShot(OpenConnectServer server)
+        {
+            Shot got = null;
+            Action<Shot> take = s => got = s;
+            server.ShotReceived += take;
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (got == null && DateTime.UtcNow < until)
+            {
+                server.Poll();
+                System.Threading.Thread.Sleep(20);
+            }
+            server.ShotReceived -= take;
+            return got;
+        }
+
+        [Fact]
+        public void ShotHeartbeatAndBadMessageGetTheirReplies()
+        {
+            using (var server = new OpenConnectServer("127.0.0.1", 0))
+            {
+                Assert.True(server.Start());
+                using (var sender = new Sender(server.Port))
+                {
+                    // Greeted with the player in hand.
+                    var greeting = sender.Reply();
+                    Assert.Equal(201, (int)greeting["Code"]);
+                    Assert.Equal("RH", (string)greeting["Player"]["Handed"]);
+
+                    sender.Send(ShotJson);
+                    Assert.Equal(200, (int)sender.Reply()["Code"]);
+                    Shot shot = WaitForShot(server);
+                    Assert.NotNull(shot);
+                    Assert.Equal(150.0, shot.Ball.SpeedMph, 1);
+                    Assert.Equal(12.0, shot.Ball.LaunchAngleDeg, 1);
+                    Assert.Equal(2600.0, shot.Ball.TotalSpinRpm, 0);
+
+                    sender.Send("{\"DeviceID\":\"Sender\",\"ShotDataOptions\":{\"IsHeartBeat\":true,\"LaunchMonitorIsReady\":true}}");
+                    Assert.Equal(200, (int)sender.Reply()["Code"]);
+
+                    sender.Send("{\"DeviceID\":\"Sender\",\"BallData\":{\"Speed\":\"fast\"},\"ShotDataOptions\":{\"ContainsBallData\":true}}");
+                    Assert.Equal(501, (int)sender.Reply()["Code"]);
+
+                    // The player changing reaches the sender.
+                    server.SetPlayer("LH", "7I");
+                    var player = sender.Reply();
+                    Assert.Equal(201, (int)player["Code"]);
+                    Assert.Equal("LH", (string)player["Player"]["Handed"]);
+                    Assert.Equal(1L, server.ShotCount);
+                }
+            }
+        }
+    }
+}
