@@ -238,5 +238,56 @@ namespace LannoRex.Connectors.Tests
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public void BusyPlacesAreAskedAgainAfterTheWaitTheyNameUpToTwentySeconds()
+        {
+            int tries = 0;
+            var web = new TestWeb().On("example.org/a", form =>
+            {
+                tries++;
+                if (tries == 1) throw new WebStatusException(429, "Too Many Requests", string.Empty, TimeSpan.FromMinutes(1));
+                if (tries == 2) throw new WebStatusException(503, "Service Unavailable", string.Empty);
+                return Encoding.UTF8.GetBytes("ok");
+            });
+            var waits = new List<TimeSpan>();
+            var retrying = new RetryingWebClient(web, (wait, token) => { waits.Add(wait); return Task.CompletedTask; });
+
+            Assert.Equal("ok", retrying.GetStringAsync("https://example.org/a", CancellationToken.None).Result);
+            Assert.Equal(TimeSpan.FromSeconds(20), waits[0]);
+            Assert.InRange(waits[1].TotalSeconds, 2.0, 2.5);
+            // A refusal that is not a busy place is not asked again.
+            web.On("example.org/b", form => throw new WebStatusException(404, "Not Found", string.Empty));
+            Assert.Throws<AggregateException>(() => retrying.GetStringAsync("https://example.org/b", CancellationToken.None).Result);
+            Assert.Equal(2, waits.Count);
+        }
+
+        [Fact]
+        public void TiffTagsAreReadInlineAndFromTheirOffsets()
+        {
+            // A 2 x 2 float image in two strips; the strips' offsets and counts hold two longs each,
+            // too many for the entry itself.
+            var file = new MemoryStream();
+            var w = new BinaryWriter(file);
+            w.Write(new byte[] { 0x49, 0x49, 42, 0 });
+            w.Write(8u);
+            var entries = new (ushort tag, ushort type, uint count, uint value)[]
+            {
+                (0x100, 3, 1, 2), (0x101, 3, 1, 2), (0x102, 3, 1, 32), (0x103, 3, 1, 1),
+                (0x111, 4, 2, 200), (0x115, 3, 1, 1), (0x116, 3, 1, 1), (0x117, 4, 2, 208), (0x153, 3, 1, 3),
+            };
+            w.Write((ushort)entries.Length);
+            foreach (var e in entries) { w.Write(e.tag); w.Write(e.type); w.Write(e.count); w.Write(e.value); }
+            w.Write(0u);
+            file.Position = 200;
+            w.Write(216u); w.Write(224u);
+            w.Write(8u); w.Write(8u);
+            w.Write(1.5f); w.Write(2.5f); w.Write(3.5f); w.Write(4.5f);
+
+            FloatImage image = TiffReader.Decode(file.ToArray());
+
+            Assert.Equal(2, image.Width);
+            Assert.Equal(new[] { 1.5f, 2.5f, 3.5f, 4.5f }, image.Values);
+        }
     }
 }

@@ -74,6 +74,8 @@ namespace LannoRex.Connectors.Tests
         {
             using (var server = new OpenConnectServer("127.0.0.1", 0))
             {
+                var log = new MonitorTestLog();
+                server.Traffic += log.Observe;
                 Assert.True(server.Start());
                 using (var sender = new Sender(server.Port))
                 {
@@ -102,6 +104,14 @@ namespace LannoRex.Connectors.Tests
                     Assert.Equal(201, (int)player["Code"]);
                     Assert.Equal("LH", (string)player["Player"]["Handed"]);
                     Assert.Equal(1L, server.ShotCount);
+
+                    // The monitor test log heard all three and kept the shot with its fields.
+                    MonitorTestSnapshot seen = log.Snapshot();
+                    Assert.Equal(3, seen.Messages);
+                    MonitorTestShot kept = Assert.Single(seen.Shots);
+                    Assert.Equal("Sender", kept.From);
+                    Assert.Contains(new KeyValuePair<string, string>("BallData.Speed", "150"), kept.Fields);
+                    Assert.Equal(1, seen.CompleteSinceStart);
                 }
             }
         }
