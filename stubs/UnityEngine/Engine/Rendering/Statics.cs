@@ -346,6 +346,16 @@ namespace UnityEngine.Rendering
             }
         }
 
+        public static bool operator ==(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs)
+        {
+            for (int i = 0; i < 27; i++) if (lhs[i / 9, i % 9] != rhs[i / 9, i % 9]) return false;
+            return true;
+        }
+
+        public static bool operator !=(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs) => !(lhs == rhs);
+        public override bool Equals(object other) => other is SphericalHarmonicsL2 sh && this == sh;
+        public override int GetHashCode() => _c == null ? 0 : HashCode.Combine(_c[0], _c[9], _c[18]);
+
         public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 lhs, float rhs)
         {
             var result = new SphericalHarmonicsL2();
