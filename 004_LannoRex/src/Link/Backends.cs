@@ -5,14 +5,7 @@ using LannoRex.Connectors.Direct;
 
 namespace LannoRex.Link
 {
-    // How one computer reaches Bluetooth LE.
-    public enum BluetoothBackend
-    {
-        Windows,
-        BlueZ,
-        CoreBluetooth,
-        None
-    }
+    // How one computer reaches Bluetooth LE: BluetoothBackend, in BluetoothReport.cs.
 
     public static class BluetoothBackends
     {

@@ -4,11 +4,11 @@ namespace LannoRex.Link.R10
 {
     // Builds the launch monitor messages that travel inside gsp payloads
     // (smart.SmartEventSharing = 30; smart.SmartLaunchMonitor = 38).
-    public enum R10State { Idle = 0, AlertingState = 2, AlertedState = 3, TrackingState = 4, RecordingState = 5 }
+    // R10State, the device's state, is in R10Protocol.cs.
 
     // A decoded SmartEventSharingMessage: a subscribe exchange, an alert
     // (state change, shot, or error), a service response, or something else.
-    public enum R10EventKind { Other, SubscribeResponse, StateChange, Shot, Error, WakeUpResponse, StatusResponse, ShotConfigResponse, Unknown }
+    // R10EventKind is in R10Protocol.cs.
 
     public sealed class R10Shot
     {
