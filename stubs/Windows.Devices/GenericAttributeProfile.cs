@@ -12,7 +12,6 @@ public enum GattCommunicationStatus
     Success,
     Unreachable,
     ProtocolError,
-    AccessDenied,
 }
 
 public enum GattWriteOption
@@ -32,7 +31,6 @@ public enum GattClientCharacteristicConfigurationDescriptorValue
 public enum GattCharacteristicProperties : uint
 {
     None = 0,
-    Read = 2,
     WriteWithoutResponse = 4,
     Write = 8,
     Notify = 16,

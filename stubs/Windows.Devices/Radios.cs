@@ -4,10 +4,8 @@ namespace Windows.Devices.Radios;
 
 public enum RadioState
 {
-    Unknown,
     On,
     Off,
-    Disabled,
 }
 
 public sealed class Radio
