@@ -89,7 +89,7 @@ namespace LannoRex.Game
 
             // Resolves the actual run played, so the loading screen names its first hole: First is
             // 0-based, so First 9 reads "HOLE 10".
-            var played = CoursePlayer.HolesOf(course, CoursePlayer.SelectedHoles);
+            var played = CoursePlayer.HolesOf(course, CoursePlayer.SelectedHoles, null);
             ScreenCurtain.Load(courseSceneName,
                 course != null ? course.name : string.Empty,
                 "HOLE " + (played.First + 1),
@@ -143,7 +143,7 @@ namespace LannoRex.Game
                 || holes.First < 0 || holes.First >= course.holes.Count) return string.Empty;
 
             // A practice run's own name, not the one the holes would give it.
-            string mode = holes.IsPractice ? RoundHoles.KindName(RoundHolesKind.Practice, course.holes.Count) : holes.Name;
+            string mode = holes.IsPractice ? RoundHoles.KindName(RoundHolesKind.One, course.holes.Count) : holes.Name;
             return "PAR " + course.holes[holes.First].par + "   ·   " + mode;
         }
 
