@@ -265,25 +265,33 @@ namespace UnityEngine.UIElements
         public StyleList<TimeValue> transitionDelay { get; set; } = StyleKeyword.Null;
     }
 
-    /// <summary>What an element's style comes to: the inline value where one is set, else the default
-    /// (there is no style sheet cascade and no layout engine in this stand-in).</summary>
+    /// <summary>What an element's style comes to: the inline value where one is set, else (for display, visibility
+    /// and opacity) what its style sheets give, else the default; there is no layout engine in this stand-in.</summary>
     public sealed class ResolvedStyle
     {
         readonly VisualElement _owner;
         internal ResolvedStyle(VisualElement owner) { _owner = owner; }
         ElementStyle Inline => _owner.style;
 
-        public DisplayStyle display => Pick(Inline.display, DisplayStyle.Flex);
+        public DisplayStyle display =>
+            Inline.display.keyword == StyleKeyword.Undefined ? Inline.display.value : StyleSheet.ValueFor(_owner, "display") == "none" ? DisplayStyle.None : DisplayStyle.Flex;
+
         public Visibility visibility
         {
             get
             {
                 for (var at = _owner; at != null; at = at.parent)
+                {
                     if (at.style.visibility.keyword == StyleKeyword.Undefined) return at.style.visibility.value;
+                    string given = StyleSheet.ValueFor(at, "visibility");
+                    if (given != null) return given == "hidden" ? Visibility.Hidden : Visibility.Visible;
+                }
                 return Visibility.Visible;
             }
         }
-        public float opacity => Inline.opacity.keyword == StyleKeyword.Undefined ? Inline.opacity.value : 1f;
+        public float opacity =>
+            Inline.opacity.keyword == StyleKeyword.Undefined ? Inline.opacity.value
+            : float.TryParse(StyleSheet.ValueFor(_owner, "opacity"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float given) ? given : 1f;
         public float flexGrow => Inline.flexGrow.keyword == StyleKeyword.Undefined ? Inline.flexGrow.value : 0f;
         public float width => _owner.layout.width;
         public float height => _owner.layout.height;

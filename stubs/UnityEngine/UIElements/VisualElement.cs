@@ -29,6 +29,7 @@ namespace UnityEngine.UIElements
         public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; }
         public ElementStyle style { get; }
+        internal List<StyleSheet> styleSheetList { get; } = new List<StyleSheet>();
         public ResolvedStyle resolvedStyle { get; }
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
 

@@ -11,7 +11,7 @@ namespace UnityEngine.UIElements
 {
     /// <summary>A UXML document: each element's tag names its type, its attributes set its name, classes,
     /// inline style and the control's own properties (kebab-case, e.g. low-value); Template and Instance
-    /// bring in another UXML file beside this one.</summary>
+    /// bring in another UXML file beside this one, Style a USS file beside it.</summary>
     public class VisualTreeAsset : ScriptableObject
     {
         XElement _root;
@@ -42,7 +42,9 @@ namespace UnityEngine.UIElements
             {
                 if (node.Name.LocalName == "Template")
                     templates[(string)node.Attribute("name")] = FromFile(Path.Combine(_folder, (string)node.Attribute("src")));
-                else if (node.Name.LocalName != "Style")
+                else if (node.Name.LocalName == "Style")
+                    target.styleSheetList.Add(SheetOf(node));
+                else
                     target.Add(Build(node, templates));
             }
         }
@@ -58,9 +60,13 @@ namespace UnityEngine.UIElements
             }
             else element = Create(node.Name.LocalName);
             foreach (var attribute in node.Attributes()) Apply(element, attribute.Name.LocalName, attribute.Value);
-            foreach (var child in node.Elements()) element.Add(Build(child, templates));
+            foreach (var child in node.Elements())
+                if (child.Name.LocalName == "Style") element.styleSheetList.Add(SheetOf(child));
+                else element.Add(Build(child, templates));
             return element;
         }
+
+        StyleSheet SheetOf(XElement node) => StyleSheet.FromFile(Path.Combine(_folder, (string)node.Attribute("src")));
 
         VisualElement Create(string tag)
         {
