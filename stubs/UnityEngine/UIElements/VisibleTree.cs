@@ -1,6 +1,7 @@
 // Part of the stand-in for the Unity engine: what a panel would show, as text (for a host without a screen).
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace UnityEngine.UIElements
 {
@@ -31,8 +32,8 @@ namespace UnityEngine.UIElements
             string off = element.enabledInHierarchy ? "" : " (disabled)";
             switch (element)
             {
-                case Button button: return "[" + button.text + "]" + id + off;
-                case TextElement label: return string.IsNullOrEmpty(label.text) ? null : label.text;
+                case Button button: return "[" + Shown(button) + "]" + id + off;
+                case TextElement label: return string.IsNullOrEmpty(label.text) ? null : Shown(label);
                 case Toggle toggle: return (toggle.value ? "[x] " : "[ ] ") + (toggle.label + " " + toggle.text).Trim() + id + off;
                 case TextField field: return Field(field.label, field.value, id + off);
                 case FloatField field: return Field(field.label, field.text, id + off);
@@ -44,6 +45,10 @@ namespace UnityEngine.UIElements
                 default: return null;
             }
         }
+
+        /// <summary>The text as drawn: rich text tags such as &lt;b&gt; or &lt;color=#fff&gt; format it and are not shown.</summary>
+        static string Shown(TextElement element) =>
+            element.enableRichText ? Regex.Replace(element.text, @"</?[a-zA-Z]+(=[^<>]*)?>", "") : element.text;
 
         static string Field(string label, string value, string tail) =>
             (string.IsNullOrEmpty(label) ? "" : label + ": ") + "<" + value + ">" + tail;
