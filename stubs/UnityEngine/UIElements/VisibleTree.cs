@@ -6,7 +6,8 @@ using System.Text.RegularExpressions;
 namespace UnityEngine.UIElements
 {
     /// <summary>Writes the shown elements beneath a root that carry text or a value, one a line, indented
-    /// under the shown elements above them (not hidden, not see-through): a button as [TEXT] #name, a field as its label and its value in angle brackets.</summary>
+    /// under the shown elements above them (not hidden, not see-through): a button as [TEXT] #name .state--classes,
+    /// a field as its label and its value in angle brackets.</summary>
     public static class VisibleTree
     {
         public static string Print(VisualElement root)
@@ -32,7 +33,7 @@ namespace UnityEngine.UIElements
             string off = element.enabledInHierarchy ? "" : " (disabled)";
             switch (element)
             {
-                case Button button: return "[" + Shown(button) + "]" + id + off;
+                case Button button: return "[" + Shown(button) + "]" + id + States(button) + off;
                 case TextElement label: return string.IsNullOrEmpty(label.text) ? null : Shown(label);
                 case Toggle toggle: return (toggle.value ? "[x] " : "[ ] ") + (toggle.label + " " + toggle.text).Trim() + id + off;
                 case TextField field: return Field(field.label, field.value, id + off);
@@ -44,6 +45,15 @@ namespace UnityEngine.UIElements
                 case Foldout foldout: return (foldout.value ? "v " : "> ") + foldout.text + id;
                 default: return null;
             }
+        }
+
+        /// <summary>A button's state classes (the ones with a "--" modifier, such as setting-switch--on), as a style would show them.</summary>
+        static string States(VisualElement element)
+        {
+            var text = new StringBuilder();
+            foreach (string className in element.classList)
+                if (className.Contains("--")) text.Append(" .").Append(className);
+            return text.ToString();
         }
 
         /// <summary>The text as drawn: rich text tags such as &lt;b&gt; or &lt;color=#fff&gt; format it and are not shown.</summary>

@@ -165,6 +165,7 @@ namespace UnityEngine.UIElements
         }
 
         // ---- classes ----
+        internal IReadOnlyList<string> classList => _classes;
         public bool ClassListContains(string className) => _classes.Contains(className);
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) _classes.Add(className); }
         public void RemoveFromClassList(string className) => _classes.Remove(className);
