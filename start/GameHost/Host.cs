@@ -38,7 +38,7 @@ namespace LannoRex.GameHost
 
         public bool Quit => EngineLoop.QuitRequested;
 
-        /// <summary>Starts the game as the player would: start-up methods, the first scene, its first frame.</summary>
+        /// <summary>Starts the game as the player would: start-up methods, the first scene, its first second.</summary>
         public void Start(string dataFolder = null)
         {
             if (dataFolder != null) Application.persistentDataPath = dataFolder;
@@ -48,7 +48,7 @@ namespace LannoRex.GameHost
             SceneManager.LoadScene("DrivingRange");
             SceneManager.LoadPending();
             RunStartUp(RuntimeInitializeLoadType.AfterSceneLoad);
-            Frames(SettleFrames);
+            Run(TimeSpan.FromSeconds(1));
         }
 
         static List<(MethodInfo, RuntimeInitializeLoadType)> StartUpMethods(params Assembly[] assemblies)
@@ -72,7 +72,10 @@ namespace LannoRex.GameHost
             }
         }
 
-        public void Frames(int count)
+        /// <summary>Lets the game run for a while, as it does between a player's inputs.</summary>
+        public void Run(TimeSpan time) => Frames((int)(time.TotalSeconds / FrameSeconds));
+
+        void Frames(int count)
         {
             for (int i = 0; i < count && !Quit; i++) EngineLoop.RunFrame(FrameSeconds);
         }
@@ -91,7 +94,7 @@ namespace LannoRex.GameHost
                 case "wait":
                     float seconds = 1f;
                     if (rest.Length > 0 && !float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)) return "wait takes seconds.";
-                    Frames((int)Math.Ceiling(seconds / FrameSeconds));
+                    Run(TimeSpan.FromSeconds(seconds));
                     return null;
                 case "show": return null;
                 case "quit": EngineLoop.Quit(); return null;

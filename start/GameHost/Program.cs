@@ -1,5 +1,6 @@
 // The game's start: a console in place of Unity's window (see the README). Typed commands come in on standard input,
-// one a line; after each, the screen is printed on standard output. The game's log goes to standard error.
+// one a line; the game runs on for the time the player took to type it, then the command is carried out and the screen
+// is printed on standard output. The game's log goes to standard error.
 using System;
 
 namespace LannoRex.GameHost
@@ -22,12 +23,16 @@ namespace LannoRex.GameHost
             host.Start(data);
             Console.Write(host.Screen());
             string line;
+            var idle = System.Diagnostics.Stopwatch.StartNew();
             while (!host.Quit && (line = Console.ReadLine()) != null)
             {
+                // The game has gone on while the player typed (up to a minute of it).
+                host.Run(TimeSpan.FromSeconds(Math.Min(idle.Elapsed.TotalSeconds, 60)));
                 Console.WriteLine("> " + line);
                 string problem = host.Do(line);
                 if (problem != null) Console.WriteLine(problem);
                 else if (!host.Quit) Console.Write(host.Screen());
+                idle.Restart();
             }
             host.Do("quit");
             return 0;
