@@ -69,9 +69,33 @@ namespace LannoRex.GameHost
             new GameObject("Main Camera", typeof(Camera), typeof(AudioListener), typeof(ShotCameraDirector)) { tag = "MainCamera" };
         }
 
+        // The course kit as plain as its fields allow (IsComplete): twelve blank terrain layers, one blank tree (its shape at
+        // the code's defaults) and blank props, kept under an inactive holder, out of play as prefabs are.
+        static CourseKit BlankKit()
+        {
+            var kit = ScriptableObject.CreateInstance<CourseKit>();
+            var prefabs = new GameObject("Course Kit");
+            prefabs.SetActive(false);
+            GameObject Prefab(string name, params Type[] components)
+            {
+                var prefab = new GameObject(name, components);
+                prefab.transform.SetParent(prefabs.transform);
+                return prefab;
+            }
+            kit.terrainLayers = Enumerable.Range(0, 12).Select(i => new TerrainLayer()).ToArray();
+            kit.treePrefabs = new[] { Prefab("Tree", typeof(TreeCollisionShape)) };
+            kit.flagstick = Prefab("Flagstick");
+            kit.teeMarker = Prefab("Tee Marker");
+            kit.teeSign = Prefab("Tee Sign");
+            kit.bench = Prefab("Bench");
+            kit.hazardStake = Prefab("Hazard Stake");
+            kit.yardageDisc = Prefab("Yardage Disc");
+            return kit;
+        }
+
         // The references a scene's serialized fields take: the scene's component of the field's type (the first, so the
-        // main camera for a camera), the object of the field's name for a transform, the play area for the shot, and a
-        // plain new asset for the config and the course kit (no asset files exist: blank art, the code's own defaults).
+        // main camera for a camera), the object of the field's name for a transform, the play area for the shot, and
+        // plain new assets for the config and the course kit (no asset files exist: blank art, the code's own defaults).
         static void Wire(Scene scene, MonoBehaviour playArea)
         {
             var all = scene.GetRootGameObjects().SelectMany(root => root.GetComponentsInChildren<Component>(true)).ToList();
@@ -83,7 +107,8 @@ namespace LannoRex.GameHost
                         Type wanted = field.FieldType;
                         object value =
                             field.Name == "playAreaBehaviour" ? playArea
-                            : wanted == typeof(LannoRexConfig) || wanted == typeof(CourseKit) ? ScriptableObject.CreateInstance(wanted)
+                            : wanted == typeof(LannoRexConfig) ? ScriptableObject.CreateInstance(wanted)
+                            : wanted == typeof(CourseKit) ? BlankKit()
                             : wanted == typeof(Transform) ? all.OfType<Transform>().FirstOrDefault(t => string.Equals(t.name, field.Name, StringComparison.OrdinalIgnoreCase))
                             : typeof(Component).IsAssignableFrom(wanted) && wanted != typeof(MonoBehaviour) ? all.FirstOrDefault(wanted.IsInstanceOfType)
                             : null;
