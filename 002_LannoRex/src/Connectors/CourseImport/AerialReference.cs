@@ -43,6 +43,19 @@ namespace LannoRex.Connectors.CourseImport
         }
 
         /// <summary>
+        /// Where a point of the survey frame (metres) falls on the photograph: u from west to east,
+        /// v from south to north, both 0..1, as a texture is sampled.
+        /// </summary>
+        public void UV(double x, double y, out double u, out double v)
+        {
+            double mapX, mapY, lat, lon;
+            _frame.ToMap(x, y, out mapX, out mapY);
+            _map.ToGeo(mapX, mapY, out lat, out lon);
+            u = (lon - West) / (East - West);
+            v = (lat - South) / (North - South);
+        }
+
+        /// <summary>
         /// Corners go in west, south, east, north order, in degrees with seven decimals and the
         /// invariant culture, so a comma locale cannot split the numbers.
         /// </summary>
