@@ -30,9 +30,8 @@ namespace UnityEngine.UIElements
             {
                 value ??= string.Empty;
                 if (_text == value) return;
-                var before = _text;
                 _text = value;
-                SendEvent(ChangeEvent<string>.GetPooled(before, value));
+                SendEvent(new ChangeEvent<string> { newValue = value });
             }
         }
 
@@ -107,7 +106,7 @@ namespace UnityEngine.UIElements
             if (!string.IsNullOrEmpty(label)) hierarchy.Add(labelElement);
         }
 
-        public Label labelElement { get; }
+        internal Label labelElement { get; }
 
         public string label
         {
@@ -126,9 +125,8 @@ namespace UnityEngine.UIElements
             {
                 value = Accept(value);
                 if (EqualityComparer<TValueType>.Default.Equals(_value, value)) return;
-                var before = _value;
                 _value = value;
-                SendEvent(ChangeEvent<TValueType>.GetPooled(before, value));
+                SendEvent(new ChangeEvent<TValueType> { newValue = value });
             }
         }
 
@@ -359,7 +357,7 @@ namespace UnityEngine.UIElements
             {
                 bool before = _content.style.display != DisplayStyle.None;
                 SetValueWithoutNotify(value);
-                if (before != value) SendEvent(ChangeEvent<bool>.GetPooled(before, value));
+                if (before != value) SendEvent(new ChangeEvent<bool> { newValue = value });
             }
         }
 

@@ -91,12 +91,12 @@ namespace UnityEngine.UIElements
             if (before != null)
             {
                 focusedElement = null;
-                before.SendEvent(new FocusOutEvent { relatedTarget = next });
+                before.SendEvent(new FocusOutEvent());
             }
             focusedElement = next;
             if (next != null)
             {
-                next.SendEvent(new FocusInEvent { relatedTarget = before });
+                next.SendEvent(new FocusInEvent());
             }
         }
 
@@ -119,7 +119,6 @@ namespace UnityEngine.UIElements
     {
         public long timestamp { get; } = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
         public virtual bool bubbles => true;
         public virtual bool tricklesDown => true;
         internal bool isPropagationStopped { get; private set; }
@@ -155,7 +154,6 @@ namespace UnityEngine.UIElements
             if (evt.isPropagationStopped) return;
             Deliver(evt, target, TrickleDown.TrickleDown);
             Deliver(evt, target, TrickleDown.NoTrickleDown);
-            evt.currentTarget = target;
             target.ExecuteDefaultAction(evt);
             if (evt.bubbles)
                 for (int i = path.Count - 1; i >= 0 && !evt.isPropagationStopped; i--) Deliver(evt, path[i], TrickleDown.NoTrickleDown);
@@ -164,7 +162,6 @@ namespace UnityEngine.UIElements
 
         static void Deliver(EventBase evt, VisualElement element, TrickleDown phase)
         {
-            evt.currentTarget = element;
             if (evt is IPointerPosition pointer) pointer.Localize(element);
             element.Invoke(evt, phase);
         }
@@ -183,7 +180,6 @@ namespace UnityEngine.UIElements
         public int button { get; set; }
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
-        public Vector3 deltaPosition { get; set; }
         public int clickCount { get; set; } = 1;
         public float pressure { get; set; }
         public EventModifiers modifiers { get; set; }
@@ -213,7 +209,6 @@ namespace UnityEngine.UIElements
     public sealed class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent>
     {
         public int pointerId { get; set; }
-        public IEventHandler relatedTarget { get; set; }
     }
 
     public sealed class WheelEvent : EventBase<WheelEvent>, IInputEvent
@@ -251,11 +246,7 @@ namespace UnityEngine.UIElements
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; set; }
         public T newValue { get; set; }
-
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) =>
-            new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
     }
 
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
@@ -266,19 +257,13 @@ namespace UnityEngine.UIElements
         public Rect newRect { get; set; }
     }
 
-    public abstract class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
-    {
-        public Focusable relatedTarget { get; set; }
-    }
-
-    public sealed class FocusInEvent : FocusEventBase<FocusInEvent> { }
-    public sealed class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
+    public sealed class FocusInEvent : EventBase<FocusInEvent> { }
+    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { }
 
     public abstract class PanelChangedEventBase<T> : EventBase<T> where T : PanelChangedEventBase<T>, new()
     {
         public override bool bubbles => false;
         public override bool tricklesDown => false;
-        public IPanel originPanel { get; set; }
         public IPanel destinationPanel { get; set; }
     }
 

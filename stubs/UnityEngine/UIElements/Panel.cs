@@ -47,7 +47,7 @@ namespace UnityEngine.UIElements
             var before = CaptureOf(pointerId);
             if (before == element) return;
             if (element == null) _captures.Remove(pointerId); else _captures[pointerId] = element;
-            before?.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId, relatedTarget = element });
+            before?.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId });
         }
     }
 
@@ -73,13 +73,8 @@ namespace UnityEngine.UIElements
         public static Vector2 CameraTransformWorldToPanel(IPanel panel, Vector3 worldPosition, Camera camera)
         {
             var viewport = camera.WorldToViewportPoint(worldPosition);
-            return ScreenToPanel(panel, new Vector2(viewport.x * camera.pixelWidth, (1f - viewport.y) * camera.pixelHeight));
-        }
-
-        public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition)
-        {
             float scale = panel != null && panel.scaledPixelsPerPoint > 0f ? panel.scaledPixelsPerPoint : 1f;
-            return screenPosition / scale;
+            return new Vector2(viewport.x * camera.pixelWidth, (1f - viewport.y) * camera.pixelHeight) / scale;
         }
     }
 
@@ -127,7 +122,7 @@ namespace UnityEngine.UIElements
         void Build()
         {
             _root?.RemoveFromHierarchy();
-            _root = new TemplateContainer(name + "-container") { name = name + "-container" };
+            _root = new TemplateContainer { name = name + "-container" };
             _asset?.CloneTree(_root);
             _panel.visualTree.Add(_root);
         }

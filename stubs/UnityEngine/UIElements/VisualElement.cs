@@ -151,11 +151,11 @@ namespace UnityEngine.UIElements
             if (before != null)
             {
                 if (before.focusController.focusedElement is VisualElement focused && Contains(focused)) focused.Blur();
-                SendEvent(new DetachFromPanelEvent { originPanel = before, destinationPanel = next });
+                SendEvent(new DetachFromPanelEvent { destinationPanel = next });
             }
             _panel = next;
             foreach (var child in _children) child.SetPanel(next);
-            if (next != null) SendEvent(new AttachToPanelEvent { originPanel = before, destinationPanel = next });
+            if (next != null) SendEvent(new AttachToPanelEvent { destinationPanel = next });
         }
 
         internal void SetPanelRoot(IPanel owner)
@@ -241,10 +241,5 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class TemplateContainer : VisualElement
-    {
-        public TemplateContainer() { }
-        public TemplateContainer(string templateId) { this.templateId = templateId; }
-        public string templateId { get; }
-    }
+    public class TemplateContainer : VisualElement { }
 }

@@ -28,12 +28,10 @@ namespace UnityEngine.UIElements
 
         public TemplateContainer Instantiate()
         {
-            var container = new TemplateContainer(name);
+            var container = new TemplateContainer { name = name };
             CloneTree(container);
             return container;
         }
-
-        public TemplateContainer CloneTree() => Instantiate();
 
         public void CloneTree(VisualElement target)
         {
