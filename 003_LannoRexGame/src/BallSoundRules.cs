@@ -75,12 +75,12 @@ namespace LannoRex.Game
             // makes no sound at all.
             switch (surface)
             {
-                case SurfaceType.Hole:
+                case SurfaceType.CartPath:
                     return 1f;
                 case SurfaceType.Fairway:
                 case SurfaceType.Green:
                     return 0.4f;
-                case SurfaceType.Sand:
+                case SurfaceType.Bunker:
                     return 0.5f;
                 case SurfaceType.Rough:
                     return 0.15f;

@@ -180,7 +180,7 @@ namespace LannoRex.Game
         public Task<CloudCourseOutcome> Save(CourseSpec course, SaveRequest request)
         {
             if (request == null) return Task.FromResult(Bad(CloudCourseVerb.Save, "invalid_request", "There is no course to save."));
-            var refused = RefuseUpload(CloudCourseVerb.Save, course, request.NeedsCredit, PlanFeature.CloudSync);
+            var refused = RefuseUpload(CloudCourseVerb.Save, course, request.NeedsCredit, PlanFeature.CloudCourses);
             return refused != null ? Task.FromResult(refused) : StartUpload(course, request, publish: false);
         }
 
@@ -499,7 +499,7 @@ namespace LannoRex.Game
             // The answer fills the listing only when it is for the same service, seat and account
             // and the listing holds nothing usable yet; a loaded listing is left alone.
             lock (_gate) if (ReferenceEquals(_service, ticket.Service) && ReferenceEquals(_seat, ticket.Seat) && _listing.IsFor(ticket.AccountId))
-                if (_listing.State == CloudListState.Failed || _listing.State == CloudListState.NotLoaded) _listing = _listing.Loaded(list.Value);
+                if (_listing.State == CloudListState.Failed || _listing.State == CloudListState.NotFetched) _listing = _listing.Loaded(list.Value);
             var courses = list.Value?.courses ?? new List<CloudCourseSummary>();
             foreach (var course in courses)
                 if (course != null && string.Equals(course.id, row.id, StringComparison.OrdinalIgnoreCase))
@@ -519,7 +519,7 @@ namespace LannoRex.Game
         /// <summary>Whether Save or its confirmation is refused, and why. Uploads nothing.</summary>
         public CloudCourseOutcome CheckSave(CourseSpec course, SaveRequest request)
         {
-            return RefuseUpload(CloudCourseVerb.Save, course, request != null && request.NeedsCredit, PlanFeature.CloudSync);
+            return RefuseUpload(CloudCourseVerb.Save, course, request != null && request.NeedsCredit, PlanFeature.CloudCourses);
         }
 
         /// <summary>Whether PUBLISH TO PLAYERS is refused, and why. Uploads nothing.</summary>

@@ -208,7 +208,7 @@ namespace LannoRex.Game
                 toast.Show(DrillText.Title(Kind),
                     Game.Stations.Count + (Game.Stations.Count == 1 ? " STATION" : " STATIONS") + "   ·   " +
                     DrillText.Rule(Kind).Replace(" · ", "   ·   ").ToUpperInvariant(),
-                    tone: true);
+                    highlight: true);
             }
             GolfLog.Info(LogCategory, DrillText.Title(Kind) + " on the " + HoleName(FirstHole).ToLowerInvariant() + ": " +
                          Game.Stations.Count + " stations, " + Game.PlayerCount +
@@ -283,7 +283,7 @@ namespace LannoRex.Game
                 var t = Toast;
                 if (t != null)
                 {
-                    t.Show("Players changed", "THE DRILL STARTS AGAIN.", seconds: 2.6f, tone: false);
+                    t.Show("Players changed", "THE DRILL STARTS AGAIN.", seconds: 2.6f, highlight: false);
                 }
                 StartGame();
                 return;
@@ -387,7 +387,7 @@ namespace LannoRex.Game
             }
             Furnish(lie);
             // These drills keep their markings hidden until the first shot.
-            if (Kind == DrillKind.WedgeChart || Kind == DrillKind.ToGreen)
+            if (Kind == DrillKind.WedgeMatrix || Kind == DrillKind.ApproachChallenge)
             {
                 ShowFurniture(false);
             }
@@ -535,13 +535,13 @@ namespace LannoRex.Game
             var rungs = new List<Vector2>();
             // Only the around-the-green drill has ladder rungs. Any other drill, or no game yet,
             // gives an empty list.
-            if (Kind != DrillKind.AroundTheGreen || Game == null)
+            if (Kind != DrillKind.UpAndDown || Game == null)
             {
                 return rungs;
             }
             foreach (var s in Game.Stations)
             {
-                if (s.Hole != hole || s.Drop != DrillDropKind.Fringe)
+                if (s.Hole != hole || s.Drop != DrillDropKind.Greenside)
                 {
                     continue;
                 }
@@ -624,7 +624,7 @@ namespace LannoRex.Game
             var cup = _hole.CupPosition;
             // A holed ball counts as in play on the green at zero distance.
             var outcome = holed ? HoleOutcome.InPlay : _hole.LastOutcome;
-            var lie = holed ? DrillLie.OnGreen : LieOf(outcome, _hole.Lie);
+            var lie = holed ? DrillLie.Green : LieOf(outcome, _hole.Lie);
             // A ball in water is measured from where the shot came to rest, not from the hole's
             // ball, which may already have been moved.
             double rest = holed ? 0d : (outcome == HoleOutcome.Water ? (result.RestPosition - cup).HorizontalMagnitude : _hole.DistanceToPin);
@@ -653,7 +653,7 @@ namespace LannoRex.Game
             if (toast != null)
             {
                 var who = _turns != null && _turns.IsMultiplayer ? _turns.NameOf(player).ToUpperInvariant() + "   ·   " : string.Empty;
-                toast.Show(who + DrillText.Points(Kind, Game.TotalPoints(player), Units), LastFeedback, 3.2f, tone: true);
+                toast.Show(who + DrillText.Points(Kind, Game.TotalPoints(player), Units), LastFeedback, 3.2f, highlight: true);
             }
             GolfLog.Info(LogCategory, "Station " + (LastAttempt.Station + 1) + ", player " + (player + 1) + ", ball " +
                                       (LastAttempt.Ball + 1) + ": " + strokesNow + (strokesNow == 1 ? " stroke, " : " strokes, ") +
@@ -761,9 +761,9 @@ namespace LannoRex.Game
             for (int p = 0; p < Game.PlayerCount; p++)
             {
                 var profile = settings.PlayerAt(p);
-                // refusedCarries is passed by ref and read after every player, so it holds what
+                // refusedCarries is filled by Save and read after every player, so it holds what
                 // was left out for that player.
-                int written = WedgeChart.Save(Game, p, profile.carries, ref refusedCarries);
+                int written = WedgeChart.Save(Game, p, profile.carries, out refusedCarries);
                 if (written > 0)
                 {
                     updatedPlayers.Add(profile.name);
@@ -833,7 +833,7 @@ namespace LannoRex.Game
                 var head = _turns != null && _turns.IsMultiplayer
                     ? _turns.NameOf(winner).ToUpperInvariant() + " WINS   ·   " + DrillText.Points(Kind, Game.TotalPoints(winner), Units)
                     : DrillText.Points(Kind, Game.TotalPoints(0), Units);
-                toast.Show("Drill over", head, tone: true);
+                toast.Show("Drill over", head, highlight: true);
             }
             GolfLog.Info(LogCategory, DrillText.Title(Kind) + " over.");
             Changed?.Invoke();
@@ -867,7 +867,7 @@ namespace LannoRex.Game
                 GolfLog.Warn(LogCategory, "Drill export failed: " + e.Message);
                 if (Toast != null)
                 {
-                    Toast.Show("The drill could not be saved.", e.Message, seconds: 5f, tone: true);
+                    Toast.Show("The drill could not be saved.", e.Message, seconds: 5f, highlight: true);
                 }
             }
         }
@@ -907,11 +907,11 @@ namespace LannoRex.Game
         {
             if (outcome == HoleOutcome.Water)
             {
-                return DrillLie.WaterHazard;
+                return DrillLie.Water;
             }
             if (outcome == HoleOutcome.OutOfBounds)
             {
-                return DrillLie.OutOfBounds;
+                return DrillLie.Out;
             }
             // Tee and fairway count as on the course. Sand counts as a bunker, and every other
             // surface counts as rough.
@@ -919,16 +919,16 @@ namespace LannoRex.Game
             {
                 case SurfaceType.Tee:
                 case SurfaceType.Fairway:
-                    return DrillLie.OnCourse;
+                    return DrillLie.Fairway;
                 case SurfaceType.Green:
-                    return DrillLie.OnGreen;
-                case SurfaceType.Sand:
-                    return DrillLie.InBunker;
+                    return DrillLie.Green;
+                case SurfaceType.Bunker:
+                    return DrillLie.Sand;
                 case SurfaceType.Water:
-                    return DrillLie.WaterHazard;
+                    return DrillLie.Water;
                 default:
                     // Rough and anything else: off the fairway.
-                    return DrillLie.InRough;
+                    return DrillLie.Rough;
             }
         }
     }

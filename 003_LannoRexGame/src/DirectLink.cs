@@ -55,7 +55,7 @@ namespace LannoRex.Game
         /// <summary>
         /// Which monitor the link is taking on.  None, when it is off.
         /// </summary>
-        public static DirectMonitor Kind => s_monitor == null ? DirectMonitor.None : s_kind;
+        public static DirectMonitor Kind => s_monitor == null ? DirectMonitor.Off : s_kind;
 
         /// <summary>
         /// Where the link is with it.
@@ -120,7 +120,7 @@ namespace LannoRex.Game
         /// Whether the monitor is a Nova.
         /// </summary>
         public static bool BallOnly => s_monitor != null
-                                       && s_kind == DirectMonitor.BallFirst;
+                                       && s_kind == DirectMonitor.Nova;
 
         /// <summary>
         /// Where the monitor is - the host for a Mevo+, the address for a Nova, and
@@ -180,8 +180,8 @@ namespace LannoRex.Game
         public static void Follow(LannoRexSettings settings)
         {
             // A null settings object turns the link off, just as None does.
-            var kind = settings?.directMonitor ?? DirectMonitor.None;
-            if (kind == DirectMonitor.None)
+            var kind = settings?.directMonitor ?? DirectMonitor.Off;
+            if (kind == DirectMonitor.Off)
             {
                 if (s_monitor != null)
                 {
@@ -209,7 +209,7 @@ namespace LannoRex.Game
                 Begin(kind, new MevoSession(wanted));
                 s_mevoOptions = wanted;
             }
-            else if (kind == DirectMonitor.BallFirst)
+            else if (kind == DirectMonitor.Nova)
             {
                 var wanted = NovaSessionOptions.FromSettings(settings);
                 if (s_monitor != null
@@ -271,9 +271,9 @@ namespace LannoRex.Game
 
             // A failed monitor keeps its seat while it still has a device name, so a dropped
             // connection does not remove the player at once.
-            var live = monitor.State == DirectLinkState.Connecting
+            var live = monitor.State == DirectLinkState.Searching
                        || monitor.State == DirectLinkState.Ready
-                       || (monitor.State == DirectLinkState.Failed
+                       || (monitor.State == DirectLinkState.Off
                            && monitor.DeviceName != null);
             if (!live)
             {
@@ -297,7 +297,7 @@ namespace LannoRex.Game
 
                 // Recorded per device name, under the same key the server uses, whenever the
                 // player is added.
-                if (s_kind == DirectMonitor.Bluetooth)
+                if (s_kind == DirectMonitor.Omni)
                 {
                     // This monitor's impact numbers are in millimetres.
                     ImpactUnitMemory.KnowMillimeters("OpenConnect:" + monitor.DeviceName);

@@ -31,7 +31,7 @@ namespace LannoRex.Game
 
         /// <summary>What the points on the board mean — stableford on a stableford
         /// event and a stroke line otherwise.</summary>
-        public EventScoring Scoring => Format == TournamentFormat.MatchStableford ? EventScoring.Stableford : EventScoring.Stroke;
+        public EventScoring Scoring => Format == TournamentFormat.Stableford ? EventScoring.Points : EventScoring.ToPar;
 
         /// <summary>The event of the round now being played or watched, or the
         /// exhibition where nothing else is in play.</summary>
@@ -61,7 +61,7 @@ namespace LannoRex.Game
             // The exhibition has an empty Id and is always scored as stroke play.
             return drill || watched != null || !SignatureHole.Is(course)
                 ? null
-                : new EventOccasion { Name = ExhibitionName, IsExhibition = true, Format = TournamentFormat.Stroke };
+                : new EventOccasion { Name = ExhibitionName, IsExhibition = true, Format = TournamentFormat.StrokePlay };
         }
 
         /// <summary>True when any occasion applies, the exhibition included.</summary>
@@ -171,7 +171,7 @@ namespace LannoRex.Game
                 Name = tournamentSummary?.name?.Trim() ?? string.Empty,
                 IsMatch = match,
                 Round = match ? 0 : System.Math.Max(0, round),
-                Format = tournamentSummary?.format ?? TournamentFormat.Stroke,
+                Format = tournamentSummary?.format ?? TournamentFormat.StrokePlay,
             };
         }
     }

@@ -129,7 +129,7 @@ namespace LannoRex.Game
         {
             if (!Menu.Bound || Overlay == null) return;
             _review = null;
-            Menu.Gate.RequireSession(() => OpenOverlay(Menu.Gate.MenuSlot()), "your matches");
+            Menu.Gate.RequireSession(() => OpenOverlay(Menu.Gate.MenuSlot(), null), "your matches");
         }
 
         // ---- the cloud's Matches scene -------------------------------------------------------
@@ -144,7 +144,7 @@ namespace LannoRex.Game
             }
             if (IsOpen) Close();
             _review = scene;
-            OpenOverlay(0);
+            OpenOverlay(0, null);
             if (scene.Creating) StartForm();
             else if (scene.List?.matches != null && scene.List.matches.Count > 0)
             {
@@ -797,7 +797,7 @@ namespace LannoRex.Game
             MenuPart.SetVisible(_emptyText, emptyText.Length > 0);
 
             bool mayMake = _review != null ? _review.MayMake
-                : seat != null && seat.Allows(PlanFeature.OnlineScoring);
+                : seat != null && seat.Allows(PlanFeature.Competition);
 
             if (_headNote != null)
             {
@@ -1445,9 +1445,9 @@ namespace LannoRex.Game
             Refocus(focusedName);
         }
 
-        private static readonly TeeSet[] s_tees = { TeeSet.Black, TeeSet.Middle, TeeSet.Red, TeeSet.Combo };
+        private static readonly TeeSet[] s_tees = { TeeSet.Championship, TeeSet.Middle, TeeSet.Forward, TeeSet.Back };
         private static readonly TournamentFormat[] s_formats
-            = { TournamentFormat.StrokePlay, TournamentFormat.MatchPlay, TournamentFormat.Scramble };
+            = { TournamentFormat.StrokePlay, TournamentFormat.NetStrokePlay, TournamentFormat.Stableford };
 
         private VisualElement Chips<T>(T[] values, Func<T, string> label, Func<T, bool> picked, Action<T> pick, string namePrefix)
         {

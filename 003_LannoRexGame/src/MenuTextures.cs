@@ -287,7 +287,7 @@ namespace LannoRex.Game
                     return Error;
                 }
 
-                if (status == OpenConnectStatus.Starting || status == OpenConnectStatus.Connecting)
+                if (status == OpenConnectStatus.Listening || status == OpenConnectStatus.Listening)
                 {
                     return Searching;
                 }
@@ -310,9 +310,9 @@ namespace LannoRex.Game
 
             switch (status)
             {
-                case OpenConnectStatus.Alignment:
+                case OpenConnectStatus.MonitorReady:
                     return Ready;
-                case OpenConnectStatus.Detected:
+                case OpenConnectStatus.BallDetected:
                     return Ball;
                 default:
                     return Linked;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using LannoRex.Core;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UnityEngine.UIElements.Experimental;
 
 namespace LannoRex.Game
 {
@@ -262,7 +261,7 @@ namespace LannoRex.Game
                         content.Add(card);
                     }
                 }
-                else if (session.Category == OutfitCategory.Body)
+                else if (session.Category == OutfitCategory.Appearance)
                 {
                     content.Add(Row("BODY", null, Choices(new[]
                     {

@@ -1223,7 +1223,7 @@ namespace LannoRex.Game
             {
                 // The cloud did not take the round: the account's plan is the explanation given.
                 status.state = RoundUploadState.NeedsPlan;
-                status.message = Cloud != null ? Cloud.Explain(PlanFeature.CloudSharedOverlay, seat) : string.Empty;
+                status.message = Cloud != null ? Cloud.Explain(PlanFeature.CloudRounds, seat) : string.Empty;
                 GolfLog.Info(LogCategory, name + "'s round was not sent: " + status.message);
                 return false;
             }
@@ -1272,9 +1272,9 @@ namespace LannoRex.Game
                 return RoundUploadState.SignInAgain;
             }
 
-            if (!seat.Allows(PlanFeature.CloudSharedOverlay))
+            if (!seat.Allows(PlanFeature.CloudRounds))
             {
-                message = Cloud.Explain(PlanFeature.CloudSharedOverlay, seat);
+                message = Cloud.Explain(PlanFeature.CloudRounds, seat);
                 return RoundUploadState.NeedsPlan;
             }
 
@@ -1508,7 +1508,7 @@ namespace LannoRex.Game
                 return string.Empty;
             }
 
-            var unit = app.Settings != null ? app.Settings.units : DistanceUnit.Imperial;
+            var unit = app.Settings != null ? app.Settings.units : DistanceUnit.Yards;
             // Without settings the units default to imperial, so temperature and wind are shown in
             // imperial units.
             string result = conditions.SkyText + ", " + conditions.TemperatureText(unit);
@@ -1517,7 +1517,7 @@ namespace LannoRex.Game
                 return result;
             }
 
-            bool imperial = unit == DistanceUnit.Imperial;
+            bool imperial = unit == DistanceUnit.Yards;
             // The speed is formatted with no decimals in invariant culture. For example, 5 m/s
             // with imperial units becomes 11.18 mph and is written as "wind 11 mph".
             double speed = imperial

@@ -466,7 +466,7 @@ namespace LannoRex.Game
                 Bind(_crowdButtons[0], () => { Menu.Draft.crowdSounds = false; ShowDraft(); });
             if (_musicButtons.Length > 0)
                 Bind(_musicButtons[0], () => { Menu.Draft.arcadeMusic = false; ShowDraft(); });
-            Bind(_strikeMine, () => { Menu.Draft.strikeSound = StrikeSound.OnlyMine; ShowDraft(); });
+            Bind(_strikeMine, () => { Menu.Draft.strikeSound = StrikeSound.NotForMySwings; ShowDraft(); });
             Bind(_strikeAlways, () => { Menu.Draft.strikeSound = StrikeSound.Always; ShowDraft(); });
 
             Bind(_galleryOn, () => { Menu.Draft.gallery = true; ShowDraft(); });
@@ -503,7 +503,7 @@ namespace LannoRex.Game
 
             Bind(_unevenOn, () => { Menu.Draft.unevenLies = true; ShowDraft(); });
             Bind(_unevenOff, () => { Menu.Draft.unevenLies = false; ShowDraft(); });
-            Bind(_computerNormal, () => { Menu.Draft.computerPace = ComputerPace.Realistic; ShowDraft(); });
+            Bind(_computerNormal, () => { Menu.Draft.computerPace = ComputerPace.Normal; ShowDraft(); });
             Bind(_computerQuick, () => { Menu.Draft.computerPace = ComputerPace.Quick; ShowDraft(); });
             for (var i = 0; i < _caddieButtons.Length; i++)
             {
@@ -602,8 +602,8 @@ namespace LannoRex.Game
             Bind(_reportButton, () => OpenProblemReport(_reportButton));
             Bind(_mevoBallStandard, () => { ReadFields(); Menu.Draft.mevoBall = MevoBall.Standard; ShowDraft(); });
             Bind(_mevoBallRct, () => { ReadFields(); Menu.Draft.mevoBall = MevoBall.Rct; ShowDraft(); });
-            Bind(_mevoModesAuto, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.Auto; ShowDraft(); });
-            Bind(_mevoModesFull, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.Full; ShowDraft(); });
+            Bind(_mevoModesAuto, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.Automatic; ShowDraft(); });
+            Bind(_mevoModesFull, () => { ReadFields(); Menu.Draft.mevoModes = MevoModes.FullSwingOnly; ShowDraft(); });
         }
 
         public void OpenProblemReport(VisualElement returnFocus)
@@ -973,7 +973,7 @@ namespace LannoRex.Game
             Select(_liesOff, !draft.liePenalties);
             Select(_unevenOn, draft.unevenLies);
             Select(_unevenOff, !draft.unevenLies);
-            Select(_computerNormal, draft.computerPace == ComputerPace.Realistic);
+            Select(_computerNormal, draft.computerPace == ComputerPace.Normal);
             Select(_computerQuick, draft.computerPace == ComputerPace.Quick);
             for (var i = 0; i < _caddieButtons.Length; i++)
             {
@@ -1014,7 +1014,7 @@ namespace LannoRex.Game
             _framesRow?.SetEnabled(!draft.vSync);
             _puttGuideRow?.SetEnabled(draft.puttRead);
             // Focus needs the quality preset's lens blur.
-            _focusRow?.SetEnabled(GraphicsPresets.For(draft.graphicsQuality).LensBlur != LensBlurMode.Off);
+            _focusRow?.SetEnabled(GraphicsPresets.For(draft.graphicsQuality).LensBlur != LensBlur.None);
             ShowResolution(draft);
             Select(_mockOn, draft.mockMode);
             Select(_mockOff, !draft.mockMode);
@@ -1046,8 +1046,8 @@ namespace LannoRex.Game
             }
             Select(_mevoBallStandard, draft.mevoBall == MevoBall.Standard);
             Select(_mevoBallRct, draft.mevoBall == MevoBall.Rct);
-            Select(_mevoModesAuto, draft.mevoModes == MevoModes.Auto);
-            Select(_mevoModesFull, draft.mevoModes == MevoModes.Full);
+            Select(_mevoModesAuto, draft.mevoModes == MevoModes.Automatic);
+            Select(_mevoModesFull, draft.mevoModes == MevoModes.FullSwingOnly);
             // The rows belong to the Mevo, so any other monitor greys them.
             foreach (var row in _mevoRows) row?.SetEnabled(draft.directMonitor == DirectMonitor.Mevo);
             // The distance row lives in Mevo Setup for a Mevo and in its own
@@ -1223,7 +1223,7 @@ namespace LannoRex.Game
                 saved += " Your launch monitor in ACCOUNT is now the " + LaunchMonitors.FindOrUnknown(app.Settings.launchMonitorId).FullName + ".";
             // While a direct monitor is still being looked for, say what helps
             // it be found.
-            if (app.Settings.directMonitor != DirectMonitor.Off && DirectLink.State <= PairingState.Searching)
+            if (app.Settings.directMonitor != DirectMonitor.Off && DirectLink.State <= LannoRex.Connectors.Direct.DirectLinkState.Searching)
                 saved += " " + SearchingNote(app.Settings.directMonitor);
 
             SetNote(_note, saved, true);
@@ -1273,7 +1273,7 @@ namespace LannoRex.Game
             // Off is button 0; an on setting is the nearest level, above it.
             SelectStep(_crowdButtons, draft.crowdSounds ? SoundMix.NearestStep(draft.crowdVolume, SoundMix.ShareSteps) + 1 : 0);
             SelectStep(_musicButtons, draft.arcadeMusic ? SoundMix.NearestStep(draft.musicVolume, SoundMix.ShareSteps) + 1 : 0);
-            Select(_strikeMine, draft.strikeSound == StrikeSound.OnlyMine);
+            Select(_strikeMine, draft.strikeSound == StrikeSound.NotForMySwings);
             Select(_strikeAlways, draft.strikeSound == StrikeSound.Always);
 
             // The whole group is off with the sound: the levels would do nothing.

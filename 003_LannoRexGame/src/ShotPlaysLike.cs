@@ -42,7 +42,7 @@ namespace LannoRex.Game {
         /// </summary>
         public static StanceSlope? Stance(HoleController hole, LannoRexApp app) {
             if (app == null) { return null; }
-            return UnevenLies.For(hole, app.Settings, app.ActivePlayer.handedness);
+            return UnevenLies.For(hole, app.Settings, app.ActivePlayer.handedness, ShotKind.Full);
         }
 
         /// <summary>The club's share of a full swing's carry off a stance: 1 without one.</summary>
@@ -61,7 +61,7 @@ namespace LannoRex.Game {
         /// carries when known, with the stance's share when there is a stance.
         /// </summary>
         public static ClubSuggestion SuggestSwing(HoleController hole, LannoRexApp app) {
-            if (hole.Lie == SurfaceType.Green) { return new ClubSuggestion(ClubSet.Putter, SwingLength.Short); }
+            if (hole.Lie == SurfaceType.Green) { return new ClubSuggestion(ClubSet.Putter, SwingLength.Half); }
             // Without settings no carries are passed and the pick uses none.
             var carries = app != null && app.Settings != null ? app.ActivePlayer.carries : null;
             // A shot from the tee is marked as withheld for the pick.

@@ -326,7 +326,7 @@ namespace LannoRex.Game
                             stamp = CellReach / MaskCell;
                             break;
                         case SurveyAreaKind.Water:
-                        case SurveyAreaKind.Undeveloped:
+                        case SurveyAreaKind.Building:
                             surface = _keepOff;
                             // Water and undeveloped land are kept off with an extra 4 m margin
                             // beyond their outline.
@@ -346,14 +346,14 @@ namespace LannoRex.Game
                     // Woods get no edge stamp, so only cells whose centres lie inside a woods
                     // outline count as woods.
                     if (stamp > 0f) foreach (var ring in rings) StampRing(surface, ring, stamp);
-                    if (area.kind == SurveyAreaKind.Water || area.kind == SurveyAreaKind.Undeveloped)
+                    if (area.kind == SurveyAreaKind.Water || area.kind == SurveyAreaKind.Building)
                     {
                         bool[] marks = area.kind == SurveyAreaKind.Water ? water : town;
                         Fill(marks, rings);
                         // These marks feed the distance fields only, so a half-cell stamp is
                         // enough to catch thin shapes.
                         foreach (var ring in rings) StampRing(marks, ring, 0.5f);
-                        if (area.kind == SurveyAreaKind.Undeveloped)
+                        if (area.kind == SurveyAreaKind.Building)
                         {
                             Fill(houses, rings);
                             foreach (var ring in rings) StampRing(houses, ring, 0.5f);
@@ -364,13 +364,13 @@ namespace LannoRex.Game
                 {
                     // Tree rows are planting lines, not obstacles, so they are not stamped into
                     // the keep-off mask.
-                    if (line == null || line.kind == SurveyLineKind.Trees) continue;
+                    if (line == null || line.kind == SurveyLineKind.TreeRow) continue;
                     // Paths use a fixed 1.5 m half width; other lines use half their mapped width
                     // with at least 1 m.
-                    float half = line.kind == SurveyLineKind.Path ? 1.5f
+                    float half = line.kind == SurveyLineKind.CartPath ? 1.5f
                                                                   : Mathf.Max(1f, (float)line.width * 0.5f);
                     Stamp(_keepOff, ToCells(line.points), half / MaskCell + CellReach / MaskCell + KeepOffClearance / MaskCell);
-                    if (line.kind == SurveyLineKind.Water)
+                    if (line.kind == SurveyLineKind.Stream)
                         Stamp(water, ToCells(line.points), half / MaskCell + 0.5f);
                     else if (line.kind == SurveyLineKind.Road)
                         Stamp(town, ToCells(line.points), half / MaskCell + 0.5f);
@@ -612,7 +612,7 @@ namespace LannoRex.Game
             uint treeRow = 0;
             foreach (var line in survey.lines)
             {
-                if (line == null || line.kind != SurveyLineKind.Trees) continue;
+                if (line == null || line.kind != SurveyLineKind.TreeRow) continue;
                 treeRow++;
                 var points = SurveyPoints.Parse(line.points);
                 uint along = 0;

@@ -251,8 +251,7 @@ namespace LannoRex.Game
             _layoutFor = cameras;
             _layoutSize = new Vector2(width, height);
 
-            Vector4 insets = LannoRexApp.Insets();
-            HudRect rect = SwingReplayLayout.Corner(width, height, cameras, out float frameWidth, out float frameHeight, insets.x, insets.y, insets.z, insets.w);
+            HudRect rect = SwingReplayLayout.Corner(width, height, cameras, out float frameWidth, out float frameHeight);
             _corner.style.left = rect.X;
             _corner.style.top = rect.Y;
             Fill(_cornerRow, _cornerPictures, cameras, frameWidth, frameHeight, false);
@@ -493,7 +492,7 @@ namespace LannoRex.Game
 
             // If the app or its settings cannot be found, the numbers fall back to UK and metric
             // units.
-            DistanceUnit units = _rig != null && FindFirstObjectByType<LannoRexApp>() is LannoRexApp app && app.Settings != null ? app.Settings.units : DistanceUnit.UKAndMetric;
+            DistanceUnit units = _rig != null && FindFirstObjectByType<LannoRexApp>() is LannoRexApp app && app.Settings != null ? app.Settings.units : DistanceUnit.Meters;
             _fullNumbers.text = SwingClipText.Numbers(_clip.Numbers, units);
 
             string note;

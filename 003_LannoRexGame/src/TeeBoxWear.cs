@@ -70,7 +70,7 @@ namespace LannoRex.Game
                 {
                     // Between 12 and 19 patches, or 18 to 25 on the medium tees; this is a target,
                     // since rejected spots can leave fewer.
-                    int count = random.Next(12, 20) + (tees == TeeSet.Medium ? 6 : 0);
+                    int count = random.Next(12, 20) + (tees == TeeSet.Middle ? 6 : 0);
                     Mesh scars = ScarMesh(layout, terrain, pivot, spot, forward, right, teeSpots, count, random);
                     if (scars != null)
                     {
@@ -106,7 +106,7 @@ namespace LannoRex.Game
         /// </summary>
         private static bool Clear(Vector2 point, IHoleLayout layout, List<Vector2> spots)
         {
-            if (layout.SurfaceAt(point.x, point.y) != CourseSurface.Fairway)
+            if (layout.SurfaceAt(point.x, point.y) != LannoRex.Physics.SurfaceType.Fairway)
             {
                 return false;
             }

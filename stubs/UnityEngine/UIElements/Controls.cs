@@ -22,8 +22,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
 
         string INotifyValueChanged<string>.value
         {
@@ -32,9 +30,8 @@ namespace UnityEngine.UIElements
             {
                 value ??= string.Empty;
                 if (_text == value) return;
-                var before = _text;
                 _text = value;
-                SendEvent(ChangeEvent<string>.GetPooled(before, value));
+                SendEvent(new ChangeEvent<string> { newValue = value });
             }
         }
 
@@ -93,7 +90,6 @@ namespace UnityEngine.UIElements
         public Sprite sprite { get; set; }
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
         public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
-        public Color tintColor { get; set; } = Color.white;
     }
 
     /// <summary>A labelled control holding a value; setting the value sends a change event when it differs.</summary>
@@ -110,7 +106,7 @@ namespace UnityEngine.UIElements
             if (!string.IsNullOrEmpty(label)) hierarchy.Add(labelElement);
         }
 
-        public Label labelElement { get; }
+        internal Label labelElement { get; }
 
         public string label
         {
@@ -129,9 +125,8 @@ namespace UnityEngine.UIElements
             {
                 value = Accept(value);
                 if (EqualityComparer<TValueType>.Default.Equals(_value, value)) return;
-                var before = _value;
                 _value = value;
-                SendEvent(ChangeEvent<TValueType>.GetPooled(before, value));
+                SendEvent(new ChangeEvent<TValueType> { newValue = value });
             }
         }
 
@@ -158,8 +153,6 @@ namespace UnityEngine.UIElements
         protected TextInputBaseField(string label) : base(label) { }
         public int maxLength { get; set; } = -1;
         public bool isDelayed { get; set; }
-        public bool isReadOnly { get; set; }
-        public bool isPasswordField { get; set; }
         public abstract string text { get; }
     }
 
@@ -202,13 +195,10 @@ namespace UnityEngine.UIElements
             _low = start;
             _high = end;
             this.direction = direction;
-            this.pageSize = pageSize;
         }
 
         public SliderDirection direction { get; set; }
-        public float pageSize { get; set; }
         public bool showInputField { get; set; }
-        public bool inverted { get; set; }
 
         public TValueType lowValue
         {
@@ -316,7 +306,6 @@ namespace UnityEngine.UIElements
         public ScrollViewMode mode { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public float mouseWheelScrollSize { get; set; } = 18f;
 
         public Vector2 scrollOffset
         {
@@ -368,7 +357,7 @@ namespace UnityEngine.UIElements
             {
                 bool before = _content.style.display != DisplayStyle.None;
                 SetValueWithoutNotify(value);
-                if (before != value) SendEvent(ChangeEvent<bool>.GetPooled(before, value));
+                if (before != value) SendEvent(new ChangeEvent<bool> { newValue = value });
             }
         }
 

@@ -30,7 +30,6 @@ namespace UnityEngine
 
     public sealed class Avatar : Object
     {
-        public bool isValid => true;
         public bool isHuman { get; set; }
         public HumanDescription humanDescription { get; set; } = new HumanDescription { skeleton = new SkeletonBone[0], human = new HumanBone[0] };
 
@@ -196,6 +195,7 @@ namespace UnityEngine.Animations
         public double GetTime() => _node.time;
         public void SetTime(double value) => _node.time = value;
         public void SetApplyFootIK(bool value) { }
+        public void SetSpeed(double value) { }
         public AnimationClip GetAnimationClip() => _node.clip;
     }
 

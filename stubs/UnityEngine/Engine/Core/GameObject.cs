@@ -40,7 +40,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(transform.root.gameObject.sceneState);
@@ -121,8 +120,7 @@ namespace UnityEngine
         {
             if (componentType == typeof(Transform)) return transform;
             foreach (RequireComponent require in componentType.GetCustomAttributes<RequireComponent>(true))
-                foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                    if (needed != null && !needed.IsAbstract && GetComponent(needed) == null) AddComponent(needed);
+                if (!require.m_Type0.IsAbstract && GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.gameObject = this;
             components.Add(component);
@@ -194,13 +192,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) t.gameObject.AddComponentsTo(found, includeInactive, false);
-            return found.ToArray();
-        }
-
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -250,8 +241,7 @@ namespace UnityEngine
             foreach (Component c in source.components)
             {
                 if (c.destroyed) continue;
-                var cc = (Component)c.ShallowCopy();
-                cc.AfterClone();
+                var cc = (Component)c.CopyForInstantiate();
                 cc.gameObject = copy;
                 if (cc is Transform ct) { copy.transform = ct; ct.ResetTree(); }
                 copy.components.Add(cc);
@@ -273,9 +263,9 @@ namespace UnityEngine
                 {
                     object value = field.GetValue(c);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) field.SetValue(c, mapped);
-                    else if (value is Object[] array)
-                        for (int i = 0; i < array.Length; i++)
-                            if (array[i] != null && map.TryGetValue(array[i], out Object m)) array[i] = m;
+                    else if (value is System.Collections.IList list && !(value is string))
+                        for (int i = 0; i < list.Count; i++)
+                            if (list[i] is Object item && map.TryGetValue(item, out Object m)) list[i] = m;
                 }
             }
         }

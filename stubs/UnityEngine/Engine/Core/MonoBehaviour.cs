@@ -18,8 +18,6 @@ namespace UnityEngine
             order = GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
         }
 
-        public bool useGUILayout { get; set; } = true;
-
         internal override void AfterClone()
         {
             base.AfterClone();
@@ -96,16 +94,15 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) return null;
+            if (!gameObject.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
+                return null;
+            }
             var coroutine = new Coroutine(this, routine);
             coroutines.Add(coroutine);
             coroutine.Step();
             return coroutine;
-        }
-
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine(method?.Invoke(this, null) as IEnumerator);
         }
 
         public void StopCoroutine(Coroutine routine)
@@ -113,11 +110,6 @@ namespace UnityEngine
             if (routine == null) return;
             routine.Stop();
             coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray()) if (c.routine == routine) StopCoroutine(c);
         }
 
         public void StopAllCoroutines()
@@ -128,14 +120,9 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) => invocations.Add(new EngineLoop.Invocation(methodName, Time.time + time, -1f));
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-            => invocations.Add(new EngineLoop.Invocation(methodName, Time.time + time, repeatRate));
-
         public void CancelInvoke() => invocations.Clear();
 
         public void CancelInvoke(string methodName) => invocations.RemoveAll(i => i.method == methodName);
-
-        public bool IsInvoking() => invocations.Count > 0;
 
         public bool IsInvoking(string methodName) => invocations.Exists(i => i.method == methodName);
 

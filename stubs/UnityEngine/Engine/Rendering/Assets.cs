@@ -36,18 +36,11 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
+        public GraphicsFormat graphicsFormat => format == TextureFormat.RGBA32 ? GraphicsFormat.R8G8B8A8_SRGB : format == TextureFormat.R8 ? GraphicsFormat.R8_UNorm : GraphicsFormat.R16G16B16A16_SFloat;
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-
-        public bool Reinitialize(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color[width * height];
-            return true;
-        }
 
         public Color[] GetPixels() => (Color[])_pixels.Clone();
 
@@ -99,6 +92,9 @@ namespace UnityEngine
         internal static byte[] ToBytes<T>(T[] data) where T : struct
             => System.Runtime.InteropServices.MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data)).ToArray();
 
+        public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct
+            => new Unity.Collections.NativeArray<T>(System.Runtime.InteropServices.MemoryMarshal.Cast<byte, T>(GetRawTextureData()).ToArray());
+
         public byte[] GetRawTextureData()
         {
             if (_raw != null) return (byte[])_raw.Clone();
@@ -147,6 +143,11 @@ namespace UnityEngine
     public struct RenderTextureDescriptor
     {
         public RenderTextureDescriptor(int width, int height) : this() { this.width = width; this.height = height; }
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this(width, height)
+        {
+            this.colorFormat = colorFormat;
+            this.depthBufferBits = depthBufferBits;
+        }
         public int width { get; set; }
         public int height { get; set; }
         public int depthBufferBits { get; set; }
@@ -174,21 +175,35 @@ namespace UnityEngine
 
         public RenderTextureDescriptor descriptor { get; }
         public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => created;
-        bool created;
 
         public static RenderTexture active { get; set; }
 
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
+        public bool Create() => true;
+        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format);
         public static RenderTexture GetTemporary(RenderTextureDescriptor desc) => new RenderTexture(desc);
         public static void ReleaseTemporary(RenderTexture temp) { temp?.Release(); }
+    }
+
+    public struct WebCamDevice
+    {
+        public string name { get; set; }
+    }
+
+    /// <summary>No cameras here: none are listed, and one asked for by name does not start.</summary>
+    public sealed class WebCamTexture : Texture
+    {
+        public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS) { }
+
+        public static WebCamDevice[] devices => new WebCamDevice[0];
+        public bool isPlaying => false;
+        public bool didUpdateThisFrame => false;
+        public bool videoVerticallyMirrored => false;
+        public void Play() { }
+        public void Stop() { }
     }
 
     public sealed class Sprite : Object
@@ -212,6 +227,8 @@ namespace UnityEngine
         static readonly PropertyStore s_globals = new PropertyStore();
 
         public bool isSupported => true;
+
+        public Shader GetDependency(string name) => null;
 
         public static Shader Find(string name)
         {
@@ -308,22 +325,16 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => _properties.Set(nameID, value);
-        public float GetFloat(string name) => _properties.Get(Shader.PropertyToID(name), 0f);
-        public float GetFloat(int nameID) => _properties.Get(nameID, 0f);
         public void SetColor(string name, Color value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _properties.Set(nameID, value);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => _properties.Get(nameID, Color.white);
         public void SetVector(string name, Vector4 value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => _properties.Set(nameID, value);
-        public Vector4 GetVector(string name) => _properties.Get(Shader.PropertyToID(name), Vector4.zero);
-        public Vector4 GetVector(int nameID) => _properties.Get(nameID, Vector4.zero);
         public void SetTexture(string name, Texture value) => _properties.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => _properties.Set(nameID, value);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => _properties.Get<Texture>(nameID, null);
-        public void SetMatrix(string name, Matrix4x4 value) => _properties.Set(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => _properties.Set(nameID, value);
         public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) => _offsets[nameID] = value;
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
@@ -331,7 +342,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
         public void SetShaderPassEnabled(string passName, bool enabled) => _tags["pass:" + passName] = enabled ? "on" : "off";
     }

@@ -42,7 +42,13 @@ namespace UnityEngine
         public void ResetAspect() => _aspect = -1f;
 
         // The view matrix looks down -Z, as the drawing convention has it.
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+        Matrix4x4? _view;
+
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get => _view ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+            set => _view = value;
+        }
 
         public Matrix4x4 projectionMatrix
         {
@@ -69,12 +75,6 @@ namespace UnityEngine
             Vector4 clip = projectionMatrix * new Vector4(view.x, view.y, view.z, 1f);
             if (Math.Abs(clip.w) < 1e-6f) return new Vector3(0.5f, 0.5f, -view.z);
             return new Vector3(clip.x / clip.w * 0.5f + 0.5f, clip.y / clip.w * 0.5f + 0.5f, -view.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 viewport = WorldToViewportPoint(position);
-            return new Vector3(viewport.x * pixelWidth, viewport.y * pixelHeight, viewport.z);
         }
 
         public static float VerticalToHorizontalFieldOfView(float verticalFieldOfView, float aspectRatio)
@@ -213,8 +213,14 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
 
-        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
+        // An index out of range is reported and ignored, as the engine does.
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (index >= 0 && index < _positions.Length) _positions[index] = position;
+            else Debug.LogError($"LineRenderer.SetPosition index {index} is out of bounds.");
+        }
+
+        public Vector3 GetPosition(int index) => index >= 0 && index < _positions.Length ? _positions[index] : Vector3.zero;
 
         public void SetPositions(Vector3[] positions)
         {
@@ -257,11 +263,9 @@ namespace UnityEngine
         {
             this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
             this.renderers = renderers;
-            fadeTransitionWidth = 0f;
         }
 
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
     }
 

@@ -112,6 +112,11 @@ namespace UnityEngine
 
         public int[] GetTriangles(int submesh, bool applyBaseVertex)
         {
+            if (submesh < 0 || submesh >= _subMeshes.Count)
+            {
+                Debug.LogError("Failed getting triangles. Submesh index is out of bounds.");
+                return new int[0];
+            }
             SubMeshDescriptor sub = _subMeshes[submesh];
             var result = new int[sub.indexCount];
             Array.Copy(_indices, sub.indexStart, result, 0, sub.indexCount);
@@ -137,10 +142,10 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public void SetIndexBufferData(int[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default)
+        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
         {
             if (_indices.Length < meshBufferStart + count) Array.Resize(ref _indices, meshBufferStart + count);
-            Array.Copy(data, dataStart, _indices, meshBufferStart, count);
+            for (int i = 0; i < count; i++) _indices[meshBufferStart + i] = Convert.ToInt32(data[dataStart + i]);
         }
 
         public NativeArray<byte> GetBonesPerVertex()

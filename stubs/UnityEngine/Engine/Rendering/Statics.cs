@@ -9,17 +9,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public struct RefreshRate
-    {
-        public uint numerator, denominator;
-        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
-    }
-
     public struct Resolution
     {
         public int width { get; set; }
         public int height { get; set; }
-        public RefreshRate refreshRateRatio { get; set; }
     }
 
     public struct DisplayInfo
@@ -36,7 +29,7 @@ namespace UnityEngine
         public static int height { get; private set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
 
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        public static Resolution currentResolution => new Resolution { width = width, height = height };
         public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = 1920, height = 1080, name = "Display" };
 
         public static Resolution[] resolutions => new[]
@@ -143,8 +136,7 @@ namespace UnityEngine
     /// <summary>PNG is written for real; there is no JPEG codec here, so JPEG encoding gives null and decoding fails.</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) => false;
-        public static bool LoadImage(this Texture2D tex, byte[] data) => false;
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false) => false;
 
         public static byte[] EncodeArrayToJPG(Array array, GraphicsFormat format, uint width, uint height, uint rowBytes = 0, int quality = 75) => null;
 
@@ -217,10 +209,9 @@ namespace UnityEngine
     public sealed class GUIStyle
     {
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; alignment = other.alignment; wordWrap = other.wordWrap; }
+        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; alignment = other.alignment; }
         public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool wordWrap { get; set; }
         public GUIStyleState normal { get; } = new GUIStyleState();
     }
 
@@ -354,6 +345,16 @@ namespace UnityEngine.Rendering
                 results[d] = new Color(r, g, b, 1f);
             }
         }
+
+        public static bool operator ==(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs)
+        {
+            for (int i = 0; i < 27; i++) if (lhs[i / 9, i % 9] != rhs[i / 9, i % 9]) return false;
+            return true;
+        }
+
+        public static bool operator !=(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs) => !(lhs == rhs);
+        public override bool Equals(object other) => other is SphericalHarmonicsL2 sh && this == sh;
+        public override int GetHashCode() => _c == null ? 0 : HashCode.Combine(_c[0], _c[9], _c[18]);
 
         public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 lhs, float rhs)
         {

@@ -11,8 +11,7 @@ namespace UnityEngine.SceneManagement
 
     public struct CreateSceneParameters
     {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
+        public CreateSceneParameters(LocalPhysicsMode physicsMode) { }
     }
 
     internal sealed class SceneState
@@ -32,7 +31,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneState state) { _state = state; }
 
         public string name => _state?.name ?? "";
-        public bool isLoaded => _state != null && _state.loaded;
         public int handle => _state?.handle ?? 0;
 
         public bool IsValid() => _state != null;
@@ -127,7 +125,7 @@ namespace UnityEngine.SceneManagement
             finally { s_building = false; }
             ActiveState = mode == LoadSceneMode.Single ? state : before;
             Wake(state);
-            sceneLoaded?.Invoke(new Scene(state), mode);
+            Debug.Each(sceneLoaded, handler => handler(new Scene(state), mode));
         }
 
         // Awake and OnEnable for a fresh scene's behaviours, in execution order.
