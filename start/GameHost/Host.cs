@@ -29,7 +29,7 @@ namespace LannoRex.GameHost
         public const string Commands =
             "key NAME[+NAME]     press keys for a frame (space, enter, escape, m, 1, upArrow, ctrl+m ...)\n" +
             "click NAME|TEXT     click the shown button (or toggle, or element) of that name or text\n" +
-            "type FIELD VALUE    type a value into the shown field of that name or label\n" +
+            "type FIELD VALUE    type a value into the shown field of that name, label or class\n" +
             "wait [SECONDS]      let the game run (1 s if none given)\n" +
             "show                print the screen again\n" +
             "quit                end the game";
@@ -132,7 +132,7 @@ namespace LannoRex.GameHost
         {
             string[] parts = rest.Split(new[] { ' ' }, 2);
             string text = parts.Length > 1 ? parts[1].Trim() : "";
-            VisualElement field = Shown().FirstOrDefault(e => IsField(e) && (Names(e, parts[0]) || Same(Property(e, "label") as string, parts[0])));
+            VisualElement field = Shown().FirstOrDefault(e => IsField(e) && (Names(e, parts[0]) || Same(Property(e, "label") as string, parts[0]) || e.ClassListContains(parts[0])));
             if (field == null) return "No shown field is named \"" + parts[0] + "\".";
             PropertyInfo value = field.GetType().GetProperty("value");
             object typed;

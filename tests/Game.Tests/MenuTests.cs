@@ -1,0 +1,114 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+// The menu's own screens, each played from the game's start (the host program, in a process of its own, so each start is a
+// fresh one) on its own data folder: typed commands in, the printed screen and the files the game writes out.
+public class MenuTests
+{
+    static string NewDataFolder() => Directory.CreateTempSubdirectory("lannorex-menu-").FullName;
+
+    /// <summary>Starts the game on a data folder, types the commands, quits; returns the screen printed after each command.</summary>
+    static string[] Play(string data, params string[] commands)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "GameHost.dll"), "--data", data }) start.ArgumentList.Add(argument);
+        using Process game = Process.Start(start);
+        var log = game.StandardError.ReadToEndAsync();
+        foreach (string command in commands) game.StandardInput.WriteLine(command);
+        game.StandardInput.WriteLine("quit");
+        game.StandardInput.Close();
+        string output = game.StandardOutput.ReadToEnd().Replace("\r", "");
+        Assert.True(game.WaitForExit(60000), "The game did not quit.");
+        string[] screens = Regex.Split(output, "^> .*\n", RegexOptions.Multiline).Skip(1).Take(commands.Length).ToArray();
+        for (int i = 0; i < commands.Length; i++)
+            Assert.True(screens[i].StartsWith("== "), "\"" + commands[i] + "\": " + screens[i] + "\n" + log.Result);
+        return screens;
+    }
+
+    static JObject Settings(string data) => JObject.Parse(File.ReadAllText(Path.Combine(data, "settings.json")));
+
+    static readonly string[] ManualShot = { "key m", "type speed-field 60", "click manual-hit", "wait 15" };
+
+    static double Number(string screen, string title) =>
+        double.Parse(Regex.Match(screen, "\n" + title + "\n([0-9.]+) ").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+
+    [Fact]
+    public void ASettingChangedIsSavedReadBackAtTheNextStartAndUnitsSwitchTheShotNumbers()
+    {
+        string data = NewDataFolder();
+        string[] screens = Play(data, "key space", "click menu-settings", "click settings-category-play", "click settings-more-play",
+            "click settings-category-launch-monitor", "click settings-category-play", "click units-meters", "click settings-save");
+        Assert.Contains("[SCREEN AND SOUND] #settings-category-display-and-sound .type-button--selected", screens[1]);
+        Assert.Contains("[YARDS] #units-yards .type-button--selected", screens[2]);
+        Assert.Contains("[SHOW 6 MORE SETTINGS] #settings-more-play", screens[2]);
+        Assert.DoesNotContain("[SHOW 6 MORE SETTINGS]", screens[3]);
+        Assert.Contains("YOUR LAUNCH MONITOR", screens[4]);
+        Assert.Equal("Meters", (string)Settings(data)["units"]);
+
+        screens = Play(data, new[] { "key space", "click menu-settings", "click settings-category-play", "click settings-save", "click menu-range" }.Concat(ManualShot).ToArray());
+        Assert.Contains("[METERS] #units-meters .type-button--selected", screens[2]);
+        Assert.Contains("BALL SPEED\n60.0 KM/H", screens[^1]);
+        Assert.Matches(@"\nCARRY\n[1-9][0-9]*\.[0-9] M\n", screens[^1]);
+    }
+
+    [Fact]
+    public void APlayerIsAddedRenamedMadeLeftHandedAndRemovedAndAnEmptyNameIsTheSeatsOwn()
+    {
+        string data = NewDataFolder();
+        string[] screens = Play(data, "key space", "click menu-players", "click players-2", "type player-name Ada", "click LEFT", "click players-save");
+        Assert.Contains("<Player 2>", screens[2]);
+        Assert.Contains("[MORE FOR ADA] #player-more-toggle-0", screens[4]);
+        JToken players = Settings(data)["players"];
+        Assert.Equal(new[] { "Ada", "Player 2" }, players.Select(p => (string)p["name"]));
+        Assert.Equal(new[] { "Left", "Right" }, players.Select(p => (string)p["handedness"]));
+
+        screens = Play(data, "key space", "click menu-players", "type player-name", "click players-1", "click players-save", "click menu-players");
+        Assert.Contains("<Ada>", screens[1]);
+        Assert.Contains("[1] #players-1 .type-button--selected", screens[^1]);
+        Assert.DoesNotContain("<Player 2>", screens[^1]);
+        // An emptied name is not kept: the seat's own name stands in its place.
+        Assert.Contains("<Player 1>", screens[^1]);
+        Assert.Equal("Player 1", (string)Assert.Single(Settings(data)["players"])["name"]);
+    }
+
+    [Fact]
+    public void ColderAirChosenInConditionsIsFeltByTheNextShot()
+    {
+        string data = NewDataFolder();
+        string[] screens = Play(data, new[] { "key space", "click menu-range" }.Concat(ManualShot)
+            .Concat(new[] { "click menu-open", "click menu-conditions", "type setting-temperature 20", "wait 1", "click conditions-save", "click menu-resume" })
+            .Concat(ManualShot.Skip(1)).ToArray());
+        Assert.Contains("<77> #setting-temperature", screens[7]);
+        string first = screens[5], second = screens[^1];
+        Assert.Contains("#2   ·   MANUAL", second);
+        Assert.Contains("BALL SPEED\n60.0 MPH", second);
+        Assert.True(Number(second, "TOTAL") < Number(first, "TOTAL"), first + "\n----\n" + second);
+        Assert.Equal(-6.67, (double)Settings(data)["temperatureCelsius"], 2);
+    }
+
+    [Fact]
+    public void AKeyReboundIsKeptAndWorksAndAKeyTakenSwapsWithItsAction()
+    {
+        string data = NewDataFolder();
+        string[] screens = Play(data, "key space", "click menu-settings", "click settings-category-controls", "click settings-controls",
+            "click CHANGE", "key z", "click CHANGE", "key e", "click CHANGE", "key z");
+        Assert.Contains("LONGER CLUB\nQ\n", screens[3]);
+        Assert.Contains("Press the new key. Esc cancels.", screens[4]);
+        Assert.Contains("LONGER CLUB\nZ\n", screens[5]);
+        Assert.Contains("LONGER CLUB\nE\nLB\n[CHANGE]\nSwapped with SHORTER CLUB, which is on Z now.\nSHORTER CLUB\nZ\n", screens[7]);
+        Assert.Contains("LONGER CLUB\nZ\nLB\n[CHANGE]\nSwapped with SHORTER CLUB, which is on E now.\nSHORTER CLUB\nE\n", screens[9]);
+
+        // The next start plays with the new key: Z takes a longer club, Q no longer does.
+        screens = Play(data, "key space", "click menu-range", "key 3", "key q", "key z");
+        Assert.Matches(@"#club-previous\nCLUB\n[A-Z]+\nPITCHING WEDGE\n", screens[3]);
+        Assert.Matches(@"#club-previous\nCLUB\n[A-Z]+\n9 IRON\n", screens[4]);
+    }
+}
