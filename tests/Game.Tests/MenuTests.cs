@@ -18,6 +18,8 @@ public class MenuTests
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            // The player's own folders (Pictures) are the data folder's too, and so is the folder it runs in.
+            WorkingDirectory = data, Environment = { ["HOME"] = data, ["XDG_CONFIG_HOME"] = null },
         };
         foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "GameHost.dll"), "--data", data }) start.ArgumentList.Add(argument);
         using Process game = Process.Start(start);
@@ -110,5 +112,70 @@ public class MenuTests
         screens = Play(data, "key space", "click menu-range", "key 3", "key q", "key z");
         Assert.Matches(@"#club-previous\nCLUB\n[A-Z]+\nPITCHING WEDGE\n", screens[3]);
         Assert.Matches(@"#club-previous\nCLUB\n[A-Z]+\n9 IRON\n", screens[4]);
+    }
+
+    [Fact]
+    public void HelpShowsItsTopicsAndTheRangesFirstTipIsToldOnce()
+    {
+        string data = NewDataFolder();
+        string[] screens = Play(data, "key space", "click menu-range", "wait 4", "click menu-open", "click menu-help", "click help-back");
+        Assert.Contains("WELCOME TO THE RANGE", screens[2]);
+        foreach (string topic in new[] { "HOW TO PLAY", "YOUR LAUNCH MONITOR", "PLAYING A HOLE", "LOOKING AROUND", "YOUR NUMBERS", "Photo mode. Space saves a picture." })
+            Assert.Contains(topic, screens[4]);
+        Assert.DoesNotContain("HOW TO PLAY", screens[5]);
+        Assert.Contains("[HELP] #menu-help", screens[5]);
+
+        screens = Play(data, "key space", "click menu-range", "wait 4");
+        Assert.DoesNotContain("WELCOME TO THE RANGE", screens[2]);
+    }
+
+    [Fact]
+    public void StatisticsShowTheSessionsTypedShotsByClub()
+    {
+        string[] screens = Play(NewDataFolder(), new[] { "key space", "click menu-range" }.Concat(ManualShot)
+            .Concat(new[] { "key escape", "key e", "key m", "type speed-field 50", "click manual-hit", "wait 15", "key escape", "key t" }).ToArray());
+        string stats = screens[^1];
+        Assert.Contains("STATISTICS", stats);
+        Assert.Contains("2 SHOTS   ·   2 CLUBS", stats);
+        Assert.Contains("\nDR\n1\n" + Regex.Match(screens[5], "\nCARRY\n([0-9.]+) YD").Groups[1].Value + "\n", stats);
+        Assert.Contains("\n3W\n1\n" + Regex.Match(screens[11], "\nCARRY\n([0-9.]+) YD").Groups[1].Value + "\n", stats);
+    }
+
+    [Fact]
+    public void PhotoModeHidesTheScreenAndSavesABlankPictureUnderPictures()
+    {
+        string data = NewDataFolder();
+        Directory.CreateDirectory(Path.Combine(data, "Pictures"));
+        string[] screens = Play(data, "key space", "click menu-range", "key f", "key space", "key f");
+        Assert.Equal("== HUD ==\n", screens[2]);
+        Assert.Contains("[MENU] #menu-open", screens[4]);
+        string picture = Assert.Single(Directory.GetFiles(Path.Combine(data, "Pictures", "Home Nine"), "Home Nine *.png"));
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(picture).Take(4));
+    }
+
+    [Fact]
+    public void ScreenAlignmentIsSavedAndReadBack()
+    {
+        string data = NewDataFolder();
+        Play(data, "key space", "click menu-settings", "click screen-alignment-configure", "click screen-alignment-enabled",
+            "type screen-alignment-distance 8", "type screen-alignment-x 45", "click screen-alignment-save", "click screen-alignment-back");
+        JObject settings = Settings(data);
+        Assert.True((bool)settings["screenAlignmentEnabled"]);
+        Assert.Equal(2.4384, (double)settings["screenBallDistanceMeters"], 4);
+        Assert.Equal(0.45, (double)settings["screenHittingX"], 4);
+
+        string[] screens = Play(data, "key space", "click menu-settings", "click screen-alignment-configure");
+        Assert.Contains("[x] USE ALIGNED LAUNCH VIEW #screen-alignment-enabled", screens[2]);
+        Assert.Contains("<8> #screen-alignment-distance", screens[2]);
+        Assert.Contains("<45> #screen-alignment-x", screens[2]);
+    }
+
+    [Fact]
+    public void TheSwingCameraRowsSayWhenNoWebcamIsConnected()
+    {
+        string[] screens = Play(NewDataFolder(), "key space", "click menu-settings", "click settings-category-swing-camera", "click settings-more-swing-camera");
+        Assert.Contains("<OFF> #swing-camera-face-on", screens[2]);
+        Assert.Contains("[SHOW CAMERAS] #swing-preview (disabled)", screens[2]);
+        Assert.Contains("No webcam is connected to this computer. Plug one in, and it shows up here.", screens[3]);
     }
 }
