@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using CloudService;
+using LannoRex.Cloud;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -177,5 +179,59 @@ public class MenuTests
         Assert.Contains("<OFF> #swing-camera-face-on", screens[2]);
         Assert.Contains("[SHOW CAMERAS] #swing-preview (disabled)", screens[2]);
         Assert.Contains("No webcam is connected to this computer. Plug one in, and it shows up here.", screens[3]);
+    }
+
+    /// <summary>The online service's stand-in on a free loopback port, and a data folder whose settings point the game at it.</summary>
+    static (CloudServer server, StringWriter console, string data) Online()
+    {
+        var console = new StringWriter();
+        var server = new CloudServer(0, console);
+        server.Start();
+        string data = NewDataFolder();
+        File.WriteAllText(Path.Combine(data, "settings.json"), new JObject { ["cloudApiUrl"] = server.BaseUrl }.ToString());
+        return (server, console, data);
+    }
+
+    [Fact]
+    public void AProblemReportIsWrittenUnderReportsAndSentToTheOnlineService()
+    {
+        var (server, console, data) = Online();
+        using (server)
+        {
+            string[] screens = Play(data, "key space", "click menu-help", "click help-report", "click problem-report-send",
+                "type problem-report-description The ball never lands", "click problem-report-send", "wait 2");
+            Assert.Contains("Nothing typed yet.", screens[2]);
+            Assert.Contains("Say what you were doing first, in a few words.", screens[3]);
+            string reference = Regex.Match(screens[6], "Thanks. Your report is in. Its number is ([^ ]+)\\.").Groups[1].Value;
+            Assert.NotEmpty(reference);
+            string said;
+            lock (console) said = console.ToString();
+            Assert.Matches("Problem report " + Regex.Escape(reference) + " \\(1\\.0, [^\\n]*\\): The ball never lands", said);
+            string copy = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(data, "Reports"), "report-*.txt")));
+            Assert.Contains("The ball never lands", copy);
+        }
+    }
+
+    [Fact]
+    public void ANewerVersionOnTheSiteIsOfferedAndAnInstallerTheKeysDidNotSignIsRefused()
+    {
+        var (server, _, data) = Online();
+        using (server)
+        {
+            string platform = OperatingSystem.IsWindows() ? SiteDownload.Windows : OperatingSystem.IsMacOS() ? SiteDownload.Mac : SiteDownload.Linux;
+            server.Site.downloads.Add(new SiteDownload { platform = platform, version = "1.2", url = server.BaseUrl + "/downloads/home-nine-1.2" });
+            var installer = new SiteDownload
+            {
+                platform = SiteDownload.Windows, version = "1.2", url = "https://downloads.example/home-nine-1.2.exe",
+                sha256 = new string('a', 64), signature = Convert.ToBase64String(new byte[64]),
+            };
+            server.Site.downloads.Add(installer);
+
+            string[] screens = Play(data, "wait 3");
+            Assert.Contains("UPDATE AVAILABLE", screens[0]);
+            Assert.Contains("Home Nine 1.2 is out.", screens[0]);
+            Assert.Equal("The update isn't signed with the release key, so it isn't installed by itself; it can be downloaded from the website.",
+                GameUpdate.Refusal(SiteDownload.For(server.Site, SiteDownload.Windows), "1.0"));
+        }
     }
 }
