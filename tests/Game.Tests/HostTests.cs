@@ -1,0 +1,33 @@
+using System.IO;
+using LannoRex.GameHost;
+using Xunit;
+
+// The host drives the engine stand-in's one shared state (scenes, player loop, devices), so nothing runs beside it.
+[CollectionDefinition("Game host", DisableParallelization = true)]
+public class GameHostCollection { }
+
+[Collection("Game host")]
+public class HostTests
+{
+    [Fact]
+    public void AShotTypedOnTheRangeFromHomeShowsItsNumbersOnTheShotDataPanel()
+    {
+        var host = new Host();
+        host.Start(Directory.CreateTempSubdirectory("lannorex-host-").FullName);
+        try
+        {
+            Assert.Contains("[DRIVING RANGE] #menu-range", host.Screen());
+
+            foreach (string command in new[] { "key space", "click menu-range", "key m", "type speed-field 55", "type direction-field 2", "click manual-hit", "wait 15" })
+                Assert.Null(host.Do(command));
+
+            string screen = host.Screen().Replace("\r", "");
+            Assert.Contains("#1   ·   MANUAL", screen);
+            Assert.Contains("BALL SPEED\n55.0 MPH", screen);
+            Assert.Contains("DIRECTION\n2.0° R", screen);
+            Assert.Matches(@"CARRY\n[1-9]\d*\.\d YD", screen);
+            Assert.Matches(@"TOTAL\n[1-9]\d*\.\d YD", screen);
+        }
+        finally { host.Do("quit"); }
+    }
+}
