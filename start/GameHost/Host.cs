@@ -139,7 +139,7 @@ namespace LannoRex.GameHost
             try { typed = value.PropertyType == typeof(string) ? text : Convert.ChangeType(text, value.PropertyType, CultureInfo.InvariantCulture); }
             catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
             {
-                return "\"" + text + "\" is not a " + value.PropertyType.Name.ToLowerInvariant() + "; the field keeps " + Property(field, "value") + ".";
+                return "\"" + text + "\" is not a number; the field keeps " + Property(field, "value") + ".";
             }
             field.Focus();
             value.SetValue(field, typed);
