@@ -2,6 +2,9 @@ using System.IO;
 using LannoRex.GameHost;
 using Xunit;
 
+// The engine stand-in's state is one and shared: the game's tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // The host drives the engine stand-in's one shared state (scenes, player loop, devices), so nothing runs beside it.
 [CollectionDefinition("Game host", DisableParallelization = true)]
 public class GameHostCollection { }
