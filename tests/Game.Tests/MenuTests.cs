@@ -29,8 +29,10 @@ public class MenuTests
         foreach (string command in commands) game.StandardInput.WriteLine(command);
         game.StandardInput.WriteLine("quit");
         game.StandardInput.Close();
-        string output = game.StandardOutput.ReadToEnd().Replace("\r", "");
-        Assert.True(game.WaitForExit(60000), "The game did not quit.");
+        var read = game.StandardOutput.ReadToEndAsync();
+        if (!read.Wait(TimeSpan.FromMinutes(2))) game.Kill(true);
+        Assert.True(game.WaitForExit(60000) && read.IsCompleted, "The game did not quit.");
+        string output = read.Result.Replace("\r", "");
         string[] screens = Regex.Split(output, "^> .*\n", RegexOptions.Multiline).Skip(1).Take(commands.Length).ToArray();
         for (int i = 0; i < commands.Length; i++)
             Assert.True(screens[i].StartsWith("== "), "\"" + commands[i] + "\": " + screens[i] + "\n" + log.Result);
