@@ -1,0 +1,175 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using LannoRex.Connectors;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.GameHost;
+using LannoRex.Physics;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+using Xunit.Abstractions;
+
+[Collection("Host")]
+public class CourseTests
+{
+    readonly ITestOutputHelper _out;
+    public CourseTests(ITestOutputHelper output) { _out = output; }
+
+    // The game on the host in a folder of its own, its Open Connect port closed so that no other run's shots reach it.
+    static Host Started(Action<LannoRexSettings> set = null)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "course-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var settings = new LannoRexSettings { openConnectEnabled = false };
+        set?.Invoke(settings);
+        SettingsStore.Save(Path.Combine(folder, "settings.json"), settings);
+        var host = new Host();
+        host.Start(folder);
+        return host;
+    }
+
+    static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
+
+    // A click on a card: the button that holds the text.
+    static void Press(Host host, string text)
+    {
+        Find<UIDocument>().rootVisualElement.Query<TextElement>().First(t => t.text == text).GetFirstAncestorOfType<Button>()
+            .SendEvent(new ClickEvent());
+        host.Run(TimeSpan.FromSeconds(0.2));
+    }
+
+    // The typed shot whose flight over this hole, flown as the game flies it, ends in the cup or nearest it.
+    static ManualShotRequest Aim(LannoRexApp app, HoleController hole)
+    {
+        ShotSetup setup = hole.GetShotSetup();
+        Vec3 to = (hole.CupPosition - setup.StartPosition).Horizontal;
+        double toCup = UnitConversion.RadToDeg(Math.Atan2(to.X, to.Z) - setup.AimHeadingRad);
+        bool putt = hole.Lie == SurfaceType.Green;
+        var simulator = new BallSimulator(null, app.Surfaces);
+        ManualShotRequest best = default;
+        double nearest = double.MaxValue;
+        void Try(double speed, double direction)
+        {
+            var request = new ManualShotRequest { Type = putt ? ManualShotType.Putt : ManualShotType.Pitch, SpeedMps = speed,
+                DirectionDeg = direction, LaunchAngleDeg = putt ? null : 16, SpinRpm = putt ? null : 4000 };
+            Shot shot = hole.PrepareShot(ManualShotSource.BuildShot(request));
+            if (shot == null) return;
+            ShotResult result = simulator.Simulate(shot, setup, app.Environment, hole.Ground, hole.Obstacles, hole.CupPosition);
+            if (result.RestSurface == SurfaceType.Water || !hole.InBounds(result.RestPosition.X, result.RestPosition.Z)) return;
+            double miss = result.CupCaptureTime.HasValue ? -1 : (result.RestPosition - hole.CupPosition).HorizontalMagnitude;
+            if (miss < nearest) { nearest = miss; best = request; }
+        }
+        double step = putt ? 0.25 : 2;
+        for (double speed = step; speed < (putt ? 12 : 76); speed += step) Try(speed, toCup);
+        double around = best.SpeedMps;
+        for (double speed = around - step; speed <= around + step && nearest >= 0; speed += step / 10)
+            for (double off = -1.5; off <= 1.5 && nearest >= 0; off += 0.5) Try(speed, toCup + off);
+        return best;
+    }
+
+    // Plays typed shots at the cup until the ball is in; the strokes it took.
+    static int HoleOut(Host host, int most = 8)
+    {
+        var app = Find<LannoRexApp>();
+        var hole = Find<HoleController>();
+        var shots = Find<ShotController>();
+        for (int i = 0; i < most && !hole.IsHoledOut; i++)
+        {
+            app.ManualSource.Fire(Aim(app, hole));
+            do host.Run(TimeSpan.FromSeconds(1)); while (shots.IsBallMoving);
+            host.Run(TimeSpan.FromSeconds(1));
+        }
+        return hole.Strokes;
+    }
+
+    // Lets the game run until the condition holds (a hole is planned on a worker while the frames go on).
+    static void RunUntil(Host host, Func<bool> done, int seconds = 90)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.Elapsed.TotalSeconds < seconds) host.Run(TimeSpan.FromSeconds(0.5));
+        Assert.True(done());
+    }
+
+    // The hole of that index is on the ground and in play.
+    static Func<bool> InPlay(int hole) => () =>
+        Find<CoursePlayer>() is CoursePlayer course && course.HoleIndex == hole && course.Layout != null && !course.WaitingToAdvance && !GameInput.CurtainClosed;
+
+    static Host Behind(Action<LannoRexSettings> set = null)
+    {
+        Host host = Started(set);
+        GameLicense.UnlockForTests = true;
+        return host;
+    }
+
+    [Fact]
+    public void WithNoLicenceACourseStopsAtTheGateOnTheAccountScreen()
+    {
+        Host host = Started();
+        string why = GameLicense.Check(GameFeature.Courses);
+        Assert.NotNull(why);
+        foreach (string door in new[] { "menu-course", "menu-showcase" })
+        {
+            Assert.Null(host.Do("click " + door));
+            string screen = host.Screen();
+            Assert.Contains(why, screen);
+            Assert.Contains("#account-email", screen);
+            Assert.Null(host.Do("click account-back"));
+        }
+        // The one door refuses too: no course scene comes.
+        RoundStarter.Start(CoursePlayer.DefaultCourse(), TeeSet.Middle, null, "Course");
+        host.Run(TimeSpan.FromSeconds(2));
+        Assert.Null(Find<CoursePlayer>());
+        Assert.NotNull(Find<DrivingRange>());
+    }
+
+    [Fact]
+    public void TheCoursePickerAndTeePickerStartARoundWhoseHoleIsBuiltFromItsPlan()
+    {
+        Host host = Behind();
+        host.Do("click menu-course");
+        Assert.Contains("CRICKET HOLLOW", host.Screen());
+        Press(host, "CRICKET HOLLOW");
+        Assert.Null(host.Do("click course-library-play"));
+        Assert.Contains("STEP 1 OF 2 · TEES AND HOLES", host.Screen());
+        Assert.Null(host.Do("click tee-confirm"));
+        Assert.Contains("STEP 2 OF 2 · HOW YOU PLAY", host.Screen());
+        Assert.Null(host.Do("click tee-confirm"));
+        RunUntil(host, InPlay(0));
+
+        var course = Find<CoursePlayer>();
+        Assert.Equal("Cricket Hollow", course.Course.name);
+        Assert.Equal(CourseMenu.BuiltInCourses()[7].holes.Count, course.Card.HoleCount);
+        Assert.NotNull(course.HoleTerrain.terrainData);
+        var hole = Find<HoleController>();
+        Assert.Equal(course.Course.holes[0].par, hole.Par);
+        // The flag stands on the plan's pin, and the ball on its tee.
+        Assert.True((new Vector2((float)hole.CupPosition.X, (float)hole.CupPosition.Z) - course.Layout.Pin).magnitude < 1f);
+        Assert.True(hole.OnTee);
+        Assert.Contains("HOLE 1\nPAR " + hole.Par + "   ·   ", host.Screen());
+    }
+
+    [Fact]
+    public void AHoleIsPlayedWithTypedShotsToTheCupAndTheCardTakesItsStrokes()
+    {
+        Host host = Behind(s => { s.liePenalties = false; s.unevenLies = false; s.fatShotPenalty = false; s.gimmeDistanceMeters = 0; });
+        RoundStarter.Start(CourseMenu.BuiltInCourses()[7], TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+
+        int strokes = HoleOut(host);
+        var hole = Find<HoleController>();
+        Assert.True(hole.IsHoledOut);
+        Assert.Equal(0.0, hole.GimmeFromMeters);
+        var course = Find<CoursePlayer>();
+        RunUntil(host, () => host.Screen().Contains("HOLE 1   ·   PAR 3   ·   " + strokes + " STROKES"), 10);
+        Assert.Contains("HOLED IN " + strokes + " STROKE", host.Screen());
+        Assert.Equal(strokes, course.Card.StrokesOn(0));
+
+        Assert.Null(host.Do("click scorecard-next"));
+        RunUntil(host, InPlay(1));
+        Assert.Equal(0, Find<HoleController>().Strokes);
+        Assert.Contains("HOLE 2", host.Screen());
+    }
+}
