@@ -12,20 +12,24 @@ using UnityEngine.UIElements;
 using Xunit;
 using Xunit.Abstractions;
 
-[Collection("Host")]
+[Collection("Game host")]
 public class CourseTests
 {
     readonly ITestOutputHelper _out;
     public CourseTests(ITestOutputHelper output) { _out = output; }
 
     // The game on the host in a folder of its own, its Open Connect port closed so that no other run's shots reach it.
-    static Host Started(Action<LannoRexSettings> set = null)
+    static Host Started(Action<LannoRexSettings> set = null, string folder = null)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "course-" + Guid.NewGuid().ToString("N"));
+        folder ??= Path.Combine(Path.GetTempPath(), "course-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        var settings = new LannoRexSettings { openConnectEnabled = false };
-        set?.Invoke(settings);
-        SettingsStore.Save(Path.Combine(folder, "settings.json"), settings);
+        string path = Path.Combine(folder, "settings.json");
+        if (!File.Exists(path))
+        {
+            var settings = new LannoRexSettings { openConnectEnabled = false };
+            set?.Invoke(settings);
+            SettingsStore.Save(path, settings);
+        }
         var host = new Host();
         host.Start(folder);
         return host;
@@ -97,11 +101,20 @@ public class CourseTests
     static Func<bool> InPlay(int hole) => () =>
         Find<CoursePlayer>() is CoursePlayer course && course.HoleIndex == hole && course.Layout != null && !course.WaitingToAdvance && !GameInput.CurtainClosed;
 
-    static Host Behind(Action<LannoRexSettings> set = null)
+    static Host Behind(Action<LannoRexSettings> set = null, string folder = null)
     {
-        Host host = Started(set);
+        Host host = Started(set, folder);
         GameLicense.UnlockForTests = true;
         return host;
+    }
+
+    // Shots fly as typed: no lie, stance or turf penalties, and no gimmes.
+    static void Exact(LannoRexSettings settings)
+    {
+        settings.liePenalties = false;
+        settings.unevenLies = false;
+        settings.fatShotPenalty = false;
+        settings.gimmeDistanceMeters = 0;
     }
 
     [Fact]
@@ -154,7 +167,7 @@ public class CourseTests
     [Fact]
     public void AHoleIsPlayedWithTypedShotsToTheCupAndTheCardTakesItsStrokes()
     {
-        Host host = Behind(s => { s.liePenalties = false; s.unevenLies = false; s.fatShotPenalty = false; s.gimmeDistanceMeters = 0; });
+        Host host = Behind(Exact);
         RoundStarter.Start(CourseMenu.BuiltInCourses()[7], TeeSet.Middle, null, "Course");
         RunUntil(host, InPlay(0));
 
@@ -171,5 +184,27 @@ public class CourseTests
         RunUntil(host, InPlay(1));
         Assert.Equal(0, Find<HoleController>().Strokes);
         Assert.Contains("HOLE 2", host.Screen());
+    }
+
+    [Fact]
+    public void ARoundIsSavedAsItGoesAndContinuedAfterTheHostStartsAgain()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "course-" + Guid.NewGuid().ToString("N"));
+        Host host = Behind(Exact, folder);
+        RoundStarter.Start(CourseMenu.BuiltInCourses()[7], TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        int strokes = HoleOut(host);
+        RunUntil(host, () => SavedRoundStore.Load(CoursePlayer.RoundFolder) != null, 10);
+        Assert.True(File.Exists(Path.Combine(folder, "Round", "round.json")));
+
+        host = Behind(null, folder);  // its settings kept
+        Assert.Contains("CONTINUE ROUND", host.Screen());
+        Assert.Null(host.Do("click menu-continue"));
+        RunUntil(host, InPlay(1));
+        var course = Find<CoursePlayer>();
+        Assert.Equal("Cricket Hollow", course.Course.name);
+        Assert.NotNull(course.Continued);
+        Assert.Equal(strokes, course.Card.StrokesOn(0));
+        Assert.False(course.Card.IsPlayed(1));
     }
 }
