@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using LannoRex.Cloud;
 using LannoRex.Connectors;
 using LannoRex.Core;
 using LannoRex.Game;
@@ -206,5 +207,69 @@ public class CourseTests
         Assert.NotNull(course.Continued);
         Assert.Equal(strokes, course.Card.StrokesOn(0));
         Assert.False(course.Card.IsPlayed(1));
+    }
+
+    // Cricket Hollow's first hole as a course of its own: a round of one hole.
+    static CourseSpec OneHole()
+    {
+        CourseSpec course = CourseMenu.BuiltInCourses()[7];
+        course.holes.RemoveRange(1, course.holes.Count - 1);
+        return course;
+    }
+
+    // Plays the round's turns: typed shots for the players, the computer's own for it; until everyone is in.
+    static void EveryoneIn(Host host, int most = 120)
+    {
+        var app = Find<LannoRexApp>();
+        var hole = Find<HoleController>();
+        var shots = Find<ShotController>();
+        var turns = Find<PlayerTurns>();
+        var watch = Stopwatch.StartNew();
+        while (!turns.AllHoledOut && watch.Elapsed.TotalSeconds < most)
+        {
+            if (!ComputerTurns.ComputerIsPlaying && !turns.IsComputer(turns.ActiveIndex) && !shots.IsBallMoving && !hole.IsHoledOut
+                && app.ManualSource.Fire(Aim(app, hole)) != null)
+                do host.Run(TimeSpan.FromSeconds(1)); while (shots.IsBallMoving);
+            host.Run(TimeSpan.FromSeconds(1));
+        }
+        Assert.True(turns.AllHoledOut);
+    }
+
+    [Fact]
+    public void AMatchAgainstAComputerPlayerIsPlayedInTurnsAndDecidedOnTheCard()
+    {
+        Host host = Behind(s => { Exact(s); s.roundFormat = RoundFormat.MatchPlay; s.players.Add(new PlayerProfile { name = "Robo", computer = true }); });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        Assert.Equal(RoundFormat.MatchPlay, Find<CoursePlayer>().Format);
+        EveryoneIn(host);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+
+        Scorecard card = Find<CoursePlayer>().Card;
+        int mine = card.StrokesOn(0, 0), its = card.StrokesOn(1, 0);
+        Assert.True(mine > 0 && its > 0);
+        string screen = host.Screen();
+        Assert.Contains("MATCH PLAY", screen);
+        if (mine != its) Assert.Contains((mine < its ? "PLAYER 1" : "ROBO") + " WINS 1 UP", screen);
+    }
+
+    [Fact]
+    public void AFinishedRoundIsRecordedWithItsStatsAndNoLongerWaitsToBeContinued()
+    {
+        Host host = Behind(Exact);
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        int strokes = HoleOut(host);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+
+        var recorder = Find<RoundRecorder>();
+        RoundSubmission round = Assert.Single(recorder.FinishedRounds);
+        Assert.Equal("Cricket Hollow", round.courseName);
+        Assert.Equal(strokes, Assert.Single(round.holes).strokes);
+        RoundStats stats = recorder.StatsOf(0);
+        Assert.Equal(1, stats.Holes);
+        Assert.InRange(stats.Putts, strokes > 1 ? 1 : 0, strokes);
+        Assert.Contains("PUTTS " + stats.Putts, host.Screen());
+        Assert.Null(SavedRoundStore.Load(CoursePlayer.RoundFolder));
     }
 }
