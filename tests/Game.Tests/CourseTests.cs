@@ -212,7 +212,8 @@ public class CourseTests
     // Cricket Hollow's first hole as a course of its own: a round of one hole.
     static CourseSpec OneHole()
     {
-        CourseSpec course = CourseMenu.BuiltInCourses()[7];
+        CourseSpec course = CourseMenu.BuiltInCourses()[7].Clone();
+        course.name = "One Hole";
         course.holes.RemoveRange(1, course.holes.Count - 1);
         return course;
     }
@@ -264,7 +265,7 @@ public class CourseTests
 
         var recorder = Find<RoundRecorder>();
         RoundSubmission round = Assert.Single(recorder.FinishedRounds);
-        Assert.Equal("Cricket Hollow", round.courseName);
+        Assert.Equal("One Hole", round.courseName);
         Assert.Equal(strokes, Assert.Single(round.holes).strokes);
         RoundStats stats = recorder.StatsOf(0);
         Assert.Equal(1, stats.Holes);
