@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using LannoRex.Connectors;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.GameHost;
+using Xunit;
+
+// The skills games, range games, drills and the short game: the licence gate from the host, then each game from
+// behind it, started as its menu starts it and played with launch-monitor shots.
+[Collection("Host")]
+public class SkillsTests : IDisposable
+{
+    // The unlock is a test's own and ends with it.
+    public void Dispose() => GameLicense.UnlockForTests = null;
+
+    static Host StartHost(out string data)
+    {
+        data = Path.Combine(Path.GetTempPath(), "skills-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        var host = new Host();
+        host.Start(data);
+        return host;
+    }
+
+    // The range as its scene holds it: flags straight down the range from the tee.
+    static SkillsChallenge OnTheRange(Host host, params float[] flags)
+    {
+        Assert.Null(host.Do("click menu-range"));
+        var skills = UnityEngine.Object.FindFirstObjectByType<SkillsChallenge>();
+        skills.Range.Configure(skills.Range.Tee, Array.ConvertAll(flags, meters =>
+            new DrivingRange.TargetGreen { center = new UnityEngine.Vector3(0, 0, meters), radius = 9 }));
+        return skills;
+    }
+
+    // A launch monitor's shot as Open Connect carries it, handed to the app as the Open Connect link hands it.
+    static void Shot(Host host, double speedMph, double launchDeg, double spinRpm, double directionDeg = 0)
+    {
+        string json = FormattableString.Invariant($"{{\"DeviceID\":\"Test\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\",\"BallData\":{{\"Speed\":{speedMph},\"SpinAxis\":0,\"TotalSpin\":{spinRpm},\"HLA\":{directionDeg},\"VLA\":{launchDeg}}},\"ShotDataOptions\":{{\"ContainsBallData\":true,\"ContainsClubData\":false}}}}");
+        UnityEngine.Object.FindFirstObjectByType<LannoRexApp>().SubmitShot(OpenConnectParser.Parse(json).Shot);
+        host.Run(TimeSpan.FromSeconds(9));
+    }
+
+    [Fact]
+    public void WithNoLicenceEachGameStopsAtTheGateAndTheAccountScreenSaysWhy()
+    {
+        Host host = StartHost(out _);
+        string why = GameLicense.Check(GameFeature.SkillsGames);
+        Assert.NotNull(why);
+        Assert.Null(host.Do("click menu-skills"));
+        Assert.Contains("Sign in to continue to the skills games.", host.Screen());
+        Assert.Contains(why, host.Screen());
+        Assert.Null(host.Do("click account-back"));
+        Assert.Null(host.Do("click menu-shortgame"));
+        Assert.Contains("Sign in to continue to the short game.", host.Screen());
+        Assert.Null(host.Do("click account-back"));
+
+        // Started as the menus start them, the games refuse too.
+        SkillsChallenge skills = OnTheRange(host, 60);
+        skills.StartGame(SkillsGameKind.ClosestToPin, 0, 3);
+        Assert.Null(skills.Game);
+        RoundStarter.StartDrill(new DrillSetup { Kind = DrillKind.UpAndDown, BallsPerStation = 3, Players = 1 }, "Course");
+        Assert.Null(CourseDrill.Selected);
+        RoundStarter.StartShortGame(new ShortGameSetup(), null, "Course");
+        Assert.Null(ShortGameSession.Selected);
+    }
+
+    [Fact]
+    public void ClosestToThePinScoresEachShotByItsMissAndKeepsTheBest()
+    {
+        Host host = StartHost(out string data);
+        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.ClosestToPin, 0, 3);
+        Assert.Equal("CLOSEST TO THE PIN", skills.Game.Title);
+        Shot(host, 60, 30, 6000);
+        Shot(host, 70, 30, 6000);
+        Shot(host, 80, 30, 6000);
+
+        SkillsGame game = skills.Game;
+        Assert.True(game.IsOver);
+        Assert.Equal(3, game.Attempts.Count);
+        foreach (SkillsAttempt attempt in game.Attempts)
+            Assert.Equal(SkillsScoring.Points(60, attempt.MissMeters), attempt.Points);
+        Assert.True(game.Attempts[0].MissMeters < game.Attempts[2].MissMeters);
+        Assert.Same(game.Attempts[0], game.Best(0));
+        Assert.Contains("NEW BEST!", host.Screen());
+
+        // The nearest ball is the best on file, for these balls at this flag.
+        SkillsBest best = Assert.Single(SkillsBests.Load(Path.Combine(data, SkillsBestsStore.FileName)).bests);
+        Assert.Equal("ClosestToPin", best.game);
+        Assert.Equal(game.Attempts[0].MissMeters, best.score, 3);
+    }
+}
