@@ -38,7 +38,7 @@ public class SkillsTests : IDisposable
     {
         string json = FormattableString.Invariant($"{{\"DeviceID\":\"Test\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\",\"BallData\":{{\"Speed\":{speedMph},\"SpinAxis\":0,\"TotalSpin\":{spinRpm},\"HLA\":{directionDeg},\"VLA\":{launchDeg}}},\"ShotDataOptions\":{{\"ContainsBallData\":true,\"ContainsClubData\":false}}}}");
         UnityEngine.Object.FindFirstObjectByType<LannoRexApp>().SubmitShot(OpenConnectParser.Parse(json).Shot);
-        host.Run(TimeSpan.FromSeconds(9));
+        host.Run(TimeSpan.FromSeconds(12));
     }
 
     [Fact]
@@ -90,5 +90,21 @@ public class SkillsTests : IDisposable
         SkillsBest best = Assert.Single(SkillsBests.Load(Path.Combine(data, SkillsBestsStore.FileName)).bests);
         Assert.Equal("ClosestToPin", best.game);
         Assert.Equal(game.Attempts[0].MissMeters, best.score, 3);
+    }
+
+    [Fact]
+    public void AStingerUnderTheCeilingScoresAndAShotOverItScoresNothing()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 160);
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.Stingers, 0, 2);
+        Assert.Contains("CEILING 46 FT", host.Screen());
+        Shot(host, 120, 8, 4000);
+        Shot(host, 125, 8, 5000);
+        Assert.Contains("1/2 stingers", host.Screen());
+        SkillsAttempt under = skills.Game.Attempts[0], over = skills.Game.Attempts[1];
+        Assert.Equal(SkillsScoring.Points(160, under.MissMeters), under.Points);
+        Assert.True(under.Points > 0 && over.Points == 0 && SkillsScoring.Points(160, over.MissMeters) > 0);
     }
 }
