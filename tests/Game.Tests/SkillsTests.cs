@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using LannoRex.Connectors;
 using LannoRex.Core;
 using LannoRex.Game;
@@ -106,5 +107,45 @@ public class SkillsTests : IDisposable
         SkillsAttempt under = skills.Game.Attempts[0], over = skills.Game.Attempts[1];
         Assert.Equal(SkillsScoring.Points(160, under.MissMeters), under.Points);
         Assert.True(under.Points > 0 && over.Points == 0 && SkillsScoring.Points(160, over.MissMeters) > 0);
+    }
+
+    [Fact]
+    public void BattleshipPlacesTheFleetThenCallsAMissAHitAndASunkShip()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 100);
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.Battleship, 0, 10);
+        BattleshipBoard board = skills.Game.Battleship;
+        Assert.True(skills.IsPlacingShips);
+
+        // The player's fleet: a ship may not overlap another or leave the grid.
+        Assert.True(board.Place(0, 0, true));
+        Assert.False(board.CanPlace(0, 1, false, 2, out string why));
+        Assert.Equal(BattleshipBoard.WhyOverlaps, why);
+        Assert.False(board.CanPlace(0, 4, true, 2, out why));
+        Assert.Equal(BattleshipBoard.WhyOffTheGrid, why);
+        skills.FinishPlacingShips();
+        Assert.False(skills.IsPlacingShips);
+        Assert.True(board.AllPlaced);
+
+        // A ball is read into the square it lands in.
+        Shot(host, 90, 20, 6000);
+        SkillsAttempt ball = skills.Game.Attempts[0];
+        Assert.Equal(BattleshipGrid.Cell(100, 100 + ball.LongErrorMeters.Value, ball.RightErrorMeters.Value), ball.Cell);
+
+        // Balls on the squares of the computer's two-square ship: a hit, then sunk; one on open water misses.
+        string Call(int cell)
+        {
+            BattleshipGrid.Center(100, cell, out double along, out double across);
+            return skills.Game.RecordOffset(along - 100, across, 0, "OpenConnect:Test", "I7").Outcome;
+        }
+        BattleshipShip ship = board.Ships.First(s => s.Fleet == BattleshipBoard.ComputerFleet && s.Length == 2 && !s.Cells.Any(c => board.View(0, c) != BattleshipCellView.Unknown));
+        int water = Enumerable.Range(0, BattleshipGrid.Cells).First(c => !board.HasShip(BattleshipBoard.ComputerFleet, c) && board.View(0, c) == BattleshipCellView.Unknown);
+        Assert.Equal(BattleshipBoard.Miss, Call(water));
+        Assert.Equal(BattleshipBoard.Hit, Call(ship.Cells[0]));
+        Assert.Equal(BattleshipBoard.Sunk, Call(ship.Cells[1]));
+        Assert.True(ship.IsSunk);
+        Assert.Equal(BattleshipCellView.Sunk, board.View(0, ship.Cells[0]));
     }
 }
