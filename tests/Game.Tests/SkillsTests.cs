@@ -148,4 +148,26 @@ public class SkillsTests : IDisposable
         Assert.True(ship.IsSunk);
         Assert.Equal(BattleshipCellView.Sunk, board.View(0, ship.Cells[0]));
     }
+
+    [Fact]
+    public void DartsAndInflatablesScoreABallOnTheirOwnBoards()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        GameLicense.UnlockForTests = true;
+
+        // Darts: 301 down, a ball scored where it lands on the board, a bullseye worth 50.
+        skills.StartGame(SkillsGameKind.Darts, 0, 3);
+        Shot(host, 60, 30, 6000);
+        SkillsAttempt dart = skills.Game.Attempts[0];
+        Assert.Equal(DartsRules.Start - dart.Points, skills.Game.Darts.Left(0));
+        Assert.Equal(DartsRules.Bull, skills.Game.RecordOffset(0, 0, 0, "OpenConnect:Test", "I7").Outcome);
+        Assert.Equal(DartsRules.Start - dart.Points - 50, skills.Game.Darts.Left(0));
+
+        // Inflatable targets: points by how near the ball lands to the target's middle.
+        skills.StartGame(SkillsGameKind.InflatableTargets, 0, 3);
+        Shot(host, 60, 30, 6000);
+        SkillsAttempt balloon = skills.Game.Attempts[0];
+        Assert.Equal(InflatableScoring.Points(InflatableScoring.Radius(9), balloon.MissMeters), balloon.Points);
+    }
 }
