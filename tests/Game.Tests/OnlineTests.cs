@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using CloudService;
+using LannoRex.Cloud;
+using LannoRex.Game;
+using LannoRex.GameHost;
+using UnityEngine.UIElements;
+using Xunit;
+
+/// <summary>The game's online screens, played from the host against the online service's stand-in on loopback.</summary>
+[Collection("Host")]
+public class OnlineTests : IDisposable
+{
+    const string Password = "correct horse battery";
+    readonly StringWriter _console = new StringWriter();
+    readonly CloudServer _server;
+    readonly Host _host = new Host();
+
+    public OnlineTests()
+    {
+        _server = new CloudServer(0, _console);
+        _server.Start();
+    }
+
+    public void Dispose() => _server.Dispose();
+
+    // The game started on a fresh data folder whose settings point at the stand-in.
+    void Start()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "online-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "settings.json"), "{\"cloudApiUrl\":\"" + _server.BaseUrl + "\"}");
+        _host.Start(folder);
+        // Past the opening's two seconds, a key leaves the landing for the menu.
+        Do("wait 2", "key escape", "wait 1");
+    }
+
+    string Do(params string[] commands)
+    {
+        foreach (string command in commands) Assert.Null(_host.Do(command));
+        return _host.Screen();
+    }
+
+    // Lets the game run until the screen shows the text (or no longer shows it), as the stand-in answers on other
+    // threads, or ten seconds pass.
+    string Until(string text, bool gone = false)
+    {
+        for (int i = 0; i < 100 && _host.Screen().Contains(text) == gone; i++)
+        {
+            Thread.Sleep(100);
+            _host.Run(TimeSpan.FromSeconds(0.1));
+        }
+        string screen = _host.Screen();
+        Assert.Equal(!gone, screen.Contains(text));
+        return screen;
+    }
+
+    // The confirmation code the stand-in printed, read off its console as a person would.
+    string CodeFor(string email)
+    {
+        MatchCollection found;
+        lock (_console) found = Regex.Matches(_console.ToString(), "Confirmation code for " + Regex.Escape(email) + ": (\\d{6})");
+        return found[found.Count - 1].Groups[1].Value;
+    }
+
+    // Creates an account on the account screen, with the code from the stand-in's console.
+    string Register(string email)
+    {
+        Do("click menu-account", "click account-tab-create", "type account-email " + email,
+            "type account-password " + Password, "click account-signin");
+        Until("account-code-confirm");
+        Do("type account-code " + CodeFor(email), "click account-code-confirm");
+        return Until("You are signed in as");
+    }
+
+    // Another player's account, made and signed in through the cloud client on another computer.
+    async Task<CloudApiClient> Member(string name, string device = "Other computer")
+    {
+        var transport = new HttpCloudTransport(_server.BaseUrl);
+        var client = new CloudApiClient(new CloudSession(transport, null) { DeviceName = device }, transport);
+        string email = name.ToLowerInvariant() + "@example.test";
+        Assert.True((await client.Session.RegisterAsync(email, Password, name, "unknown")).Ok);
+        Assert.True((await client.Session.ConfirmRegistrationAsync(email, CodeFor(email))).Ok);
+        return client;
+    }
+
+    [Fact]
+    public async Task AnAccountIsMadeItsDevicesListedAndItSignsOutAndInAgain()
+    {
+        Start();
+        Assert.Contains("You are signed in as Player 1.", Register("ann@example.test"));
+        Until("THIS PC");
+
+        // Signed in on a second computer too: listed on reopening, then signed out from here.
+        var transport = new HttpCloudTransport(_server.BaseUrl);
+        var garage = new CloudApiClient(new CloudSession(transport, null), transport);
+        Assert.True((await garage.Session.SignInAsync("ann@example.test", Password, "Garage PC")).Ok);
+        Do("click account-back", "click menu-account");
+        Until("GARAGE PC");
+        Do("click REVOKE");
+        Until("Garage PC is signed out.");
+        Until("GARAGE PC", gone: true);
+        Assert.Equal("not_signed_in", (await garage.SessionsAsync()).Result.Code);
+
+        Do("click account-signout");
+        Until("You are signed out.");
+        Do("click account-tab-signin", "type account-email ann@example.test", "type account-password wrong", "click account-signin");
+        Until("That e-mail and password don't match an account.");
+        Assert.Contains("Fill in the email address and the password.", Do("type account-email", "type account-password " + Password, "click account-signin"));
+        Do("type account-email ann@example.test", "click account-signin");
+        Until("You are signed in as Player 1.");
+    }
+
+    [Fact]
+    public void TheLicenceIsAskedForAndRefusedSoLicensedPlayStaysLocked()
+    {
+        Start();
+        Register("ann@example.test");
+        string refused = "Sign in to start your free 7-day trial. The range is open without an account.";
+        Do("click account-check-license");
+        Until("Checked. " + refused);
+        Assert.False(GameLicense.Access.Open);
+        Assert.Contains("The pricing page is open in your browser.", Do("click account-buy"));
+
+        // A full game from the menu stops at the gate: the account screen opens with the reason.
+        Assert.Contains("PLAYER 1 · RANGE ONLY", Do("click account-back"));
+        Assert.Contains(refused, Do("click menu-course"));
+        Assert.Contains("#account-check-license", _host.Screen());
+        Assert.DoesNotContain("CHOOSE A COURSE", _host.Screen());
+    }
+}
