@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CloudService;
 using LannoRex.Cloud;
+using LannoRex.Core;
 using LannoRex.Game;
 using LannoRex.GameHost;
 using UnityEngine.UIElements;
@@ -130,5 +131,72 @@ public class OnlineTests : IDisposable
         Assert.Contains(refused, Do("click menu-course"));
         Assert.Contains("#account-check-license", _host.Screen());
         Assert.DoesNotContain("CHOOSE A COURSE", _host.Screen());
+    }
+
+    [Fact]
+    public async Task AFriendIsAddedByCodeAcceptedAndListed()
+    {
+        Start();
+        Register("ann@example.test");
+        CloudApiClient bob = await Member("Bob");
+        Do("click account-back", "click menu-tile-compete", "click menu-friends");
+        Assert.Matches("YOUR FRIEND CODE\\s+\\w{4}-\\w{4}", Until("YOUR FRIEND CODE"));
+        Do("type friends-add-code " + LobbyRules.FormatCode((await bob.FriendsAsync()).Value.code), "click friends-send");
+        Until("Request sent to Bob.");
+        Until("NO ANSWER YET");
+
+        // Bob accepts on his computer; the list here shows him once refreshed.
+        FriendRequestView incoming = (await bob.FriendsAsync()).Value.incoming[0];
+        Assert.Equal("Player 1", incoming.displayName);
+        Assert.True((await bob.AcceptFriendAsync(incoming.id)).Ok);
+        Do("click friends-refresh");
+        Assert.Contains("Bob\nFRIENDS SINCE", Until("FRIENDS   ·   1 OF 200").Replace("\r", ""));
+    }
+
+    // An account that owns the full game (a test's own call on the stand-in), signed in on the account screen.
+    async Task<CloudApiClient> SignInBought(string name)
+    {
+        CloudApiClient client = await Member(name);
+        string email = name.ToLowerInvariant() + "@example.test";
+        _server.MarkBoughtForTests(email);
+        Do("click menu-account", "click account-tab-signin", "type account-email " + email, "type account-password " + Password, "click account-signin");
+        Until("You are signed in as " + name + ".");
+        return client;
+    }
+
+    // A nine-hole round of 41 (five over) with a measured drive on each hole, posted by a player's own client.
+    static RoundSubmission Round(string tournamentId)
+    {
+        var round = new RoundSubmission { clientRoundId = Guid.NewGuid().ToString("N"), courseName = "Test Links", monitorId = "mevo", tournamentId = tournamentId, roundNumber = 1 };
+        for (int hole = 1; hole <= 9; hole++)
+        {
+            round.holes.Add(new CloudHoleScore { hole = hole, par = 4, strokes = 4 + hole % 2, putts = 2 });
+            round.shots.Add(new CloudShot
+            {
+                hole = hole, stroke = 1, origin = ShotOrigin.Monitor, carryMeters = 200,
+                startPosition = new double[3], restPosition = new[] { 0, 0, 200.0 }, path = new System.Collections.Generic.List<float> { 0, 0, 0, 0, 1, 1, 0, 30, 100, 1 },
+            });
+        }
+        return round;
+    }
+
+    [Fact]
+    public async Task APostedRoundIsReadOnTheRoundsLeaderboardAndTrophyScreens()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        // Ann's Tour Week round, played and posted at another of her computers.
+        TournamentSummary week = (await ann.CurrentTourWeekAsync()).Value;
+        Assert.True((await ann.StartRoundAsync(week.id, 1)).Ok);
+        Assert.True((await ann.SubmitRoundAsync(Round(week.id))).Ok);
+
+        Do("click account-back", "click menu-tile-compete", "click menu-rounds");
+        Assert.Matches("TEST LINKS\\s+9\\s+41\\s+\\+5", Until("TEST LINKS"));
+        Do("key escape", "click menu-leaderboards");
+        string board = Regex.Match(Until("Stroke play]"), "\\[(Tour Week of [^\\]]*)\\]").Groups[1].Value;
+        Do("click " + board);
+        Until("1.  Ann   ·   41 strokes");
+        Do("key escape", "click menu-account", "click account-awards");
+        Until("SEASON " + DateTime.UtcNow.Year + "   ·   100 POINTS   ·   1ST");
     }
 }
