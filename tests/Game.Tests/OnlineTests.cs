@@ -164,6 +164,13 @@ public class OnlineTests : IDisposable
         return client;
     }
 
+    // Two players made friends on their own computers: one's code sent by the other, and accepted.
+    static async Task Befriend(CloudApiClient one, CloudApiClient other)
+    {
+        Assert.True((await other.AddFriendAsync(LobbyRules.FormatCode((await one.FriendsAsync()).Value.code))).Ok);
+        Assert.True((await one.AcceptFriendAsync((await one.FriendsAsync()).Value.incoming[0].id)).Ok);
+    }
+
     // A nine-hole round of 41 (five over) with a measured drive on each hole, posted by a player's own client.
     static RoundSubmission Round(string tournamentId)
     {
@@ -198,5 +205,27 @@ public class OnlineTests : IDisposable
         Until("1.  Ann   ·   41 strokes");
         Do("key escape", "click menu-account", "click account-awards");
         Until("SEASON " + DateTime.UtcNow.Year + "   ·   100 POINTS   ·   1ST");
+    }
+
+    [Fact]
+    public async Task AMatchIsMadeOnACloudCourseAndAcceptedByAFriend()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        CloudApiClient bob = await Member("Bob");
+        await Befriend(ann, bob);
+        var course = new CourseSpec { name = "Pine Valley Test" };
+        for (int i = 0; i < 9; i++) course.holes.Add(new HoleSpec());
+        Assert.True((await ann.SaveCourseAsync(CourseUpload.Of(course), null, 0)).Ok);
+
+        Do("click account-back", "click menu-tile-compete", "click menu-matches");
+        Until("#matches-new");
+        Do("click matches-new");
+        string pick = Regex.Match(Until("PINE VALLEY TEST"), "#(match-course-\\w+)").Groups[1].Value;
+        Do("click " + pick, "click BOB", "click match-form-create");
+        Until("The match is made, and your friend is invited.");
+        Assert.True((await bob.AcceptMatchAsync((await bob.MyMatchesAsync()).Value.matches[0].id)).Ok);
+        Do("click matches-refresh");
+        Assert.Contains("Bob\nACCEPTED   ·   NOT PLAYED YET", Until("PLAYERS   ·   2 IN").Replace("\r", ""));
     }
 }
