@@ -171,6 +171,14 @@ public class OnlineTests : IDisposable
         Assert.True((await one.AcceptFriendAsync((await one.FriendsAsync()).Value.incoming[0].id)).Ok);
     }
 
+    // A nine-hole course kept in a player's cloud.
+    static async Task SaveCourse(CloudApiClient client)
+    {
+        var course = new CourseSpec { name = "Pine Valley Test" };
+        for (int i = 0; i < 9; i++) course.holes.Add(new HoleSpec());
+        Assert.True((await client.SaveCourseAsync(CourseUpload.Of(course), null, 0)).Ok);
+    }
+
     // A nine-hole round of 41 (five over) with a measured drive on each hole, posted by a player's own client.
     static RoundSubmission Round(string tournamentId)
     {
@@ -214,9 +222,7 @@ public class OnlineTests : IDisposable
         CloudApiClient ann = await SignInBought("Ann");
         CloudApiClient bob = await Member("Bob");
         await Befriend(ann, bob);
-        var course = new CourseSpec { name = "Pine Valley Test" };
-        for (int i = 0; i < 9; i++) course.holes.Add(new HoleSpec());
-        Assert.True((await ann.SaveCourseAsync(CourseUpload.Of(course), null, 0)).Ok);
+        await SaveCourse(ann);
 
         Do("click account-back", "click menu-tile-compete", "click menu-matches");
         Until("#matches-new");
@@ -227,5 +233,26 @@ public class OnlineTests : IDisposable
         Assert.True((await bob.AcceptMatchAsync((await bob.MyMatchesAsync()).Value.matches[0].id)).Ok);
         Do("click matches-refresh");
         Assert.Contains("Bob\nACCEPTED   ·   NOT PLAYED YET", Until("PLAYERS   ·   2 IN").Replace("\r", ""));
+    }
+
+    [Fact]
+    public async Task ALobbyIsMadeJoinedByAFriendAndHearsHimLive()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        CloudApiClient bob = await Member("Bob");
+        _server.MarkBoughtForTests("bob@example.test");
+        await bob.Session.SignInAsync("bob@example.test", Password, "Bob's computer");
+
+        Do("click account-back", "click menu-tile-compete", "click menu-online");
+        Until("#lobby-make");
+        Do("click lobby-make");
+        string code = Regex.Match(Until("PLAYERS   ·   1 OF 4"), "LOBBY (\\w{4}-\\w{4})").Groups[1].Value;
+        Assert.True((await bob.JoinLobbyAsync(code, Handedness.Right)).Ok);
+        // Bob's game joins the lobby's live link and says he is ready: Ann's lobby shows him without a refresh.
+        using var link = new LobbyLink(_server.BaseUrl, code.Replace("-", ""), bob.Session.AccessTokenAsync);
+        for (int i = 0; i < 50 && link.State != LobbyLinkState.Connected; i++) Thread.Sleep(100);
+        link.Send(new LobbyMessage { t = LobbyRules.Ready, ready = true });
+        Assert.Contains("ANN   ·   HOST\nREADY\nBOB\nREADY", Until("PLAYERS   ·   2 OF 4").Replace("\r", ""));
     }
 }
