@@ -255,4 +255,24 @@ public class OnlineTests : IDisposable
         link.Send(new LobbyMessage { t = LobbyRules.Ready, ready = true });
         Assert.Contains("ANN   ·   HOST\nREADY\nBOB\nREADY", Until("PLAYERS   ·   2 OF 4").Replace("\r", ""));
     }
+
+    [Fact]
+    public async Task APlayersProfileChangedOnOneStartReachesTheNextThroughTheCloud()
+    {
+        Start();
+        await SignInBought("Ann");
+        var app = UnityEngine.Object.FindFirstObjectByType<LannoRexApp>();
+        var settings = app.Settings.Clone();
+        settings.players[0].handedness = Handedness.Left;
+        app.ApplySettings(settings);
+        Do("click account-sync");
+        Until("Your stats are up to date on your account.");
+
+        // The next start, on another computer: signing in brings the profile back.
+        Start();
+        Do("click menu-account", "click account-tab-signin", "type account-email ann@example.test", "type account-password " + Password, "click account-signin");
+        Until("You are signed in as Ann.");
+        Assert.Contains("RIGHT-HANDED · MIDDLE TEES", Do("click account-back"));
+        Until("LEFT-HANDED · MIDDLE TEES");
+    }
 }
