@@ -1,0 +1,278 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using CloudService;
+using LannoRex.Cloud;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.GameHost;
+using UnityEngine.UIElements;
+using Xunit;
+
+/// <summary>The game's online screens, played from the host against the online service's stand-in on loopback.</summary>
+[Collection("Host")]
+public class OnlineTests : IDisposable
+{
+    const string Password = "correct horse battery";
+    readonly StringWriter _console = new StringWriter();
+    readonly CloudServer _server;
+    readonly Host _host = new Host();
+
+    public OnlineTests()
+    {
+        _server = new CloudServer(0, _console);
+        _server.Start();
+    }
+
+    public void Dispose() => _server.Dispose();
+
+    // The game started on a fresh data folder whose settings point at the stand-in.
+    void Start()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "online-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "settings.json"), "{\"cloudApiUrl\":\"" + _server.BaseUrl + "\"}");
+        _host.Start(folder);
+        // Past the opening's two seconds, a key leaves the landing for the menu.
+        Do("wait 2", "key escape", "wait 1");
+    }
+
+    string Do(params string[] commands)
+    {
+        foreach (string command in commands) Assert.Null(_host.Do(command));
+        return _host.Screen();
+    }
+
+    // Lets the game run until the screen shows the text (or no longer shows it), as the stand-in answers on other
+    // threads, or ten seconds pass.
+    string Until(string text, bool gone = false)
+    {
+        for (int i = 0; i < 100 && _host.Screen().Contains(text) == gone; i++)
+        {
+            Thread.Sleep(100);
+            _host.Run(TimeSpan.FromSeconds(0.1));
+        }
+        string screen = _host.Screen();
+        Assert.Equal(!gone, screen.Contains(text));
+        return screen;
+    }
+
+    // The confirmation code the stand-in printed, read off its console as a person would.
+    string CodeFor(string email)
+    {
+        MatchCollection found;
+        lock (_console) found = Regex.Matches(_console.ToString(), "Confirmation code for " + Regex.Escape(email) + ": (\\d{6})");
+        return found[found.Count - 1].Groups[1].Value;
+    }
+
+    // Creates an account on the account screen, with the code from the stand-in's console.
+    string Register(string email)
+    {
+        Do("click menu-account", "click account-tab-create", "type account-email " + email,
+            "type account-password " + Password, "click account-signin");
+        Until("account-code-confirm");
+        Do("type account-code " + CodeFor(email), "click account-code-confirm");
+        return Until("You are signed in as");
+    }
+
+    // Another player's account, made and signed in through the cloud client on another computer.
+    async Task<CloudApiClient> Member(string name, string device = "Other computer")
+    {
+        var transport = new HttpCloudTransport(_server.BaseUrl);
+        var client = new CloudApiClient(new CloudSession(transport, null) { DeviceName = device }, transport);
+        string email = name.ToLowerInvariant() + "@example.test";
+        Assert.True((await client.Session.RegisterAsync(email, Password, name, "unknown")).Ok);
+        Assert.True((await client.Session.ConfirmRegistrationAsync(email, CodeFor(email))).Ok);
+        return client;
+    }
+
+    [Fact]
+    public async Task AnAccountIsMadeItsDevicesListedAndItSignsOutAndInAgain()
+    {
+        Start();
+        Assert.Contains("You are signed in as Player 1.", Register("ann@example.test"));
+        Until("THIS PC");
+
+        // Signed in on a second computer too: listed on reopening, then signed out from here.
+        var transport = new HttpCloudTransport(_server.BaseUrl);
+        var garage = new CloudApiClient(new CloudSession(transport, null), transport);
+        Assert.True((await garage.Session.SignInAsync("ann@example.test", Password, "Garage PC")).Ok);
+        Do("click account-back", "click menu-account");
+        Until("GARAGE PC");
+        Do("click REVOKE");
+        Until("Garage PC is signed out.");
+        Until("GARAGE PC", gone: true);
+        Assert.Equal("not_signed_in", (await garage.SessionsAsync()).Result.Code);
+
+        Do("click account-signout");
+        Until("You are signed out.");
+        Do("click account-tab-signin", "type account-email ann@example.test", "type account-password wrong", "click account-signin");
+        Until("That e-mail and password don't match an account.");
+        Assert.Contains("Fill in the email address and the password.", Do("type account-email", "type account-password " + Password, "click account-signin"));
+        Do("type account-email ann@example.test", "click account-signin");
+        Until("You are signed in as Player 1.");
+    }
+
+    [Fact]
+    public void TheLicenceIsAskedForAndRefusedSoLicensedPlayStaysLocked()
+    {
+        Start();
+        Register("ann@example.test");
+        string refused = "Sign in to start your free 7-day trial. The range is open without an account.";
+        Do("click account-check-license");
+        Until("Checked. " + refused);
+        Assert.False(GameLicense.Access.Open);
+        Assert.Contains("The pricing page is open in your browser.", Do("click account-buy"));
+
+        // A full game from the menu stops at the gate: the account screen opens with the reason.
+        Assert.Contains("PLAYER 1 · RANGE ONLY", Do("click account-back"));
+        Assert.Contains(refused, Do("click menu-course"));
+        Assert.Contains("#account-check-license", _host.Screen());
+        Assert.DoesNotContain("CHOOSE A COURSE", _host.Screen());
+    }
+
+    [Fact]
+    public async Task AFriendIsAddedByCodeAcceptedAndListed()
+    {
+        Start();
+        Register("ann@example.test");
+        CloudApiClient bob = await Member("Bob");
+        Do("click account-back", "click menu-tile-compete", "click menu-friends");
+        Assert.Matches("YOUR FRIEND CODE\\s+\\w{4}-\\w{4}", Until("YOUR FRIEND CODE"));
+        Do("type friends-add-code " + LobbyRules.FormatCode((await bob.FriendsAsync()).Value.code), "click friends-send");
+        Until("Request sent to Bob.");
+        Until("NO ANSWER YET");
+
+        // Bob accepts on his computer; the list here shows him once refreshed.
+        FriendRequestView incoming = (await bob.FriendsAsync()).Value.incoming[0];
+        Assert.Equal("Player 1", incoming.displayName);
+        Assert.True((await bob.AcceptFriendAsync(incoming.id)).Ok);
+        Do("click friends-refresh");
+        Assert.Contains("Bob\nFRIENDS SINCE", Until("FRIENDS   ·   1 OF 200").Replace("\r", ""));
+    }
+
+    // An account that owns the full game (a test's own call on the stand-in), signed in on the account screen.
+    async Task<CloudApiClient> SignInBought(string name)
+    {
+        CloudApiClient client = await Member(name);
+        string email = name.ToLowerInvariant() + "@example.test";
+        _server.MarkBoughtForTests(email);
+        Do("click menu-account", "click account-tab-signin", "type account-email " + email, "type account-password " + Password, "click account-signin");
+        Until("You are signed in as " + name + ".");
+        return client;
+    }
+
+    // Two players made friends on their own computers: one's code sent by the other, and accepted.
+    static async Task Befriend(CloudApiClient one, CloudApiClient other)
+    {
+        Assert.True((await other.AddFriendAsync(LobbyRules.FormatCode((await one.FriendsAsync()).Value.code))).Ok);
+        Assert.True((await one.AcceptFriendAsync((await one.FriendsAsync()).Value.incoming[0].id)).Ok);
+    }
+
+    // A nine-hole course kept in a player's cloud.
+    static async Task SaveCourse(CloudApiClient client)
+    {
+        var course = new CourseSpec { name = "Pine Valley Test" };
+        for (int i = 0; i < 9; i++) course.holes.Add(new HoleSpec());
+        Assert.True((await client.SaveCourseAsync(CourseUpload.Of(course), null, 0)).Ok);
+    }
+
+    // A nine-hole round of 41 (five over) with a measured drive on each hole, posted by a player's own client.
+    static RoundSubmission Round(string tournamentId)
+    {
+        var round = new RoundSubmission { clientRoundId = Guid.NewGuid().ToString("N"), courseName = "Test Links", monitorId = "mevo", tournamentId = tournamentId, roundNumber = 1 };
+        for (int hole = 1; hole <= 9; hole++)
+        {
+            round.holes.Add(new CloudHoleScore { hole = hole, par = 4, strokes = 4 + hole % 2, putts = 2 });
+            round.shots.Add(new CloudShot
+            {
+                hole = hole, stroke = 1, origin = ShotOrigin.Monitor, carryMeters = 200,
+                startPosition = new double[3], restPosition = new[] { 0, 0, 200.0 }, path = new System.Collections.Generic.List<float> { 0, 0, 0, 0, 1, 1, 0, 30, 100, 1 },
+            });
+        }
+        return round;
+    }
+
+    [Fact]
+    public async Task APostedRoundIsReadOnTheRoundsLeaderboardAndTrophyScreens()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        // Ann's Tour Week round, played and posted at another of her computers.
+        TournamentSummary week = (await ann.CurrentTourWeekAsync()).Value;
+        Assert.True((await ann.StartRoundAsync(week.id, 1)).Ok);
+        Assert.True((await ann.SubmitRoundAsync(Round(week.id))).Ok);
+
+        Do("click account-back", "click menu-tile-compete", "click menu-rounds");
+        Assert.Matches("TEST LINKS\\s+9\\s+41\\s+\\+5", Until("TEST LINKS"));
+        Do("key escape", "click menu-leaderboards");
+        string board = Regex.Match(Until("Stroke play]"), "\\[(Tour Week of [^\\]]*)\\]").Groups[1].Value;
+        Do("click " + board);
+        Until("1.  Ann   ·   41 strokes");
+        Do("key escape", "click menu-account", "click account-awards");
+        Until("SEASON " + DateTime.UtcNow.Year + "   ·   100 POINTS   ·   1ST");
+    }
+
+    [Fact]
+    public async Task AMatchIsMadeOnACloudCourseAndAcceptedByAFriend()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        CloudApiClient bob = await Member("Bob");
+        await Befriend(ann, bob);
+        await SaveCourse(ann);
+
+        Do("click account-back", "click menu-tile-compete", "click menu-matches");
+        Until("#matches-new");
+        Do("click matches-new");
+        string pick = Regex.Match(Until("PINE VALLEY TEST"), "#(match-course-\\w+)").Groups[1].Value;
+        Do("click " + pick, "click BOB", "click match-form-create");
+        Until("The match is made, and your friend is invited.");
+        Assert.True((await bob.AcceptMatchAsync((await bob.MyMatchesAsync()).Value.matches[0].id)).Ok);
+        Do("click matches-refresh");
+        Assert.Contains("Bob\nACCEPTED   ·   NOT PLAYED YET", Until("PLAYERS   ·   2 IN").Replace("\r", ""));
+    }
+
+    [Fact]
+    public async Task ALobbyIsMadeJoinedByAFriendAndHearsHimLive()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        CloudApiClient bob = await Member("Bob");
+        _server.MarkBoughtForTests("bob@example.test");
+        await bob.Session.SignInAsync("bob@example.test", Password, "Bob's computer");
+
+        Do("click account-back", "click menu-tile-compete", "click menu-online");
+        Until("#lobby-make");
+        Do("click lobby-make");
+        string code = Regex.Match(Until("PLAYERS   ·   1 OF 4"), "LOBBY (\\w{4}-\\w{4})").Groups[1].Value;
+        Assert.True((await bob.JoinLobbyAsync(code, Handedness.Right)).Ok);
+        // Bob's game joins the lobby's live link and says he is ready: Ann's lobby shows him without a refresh.
+        using var link = new LobbyLink(_server.BaseUrl, code.Replace("-", ""), bob.Session.AccessTokenAsync);
+        for (int i = 0; i < 50 && link.State != LobbyLinkState.Connected; i++) Thread.Sleep(100);
+        link.Send(new LobbyMessage { t = LobbyRules.Ready, ready = true });
+        Assert.Contains("ANN   ·   HOST\nREADY\nBOB\nREADY", Until("PLAYERS   ·   2 OF 4").Replace("\r", ""));
+    }
+
+    [Fact]
+    public async Task APlayersProfileChangedOnOneStartReachesTheNextThroughTheCloud()
+    {
+        Start();
+        await SignInBought("Ann");
+        var app = UnityEngine.Object.FindFirstObjectByType<LannoRexApp>();
+        var settings = app.Settings.Clone();
+        settings.players[0].handedness = Handedness.Left;
+        app.ApplySettings(settings);
+        Do("click account-sync");
+        Until("Your stats are up to date on your account.");
+
+        // The next start, on another computer: signing in brings the profile back.
+        Start();
+        Do("click menu-account", "click account-tab-signin", "type account-email ann@example.test", "type account-password " + Password, "click account-signin");
+        Until("You are signed in as Ann.");
+        Assert.Contains("RIGHT-HANDED · MIDDLE TEES", Do("click account-back"));
+        Until("LEFT-HANDED · MIDDLE TEES");
+    }
+}
