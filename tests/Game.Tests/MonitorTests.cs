@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using LannoRex.GameHost;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+// The launch monitors from the game's start: each test writes the data folder's settings.json (loopback, a free port),
+// starts the host, plays the far end on loopback and reads the printed screen.
+[Collection("Game host")]
+public class MonitorTests
+{
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    // Starts the game on a data folder holding these settings (no cloud, no mock shots, OpenConnect on the given port).
+    static Host Play(int port, string more = "")
+    {
+        string data = Directory.CreateTempSubdirectory("lannorex-monitors-").FullName;
+        File.WriteAllText(Path.Combine(data, "settings.json"),
+            "{\"host\":\"127.0.0.1\",\"port\":" + port + ",\"mockMode\":false,\"cloudApiUrl\":\"\"" + more + "}");
+        var host = new Host();
+        host.Start(data);
+        return host;
+    }
+
+    // Closes the game; the engine stand-in keeps its quit for the process, so the next test's game may run again.
+    static void Close(Host host)
+    {
+        host.Do("quit");
+        typeof(EngineLoop).GetProperty(nameof(EngineLoop.QuitRequested)).SetValue(null, false);
+    }
+
+    static string Screen(Host host) => host.Screen().Replace("\r", "");
+
+    // Lets the game run until its screen shows the text, for at most the given seconds of play.
+    static string WaitFor(Host host, string text, double seconds = 20)
+    {
+        for (double waited = 0; waited < seconds && !Screen(host).Contains(text); waited += 0.5)
+        {
+            System.Threading.Thread.Sleep(50);
+            host.Run(TimeSpan.FromSeconds(0.5));
+        }
+        return Screen(host);
+    }
+
+    // An OpenConnect sender: writes JSON, reads the game's replies one object at a time.
+    sealed class Sender : IDisposable
+    {
+        readonly TcpClient _client;
+        readonly NetworkStream _stream;
+        readonly LannoRex.Connectors.JsonObjectFramer _framer = new LannoRex.Connectors.JsonObjectFramer();
+        readonly System.Collections.Generic.List<string> _replies = new System.Collections.Generic.List<string>();
+
+        public Sender(int port)
+        {
+            _client = new TcpClient("127.0.0.1", port);
+            _stream = _client.GetStream();
+            _stream.ReadTimeout = 5000;
+        }
+
+        public void Send(string json)
+        {
+            var bytes = Encoding.UTF8.GetBytes(json);
+            _stream.Write(bytes, 0, bytes.Length);
+        }
+
+        public JObject Reply()
+        {
+            var buffer = new byte[4096];
+            while (_replies.Count == 0)
+            {
+                int n = _stream.Read(buffer, 0, buffer.Length);
+                if (n <= 0) throw new IOException("The game closed the connection.");
+                _framer.Append(Encoding.UTF8.GetString(buffer, 0, n), _replies);
+            }
+            string first = _replies[0];
+            _replies.RemoveAt(0);
+            return JObject.Parse(first);
+        }
+
+        public void Dispose() => _client.Dispose();
+    }
+
+    [Fact]
+    public void AnOpenConnectSendersShotFliesWithItsNumbersAndTheSenderIsAnswered()
+    {
+        int port = FreePort();
+        Host host = Play(port);
+        try
+        {
+            Assert.Contains("LISTENING ON PORT " + port, Screen(host));
+            Assert.Null(host.Do("click menu-range"));
+            using var sender = new Sender(port);
+            // Greeted with the player in hand.
+            JObject greeting = sender.Reply();
+            Assert.Equal(201, (int)greeting["Code"]);
+            Assert.Equal("RH", (string)greeting["Player"]["Handed"]);
+            Assert.Equal("DR", (string)greeting["Player"]["Club"]);
+
+            sender.Send("{\"DeviceID\":\"Sender\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\","
+                + "\"BallData\":{\"Speed\":150.0,\"SpinAxis\":-3.0,\"TotalSpin\":2600.0,\"HLA\":1.5,\"VLA\":12.0},"
+                + "\"ShotDataOptions\":{\"ContainsBallData\":true,\"ContainsClubData\":false}}");
+            Assert.Equal(200, (int)sender.Reply()["Code"]);
+            // A heartbeat is answered too.
+            sender.Send("{\"DeviceID\":\"Sender\",\"ShotDataOptions\":{\"IsHeartBeat\":true,\"LaunchMonitorIsReady\":true}}");
+            Assert.Equal(200, (int)sender.Reply()["Code"]);
+
+            Assert.Null(host.Do("click hud-details"));
+            string screen = WaitFor(host, "TOTAL\n2");
+            Assert.Contains("#1   ·   SENDER", screen);
+            Assert.Contains("BALL SPEED\n150.0 MPH", screen);
+            Assert.Contains("LAUNCH\n12.0°", screen);
+            Assert.Contains("DIRECTION\n1.5° R", screen);
+            Assert.Matches(@"CARRY\n2\d\d\.\d YD", screen);
+        }
+        finally { Close(host); }
+    }
+}
