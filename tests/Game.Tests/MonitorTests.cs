@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -124,5 +126,46 @@ public class MonitorTests
             Assert.Matches(@"CARRY\n2\d\d\.\d YD", screen);
         }
         finally { Close(host); }
+    }
+
+    // The host's build puts the link program in the MonitorLink folder beside its data folder, where the game looks.
+    static string HostData()
+    {
+        string bin = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        return Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "start", "GameHost", "bin", Path.GetFileName(bin), "net10.0"));
+    }
+
+    static Process[] LinkPrograms(string folder) => Process.GetProcessesByName("HomeNineLink")
+        .Where(p => { try { return p.MainModule.FileName.StartsWith(folder, StringComparison.Ordinal); } catch (Exception) { return false; } }).ToArray();
+
+    [Fact]
+    public void WithTheR10ChosenTheGameStartsTheLinkProgramItsShotsFlyAndClosingTheGameStopsIt()
+    {
+        string dataPath = Application.dataPath;
+        Application.dataPath = HostData();
+        string folder = Path.Combine(Path.GetDirectoryName(Application.dataPath), "MonitorLink");
+        Assert.True(File.Exists(LannoRex.Game.DirectLink.HelperPath()), "The host's build holds no link program at " + LannoRex.Game.DirectLink.HelperPath());
+        // The link's pretend R10, a hit a second.
+        Environment.SetEnvironmentVariable("HOMENINE_LINK_FAKE", "1");
+        Host host = null;
+        try
+        {
+            host = Play(FreePort(), ",\"directMonitor\":\"R10\",\"openConnectEnabled\":false");
+            Assert.Single(LinkPrograms(folder));
+            Assert.Null(host.Do("click menu-range"));
+            Assert.Null(host.Do("click hud-details"));
+            string screen = WaitFor(host, "GARMIN APPROACH R10\n");
+            Assert.Contains("MONITOR READY", screen);
+            Assert.Matches(@"#\d+   ·   GARMIN APPROACH R10\nBALL SPEED\n\d+\.\d MPH\nLAUNCH\n\d+\.\d°", screen);
+            Close(host);
+            host = null;
+            Assert.Empty(LinkPrograms(folder));
+        }
+        finally
+        {
+            if (host != null) Close(host);
+            Environment.SetEnvironmentVariable("HOMENINE_LINK_FAKE", null);
+            Application.dataPath = dataPath;
+        }
     }
 }
