@@ -25,9 +25,10 @@ public class MonitorTests
     }
 
     // Starts the game on a data folder holding these settings (no cloud, no mock shots, OpenConnect on the given port).
-    static Host Play(int port, string more = "")
+    static Host Play(int port, string more = "") => Play(Directory.CreateTempSubdirectory("lannorex-monitors-").FullName, port, more);
+
+    static Host Play(string data, int port, string more)
     {
-        string data = Directory.CreateTempSubdirectory("lannorex-monitors-").FullName;
         File.WriteAllText(Path.Combine(data, "settings.json"),
             "{\"host\":\"127.0.0.1\",\"port\":" + port + ",\"mockMode\":false,\"cloudApiUrl\":\"\"" + more + "}");
         var host = new Host();
@@ -167,5 +168,39 @@ public class MonitorTests
             Environment.SetEnvironmentVariable("HOMENINE_LINK_FAKE", null);
             Application.dataPath = dataPath;
         }
+    }
+
+    [Fact]
+    public void TheMonitorPickedInSettingsShowsItsRouteAndIsSaved()
+    {
+        string data = Directory.CreateTempSubdirectory("lannorex-monitors-").FullName;
+        int port = FreePort();
+        Host host = Play(data, port, "");
+        JObject Saved() => JObject.Parse(File.ReadAllText(Path.Combine(data, "settings.json")));
+        try
+        {
+            foreach (string command in new[] { "click menu-settings", "click settings-category-launch-monitor" })
+                Assert.Null(host.Do(command));
+            Assert.Contains("<CHOOSE ONE> #setting-monitor-pick", Screen(host));
+
+            // The R10 is read directly, over Bluetooth.
+            Assert.Null(host.Do("type setting-monitor-pick GARMIN APPROACH R10"));
+            Assert.Contains("Pair the R10 in your Bluetooth settings", Screen(host));
+            Assert.Null(host.Do("click settings-save"));
+            Assert.Equal("R10", (string)Saved()["directMonitor"]);
+            Assert.Equal("garmin-r10", (string)Saved()["launchMonitorId"]);
+
+            // A monitor read through its connector program comes in over OpenConnect.
+            foreach (string command in new[] { "click menu-settings", "click settings-category-launch-monitor" })
+                Assert.Null(host.Do(command));
+            Assert.Contains("<GARMIN APPROACH R10> #setting-monitor-pick", Screen(host));
+            Assert.Null(host.Do("type setting-monitor-pick UNEEKOR EYE XO"));
+            Assert.Contains("the MLM2PRO-GSPro Connector", Screen(host));
+            Assert.Null(host.Do("click settings-save"));
+            Assert.Equal("Off", (string)Saved()["directMonitor"]);
+            Assert.True((bool)Saved()["openConnectEnabled"]);
+            Assert.Equal("uneekor-eye-xo", (string)Saved()["launchMonitorId"]);
+        }
+        finally { Close(host); }
     }
 }
