@@ -203,4 +203,31 @@ public class MonitorTests
         }
         finally { Close(host); }
     }
+
+    [Fact]
+    public void ANovaOnLoopbackIsTakenOnAndItsShotFlies()
+    {
+        var control = new TcpListener(IPAddress.Loopback, 0);
+        control.Start();
+        Host host = Play(FreePort(), ",\"openConnectEnabled\":false,\"directMonitor\":\"Nova\",\"novaAddress\":\"127.0.0.1:" + ((IPEndPoint)control.LocalEndpoint).Port + "\"");
+        try
+        {
+            Assert.Null(host.Do("click menu-range"));
+            Assert.Null(host.Do("click hud-details"));
+            var accepting = control.AcceptTcpClientAsync();
+            for (int i = 0; i < 40 && !accepting.IsCompleted; i++) host.Run(TimeSpan.FromSeconds(0.25));
+            using TcpClient nova = accepting.Result;
+            var shot = Encoding.UTF8.GetBytes("{\"DeviceID\":\"Nova 123\",\"ShotNumber\":1,\"Units\":\"Yards\","
+                + "\"BallData\":{\"Speed\":120.5,\"VLA\":15.0,\"HLA\":-2.0,\"TotalSpin\":4000,\"SpinAxis\":5.0},\"ShotDataOptions\":{\"ContainsBallData\":true}}");
+            nova.GetStream().Write(shot, 0, shot.Length);
+            string screen = WaitFor(host, "TOTAL\n1");
+            Assert.Contains("MONITOR READY", screen);
+            Assert.Contains("   ·   NOVA 123\nBALL SPEED\n120.5 MPH\nLAUNCH\n15.0°\nDIRECTION\n2.0° L", screen);
+        }
+        finally
+        {
+            Close(host);
+            control.Stop();
+        }
+    }
 }
