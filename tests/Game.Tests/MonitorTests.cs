@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using LannoRex.Connectors.Direct;
+using LannoRex.Connectors.Mevo;
 using LannoRex.GameHost;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -228,6 +230,137 @@ public class MonitorTests
         {
             Close(host);
             control.Stop();
+        }
+    }
+
+    // A Mevo's end on loopback: answers each command the way the session's operations wait for it, and, once armed
+    // and told to, plays one shot (the trigger, the radar's flight, then processed and idle).
+    sealed class MevoFarEnd
+    {
+        readonly NetworkStream _stream;
+        int _dspState = 1;
+        bool _armed;
+
+        public MevoFarEnd(NetworkStream stream) { _stream = stream; }
+
+        void Send(MevoBus from, byte type, byte[] payload)
+        {
+            var bytes = new MevoFrame(MevoBus.App, from, type, payload).Encode();
+            _stream.Write(bytes, 0, bytes.Length);
+        }
+
+        static byte[] Sized(int length, int first = 0, int second = 0)
+        {
+            var p = new byte[length];
+            p[0] = (byte)first;
+            p[1] = (byte)second;
+            return p;
+        }
+
+        void Text(byte type, string text) => Send(MevoBus.Avr, type, Encoding.ASCII.GetBytes(text));
+
+        void Answer(MevoFrame c)
+        {
+            MevoBus bus = c.Destination;
+            switch (c.Type)
+            {
+                case 0xAA: Send(bus, 0xAA, bus == MevoBus.Dsp ? Sized(64, 0x80, _dspState) : Sized(25, 24, 1)); break;
+                case 0x48: Send(bus, 0xC8, Sized(3, 2, 7)); break;
+                case 0x67:
+                    var info = new byte[76];
+                    Encoding.ASCII.GetBytes("Mevo+").CopyTo(info, 28);
+                    Send(bus, 0xE7, info);
+                    break;
+                case 0xFD: case 0x9B: case 0xDE: case 0xA5: case 0xA4: Send(bus, c.Type, Sized(40, 39)); break;
+                case 0x21: Send(bus, 0xA0, Sized(4, 3)); break;
+                case 0xBE: Send(bus, 0xBF, Sized(8, 7)); break;
+                case 0xD2: Send(bus, 0xD3, Sized(8, 7)); break;
+                case 0xD0: Send(bus, 0xD1, Sized(8, 7)); break;
+                case 0x23: Send(bus, 0xA2, Sized(8, 7)); break;
+                case 0x83: Send(bus, 0x82, Sized(52, 51)); break;
+                case 0x6D: Send(MevoBus.Pi, 0xED, Sized(50, 49)); break;
+                case 0xBF: case 0x82: case 0x81: Send(bus, 0x95, new byte[] { 2, 0, c.Type }); break;
+                case 0xB0:
+                    Send(bus, 0x95, new byte[] { 2, 0, 0xB0 });
+                    _armed = c.Payload.Length > 1 && c.Payload[1] == 1;
+                    _dspState = _armed ? 6 : 1;
+                    Text(0xE3, _armed ? "ARMED" : "ARMED CANCELLED");
+                    break;
+            }
+        }
+
+        void Shoot(double speedMps, double launchDeg, double carryMeters)
+        {
+            _armed = false;
+            Text(0xE5, "BALL TRIGGER");
+            var flight = new byte[157];
+            var p = new System.Collections.Generic.List<byte>();
+            MevoCodec.WriteInt24(p, (int)Math.Round(speedMps * 1000));
+            MevoCodec.WriteInt24(p, -2000);
+            MevoCodec.WriteInt24(p, (int)Math.Round(launchDeg * 1000));
+            MevoCodec.WriteInt24(p, (int)Math.Round(carryMeters * 1000));
+            p.CopyTo(flight, 16);
+            p.Clear();
+            MevoCodec.WriteInt24(p, 3000);
+            MevoCodec.WriteInt24(p, 300);
+            p.CopyTo(flight, 43);
+            Send(MevoBus.Avr, 0xD4, flight);
+            Text(0xE5, "PROCESSED");
+            Text(0xE5, "IDLE");
+        }
+
+        // Plays the Mevo until the connection ends; shoots once when shoot() says so and the game has it ready.
+        public void Run(Func<bool> shoot, double speedMps, double launchDeg, double carryMeters)
+        {
+            var splitter = new MevoFrameSplitter();
+            var frames = new System.Collections.Generic.List<byte[]>();
+            var buffer = new byte[8192];
+            bool shot = false;
+            _stream.ReadTimeout = 200;
+            while (true)
+            {
+                int n = 0;
+                try { n = _stream.Read(buffer, 0, buffer.Length); }
+                catch (IOException e) when (e.InnerException is SocketException s && s.SocketErrorCode == SocketError.TimedOut) { }
+                catch (Exception) { return; }
+                frames.Clear();
+                splitter.Feed(buffer, n, frames);
+                foreach (var wire in frames)
+                    if (MevoFrame.TryParse(wire, out MevoFrame command, out _)) Answer(command);
+                if (!shot && _armed && shoot())
+                {
+                    shot = true;
+                    Shoot(speedMps, launchDeg, carryMeters);
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public void AMevoOnLoopbackIsTakenOnAndItsShotIsDecodedAndFlown()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Host host = Play(FreePort(), ",\"openConnectEnabled\":false,\"directMonitor\":\"Mevo\",\"mevoCamera\":\"BallOnly\",\"mevoAddress\":\"127.0.0.1:"
+            + ((IPEndPoint)listener.LocalEndpoint).Port + "\"");
+        TcpClient mevo = null;
+        try
+        {
+            Assert.Null(host.Do("click menu-range"));
+            Assert.Null(host.Do("click hud-details"));
+            var accepting = listener.AcceptTcpClientAsync();
+            for (int i = 0; i < 40 && !accepting.IsCompleted; i++) host.Run(TimeSpan.FromSeconds(0.25));
+            mevo = accepting.Result;
+            var far = new MevoFarEnd(mevo.GetStream());
+            System.Threading.Tasks.Task.Run(() => far.Run(() => LannoRex.Game.DirectLink.State == DirectLinkState.Ready, 61.68, 14.0, 150.0));
+            string screen = WaitFor(host, "TOTAL\n1");
+            Assert.Contains("   ·   MEVO+\nBALL SPEED\n138.0 MPH\nLAUNCH\n14.0°\nDIRECTION\n2.0°", screen);
+        }
+        finally
+        {
+            Close(host);
+            mevo?.Dispose();
+            listener.Stop();
         }
     }
 }
