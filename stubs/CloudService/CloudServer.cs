@@ -38,6 +38,7 @@ namespace CloudService
             AccountRoutes();
             SocialRoutes();
             PlayRoutes();
+            MapRoutes();
         }
 
         public int Port { get; }

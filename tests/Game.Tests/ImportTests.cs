@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using CloudService;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.GameHost;
+using Xunit;
+
+// Course import and the course designer, from the host's course menu, with the online service's
+// stand-in serving the map from the data in Import/.
+[Collection("GameHost")]
+public class ImportTests
+{
+    static string Maps([CallerFilePath] string here = null) => Path.Combine(Path.GetDirectoryName(here), "Import");
+
+    // A fresh data folder whose cloud address is the stand-in; the game started, its full game
+    // unlocked by the licence's test hook as a test may, and the course menu opened from PLAY.
+    static Host Started(CloudServer server, out string data)
+    {
+        data = Path.Combine(Path.GetTempPath(), "lannorex-import-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        SettingsStore.Save(Path.Combine(data, "settings.json"), new LannoRexSettings { cloudApiUrl = server.BaseUrl });
+        var host = new Host();
+        host.Start(data);
+        GameLicense.UnlockForTests = true;
+        Assert.Null(host.Do("key escape"));
+        Assert.Null(host.Do("click menu-course"));
+        return host;
+    }
+
+    // The import runs on the game's own threads: the game goes on until the screen shows the text.
+    static string Until(Host host, string text)
+    {
+        for (int i = 0; i < 300 && !host.Screen().Contains(text); i++)
+        {
+            Thread.Sleep(50);
+            host.Run(TimeSpan.FromSeconds(0.05));
+        }
+        string screen = host.Screen();
+        Assert.True(screen.Contains(text), "The screen never showed \"" + text + "\":\n" + screen);
+        return screen;
+    }
+
+    static CloudServer MapServer(bool maps = true)
+    {
+        var server = new CloudServer(0, TextWriter.Null);
+        if (maps) server.ServeMaps(Maps());
+        server.Start();
+        return server;
+    }
+
+    [Fact]
+    public void ACourseSearchedByNameIsImportedSavedAndListed()
+    {
+        using CloudServer server = MapServer();
+        Host host = Started(server, out string data);
+        host.Do("click course-import");
+        host.Do("type import-query kinloch");
+        host.Do("click import-search");
+        Until(host, "Kinloch Links was found. Press IMPORT to bring it in.");
+        host.Do("click import-go");
+        // Two holes are fewer than a course has: the import asks before it goes on.
+        Until(host, "Only 2 holes are on the map.");
+        host.Do("click IMPORT ANYWAY");
+        Until(host, "Kinloch Links is imported.");
+
+        string file = Assert.Single(Directory.GetFiles(Path.Combine(data, "Courses"), "*.json"));
+        CourseSpec course = CourseStore.FromJson(File.ReadAllText(file));
+        Assert.Equal("Kinloch Links", course.name);
+        Assert.Equal(new[] { 4, 3 }, course.holes.Select(hole => hole.par));
+        Assert.Equal("way/100", course.survey.sourceId);
+        Assert.Contains(course.survey.areas, area => area.kind == SurveyAreaKind.Bunker);
+        Assert.Contains(course.survey.areas, area => area.kind == SurveyAreaKind.Water);
+        // The ground is the stand-in's height grid, read from the terrarium tiles it drew.
+        Assert.InRange(course.survey.terrain.baseHeight, 100, 150);
+
+        host.Do("click import-close");
+        Assert.Contains("KINLOCH LINKS", host.Screen());
+    }
+
+    [Fact]
+    public void ASearchWithNoMatchAndAServerWithoutMapsAreReported()
+    {
+        using CloudServer server = MapServer();
+        Host host = Started(server, out _);
+        host.Do("click course-import");
+        host.Do("type import-query nowhere");
+        host.Do("click import-search");
+        Until(host, "No golf course was found by that name.");
+
+        using CloudServer off = MapServer(maps: false);
+        host = Started(off, out _);
+        host.Do("click course-import");
+        host.Do("type import-query kinloch");
+        host.Do("click import-search");
+        Until(host, "Course import is switched off on this server.");
+    }
+}
