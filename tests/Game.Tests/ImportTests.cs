@@ -18,10 +18,12 @@ public class ImportTests
 
     // A fresh data folder whose cloud address is the stand-in; the game started, its full game
     // unlocked by the licence's test hook as a test may, and the course menu opened from PLAY.
-    static Host Started(CloudServer server, out string data)
+    static Host Started(CloudServer server, out string data) => Started(server, data = NewData());
+
+    static string NewData() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lannorex-import-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    static Host Started(CloudServer server, string data)
     {
-        data = Path.Combine(Path.GetTempPath(), "lannorex-import-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(data);
         SettingsStore.Save(Path.Combine(data, "settings.json"), new LannoRexSettings { cloudApiUrl = server.BaseUrl });
         var host = new Host();
         host.Start(data);
@@ -97,5 +99,24 @@ public class ImportTests
         host.Do("type import-query kinloch");
         host.Do("click import-search");
         Until(host, "Course import is switched off on this server.");
+    }
+
+    [Fact]
+    public void ADesignedHoleChangedIsSavedAndReadBack()
+    {
+        using CloudServer server = MapServer();
+        Host host = Started(server, out string data);
+        foreach (string line in new[] { "click course-library-new", "type course-name Test Design", "click course-columns-tab-2",
+                     "click hole-par-5", "type hole-length 500", "click course-columns-tab-1", "click course-save" })
+            Assert.Null(host.Do(line));
+        Assert.Contains("The course is saved to", host.Screen());
+
+        CourseSpec saved = CourseStore.FromJson(File.ReadAllText(Path.Combine(data, "Courses", "Test-Design.course.json")));
+        Assert.Equal(5, saved.holes[0].par);
+        Assert.Equal(500, saved.holes[0].lengthMeters, 0);
+
+        // The next start reads it back into the course picker, with its new par.
+        host = Started(server, data);
+        Assert.Contains("TEST DESIGN\n  9 HOLES · PAR " + saved.holes.Sum(hole => hole.par) + " ·", host.Screen());
     }
 }
