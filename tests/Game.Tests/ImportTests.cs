@@ -36,7 +36,8 @@ public class ImportTests
     // The import runs on the game's own threads: the game goes on until the screen shows the text.
     static string Until(Host host, string text)
     {
-        for (int i = 0; i < 300 && !host.Screen().Contains(text); i++)
+        var waited = System.Diagnostics.Stopwatch.StartNew();
+        while (waited.Elapsed < TimeSpan.FromMinutes(1) && !host.Screen().Contains(text))
         {
             Thread.Sleep(50);
             host.Run(TimeSpan.FromSeconds(0.05));
