@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using CloudService;
+using LannoRex.Connectors.CourseImport;
 using LannoRex.Core;
 using LannoRex.Game;
 using LannoRex.GameHost;
@@ -22,12 +23,13 @@ public class ImportTests
 
     static string NewData() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lannorex-import-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    static Host Started(CloudServer server, string data)
+    static Host Started(CloudServer server, string data, bool courseMenu = true)
     {
         SettingsStore.Save(Path.Combine(data, "settings.json"), new LannoRexSettings { cloudApiUrl = server.BaseUrl });
         var host = new Host();
         host.Start(data);
         GameLicense.UnlockForTests = true;
+        if (!courseMenu) return host;
         Assert.Null(host.Do("key escape"));
         Assert.Null(host.Do("click menu-course"));
         return host;
@@ -119,5 +121,35 @@ public class ImportTests
         // The next start reads it back into the course picker, with its new par.
         host = Started(server, data);
         Assert.Contains("TEST DESIGN\n  9 HOLES · PAR " + saved.holes.Sum(hole => hole.par) + " ·", host.Screen());
+    }
+
+    [Fact]
+    public void ASavedCourseWithoutAPropertyLineGetsOneFromTheMapWhileTheGameRuns()
+    {
+        using CloudServer server = MapServer();
+        string data = NewData(), folder = Path.Combine(data, "Courses");
+        CourseSpec course;
+        using (var http = new HttpWebClient("test"))
+        {
+            var service = CourseImportService.ThroughServer(http, server.BaseUrl);
+            course = service.ImportAsync(service.SearchAsync("kinloch", CancellationToken.None).Result.Single(), null, CancellationToken.None).Result.Courses[0];
+        }
+        // As an older import left it: no line of its own.
+        course.survey.propertyLine = null;
+        course.survey.boundary = null;
+        course.survey.boundaryCutouts = null;
+        string file = Path.GetFileName(CourseStore.Save(folder, course));
+
+        // The game's upkeep sweeps the saved courses a while after the start, out of the menus.
+        Host host = Started(server, data, courseMenu: false);
+        var waited = System.Diagnostics.Stopwatch.StartNew();
+        while (waited.Elapsed < TimeSpan.FromMinutes(1) && PropertyLineRecord.Load(folder).Find(file)?.state != "line")
+        {
+            Thread.Sleep(50);
+            host.Run(TimeSpan.FromSeconds(0.5));
+        }
+        Assert.Equal("line", PropertyLineRecord.Load(folder).Find(file)?.state);
+        CourseSpec kept = CourseStore.FromJson(File.ReadAllText(Path.Combine(folder, file)));
+        Assert.Equal(PropertyLineKind.Map, PropertyLineUpdate.KindOf(kept.survey));
     }
 }
