@@ -84,6 +84,20 @@ public class ImportTests
 
         host.Do("click import-close");
         Assert.Contains("KINLOCH LINKS", host.Screen());
+
+        // Its mapped trees felled in the tree editor and put back, then felled again and saved.
+        var menu = UnityEngine.Object.FindFirstObjectByType<CourseMenu>();
+        Assert.Null(host.Do("click course-trees-edit"));
+        var waited = System.Diagnostics.Stopwatch.StartNew();
+        while (!menu.IsTreeEditorReady && waited.Elapsed < TimeSpan.FromSeconds(30)) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
+        menu.TreeEditorCounts(out int trees, out _);
+        Assert.Equal(5, trees);
+        Assert.Equal(5, menu.EditTreesAt(0, 0, 5000, false));
+        Assert.Equal(5, menu.EditTreesAt(0, 0, 5000, true));
+        Assert.Equal(5, menu.EditTreesAt(0, 0, 5000, false));
+        Assert.Null(host.Do("click course-trees-done"));
+        Assert.Null(host.Do("click course-save"));
+        Assert.Equal(5, SurveyPoints.Count(CourseStore.FromJson(File.ReadAllText(file)).survey.treesRemoved));
     }
 
     [Fact]
