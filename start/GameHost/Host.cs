@@ -42,6 +42,7 @@ namespace LannoRex.GameHost
         public void Start(string dataFolder = null)
         {
             if (dataFolder != null) Application.persistentDataPath = dataFolder;
+            EngineLoop.Begin();
             Scenes.Register();
             _startUp = StartUpMethods(typeof(LannoRexApp).Assembly, Assembly.Load("LannoRexSwingPose"));
             foreach (RuntimeInitializeLoadType when in BeforeScene) RunStartUp(when);

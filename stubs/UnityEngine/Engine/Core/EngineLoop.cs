@@ -24,6 +24,9 @@ namespace UnityEngine
         /// <summary>True once the game called Application.Quit or the host called Quit.</summary>
         public static bool QuitRequested { get; private set; }
 
+        /// <summary>Begins a run of the game: a host that starts the game again after a quit (as a new process would) gets frames again.</summary>
+        public static void Begin() => QuitRequested = false;
+
         internal static void Register(MonoBehaviour behaviour)
         {
             s_behaviours.Add(behaviour);
