@@ -9,7 +9,7 @@ using Xunit;
 
 // The skills games, range games, drills and the short game: the licence gate from the host, then each game from
 // behind it, started as its menu starts it and played with launch-monitor shots.
-[Collection("Host")]
+[Collection("Game host")]
 public class SkillsTests : IDisposable
 {
     // The unlock is a test's own and ends with it.
@@ -19,6 +19,8 @@ public class SkillsTests : IDisposable
     {
         data = Path.Combine(Path.GetTempPath(), "skills-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
+        // Another test's "quit" stays on the engine stand-in's one state; a new start plays again.
+        typeof(UnityEngine.EngineLoop).GetProperty("QuitRequested").SetValue(null, false);
         var host = new Host();
         host.Start(data);
         return host;
@@ -32,6 +34,17 @@ public class SkillsTests : IDisposable
         skills.Range.Configure(skills.Range.Tee, Array.ConvertAll(flags, meters =>
             new DrivingRange.TargetGreen { center = new UnityEngine.Vector3(0, 0, meters), radius = 9 }));
         return skills;
+    }
+
+    // The course scene is built partly off the player loop, so its loading is waited for in real time too.
+    static void CourseLoaded(Host host)
+    {
+        for (int i = 0; i < 300 && (ScreenCurtain.LoadsBegun == 0 || ScreenCurtain.IsClosed); i++)
+        {
+            host.Run(TimeSpan.FromSeconds(0.5));
+            System.Threading.Thread.Sleep(50);
+        }
+        host.Run(TimeSpan.FromSeconds(3));
     }
 
     // A launch monitor's shot as Open Connect carries it, handed to the app as the Open Connect link hands it.
@@ -60,6 +73,8 @@ public class SkillsTests : IDisposable
         SkillsChallenge skills = OnTheRange(host, 60);
         skills.StartGame(SkillsGameKind.ClosestToPin, 0, 3);
         Assert.Null(skills.Game);
+        CourseDrill.Clear();
+        ShortGameSession.Clear();
         RoundStarter.StartDrill(new DrillSetup { Kind = DrillKind.UpAndDown, BallsPerStation = 3, Players = 1 }, "Course");
         Assert.Null(CourseDrill.Selected);
         RoundStarter.StartShortGame(new ShortGameSetup(), null, "Course");
@@ -169,5 +184,34 @@ public class SkillsTests : IDisposable
         Shot(host, 60, 30, 6000);
         SkillsAttempt balloon = skills.Game.Attempts[0];
         Assert.Equal(InflatableScoring.Points(InflatableScoring.Radius(9), balloon.MissMeters), balloon.Points);
+    }
+
+    [Fact]
+    public void ALongDriveDrillScoresEachStationAndShowsItsResults()
+    {
+        Host host = StartHost(out string data);
+        Assert.Null(host.Do("click menu-range"));
+        GameLicense.UnlockForTests = true;
+        RoundStarter.StartDrill(new DrillSetup { Kind = DrillKind.LongDrive, BallsPerStation = 1, Players = 1 }, "Course");
+        CourseLoaded(host);
+        CourseDrillRunner drill = UnityEngine.Object.FindFirstObjectByType<CoursePlayer>().Drill;
+        Assert.Contains("LONG DRIVE", host.Screen());
+        int total = 0;
+        for (int station = 0; station < 6; station++)
+        {
+            if (drill.WaitingForNext) drill.Next();
+            Shot(host, 140, 12, 2800);
+            host.Run(TimeSpan.FromSeconds(6));
+            Assert.True(drill.LastAttempt.Points > 0);
+            total += drill.LastAttempt.Points;
+        }
+
+        Assert.True(drill.IsOver);
+        Assert.Equal(total, drill.Game.TotalPoints(0));
+        Assert.Contains("6/6 fairways", host.Screen());
+        Assert.Contains("NEW BEST!", host.Screen());
+        SkillsBest best = Assert.Single(SkillsBests.Load(Path.Combine(data, SkillsBestsStore.FileName)).bests);
+        Assert.Equal("LongDrive", best.game);
+        Assert.Equal(total, best.score);
     }
 }
