@@ -214,4 +214,28 @@ public class SkillsTests : IDisposable
         Assert.Equal("LongDrive", best.game);
         Assert.Equal(total, best.score);
     }
+
+    [Fact]
+    public void AShortGameOnThePuttingGreenKeepsEachBallInItsRecord()
+    {
+        Host host = StartHost(out string data);
+        Assert.Null(host.Do("click menu-range"));
+        GameLicense.UnlockForTests = true;
+        var setup = new ShortGameSetup { Kind = ShortGameKind.Putting };
+        RoundStarter.StartShortGame(setup, null, "Course");
+        Assert.True(ShortGameSession.OnPracticeGround);
+        CourseLoaded(host);
+        ShortGameRunner game = UnityEngine.Object.FindFirstObjectByType<CoursePlayer>().ShortGame;
+        Assert.Contains("PUTTING   ·   BALL 1", host.Screen());
+
+        Shot(host, 4, 0, 0);
+        host.Run(TimeSpan.FromSeconds(6));
+        Assert.Contains("PUTTING   ·   BALL 2", host.Screen());
+        ShortGameBall ball = Assert.Single(ShortGameRecord.Load(Path.Combine(data, ShortGameStore.FileName)).balls);
+        Assert.Equal(ShortGameKind.Putting, ball.kind);
+        Assert.Equal(game.Session, ball.session);
+        Assert.False(ball.mock);
+        Assert.InRange(ball.from, setup.MinMeters, setup.MaxMeters);
+        Assert.True(ball.holed || ball.rest > 0);
+    }
 }
