@@ -273,4 +273,42 @@ public class CourseTests
         Assert.Contains("PUTTS " + stats.Putts, host.Screen());
         Assert.Null(SavedRoundStore.Load(CoursePlayer.RoundFolder));
     }
+
+    // A typed shot straight at the cup that comes to rest on the given surface.
+    static ManualShotRequest Into(LannoRexApp app, HoleController hole, SurfaceType surface)
+    {
+        ShotSetup setup = hole.GetShotSetup();
+        Vec3 to = (hole.CupPosition - setup.StartPosition).Horizontal;
+        var simulator = new BallSimulator(null, app.Surfaces);
+        for (double speed = 5; speed < 70; speed += 0.5)
+        {
+            var request = new ManualShotRequest { Type = ManualShotType.Pitch, SpeedMps = speed, LaunchAngleDeg = 16, SpinRpm = 4000,
+                DirectionDeg = UnitConversion.RadToDeg(Math.Atan2(to.X, to.Z) - setup.AimHeadingRad) };
+            ShotResult result = simulator.Simulate(hole.PrepareShot(ManualShotSource.BuildShot(request)), setup, app.Environment, hole.Ground, hole.Obstacles, hole.CupPosition);
+            if (result.RestSurface == surface) return request;
+        }
+        throw new InvalidOperationException("No shot rests on " + surface + ".");
+    }
+
+    [Fact]
+    public void TheShowcaseHolesWaterOffersADropAndTheDropCostsAStroke()
+    {
+        Host host = Behind(Exact);
+        Assert.Null(host.Do("click menu-showcase"));
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Assert.Equal(SignatureHole.Create().name, Find<CoursePlayer>().Course.name);
+
+        Find<LannoRexApp>().ManualSource.Fire(Into(Find<LannoRexApp>(), hole, SurfaceType.Water));
+        RunUntil(host, () => hole.ReliefPending, 20);
+        string card = host.Screen();
+        Assert.Contains("IN THE WATER", card);
+        Assert.Contains("1 PENALTY STROKE", card);
+        Assert.Contains("REPLAY", card);
+        Assert.Null(host.Do("key enter"));
+        RunUntil(host, () => !hole.ReliefPending && !hole.DropInProgress, 10);
+        Assert.NotNull(hole.LastRelief);
+        Assert.Equal(2, hole.Strokes);
+        Assert.NotEqual(SurfaceType.Water, hole.Lie);
+    }
 }
