@@ -1,0 +1,366 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using LannoRex.Connectors.Direct;
+using LannoRex.Connectors.Mevo;
+using LannoRex.GameHost;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+// The launch monitors from the game's start: each test writes the data folder's settings.json (loopback, a free port),
+// starts the host, plays the far end on loopback and reads the printed screen.
+[Collection("Game host")]
+public class MonitorTests
+{
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    // Starts the game on a data folder holding these settings (no cloud, no mock shots, OpenConnect on the given port).
+    static Host Play(int port, string more = "") => Play(Directory.CreateTempSubdirectory("lannorex-monitors-").FullName, port, more);
+
+    static Host Play(string data, int port, string more)
+    {
+        File.WriteAllText(Path.Combine(data, "settings.json"),
+            "{\"host\":\"127.0.0.1\",\"port\":" + port + ",\"mockMode\":false,\"cloudApiUrl\":\"\"" + more + "}");
+        var host = new Host();
+        host.Start(data);
+        return host;
+    }
+
+    // Closes the game; the engine stand-in keeps its quit for the process, so the next test's game may run again.
+    static void Close(Host host)
+    {
+        host.Do("quit");
+        typeof(EngineLoop).GetProperty(nameof(EngineLoop.QuitRequested)).SetValue(null, false);
+    }
+
+    static string Screen(Host host) => host.Screen().Replace("\r", "");
+
+    // Lets the game run until its screen shows the text, for at most the given seconds of play.
+    static string WaitFor(Host host, string text, double seconds = 20)
+    {
+        for (double waited = 0; waited < seconds && !Screen(host).Contains(text); waited += 0.5)
+        {
+            System.Threading.Thread.Sleep(50);
+            host.Run(TimeSpan.FromSeconds(0.5));
+        }
+        return Screen(host);
+    }
+
+    // An OpenConnect sender: writes JSON, reads the game's replies one object at a time.
+    sealed class Sender : IDisposable
+    {
+        readonly TcpClient _client;
+        readonly NetworkStream _stream;
+        readonly LannoRex.Connectors.JsonObjectFramer _framer = new LannoRex.Connectors.JsonObjectFramer();
+        readonly System.Collections.Generic.List<string> _replies = new System.Collections.Generic.List<string>();
+
+        public Sender(int port)
+        {
+            _client = new TcpClient("127.0.0.1", port);
+            _stream = _client.GetStream();
+            _stream.ReadTimeout = 5000;
+        }
+
+        public void Send(string json)
+        {
+            var bytes = Encoding.UTF8.GetBytes(json);
+            _stream.Write(bytes, 0, bytes.Length);
+        }
+
+        public JObject Reply()
+        {
+            var buffer = new byte[4096];
+            while (_replies.Count == 0)
+            {
+                int n = _stream.Read(buffer, 0, buffer.Length);
+                if (n <= 0) throw new IOException("The game closed the connection.");
+                _framer.Append(Encoding.UTF8.GetString(buffer, 0, n), _replies);
+            }
+            string first = _replies[0];
+            _replies.RemoveAt(0);
+            return JObject.Parse(first);
+        }
+
+        public void Dispose() => _client.Dispose();
+    }
+
+    [Fact]
+    public void AnOpenConnectSendersShotFliesWithItsNumbersAndTheSenderIsAnswered()
+    {
+        int port = FreePort();
+        Host host = Play(port);
+        try
+        {
+            Assert.Contains("LISTENING ON PORT " + port, Screen(host));
+            Assert.Null(host.Do("click menu-range"));
+            using var sender = new Sender(port);
+            // Greeted with the player in hand.
+            JObject greeting = sender.Reply();
+            Assert.Equal(201, (int)greeting["Code"]);
+            Assert.Equal("RH", (string)greeting["Player"]["Handed"]);
+            Assert.Equal("DR", (string)greeting["Player"]["Club"]);
+
+            sender.Send("{\"DeviceID\":\"Sender\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\","
+                + "\"BallData\":{\"Speed\":150.0,\"SpinAxis\":-3.0,\"TotalSpin\":2600.0,\"HLA\":1.5,\"VLA\":12.0},"
+                + "\"ShotDataOptions\":{\"ContainsBallData\":true,\"ContainsClubData\":false}}");
+            Assert.Equal(200, (int)sender.Reply()["Code"]);
+            // A heartbeat is answered too.
+            sender.Send("{\"DeviceID\":\"Sender\",\"ShotDataOptions\":{\"IsHeartBeat\":true,\"LaunchMonitorIsReady\":true}}");
+            Assert.Equal(200, (int)sender.Reply()["Code"]);
+
+            Assert.Null(host.Do("click hud-details"));
+            string screen = WaitFor(host, "TOTAL\n2");
+            Assert.Contains("#1   ·   SENDER", screen);
+            Assert.Contains("BALL SPEED\n150.0 MPH", screen);
+            Assert.Contains("LAUNCH\n12.0°", screen);
+            Assert.Contains("DIRECTION\n1.5° R", screen);
+            Assert.Matches(@"CARRY\n2\d\d\.\d YD", screen);
+        }
+        finally { Close(host); }
+    }
+
+    // The host's build puts the link program in the MonitorLink folder beside its data folder, where the game looks.
+    static string HostData()
+    {
+        string bin = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        return Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "start", "GameHost", "bin", Path.GetFileName(bin), "net10.0"));
+    }
+
+    static Process[] LinkPrograms(string folder) => Process.GetProcessesByName("HomeNineLink")
+        .Where(p => { try { return p.MainModule.FileName.StartsWith(folder, StringComparison.Ordinal); } catch (Exception) { return false; } }).ToArray();
+
+    [Fact]
+    public void WithTheR10ChosenTheGameStartsTheLinkProgramItsShotsFlyAndClosingTheGameStopsIt()
+    {
+        string dataPath = Application.dataPath;
+        Application.dataPath = HostData();
+        string folder = Path.Combine(Path.GetDirectoryName(Application.dataPath), "MonitorLink");
+        Assert.True(File.Exists(LannoRex.Game.DirectLink.HelperPath()), "The host's build holds no link program at " + LannoRex.Game.DirectLink.HelperPath());
+        // The link's pretend R10, a hit a second.
+        Environment.SetEnvironmentVariable("HOMENINE_LINK_FAKE", "1");
+        Host host = null;
+        try
+        {
+            host = Play(FreePort(), ",\"directMonitor\":\"R10\",\"openConnectEnabled\":false");
+            Assert.Single(LinkPrograms(folder));
+            Assert.Null(host.Do("click menu-range"));
+            Assert.Null(host.Do("click hud-details"));
+            string screen = WaitFor(host, "GARMIN APPROACH R10\n");
+            Assert.Contains("MONITOR READY", screen);
+            Assert.Matches(@"#\d+   ·   GARMIN APPROACH R10\nBALL SPEED\n\d+\.\d MPH\nLAUNCH\n\d+\.\d°", screen);
+            Close(host);
+            host = null;
+            Assert.Empty(LinkPrograms(folder));
+        }
+        finally
+        {
+            if (host != null) Close(host);
+            Environment.SetEnvironmentVariable("HOMENINE_LINK_FAKE", null);
+            Application.dataPath = dataPath;
+        }
+    }
+
+    [Fact]
+    public void TheMonitorPickedInSettingsShowsItsRouteAndIsSaved()
+    {
+        string data = Directory.CreateTempSubdirectory("lannorex-monitors-").FullName;
+        int port = FreePort();
+        Host host = Play(data, port, "");
+        JObject Saved() => JObject.Parse(File.ReadAllText(Path.Combine(data, "settings.json")));
+        try
+        {
+            foreach (string command in new[] { "click menu-settings", "click settings-category-launch-monitor" })
+                Assert.Null(host.Do(command));
+            Assert.Contains("<CHOOSE ONE> #setting-monitor-pick", Screen(host));
+
+            // The R10 is read directly, over Bluetooth.
+            Assert.Null(host.Do("type setting-monitor-pick GARMIN APPROACH R10"));
+            Assert.Contains("Pair the R10 in your Bluetooth settings", Screen(host));
+            Assert.Null(host.Do("click settings-save"));
+            Assert.Equal("R10", (string)Saved()["directMonitor"]);
+            Assert.Equal("garmin-r10", (string)Saved()["launchMonitorId"]);
+
+            // A monitor read through its connector program comes in over OpenConnect.
+            foreach (string command in new[] { "click menu-settings", "click settings-category-launch-monitor" })
+                Assert.Null(host.Do(command));
+            Assert.Contains("<GARMIN APPROACH R10> #setting-monitor-pick", Screen(host));
+            Assert.Null(host.Do("type setting-monitor-pick UNEEKOR EYE XO"));
+            Assert.Contains("the MLM2PRO-GSPro Connector", Screen(host));
+            Assert.Null(host.Do("click settings-save"));
+            Assert.Equal("Off", (string)Saved()["directMonitor"]);
+            Assert.True((bool)Saved()["openConnectEnabled"]);
+            Assert.Equal("uneekor-eye-xo", (string)Saved()["launchMonitorId"]);
+        }
+        finally { Close(host); }
+    }
+
+    [Fact]
+    public void ANovaOnLoopbackIsTakenOnAndItsShotFlies()
+    {
+        var control = new TcpListener(IPAddress.Loopback, 0);
+        control.Start();
+        Host host = Play(FreePort(), ",\"openConnectEnabled\":false,\"directMonitor\":\"Nova\",\"novaAddress\":\"127.0.0.1:" + ((IPEndPoint)control.LocalEndpoint).Port + "\"");
+        try
+        {
+            Assert.Null(host.Do("click menu-range"));
+            Assert.Null(host.Do("click hud-details"));
+            var accepting = control.AcceptTcpClientAsync();
+            for (int i = 0; i < 40 && !accepting.IsCompleted; i++) host.Run(TimeSpan.FromSeconds(0.25));
+            using TcpClient nova = accepting.Result;
+            var shot = Encoding.UTF8.GetBytes("{\"DeviceID\":\"Nova 123\",\"ShotNumber\":1,\"Units\":\"Yards\","
+                + "\"BallData\":{\"Speed\":120.5,\"VLA\":15.0,\"HLA\":-2.0,\"TotalSpin\":4000,\"SpinAxis\":5.0},\"ShotDataOptions\":{\"ContainsBallData\":true}}");
+            nova.GetStream().Write(shot, 0, shot.Length);
+            string screen = WaitFor(host, "TOTAL\n1");
+            Assert.Contains("MONITOR READY", screen);
+            Assert.Contains("   ·   NOVA 123\nBALL SPEED\n120.5 MPH\nLAUNCH\n15.0°\nDIRECTION\n2.0° L", screen);
+        }
+        finally
+        {
+            Close(host);
+            control.Stop();
+        }
+    }
+
+    // A Mevo's end on loopback: answers each command the way the session's operations wait for it, and, once armed
+    // and told to, plays one shot (the trigger, the radar's flight, then processed and idle).
+    sealed class MevoFarEnd
+    {
+        readonly NetworkStream _stream;
+        int _dspState = 1;
+        bool _armed;
+
+        public MevoFarEnd(NetworkStream stream) { _stream = stream; }
+
+        void Send(MevoBus from, byte type, byte[] payload)
+        {
+            var bytes = new MevoFrame(MevoBus.App, from, type, payload).Encode();
+            _stream.Write(bytes, 0, bytes.Length);
+        }
+
+        static byte[] Sized(int length, int first = 0, int second = 0)
+        {
+            var p = new byte[length];
+            p[0] = (byte)first;
+            p[1] = (byte)second;
+            return p;
+        }
+
+        void Text(byte type, string text) => Send(MevoBus.Avr, type, Encoding.ASCII.GetBytes(text));
+
+        void Answer(MevoFrame c)
+        {
+            MevoBus bus = c.Destination;
+            switch (c.Type)
+            {
+                case 0xAA: Send(bus, 0xAA, bus == MevoBus.Dsp ? Sized(64, 0x80, _dspState) : Sized(25, 24, 1)); break;
+                case 0x48: Send(bus, 0xC8, Sized(3, 2, 7)); break;
+                case 0x67:
+                    var info = new byte[76];
+                    Encoding.ASCII.GetBytes("Mevo+").CopyTo(info, 28);
+                    Send(bus, 0xE7, info);
+                    break;
+                case 0xFD: case 0x9B: case 0xDE: case 0xA5: case 0xA4: Send(bus, c.Type, Sized(40, 39)); break;
+                case 0x21: Send(bus, 0xA0, Sized(4, 3)); break;
+                case 0xBE: Send(bus, 0xBF, Sized(8, 7)); break;
+                case 0xD2: Send(bus, 0xD3, Sized(8, 7)); break;
+                case 0xD0: Send(bus, 0xD1, Sized(8, 7)); break;
+                case 0x23: Send(bus, 0xA2, Sized(8, 7)); break;
+                case 0x83: Send(bus, 0x82, Sized(52, 51)); break;
+                case 0x6D: Send(MevoBus.Pi, 0xED, Sized(50, 49)); break;
+                case 0xBF: case 0x82: case 0x81: Send(bus, 0x95, new byte[] { 2, 0, c.Type }); break;
+                case 0xB0:
+                    Send(bus, 0x95, new byte[] { 2, 0, 0xB0 });
+                    _armed = c.Payload.Length > 1 && c.Payload[1] == 1;
+                    _dspState = _armed ? 6 : 1;
+                    Text(0xE3, _armed ? "ARMED" : "ARMED CANCELLED");
+                    break;
+            }
+        }
+
+        void Shoot(double speedMps, double launchDeg, double carryMeters)
+        {
+            _armed = false;
+            Text(0xE5, "BALL TRIGGER");
+            var flight = new byte[157];
+            var p = new System.Collections.Generic.List<byte>();
+            MevoCodec.WriteInt24(p, (int)Math.Round(speedMps * 1000));
+            MevoCodec.WriteInt24(p, -2000);
+            MevoCodec.WriteInt24(p, (int)Math.Round(launchDeg * 1000));
+            MevoCodec.WriteInt24(p, (int)Math.Round(carryMeters * 1000));
+            p.CopyTo(flight, 16);
+            p.Clear();
+            MevoCodec.WriteInt24(p, 3000);
+            MevoCodec.WriteInt24(p, 300);
+            p.CopyTo(flight, 43);
+            Send(MevoBus.Avr, 0xD4, flight);
+            Text(0xE5, "PROCESSED");
+            Text(0xE5, "IDLE");
+        }
+
+        // Plays the Mevo until the connection ends; shoots once when shoot() says so and the game has it ready.
+        public void Run(Func<bool> shoot, double speedMps, double launchDeg, double carryMeters)
+        {
+            var splitter = new MevoFrameSplitter();
+            var frames = new System.Collections.Generic.List<byte[]>();
+            var buffer = new byte[8192];
+            bool shot = false;
+            _stream.ReadTimeout = 200;
+            while (true)
+            {
+                int n = 0;
+                try { n = _stream.Read(buffer, 0, buffer.Length); }
+                catch (IOException e) when (e.InnerException is SocketException s && s.SocketErrorCode == SocketError.TimedOut) { }
+                catch (Exception) { return; }
+                frames.Clear();
+                splitter.Feed(buffer, n, frames);
+                foreach (var wire in frames)
+                    if (MevoFrame.TryParse(wire, out MevoFrame command, out _)) Answer(command);
+                if (!shot && _armed && shoot())
+                {
+                    shot = true;
+                    Shoot(speedMps, launchDeg, carryMeters);
+                }
+            }
+        }
+    }
+
+    [Fact]
+    public void AMevoOnLoopbackIsTakenOnAndItsShotIsDecodedAndFlown()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Host host = Play(FreePort(), ",\"openConnectEnabled\":false,\"directMonitor\":\"Mevo\",\"mevoCamera\":\"BallOnly\",\"mevoAddress\":\"127.0.0.1:"
+            + ((IPEndPoint)listener.LocalEndpoint).Port + "\"");
+        TcpClient mevo = null;
+        try
+        {
+            Assert.Null(host.Do("click menu-range"));
+            Assert.Null(host.Do("click hud-details"));
+            var accepting = listener.AcceptTcpClientAsync();
+            for (int i = 0; i < 40 && !accepting.IsCompleted; i++) host.Run(TimeSpan.FromSeconds(0.25));
+            mevo = accepting.Result;
+            var far = new MevoFarEnd(mevo.GetStream());
+            System.Threading.Tasks.Task.Run(() => far.Run(() => LannoRex.Game.DirectLink.State == DirectLinkState.Ready, 61.68, 14.0, 150.0));
+            string screen = WaitFor(host, "TOTAL\n1");
+            Assert.Contains("   ·   MEVO+\nBALL SPEED\n138.0 MPH\nLAUNCH\n14.0°\nDIRECTION\n2.0°", screen);
+        }
+        finally
+        {
+            Close(host);
+            mevo?.Dispose();
+            listener.Stop();
+        }
+    }
+}
