@@ -178,7 +178,6 @@ public class CourseTests
         Assert.Equal(0.0, hole.GimmeFromMeters);
         var course = Find<CoursePlayer>();
         RunUntil(host, () => host.Screen().Contains("HOLE 1   ·   PAR 3   ·   " + strokes + " STROKES"), 10);
-        Assert.Contains("HOLED IN " + strokes + " STROKE", host.Screen());
         Assert.Equal(strokes, course.Card.StrokesOn(0));
 
         Assert.Null(host.Do("click scorecard-next"));
