@@ -59,6 +59,19 @@ public class OnlineTests : IDisposable
         return screen;
     }
 
+    // Clicks the row button (a button with no text of its own) that shows this text, as the pointer would.
+    void ClickRow(string text)
+    {
+        Button row = null;
+        foreach (UIDocument document in UnityEngine.Object.FindObjectsByType<UIDocument>(UnityEngine.FindObjectsSortMode.None))
+            document.rootVisualElement?.Query<Button>().ForEach(b => b.Query<Label>().ForEach(l => { if (row == null && l.text == text) row = b; }));
+        Assert.NotNull(row);
+        row.SendEvent(new PointerDownEvent());
+        row.SendEvent(new PointerUpEvent());
+        row.SendEvent(new ClickEvent());
+        _host.Run(TimeSpan.FromSeconds(0.1));
+    }
+
     // The confirmation code the stand-in printed, read off its console as a person would.
     string CodeFor(string email)
     {
@@ -275,4 +288,28 @@ public class OnlineTests : IDisposable
         Assert.Contains("RIGHT-HANDED · MIDDLE TEES", Do("click account-back"));
         Until("LEFT-HANDED · MIDDLE TEES");
     }
+
+    [Fact]
+    public async Task ACloudCourseIsListedDownloadedPublishedAndDeleted()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        await SaveCourse(ann);
+        // Courses sit behind the licence gate: only a test's own call opens it.
+        GameLicense.UnlockForTests = true;
+        Do("click account-back", "click menu-course");
+        Until("#course-library-online");
+        Do("click course-library-online", "click online-tab-yours");
+        Until("VERSION 1   ·   PRIVATE");
+        ClickRow("PINE VALLEY TEST");
+        Do("click online-go");
+        Until("You downloaded Pine Valley Test from your cloud.");
+        Do("click course-cloud-publish", "click course-cloud-publish");
+        Until("The course is published. Anyone signed in to this server can find it");
+        Assert.Equal("Pine Valley Test", (await (await Member("Bob")).BrowseCoursesAsync()).Value.courses[0].name);
+        Do("click course-cloud-delete", "click course-cloud-delete");
+        Until("The course is deleted from Ann's cloud. This machine's copy stays.");
+        Assert.Empty((await ann.MyCoursesAsync()).Value.courses);
+    }
+
 }
