@@ -19,6 +19,7 @@ public class OnlineTests : IDisposable
     readonly StringWriter _console = new StringWriter();
     readonly CloudServer _server;
     readonly Host _host = new Host();
+    readonly System.Collections.Generic.List<string> _folders = new System.Collections.Generic.List<string>();
 
     public OnlineTests()
     {
@@ -26,13 +27,21 @@ public class OnlineTests : IDisposable
         _server.Start();
     }
 
-    public void Dispose() => _server.Dispose();
+    public void Dispose()
+    {
+        GameLicense.UnlockForTests = null;
+        _server.Dispose();
+        foreach (string folder in _folders)
+            try { Directory.Delete(folder, true); }
+            catch (IOException) { }
+    }
 
     // The game started on a fresh data folder whose settings point at the stand-in.
     void Start()
     {
         string folder = Path.Combine(Path.GetTempPath(), "online-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
+        _folders.Add(folder);
         File.WriteAllText(Path.Combine(folder, "settings.json"), "{\"cloudApiUrl\":\"" + _server.BaseUrl + "\"}");
         _host.Start(folder);
         // Past the opening's two seconds, a key leaves the landing for the menu.
@@ -310,6 +319,4 @@ public class OnlineTests : IDisposable
         Do("click course-cloud-delete", "click course-cloud-delete");
         Until("The course is deleted from Ann's cloud. This machine's copy stays.");
         Assert.Empty((await ann.MyCoursesAsync()).Value.courses);
-    }
-
-}
+    }}
