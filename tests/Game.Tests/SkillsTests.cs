@@ -1,0 +1,173 @@
+using System;
+using System.IO;
+using System.Linq;
+using LannoRex.Connectors;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.GameHost;
+using Xunit;
+
+// The skills games, range games, drills and the short game: the licence gate from the host, then each game from
+// behind it, started as its menu starts it and played with launch-monitor shots.
+[Collection("Host")]
+public class SkillsTests : IDisposable
+{
+    // The unlock is a test's own and ends with it.
+    public void Dispose() => GameLicense.UnlockForTests = null;
+
+    static Host StartHost(out string data)
+    {
+        data = Path.Combine(Path.GetTempPath(), "skills-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        var host = new Host();
+        host.Start(data);
+        return host;
+    }
+
+    // The range as its scene holds it: flags straight down the range from the tee.
+    static SkillsChallenge OnTheRange(Host host, params float[] flags)
+    {
+        Assert.Null(host.Do("click menu-range"));
+        var skills = UnityEngine.Object.FindFirstObjectByType<SkillsChallenge>();
+        skills.Range.Configure(skills.Range.Tee, Array.ConvertAll(flags, meters =>
+            new DrivingRange.TargetGreen { center = new UnityEngine.Vector3(0, 0, meters), radius = 9 }));
+        return skills;
+    }
+
+    // A launch monitor's shot as Open Connect carries it, handed to the app as the Open Connect link hands it.
+    static void Shot(Host host, double speedMph, double launchDeg, double spinRpm, double directionDeg = 0)
+    {
+        string json = FormattableString.Invariant($"{{\"DeviceID\":\"Test\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\",\"BallData\":{{\"Speed\":{speedMph},\"SpinAxis\":0,\"TotalSpin\":{spinRpm},\"HLA\":{directionDeg},\"VLA\":{launchDeg}}},\"ShotDataOptions\":{{\"ContainsBallData\":true,\"ContainsClubData\":false}}}}");
+        UnityEngine.Object.FindFirstObjectByType<LannoRexApp>().SubmitShot(OpenConnectParser.Parse(json).Shot);
+        host.Run(TimeSpan.FromSeconds(12));
+    }
+
+    [Fact]
+    public void WithNoLicenceEachGameStopsAtTheGateAndTheAccountScreenSaysWhy()
+    {
+        Host host = StartHost(out _);
+        string why = GameLicense.Check(GameFeature.SkillsGames);
+        Assert.NotNull(why);
+        Assert.Null(host.Do("click menu-skills"));
+        Assert.Contains("Sign in to continue to the skills games.", host.Screen());
+        Assert.Contains(why, host.Screen());
+        Assert.Null(host.Do("click account-back"));
+        Assert.Null(host.Do("click menu-shortgame"));
+        Assert.Contains("Sign in to continue to the short game.", host.Screen());
+        Assert.Null(host.Do("click account-back"));
+
+        // Started as the menus start them, the games refuse too.
+        SkillsChallenge skills = OnTheRange(host, 60);
+        skills.StartGame(SkillsGameKind.ClosestToPin, 0, 3);
+        Assert.Null(skills.Game);
+        RoundStarter.StartDrill(new DrillSetup { Kind = DrillKind.UpAndDown, BallsPerStation = 3, Players = 1 }, "Course");
+        Assert.Null(CourseDrill.Selected);
+        RoundStarter.StartShortGame(new ShortGameSetup(), null, "Course");
+        Assert.Null(ShortGameSession.Selected);
+    }
+
+    [Fact]
+    public void ClosestToThePinScoresEachShotByItsMissAndKeepsTheBest()
+    {
+        Host host = StartHost(out string data);
+        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.ClosestToPin, 0, 3);
+        Assert.Equal("CLOSEST TO THE PIN", skills.Game.Title);
+        Shot(host, 60, 30, 6000);
+        Shot(host, 70, 30, 6000);
+        Shot(host, 80, 30, 6000);
+
+        SkillsGame game = skills.Game;
+        Assert.True(game.IsOver);
+        Assert.Equal(3, game.Attempts.Count);
+        foreach (SkillsAttempt attempt in game.Attempts)
+            Assert.Equal(SkillsScoring.Points(60, attempt.MissMeters), attempt.Points);
+        Assert.True(game.Attempts[0].MissMeters < game.Attempts[2].MissMeters);
+        Assert.Same(game.Attempts[0], game.Best(0));
+        Assert.Contains("NEW BEST!", host.Screen());
+
+        // The nearest ball is the best on file, for these balls at this flag.
+        SkillsBest best = Assert.Single(SkillsBests.Load(Path.Combine(data, SkillsBestsStore.FileName)).bests);
+        Assert.Equal("ClosestToPin", best.game);
+        Assert.Equal(game.Attempts[0].MissMeters, best.score, 3);
+    }
+
+    [Fact]
+    public void AStingerUnderTheCeilingScoresAndAShotOverItScoresNothing()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 160);
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.Stingers, 0, 2);
+        Assert.Contains("CEILING 46 FT", host.Screen());
+        Shot(host, 120, 8, 4000);
+        Shot(host, 125, 8, 5000);
+        Assert.Contains("1/2 stingers", host.Screen());
+        SkillsAttempt under = skills.Game.Attempts[0], over = skills.Game.Attempts[1];
+        Assert.Equal(SkillsScoring.Points(160, under.MissMeters), under.Points);
+        Assert.True(under.Points > 0 && over.Points == 0 && SkillsScoring.Points(160, over.MissMeters) > 0);
+    }
+
+    [Fact]
+    public void BattleshipPlacesTheFleetThenCallsAMissAHitAndASunkShip()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 100);
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.Battleship, 0, 10);
+        BattleshipBoard board = skills.Game.Battleship;
+        Assert.True(skills.IsPlacingShips);
+
+        // The player's fleet: a ship may not overlap another or leave the grid.
+        Assert.True(board.Place(0, 0, true));
+        Assert.False(board.CanPlace(0, 1, false, 2, out string why));
+        Assert.Equal(BattleshipBoard.WhyOverlaps, why);
+        Assert.False(board.CanPlace(0, 4, true, 2, out why));
+        Assert.Equal(BattleshipBoard.WhyOffTheGrid, why);
+        skills.FinishPlacingShips();
+        Assert.False(skills.IsPlacingShips);
+        Assert.True(board.AllPlaced);
+
+        // A ball is read into the square it lands in.
+        Shot(host, 90, 20, 6000);
+        SkillsAttempt ball = skills.Game.Attempts[0];
+        Assert.Equal(BattleshipGrid.Cell(100, 100 + ball.LongErrorMeters.Value, ball.RightErrorMeters.Value), ball.Cell);
+
+        // Balls on the squares of the computer's two-square ship: a hit, then sunk; one on open water misses.
+        string Call(int cell)
+        {
+            BattleshipGrid.Center(100, cell, out double along, out double across);
+            return skills.Game.RecordOffset(along - 100, across, 0, "OpenConnect:Test", "I7").Outcome;
+        }
+        BattleshipShip ship = board.Ships.First(s => s.Fleet == BattleshipBoard.ComputerFleet && s.Length == 2 && !s.Cells.Any(c => board.View(0, c) != BattleshipCellView.Unknown));
+        int water = Enumerable.Range(0, BattleshipGrid.Cells).First(c => !board.HasShip(BattleshipBoard.ComputerFleet, c) && board.View(0, c) == BattleshipCellView.Unknown);
+        Assert.Equal(BattleshipBoard.Miss, Call(water));
+        Assert.Equal(BattleshipBoard.Hit, Call(ship.Cells[0]));
+        Assert.Equal(BattleshipBoard.Sunk, Call(ship.Cells[1]));
+        Assert.True(ship.IsSunk);
+        Assert.Equal(BattleshipCellView.Sunk, board.View(0, ship.Cells[0]));
+    }
+
+    [Fact]
+    public void DartsAndInflatablesScoreABallOnTheirOwnBoards()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        GameLicense.UnlockForTests = true;
+
+        // Darts: 301 down, a ball scored where it lands on the board, a bullseye worth 50.
+        skills.StartGame(SkillsGameKind.Darts, 0, 3);
+        Shot(host, 60, 30, 6000);
+        SkillsAttempt dart = skills.Game.Attempts[0];
+        Assert.Equal(DartsRules.Start - dart.Points, skills.Game.Darts.Left(0));
+        Assert.Equal(DartsRules.Bull, skills.Game.RecordOffset(0, 0, 0, "OpenConnect:Test", "I7").Outcome);
+        Assert.Equal(DartsRules.Start - dart.Points - 50, skills.Game.Darts.Left(0));
+
+        // Inflatable targets: points by how near the ball lands to the target's middle.
+        skills.StartGame(SkillsGameKind.InflatableTargets, 0, 3);
+        Shot(host, 60, 30, 6000);
+        SkillsAttempt balloon = skills.Game.Attempts[0];
+        Assert.Equal(InflatableScoring.Points(InflatableScoring.Radius(9), balloon.MissMeters), balloon.Points);
+    }
+}
