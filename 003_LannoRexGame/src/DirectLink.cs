@@ -272,7 +272,9 @@ namespace LannoRex.Game
             // A failed monitor keeps its seat while it still has a device name, so a dropped
             // connection does not remove the player at once.
             var live = monitor.State == DirectLinkState.Searching
+                       || monitor.State == DirectLinkState.SettingUp
                        || monitor.State == DirectLinkState.Ready
+                       || monitor.State == DirectLinkState.Busy
                        || (monitor.State == DirectLinkState.Off
                            && monitor.DeviceName != null);
             if (!live)

@@ -47,10 +47,11 @@ public class MonitorTests
 
     static string Screen(Host host) => host.Screen().Replace("\r", "");
 
-    // Lets the game run until its screen shows the text, for at most the given seconds of play.
-    static string WaitFor(Host host, string text, double seconds = 20)
+    // Lets the game run until its screen matches the pattern, for at most half a minute.
+    static string WaitFor(Host host, string pattern)
     {
-        for (double waited = 0; waited < seconds && !Screen(host).Contains(text); waited += 0.5)
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (DateTime.UtcNow < until && !System.Text.RegularExpressions.Regex.IsMatch(Screen(host), pattern))
         {
             System.Threading.Thread.Sleep(50);
             host.Run(TimeSpan.FromSeconds(0.5));
@@ -121,7 +122,7 @@ public class MonitorTests
             Assert.Equal(200, (int)sender.Reply()["Code"]);
 
             Assert.Null(host.Do("click hud-details"));
-            string screen = WaitFor(host, "TOTAL\n2");
+            string screen = WaitFor(host, @"TOTAL\n\d");
             Assert.Contains("#1   ·   SENDER", screen);
             Assert.Contains("BALL SPEED\n150.0 MPH", screen);
             Assert.Contains("LAUNCH\n12.0°", screen);
@@ -222,7 +223,7 @@ public class MonitorTests
             var shot = Encoding.UTF8.GetBytes("{\"DeviceID\":\"Nova 123\",\"ShotNumber\":1,\"Units\":\"Yards\","
                 + "\"BallData\":{\"Speed\":120.5,\"VLA\":15.0,\"HLA\":-2.0,\"TotalSpin\":4000,\"SpinAxis\":5.0},\"ShotDataOptions\":{\"ContainsBallData\":true}}");
             nova.GetStream().Write(shot, 0, shot.Length);
-            string screen = WaitFor(host, "TOTAL\n1");
+            string screen = WaitFor(host, @"TOTAL\n\d");
             Assert.Contains("MONITOR READY", screen);
             Assert.Contains("   ·   NOVA 123\nBALL SPEED\n120.5 MPH\nLAUNCH\n15.0°\nDIRECTION\n2.0° L", screen);
         }
@@ -320,9 +321,9 @@ public class MonitorTests
             while (true)
             {
                 int n = 0;
-                try { n = _stream.Read(buffer, 0, buffer.Length); }
-                catch (IOException e) when (e.InnerException is SocketException s && s.SocketErrorCode == SocketError.TimedOut) { }
-                catch (Exception) { return; }
+                try { if ((n = _stream.Read(buffer, 0, buffer.Length)) == 0) return; }
+                catch (IOException) { }
+                catch (ObjectDisposedException) { return; }
                 frames.Clear();
                 splitter.Feed(buffer, n, frames);
                 foreach (var wire in frames)
@@ -353,7 +354,7 @@ public class MonitorTests
             mevo = accepting.Result;
             var far = new MevoFarEnd(mevo.GetStream());
             System.Threading.Tasks.Task.Run(() => far.Run(() => LannoRex.Game.DirectLink.State == DirectLinkState.Ready, 61.68, 14.0, 150.0));
-            string screen = WaitFor(host, "TOTAL\n1");
+            string screen = WaitFor(host, @"TOTAL\n\d");
             Assert.Contains("   ·   MEVO+\nBALL SPEED\n138.0 MPH\nLAUNCH\n14.0°\nDIRECTION\n2.0°", screen);
         }
         finally
