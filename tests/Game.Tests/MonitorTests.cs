@@ -364,4 +364,29 @@ public class MonitorTests
             listener.Stop();
         }
     }
+
+    [Fact]
+    public void TheMonitorTestListsASendersShotWithItsFields()
+    {
+        int port = FreePort();
+        Host host = Play(port);
+        try
+        {
+            foreach (string command in new[] { "key space", "click menu-settings", "click settings-category-launch-monitor", "click settings-more-launch-monitor", "click setting-monitor-test" })
+                Assert.Null(host.Do(command));
+            Assert.Contains("MONITOR TEST\nSTATUS\nLISTENING ON PORT " + port, Screen(host));
+            Assert.Contains("No shots yet.", Screen(host));
+            using var sender = new Sender(port);
+            sender.Reply();
+            sender.Send("{\"DeviceID\":\"Sender\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\","
+                + "\"BallData\":{\"Speed\":150.0,\"SpinAxis\":-3.0,\"TotalSpin\":2600.0,\"HLA\":1.5,\"VLA\":12.0},"
+                + "\"ShotDataOptions\":{\"ContainsBallData\":true,\"ContainsClubData\":false}}");
+            sender.Reply();
+            string screen = WaitFor(host, "3. Hit 3 shots: 1 of 3 heard");
+            Assert.Contains("MONITOR TEST\nSTATUS\nCONNECTED\nCONNECTED\nSENDER\n", screen);
+            Assert.Contains("4. Each came with ball speed, launch and spin: 1 of 3.", screen);
+            Assert.Matches(@"#1 · .* · SENDER\n.*BallData\.Speed 150  ·  BallData\.SpinAxis -3  ·  BallData\.TotalSpin 2600  ·  BallData\.HLA 1\.5  ·  BallData\.VLA 12", screen);
+        }
+        finally { Close(host); }
+    }
 }
