@@ -12,7 +12,7 @@ using Xunit;
 
 // Course import and the course designer, from the host's course menu, with the online service's
 // stand-in serving the map from the data in Import/.
-[Collection("GameHost")]
+[Collection("Game host")]
 public class ImportTests
 {
     static string Maps([CallerFilePath] string here = null) => Path.Combine(Path.GetDirectoryName(here), "Import");
