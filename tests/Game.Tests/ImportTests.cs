@@ -98,6 +98,12 @@ public class ImportTests
         Assert.Null(host.Do("click course-trees-done"));
         Assert.Null(host.Do("click course-save"));
         Assert.Equal(5, SurveyPoints.Count(CourseStore.FromJson(File.ReadAllText(file)).survey.treesRemoved));
+
+        // The import report on the saved course: the sources the stand-in does not relay are told as failed.
+        Assert.Null(host.Do("click course-report"));
+        string report = Until(host, "COURSE REPORT\nKINLOCH LINKS\n2 HOLES");
+        Assert.Contains("The tree cover survey could not be reached, so the trees were placed by the course's own rules.", report);
+        Assert.Contains("The fine survey could not be fetched for 2 holes.", report);
     }
 
     [Fact]
