@@ -1,0 +1,276 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using LannoRex.Cloud;
+using LannoRex.Connectors;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.GameHost;
+using LannoRex.Physics;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+using Xunit.Abstractions;
+
+[Collection("Game host")]
+public class CourseTests
+{
+    readonly ITestOutputHelper _out;
+    public CourseTests(ITestOutputHelper output) { _out = output; }
+
+    // The game on the host in a folder of its own, its Open Connect port closed so that no other run's shots reach it.
+    static Host Started(Action<LannoRexSettings> set = null, string folder = null)
+    {
+        folder ??= Path.Combine(Path.GetTempPath(), "course-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, "settings.json");
+        if (!File.Exists(path))
+        {
+            var settings = new LannoRexSettings { openConnectEnabled = false };
+            set?.Invoke(settings);
+            SettingsStore.Save(path, settings);
+        }
+        var host = new Host();
+        host.Start(folder);
+        return host;
+    }
+
+    static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
+
+    // A click on a card: the button that holds the text.
+    static void Press(Host host, string text)
+    {
+        Find<UIDocument>().rootVisualElement.Query<TextElement>().First(t => t.text == text).GetFirstAncestorOfType<Button>()
+            .SendEvent(new ClickEvent());
+        host.Run(TimeSpan.FromSeconds(0.2));
+    }
+
+    // The typed shot whose flight over this hole, flown as the game flies it, ends in the cup or nearest it.
+    static ManualShotRequest Aim(LannoRexApp app, HoleController hole)
+    {
+        ShotSetup setup = hole.GetShotSetup();
+        Vec3 to = (hole.CupPosition - setup.StartPosition).Horizontal;
+        double toCup = UnitConversion.RadToDeg(Math.Atan2(to.X, to.Z) - setup.AimHeadingRad);
+        bool putt = hole.Lie == SurfaceType.Green;
+        var simulator = new BallSimulator(null, app.Surfaces);
+        ManualShotRequest best = default;
+        double nearest = double.MaxValue;
+        void Try(double speed, double direction)
+        {
+            var request = new ManualShotRequest { Type = putt ? ManualShotType.Putt : ManualShotType.Pitch, SpeedMps = speed,
+                DirectionDeg = direction, LaunchAngleDeg = putt ? null : 16, SpinRpm = putt ? null : 4000 };
+            Shot shot = hole.PrepareShot(ManualShotSource.BuildShot(request));
+            if (shot == null) return;
+            ShotResult result = simulator.Simulate(shot, setup, app.Environment, hole.Ground, hole.Obstacles, hole.CupPosition);
+            if (result.RestSurface == SurfaceType.Water || !hole.InBounds(result.RestPosition.X, result.RestPosition.Z)) return;
+            double miss = result.CupCaptureTime.HasValue ? -1 : (result.RestPosition - hole.CupPosition).HorizontalMagnitude;
+            if (miss < nearest) { nearest = miss; best = request; }
+        }
+        double step = putt ? 0.25 : 2;
+        for (double speed = step; speed < (putt ? 12 : 76); speed += step) Try(speed, toCup);
+        double around = best.SpeedMps;
+        for (double speed = around - step; speed <= around + step && nearest >= 0; speed += step / 10)
+            for (double off = -1.5; off <= 1.5 && nearest >= 0; off += 0.5) Try(speed, toCup + off);
+        return best;
+    }
+
+    // Plays typed shots at the cup until the ball is in; the strokes it took.
+    static int HoleOut(Host host, int most = 8)
+    {
+        var app = Find<LannoRexApp>();
+        var hole = Find<HoleController>();
+        var shots = Find<ShotController>();
+        for (int i = 0; i < most && !hole.IsHoledOut; i++)
+        {
+            app.ManualSource.Fire(Aim(app, hole));
+            do host.Run(TimeSpan.FromSeconds(1)); while (shots.IsBallMoving);
+            host.Run(TimeSpan.FromSeconds(1));
+        }
+        return hole.Strokes;
+    }
+
+    // Lets the game run until the condition holds (a hole is planned on a worker while the frames go on).
+    static void RunUntil(Host host, Func<bool> done, int seconds = 90)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.Elapsed.TotalSeconds < seconds) host.Run(TimeSpan.FromSeconds(0.5));
+        Assert.True(done());
+    }
+
+    // The hole of that index is on the ground and in play.
+    static Func<bool> InPlay(int hole) => () =>
+        Find<CoursePlayer>() is CoursePlayer course && course.HoleIndex == hole && course.Layout != null && !course.WaitingToAdvance && !GameInput.CurtainClosed;
+
+    static Host Behind(Action<LannoRexSettings> set = null, string folder = null)
+    {
+        Host host = Started(set, folder);
+        GameLicense.UnlockForTests = true;
+        return host;
+    }
+
+    // Shots fly as typed: no lie, stance or turf penalties, and no gimmes.
+    static void Exact(LannoRexSettings settings)
+    {
+        settings.liePenalties = false;
+        settings.unevenLies = false;
+        settings.fatShotPenalty = false;
+        settings.gimmeDistanceMeters = 0;
+    }
+
+    [Fact]
+    public void WithNoLicenceACourseStopsAtTheGateOnTheAccountScreen()
+    {
+        Host host = Started();
+        string why = GameLicense.Check(GameFeature.Courses);
+        Assert.NotNull(why);
+        foreach (string door in new[] { "menu-course", "menu-showcase" })
+        {
+            Assert.Null(host.Do("click " + door));
+            string screen = host.Screen();
+            Assert.Contains(why, screen);
+            Assert.Contains("#account-email", screen);
+            Assert.Null(host.Do("click account-back"));
+        }
+        // The one door refuses too: no course scene comes.
+        RoundStarter.Start(CoursePlayer.DefaultCourse(), TeeSet.Middle, null, "Course");
+        host.Run(TimeSpan.FromSeconds(2));
+        Assert.Null(Find<CoursePlayer>());
+        Assert.NotNull(Find<DrivingRange>());
+    }
+
+    [Fact]
+    public void TheCoursePickerAndTeePickerStartARoundWhoseHoleIsBuiltFromItsPlan()
+    {
+        Host host = Behind();
+        host.Do("click menu-course");
+        Assert.Contains("CRICKET HOLLOW", host.Screen());
+        Press(host, "CRICKET HOLLOW");
+        Assert.Null(host.Do("click course-library-play"));
+        Assert.Contains("STEP 1 OF 2 · TEES AND HOLES", host.Screen());
+        Assert.Null(host.Do("click tee-confirm"));
+        Assert.Contains("STEP 2 OF 2 · HOW YOU PLAY", host.Screen());
+        Assert.Null(host.Do("click tee-confirm"));
+        RunUntil(host, InPlay(0));
+
+        var course = Find<CoursePlayer>();
+        Assert.Equal("Cricket Hollow", course.Course.name);
+        Assert.Equal(CourseMenu.BuiltInCourses()[7].holes.Count, course.Card.HoleCount);
+        Assert.NotNull(course.HoleTerrain.terrainData);
+        var hole = Find<HoleController>();
+        Assert.Equal(course.Course.holes[0].par, hole.Par);
+        // The flag stands on the plan's pin, and the ball on its tee.
+        Assert.True((new Vector2((float)hole.CupPosition.X, (float)hole.CupPosition.Z) - course.Layout.Pin).magnitude < 1f);
+        Assert.True(hole.OnTee);
+        Assert.Contains("HOLE 1\nPAR " + hole.Par + "   ·   ", host.Screen());
+    }
+
+    [Fact]
+    public void AHoleIsPlayedWithTypedShotsToTheCupAndTheCardTakesItsStrokes()
+    {
+        Host host = Behind(Exact);
+        RoundStarter.Start(CourseMenu.BuiltInCourses()[7], TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+
+        int strokes = HoleOut(host);
+        var hole = Find<HoleController>();
+        Assert.True(hole.IsHoledOut);
+        Assert.Equal(0.0, hole.GimmeFromMeters);
+        var course = Find<CoursePlayer>();
+        RunUntil(host, () => host.Screen().Contains("HOLE 1   ·   PAR 3   ·   " + strokes + " STROKES"), 10);
+        Assert.Contains("HOLED IN " + strokes + " STROKE", host.Screen());
+        Assert.Equal(strokes, course.Card.StrokesOn(0));
+
+        Assert.Null(host.Do("click scorecard-next"));
+        RunUntil(host, InPlay(1));
+        Assert.Equal(0, Find<HoleController>().Strokes);
+        Assert.Contains("HOLE 2", host.Screen());
+    }
+
+    [Fact]
+    public void ARoundIsSavedAsItGoesAndContinuedAfterTheHostStartsAgain()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "course-" + Guid.NewGuid().ToString("N"));
+        Host host = Behind(Exact, folder);
+        RoundStarter.Start(CourseMenu.BuiltInCourses()[7], TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        int strokes = HoleOut(host);
+        RunUntil(host, () => SavedRoundStore.Load(CoursePlayer.RoundFolder) != null, 10);
+        Assert.True(File.Exists(Path.Combine(folder, "Round", "round.json")));
+
+        host = Behind(null, folder);  // its settings kept
+        Assert.Contains("CONTINUE ROUND", host.Screen());
+        Assert.Null(host.Do("click menu-continue"));
+        RunUntil(host, InPlay(1));
+        var course = Find<CoursePlayer>();
+        Assert.Equal("Cricket Hollow", course.Course.name);
+        Assert.NotNull(course.Continued);
+        Assert.Equal(strokes, course.Card.StrokesOn(0));
+        Assert.False(course.Card.IsPlayed(1));
+    }
+
+    // Cricket Hollow's first hole as a course of its own: a round of one hole.
+    static CourseSpec OneHole()
+    {
+        CourseSpec course = CourseMenu.BuiltInCourses()[7].Clone();
+        course.name = "One Hole";
+        course.holes.RemoveRange(1, course.holes.Count - 1);
+        return course;
+    }
+
+    // Plays the round's turns: typed shots for the players, the computer's own for it; until everyone is in.
+    static void EveryoneIn(Host host, int most = 120)
+    {
+        var app = Find<LannoRexApp>();
+        var hole = Find<HoleController>();
+        var shots = Find<ShotController>();
+        var turns = Find<PlayerTurns>();
+        var watch = Stopwatch.StartNew();
+        while (!turns.AllHoledOut && watch.Elapsed.TotalSeconds < most)
+        {
+            if (!ComputerTurns.ComputerIsPlaying && !turns.IsComputer(turns.ActiveIndex) && !shots.IsBallMoving && !hole.IsHoledOut
+                && app.ManualSource.Fire(Aim(app, hole)) != null)
+                do host.Run(TimeSpan.FromSeconds(1)); while (shots.IsBallMoving);
+            host.Run(TimeSpan.FromSeconds(1));
+        }
+        Assert.True(turns.AllHoledOut);
+    }
+
+    [Fact]
+    public void AMatchAgainstAComputerPlayerIsPlayedInTurnsAndDecidedOnTheCard()
+    {
+        Host host = Behind(s => { Exact(s); s.roundFormat = RoundFormat.MatchPlay; s.players.Add(new PlayerProfile { name = "Robo", computer = true }); });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        Assert.Equal(RoundFormat.MatchPlay, Find<CoursePlayer>().Format);
+        EveryoneIn(host);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+
+        Scorecard card = Find<CoursePlayer>().Card;
+        int mine = card.StrokesOn(0, 0), its = card.StrokesOn(1, 0);
+        Assert.True(mine > 0 && its > 0);
+        string screen = host.Screen();
+        Assert.Contains("MATCH PLAY", screen);
+        if (mine != its) Assert.Contains((mine < its ? "PLAYER 1" : "ROBO") + " WINS 1 UP", screen);
+    }
+
+    [Fact]
+    public void AFinishedRoundIsRecordedWithItsStatsAndNoLongerWaitsToBeContinued()
+    {
+        Host host = Behind(Exact);
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        int strokes = HoleOut(host);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+
+        var recorder = Find<RoundRecorder>();
+        RoundSubmission round = Assert.Single(recorder.FinishedRounds);
+        Assert.Equal("One Hole", round.courseName);
+        Assert.Equal(strokes, Assert.Single(round.holes).strokes);
+        RoundStats stats = recorder.StatsOf(0);
+        Assert.Equal(1, stats.Holes);
+        Assert.InRange(stats.Putts, strokes > 1 ? 1 : 0, strokes);
+        Assert.Contains("PUTTS " + stats.Putts, host.Screen());
+        Assert.Null(SavedRoundStore.Load(CoursePlayer.RoundFolder));
+    }
+}
