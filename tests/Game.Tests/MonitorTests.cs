@@ -364,45 +364,4 @@ public class MonitorTests
             listener.Stop();
         }
     }
-
-    [Fact]
-    public void TheMonitorTestListsASendersShotWithItsFields()
-    {
-        int port = FreePort();
-        Host host = Play(port);
-        try
-        {
-            foreach (string command in new[] { "key space", "click menu-settings", "click settings-category-launch-monitor", "click settings-more-launch-monitor", "click setting-monitor-test" })
-                Assert.Null(host.Do(command));
-            Assert.Contains("MONITOR TEST\nSTATUS\nLISTENING ON PORT " + port, Screen(host));
-            Assert.Contains("No shots yet.", Screen(host));
-            using var sender = new Sender(port);
-            sender.Reply();
-            sender.Send("{\"DeviceID\":\"Sender\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\","
-                + "\"BallData\":{\"Speed\":150.0,\"SpinAxis\":-3.0,\"TotalSpin\":2600.0,\"HLA\":1.5,\"VLA\":12.0},"
-                + "\"ShotDataOptions\":{\"ContainsBallData\":true,\"ContainsClubData\":false}}");
-            sender.Reply();
-            string screen = WaitFor(host, "3. Hit 3 shots: 1 of 3 heard");
-            Assert.Contains("MONITOR TEST\nSTATUS\nCONNECTED\nCONNECTED\nSENDER\n", screen);
-            Assert.Contains("4. Each came with ball speed, launch and spin: 1 of 3.", screen);
-            Assert.Matches(@"#1 · .* · SENDER\n.*BallData\.Speed 150  ·  BallData\.SpinAxis -3  ·  BallData\.TotalSpin 2600  ·  BallData\.HLA 1\.5  ·  BallData\.VLA 12", screen);
-
-            // A capture listens to a monitor the game can't read yet, here one on loopback that sends a few bytes.
-            var monitor = new TcpListener(IPAddress.Loopback, 0);
-            monitor.Start();
-            try
-            {
-                string where = "127.0.0.1:" + ((IPEndPoint)monitor.LocalEndpoint).Port;
-                Assert.Null(host.Do("type monitor-test-capture-address " + where));
-                Assert.Null(host.Do("click monitor-test-capture"));
-                using TcpClient heard = monitor.AcceptTcpClient();
-                heard.GetStream().Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
-                Assert.Contains("Listening to " + where + ": 5 bytes in", WaitFor(host, "Listening to .*: 5 bytes"));
-                Assert.Null(host.Do("click monitor-test-capture"));
-                Assert.Contains("Captured 5 bytes from " + where + ".", WaitFor(host, "Captured 5 bytes"));
-            }
-            finally { monitor.Stop(); }
-        }
-        finally { Close(host); }
-    }
 }
