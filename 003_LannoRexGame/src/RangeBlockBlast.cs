@@ -118,13 +118,13 @@ namespace LannoRex.Game
         {
             _sling.Release();
             // The impact is reset to an empty one before the early return. Because of this,
-            // PendingHit reports -1 until a ground bounce lands on a piece.
+            // PendingHit reports -1 until the ball strikes a piece.
             ClearEffects(); _trail.Clear(); _impact = new BlastImpact(); _fired = false; _judged = false; _animation = -1f; _popups = 0; _down.Clear(); _crushed.Clear();
             if (Field == null || result == null) return;
-            foreach (var e in result.Events) if (e.Type == TrajectoryEventType.Bounce)
+            foreach (var e in result.Events) if (e.Type == TrajectoryEventType.Obstacle)
             {
                 int hit = Field.HitAt(e.Position);
-                // Only the first ground bounce that hits a piece counts. Later bounces are
+                // Only the first strike on a piece counts. Later strikes are
                 // ignored.
                 if (hit >= 0) { _impact = Field.Board.Preview(Field.Player, hit); _impactTime = e.Time; return; }
             }
@@ -169,7 +169,7 @@ namespace LannoRex.Game
                 // in the pouch.
                 _projectile.transform.position = moving ? _sling.FlightPosition(ball.ContactPoint, ball.PlaybackTime) : _sling.LoadedPosition; _ballBands.gameObject.SetActive(_loadedBall != BlastBall.Standard && moving && _sling.Root.InverseTransformPoint(_projectile.transform.position).z > 1.2f); _sling.Tick(moving ? (Vector3?)_projectile.transform.position : null);
                 if (moving) _projectile.transform.Rotate(60 * Time.deltaTime, 150 * Time.deltaTime, 0);
-                // The impact animation starts when playback time reaches the recorded bounce, so
+                // The impact animation starts when playback time reaches the recorded strike, so
                 // the castle reacts in sync with the visible ball.
                 if (moving && !_fired && _impact != null && _impact.Hit >= 0 && ball.PlaybackTime >= _impactTime) Fire();
             }

@@ -19,8 +19,6 @@ public class SkillsTests : IDisposable
     {
         data = Path.Combine(Path.GetTempPath(), "skills-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
-        // Another test's "quit" stays on the engine stand-in's one state; a new start plays again.
-        typeof(UnityEngine.EngineLoop).GetProperty("QuitRequested").SetValue(null, false);
         var host = new Host();
         host.Start(data);
         return host;
@@ -237,5 +235,31 @@ public class SkillsTests : IDisposable
         Assert.False(ball.mock);
         Assert.InRange(ball.from, setup.MinMeters, setup.MaxMeters);
         Assert.True(ball.holed || ball.rest > 0);
+    }
+
+    [Fact]
+    public void BlockBlastBreaksThePieceTheBallStrikesAndSkeeBallScoresTheRingItStopsIn()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 60);
+        GameLicense.UnlockForTests = true;
+
+        // Block blast: the ball strikes the board's field and the struck piece is scored by the core's rules.
+        skills.StartGame(SkillsGameKind.BlockBlast, 0, 3);
+        Shot(host, 90, 20, 6000);
+        SkillsAttempt blast = skills.Game.Attempts[0];
+        Assert.True(blast.BlastHit >= 0);
+        Assert.NotEqual("MISS", blast.Outcome);
+        Assert.Contains(blast.Points.ToString("N0") + " POINTS", host.Screen());
+
+        // Skee-ball, typed as a manual shot: rolled up the lane, it rests in a ring and scores it.
+        skills.StartGame(SkillsGameKind.SkeeBall, 0, 3);
+        Assert.Null(host.Do("key m"));
+        Assert.Null(host.Do("type speed-field 20"));
+        Assert.Null(host.Do("click manual-hit"));
+        host.Run(TimeSpan.FromSeconds(12));
+        SkillsAttempt skee = Assert.Single(skills.Game.Attempts);
+        Assert.Equal(RingBoard.SkeeBall.Points(skills.Range.TargetGreens[0].radius, skee.MissMeters), skee.Points);
+        Assert.True(skee.Points > 0);
     }
 }
