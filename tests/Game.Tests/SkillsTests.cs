@@ -46,9 +46,9 @@ public class SkillsTests : IDisposable
     }
 
     // A launch monitor's shot as Open Connect carries it, handed to the app as the Open Connect link hands it.
-    static void Shot(Host host, double speedMph, double launchDeg, double spinRpm, double directionDeg = 0)
+    static void Shot(Host host, double speedMph, double launchDeg, double spinRpm, double directionDeg = 0, double axisDeg = 0, string club = null)
     {
-        string json = FormattableString.Invariant($"{{\"DeviceID\":\"Test\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\",\"BallData\":{{\"Speed\":{speedMph},\"SpinAxis\":0,\"TotalSpin\":{spinRpm},\"HLA\":{directionDeg},\"VLA\":{launchDeg}}},\"ShotDataOptions\":{{\"ContainsBallData\":true,\"ContainsClubData\":false}}}}");
+        string json = FormattableString.Invariant($"{{\"DeviceID\":\"Test\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\",\"BallData\":{{\"Speed\":{speedMph},\"SpinAxis\":{axisDeg},\"TotalSpin\":{spinRpm},\"HLA\":{directionDeg},\"VLA\":{launchDeg}}},{(club != null ? "\"ClubData\":{" + club + "}," : "")}\"ShotDataOptions\":{{\"ContainsBallData\":true,\"ContainsClubData\":{(club != null ? "true" : "false")}}}}}");
         UnityEngine.Object.FindFirstObjectByType<LannoRexApp>().SubmitShot(OpenConnectParser.Parse(json).Shot);
         host.Run(TimeSpan.FromSeconds(12));
     }
@@ -261,5 +261,60 @@ public class SkillsTests : IDisposable
         SkillsAttempt skee = Assert.Single(skills.Game.Attempts);
         Assert.Equal(RingBoard.SkeeBall.Points(skills.Range.TargetGreens[0].radius, skee.MissMeters), skee.Points);
         Assert.True(skee.Points > 0);
+    }
+
+    [Fact]
+    public void GatesAndWindowsScoreABallThroughAndNothingForOneOutside()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        GameLicense.UnlockForTests = true;
+
+        // The gate stands 13.7 m out, 4 m wide: straight through, then pushed wide of its right post.
+        skills.StartGame(SkillsGameKind.Gates, 0, 3);
+        Shot(host, 60, 30, 6000);
+        Shot(host, 60, 30, 6000, 9);
+        Assert.Contains("1/2 through the gate", skills.Game.Feedback(0, DistanceUnit.Yards));
+        SkillsAttempt through = skills.Game.Attempts[0], wide = skills.Game.Attempts[1];
+        Assert.Equal(GatesPlan.Points(GateOutcome.Through, 60, through.MissMeters), through.Points);
+        Assert.True(through.Points > 0 && wide.Points == 0 && SkillsScoring.Points(60, wide.MissMeters) > 0);
+
+        // The low window, 27 m out: a low ball through it, then one pushed wide of its rim.
+        skills.StartGame(SkillsGameKind.Windows, 1, 3);
+        Shot(host, 70, 10, 3000);
+        Shot(host, 70, 10, 3000, 4);
+        host.Run(TimeSpan.FromSeconds(8)); // a low ball runs out a long way before it is scored
+        Assert.Contains("1/2 through the window", skills.Game.Feedback(0, DistanceUnit.Yards));
+        through = skills.Game.Attempts[0]; wide = skills.Game.Attempts[1];
+        Assert.Equal(WindowsPlan.Points(WindowOutcome.Through, 110, through.MissMeters), through.Points);
+        Assert.True(through.Points > 0 && wide.Points == 0 && SkillsScoring.Points(110, wide.MissMeters) > 0);
+    }
+
+    [Fact]
+    public void TheShotShaperRetriesABallOutsideTheShapeGuideAndMatchesOneInsideIt()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 110);
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.ShotShaper, 0, 3);
+        ShotShapeRules shape = skills.Game.Shape;
+        const string club = "\"Speed\":90,\"Path\":4,\"FaceToTarget\":2";
+
+        // A draw started left of the line finishes outside the guide's edges: scored, not matched, the stage kept.
+        Shot(host, 100, 14, 5000, -2, -10, club);
+        ShapeEvaluation outside = shape.Last(0);
+        Assert.True(Math.Abs(outside.FinishAngle) > outside.LineTolerance);
+        Assert.Equal("retry", skills.Game.Attempts[0].Outcome);
+        Assert.Equal(outside.Points, skills.Game.Attempts[0].Points);
+        Assert.Contains(outside.Points + " POINTS · TRY AGAIN", host.Screen());
+        Assert.Equal(0, shape.Completed(0));
+
+        // The same draw started right of it curves back inside: matched, and the next shape is a fade.
+        Shot(host, 100, 14, 5000, 2, -10, club);
+        ShapeEvaluation inside = shape.Last(0);
+        Assert.True(inside.Matched && Math.Abs(inside.FinishAngle) <= inside.LineTolerance);
+        Assert.Equal("matched", skills.Game.Attempts[1].Outcome);
+        Assert.Equal(1, shape.Completed(0));
+        Assert.Equal("FADE · LEVEL 1", ShotShapeRules.Name(shape.Completed(0)));
     }
 }
