@@ -317,4 +317,61 @@ public class SkillsTests : IDisposable
         Assert.Equal(1, shape.Completed(0));
         Assert.Equal("FADE · LEVEL 1", ShotShapeRules.Name(shape.Completed(0)));
     }
+
+    [Fact]
+    public void TheChallengeScoresWhereTheBallRestsAndTheCarryGamesWhereItLands()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 70, 110);
+        GameLicense.UnlockForTests = true;
+
+        // The target challenge plays every flag out to the chosen one, nearest first, scored where the ball rests.
+        skills.StartGame(SkillsGameKind.TargetChallenge, 1, 1);
+        Assert.Equal(0, skills.CurrentRangeTarget);
+        Shot(host, 60, 30, 6000);
+        SkillsAttempt rest = skills.Game.Attempts[0];
+        Assert.Equal(SkillsScoring.Points(70, rest.MissMeters), rest.Points);
+        Assert.True(rest.MissMeters < 3 && rest.Points > 80);
+        Assert.Equal(1, skills.CurrentRangeTarget);
+
+        // The carry ladder and random carry score the same ball where it first landed, short of the flag it played.
+        foreach (SkillsGameKind kind in new[] { SkillsGameKind.CarryLadder, SkillsGameKind.RandomCarry })
+        {
+            skills.StartGame(kind, 1, 1);
+            int flag = skills.Game.CurrentTargetIndex;
+            Shot(host, 60, 30, 6000);
+            SkillsAttempt carry = skills.Game.Attempts[0];
+            Assert.Equal(flag, carry.TargetIndex);
+            Assert.True(carry.LongErrorMeters < -rest.MissMeters - 5);
+            Assert.Equal(SkillsScoring.Points(skills.Game.TargetDistanceMeters(flag), carry.MissMeters), carry.Points);
+        }
+    }
+
+    [Fact]
+    public void TheLadderAndTheClockMeasureEachBallAgainstTheFlagTheyAreOn()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 70, 110);
+        GameLicense.UnlockForTests = true;
+
+        // The ladder: a ball close to the first rung climbs to the second; the same ball is then far from it and falls back.
+        skills.StartGame(SkillsGameKind.Ladder, 1, 1);
+        Shot(host, 60, 30, 6000);
+        Shot(host, 60, 30, 6000);
+        SkillsAttempt up = skills.Game.Attempts[0], back = skills.Game.Attempts[1];
+        Assert.Equal((0, LadderRules.Up, 1), (up.TargetIndex, up.Outcome, back.TargetIndex));
+        Assert.Equal(LadderRules.Back, back.Outcome);
+        Assert.InRange(back.MissMeters, 35, 45);
+        Assert.Equal(2, skills.Game.Ladder.Peak(0));
+        Assert.Equal(1, skills.Game.Ladder.Rung(0));
+
+        // Around the clock: a ball on the first green moves the player on to the next flag; missing it stays there.
+        skills.StartGame(SkillsGameKind.CashGame, 1, 1);
+        Shot(host, 60, 30, 6000);
+        Shot(host, 60, 30, 6000);
+        SkillsAttempt on = skills.Game.Attempts[0], off = skills.Game.Attempts[1];
+        Assert.Equal((0, ClockRules.On, 1, ClockRules.Off), (on.TargetIndex, on.Outcome, off.TargetIndex, off.Outcome));
+        Assert.Equal(1, skills.Game.Clock.FlagsDone(0));
+        Assert.Equal(1, skills.CurrentRangeTarget);
+    }
 }
