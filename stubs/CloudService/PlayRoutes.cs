@@ -202,7 +202,17 @@ namespace CloudService
             return then(course);
         }
 
-        static bool MayRead(StoredCourse course, string accountId) => course.Summary.ownerId == accountId || course.Summary.published;
+        /// <summary>A course is read by its owner, by anyone once published or when a tournament is played on it, and by the
+        /// players of a match played on it.</summary>
+        bool MayRead(StoredCourse course, string accountId)
+        {
+            if (course.Summary.ownerId == accountId || course.Summary.published) return true;
+            foreach (TournamentSummary tournament in _tournaments.Values)
+                if (tournament.courseId == course.Summary.id) return true;
+            foreach (Contest contest in _matches.Values)
+                if (contest.Match.courseId == course.Summary.id && contest.Player(accountId) != null) return true;
+            return false;
+        }
 
         static CloudCourseSummary Describe(StoredCourse course, string viewer)
         {
@@ -368,10 +378,25 @@ namespace CloudService
             string id = "tour-week-" + monday.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             TournamentSummary week;
             if (_tournaments.TryGetValue(id, out week)) return week;
+            // The week is played on one of the game's own courses, kept here as the service's course.
+            CourseSpec spec = DesignedCourses.CreateHeronBend();
+            CourseUpload upload = CourseUpload.Of(spec);
+            StoredCourse course = new StoredCourse
+            {
+                Gzip = upload.Gzip,
+                Summary = new CloudCourseSummary
+                {
+                    id = NewId(), name = spec.name, holes = upload.Holes, revision = 1, sizeBytes = upload.CompressedBytes, sha256 = upload.Sha256,
+                    createdUtc = monday, updatedUtc = monday, ownerId = "tour", ownerDisplayName = "Tour Week", par = spec.Par, lengthMeters = spec.LengthMeters,
+                },
+            };
+            _courses[course.Summary.id] = course;
             week = new TournamentSummary
             {
                 id = id,
                 name = "Tour Week of " + monday.ToString("d MMMM yyyy", CultureInfo.InvariantCulture),
+                courseId = course.Summary.id,
+                courseName = spec.name,
                 kind = TournamentKind.TourWeek,
                 format = TournamentFormat.StrokePlay,
                 monitorPolicy = MonitorPolicy.Open,

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -224,6 +225,16 @@ namespace CloudService
                     createdBy = call.Account.Id,
                     createdByName = call.Account.Name,
                 },
+            };
+            MatchSummary m = contest.Match;
+            // The rules the match is played under, as the game's match screens read them: its own course, tees and
+            // window, one round, the chosen conditions with a wind seed drawn here.
+            m.tournament = new TournamentSummary
+            {
+                id = m.id, name = m.name, courseId = m.courseId, courseName = m.courseName, tees = m.tees, format = m.format,
+                kind = TournamentKind.Tournament, division = Division.Open, conditions = m.conditions,
+                opensUtc = m.opensUtc, closesUtc = m.closesUtc,
+                rules = MatchRules.RulesFor(m.conditions, m.greens, RandomNumberGenerator.GetInt32(int.MaxValue)),
             };
             contest.Players.Add(new MatchPlayer { accountId = call.Account.Id, displayName = call.Account.Name, state = MatchRules.Creator });
             Invite(contest, request.invite);

@@ -257,6 +257,76 @@ public class OnlineTests : IDisposable
         Assert.Contains("Bob\nACCEPTED   ·   NOT PLAYED YET", Until("PLAYERS   ·   2 IN").Replace("\r", ""));
     }
 
+    // Lets the game run until the condition holds, or ten seconds pass.
+    void RunUntil(Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++) _host.Run(TimeSpan.FromSeconds(0.1));
+        Assert.True(done());
+    }
+
+    static CoursePlayer Round() => UnityEngine.Object.FindFirstObjectByType<CoursePlayer>();
+
+    [Fact]
+    public async Task AMatchRoundStopsAtTheLicenceGateAndBehindItStartsOnTheMatchCourse()
+    {
+        Start();
+        CloudApiClient bob = await SignInBought("Bob");
+        // Ann makes a match on her own (private) course and invites Bob, who accepts it.
+        CloudApiClient ann = await Member("Ann");
+        Assert.True((await ann.SaveCourseAsync(DesignedCourses.CreateCricketHollow())).Ok);
+        var request = new CreateMatchRequest { courseId = (await ann.MyCoursesAsync()).Value.courses[0].id, invite = { bob.Session.Account.id } };
+        string match = (await ann.CreateMatchAsync(request)).Value.match.id;
+        Assert.True((await bob.AcceptMatchAsync(match)).Ok);
+
+        // With no licence the course is fetched, and the round stops at the licence's door.
+        Do("click account-back", "click menu-tile-compete", "click menu-matches");
+        Until("#match-" + match);
+        Do("click match-" + match);
+        Until("#match-play");
+        Do("click match-play");
+        Until("#match-play", gone: true);
+        _host.Run(TimeSpan.FromSeconds(2));
+        Assert.Null(Round());
+
+        // Behind the gate (a test's own call), the same PLAY starts the match's round on its course.
+        GameLicense.UnlockForTests = true;
+        Do("click menu-matches");
+        Until("#match-" + match);
+        Do("click match-" + match, "click match-play");
+        RunUntil(() => Round() != null);
+        Assert.StartsWith("Cricket Hollow", Round().Course.name);
+    }
+
+    [Fact]
+    public async Task TheTourWeekIsListedOnItsCourseAndItsRoundStopsAtTheLicenceGateAndBehindItStarts()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        string week = (await ann.CurrentTourWeekAsync()).Value.id;
+        Do("click account-back", "click menu-tile-compete", "click menu-tour");
+        Until("TOUR WEEK   ·   HERON BEND");
+        Assert.Contains("[DOWNLOAD & PLAY] #tour-play", Until("#tour-play (disabled)", gone: true));
+        // With no licence the course is fetched and the round entered on the cloud, and it stops at the licence's door.
+        Do("click tour-play");
+        Until("#tour-play", gone: true);
+        Assert.Equal(new[] { 1 }, (await ann.TourWeekStateAsync(week)).Value.startedRounds);
+        _host.Run(TimeSpan.FromSeconds(2));
+        Assert.Null(Round());
+
+        // Behind the gate (a test's own call), Bob's PLAY starts his round on the week's course.
+        Do("click menu-account", "click account-signout");
+        Until("You are signed out.");
+        Do("click account-back");
+        await SignInBought("Bob");
+        GameLicense.UnlockForTests = true;
+        Do("click account-back", "click menu-tour");
+        Until("#tour-play");
+        Assert.Contains("[PLAY ROUND 1] #tour-play", Until("#tour-play (disabled)", gone: true));
+        Do("click tour-play");
+        RunUntil(() => Round() != null);
+        Assert.StartsWith("Heron Bend", Round().Course.name);
+    }
+
     [Fact]
     public async Task ALobbyIsMadeJoinedByAFriendAndHearsHimLive()
     {
