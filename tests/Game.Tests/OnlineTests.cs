@@ -238,6 +238,35 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
+    public async Task AFriendsPostedRoundIsWatchedOnHisPublishedCourse()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        CloudApiClient bob = await Member("Bob");
+        await Befriend(ann, bob);
+        // Bob's nine holes at Cricket Hollow, a course he keeps published, posted from his own computer.
+        CloudCourseSummary course = (await bob.SaveCourseAsync(DesignedCourses.CreateCricketHollow())).Value.Summary;
+        Assert.True((await bob.PublishCourseAsync(course.id, true)).Ok);
+        RoundSubmission round = Round(null);
+        round.courseId = course.id;
+        round.courseSha256 = course.sha256;
+        round.courseName = course.name;
+        string id = (await bob.SubmitRoundAsync(round)).Value.roundId;
+
+        Do("click account-back", "click menu-tile-compete", "click menu-friends");
+        Until("#friends-rounds-");
+        Do("click ROUNDS");
+        Until("#friends-watch-" + id);
+        Do("click friends-watch-" + id);
+        // His round plays back on the course scene, and the watch card says whose it is and where it stands.
+        RunUntil(() => Playing() is CoursePlayer course && course.Layout != null && !GameInput.CurtainClosed);
+        Assert.Equal("Bob", RoundWatch.Selected.PlayerName);
+        Until("WATCHING BOB");
+        Do("key space");
+        Until("HOLE 1   ·   PAR 4   ·   STROKE 1");
+    }
+
+    [Fact]
     public async Task AMatchIsMadeOnACloudCourseAndAcceptedByAFriend()
     {
         Start();
@@ -257,14 +286,15 @@ public class OnlineTests : IDisposable
         Assert.Contains("Bob\nACCEPTED   ·   NOT PLAYED YET", Until("PLAYERS   ·   2 IN").Replace("\r", ""));
     }
 
-    // Lets the game run until the condition holds, or ten seconds pass.
+    // Lets the game run until the condition holds (a course is planned on a worker while the frames go on), or a minute passes.
     void RunUntil(Func<bool> done)
     {
-        for (int i = 0; i < 100 && !done(); i++) _host.Run(TimeSpan.FromSeconds(0.1));
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && watch.Elapsed.TotalSeconds < 60) _host.Run(TimeSpan.FromSeconds(0.1));
         Assert.True(done());
     }
 
-    static CoursePlayer Round() => UnityEngine.Object.FindFirstObjectByType<CoursePlayer>();
+    static CoursePlayer Playing() => UnityEngine.Object.FindFirstObjectByType<CoursePlayer>();
 
     [Fact]
     public async Task AMatchRoundStopsAtTheLicenceGateAndBehindItStartsOnTheMatchCourse()
@@ -286,15 +316,15 @@ public class OnlineTests : IDisposable
         Do("click match-play");
         Until("#match-play", gone: true);
         _host.Run(TimeSpan.FromSeconds(2));
-        Assert.Null(Round());
+        Assert.Null(Playing());
 
         // Behind the gate (a test's own call), the same PLAY starts the match's round on its course.
         GameLicense.UnlockForTests = true;
         Do("click menu-matches");
         Until("#match-" + match);
         Do("click match-" + match, "click match-play");
-        RunUntil(() => Round() != null);
-        Assert.StartsWith("Cricket Hollow", Round().Course.name);
+        RunUntil(() => Playing() != null);
+        Assert.StartsWith("Cricket Hollow", Playing().Course.name);
     }
 
     [Fact]
@@ -311,7 +341,7 @@ public class OnlineTests : IDisposable
         Until("#tour-play", gone: true);
         Assert.Equal(new[] { 1 }, (await ann.TourWeekStateAsync(week)).Value.startedRounds);
         _host.Run(TimeSpan.FromSeconds(2));
-        Assert.Null(Round());
+        Assert.Null(Playing());
 
         // Behind the gate (a test's own call), Bob's PLAY starts his round on the week's course.
         Do("click menu-account", "click account-signout");
@@ -323,8 +353,8 @@ public class OnlineTests : IDisposable
         Until("#tour-play");
         Assert.Contains("[PLAY ROUND 1] #tour-play", Until("#tour-play (disabled)", gone: true));
         Do("click tour-play");
-        RunUntil(() => Round() != null);
-        Assert.StartsWith("Heron Bend", Round().Course.name);
+        RunUntil(() => Playing() != null);
+        Assert.StartsWith("Heron Bend", Playing().Course.name);
     }
 
     [Fact]
