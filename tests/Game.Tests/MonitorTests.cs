@@ -38,12 +38,7 @@ public class MonitorTests
         return host;
     }
 
-    // Closes the game; the engine stand-in keeps its quit for the process, so the next test's game may run again.
-    static void Close(Host host)
-    {
-        host.Do("quit");
-        typeof(EngineLoop).GetProperty(nameof(EngineLoop.QuitRequested)).SetValue(null, false);
-    }
+    static void Close(Host host) => host.Do("quit");
 
     static string Screen(Host host) => host.Screen().Replace("\r", "");
 
@@ -241,6 +236,7 @@ public class MonitorTests
         readonly NetworkStream _stream;
         int _dspState = 1;
         bool _armed;
+        public double Tilt;
 
         public MevoFarEnd(NetworkStream stream) { _stream = stream; }
 
@@ -265,7 +261,12 @@ public class MonitorTests
             MevoBus bus = c.Destination;
             switch (c.Type)
             {
-                case 0xAA: Send(bus, 0xAA, bus == MevoBus.Dsp ? Sized(64, 0x80, _dspState) : Sized(25, 24, 1)); break;
+                case 0xAA:
+                    var status = bus == MevoBus.Dsp ? Sized(64, 0x80, _dspState) : Sized(25, 24, 1);
+                    // The controller's tilt, a 40-bit float at [15].
+                    if (bus != MevoBus.Dsp) { var tilt = new System.Collections.Generic.List<byte>(); MevoCodec.WriteFloat40(tilt, Tilt); tilt.CopyTo(status, 15); }
+                    Send(bus, 0xAA, status);
+                    break;
                 case 0x48: Send(bus, 0xC8, Sized(3, 2, 7)); break;
                 case 0x67:
                     var info = new byte[76];
@@ -362,6 +363,151 @@ public class MonitorTests
             Close(host);
             mevo?.Dispose();
             listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void TheMonitorTestListsASendersShotWithItsFields()
+    {
+        int port = FreePort();
+        Host host = Play(port);
+        try
+        {
+            // A key once the home screen's intro has played leaves it, however long the process has run.
+            foreach (string command in new[] { "wait 2", "key space", "click menu-settings", "click settings-category-launch-monitor", "click settings-more-launch-monitor", "click setting-monitor-test" })
+                Assert.Null(host.Do(command));
+            Assert.Contains("MONITOR TEST\nSTATUS\nLISTENING ON PORT " + port, Screen(host));
+            Assert.Contains("No shots yet.", Screen(host));
+            using var sender = new Sender(port);
+            sender.Reply();
+            sender.Send("{\"DeviceID\":\"Sender\",\"Units\":\"Yards\",\"ShotNumber\":1,\"APIversion\":\"1\","
+                + "\"BallData\":{\"Speed\":150.0,\"SpinAxis\":-3.0,\"TotalSpin\":2600.0,\"HLA\":1.5,\"VLA\":12.0},"
+                + "\"ShotDataOptions\":{\"ContainsBallData\":true,\"ContainsClubData\":false}}");
+            sender.Reply();
+            string screen = WaitFor(host, "3. Hit 3 shots: 1 of 3 heard");
+            Assert.Contains("MONITOR TEST\nSTATUS\nCONNECTED\nCONNECTED\nSENDER\n", screen);
+            Assert.Contains("4. Each came with ball speed, launch and spin: 1 of 3.", screen);
+            Assert.Matches(@"#1 · .* · SENDER\n.*BallData\.Speed 150  ·  BallData\.SpinAxis -3  ·  BallData\.TotalSpin 2600  ·  BallData\.HLA 1\.5  ·  BallData\.VLA 12", screen);
+
+            // A capture listens to a monitor the game can't read yet, here one on loopback that sends a few bytes.
+            var monitor = new TcpListener(IPAddress.Loopback, 0);
+            monitor.Start();
+            try
+            {
+                string where = "127.0.0.1:" + ((IPEndPoint)monitor.LocalEndpoint).Port;
+                Assert.Null(host.Do("type monitor-test-capture-address " + where));
+                Assert.Null(host.Do("click monitor-test-capture"));
+                using TcpClient heard = monitor.AcceptTcpClient();
+                heard.GetStream().Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
+                Assert.Contains("Listening to " + where + ": 5 bytes in", WaitFor(host, "Listening to .*: 5 bytes"));
+                Assert.Null(host.Do("click monitor-test-capture"));
+                Assert.Contains("Captured 5 bytes from " + where + ".", WaitFor(host, "Captured 5 bytes"));
+            }
+            finally { monitor.Stop(); }
+        }
+        finally { Close(host); }
+    }
+
+    [Fact]
+    public void TheStatusCardFollowsTheSenderAndItsReconnectStartsTheLinkAgain()
+    {
+        int port = FreePort();
+        Host host = Play(port);
+        try
+        {
+            Assert.Null(host.Do("click menu-range"));
+            Assert.Contains("CLUB\nSEARCHING\n", Screen(host));
+            using (var sender = new Sender(port))
+            {
+                sender.Reply();
+                sender.Send("{\"DeviceID\":\"Sender\",\"ShotDataOptions\":{\"IsHeartBeat\":true,\"LaunchMonitorIsReady\":true}}");
+                sender.Reply();
+                Assert.Null(host.Do("click monitor-open"));
+                string screen = WaitFor(host, "LAUNCH MONITOR\nMONITOR READY\n");
+                Assert.Contains("CLUB\nREADY\n", screen);
+                Assert.Contains("[RECONNECT] #monitor-reconnect", screen);
+
+                // RECONNECT builds the link again: the sender is let go, and the game listens anew.
+                Assert.Null(host.Do("click monitor-reconnect"));
+                Assert.Contains("RECONNECTING THE LAUNCH MONITOR\nTHE LINK IS STARTING AGAIN", Screen(host));
+                Assert.Equal("The game closed the connection.", Assert.Throws<IOException>(() => sender.Reply()).Message);
+            }
+            Assert.Null(host.Do("click monitor-open"));
+            Assert.Contains("LAUNCH MONITOR\nWAITING FOR LAUNCH MONITOR", WaitFor(host, "CLUB\nSEARCHING\n"));
+            using (var again = new Sender(port))
+                Assert.Equal(201, (int)again.Reply()["Code"]);
+
+            // SETTINGS opens the menu on the launch monitor's page.
+            Assert.Null(host.Do("click monitor-settings"));
+            Assert.Contains("[LAUNCH MONITOR] #settings-category-launch-monitor .type-button--selected\nYOUR LAUNCH MONITOR", Screen(host));
+        }
+        finally { Close(host); }
+    }
+
+    // The Mevo's camera on loopback: one JPEG after another on an HTTP stream, at the port the game asks (8080).
+    static void ServeCamera(TcpListener camera)
+    {
+        try
+        {
+            using TcpClient client = camera.AcceptTcpClient();
+            NetworkStream stream = client.GetStream();
+            stream.Read(new byte[4096], 0, 4096);
+            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: multipart/x-mixed-replace; boundary=frame\r\nConnection: close\r\n\r\n");
+            stream.Write(head, 0, head.Length);
+            var frame = Encoding.ASCII.GetBytes("--frame\r\nContent-Type: image/jpeg\r\n\r\n").Concat(new byte[] { 0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9, 13, 10 }).ToArray();
+            while (true)
+            {
+                stream.Write(frame, 0, frame.Length);
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+        catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException) { }
+    }
+
+    [Fact]
+    public void TheMevoSetupShowsItsTiltAndItsCameraHoldsTheShotsWhileOpen()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var camera = new TcpListener(IPAddress.Loopback, 8080);
+        camera.Start();
+        System.Threading.Tasks.Task.Run(() => ServeCamera(camera));
+        Host host = Play(FreePort(), ",\"openConnectEnabled\":false,\"directMonitor\":\"Mevo\",\"mevoCamera\":\"BallOnly\",\"mevoAddress\":\"127.0.0.1:"
+            + ((IPEndPoint)listener.LocalEndpoint).Port + "\"");
+        TcpClient mevo = null;
+        void Until(DirectLinkState state)
+        {
+            for (int i = 0; i < 60 && LannoRex.Game.DirectLink.State != state; i++) host.Run(TimeSpan.FromSeconds(0.25));
+            Assert.Equal(state, LannoRex.Game.DirectLink.State);
+        }
+        try
+        {
+            var accepting = listener.AcceptTcpClientAsync();
+            for (int i = 0; i < 40 && !accepting.IsCompleted; i++) host.Run(TimeSpan.FromSeconds(0.25));
+            mevo = accepting.Result;
+            var far = new MevoFarEnd(mevo.GetStream()) { Tilt = 1.5 };
+            System.Threading.Tasks.Task.Run(() => far.Run(() => false, 0, 0, 0));
+            Until(DirectLinkState.Ready);
+
+            foreach (string command in new[] { "wait 2", "key space", "click menu-settings", "click settings-category-launch-monitor", "click mevo-configure" })
+                Assert.Null(host.Do(command));
+            // The stand-in engine decodes no pictures: the frames come, and the panel says they can't be shown.
+            string screen = WaitFor(host, "Camera images could not be displayed");
+            Assert.Contains("TILT · FRONT / BACK\n1.5°", screen);
+            Assert.Contains("[CLOSE CAMERA & RETURN TO TRACKING] #mevo-camera-open", screen);
+            Until(DirectLinkState.Busy);
+            Assert.Contains("Camera alignment open", LannoRex.Game.DirectLink.Detail);
+
+            Assert.Null(host.Do("click mevo-camera-open"));
+            Assert.Contains("Camera closed. Tracking mode is restored before play resumes.", Screen(host));
+            Until(DirectLinkState.Ready);
+        }
+        finally
+        {
+            Close(host);
+            mevo?.Dispose();
+            listener.Stop();
+            camera.Stop();
         }
     }
 }
