@@ -8,6 +8,7 @@ using LannoRex.Connectors.CourseImport;
 using LannoRex.Core;
 using LannoRex.Game;
 using LannoRex.GameHost;
+using UnityEngine.UIElements;
 using Xunit;
 
 // Course import and the course designer, from the host's course menu, with the online service's
@@ -47,6 +48,14 @@ public class ImportTests
         string screen = host.Screen();
         Assert.True(screen.Contains(text), "The screen never showed \"" + text + "\":\n" + screen);
         return screen;
+    }
+
+    // Kinloch Links as the import service brings it in through the stand-in, outside the game.
+    static CourseSpec Imported(CloudServer server)
+    {
+        using var http = new HttpWebClient("test");
+        var service = CourseImportService.ThroughServer(http, server.BaseUrl);
+        return service.ImportAsync(service.SearchAsync("kinloch", CancellationToken.None).Result.Single(), null, CancellationToken.None).Result.Courses[0];
     }
 
     static CloudServer MapServer(bool maps = true)
@@ -99,11 +108,17 @@ public class ImportTests
         Assert.Null(host.Do("click course-save"));
         Assert.Equal(5, SurveyPoints.Count(CourseStore.FromJson(File.ReadAllText(file)).survey.treesRemoved));
 
-        // The import report on the saved course: the sources the stand-in does not relay are told as failed.
+        // The import report on the saved course.
         Assert.Null(host.Do("click course-report"));
         string report = Until(host, "COURSE REPORT\nKINLOCH LINKS\n2 HOLES");
-        Assert.Contains("The tree cover survey could not be reached, so the trees were placed by the course's own rules.", report);
-        Assert.Contains("The fine survey could not be fetched for 2 holes.", report);
+        // The elevation survey and the tree cover rasters the stand-in drew from its grids were read in.
+        Assert.Contains("2 HOLES   ·   LIDAR ON ALL 2   ·   BUILDINGS & ROADS   ·   TREE COVER", report);
+        Assert.DoesNotContain("could not be", report);
+        course = CourseStore.FromJson(File.ReadAllText(file));
+        Assert.Equal(NlcdCanopy.AnnualSourceName, course.survey.canopySource);
+        // canopy.json gives about 40% where the course lies.
+        Assert.InRange(course.survey.canopy.mean, 35, 45);
+        Assert.Equal(UsgsElevation.SourceName, course.survey.detailSource);
     }
 
     [Fact]
@@ -129,18 +144,51 @@ public class ImportTests
     {
         using CloudServer server = MapServer();
         Host host = Started(server, out string data);
+        // A new course's first hole: its par, its length and more trees (the designer has no control for a hole's tee or pin).
         foreach (string line in new[] { "click course-library-new", "type course-name Test Design", "click course-columns-tab-2",
-                     "click hole-par-5", "type hole-length 500", "click course-columns-tab-1", "click course-save" })
+                     "click hole-par-5", "type hole-length 500", "type hole-trees 0.95", "click course-columns-tab-1", "click course-save" })
             Assert.Null(host.Do(line));
         Assert.Contains("The course is saved to", host.Screen());
 
         CourseSpec saved = CourseStore.FromJson(File.ReadAllText(Path.Combine(data, "Courses", "Test-Design.course.json")));
         Assert.Equal(5, saved.holes[0].par);
         Assert.Equal(500, saved.holes[0].lengthMeters, 0);
+        Assert.Equal(0.95, saved.holes[0].treeDensity, 2);
 
         // The next start reads it back into the course picker, with its new par.
         host = Started(server, data);
         Assert.Contains("TEST DESIGN\n  9 HOLES · PAR " + saved.holes.Sum(hole => hole.par) + " ·", host.Screen());
+        // Opened again in the designer, its first hole shows what was set.
+        foreach (string line in new[] { "click library-card", "click course-library-edit", "click course-columns-tab-2" })
+            Assert.Null(host.Do(line));
+        string shown = host.Screen();
+        Assert.Contains("[5] #hole-par-5 .type-button--selected", shown);
+        Assert.Contains("<500> #hole-length", shown);
+        Assert.Contains("TREES: <0.95> #hole-trees", shown);
+    }
+
+    [Fact]
+    public void AnImportedCourseOffersItsTeesAndOneIsPicked()
+    {
+        using CloudServer server = MapServer();
+        string data = NewData();
+        CourseStore.Save(Path.Combine(data, "Courses"), Imported(server));
+        Host host = Started(server, data);
+        foreach (string line in new[] { "click library-card", "click course-library-play" })
+            Assert.Null(host.Do(line));
+        // The four tees, each with the course's length from it: the map's back tee of hole 1 lies
+        // behind its front one, so the forward tees play shorter.
+        Assert.Contains("PLAYER 1\n[]\n  FORWARD\n  558 YD\n[] .tee-choice--selected\n  MIDDLE\n  596 YD\n[]\n  BACK\n  596 YD\n[]\n  TIPS\n  596 YD", host.Screen());
+
+        // The forward tees picked as the pointer picks them (the host clicks by name or text, and
+        // a tee's button has neither), then the round teed off.
+        var picker = UnityEngine.Object.FindFirstObjectByType<CourseMenu>().TeePicker;
+        var forward = picker.Query<Button>(className: "tee-choice").ToList().First(button => button.Q<Label>().text == "FORWARD");
+        forward.SendEvent(new ClickEvent());
+        Assert.Null(host.Do("click NEXT"));
+        Assert.Null(host.Do("click TEE OFF"));
+        Until(host, "KINLOCH LINKS\nHOLE 1\nPAR 4   ·   383 YD   ·   FORWARD TEES");
+        Assert.Equal("Forward", SettingsStore.LoadOrCreate(Path.Combine(data, "settings.json"), new LannoRexSettings()).PlayerAt(0).courseTees["Kinloch Links"]);
     }
 
     [Fact]
@@ -148,12 +196,7 @@ public class ImportTests
     {
         using CloudServer server = MapServer();
         string data = NewData(), folder = Path.Combine(data, "Courses");
-        CourseSpec course;
-        using (var http = new HttpWebClient("test"))
-        {
-            var service = CourseImportService.ThroughServer(http, server.BaseUrl);
-            course = service.ImportAsync(service.SearchAsync("kinloch", CancellationToken.None).Result.Single(), null, CancellationToken.None).Result.Courses[0];
-        }
+        CourseSpec course = Imported(server);
         // As an older import left it: no line of its own.
         course.survey.propertyLine = null;
         course.survey.boundary = null;
