@@ -58,6 +58,16 @@ public class ImportTests
         return service.ImportAsync(service.SearchAsync("kinloch", CancellationToken.None).Result.Single(), null, CancellationToken.None).Result.Courses[0];
     }
 
+    // The tree editor opened on the course on show, once it has drawn the hole.
+    static CourseMenu TreeEditor(Host host)
+    {
+        var menu = UnityEngine.Object.FindFirstObjectByType<CourseMenu>();
+        Assert.Null(host.Do("click course-trees-edit"));
+        var waited = System.Diagnostics.Stopwatch.StartNew();
+        while (!menu.IsTreeEditorReady && waited.Elapsed < TimeSpan.FromSeconds(30)) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
+        return menu;
+    }
+
     static CloudServer MapServer(bool maps = true)
     {
         var server = new CloudServer(0, TextWriter.Null);
@@ -81,7 +91,7 @@ public class ImportTests
         host.Do("click IMPORT ANYWAY");
         Until(host, "Kinloch Links is imported.");
 
-        string file = Assert.Single(Directory.GetFiles(Path.Combine(data, "Courses"), "*.json"));
+        string file = Assert.Single(Directory.GetFiles(Path.Combine(data, "Courses"), "*.course.json"));
         CourseSpec course = CourseStore.FromJson(File.ReadAllText(file));
         Assert.Equal("Kinloch Links", course.name);
         Assert.Equal(new[] { 4, 3 }, course.holes.Select(hole => hole.par));
@@ -95,10 +105,7 @@ public class ImportTests
         Assert.Contains("KINLOCH LINKS", host.Screen());
 
         // Its mapped trees felled in the tree editor and put back, then felled again and saved.
-        var menu = UnityEngine.Object.FindFirstObjectByType<CourseMenu>();
-        Assert.Null(host.Do("click course-trees-edit"));
-        var waited = System.Diagnostics.Stopwatch.StartNew();
-        while (!menu.IsTreeEditorReady && waited.Elapsed < TimeSpan.FromSeconds(30)) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
+        CourseMenu menu = TreeEditor(host);
         menu.TreeEditorCounts(out int trees, out _);
         Assert.Equal(5, trees);
         Assert.Equal(5, menu.EditTreesAt(0, 0, 5000, false));
@@ -119,6 +126,13 @@ public class ImportTests
         // canopy.json gives about 40% where the course lies.
         Assert.InRange(course.survey.canopy.mean, 35, 45);
         Assert.Equal(UsgsElevation.SourceName, course.survey.detailSource);
+
+        // The next start reads the felled trees back into the tree editor.
+        host = Started(server, data);
+        Assert.Null(host.Do("click library-card"));
+        Assert.Null(host.Do("click course-library-edit"));
+        TreeEditor(host).TreeEditorCounts(out trees, out int felled);
+        Assert.Equal((5, 5), (trees, felled));
     }
 
     [Fact]
