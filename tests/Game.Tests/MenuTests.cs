@@ -2,9 +2,19 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 using CloudService;
 using LannoRex.Cloud;
+using LannoRex.Connectors;
+using LannoRex.Connectors.CourseImport;
+using LannoRex.Connectors.Weather;
+using LannoRex.Core;
+using LannoRex.Game;
+using LannoRex.GameHost;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -66,7 +76,7 @@ public class MenuTests
     }
 
     [Fact]
-    public void APlayerIsAddedRenamedMadeLeftHandedAndRemovedAndAnEmptyNameIsTheSeatsOwn()
+    public void APlayerIsAddedRenamedMadeLeftHandedRemovedAndSwitchedAndAnEmptyNameIsTheSeatsOwn()
     {
         string data = NewDataFolder();
         string[] screens = Play(data, "key space", "click menu-players", "click players-2", "type player-name Ada", "click LEFT", "click players-save");
@@ -83,6 +93,14 @@ public class MenuTests
         // An emptied name is not kept: the seat's own name stands in its place.
         Assert.Contains("<Player 1>", screens[^1]);
         Assert.Equal("Player 1", (string)Assert.Single(Settings(data)["players"])["name"]);
+
+        // A player kept on this computer switched into the seat, by the dropdown's choice (the name and the start of the local id).
+        string id = (string)JObject.Parse(File.ReadAllText(Path.Combine(data, "local-players.json")))["players"]
+            .Single(p => (string)p["profile"]["name"] == "Player 2")["profile"]["localId"];
+        screens = Play(data, "key space", "click menu-players", "click player-more-toggle-0", "type unity-dropdown-field Player 2 · " + id.Substring(0, 6), "click players-save");
+        Assert.Contains("<Player 2>", screens[3]);
+        Assert.Contains("Player 2 is playing now. Their local stats stay with them.", screens[3]);
+        Assert.Equal(id, (string)Assert.Single(Settings(data)["players"])["localId"]);
     }
 
     [Fact]
@@ -234,6 +252,94 @@ public class MenuTests
             Assert.Contains("Home Nine 1.2 is out.", screens[0]);
             Assert.Equal("The update isn't signed with the release key, so it isn't installed by itself; it can be downloaded from the website.",
                 GameUpdate.Refusal(SiteDownload.For(server.Site, SiteDownload.Windows), "1.0"));
+        }
+    }
+
+    /// <summary>The screens that need the game in this process: a course behind the licence's test hook, or what only the game holds.</summary>
+    [Collection("Game host")]
+    public class InThisProcess
+    {
+        static Host Started(LannoRexSettings settings, out string data)
+        {
+            data = NewDataFolder();
+            settings.openConnectEnabled = false;
+            SettingsStore.Save(Path.Combine(data, "settings.json"), settings);
+            var host = new Host();
+            host.Start(data);
+            return host;
+        }
+
+        static void RunUntil(Host host, Func<bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed < TimeSpan.FromMinutes(1)) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
+            Assert.True(done(), host.Screen());
+        }
+
+        static string ImportedMaps([CallerFilePath] string here = null) => Path.Combine(Path.GetDirectoryName(here), "Import");
+
+        [Fact]
+        public void LiveWeatherIsAskedForARealCourseAndTheConditionsSayWhyNoneCame()
+        {
+            CourseSpec course;
+            using (var server = new CloudServer(0, TextWriter.Null))
+            using (var http = new HttpWebClient("test"))
+            {
+                server.ServeMaps(ImportedMaps());
+                server.Start();
+                var import = CourseImportService.ThroughServer(http, server.BaseUrl);
+                course = import.ImportAsync(import.SearchAsync("kinloch", CancellationToken.None).Result.Single(), null, CancellationToken.None).Result.Courses[0];
+            }
+            // The course imported from the map stand-in's data (ImportTests' Import/) lies in Scotland: the weather service is
+            // asked as the code asks it, and its own answer, that it covers courses in the United States only, is what is shown.
+            Host host = Started(new LannoRexSettings { weather = WeatherSource.Live }, out _);
+            GameLicense.UnlockForTests = true;
+            RoundStarter.Start(course, TeeSet.Middle, null, "Course");
+            RunUntil(host, () => UnityEngine.Object.FindFirstObjectByType<ConditionsController>() is ConditionsController c && c.LiveProblem.Length > 0);
+            Assert.Null(host.Do("click menu-open"));
+            Assert.Null(host.Do("click menu-conditions"));
+            Assert.Contains(" " + WeatherService.NotCovered + " Until live weather arrives, the weather chosen here is played.", host.Screen());
+        }
+
+        [Fact]
+        public void ThePhoneRemoteRowShowsItsPairingAndAPhonesPairAndPressReachTheGame()
+        {
+            var free = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Host host = Started(new LannoRexSettings { phoneRemotePort = port }, out string data);
+            foreach (string line in new[] { "key space", "click menu-range", "click menu-open", "click menu-settings", "click settings-category-controls",
+                         "click settings-controls", "click remote-on" })
+                Assert.Null(host.Do(line));
+            // The address a phone opens is this computer's on its home network; with none, the row says so.
+            string code = PhoneRemoteLink.Server.Service.Pairing.Code, lan = LanAddress.OfThisPc();
+            Assert.Contains(lan == null ? PhoneRemoteText.NoNetwork
+                : LanAddress.PageAddress(lan, port) + "\n" + PhoneRemoteText.Code(code) + "\n", host.Screen());
+            Assert.True((bool)Settings(data)["phoneRemote"]);
+
+            // The phone, over loopback: pairs with the code, then presses a shorter club.
+            using var phone = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) };
+            string Send(string path, string body, string token = null)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(body) };
+                request.Headers.Add("X-Home-Nine", "remote");
+                if (token != null) request.Headers.Add("X-Remote-Token", token);
+                HttpResponseMessage answer = phone.Send(request);
+                string text = answer.Content.ReadAsStringAsync().Result;
+                Assert.True(answer.IsSuccessStatusCode, text);
+                return text;
+            }
+            string token = (string)JObject.Parse(Send("/api/pair", code))["token"];
+            foreach (string line in new[] { "click controls-back", "click settings-save", "click menu-resume" })
+                Assert.Null(host.Do(line));
+            Assert.Matches("#club-previous\nCLUB\nREMOTE\n[A-Z]+\nDRIVER\n", host.Screen());
+            Send("/api/press", "club-down", token);
+            host.Run(TimeSpan.FromSeconds(0.5));
+            string screen = host.Screen();
+            Assert.Contains("PHONE REMOTE PAIRED\nITS BUTTONS WORK THE GAME NOW.", screen);
+            Assert.Matches("#club-previous\nCLUB\nREMOTE\n[A-Z]+\n3 WOOD\n", screen);
+            PhoneRemoteLink.Shutdown();
         }
     }
 }
