@@ -238,6 +238,35 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
+    public async Task AFriendsPostedRoundIsWatchedOnHisPublishedCourse()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        CloudApiClient bob = await Member("Bob");
+        await Befriend(ann, bob);
+        // Bob's nine holes at Cricket Hollow, a course he keeps published, posted from his own computer.
+        CloudCourseSummary course = (await bob.SaveCourseAsync(DesignedCourses.CreateCricketHollow())).Value.Summary;
+        Assert.True((await bob.PublishCourseAsync(course.id, true)).Ok);
+        RoundSubmission round = Round(null);
+        round.courseId = course.id;
+        round.courseSha256 = course.sha256;
+        round.courseName = course.name;
+        string id = (await bob.SubmitRoundAsync(round)).Value.roundId;
+
+        Do("click account-back", "click menu-tile-compete", "click menu-friends");
+        Until("#friends-rounds-");
+        Do("click ROUNDS");
+        Until("#friends-watch-" + id);
+        Do("click friends-watch-" + id);
+        // His round plays back on the course scene, and the watch card says whose it is and where it stands.
+        RunUntil(() => Playing() is CoursePlayer course && course.Layout != null && !GameInput.CurtainClosed);
+        Assert.Equal("Bob", RoundWatch.Selected.PlayerName);
+        Until("WATCHING BOB");
+        Do("key space");
+        Until("HOLE 1   ·   PAR 4   ·   STROKE 1");
+    }
+
+    [Fact]
     public async Task AMatchIsMadeOnACloudCourseAndAcceptedByAFriend()
     {
         Start();
@@ -255,6 +284,77 @@ public class OnlineTests : IDisposable
         Assert.True((await bob.AcceptMatchAsync((await bob.MyMatchesAsync()).Value.matches[0].id)).Ok);
         Do("click matches-refresh");
         Assert.Contains("Bob\nACCEPTED   ·   NOT PLAYED YET", Until("PLAYERS   ·   2 IN").Replace("\r", ""));
+    }
+
+    // Lets the game run until the condition holds (a course is planned on a worker while the frames go on), or a minute passes.
+    void RunUntil(Func<bool> done)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (!done() && watch.Elapsed.TotalSeconds < 60) _host.Run(TimeSpan.FromSeconds(0.1));
+        Assert.True(done());
+    }
+
+    static CoursePlayer Playing() => UnityEngine.Object.FindFirstObjectByType<CoursePlayer>();
+
+    [Fact]
+    public async Task AMatchRoundStopsAtTheLicenceGateAndBehindItStartsOnTheMatchCourse()
+    {
+        Start();
+        CloudApiClient bob = await SignInBought("Bob");
+        // Ann makes a match on her own (private) course and invites Bob, who accepts it.
+        CloudApiClient ann = await Member("Ann");
+        Assert.True((await ann.SaveCourseAsync(DesignedCourses.CreateCricketHollow())).Ok);
+        var request = new CreateMatchRequest { courseId = (await ann.MyCoursesAsync()).Value.courses[0].id, invite = { bob.Session.Account.id } };
+        string match = (await ann.CreateMatchAsync(request)).Value.match.id;
+        Assert.True((await bob.AcceptMatchAsync(match)).Ok);
+
+        // With no licence the course is fetched, and the round stops at the licence's door.
+        Do("click account-back", "click menu-tile-compete", "click menu-matches");
+        Until("#match-" + match);
+        Do("click match-" + match);
+        Until("#match-play");
+        Do("click match-play");
+        Until("#match-play", gone: true);
+        _host.Run(TimeSpan.FromSeconds(2));
+        Assert.Null(Playing());
+
+        // Behind the gate (a test's own call), the same PLAY starts the match's round on its course.
+        GameLicense.UnlockForTests = true;
+        Do("click menu-matches");
+        Until("#match-" + match);
+        Do("click match-" + match, "click match-play");
+        RunUntil(() => Playing() != null);
+        Assert.StartsWith("Cricket Hollow", Playing().Course.name);
+    }
+
+    [Fact]
+    public async Task TheTourWeekIsListedOnItsCourseAndItsRoundStopsAtTheLicenceGateAndBehindItStarts()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        string week = (await ann.CurrentTourWeekAsync()).Value.id;
+        Do("click account-back", "click menu-tile-compete", "click menu-tour");
+        Until("TOUR WEEK   ·   HERON BEND");
+        Assert.Contains("[DOWNLOAD & PLAY] #tour-play", Until("#tour-play (disabled)", gone: true));
+        // With no licence the course is fetched and the round entered on the cloud, and it stops at the licence's door.
+        Do("click tour-play");
+        Until("#tour-play", gone: true);
+        Assert.Equal(new[] { 1 }, (await ann.TourWeekStateAsync(week)).Value.startedRounds);
+        _host.Run(TimeSpan.FromSeconds(2));
+        Assert.Null(Playing());
+
+        // Behind the gate (a test's own call), Bob's PLAY starts his round on the week's course.
+        Do("click menu-account", "click account-signout");
+        Until("You are signed out.");
+        Do("click account-back");
+        await SignInBought("Bob");
+        GameLicense.UnlockForTests = true;
+        Do("click account-back", "click menu-tour");
+        Until("#tour-play");
+        Assert.Contains("[PLAY ROUND 1] #tour-play", Until("#tour-play (disabled)", gone: true));
+        Do("click tour-play");
+        RunUntil(() => Playing() != null);
+        Assert.StartsWith("Heron Bend", Playing().Course.name);
     }
 
     [Fact]
