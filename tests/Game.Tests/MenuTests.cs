@@ -294,11 +294,16 @@ public class MenuTests
             // asked as the code asks it, and its own answer, that it covers courses in the United States only, is what is shown.
             Host host = Started(new LannoRexSettings { weather = WeatherSource.Live }, out _);
             GameLicense.UnlockForTests = true;
-            RoundStarter.Start(course, TeeSet.Middle, null, "Course");
-            RunUntil(host, () => UnityEngine.Object.FindFirstObjectByType<ConditionsController>() is ConditionsController c && c.LiveProblem.Length > 0);
-            Assert.Null(host.Do("click menu-open"));
-            Assert.Null(host.Do("click menu-conditions"));
-            Assert.Contains(" " + WeatherService.NotCovered + " Until live weather arrives, the weather chosen here is played.", host.Screen());
+            try
+            {
+                RoundStarter.Start(course, TeeSet.Middle, null, "Course");
+                RunUntil(host, () => UnityEngine.Object.FindFirstObjectByType<ConditionsController>() is ConditionsController c && c.LiveProblem.Length > 0);
+                Assert.Null(host.Do("click menu-open"));
+                Assert.Null(host.Do("click menu-conditions"));
+                Assert.Contains(" " + WeatherService.NotCovered + " Until live weather arrives, the weather chosen here is played.", host.Screen());
+            }
+            // The course would stay chosen for the next start in this process (the game's own start forgets it with its process).
+            finally { CoursePlayer.Selected = null; }
         }
 
         [Fact]
@@ -319,7 +324,7 @@ public class MenuTests
             Assert.True((bool)Settings(data)["phoneRemote"]);
 
             // The phone, over loopback: pairs with the code, then presses a shorter club.
-            using var phone = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) };
+            using var phone = new HttpClient(new SocketsHttpHandler { UseProxy = false }) { BaseAddress = new Uri("http://127.0.0.1:" + port) };
             string Send(string path, string body, string token = null)
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(body) };
