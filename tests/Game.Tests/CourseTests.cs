@@ -78,17 +78,21 @@ public class CourseTests
     // Plays typed shots at the cup until the ball is in; the strokes it took.
     static int HoleOut(Host host, int most = 8)
     {
-        var app = Find<LannoRexApp>();
         var hole = Find<HoleController>();
-        var shots = Find<ShotController>();
-        for (int i = 0; i < most && !hole.IsHoledOut; i++)
-        {
-            app.ManualSource.Fire(Aim(app, hole));
-            do host.Run(TimeSpan.FromSeconds(1)); while (shots.IsBallMoving);
-            host.Run(TimeSpan.FromSeconds(1));
-        }
+        for (int i = 0; i < most && !hole.IsHoledOut; i++) Hit(host, Aim(Find<LannoRexApp>(), hole));
         return hole.Strokes;
     }
+
+    // One typed shot, played until the ball is at rest.
+    static void Hit(Host host, ManualShotRequest request)
+    {
+        Find<LannoRexApp>().ManualSource.Fire(request);
+        do host.Run(TimeSpan.FromSeconds(1)); while (Find<ShotController>().IsBallMoving);
+        host.Run(TimeSpan.FromSeconds(1));
+    }
+
+    // A short chip along the aim.
+    static readonly ManualShotRequest Nudge = new ManualShotRequest { Type = ManualShotType.Pitch, SpeedMps = 4, LaunchAngleDeg = 16, SpinRpm = 4000 };
 
     // Lets the game run until the condition holds (a hole is planned on a worker while the frames go on).
     static void RunUntil(Host host, Func<bool> done, int seconds = 90)
@@ -273,20 +277,21 @@ public class CourseTests
         Assert.Null(SavedRoundStore.Load(CoursePlayer.RoundFolder));
     }
 
-    // A typed shot straight at the cup that comes to rest on the given surface.
-    static ManualShotRequest Into(LannoRexApp app, HoleController hole, SurfaceType surface)
+    // A typed shot at the cup, or turned from it, whose flight ends as asked.
+    static ManualShotRequest Into(LannoRexApp app, HoleController hole, Func<ShotResult, bool> ends)
     {
         ShotSetup setup = hole.GetShotSetup();
         Vec3 to = (hole.CupPosition - setup.StartPosition).Horizontal;
         var simulator = new BallSimulator(null, app.Surfaces);
-        for (double speed = 5; speed < 70; speed += 0.5)
-        {
-            var request = new ManualShotRequest { Type = ManualShotType.Pitch, SpeedMps = speed, LaunchAngleDeg = 16, SpinRpm = 4000,
-                DirectionDeg = UnitConversion.RadToDeg(Math.Atan2(to.X, to.Z) - setup.AimHeadingRad) };
-            ShotResult result = simulator.Simulate(hole.PrepareShot(ManualShotSource.BuildShot(request)), setup, app.Environment, hole.Ground, hole.Obstacles, hole.CupPosition);
-            if (result.RestSurface == surface) return request;
-        }
-        throw new InvalidOperationException("No shot rests on " + surface + ".");
+        for (int off = 0; off <= 60; off = off > 0 ? -off : 5 - off)
+            for (double speed = 5; speed < 70; speed += 0.5)
+            {
+                var request = new ManualShotRequest { Type = ManualShotType.Pitch, SpeedMps = speed, LaunchAngleDeg = 16, SpinRpm = 4000,
+                    DirectionDeg = UnitConversion.RadToDeg(Math.Atan2(to.X, to.Z) - setup.AimHeadingRad) + off };
+                ShotResult result = simulator.Simulate(hole.PrepareShot(ManualShotSource.BuildShot(request)), setup, app.Environment, hole.Ground, hole.Obstacles, hole.CupPosition);
+                if (ends(result)) return request;
+            }
+        throw new InvalidOperationException("No shot ends so.");
     }
 
     [Fact]
@@ -298,7 +303,7 @@ public class CourseTests
         var hole = Find<HoleController>();
         Assert.Equal(SignatureHole.Create().name, Find<CoursePlayer>().Course.name);
 
-        Find<LannoRexApp>().ManualSource.Fire(Into(Find<LannoRexApp>(), hole, SurfaceType.Water));
+        Find<LannoRexApp>().ManualSource.Fire(Into(Find<LannoRexApp>(), hole, r => r.RestSurface == SurfaceType.Water));
         RunUntil(host, () => hole.ReliefPending, 20);
         string card = host.Screen();
         Assert.Contains("IN THE WATER", card);
@@ -309,5 +314,219 @@ public class CourseTests
         Assert.NotNull(hole.LastRelief);
         Assert.Equal(2, hole.Strokes);
         Assert.NotEqual(SurfaceType.Water, hole.Lie);
+    }
+
+    [Theory]
+    [InlineData(RoundFormat.StrokePlay, RoundScoring.Net, 2)]
+    [InlineData(RoundFormat.Skins, RoundScoring.Gross, 2)]
+    [InlineData(RoundFormat.Scramble, RoundScoring.Gross, 2)]
+    [InlineData(RoundFormat.Shamble, RoundScoring.Gross, 2)]
+    [InlineData(RoundFormat.AlternateShot, RoundScoring.Gross, 2)]
+    [InlineData(RoundFormat.BestBall, RoundScoring.Gross, 4)]
+    public void EachFormatIsPlayedThroughAShortRoundAndScoredItsOwnWay(RoundFormat format, RoundScoring scoring, int players)
+    {
+        Host host = Behind(s => { Exact(s); s.roundFormat = format; s.scoring = scoring; s.teamPairing = 1; s.players[0].handicap = 18;
+            for (int i = 1; i < players; i++) s.players.Add(new PlayerProfile { name = "P" + (i + 1) }); });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        EveryoneIn(host);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+
+        Scorecard card = Find<CoursePlayer>().Card;
+        string screen = host.Screen();
+        Assert.Contains(RoundFormats.Name(format, scoring, card.TeamPlay, card.Teams?.SideCount ?? 0), screen);
+        Assert.Contains(RoundTally.Headline(card, format, Find<PlayerTurns>().NameOf), screen);
+        // A team's one ball: the same strokes for both.
+        if (!RoundFormats.OwnBall(format)) Assert.Equal(card.StrokesOn(0, 0), card.StrokesOn(1, 0));
+        // Net: the handicap's strokes come off the first player's score.
+        Assert.Equal(scoring == RoundScoring.Net, card.IsNet);
+        if (card.IsNet) Assert.True(card.ReceivedOn(0, 0) > 0 && card.NetOn(0, 0) == card.StrokesOn(0, 0) - card.ReceivedOn(0, 0));
+        // Team sides: the second pairing puts the first player with the third.
+        if (players == 4) Assert.Equal(card.Teams.SideOf(0), card.Teams.SideOf(2));
+    }
+
+    [Fact]
+    public void AMulliganAndARestartTakeStrokesBackAndTheMaxScorePicksTheBallUp()
+    {
+        Host host = Behind(s => { Exact(s); s.maxScore = MaxScoreRule.DoublePar; });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Hit(host, Nudge);
+        Assert.Equal(1, hole.Strokes);
+        Assert.Null(host.Do("key u"));
+        Assert.Equal(0, hole.Strokes);
+        Assert.True(hole.OnTee);
+
+        Hit(host, Nudge);
+        Hit(host, Nudge);
+        Assert.Null(host.Do("key r"));
+        RunUntil(host, () => hole.Strokes == 0 && hole.OnTee, 10);
+
+        for (int i = 0; i < 6 && !hole.IsHoledOut; i++) Hit(host, Nudge);
+        Assert.True(hole.PickedUp);
+        Assert.Equal(6, hole.Strokes);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+        Scorecard card = Find<CoursePlayer>().Card;
+        Assert.True(card.PickedUpOn(0, 0));
+        Assert.Equal(6, card.StrokesOn(0));
+    }
+
+    [Fact]
+    public void AShortPuttIsGivenAsAGimme()
+    {
+        Host host = Behind(s => { Exact(s); s.gimmeDistanceMeters = 5; });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Hit(host, Into(Find<LannoRexApp>(), hole, r => r.CupCaptureTime == null && (r.RestPosition - hole.CupPosition).HorizontalMagnitude < 4));
+        Assert.True(hole.IsHoledOut);
+        Assert.Equal(2, hole.Strokes);
+        Assert.InRange(hole.GimmeFromMeters, 0.001, 4);
+    }
+
+    [Fact]
+    public void AutoPuttingPlaysThePuttsOnTheGreen()
+    {
+        Host host = Behind(s => { Exact(s); s.players[0].autoPutt = AutoPutt.BySkill; });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Hit(host, Into(Find<LannoRexApp>(), hole, r => r.CupCaptureTime == null && r.RestSurface == SurfaceType.Green));
+        RunUntil(host, () => hole.IsHoledOut, 30);
+        Assert.True(hole.AutoPutts > 0);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+        Assert.Equal(hole.AutoPutts, Find<CoursePlayer>().Card.AutoPuttsOn(0, 0));
+    }
+
+    [Fact]
+    public void AnUnplayableBallIsDroppedForAStroke()
+    {
+        Host host = Behind(Exact);
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Hit(host, Nudge);
+        Assert.Null(host.Do("key l"));
+        RunUntil(host, () => hole.ReliefPending, 5);
+        Assert.Null(host.Do("key enter"));
+        RunUntil(host, () => !hole.ReliefPending && !hole.DropInProgress, 10);
+        Assert.NotNull(hole.LastRelief);
+        Assert.Equal(2, hole.Strokes);
+    }
+
+    [Fact]
+    public void InAMatchAPuttAndThenTheHoleAreConceded()
+    {
+        Host host = Behind(s => { Exact(s); s.roundFormat = RoundFormat.MatchPlay; s.players.Add(new PlayerProfile { name = "Two" }); });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        var turns = Find<PlayerTurns>();
+        for (int i = 0; i < 2; i++)
+        {
+            Hit(host, Into(Find<LannoRexApp>(), hole, r => r.CupCaptureTime == null && r.RestSurface == SurfaceType.Green));
+            host.Run(TimeSpan.FromSeconds(2));
+        }
+        int first = turns.ActiveIndex;
+        Assert.Null(host.Do("key escape"));
+        Assert.Null(host.Do("click menu-concede-putt"));
+        host.Run(TimeSpan.FromSeconds(3));
+        Assert.Equal(HoleEnding.Given, turns.StateOf(first).Ending);
+        Assert.Equal(1 - first, turns.ActiveIndex);
+        Assert.Null(host.Do("key escape"));
+        Assert.Null(host.Do("click menu-concede-hole"));
+        Assert.Null(host.Do("click menu-concede-hole"));
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+        Assert.Contains(turns.NameOf(first).ToUpperInvariant() + " WINS 1 UP", host.Screen());
+    }
+
+    [Theory]
+    [InlineData(SurfaceType.Bunker)]
+    [InlineData(SurfaceType.Rough)]
+    public void TheLieIsReadWhereTheBallRestsAndCostsTheNextShot(SurfaceType lie)
+    {
+        Host host = Behind(s => { Exact(s); s.liePenalties = true; });
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Hit(host, Into(Find<LannoRexApp>(), hole, r => r.RestSurface == lie));
+        Assert.Equal(lie, hole.Lie);
+        // The lie tile: the surface and what it costs the carry.
+        Assert.Contains("LIE\n" + LieHudText.Cost(LieHudText.CarryLossPercent(lie, hole.DistanceToPin, true)) + "\n" + HudText.Surface(lie), host.Screen());
+        Hit(host, Nudge);
+        Assert.Equal(lie, Find<ShotController>().CurrentLie.Lie);
+        Assert.True(Find<ShotController>().CurrentLie.SpeedLossPercent > 0);
+    }
+
+    [Fact]
+    public void ABallOutOfBoundsCostsAStrokeAndIsPlayedAgainFromTheTee()
+    {
+        Host host = Behind(Exact);
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Hit(host, Into(Find<LannoRexApp>(), hole, r => !hole.InBounds(r.RestPosition.X, r.RestPosition.Z) && r.RestSurface != SurfaceType.Water));
+        Assert.Equal(HoleOutcome.OutOfBounds, hole.LastOutcome);
+        Assert.Equal(2, hole.Strokes);
+        Assert.True(hole.OnTee);
+    }
+
+    [Fact]
+    public void OnAPracticeHoleAShotIsHitAgainWithoutAStrokeAndTheBallIsPlacedFromTheMap()
+    {
+        Host host = Behind(Exact);
+        CourseSpec course = CourseMenu.BuiltInCourses()[7];
+        RoundStarter.Start(course, new[] { TeeSet.Middle, TeeSet.Middle, TeeSet.Middle, TeeSet.Middle }, null, "Course", RoundHoles.One(0, course.holes.Count));
+        RunUntil(host, InPlay(0));
+        var hole = Find<HoleController>();
+        Hit(host, Nudge);
+        Assert.Equal(1, hole.Strokes);
+        Assert.Null(host.Do("key a"));
+        RunUntil(host, () => hole.Strokes == 0 && hole.OnTee, 5);
+
+        Vec3 tee = hole.BallPosition;
+        Assert.Null(host.Do("key p"));
+        Assert.True(Find<CoursePractice>().Picking);
+        for (int i = 0; i < 6; i++) Assert.Null(host.Do("key shift+upArrow"));
+        Assert.Null(host.Do("key enter"));
+        RunUntil(host, () => (hole.BallPosition - tee).HorizontalMagnitude > 20, 5);
+        Assert.Equal(0, hole.Strokes);
+    }
+
+    [Fact]
+    public void TheFlyoverPassesOverTheHoleAndTheOverheadMapReadsItAlongTheAim()
+    {
+        Host host = Behind(Exact);
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        var flyover = Find<HoleFlyover>();
+        RunUntil(host, () => !flyover.IsPlaying, 20);
+        Assert.Null(host.Do("key h"));
+        Assert.True(flyover.IsPlaying);
+        host.Run(TimeSpan.FromSeconds(flyover.Duration + 1));
+        Assert.False(flyover.IsPlaying);
+
+        VisualElement guide = Find<UIDocument>().rootVisualElement.Q("map-guide");
+        string Lines() => string.Join("\n", guide.Query<Label>().ToList().Select(l => l.text));
+        string before = Lines();
+        Assert.Contains("GREEN   FRONT", before);
+        Hit(host, Nudge);
+        Assert.NotEqual(before, Lines());
+    }
+
+    [Fact]
+    public void TheHighlightReelPlaysTheRoundsShotsWhenItIsOver()
+    {
+        Host host = Behind(Exact);
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        HoleOut(host);
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+        Assert.Null(host.Do("click round-summary-highlights"));
+        Assert.True(HighlightReel.IsPlaying);
+        Assert.Contains("HIGHLIGHTS   ·   1 OF ", host.Screen());
+        RunUntil(host, () => !HighlightReel.IsPlaying, 60);
+        Assert.Contains("ROUND COMPLETE", host.Screen());
     }
 }
