@@ -221,6 +221,15 @@ public class CourseTests
         return course;
     }
 
+    // A round of that one hole behind the gate, the hole in play.
+    static Host OnOneHole(Action<LannoRexSettings> set)
+    {
+        Host host = Behind(set);
+        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
+        RunUntil(host, InPlay(0));
+        return host;
+    }
+
     // Plays the round's turns: typed shots for the players, the computer's own for it; until everyone is in.
     static void EveryoneIn(Host host, int most = 120)
     {
@@ -242,9 +251,7 @@ public class CourseTests
     [Fact]
     public void AMatchAgainstAComputerPlayerIsPlayedInTurnsAndDecidedOnTheCard()
     {
-        Host host = Behind(s => { Exact(s); s.roundFormat = RoundFormat.MatchPlay; s.players.Add(new PlayerProfile { name = "Robo", computer = true }); });
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(s => { Exact(s); s.roundFormat = RoundFormat.MatchPlay; s.players.Add(new PlayerProfile { name = "Robo", computer = true }); });
         Assert.Equal(RoundFormat.MatchPlay, Find<CoursePlayer>().Format);
         EveryoneIn(host);
         RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
@@ -260,9 +267,7 @@ public class CourseTests
     [Fact]
     public void AFinishedRoundIsRecordedWithItsStatsAndNoLongerWaitsToBeContinued()
     {
-        Host host = Behind(Exact);
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(Exact);
         int strokes = HoleOut(host);
         RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
 
@@ -325,10 +330,8 @@ public class CourseTests
     [InlineData(RoundFormat.BestBall, RoundScoring.Gross, 4)]
     public void EachFormatIsPlayedThroughAShortRoundAndScoredItsOwnWay(RoundFormat format, RoundScoring scoring, int players)
     {
-        Host host = Behind(s => { Exact(s); s.roundFormat = format; s.scoring = scoring; s.teamPairing = 1; s.players[0].handicap = 18;
+        Host host = OnOneHole(s => { Exact(s); s.roundFormat = format; s.scoring = scoring; s.teamPairing = 1; s.players[0].handicap = 18;
             for (int i = 1; i < players; i++) s.players.Add(new PlayerProfile { name = "P" + (i + 1) }); });
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
         EveryoneIn(host);
         RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
 
@@ -348,9 +351,7 @@ public class CourseTests
     [Fact]
     public void AMulliganAndARestartTakeStrokesBackAndTheMaxScorePicksTheBallUp()
     {
-        Host host = Behind(s => { Exact(s); s.maxScore = MaxScoreRule.DoublePar; });
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(s => { Exact(s); s.maxScore = MaxScoreRule.DoublePar; });
         var hole = Find<HoleController>();
         Hit(host, Nudge);
         Assert.Equal(1, hole.Strokes);
@@ -375,9 +376,7 @@ public class CourseTests
     [Fact]
     public void AShortPuttIsGivenAsAGimme()
     {
-        Host host = Behind(s => { Exact(s); s.gimmeDistanceMeters = 5; });
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(s => { Exact(s); s.gimmeDistanceMeters = 5; });
         var hole = Find<HoleController>();
         Hit(host, Into(Find<LannoRexApp>(), hole, r => r.CupCaptureTime == null && (r.RestPosition - hole.CupPosition).HorizontalMagnitude < 4));
         Assert.True(hole.IsHoledOut);
@@ -388,9 +387,7 @@ public class CourseTests
     [Fact]
     public void AutoPuttingPlaysThePuttsOnTheGreen()
     {
-        Host host = Behind(s => { Exact(s); s.players[0].autoPutt = AutoPutt.BySkill; });
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(s => { Exact(s); s.players[0].autoPutt = AutoPutt.BySkill; });
         var hole = Find<HoleController>();
         Hit(host, Into(Find<LannoRexApp>(), hole, r => r.CupCaptureTime == null && r.RestSurface == SurfaceType.Green));
         RunUntil(host, () => hole.IsHoledOut, 30);
@@ -402,9 +399,7 @@ public class CourseTests
     [Fact]
     public void AnUnplayableBallIsDroppedForAStroke()
     {
-        Host host = Behind(Exact);
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(Exact);
         var hole = Find<HoleController>();
         Hit(host, Nudge);
         Assert.Null(host.Do("key l"));
@@ -418,9 +413,7 @@ public class CourseTests
     [Fact]
     public void InAMatchAPuttAndThenTheHoleAreConceded()
     {
-        Host host = Behind(s => { Exact(s); s.roundFormat = RoundFormat.MatchPlay; s.players.Add(new PlayerProfile { name = "Two" }); });
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(s => { Exact(s); s.roundFormat = RoundFormat.MatchPlay; s.players.Add(new PlayerProfile { name = "Two" }); });
         var hole = Find<HoleController>();
         var turns = Find<PlayerTurns>();
         for (int i = 0; i < 2; i++)
@@ -446,9 +439,7 @@ public class CourseTests
     [InlineData(SurfaceType.Rough)]
     public void TheLieIsReadWhereTheBallRestsAndCostsTheNextShot(SurfaceType lie)
     {
-        Host host = Behind(s => { Exact(s); s.liePenalties = true; });
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(s => { Exact(s); s.liePenalties = true; });
         var hole = Find<HoleController>();
         Hit(host, Into(Find<LannoRexApp>(), hole, r => r.RestSurface == lie));
         Assert.Equal(lie, hole.Lie);
@@ -462,9 +453,7 @@ public class CourseTests
     [Fact]
     public void ABallOutOfBoundsCostsAStrokeAndIsPlayedAgainFromTheTee()
     {
-        Host host = Behind(Exact);
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(Exact);
         var hole = Find<HoleController>();
         Hit(host, Into(Find<LannoRexApp>(), hole, r => !hole.InBounds(r.RestPosition.X, r.RestPosition.Z) && r.RestSurface != SurfaceType.Water));
         Assert.Equal(HoleOutcome.OutOfBounds, hole.LastOutcome);
@@ -497,9 +486,7 @@ public class CourseTests
     [Fact]
     public void TheFlyoverPassesOverTheHoleAndTheOverheadMapReadsItAlongTheAim()
     {
-        Host host = Behind(Exact);
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(Exact);
         var flyover = Find<HoleFlyover>();
         RunUntil(host, () => !flyover.IsPlaying, 20);
         Assert.Null(host.Do("key h"));
@@ -518,9 +505,7 @@ public class CourseTests
     [Fact]
     public void TheHighlightReelPlaysTheRoundsShotsWhenItIsOver()
     {
-        Host host = Behind(Exact);
-        RoundStarter.Start(OneHole(), TeeSet.Middle, null, "Course");
-        RunUntil(host, InPlay(0));
+        Host host = OnOneHole(Exact);
         HoleOut(host);
         RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
         Assert.Null(host.Do("click round-summary-highlights"));
