@@ -97,8 +97,10 @@ public class CourseTests
     // Lets the game run until the condition holds (a hole is planned on a worker while the frames go on).
     static void RunUntil(Host host, Func<bool> done, int seconds = 90)
     {
+        // As long as both the game's clock and the wall's have run that long: a loaded machine runs fewer frames a second.
         var watch = Stopwatch.StartNew();
-        while (!done() && watch.Elapsed.TotalSeconds < seconds) host.Run(TimeSpan.FromSeconds(0.5));
+        for (double played = 0; !done() && (watch.Elapsed.TotalSeconds < seconds || played < seconds); played += 0.5)
+            host.Run(TimeSpan.FromSeconds(0.5));
         Assert.True(done());
     }
 
@@ -181,7 +183,7 @@ public class CourseTests
         Assert.True(hole.IsHoledOut);
         Assert.Equal(0.0, hole.GimmeFromMeters);
         var course = Find<CoursePlayer>();
-        RunUntil(host, () => host.Screen().Contains("HOLE 1   ·   PAR 3   ·   " + strokes + " STROKES"), 10);
+        RunUntil(host, () => host.Screen().Contains("HOLE 1   ·   PAR 3   ·   " + strokes + (strokes == 1 ? " STROKE" : " STROKES")));
         Assert.Equal(strokes, course.Card.StrokesOn(0));
 
         Assert.Null(host.Do("click scorecard-next"));
@@ -198,7 +200,7 @@ public class CourseTests
         RoundStarter.Start(CourseMenu.BuiltInCourses()[7], TeeSet.Middle, null, "Course");
         RunUntil(host, InPlay(0));
         int strokes = HoleOut(host);
-        RunUntil(host, () => SavedRoundStore.Load(CoursePlayer.RoundFolder) != null, 10);
+        RunUntil(host, () => SavedRoundStore.Load(CoursePlayer.RoundFolder) != null);
         Assert.True(File.Exists(Path.Combine(folder, "Round", "round.json")));
 
         host = Behind(null, folder);  // its settings kept
