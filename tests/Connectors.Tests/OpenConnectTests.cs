@@ -1,55 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Sockets;
-using System.Text;
 using LannoRex.Connectors;
 using LannoRex.Core;
-using Newtonsoft.Json.Linq;
+using LannoRex.Tests;
 using Xunit;
 
 namespace LannoRex.Connectors.Tests
 {
     public class OpenConnectTests
     {
-        // A launch monitor's end of the link: writes JSON, reads the server's replies one object at a time.
-        sealed class Sender : IDisposable
-        {
-            readonly TcpClient _client;
-            readonly NetworkStream _stream;
-            readonly JsonObjectFramer _framer = new JsonObjectFramer();
-            readonly Queue<string> _replies = new Queue<string>();
-
-            public Sender(int port)
-            {
-                _client = new TcpClient("127.0.0.1", port);
-                _stream = _client.GetStream();
-                _stream.ReadTimeout = 5000;
-            }
-
-            public void Send(string json)
-            {
-                var bytes = Encoding.UTF8.GetBytes(json);
-                _stream.Write(bytes, 0, bytes.Length);
-            }
-
-            public JObject Reply()
-            {
-                var buffer = new byte[4096];
-                var found = new List<string>();
-                while (_replies.Count == 0)
-                {
-                    int n = _stream.Read(buffer, 0, buffer.Length);
-                    if (n <= 0) throw new InvalidOperationException("closed");
-                    _framer.Append(Encoding.UTF8.GetString(buffer, 0, n), found);
-                    foreach (var one in found) _replies.Enqueue(one);
-                    found.Clear();
-                }
-                return JObject.Parse(_replies.Dequeue());
-            }
-
-            public void Dispose() { _client.Dispose(); }
-        }
-
         const string ShotJson = "{\"DeviceID\":\"Sender\",\"Units\":\"Yards\",\"ShotNumber\":7,\"APIversion\":\"1\","
             + "\"BallData\":{\"Speed\":150.0,\"SpinAxis\":-3.0,\"TotalSpin\":2600.0,\"HLA\":1.5,\"VLA\":12.0},"
             + "\"ShotDataOptions\":{\"ContainsBallData\":true,\"ContainsClubData\":false}}";
@@ -77,7 +36,7 @@ namespace LannoRex.Connectors.Tests
                 var log = new MonitorTestLog();
                 server.Traffic += log.Observe;
                 Assert.True(server.Start());
-                using (var sender = new Sender(server.Port))
+                using (var sender = new OpenConnectSender(server.Port))
                 {
                     // Greeted with the player in hand.
                     var greeting = sender.Reply();
