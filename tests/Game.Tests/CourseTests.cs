@@ -115,9 +115,10 @@ public class CourseTests
         return host;
     }
 
-    // Shots fly as typed: no lie, stance or turf penalties, and no gimmes.
+    // Shots fly as typed: no wind, no lie, stance or turf penalties, and no gimmes.
     static void Exact(LannoRexSettings settings)
     {
+        settings.wind = WindLevel.Calm;
         settings.liePenalties = false;
         settings.unevenLies = false;
         settings.fatShotPenalty = false;
@@ -240,7 +241,7 @@ public class CourseTests
         var shots = Find<ShotController>();
         var turns = Find<PlayerTurns>();
         var watch = Stopwatch.StartNew();
-        while (!turns.AllHoledOut && watch.Elapsed.TotalSeconds < most)
+        for (double played = 0; !turns.AllHoledOut && (watch.Elapsed.TotalSeconds < most || played < most); played += 1)
         {
             if (!ComputerTurns.ComputerIsPlaying && !turns.IsComputer(turns.ActiveIndex) && !shots.IsBallMoving && !hole.IsHoledOut
                 && app.ManualSource.Fire(Aim(app, hole)) != null)

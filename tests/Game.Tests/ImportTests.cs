@@ -40,7 +40,7 @@ public class ImportTests
     static string Until(Host host, string text)
     {
         var waited = System.Diagnostics.Stopwatch.StartNew();
-        while (waited.Elapsed < TimeSpan.FromMinutes(1) && !host.Screen().Contains(text))
+        for (double played = 0; (waited.Elapsed < TimeSpan.FromMinutes(1) || played < 60) && !host.Screen().Contains(text); played += 0.05)
         {
             Thread.Sleep(50);
             host.Run(TimeSpan.FromSeconds(0.05));
@@ -64,7 +64,7 @@ public class ImportTests
         var menu = UnityEngine.Object.FindFirstObjectByType<CourseMenu>();
         Assert.Null(host.Do("click course-trees-edit"));
         var waited = System.Diagnostics.Stopwatch.StartNew();
-        while (!menu.IsTreeEditorReady && waited.Elapsed < TimeSpan.FromSeconds(30)) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
+        for (double played = 0; !menu.IsTreeEditorReady && (waited.Elapsed < TimeSpan.FromSeconds(30) || played < 30); played += 0.1) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
         return menu;
     }
 
@@ -220,7 +220,7 @@ public class ImportTests
         // The game's upkeep sweeps the saved courses a while after the start, out of the menus.
         Host host = Started(server, data, courseMenu: false);
         var waited = System.Diagnostics.Stopwatch.StartNew();
-        while (waited.Elapsed < TimeSpan.FromMinutes(1) && PropertyLineRecord.Load(folder).Find(file)?.state != "line")
+        for (double played = 0; (waited.Elapsed < TimeSpan.FromMinutes(1) || played < 60) && PropertyLineRecord.Load(folder).Find(file)?.state != "line"; played += 0.5)
         {
             Thread.Sleep(50);
             host.Run(TimeSpan.FromSeconds(0.5));

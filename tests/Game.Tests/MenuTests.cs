@@ -272,7 +272,7 @@ public class MenuTests
         static void RunUntil(Host host, Func<bool> done)
         {
             var watch = Stopwatch.StartNew();
-            while (!done() && watch.Elapsed < TimeSpan.FromMinutes(1)) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
+            for (double played = 0; !done() && (watch.Elapsed < TimeSpan.FromMinutes(1) || played < 60); played += 0.1) { Thread.Sleep(20); host.Run(TimeSpan.FromSeconds(0.1)); }
             Assert.True(done(), host.Screen());
         }
 

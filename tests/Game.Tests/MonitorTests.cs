@@ -43,11 +43,11 @@ public class MonitorTests
 
     static string Screen(Host host) => host.Screen().Replace("\r", "");
 
-    // Lets the game run until its screen matches the pattern, for at most half a minute.
+    // Lets the game run until its screen matches the pattern, or half a minute passes on the game's clock and the wall's.
     static string WaitFor(Host host, string pattern)
     {
         var until = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < until && !System.Text.RegularExpressions.Regex.IsMatch(Screen(host), pattern))
+        for (double played = 0; (DateTime.UtcNow < until || played < 30) && !System.Text.RegularExpressions.Regex.IsMatch(Screen(host), pattern); played += 0.5)
         {
             System.Threading.Thread.Sleep(50);
             host.Run(TimeSpan.FromSeconds(0.5));

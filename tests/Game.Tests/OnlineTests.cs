@@ -30,6 +30,8 @@ public class OnlineTests : IDisposable
     public void Dispose()
     {
         GameLicense.UnlockForTests = null;
+        // An event's round (a Tour Week's or a lobby's) leaves its wind seed and rules in force until it is handed back.
+        TourWeekEntry.Restore();
         _server.Dispose();
         foreach (string folder in _folders)
             try { Directory.Delete(folder, true); }
@@ -286,11 +288,11 @@ public class OnlineTests : IDisposable
         Assert.Contains("Bob\nACCEPTED   ·   NOT PLAYED YET", Until("PLAYERS   ·   2 IN").Replace("\r", ""));
     }
 
-    // Lets the game run until the condition holds (a course is planned on a worker while the frames go on), or a minute passes.
+    // Lets the game run until the condition holds (a course is planned on a worker while the frames go on), or a minute passes on the game's clock and the wall's.
     void RunUntil(Func<bool> done)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && watch.Elapsed.TotalSeconds < 60) _host.Run(TimeSpan.FromSeconds(0.1));
+        for (double played = 0; !done() && (watch.Elapsed.TotalSeconds < 60 || played < 60); played += 0.1) _host.Run(TimeSpan.FromSeconds(0.1));
         Assert.True(done());
     }
 
