@@ -69,6 +69,7 @@ namespace LannoRex.Physics
                 SurfaceType.Tee => tee,
                 SurfaceType.Fairway => fairway,
                 SurfaceType.Rough => rough,
+                SurfaceType.SecondaryCut => rough,
                 SurfaceType.Green => green,
                 SurfaceType.Bunker => bunker,
                 SurfaceType.Water => water,

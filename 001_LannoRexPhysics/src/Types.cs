@@ -4,7 +4,7 @@ namespace LannoRex.Physics {
 /// Validation matches these names against recorded text exactly, so renaming a member rejects
 /// existing recordings. Water is never allowed as a reference surface.
 /// </summary>
-public enum SurfaceType { Tee, Fairway, Rough, Green, Bunker, Water, CartPath, Native }
+public enum SurfaceType { Tee, Fairway, Rough, Green, Bunker, Water, CartPath, Native, SecondaryCut }
 
 public struct AimLineRun { public SurfaceType Surface; public double From,To; public bool Open; }
 

@@ -63,7 +63,7 @@ namespace LannoRex.Game
             // Order matters: putts win over the lie, and sand or rough win over the club.
             if (kind == ShotKind.Putt || club == ClubCategory.Putter) return PuttStrike;
             if (lie == SurfaceType.Bunker) return SandStrike;
-            if (lie == SurfaceType.Rough || lie == SurfaceType.Rough) return RoughStrike;
+            if (lie == SurfaceType.Rough || lie == SurfaceType.SecondaryCut) return RoughStrike;
             if (club != null) switch (club.Value)
                 {
                     case ClubCategory.Driver:
@@ -89,6 +89,7 @@ namespace LannoRex.Game
                 case StrikeKind.Topped: return StrikeContact.Thin;
                 case StrikeKind.Toe:
                 case StrikeKind.Heel:
+                case StrikeKind.Shank: return StrikeContact.OffCenter;
                 default: return StrikeContact.Pure;
             }
         }
@@ -122,6 +123,7 @@ namespace LannoRex.Game
                 case SurfaceType.Tee:
                 case SurfaceType.Fairway: return FairwayLanding;
                 case SurfaceType.Rough:
+                case SurfaceType.SecondaryCut: return RoughLanding;
                 case SurfaceType.CartPath: return HardLanding;
                 default: return null;
             }

@@ -103,7 +103,7 @@ namespace LannoRex.Core
 
     public enum SkyCondition { Clear, PartlyCloudy, Overcast, Rain, Fog }
     public enum StingerOutcome { Stinger, ShortOfTheLine, OverTheCeiling }
-    public enum StrikeKind { Unknown, Clean, Thin, Topped, Fat, Toe, Heel, Poor }
+    public enum StrikeKind { Unknown, Clean, Thin, Topped, Fat, Toe, Heel, Poor, Shank }
     public enum StrikeSound { NotForMySwings, Always }
     public enum SurveyAreaKind { Fairway, Green, Tee, Bunker, Water, Woods, Building, Field, Rough, Village, Parking }
 

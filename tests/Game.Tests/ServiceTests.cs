@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using LannoRex.Core;
 using LannoRex.Game;
+using LannoRex.Physics;
 using Xunit;
 
 public class ServiceTests
@@ -66,5 +67,13 @@ public class ServiceTests
         Assert.True(choice.Choose(RoundHolesKind.Back));
         Assert.Equal(9, choice.Holes.First);
         Assert.False(new HolesChoice(9, RoundHoles.All(9)).Choose(RoundHolesKind.Front));
+    }
+
+    [Fact]
+    public void AStrikeOffTheToeOrHeelSoundsOffCenterAndTheRoughIsHeardAsRough()
+    {
+        Assert.Equal(StrikeContact.OffCenter, GolfSounds.ContactOf(ShotKind.Full, StrikeKind.Toe));
+        Assert.Equal(StrikeContact.OffCenter, GolfSounds.ContactOf(ShotKind.Full, StrikeKind.Heel));
+        Assert.Equal(GolfSounds.RoughLanding, GolfSounds.Landing(SurfaceType.Rough));
     }
 }
