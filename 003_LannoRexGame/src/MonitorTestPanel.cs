@@ -293,7 +293,7 @@ namespace LannoRex.Game
             // Counts on the order of the status values: anything from Listening upward counts as
             // connected, except Failed.
             var connected = status >= OpenConnectStatus.Listening && status != OpenConnectStatus.Error;
-            var ready = status == OpenConnectStatus.Connected || status == OpenConnectStatus.Connected;
+            var ready = status == OpenConnectStatus.MonitorReady || status == OpenConnectStatus.BallDetected;
             // One shot with every number is a full test, but three is how most
             // monitors behave: each one can drop a message now and then.
             const int needed = 3;

@@ -240,8 +240,13 @@ public class MonitorTests
             sender.Reply();
             string screen = WaitFor(host, "3. Hit 3 shots: 1 of 3 heard");
             Assert.Contains("MONITOR TEST\nSTATUS\nCONNECTED\nCONNECTED\nSENDER\n", screen);
+            Assert.Contains("• 2. Wait for READY", screen);
             Assert.Contains("4. Each came with ball speed, launch and spin: 1 of 3.", screen);
             Assert.Matches(@"#1 · .* · SENDER\n.*BallData\.Speed 150  ·  BallData\.SpinAxis -3  ·  BallData\.TotalSpin 2600  ·  BallData\.HLA 1\.5  ·  BallData\.VLA 12", screen);
+            // The step ticks when the sender says it is ready.
+            sender.Send("{\"DeviceID\":\"Sender\",\"ShotDataOptions\":{\"IsHeartBeat\":true,\"LaunchMonitorIsReady\":true}}");
+            sender.Reply();
+            Assert.Contains("STATUS\nREADY\n", WaitFor(host, "✓ 2\\. Wait for READY"));
 
             // A capture listens to a monitor the game can't read yet, here one on loopback that sends a few bytes.
             var monitor = new TcpListener(IPAddress.Loopback, 0);
