@@ -322,7 +322,9 @@ namespace LannoRex.Game
                 return;
             }
             // The preview runs a full simulation on every value change using the live setup,
-            // ground and obstacles, so it matches what a real shot would do.
+            // ground and obstacles, and the spin the shot is flown with for the club in hand, so
+            // it matches what a real shot would do.
+            shot = ShotEstimates.WithSpin(shot, controller.ClubInHand, out _);
             var simulator = new LannoRex.Physics.BallSimulator(null, app.Surfaces);
             var result = simulator.Simulate(
                 shot,

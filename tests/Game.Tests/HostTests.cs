@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using LannoRex.GameHost;
 using Xunit;
 
@@ -13,7 +14,7 @@ public class GameHostCollection { }
 public class HostTests
 {
     [Fact]
-    public void AShotTypedOnTheRangeFromHomeShowsItsNumbersOnTheShotDataPanel()
+    public void AShotTypedOnTheRangeFromHomeFliesAsPreviewedAndShowsItsNumbersOnTheShotDataPanel()
     {
         var host = new Host();
         host.Start(Directory.CreateTempSubdirectory("lannorex-host-").FullName);
@@ -21,15 +22,20 @@ public class HostTests
         {
             Assert.Contains("[DRIVING RANGE] #menu-range", host.Screen());
 
-            foreach (string command in new[] { "key space", "click menu-range", "key m", "type speed-field 55", "type direction-field 2", "click manual-hit", "wait 15" })
+            foreach (string command in new[] { "key space", "click menu-range", "key m", "type speed-field 55", "type launch-field 30", "type direction-field 2" })
                 Assert.Null(host.Do(command));
+            // The panel's preview reads the carry and total the shot then flies.
+            Match preview = Regex.Match(host.Screen(), @"CARRY (\d+\.\d YD)   ·   TOTAL (\d+\.\d YD)");
+            Assert.True(preview.Success);
+            Assert.Null(host.Do("click manual-hit"));
+            Assert.Null(host.Do("wait 15"));
 
             string screen = host.Screen().Replace("\r", "");
             Assert.Contains("#1   ·   MANUAL", screen);
             Assert.Contains("BALL SPEED\n55.0 MPH", screen);
             Assert.Contains("DIRECTION\n2.0° R", screen);
-            Assert.Matches(@"CARRY\n[1-9]\d*\.\d YD", screen);
-            Assert.Matches(@"TOTAL\n[1-9]\d*\.\d YD", screen);
+            Assert.Contains("CARRY\n" + preview.Groups[1].Value, screen);
+            Assert.Contains("TOTAL\n" + preview.Groups[2].Value, screen);
         }
         finally { host.Do("quit"); }
     }
