@@ -871,6 +871,10 @@ namespace LannoRex.Game
                 if (_shamble.Played(player, _states[player], hole.CupPosition))
                     _driveChosenBy = _shamble.Sides.SideOf(player);
                 ShowTheShambleBalls();
+                // The team's drive may be a partner's ball that is already in: this player's live
+                // ball, which StateOf reads, is put where the saved one is, as Activate does.
+                if (_states[player].HoledOut && !hole.IsHoledOut)
+                    hole.ResumeState(_states[player]);
             }
             // After a shot on a hole, the turn passes only when the ball is ready. While turns are
             // suspended, nothing waits.

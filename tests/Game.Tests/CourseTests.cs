@@ -516,4 +516,21 @@ public class CourseTests
         RunUntil(host, () => !HighlightReel.IsPlaying, 60);
         Assert.Contains("ROUND COMPLETE", host.Screen());
     }
+
+    [Fact]
+    public void InAShambleADriveGivenAsAGimmeIsTheTeamsAndBothAreInInTwo()
+    {
+        Host host = OnOneHole(s => { Exact(s); s.gimmeDistanceMeters = 4; s.wind = WindLevel.Calm; s.roundFormat = RoundFormat.Shamble; s.players.Add(new PlayerProfile { name = "Two" }); });
+        var hole = Find<HoleController>();
+        var turns = Find<PlayerTurns>();
+        double Miss(ShotResult r) => r.CupCaptureTime.HasValue ? 0 : (r.RestPosition - hole.CupPosition).HorizontalMagnitude;
+        Hit(host, Into(Find<LannoRexApp>(), hole, r => Miss(r) > 0 && Miss(r) < 3.5));
+        RunUntil(host, () => turns.ActiveIndex == 1, 10);
+        // The partner's drive stops out of the gimme's reach; the team plays on from the first, already in.
+        Hit(host, Into(Find<LannoRexApp>(), hole, r => Miss(r) > 5 && Miss(r) < 15));
+        RunUntil(host, () => host.Screen().Contains("ROUND COMPLETE"), 10);
+        Scorecard card = Find<CoursePlayer>().Card;
+        Assert.Equal(2, card.StrokesOn(0, 0));
+        Assert.Equal(2, card.StrokesOn(1, 0));
+    }
 }
