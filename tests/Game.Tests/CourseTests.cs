@@ -521,7 +521,7 @@ public class CourseTests
     [Fact]
     public void InAShambleADriveGivenAsAGimmeIsTheTeamsAndBothAreInInTwo()
     {
-        Host host = OnOneHole(s => { Exact(s); s.gimmeDistanceMeters = 4; s.wind = WindLevel.Calm; s.roundFormat = RoundFormat.Shamble; s.players.Add(new PlayerProfile { name = "Two" }); });
+        Host host = OnOneHole(s => { Exact(s); s.gimmeDistanceMeters = 4; s.roundFormat = RoundFormat.Shamble; s.players.Add(new PlayerProfile { name = "Two" }); });
         var hole = Find<HoleController>();
         var turns = Find<PlayerTurns>();
         double Miss(ShotResult r) => r.CupCaptureTime.HasValue ? 0 : (r.RestPosition - hole.CupPosition).HorizontalMagnitude;
