@@ -516,4 +516,18 @@ public class CourseTests
         RunUntil(host, () => !HighlightReel.IsPlaying, 60);
         Assert.Contains("ROUND COMPLETE", host.Screen());
     }
+
+    [Fact]
+    public void ACardsOrARowsTextPicksItsCourseHoleAndTeeAndAButtonItselfPressesOnce()
+    {
+        Host host = Behind();
+        foreach (string line in new[] { "click menu-course", "click CRICKET HOLLOW", "click course-library-edit", "click course-columns-tab-2", "click 137 YD" })
+            Assert.Null(host.Do(line));
+        Assert.Contains("HOLE 2\n", host.Screen());
+        // The tee card's name picks the tee; the arrow, clicked itself, moves on one hole.
+        foreach (string line in new[] { "click course-columns-tab-1", "click course-play", "click TIPS", "click tee-holes-later" })
+            Assert.Null(host.Do(line));
+        Assert.Contains("[] .tee-choice--selected\n  TIPS\n  137 YD", host.Screen());
+        Assert.Contains("ONE HOLE\n  HOLE 2 · PAR 3", host.Screen());
+    }
 }

@@ -72,6 +72,13 @@ namespace UnityEngine.UIElements
             AddToClassList("unity-button");
             focusable = true;
             if (clickEvent != null) clicked += clickEvent;
+            // A click on the button's content (a card's label) bubbles up and presses the nearest button above it.
+            RegisterCallback<ClickEvent>(evt =>
+            {
+                var at = evt.target as VisualElement;
+                while (at != null && !(at is Button)) at = at.parent;
+                if (at == this && evt.target != this) clicked?.Invoke();
+            });
         }
 
         public event Action clicked;
