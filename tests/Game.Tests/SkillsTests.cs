@@ -374,4 +374,17 @@ public class SkillsTests : IDisposable
         Assert.Equal(1, skills.Game.Clock.FlagsDone(0));
         Assert.Equal(1, skills.CurrentRangeTarget);
     }
+
+    [Fact]
+    public void TheBattleshipChartShowsOnlyWhileTheFleetIsPlaced()
+    {
+        Host host = StartHost(out _);
+        SkillsChallenge skills = OnTheRange(host, 100);
+        // The placement chart's rows and columns are not on the range screen.
+        Assert.DoesNotContain("\n1\nA\nB\nC\nD\nE\n", host.Screen());
+        GameLicense.UnlockForTests = true;
+        skills.StartGame(SkillsGameKind.Battleship, 0, 10);
+        Assert.Null(host.Do("wait 1"));
+        Assert.Contains("PLACE YOUR SHIPS\nSHIP 1 OF 3", host.Screen());
+    }
 }
