@@ -191,6 +191,7 @@ namespace LannoRex.Game
             }
             if (changed == 0) return 0;
             survey.treesRemoved = SurveyPoints.Format(removed);
+            RefreshTreesRow();
             SetTreeStatus((putBack ? "Put back " : "Felled ") + changed.ToString(CultureInfo.InvariantCulture)
                 + (changed == 1 ? " tree." : " trees.") + " SAVE the course to keep it.");
             ShowHole(work.Hole);

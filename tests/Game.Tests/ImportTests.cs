@@ -251,4 +251,14 @@ public class ImportTests
         Assert.DoesNotContain("#hole-par-4", shown);
     }
 
+    [Fact]
+    public void TreesFelledInTheTreeEditorAreCountedOnTheTreesRowAtOnce()
+    {
+        using CloudServer server = MapServer();
+        Host host = Designing(server);
+        CourseMenu menu = TreeEditor(host);
+        Assert.Contains("ALL MAPPED TREES STAND", host.Screen());
+        Assert.Equal(5, menu.EditTreesAt(0, 0, 5000, false));
+        Assert.Contains("5 TREES FELLED", host.Screen());
+    }
 }
