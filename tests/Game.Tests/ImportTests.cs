@@ -230,13 +230,14 @@ public class ImportTests
         Assert.Equal(PropertyLineKind.Map, PropertyLineUpdate.KindOf(kept.survey));
     }
 
-    // Kinloch Links saved as the import brings it in, and opened in the designer from the course picker.
+    // Kinloch Links saved as the import brings it in, and opened in the designer from the course picker on its
+    // setup (a course already on show when the menu opens stays on the first tab).
     static Host Designing(CloudServer server)
     {
         string data = NewData();
         CourseStore.Save(Path.Combine(data, "Courses"), Imported(server));
         Host host = Started(server, data);
-        foreach (string line in new[] { "click library-card", "click course-library-edit" })
+        foreach (string line in new[] { "click library-card", "click course-library-edit", "click course-columns-tab-1" })
             Assert.Null(host.Do(line));
         return host;
     }
