@@ -8,7 +8,6 @@ using LannoRex.Connectors.CourseImport;
 using LannoRex.Core;
 using LannoRex.Game;
 using LannoRex.GameHost;
-using UnityEngine.UIElements;
 using Xunit;
 
 // Course import and the course designer, from the host's course menu, with the online service's
@@ -194,13 +193,9 @@ public class ImportTests
         // behind its front one, so the forward tees play shorter.
         Assert.Contains("PLAYER 1\n[]\n  FORWARD\n  558 YD\n[] .tee-choice--selected\n  MIDDLE\n  596 YD\n[]\n  BACK\n  596 YD\n[]\n  TIPS\n  596 YD", host.Screen());
 
-        // The forward tees picked as the pointer picks them (the host clicks by name or text, and
-        // a tee's button has neither), then the round teed off.
-        var picker = UnityEngine.Object.FindFirstObjectByType<CourseMenu>().TeePicker;
-        var forward = picker.Query<Button>(className: "tee-choice").ToList().First(button => button.Q<Label>().text == "FORWARD");
-        forward.SendEvent(new ClickEvent());
-        Assert.Null(host.Do("click NEXT"));
-        Assert.Null(host.Do("click TEE OFF"));
+        // The forward tees picked by their card's name, then the round teed off.
+        foreach (string line in new[] { "click FORWARD", "click NEXT", "click TEE OFF" })
+            Assert.Null(host.Do(line));
         Until(host, "KINLOCH LINKS\nHOLE 1\nPAR 4   ·   383 YD   ·   FORWARD TEES");
         Assert.Equal("Forward", SettingsStore.LoadOrCreate(Path.Combine(data, "settings.json"), new LannoRexSettings()).PlayerAt(0).courseTees["Kinloch Links"]);
     }
