@@ -203,7 +203,7 @@ namespace CloudService
         }
 
         /// <summary>A course is read by its owner, by anyone once published or when a tournament is played on it, and by the
-        /// players of a match played on it.</summary>
+        /// players of a match or a lobby played on it.</summary>
         bool MayRead(StoredCourse course, string accountId)
         {
             if (course.Summary.ownerId == accountId || course.Summary.published) return true;
@@ -211,6 +211,8 @@ namespace CloudService
                 if (tournament.courseId == course.Summary.id) return true;
             foreach (Contest contest in _matches.Values)
                 if (contest.Match.courseId == course.Summary.id && contest.Player(accountId) != null) return true;
+            foreach (Lobby lobby in _lobbies.Values)
+                if (lobby.View.courseId == course.Summary.id && lobby.View.Player(accountId) != null) return true;
             return false;
         }
 

@@ -490,6 +490,7 @@ namespace CloudService
                         }
                         view.state = LobbyRules.Playing;
                         view.startedUtc = DateTime.UtcNow;
+                        view.rules = MatchRules.RulesFor(view.conditions, view.greens, RandomNumberGenerator.GetInt32(int.MaxValue));
                         view.holeCount = LobbyRules.HolesOf(view.holes, view.courseHoles).Count;
                         foreach (LobbyPlayer p in view.players)
                             p.strokes = new List<int>(new int[view.holeCount]);

@@ -419,4 +419,32 @@ public class OnlineTests : IDisposable
         Do("click course-cloud-delete", "click course-cloud-delete");
         Until("The course is deleted from Ann's cloud. This machine's copy stays.");
         Assert.Empty((await ann.MyCoursesAsync()).Value.courses);
-    }}
+    }
+
+    [Fact]
+    public async Task ALobbysRoundStartsForAPlayerWhoJoinedByCodeOnTheHostsOwnCourse()
+    {
+        Start();
+        await SignInBought("Bob");
+        // Ann's lobby, made on her computer on a course she keeps private in her cloud.
+        CloudApiClient ann = await Member("Ann");
+        _server.MarkBoughtForTests("ann@example.test");
+        await ann.Session.SignInAsync("ann@example.test", Password, "Ann's computer");
+        string course = (await ann.SaveCourseAsync(DesignedCourses.CreateCricketHollow())).Value.Summary.id;
+        string code = (await ann.CreateLobbyAsync(new CreateLobbyRequest { courseId = course })).Value.code;
+        using var link = new LobbyLink(_server.BaseUrl, code, ann.Session.AccessTokenAsync);
+
+        Do("click account-back", "click menu-tile-compete", "click menu-online");
+        Until("#lobby-code");
+        Do("type lobby-code " + code, "click lobby-join");
+        Until("#lobby-ready");
+        Do("click lobby-ready");
+        Until("Waiting for the host to start the round.");
+        // Behind the licence gate (a test's own call), Ann's START ROUND tees Bob off on her course.
+        GameLicense.UnlockForTests = true;
+        link.Send(new LobbyMessage { t = LobbyRules.Start });
+        RunUntil(() => Playing() != null);
+        Assert.StartsWith("Cricket Hollow", Playing().Course.name);
+        TourWeekEntry.Restore();
+    }
+}
