@@ -435,6 +435,7 @@ namespace LannoRex.Game
             string key = _viewFor;
             _viewRequest = null;
             _viewSeat = null;
+            _viewFor = null;
             // The view reply also counts only for the seat the chip points at now; a reply for a
             // seat the player has moved off would otherwise show another account's match.
             if (_viewService != Cloud || !IsOpen || _review != null || seat == null || seat != ChipSeat)

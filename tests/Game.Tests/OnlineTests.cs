@@ -422,6 +422,23 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
+    public async Task AnAcceptedMatchReadsAcceptedInItsDetail()
+    {
+        Start();
+        CloudApiClient ann = await SignInBought("Ann");
+        CloudApiClient bob = await Member("Bob");
+        await SaveCourse(bob);
+        var request = new CreateMatchRequest { courseId = (await bob.MyCoursesAsync()).Value.courses[0].id, invite = { ann.Session.Account.id } };
+        Assert.True((await bob.CreateMatchAsync(request)).Ok);
+        Do("click account-back", "click menu-tile-compete", "click menu-matches");
+        Until("#match-accept");
+        Do("click match-accept");
+        Until("You're in.");
+        Do("click matches-refresh");
+        Assert.Contains("Ann\nACCEPTED", Until("#match-accept", gone: true).Replace("\r", ""));
+    }
+
+    [Fact]
     public async Task ALobbysRoundStartsForAPlayerWhoJoinedByCodeOnTheHostsOwnCourse()
     {
         Start();
