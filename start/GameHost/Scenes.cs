@@ -53,13 +53,15 @@ namespace LannoRex.GameHost
             Wire(scene, course.GetComponent<HoleController>());
         }
 
-        // What every scene holds: the app first (its execution order is -1000), the HUD, the shot and its record, the
-        // ball, the golfer, the sound, the light and the camera.
+        // What every scene holds: the app first (its execution order is -1000), the HUD (its document on plain panel
+        // settings, as a scene's always is), the shot and its record, the ball, the golfer, the sound, the light and the
+        // camera.
         static void Common(params Type[] scenePanels)
         {
             new GameObject("LannoRex", typeof(LannoRexApp), typeof(OpenConnectHost), typeof(GraphicsOptions));
             var hud = new GameObject("HUD", typeof(UIDocument));
             hud.GetComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.FromFile(HudPath);
+            hud.GetComponent<UIDocument>().panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
             foreach (Type panel in HudPanels.Concat(scenePanels)) hud.AddComponent(panel);
             new GameObject("Shot", typeof(ShotController), typeof(ClubSelection), typeof(SessionRecorder));
             new GameObject("Ball", typeof(BallPlayback), typeof(BallTracer), typeof(BallShadow), typeof(ImpactEffects));

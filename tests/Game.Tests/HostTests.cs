@@ -33,4 +33,18 @@ public class HostTests
         }
         finally { host.Do("quit"); }
     }
+
+    [Fact]
+    public void AShotOnTheRangeFillsTheHudsFourShotTiles()
+    {
+        var host = new Host();
+        host.Start(Directory.CreateTempSubdirectory("lannorex-host-").FullName);
+        try
+        {
+            foreach (string command in new[] { "key space", "click menu-range", "key space", "wait 15" })
+                Assert.Null(host.Do(command));
+            Assert.Matches(@"CARRY\n\d+\.\d YD\nTOTAL\n\d+\.\d YD\nOFFLINE\n.+\nBALL SPEED\n\d+\.\d MPH", host.Screen().Replace("\r", ""));
+        }
+        finally { host.Do("quit"); }
+    }
 }
