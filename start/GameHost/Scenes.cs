@@ -25,6 +25,10 @@ namespace LannoRex.GameHost
             typeof(KeyHintsPanel), typeof(StatsScreen), typeof(CourseMenu),
         };
 
+        // The range's flags straight down the line from the tee, meters: SkillsScreen's range distances, each green of the
+        // radius the range's games take for one with none (9 m).
+        static readonly float[] RangeFlags = { 48.01f, 92.33f, 137.60f, 183.46f, 228.61f };
+
         public static void Register()
         {
             SceneManager.Builders["DrivingRange"] = DrivingRange;
@@ -35,7 +39,8 @@ namespace LannoRex.GameHost
         {
             Common(typeof(RangeHudPanel), typeof(SkillsHudPanel));
             var range = new GameObject("Driving Range", typeof(DrivingRange), typeof(SkillsChallenge), typeof(MockShotInput));
-            new GameObject("Tee");
+            range.GetComponent<DrivingRange>().Configure(new GameObject("Tee").transform, RangeFlags.Select(meters =>
+                new DrivingRange.TargetGreen { center = new Vector3(0f, 0f, meters), radius = 9f }));
             Wire(scene, range.GetComponent<DrivingRange>());
         }
 

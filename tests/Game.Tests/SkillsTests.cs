@@ -24,14 +24,11 @@ public class SkillsTests : IDisposable
         return host;
     }
 
-    // The range as its scene holds it: flags straight down the range from the tee.
-    static SkillsChallenge OnTheRange(Host host, params float[] flags)
+    // The range as its scene holds it: flags straight down the range from the tee, the nearest 48 m out.
+    static SkillsChallenge OnTheRange(Host host)
     {
         Assert.Null(host.Do("click menu-range"));
-        var skills = UnityEngine.Object.FindFirstObjectByType<SkillsChallenge>();
-        skills.Range.Configure(skills.Range.Tee, Array.ConvertAll(flags, meters =>
-            new DrivingRange.TargetGreen { center = new UnityEngine.Vector3(0, 0, meters), radius = 9 }));
-        return skills;
+        return UnityEngine.Object.FindFirstObjectByType<SkillsChallenge>();
     }
 
     // The course scene is built partly off the player loop, so its loading is waited for in real time too.
@@ -68,7 +65,7 @@ public class SkillsTests : IDisposable
         Assert.Null(host.Do("click account-back"));
 
         // Started as the menus start them, the games refuse too.
-        SkillsChallenge skills = OnTheRange(host, 60);
+        SkillsChallenge skills = OnTheRange(host);
         skills.StartGame(SkillsGameKind.ClosestToPin, 0, 3);
         Assert.Null(skills.Game);
         CourseDrill.Clear();
@@ -80,22 +77,34 @@ public class SkillsTests : IDisposable
     }
 
     [Fact]
+    public void TheTargetChallengeStartsFromTheMenusOnTheRangesOwnFlags()
+    {
+        Host host = StartHost(out _);
+        GameLicense.UnlockForTests = true;
+        foreach (string command in new[] { "key space", "click PRACTICE", "click SKILLS GAMES", "click TARGET CHALLENGE" })
+            Assert.Null(host.Do(command));
+        Assert.Contains("[53 YD]\n[100 YD]\n[150 YD] .type-button--selected\n[200 YD]\n[250 YD]", host.Screen().Replace("\r", ""));
+        Assert.Null(host.Do("click skills-start"));
+        Assert.Contains("TARGET CHALLENGE\n3 FLAGS, 53 YD TO 150 YD", host.Screen().Replace("\r", ""));
+    }
+
+    [Fact]
     public void ClosestToThePinScoresEachShotByItsMissAndKeepsTheBest()
     {
         Host host = StartHost(out string data);
-        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
         skills.StartGame(SkillsGameKind.ClosestToPin, 0, 3);
         Assert.Equal("CLOSEST TO THE PIN", skills.Game.Title);
-        Shot(host, 60, 30, 6000);
-        Shot(host, 70, 30, 6000);
-        Shot(host, 80, 30, 6000);
+        Shot(host, 45, 30, 6000);
+        Shot(host, 55, 30, 6000);
+        Shot(host, 65, 30, 6000);
 
         SkillsGame game = skills.Game;
         Assert.True(game.IsOver);
         Assert.Equal(3, game.Attempts.Count);
         foreach (SkillsAttempt attempt in game.Attempts)
-            Assert.Equal(SkillsScoring.Points(60, attempt.MissMeters), attempt.Points);
+            Assert.Equal(SkillsScoring.Points(skills.Range.DistanceTo(0), attempt.MissMeters), attempt.Points);
         Assert.True(game.Attempts[0].MissMeters < game.Attempts[2].MissMeters);
         Assert.Same(game.Attempts[0], game.Best(0));
         Assert.Contains("NEW BEST!", host.Screen());
@@ -110,25 +119,27 @@ public class SkillsTests : IDisposable
     public void AStingerUnderTheCeilingScoresAndAShotOverItScoresNothing()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 160);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
         skills.StartGame(SkillsGameKind.Stingers, 0, 2);
-        Assert.Contains("CEILING 46 FT", host.Screen());
-        Shot(host, 120, 8, 4000);
-        Shot(host, 125, 8, 5000);
+        Assert.Contains("CEILING 20 FT", host.Screen());
+        Shot(host, 56, 20, 15000);
+        Shot(host, 50, 30, 6000);
         Assert.Contains("1/2 stingers", host.Screen());
         SkillsAttempt under = skills.Game.Attempts[0], over = skills.Game.Attempts[1];
-        Assert.Equal(SkillsScoring.Points(160, under.MissMeters), under.Points);
-        Assert.True(under.Points > 0 && over.Points == 0 && SkillsScoring.Points(160, over.MissMeters) > 0);
+        double flag = skills.Range.DistanceTo(0);
+        Assert.Equal(SkillsScoring.Points(flag, under.MissMeters), under.Points);
+        Assert.True(under.Points > 0 && over.Points == 0 && SkillsScoring.Points(flag, over.MissMeters) > 0);
     }
 
     [Fact]
     public void BattleshipPlacesTheFleetThenCallsAMissAHitAndASunkShip()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 100);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
-        skills.StartGame(SkillsGameKind.Battleship, 0, 10);
+        skills.StartGame(SkillsGameKind.Battleship, 2, 10);
+        double flag = skills.Range.DistanceTo(2);
         BattleshipBoard board = skills.Game.Battleship;
         Assert.True(skills.IsPlacingShips);
 
@@ -145,13 +156,13 @@ public class SkillsTests : IDisposable
         // A ball is read into the square it lands in.
         Shot(host, 90, 20, 6000);
         SkillsAttempt ball = skills.Game.Attempts[0];
-        Assert.Equal(BattleshipGrid.Cell(100, 100 + ball.LongErrorMeters.Value, ball.RightErrorMeters.Value), ball.Cell);
+        Assert.Equal(BattleshipGrid.Cell(flag, flag + ball.LongErrorMeters.Value, ball.RightErrorMeters.Value), ball.Cell);
 
         // Balls on the squares of the computer's two-square ship: a hit, then sunk; one on open water misses.
         string Call(int cell)
         {
-            BattleshipGrid.Center(100, cell, out double along, out double across);
-            return skills.Game.RecordOffset(along - 100, across, 0, "OpenConnect:Test", "I7").Outcome;
+            BattleshipGrid.Center(flag, cell, out double along, out double across);
+            return skills.Game.RecordOffset(along - flag, across, 0, "OpenConnect:Test", "I7").Outcome;
         }
         BattleshipShip ship = board.Ships.First(s => s.Fleet == BattleshipBoard.ComputerFleet && s.Length == 2 && !s.Cells.Any(c => board.View(0, c) != BattleshipCellView.Unknown));
         int water = Enumerable.Range(0, BattleshipGrid.Cells).First(c => !board.HasShip(BattleshipBoard.ComputerFleet, c) && board.View(0, c) == BattleshipCellView.Unknown);
@@ -166,12 +177,12 @@ public class SkillsTests : IDisposable
     public void DartsAndInflatablesScoreABallOnTheirOwnBoards()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
 
         // Darts: 301 down, a ball scored where it lands on the board, a bullseye worth 50.
         skills.StartGame(SkillsGameKind.Darts, 0, 3);
-        Shot(host, 60, 30, 6000);
+        Shot(host, 50, 30, 6000);
         SkillsAttempt dart = skills.Game.Attempts[0];
         Assert.Equal(DartsRules.Start - dart.Points, skills.Game.Darts.Left(0));
         Assert.Equal(DartsRules.Bull, skills.Game.RecordOffset(0, 0, 0, "OpenConnect:Test", "I7").Outcome);
@@ -179,7 +190,7 @@ public class SkillsTests : IDisposable
 
         // Inflatable targets: points by how near the ball lands to the target's middle.
         skills.StartGame(SkillsGameKind.InflatableTargets, 0, 3);
-        Shot(host, 60, 30, 6000);
+        Shot(host, 50, 30, 6000);
         SkillsAttempt balloon = skills.Game.Attempts[0];
         Assert.Equal(InflatableScoring.Points(InflatableScoring.Radius(9), balloon.MissMeters), balloon.Points);
     }
@@ -241,7 +252,7 @@ public class SkillsTests : IDisposable
     public void BlockBlastBreaksThePieceTheBallStrikesAndSkeeBallScoresTheRingItStopsIn()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 60);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
 
         // Block blast: the ball strikes the board's field and the struck piece is scored by the core's rules.
@@ -267,36 +278,37 @@ public class SkillsTests : IDisposable
     public void GatesAndWindowsScoreABallThroughAndNothingForOneOutside()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 60, 110);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
+        double near = skills.Range.DistanceTo(0), far = skills.Range.DistanceTo(1);
 
         // The gate stands 13.7 m out, 4 m wide: straight through, then pushed wide of its right post.
         skills.StartGame(SkillsGameKind.Gates, 0, 3);
-        Shot(host, 60, 30, 6000);
-        Shot(host, 60, 30, 6000, 9);
+        Shot(host, 45, 30, 6000);
+        Shot(host, 45, 30, 6000, 9);
         Assert.Contains("1/2 through the gate", skills.Game.Feedback(0, DistanceUnit.Yards));
         SkillsAttempt through = skills.Game.Attempts[0], wide = skills.Game.Attempts[1];
-        Assert.Equal(GatesPlan.Points(GateOutcome.Through, 60, through.MissMeters), through.Points);
-        Assert.True(through.Points > 0 && wide.Points == 0 && SkillsScoring.Points(60, wide.MissMeters) > 0);
+        Assert.Equal(GatesPlan.Points(GateOutcome.Through, near, through.MissMeters), through.Points);
+        Assert.True(through.Points > 0 && wide.Points == 0 && SkillsScoring.Points(near, wide.MissMeters) > 0);
 
         // The low window, 27 m out: a low ball through it, then one pushed wide of its rim.
         skills.StartGame(SkillsGameKind.Windows, 1, 3);
-        Shot(host, 70, 10, 3000);
-        Shot(host, 70, 10, 3000, 4);
+        Shot(host, 70, 12, 9000);
+        Shot(host, 70, 12, 9000, 4);
         host.Run(TimeSpan.FromSeconds(8)); // a low ball runs out a long way before it is scored
         Assert.Contains("1/2 through the window", skills.Game.Feedback(0, DistanceUnit.Yards));
         through = skills.Game.Attempts[0]; wide = skills.Game.Attempts[1];
-        Assert.Equal(WindowsPlan.Points(WindowOutcome.Through, 110, through.MissMeters), through.Points);
-        Assert.True(through.Points > 0 && wide.Points == 0 && SkillsScoring.Points(110, wide.MissMeters) > 0);
+        Assert.Equal(WindowsPlan.Points(WindowOutcome.Through, far, through.MissMeters), through.Points);
+        Assert.True(through.Points > 0 && wide.Points == 0 && SkillsScoring.Points(far, wide.MissMeters) > 0);
     }
 
     [Fact]
     public void TheShotShaperRetriesABallOutsideTheShapeGuideAndMatchesOneInsideIt()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 110);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
-        skills.StartGame(SkillsGameKind.ShotShaper, 0, 3);
+        skills.StartGame(SkillsGameKind.ShotShaper, 1, 3);
         ShotShapeRules shape = skills.Game.Shape;
         const string club = "\"Speed\":90,\"Path\":4,\"FaceToTarget\":2";
 
@@ -311,6 +323,7 @@ public class SkillsTests : IDisposable
 
         // The same draw started right of it curves back inside: matched, and the next shape is a fade.
         Shot(host, 100, 14, 5000, 2, -10, club);
+        host.Run(TimeSpan.FromSeconds(8)); // it runs out over the green 137 m out before it is scored
         ShapeEvaluation inside = shape.Last(0);
         Assert.True(inside.Matched && Math.Abs(inside.FinishAngle) <= inside.LineTolerance);
         Assert.Equal("matched", skills.Game.Attempts[1].Outcome);
@@ -322,15 +335,15 @@ public class SkillsTests : IDisposable
     public void TheChallengeScoresWhereTheBallRestsAndTheCarryGamesWhereItLands()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 70, 110);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
 
         // The target challenge plays every flag out to the chosen one, nearest first, scored where the ball rests.
         skills.StartGame(SkillsGameKind.TargetChallenge, 1, 1);
         Assert.Equal(0, skills.CurrentRangeTarget);
-        Shot(host, 60, 30, 6000);
+        Shot(host, 45, 30, 6000);
         SkillsAttempt rest = skills.Game.Attempts[0];
-        Assert.Equal(SkillsScoring.Points(70, rest.MissMeters), rest.Points);
+        Assert.Equal(SkillsScoring.Points(skills.Range.DistanceTo(0), rest.MissMeters), rest.Points);
         Assert.True(rest.MissMeters < 3 && rest.Points > 80);
         Assert.Equal(1, skills.CurrentRangeTarget);
 
@@ -339,7 +352,7 @@ public class SkillsTests : IDisposable
         {
             skills.StartGame(kind, 1, 1);
             int flag = skills.Game.CurrentTargetIndex;
-            Shot(host, 60, 30, 6000);
+            Shot(host, 45, 30, 6000);
             SkillsAttempt carry = skills.Game.Attempts[0];
             Assert.Equal(flag, carry.TargetIndex);
             Assert.True(carry.LongErrorMeters < -rest.MissMeters - 5);
@@ -351,24 +364,24 @@ public class SkillsTests : IDisposable
     public void TheLadderAndTheClockMeasureEachBallAgainstTheFlagTheyAreOn()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 70, 110);
+        SkillsChallenge skills = OnTheRange(host);
         GameLicense.UnlockForTests = true;
 
         // The ladder: a ball close to the first rung climbs to the second; the same ball is then far from it and falls back.
         skills.StartGame(SkillsGameKind.Ladder, 1, 1);
-        Shot(host, 60, 30, 6000);
-        Shot(host, 60, 30, 6000);
+        Shot(host, 45, 30, 6000);
+        Shot(host, 45, 30, 6000);
         SkillsAttempt up = skills.Game.Attempts[0], back = skills.Game.Attempts[1];
         Assert.Equal((0, LadderRules.Up, 1), (up.TargetIndex, up.Outcome, back.TargetIndex));
         Assert.Equal(LadderRules.Back, back.Outcome);
-        Assert.InRange(back.MissMeters, 35, 45);
+        Assert.InRange(back.MissMeters, 40, 50);
         Assert.Equal(2, skills.Game.Ladder.Peak(0));
         Assert.Equal(1, skills.Game.Ladder.Rung(0));
 
         // Around the clock: a ball on the first green moves the player on to the next flag; missing it stays there.
         skills.StartGame(SkillsGameKind.CashGame, 1, 1);
-        Shot(host, 60, 30, 6000);
-        Shot(host, 60, 30, 6000);
+        Shot(host, 45, 30, 6000);
+        Shot(host, 45, 30, 6000);
         SkillsAttempt on = skills.Game.Attempts[0], off = skills.Game.Attempts[1];
         Assert.Equal((0, ClockRules.On, 1, ClockRules.Off), (on.TargetIndex, on.Outcome, off.TargetIndex, off.Outcome));
         Assert.Equal(1, skills.Game.Clock.FlagsDone(0));
