@@ -38,7 +38,8 @@ namespace LannoRex.GameHost
         static void DrivingRange(Scene scene)
         {
             Common(typeof(RangeHudPanel), typeof(SkillsHudPanel));
-            var range = new GameObject("Driving Range", typeof(DrivingRange), typeof(SkillsChallenge), typeof(MockShotInput));
+            var range = new GameObject("Driving Range", typeof(DrivingRange), typeof(SkillsChallenge), typeof(MockShotInput),
+                typeof(PlayerTurns), typeof(GreenGrid));
             range.GetComponent<DrivingRange>().Configure(new GameObject("Tee").transform, RangeFlags.Select(meters =>
                 new DrivingRange.TargetGreen { center = new Vector3(0f, 0f, meters), radius = 9f }));
             Wire(scene, range.GetComponent<DrivingRange>());

@@ -47,4 +47,21 @@ public class HostTests
         }
         finally { host.Do("quit"); }
     }
+
+    [Fact]
+    public void TwoPlayersOnTheRangeTakeTurnsAfterAShotAndOnPAndTheGreenGridIsAbsent()
+    {
+        var host = new Host();
+        host.Start(Directory.CreateTempSubdirectory("lannorex-host-").FullName);
+        try
+        {
+            foreach (string command in new[] { "key space", "click menu-players", "click players-2", "click players-save", "click menu-range", "key space", "wait 30" })
+                Assert.Null(host.Do(command));
+            Assert.Contains("TO PLAY · PLAYER 2 · P2", host.Screen());
+            Assert.Contains("[GREEN GRID] #grid-toggle .chip-button--absent", host.Screen());
+            Assert.Null(host.Do("key p"));
+            Assert.Contains("TO PLAY · PLAYER 1 · P1", host.Screen());
+        }
+        finally { host.Do("quit"); }
+    }
 }
