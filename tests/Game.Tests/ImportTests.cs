@@ -159,8 +159,8 @@ public class ImportTests
         using CloudServer server = MapServer();
         Host host = Started(server, out string data);
         // A new course's first hole: its par, its length and more trees (the designer has no control for a hole's tee or pin).
-        foreach (string line in new[] { "click course-library-new", "type course-name Test Design", "click course-columns-tab-2",
-                     "click hole-par-5", "type hole-length 500", "type hole-trees 0.95", "click course-columns-tab-1", "click course-save" })
+        foreach (string line in new[] { "click course-library-new", "type course-name Test Design",
+                     "click hole-par-5", "type hole-length 500", "type hole-trees 0.95", "click course-save" })
             Assert.Null(host.Do(line));
         Assert.Contains("The course is saved to", host.Screen());
 
@@ -173,7 +173,7 @@ public class ImportTests
         host = Started(server, data);
         Assert.Contains("TEST DESIGN\n  9 HOLES · PAR " + saved.holes.Sum(hole => hole.par) + " ·", host.Screen());
         // Opened again in the designer, its first hole shows what was set.
-        foreach (string line in new[] { "click library-card", "click course-library-edit", "click course-columns-tab-2" })
+        foreach (string line in new[] { "click library-card", "click course-library-edit" })
             Assert.Null(host.Do(line));
         string shown = host.Screen();
         Assert.Contains("[5] #hole-par-5 .type-button--selected", shown);
