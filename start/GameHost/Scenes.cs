@@ -25,6 +25,10 @@ namespace LannoRex.GameHost
             typeof(KeyHintsPanel), typeof(StatsScreen), typeof(CourseMenu),
         };
 
+        // The range's flags straight down the line from the tee, meters: SkillsScreen's range distances, each green of the
+        // radius the range's games take for one with none (9 m).
+        static readonly float[] RangeFlags = { 48.01f, 92.33f, 137.60f, 183.46f, 228.61f };
+
         public static void Register()
         {
             SceneManager.Builders["DrivingRange"] = DrivingRange;
@@ -34,8 +38,10 @@ namespace LannoRex.GameHost
         static void DrivingRange(Scene scene)
         {
             Common(typeof(RangeHudPanel), typeof(SkillsHudPanel));
-            var range = new GameObject("Driving Range", typeof(DrivingRange), typeof(SkillsChallenge), typeof(MockShotInput));
-            new GameObject("Tee");
+            var range = new GameObject("Driving Range", typeof(DrivingRange), typeof(SkillsChallenge), typeof(MockShotInput),
+                typeof(PlayerTurns), typeof(GreenGrid));
+            range.GetComponent<DrivingRange>().Configure(new GameObject("Tee").transform, RangeFlags.Select(meters =>
+                new DrivingRange.TargetGreen { center = new Vector3(0f, 0f, meters), radius = 9f }));
             Wire(scene, range.GetComponent<DrivingRange>());
         }
 
@@ -53,13 +59,15 @@ namespace LannoRex.GameHost
             Wire(scene, course.GetComponent<HoleController>());
         }
 
-        // What every scene holds: the app first (its execution order is -1000), the HUD, the shot and its record, the
-        // ball, the golfer, the sound, the light and the camera.
+        // What every scene holds: the app first (its execution order is -1000), the HUD (its document on plain panel
+        // settings, as a scene's always is), the shot and its record, the ball, the golfer, the sound, the light and the
+        // camera.
         static void Common(params Type[] scenePanels)
         {
             new GameObject("LannoRex", typeof(LannoRexApp), typeof(OpenConnectHost), typeof(GraphicsOptions));
             var hud = new GameObject("HUD", typeof(UIDocument));
             hud.GetComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.FromFile(HudPath);
+            hud.GetComponent<UIDocument>().panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
             foreach (Type panel in HudPanels.Concat(scenePanels)) hud.AddComponent(panel);
             new GameObject("Shot", typeof(ShotController), typeof(ClubSelection), typeof(SessionRecorder));
             new GameObject("Ball", typeof(BallPlayback), typeof(BallTracer), typeof(BallShadow), typeof(ImpactEffects));
