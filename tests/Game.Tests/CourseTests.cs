@@ -539,11 +539,11 @@ public class CourseTests
     public void ACardsOrARowsTextPicksItsCourseHoleAndTeeAndAButtonItselfPressesOnce()
     {
         Host host = Behind();
-        foreach (string line in new[] { "click menu-course", "click CRICKET HOLLOW", "click course-library-edit", "click course-columns-tab-2", "click 137 YD" })
+        foreach (string line in new[] { "click menu-course", "click CRICKET HOLLOW", "click course-library-edit", "click 137 YD" })
             Assert.Null(host.Do(line));
         Assert.Contains("HOLE 2\n", host.Screen());
         // The tee card's name picks the tee; the arrow, clicked itself, moves on one hole.
-        foreach (string line in new[] { "click course-columns-tab-1", "click course-play", "click TIPS", "click tee-holes-later" })
+        foreach (string line in new[] { "click course-play", "click TIPS", "click tee-holes-later" })
             Assert.Null(host.Do(line));
         Assert.Contains("[] .tee-choice--selected\n  TIPS\n  137 YD", host.Screen());
         Assert.Contains("ONE HOLE\n  HOLE 2 · PAR 3", host.Screen());

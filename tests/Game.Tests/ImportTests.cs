@@ -225,14 +225,13 @@ public class ImportTests
         Assert.Equal(PropertyLineKind.Map, PropertyLineUpdate.KindOf(kept.survey));
     }
 
-    // Kinloch Links saved as the import brings it in, and opened in the designer from the course picker on its
-    // setup (a course already on show when the menu opens stays on the first tab).
+    // Kinloch Links saved as the import brings it in, and opened in the designer from the course picker.
     static Host Designing(CloudServer server)
     {
         string data = NewData();
         CourseStore.Save(Path.Combine(data, "Courses"), Imported(server));
         Host host = Started(server, data);
-        foreach (string line in new[] { "click library-card", "click course-library-edit", "click course-columns-tab-1" })
+        foreach (string line in new[] { "click library-card", "click course-library-edit" })
             Assert.Null(host.Do(line));
         return host;
     }
@@ -242,7 +241,6 @@ public class ImportTests
     {
         using CloudServer server = MapServer();
         Host host = Designing(server);
-        Assert.Null(host.Do("click course-columns-tab-2"));
         string shown = Until(host, "HOLE 1\nPAR\n4\nINDEX\n--\nLENGTH\n421 YD\nBUNKERS\n1\nELEVATION\n7 FT UP\nGREEN\nLIDAR");
         Assert.DoesNotContain("#hole-par-4", shown);
     }

@@ -392,7 +392,7 @@ public class SkillsTests : IDisposable
     public void TheBattleshipChartShowsOnlyWhileTheFleetIsPlaced()
     {
         Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host, 100);
+        SkillsChallenge skills = OnTheRange(host);
         // The placement chart's rows and columns are not on the range screen.
         Assert.DoesNotContain("\n1\nA\nB\nC\nD\nE\n", host.Screen());
         GameLicense.UnlockForTests = true;
