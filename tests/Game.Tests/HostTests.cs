@@ -14,7 +14,7 @@ public class GameHostCollection { }
 public class HostTests
 {
     [Fact]
-    public void AShotTypedOnTheRangeFromHomeFliesAsPreviewedAndShowsItsNumbersOnTheShotDataPanel()
+    public void AShotTypedOnTheRangeFromHomeFliesAsPreviewedAndShowsItsNumbersOnTheShotDataPanelAndTheHudsTiles()
     {
         var host = new Host();
         host.Start(Directory.CreateTempSubdirectory("lannorex-host-").FullName);
@@ -36,20 +36,8 @@ public class HostTests
             Assert.Contains("DIRECTION\n2.0° R", screen);
             Assert.Contains("CARRY\n" + preview.Groups[1].Value, screen);
             Assert.Contains("TOTAL\n" + preview.Groups[2].Value, screen);
-        }
-        finally { host.Do("quit"); }
-    }
-
-    [Fact]
-    public void AShotOnTheRangeFillsTheHudsFourShotTiles()
-    {
-        var host = new Host();
-        host.Start(Directory.CreateTempSubdirectory("lannorex-host-").FullName);
-        try
-        {
-            foreach (string command in new[] { "key space", "click menu-range", "key space", "wait 15" })
-                Assert.Null(host.Do(command));
-            Assert.Matches(@"CARRY\n\d+\.\d YD\nTOTAL\n\d+\.\d YD\nOFFLINE\n.+\nBALL SPEED\n\d+\.\d MPH", host.Screen().Replace("\r", ""));
+            // The HUD's four tiles take the same shot.
+            Assert.Matches(@"CARRY\n\d+\.\d YD\nTOTAL\n\d+\.\d YD\nOFFLINE\n\d+\.\d YD R\nBALL SPEED\n55\.0 MPH", screen);
         }
         finally { host.Do("quit"); }
     }
