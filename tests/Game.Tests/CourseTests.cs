@@ -38,14 +38,6 @@ public class CourseTests
 
     static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
 
-    // A click on a card: the button that holds the text.
-    static void Press(Host host, string text)
-    {
-        Find<UIDocument>().rootVisualElement.Query<TextElement>().First(t => t.text == text).GetFirstAncestorOfType<Button>()
-            .SendEvent(new ClickEvent());
-        host.Run(TimeSpan.FromSeconds(0.2));
-    }
-
     // The typed shot whose flight over this hole, flown as the game flies it, ends in the cup or nearest it.
     static ManualShotRequest Aim(LannoRexApp app, HoleController hole)
     {
@@ -152,7 +144,7 @@ public class CourseTests
         Host host = Behind();
         host.Do("click menu-course");
         Assert.Contains("CRICKET HOLLOW", host.Screen());
-        Press(host, "CRICKET HOLLOW");
+        Assert.Null(host.Do("click CRICKET HOLLOW"));
         Assert.Null(host.Do("click course-library-play"));
         Assert.Contains("STEP 1 OF 2 · TEES AND HOLES", host.Screen());
         Assert.Null(host.Do("click tee-confirm"));

@@ -188,6 +188,16 @@ public class OnlineTests : IDisposable
         return client;
     }
 
+    // Another player who owns the full game, signed in again on his own computer so that his session carries it.
+    async Task<CloudApiClient> BoughtMember(string name)
+    {
+        CloudApiClient client = await Member(name);
+        string email = name.ToLowerInvariant() + "@example.test";
+        _server.MarkBoughtForTests(email);
+        await client.Session.SignInAsync(email, Password, name + "'s computer");
+        return client;
+    }
+
     // Two players made friends on their own computers: one's code sent by the other, and accepted.
     static async Task Befriend(CloudApiClient one, CloudApiClient other)
     {
@@ -364,9 +374,7 @@ public class OnlineTests : IDisposable
     {
         Start();
         CloudApiClient ann = await SignInBought("Ann");
-        CloudApiClient bob = await Member("Bob");
-        _server.MarkBoughtForTests("bob@example.test");
-        await bob.Session.SignInAsync("bob@example.test", Password, "Bob's computer");
+        CloudApiClient bob = await BoughtMember("Bob");
 
         Do("click account-back", "click menu-tile-compete", "click menu-online");
         Until("#lobby-make");
@@ -446,9 +454,7 @@ public class OnlineTests : IDisposable
         Start();
         await SignInBought("Bob");
         // Ann's lobby, made on her computer on a course she keeps private in her cloud.
-        CloudApiClient ann = await Member("Ann");
-        _server.MarkBoughtForTests("ann@example.test");
-        await ann.Session.SignInAsync("ann@example.test", Password, "Ann's computer");
+        CloudApiClient ann = await BoughtMember("Ann");
         string course = (await ann.SaveCourseAsync(DesignedCourses.CreateCricketHollow())).Value.Summary.id;
         string code = (await ann.CreateLobbyAsync(new CreateLobbyRequest { courseId = course })).Value.code;
         using var link = new LobbyLink(_server.BaseUrl, code, ann.Session.AccessTokenAsync);
@@ -464,6 +470,5 @@ public class OnlineTests : IDisposable
         link.Send(new LobbyMessage { t = LobbyRules.Start });
         RunUntil(() => Playing() != null);
         Assert.StartsWith("Cricket Hollow", Playing().Course.name);
-        TourWeekEntry.Restore();
     }
 }

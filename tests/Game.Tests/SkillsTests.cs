@@ -133,15 +133,19 @@ public class SkillsTests : IDisposable
     }
 
     [Fact]
-    public void BattleshipPlacesTheFleetThenCallsAMissAHitAndASunkShip()
+    public void BattleshipShowsItsChartToPlaceTheFleetThenCallsAMissAHitAndASunkShip()
     {
         Host host = StartHost(out _);
         SkillsChallenge skills = OnTheRange(host);
+        // The placement chart's rows and columns are not on the range screen until the fleet is placed.
+        Assert.DoesNotContain("\n1\nA\nB\nC\nD\nE\n", host.Screen());
         GameLicense.UnlockForTests = true;
         skills.StartGame(SkillsGameKind.Battleship, 2, 10);
         double flag = skills.Range.DistanceTo(2);
         BattleshipBoard board = skills.Game.Battleship;
         Assert.True(skills.IsPlacingShips);
+        Assert.Null(host.Do("wait 1"));
+        Assert.Contains("PLACE YOUR SHIPS\nSHIP 1 OF 3", host.Screen());
 
         // The player's fleet: a ship may not overlap another or leave the grid.
         Assert.True(board.Place(0, 0, true));
@@ -386,18 +390,5 @@ public class SkillsTests : IDisposable
         Assert.Equal((0, ClockRules.On, 1, ClockRules.Off), (on.TargetIndex, on.Outcome, off.TargetIndex, off.Outcome));
         Assert.Equal(1, skills.Game.Clock.FlagsDone(0));
         Assert.Equal(1, skills.CurrentRangeTarget);
-    }
-
-    [Fact]
-    public void TheBattleshipChartShowsOnlyWhileTheFleetIsPlaced()
-    {
-        Host host = StartHost(out _);
-        SkillsChallenge skills = OnTheRange(host);
-        // The placement chart's rows and columns are not on the range screen.
-        Assert.DoesNotContain("\n1\nA\nB\nC\nD\nE\n", host.Screen());
-        GameLicense.UnlockForTests = true;
-        skills.StartGame(SkillsGameKind.Battleship, 0, 10);
-        Assert.Null(host.Do("wait 1"));
-        Assert.Contains("PLACE YOUR SHIPS\nSHIP 1 OF 3", host.Screen());
     }
 }
