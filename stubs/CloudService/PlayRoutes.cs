@@ -39,7 +39,7 @@ namespace CloudService
             On("GET", "v1/courses", MyCourses);
             On("POST", "v1/courses", BeginUpload);
             On("GET", "v1/courses/browse", Browse);
-            On("GET", "v1/courses/{}", call => WithCourse(call, false, c => Ok(Describe(c, call.Account.Id))));
+            On("GET", "v1/courses/{}", call => WithCourse(call, false, c => Ok(Describe(c))));
             On("DELETE", "v1/courses/{}", call => WithCourse(call, true, c => { _courses.Remove(c.Summary.id); return Ok(new object()); }));
             On("PUT", "v1/courses/{}/revisions/{}", FinishUpload);
             On("GET", "v1/courses/{}/data", call => WithCourse(call, false, c => Download(call, c)));
@@ -74,7 +74,7 @@ namespace CloudService
             foreach (StoredCourse course in _courses.Values)
             {
                 if (course.Summary.ownerId != call.Account.Id || course.Gzip == null) continue;
-                list.courses.Add(Describe(course, call.Account.Id));
+                list.courses.Add(Describe(course));
                 list.storageUsedBytes += course.Gzip.Length;
             }
             return Ok(list);
@@ -90,7 +90,7 @@ namespace CloudService
             found.Sort((a, b) => b.Summary.downloads != a.Summary.downloads ? b.Summary.downloads.CompareTo(a.Summary.downloads) : b.Summary.updatedUtc.CompareTo(a.Summary.updatedUtc));
             CloudCourseList list = new CloudCourseList();
             for (int i = 0; i < found.Count && i < limit; i++)
-                list.courses.Add(Describe(found[i], call.Account.Id));
+                list.courses.Add(Describe(found[i]));
             return Ok(list);
         }
 
@@ -176,7 +176,7 @@ namespace CloudService
             PublishCourseRequest request = call.Read<PublishCourseRequest>();
             if (request == null) return Unreadable();
             course.Summary.published = request.published;
-            return Ok(Describe(course, call.Account.Id));
+            return Ok(Describe(course));
         }
 
         Reply ReportCourse(Call call, StoredCourse course)
@@ -216,11 +216,9 @@ namespace CloudService
             return false;
         }
 
-        static CloudCourseSummary Describe(StoredCourse course, string viewer)
+        static CloudCourseSummary Describe(StoredCourse course)
         {
-            CloudCourseSummary copy = CloudJson.Read<CloudCourseSummary>(CloudJson.Write(course.Summary));
-            if (copy.ownerId == viewer) copy.ownerId = string.Empty;
-            return copy;
+            return CloudJson.Read<CloudCourseSummary>(CloudJson.Write(course.Summary));
         }
 
         // ----- Rounds -----

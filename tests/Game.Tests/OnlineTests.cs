@@ -290,7 +290,9 @@ public class OnlineTests : IDisposable
         Do("click account-back", "click menu-tile-compete", "click menu-matches");
         Until("#matches-new");
         Do("click matches-new");
-        string pick = Regex.Match(Until("PINE VALLEY TEST"), "#(match-course-\\w+)").Groups[1].Value;
+        string courses = Until("PINE VALLEY TEST").Replace("\r", "");
+        Assert.Contains("PINE VALLEY TEST\n  9 HOLES   ·   PAR 36   ·   YOURS\n", courses);
+        string pick = Regex.Match(courses, "#(match-course-\\w+)").Groups[1].Value;
         Do("click " + pick, "click BOB", "click match-form-create");
         Until("The match is made, and your friend is invited.");
         Assert.True((await bob.AcceptMatchAsync((await bob.MyMatchesAsync()).Value.matches[0].id)).Ok);
