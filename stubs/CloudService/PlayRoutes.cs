@@ -216,6 +216,7 @@ namespace CloudService
             return false;
         }
 
+        // A copy of the course's row, taken under the service's lock: the reply is written after the lock is let go.
         static CloudCourseSummary Describe(StoredCourse course)
         {
             return CloudJson.Read<CloudCourseSummary>(CloudJson.Write(course.Summary));
