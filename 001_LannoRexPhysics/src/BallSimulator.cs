@@ -805,7 +805,7 @@ namespace LannoRex.Physics
                 _result.TotalOffline = Vec3.Dot(offset, LaunchVectors.HeadingToRight(_setup.AimHeadingRad));
                 // Roll is measured along the aim line only and can be negative when the ball comes
                 // back.
-                _result.RollDistance = Vec3.Dot(position - _result.CarryPosition, downrange);
+                _result.RollDistance = _hasLanded ? Vec3.Dot(position - _result.CarryPosition, downrange) : 0;
                 _result.TotalTime = _time;
 
                 // A ball that never landed has its carry at its rest position.
