@@ -811,9 +811,9 @@ namespace LannoRex.Physics
                 case SurfaceType.Rough:
                     return new LieEffect(lie, 1 - (short_ ? 0.065 : 0.10) * paddedBy, 1 - 0.275 * paddedBy, 0.25 * paddedBy, 0);
                 case SurfaceType.Native:
-                    return new LieEffect(lie, 1 - (short_ ? 0.16 : 0.24) * paddedBy, 1 - 0.45 * paddedBy, 0.5 * paddedBy, 0);
+                    return new LieEffect(lie, 1 - (short_ ? 0.16 : 0.24) * paddedBy, System.Math.Max(0.20, 1 - 0.45 * paddedBy), 0.5 * paddedBy, 0);
                 case SurfaceType.Bunker:
-                    return new LieEffect(lie, 1 - (short_ ? 0.24 : 0.175) * paddedBy, 1 - (short_ ? 0.425 : 0.17) * paddedBy, (short_ ? 2.0 : 1.0) * paddedBy, 0);
+                    return new LieEffect(lie, 1 - (short_ ? 0.24 : 0.175) * paddedBy, System.Math.Max(0.20, 1 - (short_ ? 0.425 : 0.17) * paddedBy), (short_ ? 2.0 : 1.0) * paddedBy, 0);
                 default:
                     return LieEffect.None;
             }
