@@ -298,9 +298,9 @@ namespace LannoRex.Cloud
             bool any = false;
             foreach (LobbyPlayer player in lobby.players)
             {
-                // Idle players still count here, although OpenHole and WaitingOn skip them, so the
-                // round closes only when they finish too.
-                if (player.gone)
+                // Idle players are skipped here, as OpenHole and WaitingOn skip them, so the
+                // round does not wait for them to finish.
+                if (player.gone || player.idle)
                     continue;
                 any = true;
                 if (FinishedInOrder(player, lobby.holeCount) < lobby.holeCount)
