@@ -184,7 +184,6 @@ namespace LannoRex.Connectors.CourseImport
             // Where each hole runs, so that a building is given to the hole nearest it.
             List<double[]> centrelines = survey.holes
                 .Select(hole => SurveyPoints.Parse(hole.line))
-                .Where(line => line.Length >= 4)
                 .ToList();
 
             // A building relation draws from its outline, so its outer ways are not drawn
@@ -256,10 +255,15 @@ namespace LannoRex.Connectors.CourseImport
                         int near = 0;
                         double nearest = double.MaxValue;
 
-                        // Centrelines were filtered to lines of at least two points, so index i
-                        // matches survey.holes[i] only when every hole has such a line.
+                        // Index i matches survey.holes[i]; a hole whose line has fewer than two
+                        // points is skipped.
                         for (int i = 0; i < centrelines.Count; i++)
                         {
+                            if (centrelines[i].Length < 4)
+                            {
+                                continue;
+                            }
+
                             double distance;
                             double along;
                             distance = Planar.DistanceToLine(centrelines[i], cx, cy, out along);
