@@ -336,7 +336,7 @@ namespace LannoRex.Connectors.Mevo
                     this._active = null;
                     this._deadline = double.MaxValue;
 
-                    // Operations with no Fresh copy, such as the handshake and the disarm, are
+                    // Operations with no Fresh copy, such as the disarm, are
                     // dropped instead of restarted.
                     MevoClient.Operation restart = suspended.Fresh();
                     if (restart != null)
@@ -754,6 +754,11 @@ namespace LannoRex.Connectors.Mevo
             public HandshakeOp(MevoClient owner)
             {
                 this._owner = owner;
+            }
+
+            public override MevoClient.Operation Fresh()
+            {
+                return new MevoClient.HandshakeOp(this._owner);
             }
 
             public override string Name
