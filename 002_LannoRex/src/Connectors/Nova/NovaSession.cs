@@ -236,7 +236,7 @@ namespace LannoRex.Connectors.Nova
 
             host = nova.Address;
             port = nova.Port;
-            // A Nova that reported no status port leaves zero here.
+            // A Nova that reported no status port gets the usual one.
             statusPort = _options.StatusPort > 0 ? _options.StatusPort : nova.StatusPort;
             Serial = nova.Serial;
             GolfLog.Info(LogCategory, "Found " + nova.Name + " at " + host + ":" + port.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".");
