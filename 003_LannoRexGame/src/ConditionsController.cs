@@ -43,6 +43,7 @@ namespace LannoRex.Game
         CourseSurvey _reportFor;
         IHoleLayout _layoutSeen;
         bool _started;
+        bool _hadStart;
 
         /// <summary>The conditions being played in now.</summary>
         public PlayingConditions Current { get; private set; }
@@ -63,6 +64,14 @@ namespace LannoRex.Game
             if (app != null) app.SettingsChanged += Refresh;
             if (course != null) course.HoleBuilt += HandleHoleBuilt;
             if (wind != null) wind.Changed += HandleWindChanged;
+            // Start runs only once: on a later enable the staging it set up is made again here.
+            if (_hadStart && !_started)
+            {
+                _look = new WeatherLook(sun, rainMaterial);
+                _started = true;
+                HandleHoleBuilt();
+                Refresh();
+            }
         }
 
         void OnDisable()
@@ -78,7 +87,7 @@ namespace LannoRex.Game
             _web?.Dispose();
             _web = null;
             _look?.Dispose(); _look = null;
-            // With this flag cleared, Refresh and Update do nothing until Start runs again.
+            // With this flag cleared, Refresh and Update do nothing until the controller is enabled again.
             _started = false;
         }
 
@@ -89,6 +98,7 @@ namespace LannoRex.Game
             _look = new WeatherLook(sun, rainMaterial);
             _audio = UnityEngine.Object.FindFirstObjectByType<GameAudio>();
             _started = true;
+            _hadStart = true;
             // The hole is taken in before Refresh, so the first conditions already see the
             // course's terrains and place.
             HandleHoleBuilt();
@@ -248,9 +258,10 @@ namespace LannoRex.Game
                 _report = null;
                 GolfLog.Warn(LogCategory, LiveProblem + " Playing in the chosen weather.");
                 if (toast != null) toast.Show("No live weather", "YOU ARE PLAYING IN THE WEATHER CHOSEN IN CONDITIONS.", 4f);
-                // Refresh is not rerun: without a report, Current already holds the chosen
-                // weather, and listeners only need the new LiveProblem.
-                Changed?.Invoke();
+                // Refresh is not rerun, as it would ask again at once: the chosen weather is set
+                // directly, and Set also tells listeners of the new LiveProblem.
+                if (app != null && app.Settings != null) Set(PlayingConditions.FromSettings(app.Settings, Latitude));
+                else Changed?.Invoke();
             }
         }
 
