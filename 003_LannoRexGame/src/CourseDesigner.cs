@@ -867,7 +867,7 @@ namespace LannoRex.Game
             // While controls are being set programmatically, Loading blocks their change callbacks
             // from regenerating. A surveyed course's holes come from map data, so they are never
             // rebuilt.
-            if (_ui.Loading || _course != null && _course.IsSurveyed) return;
+            if (_ui.Loading || carryOver && _course != null && _course.IsSurveyed) return;
             CourseSpec generated = CourseGenerator.Create(_request);
             // carryOver hands the old course to CourseDownload.CarryOver so that it can keep parts
             // of it. NewCourse passes false so that nothing leaks from the previous course.
