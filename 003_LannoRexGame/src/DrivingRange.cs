@@ -85,8 +85,6 @@ namespace LannoRex.Game
         public void RestoreTarget()
         {
             if (_movedTarget < 0) return;
-            // The index is checked again because Configure may have replaced the list with a
-            // shorter one.
             if (_movedTarget < targetGreens.Count) targetGreens[_movedTarget] = _movedFrom;
             _movedTarget = -1;
             ActiveTargetChanged?.Invoke();
@@ -181,7 +179,7 @@ namespace LannoRex.Game
                 }
                 if (_gameObstacles == null) return _obstacles;
                 // The composite is cached until SetGameObstacles changes the field. Combining is
-                // done once per Awake.
+                // done once per Awake or Configure.
                 return _withGame ?? (_withGame = new CompositeObstacleField(_obstacles, _gameObstacles));
             }
         }
@@ -434,10 +432,15 @@ namespace LannoRex.Game
         public void Configure(Transform teeTransform, IEnumerable<TargetGreen> greens, CourseTerrain terrain = null)
         {
             tee = teeTransform;
+            _movedTarget = -1;
             targetGreens = new List<TargetGreen>(greens);
             course = terrain;
+            SetActiveTarget(_activeTarget);
             // The cached flat ground depended on the old tee and greens.
             _ground = null;
+            _obstaclesCombined = false;
+            _obstacles = null;
+            _withGame = null;
         }
 
         private FlatGround BuildGround()
