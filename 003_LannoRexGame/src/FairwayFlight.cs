@@ -209,9 +209,10 @@ namespace LannoRex.Game
 
             // Cut off at the first still step after the trajectory ends.
             int end = steps;
-            // The search starts at the end of the trajectory, so a pause during flight cannot end
-            // the plan early. If nothing stays still, all steps are kept.
-            for (int index = Math.Min(steps, (int)Math.Ceiling(totalTime / Step)); index < steps; index++)
+            // The search starts at the end of the trajectory, and not before the camera sets off,
+            // so a pause during flight or the hold cannot end the plan early. If nothing stays
+            // still, all steps are kept.
+            for (int index = Math.Min(steps, Math.Max(settled + 1, (int)Math.Ceiling(totalTime / Step))); index < steps; index++)
             {
                 if (Math.Abs(line[index + 1] - line[index]) < 1e-4 && Math.Abs(aside[index + 1] - aside[index]) < 1e-4
                     && Math.Abs(rising[index + 1] - rising[index]) < 1e-4) { end = index; break; }
