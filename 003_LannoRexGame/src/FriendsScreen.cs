@@ -221,6 +221,7 @@ namespace LannoRex.Game
             if (_roundsService != Cloud || !IsOpen || _roundsOf == null
                 || !string.Equals(askedFor, _roundsOf.accountId, StringComparison.OrdinalIgnoreCase))
             {
+                if (IsOpen && _roundsOf != null) SendRounds();
                 return;
             }
             bool ran = request.Status == TaskStatus.RanToCompletion;
