@@ -396,7 +396,7 @@ namespace LannoRex.Game
             _panelHasFocus = true;
             // Only text-entry targets block game keys; focus on a slider leaves them live but
             // still stops Update's Confirm.
-            GameInput.TextEntryActive = evt.target is TextElement
+            GameInput.TextEntryActive = (evt.target is TextElement && !(evt.target is Button))
                                         || evt.target is FloatField
                                         || ((evt.target as VisualElement)?.GetFirstAncestorOfType<FloatField>() != null);
         }
