@@ -486,6 +486,7 @@ namespace LannoRex.Game
             // The cached view is only cleared when no view request for it is out, so Reload never
             // orphans an in-flight reply.
             if (!string.IsNullOrEmpty(_selectedId) && _viewFor != _selectedId) _views.Remove(_selectedId);
+            _courses = null;
             _note = null;
             _listShown = _bodyShown = null;
             SendForChip();
@@ -1342,7 +1343,7 @@ namespace LannoRex.Game
 
             _body.Add(Heading("COURSE"));
             // Both lists go in the picker, each row saying whose course it is.
-            if (courses == null)
+            if (courses == null || (courses.Count == 0 && _review == null && !string.IsNullOrEmpty(_coursesProblem)))
             {
                 _body.Add(Line(string.IsNullOrEmpty(_coursesProblem)
                     ? "Fetching the cloud's courses…" : _coursesProblem, "online-note"));
