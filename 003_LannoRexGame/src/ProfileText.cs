@@ -31,7 +31,7 @@ namespace LannoRex.Game
             {
                 // A missing roster falls back to a fresh profile, so the conditions line still
                 // shows that profile's handedness and tees.
-                var p = players != null && players.Count == 1 ? players[0] : new PlayerProfile();
+                var p = players != null && players.Count == 1 && players[0] != null ? players[0] : new PlayerProfile();
                 string hand = p.handedness == Handedness.Left ? "LEFT-HANDED" : "RIGHT-HANDED";
                 return hand + " · " + TeeLabels.Phrase(p.tees)
                     + (format == RoundFormat.Stableford ? " · STABLEFORD" : string.Empty);
