@@ -238,10 +238,10 @@ namespace LannoRex.Game
                 double lean;
                 switch (wanted)
                 {
-                    case ShortGameSlope.Downhill: lean = p.Grade; break;
-                    case ShortGameSlope.Uphill: lean = -p.Grade; break;
-                    case ShortGameSlope.RightToLeft: lean = p.SideFall; break;
-                    case ShortGameSlope.LeftToRight: lean = -p.SideFall; break;
+                    case ShortGameSlope.Downhill: lean = -p.Grade; break;
+                    case ShortGameSlope.Uphill: lean = p.Grade; break;
+                    case ShortGameSlope.RightToLeft: lean = -p.SideFall; break;
+                    case ShortGameSlope.LeftToRight: lean = p.SideFall; break;
                     default: lean = 0; break;
                 }
                 if (lean > bestLean)
