@@ -375,7 +375,12 @@ namespace LannoRex.Game
             // ComputeLandingPosition sets _approachCup and _stageRadius, which everything below
             // reads, so it must run first. PlanTheFairway reads _cutsToLanding, and PlanTheFlight
             // reads _fairway and _landingCut, which fixes the order of the plans.
-            _landingPosition = ComputeLandingPosition(result);
+            _landingPosition = result != null ? ComputeLandingPosition(result) : transform.position;
+            if (result == null)
+            {
+                _approachCup = null;
+                _stageRadius = 0f;
+            }
 
             HoleController drillStation = controller.PlayArea as HoleController;
             bool shortGameDrill = drillStation != null && drillStation.InDrill;
