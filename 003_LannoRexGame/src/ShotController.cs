@@ -732,9 +732,9 @@ namespace LannoRex.Game
 
         private void LogResult(Shot shot, ShotResult result)
         {
-            // Assumes the app and its settings are present; the shot path checks neither before
-            // logging.
-            DistanceUnit units = app!.Settings.units;
+            // Missing app or settings fall back to the default unit, as the shot path tolerates
+            // missing settings.
+            DistanceUnit units = app != null && app.Settings != null ? app.Settings.units : default;
 
             string line = string.Format(CultureInfo.InvariantCulture,
                 "#{0} carry {1}, total {2}, offline {3}, apex {4}, flight {5:F1} s, landed on {6}{7}{8}",
