@@ -234,8 +234,8 @@ namespace LannoRex.Game
 
             // Between landing and rest the tile shows the landing surface; putts skip it and show
             // only the rest surface.
-            if (_landed && !isPut) SetValue(_surface, HudText.Surface(_result.LandingSurface));
-            else if (_finished) SetValue(_surface, HudText.Surface(_result.RestSurface));
+            if (_finished) SetValue(_surface, HudText.Surface(_result.RestSurface));
+            else if (_landed && !isPut) SetValue(_surface, HudText.Surface(_result.LandingSurface));
             else SetPending(_surface);
 
             if (_finished)
