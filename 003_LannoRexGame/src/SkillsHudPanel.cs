@@ -101,6 +101,10 @@ namespace LannoRex.Game
         {
             GetComponent<UIDocument>().rootVisualElement?.RemoveFromClassList("blast-island-active");
             _placement?.Hide();
+            if (_again != null) _again.clicked -= PlayAgain;
+            if (_nextLevel != null) _nextLevel.clicked -= NextLevel;
+            var done = GetComponent<UIDocument>().rootVisualElement?.Q<Button>("skills-done");
+            if (done != null) done.clicked -= Done;
             if (skills != null) skills.Changed -= Refresh;
             if (controller != null && controller.App != null)
                 controller.App.SettingsChanged -= Refresh;
