@@ -99,6 +99,7 @@ namespace LannoRex.Game
         private Label _removeMessage;
         private string _selectedSession;
         private bool _forgetArmed;
+        private readonly List<KeyValuePair<Button, Action>> _bound = new List<KeyValuePair<Button, Action>>();
 
         /// <summary>
         /// Every view reads through this one switch: the saved book when history is chosen,
@@ -172,16 +173,16 @@ namespace LannoRex.Game
                 _players.parent.Insert(0, periods);
             }
             BuildHistoryControls();
-            Click(_venueRange, () => SetVenue(ShotVenue.Range));
-            Click(_venueCourse, () => SetVenue(ShotVenue.Course));
-            Click(_venueAll, () => SetVenue(null));
-            Click(_reset, ResetSession);
+            Bind(_venueRange, () => SetVenue(ShotVenue.Range));
+            Bind(_venueCourse, () => SetVenue(ShotVenue.Course));
+            Bind(_venueAll, () => SetVenue(null));
+            Bind(_reset, ResetSession);
             _export = root.Q<Button>("stats-export");
-            Click(_export, () => ExportCsv());
+            Bind(_export, () => ExportCsv());
             _distances = root.Q<Button>("stats-distances");
-            Click(_distances, () => SaveDistances());
+            Bind(_distances, () => SaveDistances());
             _close = root.Q<Button>("stats-close");
-            Click(_close, Close);
+            Bind(_close, Close);
             if (_plot != null)
             {
                 _plot.generateVisualContent += DrawPlot;
@@ -200,6 +201,11 @@ namespace LannoRex.Game
             // The shared log outlives this screen, so the handler must be removed or it keeps
             // calling a disabled component.
             SessionStats.Log.Changed -= Refresh;
+            foreach (var pair in _bound)
+            {
+                pair.Key.clicked -= pair.Value;
+            }
+            _bound.Clear();
             if (_plot != null)
             {
                 _plot.generateVisualContent -= DrawPlot;
@@ -1264,6 +1270,15 @@ namespace LannoRex.Game
             if (button != null)
             {
                 button.clicked += action;
+            }
+        }
+
+        private void Bind(Button button, Action action)
+        {
+            Click(button, action);
+            if (button != null)
+            {
+                _bound.Add(new KeyValuePair<Button, Action>(button, action));
             }
         }
 
