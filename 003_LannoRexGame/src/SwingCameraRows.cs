@@ -148,6 +148,7 @@ namespace LannoRex.Game
                 if (angle == SwingAngle.FaceOn)
                 {
                     s.faceOnDevice = device;
+                    if (device.Length > 0 && s.downTheLineDevice == device) s.downTheLineDevice = string.Empty;
                     return;
                 }
                 s.downTheLineDevice = device;
