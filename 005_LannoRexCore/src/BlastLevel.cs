@@ -367,7 +367,7 @@ public sealed class BlastLevel
         // Standing stones: two arches whose inner columns topple toward each other.
         var (_, ay, aTop) = p.Arch(17, 28, -18, 0.4, 3, 3.4, 1.0, 1.6);
         var (sx, _, sTop) = p.Arch(17, 28, -13.2, 0.4, 3, 3.4, 1.0, 1.6);
-        p.Topple(ay, -1, 0); p.Topple(sx, 1, 0);
+        p.Topple(ay, 1, 0); p.Topple(sx, -1, 0);
         p.Creature(-18, 0.4, aTop); p.Creature(-13.2, 0.4, sTop);
         p.Creature(-18, 0.4); p.Creature(-13.2, 0.4);
         p.Tnt(-15.6, -1.4, -1, "STANDING STONES");
