@@ -137,7 +137,7 @@ namespace LannoRex.Core
         public PracticeSpot SpotAt(string hole, Vec3 from, Vec3 cup)
         {
             List<PracticeSpot> spots;
-            if (hole == null || !_holes.TryGetValue(hole, out spots)) return null;
+            if (!_holes.TryGetValue(hole ?? string.Empty, out spots)) return null;
             // The search runs newest first, so where tolerances overlap the spot played most
             // recently wins.
             for (var i = spots.Count - 1; i >= 0; i--)
