@@ -22,7 +22,7 @@ namespace LannoRex.Core
         // `=`: the key and separator are kept, the value is hidden.
         static readonly Regex s_named = new Regex(
             @"(?i)(""?\b(?:password|passwd|pwd|pass|secret|client_?secret|api_?key|apikey|access_?token|refresh_?token|id_?token|token|session_?token|authorization|cookie|set-cookie)""?\s*[:=]\s*)" +
-            @"(""[^""]*""|'[^']*'|\[hidden\]|[^\s,;&}\]]+)",
+            @"(""[^""]*""|'[^']*'|\[hidden\]|(?:(?<=authorization""?\s*[:=]\s*)[A-Za-z][A-Za-z0-9\-]*\s+)?[^\s,;&}\]]+)",
             RegexOptions.Compiled, s_timeout);
         // An e-mail address: its name, domain and top-level domain.
         static readonly Regex s_email = new Regex(
