@@ -64,10 +64,10 @@ namespace LannoRex.Game
                 HudText.AddHint(hints, KeyStyle.Title, "Back", GameAction.Back);
             }
 
-            // Each enable adds these handlers again and disable never removes them, so a button
-            // steps once per past enable.
-            Bind("club-previous", () => { if (clubs != null) clubs.Step(-1); });
-            Bind("club-next", () => { if (clubs != null) clubs.Step(1); });
+            // Disable removes these handlers again, so a button steps once however often the
+            // component was enabled.
+            Bind("club-previous", StepBack);
+            Bind("club-next", StepOn);
             if (_bagButton != null)
             {
                 _bagButton.clicked += OpenBag;
@@ -87,10 +87,15 @@ namespace LannoRex.Game
         }
 
         /// <summary>
-        /// Disable undoes only the change and settings subscriptions made in OnEnable.
+        /// Disable undoes the button, change and settings subscriptions made in OnEnable.
         /// </summary>
         private void OnDisable()
         {
+            var previous = _root?.Q<Button>("club-previous");
+            if (previous != null) previous.clicked -= StepBack;
+            var next = _root?.Q<Button>("club-next");
+            if (next != null) next.clicked -= StepOn;
+            if (_bagButton != null) _bagButton.clicked -= OpenBag;
             if (clubs != null)
             {
                 clubs.Changed -= HandleChanged;
@@ -107,6 +112,16 @@ namespace LannoRex.Game
         private void Start()
         {
             Refresh();
+        }
+
+        private void StepBack()
+        {
+            if (clubs != null) clubs.Step(-1);
+        }
+
+        private void StepOn()
+        {
+            if (clubs != null) clubs.Step(1);
         }
 
         private void Bind(string buttonName, System.Action action)
