@@ -88,6 +88,15 @@ namespace Cloud.Tests
             }
         }
 
+        [Fact]
+        public void AnIdlePlayerDoesNotHoldTheRoundOpen()
+        {
+            var lobby = new LobbyView { state = LobbyRules.Playing, holeCount = 2 };
+            lobby.players.Add(new LobbyPlayer { displayName = "Ann", connected = true, strokes = new List<int> { 4, 5 } });
+            lobby.players.Add(new LobbyPlayer { displayName = "Bob", connected = true, idle = true, strokes = new List<int> { 6, 0 } });
+            Assert.True(LobbyRules.AllFinished(lobby));
+        }
+
         static async Task Until(Func<bool> done)
         {
             bool ok = false;

@@ -116,6 +116,18 @@ namespace LannoRex.Connectors.Tests
         }
 
         [Fact]
+        public void ABuildingGoesToTheHoleItStandsBesideWhenAnEarlierHoleHasNoLine()
+        {
+            var survey = new CourseSurvey { latitude = Lat, longitude = Lon };
+            survey.terrain = new SurveyTerrain { west = -200, south = -200, cellSize = 10, columns = 41, rows = 61 };
+            survey.holes.Add(new SurveyHole { number = 1 });
+            survey.holes.Add(new SurveyHole { number = 2, line = "0,0 0,350" });
+            var elements = OverpassJson.Parse("{\"elements\":[" + Square(21, "\"building\":\"yes\"", 150, 40, 6) + "]}");
+            CourseSurroundings.Add(new CourseSpec { survey = survey }, elements);
+            Assert.Equal(2, Assert.Single(survey.areas, area => area.kind == SurveyAreaKind.Building).hole);
+        }
+
+        [Fact]
         public void SourceCacheIsKeptRebuiltAndCleared()
         {
             ImportResult imported = Import(Services());

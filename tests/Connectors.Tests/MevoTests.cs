@@ -66,6 +66,31 @@ namespace LannoRex.Connectors.Tests
         }
 
         [Fact]
+        public void ABallDuringTheHandshakeIsReadAndTheHandshakeDoneAgain()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var options = new MevoSessionOptions { Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, Camera = MevoCamera.BallOnly };
+            using (var session = new MevoSession(options))
+            {
+                session.Start();
+                using (var tcp = listener.AcceptTcpClient())
+                {
+                    var far = new MevoFarEnd(tcp.GetStream());
+                    // The ball comes in before the Mevo has answered the handshake's first question.
+                    far.Shoot(61.68, 14.0, 150.0);
+                    var farEnd = new Thread(() => far.Run(() => false, 0, 0, 0)) { IsBackground = true };
+                    farEnd.Start();
+                    var until = DateTime.UtcNow.AddSeconds(20);
+                    while (session.State != DirectLinkState.Ready && DateTime.UtcNow < until) Thread.Sleep(50);
+                    Assert.Equal(DirectLinkState.Ready, session.State);
+                    Assert.Equal("Mevo+", session.DeviceName);
+                }
+            }
+            listener.Stop();
+        }
+
+        [Fact]
         public void FrameRefusesABadChecksum()
         {
             var wire = new MevoFrame(MevoBus.Avr, MevoBus.App, 0xB0, new byte[] { 1, 0xF0 }).Encode();

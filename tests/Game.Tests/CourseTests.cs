@@ -369,6 +369,15 @@ public class CourseTests
     }
 
     [Fact]
+    public void AShotThatRunsOntoTheGreenShowsTheGreenOnTheShotDataPanelOnceItRests()
+    {
+        Host host = OnOneHole(Exact);
+        var hole = Find<HoleController>();
+        Hit(host, Into(Find<LannoRexApp>(), hole, r => r.CupCaptureTime == null && r.LandingSurface != SurfaceType.Green && r.RestSurface == SurfaceType.Green));
+        Assert.Equal("GREEN", Find<ShotDataPanel>().GetComponent<UIDocument>().rootVisualElement.Q<Label>("surface").text);
+    }
+
+    [Fact]
     public void AShortPuttIsGivenAsAGimme()
     {
         Host host = OnOneHole(s => { Exact(s); s.gimmeDistanceMeters = 5; });

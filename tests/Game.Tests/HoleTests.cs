@@ -91,4 +91,14 @@ public class HoleTests
         Assert.NotEmpty(Assert.Single(prepared.Houses).Roof);
         SurveyBuildings.Forget();
     }
+
+    [Fact]
+    public void TheFairwayCameraSetsOffForABallAtRestBeforeItsSetOffTime()
+    {
+        Vector3 rest = new Vector3(0, 0, 3);
+        FairwayFlight plan = FairwayFlight.Plan(Vector3.zero, rest, new Vector3(0, 2, -5), t => rest * (float)(t / 0.3), 0.1, 0.3,
+            _ => 0f, _ => 0f, FairwayFlight.Shape.Chip);
+        Assert.True(plan.Duration > plan.LeavesAt);
+        Assert.True(plan.At(plan.Duration).z > -4);
+    }
 }

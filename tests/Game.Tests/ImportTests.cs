@@ -243,6 +243,9 @@ public class ImportTests
         Host host = Designing(server);
         string shown = Until(host, "HOLE 1\nPAR\n4\nINDEX\n--\nLENGTH\n421 YD\nBUNKERS\n1\nELEVATION\n7 FT UP\nGREEN\nLIDAR");
         Assert.DoesNotContain("#hole-par-4", shown);
+        // A new course asked for beside it is made to be designed.
+        Assert.Null(host.Do("click course-new"));
+        Assert.Contains("#hole-par-4", host.Screen());
     }
 
     [Fact]

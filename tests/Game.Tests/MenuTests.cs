@@ -219,7 +219,7 @@ public class MenuTests
         using (server)
         {
             string[] screens = Play(data, "key space", "click menu-help", "click help-report", "click problem-report-send",
-                "type problem-report-description The ball never lands", "click problem-report-send", "wait 2");
+                "type problem-report-description The ball never lands, authorization: Basic dXNlcjpwYXNz", "click problem-report-send", "wait 2");
             Assert.Contains("Nothing typed yet.", screens[2]);
             Assert.Contains("Say what you were doing first, in a few words.", screens[3]);
             string reference = Regex.Match(screens[6], "Thanks. Your report is in. Its number is ([^ ]+)\\.").Groups[1].Value;
@@ -229,6 +229,7 @@ public class MenuTests
             Assert.Matches("Problem report " + Regex.Escape(reference) + " \\(1\\.0, [^\\n]*\\): The ball never lands", said);
             string copy = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(data, "Reports"), "report-*.txt")));
             Assert.Contains("The ball never lands", copy);
+            Assert.DoesNotContain("dXNlcjpwYXNz", said);
         }
     }
 

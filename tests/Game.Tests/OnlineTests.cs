@@ -434,6 +434,20 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
+    public async Task TheNewMatchFormSaysWhenTheCloudsCoursesCannotBeReached()
+    {
+        Start();
+        await SignInBought("Ann");
+        Do("click account-back", "click menu-tile-compete", "click menu-matches");
+        Until("#matches-new");
+        // The cloud goes away before the form asks for its courses.
+        _server.Dispose();
+        Do("click matches-new");
+        Until("The game can't reach the cloud. Try REFRESH in a moment.");
+        Assert.DoesNotContain("There are no cloud courses to play yet.", _host.Screen());
+    }
+
+    [Fact]
     public async Task AnAcceptedMatchReadsAcceptedInItsDetail()
     {
         Start();
@@ -447,7 +461,9 @@ public class OnlineTests : IDisposable
         Do("click match-accept");
         Until("You're in.");
         Do("click matches-refresh");
-        Assert.Contains("Ann\nACCEPTED", Until("#match-accept", gone: true).Replace("\r", ""));
+        Until("#match-accept", gone: true);
+        // The detail is fetched again after the list, so the game runs on until it reads the answer.
+        Until("Ann\nACCEPTED");
     }
 
     [Fact]

@@ -253,6 +253,18 @@ public class SkillsTests : IDisposable
     }
 
     [Fact]
+    public void APuttOnAGreenTooGentleForTheSlopeAskedLeansTheWayAsked()
+    {
+        // A green falling 0.5 % towards +x: no putt on it reads as downhill or as breaking.
+        var ground = new ShortGameSpots.Ground { Surface = (x, z) => LannoRex.Physics.SurfaceType.Green, Height = (x, z) => -0.005 * x };
+        Assert.True(ShortGameSpots.Putt(ShortGameSlope.Downhill, 3, UnityEngine.Vector2.zero, ground, new Random(1), out ShortGameSpots.Spot spot));
+        Assert.False(spot.Matched);
+        Assert.True(spot.Grade < -0.004);
+        Assert.True(ShortGameSpots.Putt(ShortGameSlope.RightToLeft, 3, UnityEngine.Vector2.zero, ground, new Random(1), out spot));
+        Assert.True(spot.SideFall < -0.004);
+    }
+
+    [Fact]
     public void BlockBlastBreaksThePieceTheBallStrikesAndSkeeBallScoresTheRingItStopsIn()
     {
         Host host = StartHost(out _);
