@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace LannoRex.Game {
     /// <summary>Starts a finished round someone put on the cloud for their friends to <i>watch</i>: sign in, fetch it, get its course, hand
-    /// both to <see cref="RoundStarter.StartWatching"/> (#522). Your own rounds come straight off this PC's saved-round record, so the
+    /// both to <see cref="RoundStarter.StartWatching"/>. Your own rounds come straight off this PC's saved-round record, so the
     /// list test was never the safety one.</summary>
     public sealed class RoundWatchStarter {
         const string LogCategory = "Watch";
@@ -176,7 +176,7 @@ namespace LannoRex.Game {
             (string.IsNullOrWhiteSpace(courseName) ? "The course" : courseName.Trim()) + " isn't published or has been taken down, so this round can't be shown.";
 
         /// <summary>The file a course's digest is already saved at here, if any — found through the links record, the same route
-        /// <see cref="CloudCourseLibrary"/> keeps a save back to its cloud row by (#1652).</summary>
+        /// <see cref="CloudCourseLibrary"/> keeps a save back to its cloud row by.</summary>
         static CourseSpec CourseAt(CloudCourseLibrary library, string courseId, string sha256, string server) {
             // Without both an id and a digest there is nothing to match a link against, so the
             // course counts as not here.

@@ -3,7 +3,7 @@ using LannoRex.Cloud;
 
 namespace LannoRex.Game {
     /// <summary>The one decision behind a save button: which write the edit would amount to, read from the saved record and the fetched
-    /// list of what the name belongs to (#1653). <see cref="LocalCourseInputs"/> makes the call; this is the rule itself.</summary>
+    /// list of what the name belongs to. <see cref="LocalCourseInputs"/> makes the call; this is the rule itself.</summary>
     public sealed class SaveRequest {
         SaveRequest(string courseName, string owner, string courseId, int replacesRevision, int linkRevision, bool linked, SaveConfirm confirm, CloudCourseSummary row) {
             CourseName = courseName ?? string.Empty;
@@ -28,7 +28,7 @@ namespace LannoRex.Game {
         /// <summary>An update of a course players already have — the cases a player's replay hangs off.</summary>
         public bool Published => Row != null && Row.published;
 
-        /// <summary>Whether this write would replace the whole course, which is the bit its credit has to be told about (#1833).</summary>
+        /// <summary>Whether this write would replace the whole course, which is the bit its credit has to be told about.</summary>
         public bool NeedsCredit => Published;
 
         /// <summary>What the second tap of <i>Arm</i> shows instead of saying its name, when its meaning was already stated above the buttons.</summary>
@@ -58,7 +58,7 @@ namespace LannoRex.Game {
             }
         }
 
-        /// <summary>The write to make from this screen's current record and list (#1797). Reached with the list loaded and current; a saved
+        /// <summary>The write to make from this screen's current record and list. Reached with the list loaded and current; a saved
         /// name that didn't load leaves <i>Save</i> disabled, so a clash is read from a list that is actually there and can never appear
         /// because it simply hadn't arrived.</summary>
         public static SaveRequest For(LocalCourseInputs inputs) {
@@ -66,13 +66,13 @@ namespace LannoRex.Game {
             return For(inputs.CourseName, inputs.UsableLink, inputs.Listing);
         }
 
-        /// <summary>The write to make, and whatever is already decided about asking (#1653). The edit is taken as changed whenever the
+        /// <summary>The write to make, and whatever is already decided about asking. The edit is taken as changed whenever the
         /// match isn't provably this course as it stands — its own link reads a revision a newer publish or a different account has
         /// since passed, so a delete behind the saved record lands here as well. The course can be gone from the list without its
         /// delete having been asked for: the account passed, or the fetch refused (empty list, not unknown), and the write behind a
         /// save button is by construction an update, never a recreation. <see cref="CloudCourseLibrary.WhySaveRefused"/> still
         /// refuses a deleted course and a fetch that gave up. <paramref name="usableLink"/> is the stored link the saved revision
-        /// reads from, the course's own ID required on top of <see cref="CourseCloudLinks.LinkFor"/>'s server and digest tests (#2673).</summary>
+        /// reads from, the course's own ID required on top of <see cref="CourseCloudLinks.LinkFor"/>'s server and digest tests.</summary>
         public static SaveRequest For(string courseName, CourseCloudLink usableLink, CloudCourseListing listing) {
             listing = listing ?? CloudCourseListing.NoSeat;
             var owner = listing.DisplayName;

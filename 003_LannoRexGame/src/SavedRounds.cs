@@ -9,7 +9,7 @@ namespace LannoRex.Game {
         public bool computer;
         public string name = string.Empty;
         public string localId = string.Empty;
-        // The account the player's signed in as (#169, #1458): the round's claim on their profile when it syncs, and which local
+        // The account the player's signed in as: the round's claim on their profile when it syncs, and which local
         // profile should get it back when the account is signed in here on their own with the round on their disk. Written alongside
         // the profile's own link, its try read back even with the profile gone, so the round's side shows again after its bookkeeping.
         public string accountId = string.Empty;
@@ -37,7 +37,7 @@ namespace LannoRex.Game {
         public List<int> fairwayDrops = new List<int>();
     }
 
-    /// <summary>One pink-ball side bet a round has carried to date (#1734) — a settled one has left the scene, so each row here is a round
+    /// <summary>One pink-ball side bet a round has carried to date — a settled one has left the scene, so each row here is a round
     /// the group is still owed a point for. <see cref="player"/> is the ball's index (-1 for a bet that isn't one golfer's, which are the
     /// only kind made today); the rest come from the recorded <see cref="SideGameEvent"/>.</summary>
     public sealed class SavedSideGame {

@@ -2,7 +2,7 @@ using System;
 
 namespace LannoRex.Core
 {
-    /// <summary>The round's side-game leaders, hole by hole (#222).
+    /// <summary>The round's side-game leaders, hole by hole.
     /// Windows-agnostic: the shell turns a qualifying shot into a
     /// <see cref="SideGameMark"/> and offers it here. Holes out of range
     /// are ignored and queries on them return unplayed, so clearing a

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace LannoRex.Core
 {
-    /// <summary>Side-game eligibility and leader rules (#222),
+    /// <summary>Side-game eligibility and leader rules,
     /// windows-agnostic. Closest to the pin is played on every par 3;
     /// long drive is played on one hole per nine of the course.</summary>
     public static class SideGameRules
@@ -92,7 +92,7 @@ namespace LannoRex.Core
                 : challenger.Meters > leader.Value.Meters);
     }
 
-    /// <summary>Side-game display words (#222) — the hole line's tag and
+    /// <summary>Side-game display words — the hole line's tag and
     /// the tally. Windows-agnostic so every shell words a result the
     /// same way.</summary>
     public static class SideGameText

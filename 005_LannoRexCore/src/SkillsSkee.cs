@@ -4,8 +4,8 @@ using System.Globalization;
 
 namespace LannoRex.Core
 {
-    /// <summary>One scoring ring of the Skee-Ball board (#217
-    /// follow-up): the ring reaching out to <c>Share</c> of the board,
+    /// <summary>One scoring ring of the Skee-Ball board:
+    /// the ring reaching out to <c>Share</c> of the board,
     /// its wall's <c>Height</c> and the <see cref="Points"/> it
     /// scores.</summary>
     public readonly struct SkeeWall
@@ -24,7 +24,7 @@ namespace LannoRex.Core
         public int Points { get; }
     }
 
-    /// <summary>The Skee-Ball board's measurements (#217 follow-up):
+    /// <summary>The Skee-Ball board's measurements:
     /// three lane lengths to choose from, a board of 1.5 m radius
     /// tilted 15 degrees up from a 0.1 m near edge, and its scoring
     /// rings.</summary>
@@ -100,7 +100,7 @@ namespace LannoRex.Core
             Math.Tan(TiltDegrees * Math.PI / 180.0);
     }
 
-    /// <summary>A player's standing best for one skills setup (#217):
+    /// <summary>A player's standing best for one skills setup:
     /// the game mode — target, balls per frame, player count — plus the
     /// score and its display words frozen at that moment. Only a
     /// qualifying attempt (<see cref="SkillsBests.Qualifies"/>) earns a
@@ -119,7 +119,7 @@ namespace LannoRex.Core
         public int balls = 1;
         public int players = 1;
 
-        /// <summary>The score the comparison decides on (#219).</summary>
+        /// <summary>The score the comparison decides on.</summary>
         public double score;
 
         public string detail = string.Empty;
@@ -135,7 +135,7 @@ namespace LannoRex.Core
             players == playerCount;
     }
 
-    /// <summary>The skills bests store (#217): all-time bests per
+    /// <summary>The skills bests store: all-time bests per
     /// player and game mode, persisted as a plain JSON file. Blank or
     /// invalid input loads as an empty store.</summary>
     public sealed class SkillsBests
@@ -198,7 +198,7 @@ namespace LannoRex.Core
         }
 
         /// <summary>Closest to the pin, cash game and darts bests score
-        /// down (#219).</summary>
+        /// down.</summary>
         public static bool LessIsBetter(string gameName) =>
             string.Equals(gameName, GameName(SkillsGameKind.ClosestToPin),
                 StringComparison.OrdinalIgnoreCase) ||
@@ -376,7 +376,7 @@ namespace LannoRex.Core
         public static string DateOf(DateTime date) =>
             date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-        /// <summary>The card's best line for a basic run (#217): a new
+        /// <summary>The card's best line for a basic run: a new
         /// best names the player when several play, a non-best reads
         /// the standing best back, and a mock attempt sets no best. Null
         /// when there is nothing to say.</summary>
@@ -393,7 +393,7 @@ namespace LannoRex.Core
                     "YOUR BEST ") + best.detail;
         }
 
-        /// <summary>The selection screen's preview line (#217): the
+        /// <summary>The selection screen's preview line: the
         /// setup's standing best with its date, or NoBestLine when the
         /// setup has none.</summary>
         public static string ScreenLine(SkillsBest best) =>
