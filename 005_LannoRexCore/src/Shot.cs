@@ -261,16 +261,16 @@ namespace LannoRex.Core
             // vertical still reads as the same curve direction.
             Double headSignedAxis = Math.Atan2(Math.Sin(shot.Ball.SpinAxisRad), Math.Abs(Math.Cos(shot.Ball.SpinAxisRad)));
             Double spinLoftDeg = StockSpinLoftDeg(club);
-            // Path angle from the spin axis and the stock spin loft: tan(path) =
+            // Face-to-path angle from the spin axis and the stock spin loft: tan(face to path) =
             // tan(axis)·tan(spin loft).
-            Double pathRad = Math.Atan(Math.Tan(headSignedAxis) * Math.Tan(UnitConversion.DegToRad(spinLoftDeg)));
-            Double face = FaceShare(spinLoftDeg);
+            Double faceToPathRad = Math.Atan(Math.Tan(headSignedAxis) * Math.Tan(UnitConversion.DegToRad(spinLoftDeg)));
+            Double faceShare = FaceShare(spinLoftDeg);
             // The face is placed so that start direction = face share·face + (1 − face
             // share)·path, with the share weighting the face.
-            Double axis = shot.Ball.AzimuthRad + (1.0 - face) * pathRad;
+            Double faceRad = shot.Ball.AzimuthRad + (1.0 - faceShare) * faceToPathRad;
 
             // Face to target, path, and face to path, in that order; the third is face minus path.
-            return new EstimatedDelivery(axis, axis - pathRad, pathRad);
+            return new EstimatedDelivery(faceRad, faceRad - faceToPathRad, faceToPathRad);
         }
 
         /// <summary>
