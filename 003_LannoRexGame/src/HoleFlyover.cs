@@ -265,10 +265,10 @@ namespace LannoRex.Game
             int player = controller != null && controller.App != null ? controller.App.ActivePlayerIndex : 0;
             var teesOfPlayer = course.TeedOffFrom(player) ?? course.TeesOf(player);
             tees = teesOfPlayer;
-            float cardYards = course.Yardage.Of(course.HoleIndex, teesOfPlayer);
-            // The card gives yards, and any value below 1 counts as no card length, so the hole's
+            float cardMeters = course.Yardage.Of(course.HoleIndex, teesOfPlayer);
+            // The card gives meters, and any value below 1 counts as no card length, so the hole's
             // own length is used. The caller treats both results the same way.
-            return cardYards >= 1 ? cardYards : line;
+            return cardMeters >= 1 ? cardMeters : line;
         }
 
         private bool BuildIntro()
