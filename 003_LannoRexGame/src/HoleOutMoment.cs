@@ -84,7 +84,7 @@ namespace LannoRex.Game
                 || hole.InDrill || RoundWatch.IsSelected || ShortGameSession.IsSelected) return;
             if (!Wanted(_controller.App != null ? _controller.App.Settings : null)) return;
             double fromMeters = (hole.CupPosition - result.StartPosition).HorizontalMagnitude;
-            // A hole with any gimme distance set counts as conceded and is never replayed.
+            // A hole finished by a gimme or a concession, with a distance still conceded, is never replayed.
             if (!Deserves(hole.Strokes, _controller.StrikeLie, fromMeters, hole.GimmeFromMeters > 0, hole.CountsAgainstPar)) return;
             // Busy is set from the moment the hole-out is seen, so during the 2.4 s wait the
             // flyover cannot be started.
