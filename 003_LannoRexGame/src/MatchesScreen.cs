@@ -929,8 +929,8 @@ namespace LannoRex.Game
             }
             else if (play == MatchPlayCase.Play)
             {
-                string play_T = _download != null ? "FETCHING…" : "PLAY";
-                actions.Add(Named(ButtonFor(play_T, () => Play(match), "online-row-action", "menu-button--primary"), "match-play"));
+                string playText = _download != null ? "FETCHING…" : "PLAY";
+                actions.Add(Named(ButtonFor(playText, () => Play(match), "online-row-action", "menu-button--primary"), "match-play"));
                 if (match.you == "accepted")
                     actions.Add(Named(ConfirmButton("LEAVE", "leave:" + match.id, () => Leave(match)), "match-leave"));
             }
