@@ -625,7 +625,7 @@ namespace LannoRex.Game
             // An arcade range is one whose obstacles are a block field, or a combination that
             // contains one; the same test in skee-ball form follows.
             bool arcade = _playArea is DrivingRange && _playArea.Obstacles is BlockBlastField || (_playArea is DrivingRange playRange && _playArea.Obstacles is CompositeObstacleField playCombined && playCombined.Find<BlockBlastField>() != null);
-            bool skeeball = _playArea is DrivingRange && _playArea.Obstacles is SkeeRingField || (_playArea is DrivingRange playRange0 && _playArea.Obstacles is CompositeObstacleField playCombined0 && playCombined0.Find<SkeeRingField>() != null);
+            bool skeeball = _playArea is DrivingRange && _playArea.Obstacles is SkeeRingField || (_playArea is DrivingRange skeeRange && _playArea.Obstacles is CompositeObstacleField skeeCombined && skeeCombined.Find<SkeeRingField>() != null);
             // The arcade and skee-ball ranges bring their own surfaces.
             BallSimulator simulator = new BallSimulator(null, arcade ? BlockBlastField.ArcadeSurfaces() : skeeball ? SkeeRingField.LaneSurfaces(app.Surfaces) : app.Surfaces, null);
             ShotResult result = simulator.Simulate(
