@@ -218,11 +218,11 @@ namespace LannoRex.Game
                     var captured = turn * Quaternion.Inverse(arm.GripFrame);
                     var expected = Quaternion.Inverse(recorded);
                     float axis = Vector3.Angle(captured * arm.Forward, expected * arm.Forward);
-                    float turn90 = Quaternion.Angle(captured, expected);
+                    float fullAngle = Quaternion.Angle(captured, expected);
                     // The thick lead grip deliberately has little palm-axis turn
                     // freedom, but its fingers remain the highest-information
                     // measurement of the recorded wrist roll.
-                    return axis * axis + 0.1f * turn90 * turn90;
+                    return axis * axis + 0.1f * fullAngle * fullAngle;
                 }
                 // The lead hand counts double; each hand's cost is squared palm-axis error in
                 // degrees plus a tenth of the squared full-rotation error.
