@@ -522,12 +522,12 @@ namespace LannoRex.Game
                 part => label.MeasureTextSize(part, 0f, UnityEngine.UIElements.VisualElement.MeasureMode.Undefined, 0f, UnityEngine.UIElements.VisualElement.MeasureMode.Undefined).x);
 
             // The narrowest width that keeps the same number of lines.
-            var width2 = EvenWidth(room, lineHeight, w => label.MeasureTextSize(kept, w, UnityEngine.UIElements.VisualElement.MeasureMode.Exactly, 0f,
+            var evenWidth = EvenWidth(room, lineHeight, w => label.MeasureTextSize(kept, w, UnityEngine.UIElements.VisualElement.MeasureMode.Exactly, 0f,
                 UnityEngine.UIElements.VisualElement.MeasureMode.Undefined).y);
             // The spare width goes into padding. For example, room 300 and even width 241.6 give
             // floor(300 - 241.6 - 1) = 57, split 28 and 28 when centred. Less than 4 pixels is not
             // worth a change.
-            var toAdd = UnityEngine.Mathf.Max(0f, UnityEngine.Mathf.Floor(room - width2 - 1f));
+            var toAdd = UnityEngine.Mathf.Max(0f, UnityEngine.Mathf.Floor(room - evenWidth - 1f));
             if (toAdd < 4f) toAdd = 0f;
             // No breaks were inserted and there is no padding to add, so the label is left alone
             // and stays inactive.
