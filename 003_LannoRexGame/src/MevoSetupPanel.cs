@@ -197,7 +197,7 @@ namespace LannoRex.Game
             _y = GuideSlider("Y · UP / DOWN", "mevo-guide-y", 0, 100, (s, v) => s.mevoGuideY = v);
             _width = GuideSlider("BOX WIDTH", "mevo-guide-width", 5, 80, (s, v) => s.mevoGuideWidth = v);
             _height = GuideSlider("BOX HEIGHT", "mevo-guide-height", 5, 80, (s, v) => s.mevoGuideHeight = v);
-            var reset2 = new Button(() =>
+            var guideReset = new Button(() =>
             {
                 var s = _draft();
                 if (s == null) return;
@@ -209,10 +209,10 @@ namespace LannoRex.Game
                 s.mevoGuideHeight = .15;
                 RefreshGuideFields();
             });
-            reset2.text = "RESET VISUAL GUIDE";
-            reset2.name = "mevo-guide-reset";
-            reset2.AddToClassList("menu-button");
-            _panel.Add(reset2);
+            guideReset.text = "RESET VISUAL GUIDE";
+            guideReset.name = "mevo-guide-reset";
+            guideReset.AddToClassList("menu-button");
+            _panel.Add(guideReset);
             Note("SAVE remembers this guide on this PC. Moving it does not move or enlarge the radar's detection area. Physically align the monitor with the ball and target.");
             BuildWindow(root, after, save);
             LayoutGuide();
