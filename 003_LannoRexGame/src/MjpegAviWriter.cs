@@ -54,8 +54,8 @@ namespace LannoRex.Game
             h.Write(jpegs.Count); h.Write(0); h.Write(1); h.Write(largest);
             h.Write(width); h.Write(height); h.Write(0); h.Write(0); h.Write(0); h.Write(0);
             // The stream: video, MJPG, at the clip's rate.
-            var stream1 = new MemoryStream();
-            var s = new BinaryWriter(stream1);
+            var streamList = new MemoryStream();
+            var s = new BinaryWriter(streamList);
             s.Write(Ascii("strh")); s.Write(56);
             s.Write(Ascii("vids")); s.Write(Ascii("MJPG"));
             s.Write(0); s.Write((short)0); s.Write((short)0); s.Write(0);
@@ -65,7 +65,7 @@ namespace LannoRex.Game
             s.Write(Ascii("strf")); s.Write(40);
             s.Write(40); s.Write(width); s.Write(height); s.Write((short)1); s.Write((short)24);
             s.Write(Ascii("MJPG")); s.Write(width * height * 3); s.Write(0); s.Write(0); s.Write(0); s.Write(0);
-            WriteList(h, "strl", stream1.ToArray());
+            WriteList(h, "strl", streamList.ToArray());
 
             var w = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true);
             byte[] hdrl = header.ToArray();
