@@ -58,13 +58,13 @@ namespace LannoRex.Game
                         var sin = (float)Math.Sin(angle);
                         var heave = 0.5f + 0.5f * sin;
                         // The height is taken as heave to the power 1.5.
-                        var break2 = (float)Math.Sqrt(heave);
+                        var rootHeave = (float)Math.Sqrt(heave);
                         // Sharpened crests: the height goes as heave to the power 1.5.
-                        level += height[i] * (2f * heave * break2 - 1f);
+                        level += height[i] * (2f * heave * rootHeave - 1f);
                         // The derivative of 2·heave^1.5 is 1.5·sqrt(heave)·cos times the angle's
                         // rate 2π·along/size; the missing 1/size only rescales, and rescaling is
                         // removed by the normalisation below.
-                        float ridge = height[i] * 1.5f * break2 * cos * (float)(2 * Math.PI);
+                        float ridge = height[i] * 1.5f * rootHeave * cos * (float)(2 * Math.PI);
                         gradX += ridge * alongX[i];
                         gradY += ridge * alongY[i];
                     }
