@@ -496,7 +496,7 @@ namespace LannoRex.Game
             {
                 return line;
             }
-            List<Vector2> out2 = new List<Vector2> { line[0] };
+            List<Vector2> rounded = new List<Vector2> { line[0] };
             for (int i = 1; i < line.Length - 1; i++)
             {
                 Vector2 toward = line[i - 1] - line[i];
@@ -506,7 +506,7 @@ namespace LannoRex.Game
                 float r = Mathf.Min(radius, Mathf.Min(0.45f * toward.magnitude, 0.45f * away.magnitude));
                 if (r < Step || Vector2.Angle(-toward, away) < leastTurn)
                 {
-                    out2.Add(line[i]);
+                    rounded.Add(line[i]);
                     continue;
                 }
                 Vector2 p1 = line[i] + toward.normalized * r;
@@ -516,11 +516,11 @@ namespace LannoRex.Game
                     float t = (float)s / steps;
                     // A quadratic Bezier with the corner as control point, from p1 to p2 in steps
                     // + 1 points.
-                    out2.Add(Vector2.Lerp(Vector2.Lerp(p1, line[i], t), Vector2.Lerp(line[i], p2, t), t));
+                    rounded.Add(Vector2.Lerp(Vector2.Lerp(p1, line[i], t), Vector2.Lerp(line[i], p2, t), t));
                 }
             }
-            out2.Add(line[line.Length - 1]);
-            return out2.ToArray();
+            rounded.Add(line[line.Length - 1]);
+            return rounded.ToArray();
         }
 
         private static float SegmentDistance(Vector2 point, Vector2 a, Vector2 b)
