@@ -147,8 +147,8 @@ namespace LannoRex.Game
                     }
 
                     // A reflex corner splits the front where it reaches another line; the earliest such meeting is the one.
-                    var corner2 = -1;
-                    var other2 = -1;
+                    var touching = -1;
+                    var struck = -1;
                     for (int i = 0; i < n; i++)
                     {
                         // A negative cross product of the incoming and outgoing edge directions
@@ -187,7 +187,7 @@ namespace LannoRex.Game
                                 continue; // later than the earliest meeting found so far
                             }
 
-                            if (corner2 >= 0 && t >= allowed - 1e-7f)
+                            if (touching >= 0 && t >= allowed - 1e-7f)
                             {
                                 continue; // equally soon: the first one found stands
                             }
@@ -199,8 +199,8 @@ namespace LannoRex.Game
                             {
                                 continue; // wide of this line at that moment
                             }
-                            corner2 = i;
-                            other2 = j;
+                            touching = i;
+                            struck = j;
                             allowed = t;
                         }
                     }
@@ -208,7 +208,7 @@ namespace LannoRex.Game
                     var after = Moved(corners, speeds, allowed);
                     // After a split the moved front touches itself by design, so the crossing
                     // check applies only to plain steps.
-                    if (corner2 < 0)
+                    if (touching < 0)
                     {
                         if (!Whole(after))
                         {
@@ -230,11 +230,11 @@ namespace LannoRex.Game
 
                     corners = after;
                     burned += allowed;
-                    if (corner2 >= 0)
+                    if (touching >= 0)
                     {
                         // Both halves resume at the current rise; the stack deals with them
                         // depth-first, and the shared budget still limits the total.
-                        Split(corners, corner2, other2, out var one, out var other);
+                        Split(corners, touching, struck, out var one, out var other);
                         open.Push(new Front { Corners = one, In = burned });
                         open.Push(new Front { Corners = other, In = burned });
                         break;
