@@ -268,9 +268,9 @@ namespace LannoRex.Game
             if (target == held) return;
 
             int claimsBefore = Dominant(alphas, x, z, 1f, 1f, false, sums, out float marginBefore);
-            int play0 = Dominant(alphas, x, z, 1f, 1f, true, sums, out float s0Before);
+            int playBefore = Dominant(alphas, x, z, 1f, 1f, true, sums, out float playMarginBefore);
             // Both readings must already clear the margin before anything is moved.
-            if (marginBefore < EdgeMargin || s0Before < EdgeMargin) return;   // too close to call
+            if (marginBefore < EdgeMargin || playMarginBefore < EdgeMargin) return;   // too close to call
 
             const int Attempts = 4;
             for (int attempt = 0; attempt < Attempts; attempt++)
@@ -285,8 +285,8 @@ namespace LannoRex.Game
 
                 if (Dominant(alphas, x, z, gScale, bScale, false, sums, out float marginAfter) == claimsBefore
                     && marginAfter >= EdgeMargin
-                    && Dominant(alphas, x, z, gScale, bScale, true, sums, out float s0After) == play0
-                    && s0After >= EdgeMargin)
+                    && Dominant(alphas, x, z, gScale, bScale, true, sums, out float playMarginAfter) == playBefore
+                    && playMarginAfter >= EdgeMargin)
                 {
                     for (int layer = 0; layer < LayerCount; layer++)
                         alphas[z, x, layer] *= s_layerSurfaces[layer] == SurfaceType.Green
