@@ -358,7 +358,7 @@ namespace LannoRex.Game
         {
             // A mark whose panel is gone was left behind with its UI (for example a reloaded
             // document) and must be built again.
-            bool windowLost = _mark != null && ((VisualElement)_mark).panel == null;
+            bool windowLost = _mark != null && _mark.panel == null;
             if (_shots != null && _clubs != null && _toast != null && _mark != null && !windowLost) return;
             if (Time.unscaledTime < _nextLookup) return;
             _nextLookup = Time.unscaledTime + LookupSeconds;
