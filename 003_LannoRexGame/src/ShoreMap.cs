@@ -103,7 +103,7 @@ namespace LannoRex.Game
 
                     // Distance to the shoreline between this pixel and a dry neighbour,
                     // interpolated on the heights.
-                    float range = (float)FarthestMeters;
+                    float range = FarthestMeters;
                     for (int down = -1; down <= 1; down++)
                         for (int right = -1; right <= 1; right++)
                         {
