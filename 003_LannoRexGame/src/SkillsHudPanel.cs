@@ -377,7 +377,7 @@ namespace LannoRex.Game
                     Set(_callsTitle, NameOf(app, current) + "'S CALLS");
                     _calls?.Show(cell => board.View(current, cell), null, -1);
                 }
-            }).StartingIn((long)JustCalledMs);
+            }).StartingIn(JustCalledMs);
         }
 
         /// <summary>The results page: everyone's shots ranked in a table, and who won.</summary>
