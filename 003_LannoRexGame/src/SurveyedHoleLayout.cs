@@ -400,8 +400,8 @@ namespace LannoRex.Game
             FeatureTrees = PlantMappedTrees();
             // The ground's extent in map units, from its corners.
             _mapWest = double.MaxValue; _mapSouth = double.MaxValue; _mapEast = double.MinValue; _mapNorth = double.MinValue;
-            foreach (double fromX in new[] { 0d, (double)_frame.Size })
-                foreach (double fromY in new[] { 0d, (double)_frame.Size })
+            foreach (double fromX in new[] { 0d, _frame.Size })
+                foreach (double fromY in new[] { 0d, _frame.Size })
                 {
                     _frame.ToMap(fromX, fromY, out double worldX, out double worldY);
                     _mapWest = Math.Min(_mapWest, worldX);
