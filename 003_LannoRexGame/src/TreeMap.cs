@@ -47,7 +47,7 @@ namespace LannoRex.Game
                     SurfaceType surface = (SurfaceType)surfaces[surfaceRow, Mathf.Min(columns - 1, (int)(x / size * columns))];
                     UnityEngine.Color color = surface == SurfaceType.CartPath && layout.InBuilding(x, z)
                         ? HoleMapRenderer.BuildingColor
-                        : (UnityEngine.Color)HoleMapRenderer.ColorOf(surface);
+                        : HoleMapRenderer.ColorOf(surface);
 
                     if (surface == SurfaceType.Rough)
                         color = new UnityEngine.Color(0.24f, 0.42f, 0.2f);
@@ -81,8 +81,8 @@ namespace LannoRex.Game
 
             // Assumes TeeSet values 0..3. Tees and then the pin are drawn over the line of play.
             for (int set = 0; set < 4; set++)
-                Disc(canvas, pixels, (Vector2)layout.TeePosition((TeeSet)set) / metersPerPixel, 4f, RuntimeHoleBuilder.TeeColor((TeeSet)set));
-            Disc(canvas, pixels, (Vector2)layout.Pin / metersPerPixel, 5f, new UnityEngine.Color32(235, 50, 40, 255));
+                Disc(canvas, pixels, layout.TeePosition((TeeSet)set) / metersPerPixel, 4f, RuntimeHoleBuilder.TeeColor((TeeSet)set));
+            Disc(canvas, pixels, layout.Pin / metersPerPixel, 5f, new UnityEngine.Color32(235, 50, 40, 255));
 
             return canvas;
         }
