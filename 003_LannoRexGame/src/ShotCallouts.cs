@@ -149,7 +149,7 @@ namespace LannoRex.Game
 
             // This 1 m band equals LeastMissMeters; a ball within it of the line, but not long,
             // gets no way.
-            if (System.Math.Abs(across) < 1.0) return null;
+            if (System.Math.Abs(across) < LeastMissMeters) return null;
             return across < 0 ? "Left" : "Right";
         }
 
