@@ -472,7 +472,7 @@ namespace LannoRex.Game
             float aCd = Cross(d - c, a - c) / lengthCd, bCd = Cross(d - c, b - c) / lengthCd;
             // A true crossing needs strict sign changes beyond Hair on both segments, so touching
             // or collinear contact does not count.
-            return (cAb > Hair && dAb < -0.0001f || cAb < -0.0001f && dAb > Hair) && (aCd > Hair && bCd < -0.0001f || aCd < -0.0001f && bCd > Hair);
+            return (cAb > Hair && dAb < -Hair || cAb < -Hair && dAb > Hair) && (aCd > Hair && bCd < -Hair || aCd < -Hair && bCd > Hair);
         }
 
         private static float Cross(Vector2 a, Vector2 b)
