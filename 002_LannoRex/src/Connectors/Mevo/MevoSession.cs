@@ -543,21 +543,21 @@ namespace LannoRex.Connectors.Mevo
                     teeChangedAt = nowWake;
                 }
 
-                byte wanted2 = DesiredMode();
+                byte wantedMode = DesiredMode();
                 // A tee change is due only after it has settled. teeChanged ignores the settle
                 // time, and picks the tee-change setup when a mode switch goes out anyway.
                 bool teeDue = !tee.Equals(appliedTee) && nowWake - teeChangedAt >= _options.TeeSettleSeconds;
                 bool teeChanged = !tee.Equals(appliedTee);
-                if ((wanted2 != mode || teeDue) && client.Ready)
+                if ((wantedMode != mode || teeDue) && client.Ready)
                 {
-                    if (wanted2 != mode)
-                        GolfLog.Info(LogCategory, "Switching the Mevo to " + MevoDetectionMode.Name(wanted2)
+                    if (wantedMode != mode)
+                        GolfLog.Info(LogCategory, "Switching the Mevo to " + MevoDetectionMode.Name(wantedMode)
                             + (teeChanged ? ", tee height " + (tee / 0.0254).ToString("0.##", CultureInfo.InvariantCulture) + " in" : string.Empty) + ".");
                     else
-                        GolfLog.Info(LogCategory, "Keeping the Mevo in " + MevoDetectionMode.Name(wanted2)
+                        GolfLog.Info(LogCategory, "Keeping the Mevo in " + MevoDetectionMode.Name(wantedMode)
                             + (teeChanged ? ", tee height " + (tee / 0.0254).ToString("0.##", CultureInfo.InvariantCulture) + " in" : string.Empty) + ".");
 
-                    mode = wanted2;
+                    mode = wantedMode;
                     // A mode-only setup keeps the height already applied. If an unsettled tee
                     // change rides along with a mode switch, it is sent too and counted as
                     // applied.
