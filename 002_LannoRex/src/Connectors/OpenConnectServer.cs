@@ -1108,12 +1108,12 @@ namespace LannoRex.Connectors
                     {
                         continue;
                     }
-                    OpenConnectStatus each1 = each.MonitorReady
+                    OpenConnectStatus eachStatus = each.MonitorReady
                         ? (each.BallDetected ? OpenConnectStatus.BallDetected : OpenConnectStatus.MonitorReady)
                         : OpenConnectStatus.Connected;
                     // Relies on the enum order: the best state among the counted connections wins,
                     // and the status never drops below Listening.
-                    if (each1 > status) status = each1;
+                    if (eachStatus > status) status = eachStatus;
                 }
                 detail = _connections.Count == 0
                     ? (_listen ? _host + ":" + Port
