@@ -230,10 +230,10 @@ namespace LannoRex.Connectors.Nova
                 string address = host != null && addresses.TryGetValue(host.TrimEnd('.'), out var known) ? known : fromAddress;
                 if (string.IsNullOrEmpty(address)) return null;
 
-                string name2 = instance.TrimEnd('.');
+                string instanceName = instance.TrimEnd('.');
                 // An instance such as "Nova._openapi-nova._tcp.local" is cut back to "Nova".
-                int end = name2.IndexOf("._", StringComparison.Ordinal);
-                return new NovaFound(end > 0 ? name2.Substring(0, end) : name2, address,
+                int end = instanceName.IndexOf("._", StringComparison.Ordinal);
+                return new NovaFound(end > 0 ? instanceName.Substring(0, end) : instanceName, address,
                     port > 0 ? port : NovaSession.DefaultPort, serial,
                     statusPort);
             }
