@@ -360,11 +360,11 @@ namespace LannoRex.Connectors.CourseImport
             }
             if (entry != null && entry.notes != null)
             {
-                foreach (string line2 in entry.notes)
+                foreach (string note in entry.notes)
                 {
-                    if (!string.IsNullOrWhiteSpace(line2))
+                    if (!string.IsNullOrWhiteSpace(note))
                     {
-                        check.Lines.Add(line2);
+                        check.Lines.Add(note);
                         // Any recorded note on a hole asks for a look.
                         check.NeedsLook = true;
                     }
