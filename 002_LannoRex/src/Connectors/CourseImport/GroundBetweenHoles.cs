@@ -294,18 +294,18 @@ namespace LannoRex.Connectors.CourseImport
                 return;
 
             var corners = ring.Length / 2;
-            var south2 = double.MaxValue;
-            var north2 = double.MinValue;
+            var ringSouth = double.MaxValue;
+            var ringNorth = double.MinValue;
             for (var i = 0; i < corners; i++)
             {
-                south2 = Math.Min(south2, ring[2 * i + 1]);
-                north2 = Math.Max(north2, ring[2 * i + 1]);
+                ringSouth = Math.Min(ringSouth, ring[2 * i + 1]);
+                ringNorth = Math.Max(ringNorth, ring[2 * i + 1]);
             }
 
             // Only the rows whose centres lie between the outline's lowest and highest point
             // can be inside it.
-            var firstRow = Math.Max(0, (int)Math.Floor((south2 - south) / cell - 0.5));
-            var lastRow = Math.Min(rows - 1, (int)Math.Ceiling((north2 - south) / cell - 0.5));
+            var firstRow = Math.Max(0, (int)Math.Floor((ringSouth - south) / cell - 0.5));
+            var lastRow = Math.Min(rows - 1, (int)Math.Ceiling((ringNorth - south) / cell - 0.5));
 
             var crossings = new List<double>();
             for (var row = firstRow; row <= lastRow; row++)
