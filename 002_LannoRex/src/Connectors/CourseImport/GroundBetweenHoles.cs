@@ -460,7 +460,7 @@ namespace LannoRex.Connectors.CourseImport
                 return null;
 
             var outline = new List<double>();
-            var corner2 = start;
+            var current = start;
             var steps = 0;
             int? headingColumn = null;
             int? headingRow = null;
@@ -468,25 +468,25 @@ namespace LannoRex.Connectors.CourseImport
             {
                 // Stops with null if the walk breaks off or runs longer than there are edges,
                 // instead of looping forever.
-                if (!edgeAt.TryGetValue(corner2, out var following) || ++steps > edgeAt.Count + 1)
+                if (!edgeAt.TryGetValue(current, out var following) || ++steps > edgeAt.Count + 1)
                     return null;
 
-                var dColumn = following % corners - corner2 % corners;
-                var dRow = following / corners - corner2 / corners;
+                var dColumn = following % corners - current % corners;
+                var dRow = following / corners - current / corners;
 
                 // A corner is only recorded where the outline turns.
                 if (dColumn != headingColumn || dRow != headingRow)
                 {
                     // Corners are converted back to game coordinates, allowing for the one-cell
                     // margin.
-                    outline.Add(west + (c0 - 1 + corner2 % corners) * cell);
-                    outline.Add(south + (r0 - 1 + corner2 / corners) * cell);
+                    outline.Add(west + (c0 - 1 + current % corners) * cell);
+                    outline.Add(south + (r0 - 1 + current / corners) * cell);
                     headingColumn = dColumn;
                     headingRow = dRow;
                 }
-                corner2 = following;
+                current = following;
             }
-            while (corner2 != start);
+            while (current != start);
 
             if (outline.Count < 3 * 2)
                 return null;
