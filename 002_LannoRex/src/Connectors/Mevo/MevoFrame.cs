@@ -188,15 +188,15 @@ namespace LannoRex.Connectors.Mevo
                 {
                     // Every marker value, and 0xFA, is escaped so that F0 and F1 in the stuffed
                     // data only ever appear as frame markers.
-                    case 0xF0:
+                    case Start:
                         into.Add(Escape); into.Add(1);
                         break;
 
-                    case 0xF1:
+                    case End:
                         into.Add(Escape); into.Add(2);
                         break;
 
-                    case 0xFD:
+                    case Escape:
                         into.Add(Escape); into.Add(3);
                         break;
 
