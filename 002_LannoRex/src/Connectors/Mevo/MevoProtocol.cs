@@ -45,12 +45,8 @@ namespace LannoRex.Connectors.Mevo
         public static MevoFrame TimeSync(long epochSeconds) { var p = new List<byte> { 8, 0 }; MevoCodec.WriteUInt32(p, epochSeconds); p.Add(0); p.Add(0); p.Add(1); return new MevoFrame(MevoBus.Avr, MevoBus.App, 0x9B, p.ToArray()); }
 
         public static MevoFrame CamConfigRequest() { return Make(MevoBus.Pi, 0x83, 2, 1, 5); }
-        /// <summary>
-        /// These bus values are cast from raw numbers because no named MevoBus member is used for
-        /// them here.
-        /// </summary>
-        public static MevoFrame NetConfigRequest(bool withPassword) { return Make((MevoBus)0x12, 0xDE, 1, (byte)(withPassword ? 8 : 0)); }
-        public static MevoFrame AvrConfig(bool arm) { return Make((MevoBus)0x30, 0xB0, 1, (byte)(arm ? 1 : 0)); }
+        public static MevoFrame NetConfigRequest(bool withPassword) { return Make(MevoBus.Pi, 0xDE, 1, (byte)(withPassword ? 8 : 0)); }
+        public static MevoFrame AvrConfig(bool arm) { return Make(MevoBus.Avr, 0xB0, 1, (byte)(arm ? 1 : 0)); }
         /// <summary>
         /// The length byte 6 covers the two zero bytes, the id and the three bytes of the 24 bit
         /// value.
