@@ -16,7 +16,7 @@ namespace LannoRex.Connectors.Mevo
 
         public static string Name(byte mode)
         {
-            switch (mode) { case 3: return "putting"; case 5: return "chipping"; case 9: return "full swing"; default: return "mode " + mode.ToString(); }
+            switch (mode) { case Putting: return "putting"; case Chipping: return "chipping"; case Outdoor: return "full swing"; default: return "mode " + mode.ToString(); }
         }
     }
 
