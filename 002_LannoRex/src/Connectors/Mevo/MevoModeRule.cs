@@ -20,19 +20,19 @@ namespace LannoRex.Connectors.Mevo
         {
             // Full mode whenever automatic modes are off, whatever the club.
             if (!automatic)
-                return 9;
+                return MevoDetectionMode.Outdoor;
 
             // The putter check comes before distance, so a putt close to the hole still gets
             // Putting mode.
             if (string.Equals(club, "PT", StringComparison.OrdinalIgnoreCase))
-                return 3;
+                return MevoDetectionMode.Putting;
 
             // Only a known positive distance up to 40 yards selects Chip mode. A missing or zero
             // distance gets Full mode.
             if (distanceToTargetMeters != null && distanceToTargetMeters.Value > 0.0 && distanceToTargetMeters.Value <= ChipMeters)
-                return 5;
+                return MevoDetectionMode.Chipping;
 
-            return 9;
+            return MevoDetectionMode.Outdoor;
         }
     }
 }
