@@ -26,38 +26,38 @@ namespace LannoRex.Connectors.Mevo
         /// <summary>
         /// The Pi gets a status poll argument of 3 and every other bus gets 1.
         /// </summary>
-        public static MevoFrame StatusPoll(MevoBus to) { return Make(to, 0xAA, 1, to == MevoBus.Pi ? (byte)3 : (byte)1); }
-        public static MevoFrame DspQuery() { return Make(MevoBus.Dsp, 0x48); }
-        public static MevoFrame DevInfoRequest(MevoBus to) { return Make(to, 0x67); }
-        public static MevoFrame ProdInfoRequest(byte subQuery) { return Make(MevoBus.Dsp, 0xFD, 1, subQuery); }
-        public static MevoFrame ConfigQuery(MevoBus to) { return Make(to, 0x21); }
-        public static MevoFrame AvrConfigQuery() { return Make(MevoBus.Avr, 0x23); }
+        public static MevoFrame StatusPoll(MevoBus to) { return Make(to, MevoType.Status, 1, to == MevoBus.Pi ? (byte)3 : (byte)1); }
+        public static MevoFrame DspQuery() { return Make(MevoBus.Dsp, MevoType.DspQuery); }
+        public static MevoFrame DevInfoRequest(MevoBus to) { return Make(to, MevoType.DevInfoRequest); }
+        public static MevoFrame ProdInfoRequest(byte subQuery) { return Make(MevoBus.Dsp, MevoType.ProdInfo, 1, subQuery); }
+        public static MevoFrame ConfigQuery(MevoBus to) { return Make(to, MevoType.ConfigQuery); }
+        public static MevoFrame AvrConfigQuery() { return Make(MevoBus.Avr, MevoType.AvrConfigQuery); }
         /// <summary>
         /// Three payload bytes: two zero bytes, then the parameter id.
         /// </summary>
-        public static MevoFrame ParamRead(MevoBus to, byte id) { return Make(to, 0xBE, 3, 0, 0, id); }
-        public static MevoFrame FactoryCalRequest() { return Make(MevoBus.Avr, 0xD2, 9, 0, 0, 3, 0, 0, 0, 0, 0, 0xA5); }
-        public static MevoFrame CalParamRequest() { return Make(MevoBus.Avr, 0xD0, 2, 0, 8); }
+        public static MevoFrame ParamRead(MevoBus to, byte id) { return Make(to, MevoType.ParamReadRequest, 3, 0, 0, id); }
+        public static MevoFrame FactoryCalRequest() { return Make(MevoBus.Avr, MevoType.CalDataRequest, 9, 0, 0, 3, 0, 0, 0, 0, 0, 0xA5); }
+        public static MevoFrame CalParamRequest() { return Make(MevoBus.Avr, MevoType.CalParamRequest, 2, 0, 8); }
         /// <summary>
         /// Length byte 8, a zero, the seconds as four bytes, then 0, 0, 1. The value is written
         /// through WriteUInt32, so it is reduced to 32 bits.
         /// </summary>
-        public static MevoFrame TimeSync(long epochSeconds) { var p = new List<byte> { 8, 0 }; MevoCodec.WriteUInt32(p, epochSeconds); p.Add(0); p.Add(0); p.Add(1); return new MevoFrame(MevoBus.Avr, MevoBus.App, 0x9B, p.ToArray()); }
+        public static MevoFrame TimeSync(long epochSeconds) { var p = new List<byte> { 8, 0 }; MevoCodec.WriteUInt32(p, epochSeconds); p.Add(0); p.Add(0); p.Add(1); return new MevoFrame(MevoBus.Avr, MevoBus.App, MevoType.TimeSync, p.ToArray()); }
 
-        public static MevoFrame CamConfigRequest() { return Make(MevoBus.Pi, 0x83, 2, 1, 5); }
-        public static MevoFrame NetConfigRequest(bool withPassword) { return Make(MevoBus.Pi, 0xDE, 1, (byte)(withPassword ? 8 : 0)); }
-        public static MevoFrame AvrConfig(bool arm) { return Make(MevoBus.Avr, 0xB0, 1, (byte)(arm ? 1 : 0)); }
+        public static MevoFrame CamConfigRequest() { return Make(MevoBus.Pi, MevoType.CamConfigRequest, 2, 1, 5); }
+        public static MevoFrame NetConfigRequest(bool withPassword) { return Make(MevoBus.Pi, MevoType.NetConfig, 1, (byte)(withPassword ? 8 : 0)); }
+        public static MevoFrame AvrConfig(bool arm) { return Make(MevoBus.Avr, MevoType.AvrConfigCommand, 1, (byte)(arm ? 1 : 0)); }
         /// <summary>
         /// The length byte 6 covers the two zero bytes, the id and the three bytes of the 24 bit
         /// value.
         /// </summary>
-        public static MevoFrame ParamInt(MevoBus to, byte id, int value) { var p = new List<byte> { 6, 0, 0, id }; MevoCodec.WriteInt24(p, value); return new MevoFrame(to, MevoBus.App, 0xBF, p.ToArray()); }
+        public static MevoFrame ParamInt(MevoBus to, byte id, int value) { var p = new List<byte> { 6, 0, 0, id }; MevoCodec.WriteInt24(p, value); return new MevoFrame(to, MevoBus.App, MevoType.ParamValue, p.ToArray()); }
         /// <summary>
         /// The length byte 8 covers the two zero bytes, the id and the five bytes of the 40 bit
         /// float.
         /// </summary>
-        public static MevoFrame ParamFloat(MevoBus to, byte id, double value) { var p = new List<byte> { 8, 0, 0, id }; MevoCodec.WriteFloat40(p, value); return new MevoFrame(to, MevoBus.App, 0xBF, p.ToArray()); }
-        public static MevoFrame ModeSet(byte mode) { return Make(MevoBus.Avr, 0xA5, 2, 0, mode); }
+        public static MevoFrame ParamFloat(MevoBus to, byte id, double value) { var p = new List<byte> { 8, 0, 0, id }; MevoCodec.WriteFloat40(p, value); return new MevoFrame(to, MevoBus.App, MevoType.ParamValue, p.ToArray()); }
+        public static MevoFrame ModeSet(byte mode) { return Make(MevoBus.Avr, MevoType.ModeSet, 2, 0, mode); }
         public static MevoFrame RadarCal(int rangeMillimeters, int surfaceHeightMillimeters)
         {
             // Range is clamped to 0..65535 so it fits the two bytes sent high byte first. For
@@ -65,12 +65,12 @@ namespace LannoRex.Connectors.Mevo
             var range = Math.Max(0, Math.Min(65535, rangeMillimeters));
             // Surface height is clamped to one byte, so any value above 255 mm is sent as 255.
             var height = Math.Max(0, Math.Min(255, surfaceHeightMillimeters));
-            return Make(MevoBus.Avr, 0xA4, 6, (byte)(range >> 8), (byte)(range & 0xff), 0, (byte)height, 0, 0);
+            return Make(MevoBus.Avr, MevoType.RadarCal, 6, (byte)(range >> 8), (byte)(range & 0xff), 0, (byte)height, 0, 0);
         }
-        public static MevoFrame CamState(byte state) { return Make(MevoBus.Pi, 0x81, 1, state); }
-        public static MevoFrame CamConfig(MevoCameraConfig config) { return new MevoFrame(MevoBus.Pi, MevoBus.App, 0x82, config.Encode()); }
-        public static MevoFrame ShotDataAck() { return Make(MevoBus.Avr, 0x69); }
-        public static MevoFrame ShotResultRequest() { return Make(MevoBus.Avr, 0x6D); }
+        public static MevoFrame CamState(byte state) { return Make(MevoBus.Pi, MevoType.CamState, 1, state); }
+        public static MevoFrame CamConfig(MevoCameraConfig config) { return new MevoFrame(MevoBus.Pi, MevoBus.App, MevoType.CamConfig, config.Encode()); }
+        public static MevoFrame ShotDataAck() { return Make(MevoBus.Avr, MevoType.ShotDataAck); }
+        public static MevoFrame ShotResultRequest() { return Make(MevoBus.Avr, MevoType.ShotResultRequest); }
 
         /// <summary>
         /// Every command is addressed from the App bus. The first payload byte, where present, is
