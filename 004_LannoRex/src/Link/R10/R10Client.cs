@@ -532,7 +532,7 @@ public sealed class R10Client : ILinkDevice
     private void SendFrame(byte[] frame)
     {
         // The wrapped frame is cut into packets of at most 20 bytes, each headed by the handle.
-        foreach (byte[] chunk in R10Wire.Chunks(R10Wire.Wrap(frame), _handle, 20))
+        foreach (byte[] chunk in R10Wire.Chunks(R10Wire.Wrap(frame), _handle, R10Wire.ChunkSize))
         {
             _write(chunk);
         }
