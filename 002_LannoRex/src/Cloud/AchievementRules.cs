@@ -201,7 +201,7 @@ namespace LannoRex.Cloud
                 case AchievementRule.LongestDrive:
                     // Yards to metres at 0.9144 and rounded: 300 yd shows as 274 M.
                     return meters
-                        ? "LONGEST: " + ((int)Math.Round(v * 0.9144)).ToString(CultureInfo.InvariantCulture) + " M"
+                        ? "LONGEST: " + ((int)Math.Round(v * UnitConversion.MetersPerYard)).ToString(CultureInfo.InvariantCulture) + " M"
                         : "LONGEST: " + n + " YD";
                 case AchievementRule.FewestPutts:
                     return "FEWEST: " + n + " PUTTS";
