@@ -850,7 +850,7 @@ namespace LannoRex.Connectors.CourseImport
 
             // "ft" or an apostrophe marks feet: "33 ft" gives about 10.06 m.
             return text.IndexOf("ft", StringComparison.Ordinal) >= 0 || text.IndexOf('\'') >= 0
-                ? number * 0.3048
+                ? number * UnitConversion.MetersPerFoot
                 : number;
         }
 
