@@ -9,7 +9,7 @@ namespace LannoRex.Connectors.Nova
     /// </summary>
     public sealed class NovaFound
     {
-        public NovaFound(string name, string address, int port, string serial = null, int statusPort = 2920)
+        public NovaFound(string name, string address, int port, string serial = null, int statusPort = NovaSession.DefaultStatusPort)
         {
             Name = name;
             Address = address;
@@ -18,7 +18,7 @@ namespace LannoRex.Connectors.Nova
             // name.
             Serial = string.IsNullOrWhiteSpace(serial) ? SerialFromName(name) : serial.Trim();
             // A port of zero or less falls back to 2920.
-            StatusPort = statusPort > 0 ? statusPort : 2920;
+            StatusPort = statusPort > 0 ? statusPort : NovaSession.DefaultStatusPort;
         }
 
         public string Name { get; }
