@@ -794,7 +794,7 @@ namespace LannoRex.Connectors.CourseImport
             double mappedShare = CourseAssembler.MappedTreeShare(course.survey);
             // Mapped tree cover of 35% or more gives no density. For example, a mapped share of
             // 0.1 gives (1 − 0.1/0.35) × 0.8 ≈ 0.571.
-            double density = Math.Round(Math.Max(0d, 1d - mappedShare / 0.35) * 0.8, 3);
+            double density = Math.Round(Math.Max(0d, 1d - mappedShare / CourseAssembler.FullyMappedShare) * CourseAssembler.UnmappedTreeDensity, 3);
             if (density <= 0d) return false;
             foreach (HoleSpec hole in course.holes)
                 hole.treeDensity = density;
