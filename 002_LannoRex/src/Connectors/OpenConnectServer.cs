@@ -801,7 +801,7 @@ namespace LannoRex.Connectors
                     {
                         overflowsReported = framer.OverflowCount;
                         GolfLog.Warn(LogCategory, "Discarded an oversized message from " + connection.Endpoint + ".");
-                        Send(connection, OpenConnectResponses.Failure("Message too large", 501));
+                        Send(connection, OpenConnectResponses.Failure("Message too large", OpenConnectResponses.CodeFailure));
                     }
 
                     foreach (string json in messages)
@@ -861,7 +861,7 @@ namespace LannoRex.Connectors
             if (message.Kind == OpenConnectMessageKind.Invalid)
             {
                 GolfLog.Warn(LogCategory, "Rejected message: " + message.Error);
-                Send(connection, OpenConnectResponses.Failure(message.Error, 501));
+                Send(connection, OpenConnectResponses.Failure(message.Error, OpenConnectResponses.CodeFailure));
                 return;
             }
 
