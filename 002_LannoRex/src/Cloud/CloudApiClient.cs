@@ -257,7 +257,7 @@ namespace LannoRex.Cloud
                     "Say why the course is being reported: wrong_layout, offensive, copyright or other.", "invalid_request"));
             var cleanNote = CourseReportReason.CleanNote(note);
             // The limit applies to the note after cleaning, not to the text the caller passed in.
-            if (cleanNote.Length > 500)
+            if (cleanNote.Length > CourseReportReason.MaxNoteLength)
                 return CloudValue<CourseReportReceipt>.Failed(CloudResult.Failed(
                     CourseReportReason.NoteTooLong,
                     "invalid_request"));
