@@ -346,7 +346,7 @@ namespace LannoRex.Cloud
             string data = JsonConvert.SerializeObject(value, s_json);
             // The limits are 8192 characters of body and 120 characters of id. An item over either
             // is dropped from the sync without a warning.
-            if (data.Length > 8192 || id.Length > 120) return; // The server refuses these; sending is pointless.
+            if (data.Length > PlayerSyncRules.MaxItemChars || id.Length > PlayerSyncRules.MaxIdChars) return; // The server refuses these; sending is pointless.
             items[Key(kind, id)] = new PlayerItem
             {
                 kind = kind,
