@@ -61,7 +61,7 @@ namespace LannoRex.Cloud
         /// <summary>
         /// The cap the server applies; 200 when the server does not say.
         /// </summary>
-        public int maxFriends = 200;
+        public int maxFriends = FriendCodes.MaxFriends;
     }
 
     /// <summary>What "add this friend" sends: the code the player typed.</summary>
