@@ -417,10 +417,10 @@ namespace LannoRex.Game {
             Vector3 forward = tip.right * arm.Side;
             // The probe ahead of the tip is 85% of the previous bone's length, or 2 cm for a
             // one-bone finger.
-            float palp = joints.Length > 1
+            float probe = joints.Length > 1
                 ? Vector3.Distance(joints[joints.Length - 2].position, tip.position) * 0.85f
                 : 0.02f;
-            if (DistanceToAxis(tip.position + forward * palp, axisPoint, axis) <= contact) return true;
+            if (DistanceToAxis(tip.position + forward * probe, axisPoint, axis) <= contact) return true;
             if (DistanceToAxis(tip.position, axisPoint, axis) <= contact) return true;
             return joints.Length > 1
                 && DistanceToAxis(joints[joints.Length - 2].position, axisPoint, axis) <= contact;
