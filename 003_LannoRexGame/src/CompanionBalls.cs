@@ -556,8 +556,8 @@ namespace LannoRex.Game
                 ShotSetup setup = _shots.PlayArea.GetShotSetup();
                 // Along the aim, as far as the tee's aim point on the tee and as the pin elsewhere.
                 Vec3? aim = _hole.OnTee ? _hole.TeeAimPoint : (Vec3?)null;
-                double yards = aim != null ? (aim.Value - setup.StartPosition).HorizontalMagnitude : _hole.DistanceToPin;
-                Vec3 dropAhead = setup.StartPosition + LaunchVectors.HeadingToDirection(setup.AimHeadingRad) * yards;
+                double meters = aim != null ? (aim.Value - setup.StartPosition).HorizontalMagnitude : _hole.DistanceToPin;
+                Vec3 dropAhead = setup.StartPosition + LaunchVectors.HeadingToDirection(setup.AimHeadingRad) * meters;
                 tryAhead = new Vector3((float)dropAhead.X, (float)_hole.Ground.Sample(dropAhead.X, dropAhead.Z).Height, (float)dropAhead.Z);
             }
 
