@@ -80,9 +80,9 @@ namespace LannoRex.Game
         /// <param name="focusDistance">Where the lens is focused, in metres.</param>
         public static float MaxCoC(float focalLength,float aperture,float focusDistance)
         {
-            float millimetres=focalLength/1000f;
+            float metres=focalLength/1000f;
             // Divides by zero when the focus is at the focal length in metres.
-            return focalLength/aperture*millimetres/(focusDistance-millimetres);
+            return focalLength/aperture*metres/(focusDistance-metres);
         }
 
         /// <summary>The focal length that gives this circle of confusion at this focus, solved from the formula and kept between the shortest and longest lens.</summary>
