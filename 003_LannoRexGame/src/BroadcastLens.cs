@@ -154,15 +154,15 @@ namespace LannoRex.Game
             // No log can be taken of zero or a negative, so the wanted lens is taken as it is.
             if(current<=0f||wanted<=0f||float.IsNaN(current))return wanted;
             if(deltaTime<=0)return current;
-            double current2=Math.Log(current),wanted2=Math.Log(wanted);
+            double logCurrent=Math.Log(current),logWanted=Math.Log(wanted);
             // Exponential following in the log: after one time constant, 63% of the way.
-            double mixed=wanted2+(current2-wanted2)*Math.Exp(-deltaTime/(widens?WidenSeconds:NarrowSeconds));
+            double mixed=logWanted+(logCurrent-logWanted)*Math.Exp(-deltaTime/(widens?WidenSeconds:NarrowSeconds));
             if(!widens)
             {
                 double widest=NarrowestRate*deltaTime;
                 // The narrowing is also capped at 0.9 of a log a second, so in 0.1 seconds the
                 // lens changes by no more than a factor of about 1.09.
-                mixed=Math.Max(current2-widest,Math.Min(current2+widest,mixed));
+                mixed=Math.Max(logCurrent-widest,Math.Min(logCurrent+widest,mixed));
             }
             return (float)Math.Exp(mixed);
         }
