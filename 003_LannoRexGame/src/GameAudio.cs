@@ -320,12 +320,12 @@ namespace LannoRex.Game
                 spot.PlayOneShot(clip, Mathf.Clamp01(one));
                 return;
             }
-            float level2 = birdLevel * level * AmbienceVolume * UnityEngine.Random.Range(0.35f, 1f);
-            if (level2 <= 0.002f) return;
+            float callLevel = birdLevel * level * AmbienceVolume * UnityEngine.Random.Range(0.35f, 1f);
+            if (callLevel <= 0.002f) return;
             // The unplaced source pans each call randomly, up to 70% either way.
             _birds.panStereo = UnityEngine.Random.Range(-0.7f, 0.7f);
             _birds.pitch = pitch;
-            _birds.PlayOneShot(clip, level2);
+            _birds.PlayOneShot(clip, callLevel);
         }
 
         /// <summary>The bird phrases: the recorded set once it has arrived, else the synthesized ones once
@@ -584,12 +584,12 @@ namespace LannoRex.Game
                         // against 100, is treated as a cut. That frame only records the offset, so
                         // the cut does not read as a fast ball.
                         bool first = !_tracking || (camera - _lastCamera).sqrMagnitude > CutDistance * CutDistance; // a cut in the camera
-                        float seconds2 = Time.unscaledDeltaTime;
+                        float unscaledSeconds = Time.unscaledDeltaTime;
                         // A near-zero frame time would make the angular speed blow up, so such a
                         // frame is skipped.
-                        if (!first && seconds2 > 1e-4f)
+                        if (!first && unscaledSeconds > 1e-4f)
                         {
-                            float speed = (offset - _lastOffset).magnitude / seconds2;
+                            float speed = (offset - _lastOffset).magnitude / unscaledSeconds;
                             float range = offset.magnitude;                              // metres the ball is away
                             wantedAir = BallSoundRules.Air(speed, range);
                             airPitch = BallSoundRules.AirPitch(speed);
