@@ -192,8 +192,8 @@ namespace LannoRex.Game
 
                 // The settle runs from SettleBefore before the landing to SettleAfter after it,
                 // which is a 1.8 s ease.
-                double rest2 = SmoothStep((index * Step - (flightTime - SettleBefore)) / (SettleBefore + SettleAfter));
-                double backFree = shape.BehindInTheAir + (shape.BehindAtRest - shape.BehindInTheAir) * rest2;
+                double towardRest = SmoothStep((index * Step - (flightTime - SettleBefore)) / (SettleBefore + SettleAfter));
+                double backFree = shape.BehindInTheAir + (shape.BehindAtRest - shape.BehindInTheAir) * towardRest;
                 // The camera never goes behind where it started. Otherwise it takes the lowest of
                 // three: backFree behind the ball, Closest short of the ball's remaining way, and
                 // the flag cap.
@@ -201,7 +201,7 @@ namespace LannoRex.Game
                 // The side step grows from 0 to full over the last FlagSideOver before the flag
                 // cap. With no flag the cap is infinite, so the term is 0.
                 acrossWanted[index] = acrossIt[index] * shape.AcrossShare + flagSide * SmoothStep(1d - (flagFeasible - lineWanted[index]) / FlagSideOver);
-                heightWanted[index] = shape.HeightInTheAir + (shape.HeightAtRest - shape.HeightInTheAir) * rest2;
+                heightWanted[index] = shape.HeightInTheAir + (shape.HeightAtRest - shape.HeightInTheAir) * towardRest;
             }
             double[] line = Follow(lineWanted, heldLine, shape.TopSpeed, shape.Acceleration);
             double[] aside = Follow(acrossWanted, heldSide, shape.AcrossSpeed, shape.AcrossAcceleration);
