@@ -243,8 +243,8 @@ namespace LannoRex.Game
                 if ((spot - at).sqrMagnitude < tee) return false;
             // Only pieces already in the list are checked, so the order in which pieces are
             // planned decides who gives way.
-            foreach (var other2 in pieces)
-                if ((other2.at - at).sqrMagnitude < other) return false;
+            foreach (var piece in pieces)
+                if ((piece.at - at).sqrMagnitude < other) return false;
             return true;
         }
 
@@ -556,21 +556,21 @@ namespace LannoRex.Game
                 {
                     bool far = cap == 1;
                     var center = far ? to : from;
-                    var out2 = far ? forward : -forward;
+                    var outward = far ? forward : -forward;
                     // Each cap gets its own vertices carrying the flat end normal, apart from the
                     // tube's radial ones.
                     int centerIndex = _vertices.Count;
-                    _vertices.Add(center); _normals.Add(out2); _uvs.Add(uv);
+                    _vertices.Add(center); _normals.Add(outward); _uvs.Add(uv);
                     for (int i = 0; i < sides; i++)
                     {
                         float a = i * 2f * Mathf.PI / sides;
                         _vertices.Add(center + (across * Mathf.Cos(a) + across2 * Mathf.Sin(a)) * radius);
-                        _normals.Add(out2); _uvs.Add(uv);
+                        _normals.Add(outward); _uvs.Add(uv);
                     }
                     for (int i = 0; i < sides; i++)
                     {
                         int a = centerIndex + 1 + i, b = centerIndex + 1 + (i + 1) % sides;
-                        bool facing = Vector3.Dot(Vector3.Cross(_vertices[a] - _vertices[centerIndex], _vertices[b] - _vertices[centerIndex]), out2) < 0f;
+                        bool facing = Vector3.Dot(Vector3.Cross(_vertices[a] - _vertices[centerIndex], _vertices[b] - _vertices[centerIndex]), outward) < 0f;
                         _triangles.Add(centerIndex); _triangles.Add(facing ? b : a); _triangles.Add(facing ? a : b);
                     }
                 }
