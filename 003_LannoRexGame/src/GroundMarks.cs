@@ -697,11 +697,11 @@ namespace LannoRex.Game
                 // Each step turns up to 0.1 rad at random, on top of a 0.1 rad splay that leans
                 // left feet one way and right feet the other.
                 float turn = ((float)_random.NextDouble() - 0.5f) * 0.20f + (leftFoot ? 0.10f : -0.10f);
-                var toward2 = away * Mathf.Cos(turn) + across * Mathf.Sin(turn);
+                var toes = away * Mathf.Cos(turn) + across * Mathf.Sin(turn);
 
                 // Steps alternate 9 cm to each side of the walking line. Foot still drops any step
                 // that falls off the sand.
-                Foot(stance + toward * back + across * (leftFoot ? 0.09f : -0.09f), toward2, leftFoot);
+                Foot(stance + toward * back + across * (leftFoot ? 0.09f : -0.09f), toes, leftFoot);
             }
         }
 
