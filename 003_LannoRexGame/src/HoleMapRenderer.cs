@@ -91,15 +91,15 @@ namespace LannoRex.Game
             }
 
             // The out-of-bounds lines first, dotted over the ground they sit on.
-            foreach (Vector2[] line2 in layout.OutOfBoundsLines)
+            foreach (Vector2[] stakeLine in layout.OutOfBoundsLines)
             {
                 // The spacing carries over from one segment to the next, so the dots stay even
                 // around the corners of a line.
                 float walked = 0f;
-                for (int index = 1; index < line2.Length; index++)
+                for (int index = 1; index < stakeLine.Length; index++)
                 {
-                    Vector2 from = (line2[index - 1] - origin) / cell;
-                    Vector2 to = (line2[index] - origin) / cell;
+                    Vector2 from = (stakeLine[index - 1] - origin) / cell;
+                    Vector2 to = (stakeLine[index] - origin) / cell;
                     float gap = Vector2.Distance(from, to);
                     // walked can start above zero from the previous segment, and a segment shorter
                     // than what is left is skipped entirely.
