@@ -326,7 +326,7 @@ namespace LannoRex.Game
             }
 
             // The hole's ground, for the heights of the line and the stick below.
-            IGround ground2 = hole.Ground;
+            IGround holeGround = hole.Ground;
 
             // Whether the line is drawn is the active guide's own (LannoRex.Core.PuttGuides).
             bool drawsLine = PuttGuides.DrawsLine(_guide);
@@ -336,7 +336,7 @@ namespace LannoRex.Game
                 for (int i = 0; i < _points.Count; i++)
                 {
                     Vector3 p = _points[i];
-                    p.y = (float)ground2.Sample(p.x, p.z).Height + heightAboveGround;
+                    p.y = (float)holeGround.Sample(p.x, p.z).Height + heightAboveGround;
                     _points[i] = p;
                 }
 
@@ -367,14 +367,14 @@ namespace LannoRex.Game
             double bearing = Math.Atan2(toCup.X, toCup.Z) + _read.AimOffsetRad;
             Vector3 marked = ball.ToUnity()
                               + LaunchVectors.HeadingToDirection(bearing).ToUnity() * (float)_read.DistanceMeters;
-            marked.y = (float)ground2.Sample(marked.x, marked.z).Height;
+            marked.y = (float)holeGround.Sample(marked.x, marked.z).Height;
             _aimStick.SetPosition(0, marked + Vector3.up * heightAboveGround);
             _aimStick.SetPosition(1, marked + Vector3.up * StickHeight);
             for (int i = 0; i < RingPoints; i++)
             {
                 float angle = i * (Mathf.PI * 2f / RingPoints);
                 Vector3 p = marked + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * RingRadius;
-                p.y = (float)ground2.Sample(p.x, p.z).Height + heightAboveGround;
+                p.y = (float)holeGround.Sample(p.x, p.z).Height + heightAboveGround;
                 _aimRing.SetPosition(i, p);
             }
         }
