@@ -142,8 +142,7 @@ namespace LannoRex.Game
             Entry winner = _entries[bestEntry];
             // The speed before the bounce goes into the contact.
             double speed = state.Velocity.Magnitude;
-            Vec3 normal2 = new Vec3(bestNormal.x, bestNormal.y, bestNormal.z);
-            SolidBounce.Apply(ref state, normal2,
+            SolidBounce.Apply(ref state, new Vec3(bestNormal.x, bestNormal.y, bestNormal.z),
                 winner.Obstacle.restitution, winner.Obstacle.tangentialKeep);
 
             // Left slow on top of something: rolled off it, away from the centre of the
