@@ -49,31 +49,31 @@ namespace LannoRex.Game
             if (mesh == null) return null;
 
             var palette = Palette(country);
-            var material2 = new Material(material) { name = "Horizon woods" };
-            material2.mainTexture = palette;
-            if (material2.HasProperty("_BaseMap"))
+            var woodsMaterial = new Material(material) { name = "Horizon woods" };
+            woodsMaterial.mainTexture = palette;
+            if (woodsMaterial.HasProperty("_BaseMap"))
             {
-                material2.SetTexture("_BaseMap", palette);
-                material2.SetTextureScale("_BaseMap", Vector2.one);
-                material2.SetTextureOffset("_BaseMap", Vector2.zero);
+                woodsMaterial.SetTexture("_BaseMap", palette);
+                woodsMaterial.SetTextureScale("_BaseMap", Vector2.one);
+                woodsMaterial.SetTextureOffset("_BaseMap", Vector2.zero);
             }
-            if (material2.HasProperty("_BaseColor")) material2.SetColor("_BaseColor", Color.white);
-            if (material2.HasProperty("_Smoothness")) material2.SetFloat("_Smoothness", 0f);
+            if (woodsMaterial.HasProperty("_BaseColor")) woodsMaterial.SetColor("_BaseColor", Color.white);
+            if (woodsMaterial.HasProperty("_Smoothness")) woodsMaterial.SetFloat("_Smoothness", 0f);
             // The built hole takes ownership of the generated mesh, texture and material copy.
             built.Own(mesh);
             built.Own(palette);
-            built.Own(material2);
+            built.Own(woodsMaterial);
 
             var host = new GameObject("Horizon woods");
             host.transform.SetParent(built.Root.transform, worldPositionStays: false);
             host.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
             host.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer2 = host.AddComponent<MeshRenderer>();
-            renderer2.sharedMaterial = material2;
-            renderer2.shadowCastingMode = ShadowCastingMode.Off;
-            renderer2.receiveShadows = false;
-            renderer2.lightProbeUsage = LightProbeUsage.Off;
-            renderer2.reflectionProbeUsage = ReflectionProbeUsage.Off;
+            var renderer = host.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = woodsMaterial;
+            renderer.shadowCastingMode = ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
+            renderer.lightProbeUsage = LightProbeUsage.Off;
+            renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
             AddMountainBackdrops(built);
             return host;
         }
