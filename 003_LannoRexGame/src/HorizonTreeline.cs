@@ -86,7 +86,7 @@ namespace LannoRex.Game
             // Where the skyline view already draws the real mountains, the prefab massifs stay out.
             if (HorizonSkylineView.ReplacesMountainMeshes(surveyed)) return;
             var library = Resources.Load<MountainEnvironmentRockLibrary>(
-                "LannoRex/MountainEnvironmentRockLibrary") as MountainEnvironmentRockLibrary;
+                "LannoRex/MountainEnvironmentRockLibrary");
             if (library == null || library.backgroundTerrains == null
                 || library.backgroundTerrains.Length < 3) return;
             var terrain = built.Terrain;
