@@ -519,10 +519,10 @@ namespace LannoRex.Game
                 {
                     // The bone's position in the shirt's bones, or nothing when that humanoid bone
                     // is not among them.
-                    int bone2 = System.Array.IndexOf(skin.bones, body.GetBoneTransform(bone));
-                    return bone2 < 0 || bone2 >= binds.Length
+                    int boneIndex = System.Array.IndexOf(skin.bones, body.GetBoneTransform(bone));
+                    return boneIndex < 0 || boneIndex >= binds.Length
                         ? default(Vector3?)
-                        : (Vector3)binds[bone2].inverse.GetColumn(3);
+                        : (Vector3)binds[boneIndex].inverse.GetColumn(3);
                 }
                 // The frame stands at the neck bone, points up toward the head,
                 // and faces where the eyes are.
@@ -571,12 +571,12 @@ namespace LannoRex.Game
                 {
                     if (materials[g] == null || !Named(materials[g], "skin")) continue;
                     if (shirt.GetTopology(g) != MeshTopology.Triangles) continue;
-                    var itris = shirt.GetIndices(g);
-                    for (int t = 0; t + 2 < itris.Length; t += 3)
+                    var skinTris = shirt.GetIndices(g);
+                    for (int t = 0; t + 2 < skinTris.Length; t += 3)
                     {
-                        Vector3 mid = (vertices[itris[t]] + vertices[itris[t + 1]] + vertices[itris[t + 2]]) / 3f;
+                        Vector3 mid = (vertices[skinTris[t]] + vertices[skinTris[t + 1]] + vertices[skinTris[t + 2]]) / 3f;
                         if ((mid - shirtFit.O).sqrMagnitude < 0.20f * 0.20f)
-                            shirtFit.Skin.Add(itris[t], itris[t + 1], itris[t + 2]);
+                            shirtFit.Skin.Add(skinTris[t], skinTris[t + 1], skinTris[t + 2]);
                     }
                 }
                 var byHeight = new List<(float along, float radius)>[Sectors];
