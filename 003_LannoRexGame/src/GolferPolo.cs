@@ -259,7 +259,7 @@ namespace LannoRex.Game
         /// The sector a bearing falls in, with sector 0 starting straight behind.
         /// </summary>
         public static int SectorOf(float degrees) =>
-            Mathf.Clamp(Mathf.FloorToInt(Mathf.Repeat(degrees + 180f, 360f) / (360f / 36f)), 0, 35);
+            Mathf.Clamp(Mathf.FloorToInt(Mathf.Repeat(degrees + 180f, 360f) / (360f / Sectors)), 0, 35);
 
         /// <summary>
         /// What a quantity that is known only in sectors is at a bearing,
@@ -864,9 +864,9 @@ namespace LannoRex.Game
             // fall's edge.
             foreach (int end in new[] { 0, lateral - 1 })
             {
-                var hard = new Vector3[5];
-                var last = new Vector3[5];
-                for (int r = 0; r < 5; r++)
+                var hard = new Vector3[StandRows];
+                var last = new Vector3[StandRows];
+                for (int r = 0; r < StandRows; r++)
                 {
                     float lift = r / 4f;
                     hard[r] = band[r][end];
