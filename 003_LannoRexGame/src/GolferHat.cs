@@ -873,10 +873,10 @@ namespace LannoRex.Game
 
             public void Panels(float side, float front, float height, float flare, bool lining)
             {
-                for (int panel = 0; panel < 6; panel++)
+                for (int panel = 0; panel < CapPanels; panel++)
                 {
-                    float from = panel * 2f * Mathf.PI / 6f;
-                    float to = (panel + 1) * 2f * Mathf.PI / 6f;
+                    float from = panel * 2f * Mathf.PI / CapPanels;
+                    float to = (panel + 1) * 2f * Mathf.PI / CapPanels;
                     var rows = new List<Vector3[]>();
                     for (int r = 0; r <= 16; r++)
                     {
