@@ -201,7 +201,7 @@ namespace LannoRex.Game
                 for (int x = 0; x < EmblemSize; x++)
                 {
                     // Texture coordinates: u right, v up from the bottom.
-                    float u = (x + 0.5f) / 256f, v = (y + 0.5f) / 256f;
+                    float u = (x + 0.5f) / EmblemSize, v = (y + 0.5f) / EmblemSize;
                     float best = 0, satin = 0;
                     float du = u - 0.5f, dv = v - 0.5f;
 
