@@ -307,20 +307,20 @@ namespace LannoRex.Game
                 for (int band = 0; band < 3; band++)
                 {
                     // Bands come in pairs of bottom and top, so band 2 spans 0.74 to 0.95.
-                    float edge2 = Into(uu, vv, left, bands[band * 2], right, bands[band * 2 + 1]);
-                    if (edge2 < 0) continue;
+                    float intoPanel = Into(uu, vv, left, bands[band * 2], right, bands[band * 2 + 1]);
+                    if (intoPanel < 0) continue;
 
                     // Only the top pair of panels is glazed; the lower panels stay raised wood.
                     if (glazed && band == 2)
                     {
                         // Glass in the top panels, brightening upwards.
-                        if (edge2 < 0.015f) return paint.Shaded(0.7f);
+                        if (intoPanel < 0.015f) return paint.Shaded(0.7f);
                         float lift = Mathf.Clamp01((vv - 0.74f) / 0.21f);
                         return new Paint(Mathf.Lerp(0.08f, 0.30f, lift),
                             Mathf.Lerp(0.10f, 0.38f, lift),
                             Mathf.Lerp(0.12f, 0.48f, lift), 0.95f, 0.2f);
                     }
-                    if (edge2 < 0.02f)
+                    if (intoPanel < 0.02f)
                     {
                         Paint groove = paint.Shaded(0.62f);
                         groove.Height = 0.2f;
