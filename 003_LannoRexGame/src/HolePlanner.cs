@@ -177,8 +177,8 @@ namespace LannoRex.Game
             timer?.Step("reeds", -1);
 
             // The event art is painted ahead while an event is on.
-            var event8 = EventOccasion.IsOn;
-            if (event8)
+            var eventOn = EventOccasion.IsOn;
+            if (eventOn)
             {
                 EventDressingArt.PaintAhead();
             }
@@ -200,7 +200,7 @@ namespace LannoRex.Game
             plan.Floor = Floor(plan, kit, plan.Ground);
             timer?.Step("forest floor", plan.Floor != null ? plan.Floor.Count : -1);
 
-            if (event8)
+            if (eventOn)
             {
                 cancel.ThrowIfCancellationRequested();
                 plan.Event = EventDressing.Plan(layout, plan.Dressing.Trees, kit.TreesFor(layout));
