@@ -158,8 +158,8 @@ namespace LannoRex.Core
         {
             int fixedPoints = CreaturePoints, adjustable = AvailablePoints - fixedPoints;
             if (stars <= 1) return fixedPoints;
-            double keep = stars == 2 ? ProjectileRadius : 0.7;
-            return (int)Math.Ceiling((fixedPoints + adjustable * keep) / 50.0) * ShotsPerPlayer;
+            double keep = stars == 2 ? 0.35 : 0.7;
+            return (int)Math.Ceiling((fixedPoints + adjustable * keep) / 50.0) * 50;
         }
         /// <summary>
         /// An uncleared level scores no stars, whatever the points.
