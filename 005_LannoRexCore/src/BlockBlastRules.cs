@@ -291,7 +291,7 @@ namespace LannoRex.Core
                 else if (momentum[id] > 0 && fallen.Material != BlastMaterial.Target && fallen.Material != BlastMaterial.Bomb
                     && fallen.Center.Y - fallen.HalfSize.Y > 0.1)
                 {
-                    double thrust = Math.Min(DominoStep - 1.4, 1 + fallen.HalfSize.Y);
+                    double thrust = Math.Min(2.6, 1 + fallen.HalfSize.Y);
                     for (int i = 0; i < PieceCount; i++)
                     {
                         if (!alive[i]) continue;
