@@ -95,7 +95,7 @@ namespace LannoRex.Core
         /// </summary>
         public static double Distance(BlastSkill skill)
             => (Known(skill) == BlastSkill.Expert ? 150.0 : Known(skill) == BlastSkill.Club ? 100.0 :
-                Known(skill) == BlastSkill.Casual ? 60.0 : 30.0) * 0.9144;
+                Known(skill) == BlastSkill.Casual ? 60.0 : 30.0) * UnitConversion.MetersPerYard;
         public static Vec3 Center(int id) => BlastCastle.Pieces[id].Center;
         public static bool IsBomb(int id) => BlastCastle.Pieces[id].Material == BlastMaterial.Bomb;
         public static int Value(int id) => BlastCastle.Pieces[id].Value;
