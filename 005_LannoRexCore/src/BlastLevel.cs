@@ -138,18 +138,18 @@ public sealed class BlastLevel
 
     private static void TimberTangle(Plan p)
     {
-        int[] domino = p.Dominoes(8, -13.6, -1, 1, 0, 5, 2.0, 2.8, -1, 0.55, 1.8);
+        int[] domino = p.Dominoes(Post, -13.6, -1, 1, 0, 5, 2.0, 2.8, -1, 0.55, 1.8);
         p.Aim(domino[0], "DOMINO RUN");
         p.Creature(p.X(domino[1]), -1, domino[1]); p.Creature(p.X(domino[3]), -1, domino[3]);
 
         // Lumber hut: three stacked frames.
-        int walls = p.Frame(8, Plank, -1.2, 0, 5.4, 3.4, 3.8, -1);
+        int walls = p.Frame(Post, Plank, -1.2, 0, 5.4, 3.4, 3.8, -1);
         p.Tnt(-2.1, -0.6, -1, "LUMBER HUT");
         p.Creature(-1.2 + 1.1, -0.3);
-        int upper = p.Frame(8, Plank, -1.2, 0, 4.6, 3.0, 3.4, walls);
+        int upper = p.Frame(Post, Plank, -1.2, 0, 4.6, 3.0, 3.4, walls);
         p.Stand(GlassBlock, -1.2, 1.25, 2.8, 1.6, 0.3, walls);
         p.Creature(-1.9, -0.4, walls);
-        int floor = p.Frame(8, Plank, -1.2, 0, 3.6, 2.6, 3.0, upper);
+        int floor = p.Frame(Post, Plank, -1.2, 0, 3.6, 2.6, 3.0, upper);
         p.Creature(-1.4, 0.2, upper); p.Creature(-1.2, 0, floor);
 
         // Crate pyramid with a creature on top.
@@ -165,8 +165,8 @@ public sealed class BlastLevel
         for (int a = -1; a <= 1; a += 2)
             for (int b = -1; b <= 1; b += 2)
             {
-                int sill = p.Stand(8, 15.6 + a * 1.3, 0.4 + b * 1.3, 0.5, 2.6, 0.5);
-                legs.Add(p.Stand(8, 15.6 + a * 1.3, 0.4 + b * 1.3, 0.5, 2.6, 0.5, sill));
+                int sill = p.Stand(Post, 15.6 + a * 1.3, 0.4 + b * 1.3, 0.5, 2.6, 0.5);
+                legs.Add(p.Stand(Post, 15.6 + a * 1.3, 0.4 + b * 1.3, 0.5, 2.6, 0.5, sill));
             }
         int deck = p.Span(Plank, 15.6, 0.4, 3.6, 0.5, 3.6, legs.ToArray());
         p.Tnt(15.6, -1.9, -1, "STILT LOOKOUT");
@@ -176,53 +176,53 @@ public sealed class BlastLevel
 
     private static void ClifftopCaper(Plan p)
     {
-        int[] domino = p.Dominoes(17, -17.9, 0, 1, 0, 4, 3.0, 2.9, -1, 0.9, 1.8);
+        int[] domino = p.Dominoes(StoneColumn, -17.9, 0, 1, 0, 4, 3.0, 2.9, -1, 0.9, 1.8);
         p.Aim(domino[0], "AQUEDUCT");
         for (int k = 0; k + 1 < domino.Length; k++)
         {
             // The beam fills the gap between neighbouring dominoes, less 0.02 at each end, so it
             // rests across both supports without touching their sides.
             double left = p.X(domino[k]) + 0.02, right = p.X(domino[k + 1]) - 0.02;
-            int beam = p.Span(28, (left + right) / 2, 0, right - left, 0.5, 2.0,
+            int beam = p.Span(StoneLintel, (left + right) / 2, 0, right - left, 0.5, 2.0,
                 domino[k], domino[k + 1]);
             p.Creature((left + right) / 2, 0, beam);
         }
 
         // Temple gate: four columns under a long lintel.
         int[] top = new[] { -5.4, -1.8, 1.8, 5.4 }
-            .Select(at => p.Stand(17, at, 1.4, 1.2, 3.0, 3.0)).ToArray();
-        int lintel = p.Span(28, 0, 1.4, 12.4, 0.6, 3.8, top);
+            .Select(at => p.Stand(StoneColumn, at, 1.4, 1.2, 3.0, 3.0)).ToArray();
+        int lintel = p.Span(StoneLintel, 0, 1.4, 12.4, 0.6, 3.8, top);
         p.Tnt(0, 0.5, -1, "TEMPLE GATE");
         p.Creature(-3.6, 0.7); p.Creature(3.6, 0.7);
 
-        int[] mid = new[] { -3.6, 0, 3.6 }.Select(at => p.Stand(17, at, 1.4, 1.1, 2.8, 2.6, lintel)).ToArray();
-        int second = p.Span(28, 0, 1.4, 8.8, 0.6, 3.4, mid);
+        int[] mid = new[] { -3.6, 0, 3.6 }.Select(at => p.Stand(StoneColumn, at, 1.4, 1.1, 2.8, 2.6, lintel)).ToArray();
+        int second = p.Span(StoneLintel, 0, 1.4, 8.8, 0.6, 3.4, mid);
         p.Creature(-1.8, 1.4, lintel);
 
         foreach (double at in new[] { -5.25, 5.25 })
         {
-            int house = p.Frame(4, Plank, at, 1.4, 1.8, 2.0, 2.2, lintel, 0.4);
+            int house = p.Frame(GlassPost, Plank, at, 1.4, 1.8, 2.0, 2.2, lintel, 0.4);
             p.Creature(at, 1.4, house);
         }
 
-        int[] inner = new[] { -1.8, 1.8 }.Select(at => p.Stand(17, at, 1.4, 1.0, 2.6, 2.4, second)).ToArray();
-        int upper = p.Span(28, 0, 1.4, 5.4, 0.6, 3.0, inner);
+        int[] inner = new[] { -1.8, 1.8 }.Select(at => p.Stand(StoneColumn, at, 1.4, 1.0, 2.6, 2.4, second)).ToArray();
+        int upper = p.Span(StoneLintel, 0, 1.4, 5.4, 0.6, 3.0, inner);
         p.Creature(-3.5, 1.4, second); p.Creature(3.5, 1.4, second);
 
-        int cult = p.Arch(4, 6, 0, 1.4, 2.4, 2.2, 0.6, 1.4, upper).Item3;
+        int cult = p.Arch(GlassPost, StoneSlab, 0, 1.4, 2.4, 2.2, 0.6, 1.4, upper).Item3;
         p.Creature(0, 1.4, cult);
 
         // Glass dominoes and a three-storey glass hut.
-        int[] glass = p.Dominoes(4, 9.4, -0.4, 1, 0, 3, 2.0, 2.8, -1, 0.55, 1.8);
+        int[] glass = p.Dominoes(GlassPost, 9.4, -0.4, 1, 0, 3, 2.0, 2.8, -1, 0.55, 1.8);
         p.Aim(glass[0], "CRYSTAL RUN");
         p.Creature(p.X(glass[1]), -0.4, glass[1]);
-        int wood = p.Frame(4, Plank, 17, 0.6, 4.4, 3.0, 3.6, -1, 0.65);
+        int wood = p.Frame(GlassPost, Plank, 17, 0.6, 4.4, 3.0, 3.6, -1, 0.65);
         p.Tnt(16.5, -1.6, -1, "GLASS HUT"); p.Creature(18.0, 0.3);
         p.Stand(GlassBlock, 17, 2.1, 3.0, 1.6, 0.3);
-        int high = p.Frame(4, Plank, 17, 0.6, 3.6, 2.6, 3.0, wood, 0.65);
+        int high = p.Frame(GlassPost, Plank, 17, 0.6, 3.6, 2.6, 3.0, wood, 0.65);
         p.Stand(GlassBlock, 17, 1.75, 2.0, 1.4, 0.3, wood);
         p.Creature(17.2, 0.6, wood);
-        int highest = p.Frame(4, Plank, 17, 0.6, 2.8, 2.2, 2.4, high, 0.65);
+        int highest = p.Frame(GlassPost, Plank, 17, 0.6, 2.8, 2.2, 2.4, high, 0.65);
         p.Creature(17, 0.6, highest);
     }
 
@@ -251,17 +251,17 @@ public sealed class BlastLevel
         foreach (int w in new[] { 2, 5, 8 }) p.Creature(p.X(qp[w]), -3, qp[w]);
 
         // Stands on the last deck plank and tips in z, across the walkway rather than along it.
-        int seed = p.Stand(8, 7.5, -3, 1.8, 3.0, 0.55, walks[walks.Count - 1]); p.Topple(seed, 0, 1);
+        int seed = p.Stand(Post, 7.5, -3, 1.8, 3.0, 0.55, walks[walks.Count - 1]); p.Topple(seed, 0, 1);
 
         // Stilt hut on four legs.
         var legs = new List<int>();
         for (int a = -1; a <= 1; a += 2)
             for (int b = -1; b <= 1; b += 2)
             {
-                int s1 = p.Stand(8, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5);
-                legs.Add(p.Stand(8, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5, s1));
+                int s1 = p.Stand(Post, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5);
+                legs.Add(p.Stand(Post, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5, s1));
             }
-        int deck = p.Span(19, 13.8, 1, 3.6, 0.5, 3.6, legs.ToArray());
+        int deck = p.Span(Plank, 13.8, 1, 3.6, 0.5, 3.6, legs.ToArray());
         p.Tnt(13.8, 0.2, -1, "STILT HUT");
         int floor = p.Frame(ShortPost, Plank, 13.8, 1.0, 3.0, 2.4, 3.0, deck, 0.45);
         p.Creature(13.8 - 0.2, 0.8, deck); p.Creature(13.8, 1.0, floor);
@@ -271,14 +271,14 @@ public sealed class BlastLevel
     {
         // Pier of short posts joined by planks.
         double[] at = { -18, -15, -12, -9, -6.6 };
-        int[] towers = at.Select(x => p.Stand(8, x, -1.6, 0.55, 1.8, 0.55)).ToArray();
+        int[] towers = at.Select(x => p.Stand(Post, x, -1.6, 0.55, 1.8, 0.55)).ToArray();
         var docks = new List<int>();
         for (int k = 0; k + 1 < at.Length; k++)
         {
             // Same trimming as in Boardwalk, using half the 0.55 post width.
             double a = at[k] + (k == 0 ? -0.275 : 0) + 0.02;
             double b = at[k + 1] + (k + 2 == at.Length ? 0.275 : 0) - 0.02;
-            docks.Add(p.Span(19, (a + b) / 2, -1.6, b - a, 0.4, 2.4,
+            docks.Add(p.Span(Plank, (a + b) / 2, -1.6, b - a, 0.4, 2.4,
                 towers[k], towers[k + 1]));
         }
         p.Tnt(-16.5, -1.6, -1, "PIER");
@@ -291,21 +291,21 @@ public sealed class BlastLevel
             // Takes the first plank that has the boat's 0.38 wide base fully on it. If no plank
             // fits, First throws while the static levels are being built.
             double x = slot[k]; int dock = docks.First(w => Math.Abs(x - p.X(w)) + 0.38 <= p.Pieces[w].HalfSize.X);
-            boats[k] = p.Stand(30, x, -1.6, 0.75, 2.6, 1.6, dock);
+            boats[k] = p.Stand(ShortPost, x, -1.6, 0.75, 2.6, 1.6, dock);
             p.Topple(boats[k], 1, 0);
         }
         foreach (int k in new[] { 1, 3, 5 }) p.Creature(p.X(boats[k]), -1.6, boats[k]);
 
         // Warehouse: three stacked frames topped by a crate pyramid.
-        int hold = p.Frame(8, Plank, -1.0, 0.4, 7, 3.4, 5.2, -1);
+        int hold = p.Frame(Post, Plank, -1.0, 0.4, 7, 3.4, 5.2, -1);
         p.Tnt(-2.6, -0.6, -1, "WAREHOUSE");
         p.Creature(-1.0 + 1.2, -0.4);
-        int upper = p.Stand(38, 1, 1.4, 1.6, 1.6, 1.8);
+        int upper = p.Stand(Block, 1, 1.4, 1.6, 1.6, 1.8);
         p.Creature(1, 1.4, upper);
-        int top = p.Frame(8, Plank, -1, 0.4, 6.0, 3.0, 4.6, hold, 0.65);
+        int top = p.Frame(Post, Plank, -1, 0.4, 6.0, 3.0, 4.6, hold, 0.65);
         p.Creature(-2.4, 0, hold);
         p.Stand(GlassBlock, -0.4, 0.4 + 0.6 + 2.4 / 2, 2.4, 1.5, 0.3, hold);
-        int attic = p.Frame(8, Plank, -1, 0.4, 5.0, 2.6, 4.0, top, 0.65);
+        int attic = p.Frame(Post, Plank, -1, 0.4, 5.0, 2.6, 4.0, top, 0.65);
         p.Creature(-1.5, 0.4, top);
 
         int[][] pyramid = p.Pyramid(Block, -1, 0.4, 3, 1.5, 1.4, 1.6, attic);
@@ -314,7 +314,7 @@ public sealed class BlastLevel
         // Crane: a tall toppling mast carrying a jib with a hanging crate.
         int crane = p.Stand(Block, 10, -1.2, 2.2, 1.2, 2.2);
         p.Tnt(7.6, -1.4, -1, "CRANE");
-        int mast = p.Stand(0, 10, -1.2, 0.8, 8.4, 0.8, crane);
+        int mast = p.Stand(StonePier, 10, -1.2, 0.8, 8.4, 0.8, crane);
         p.Topple(mast, -1, 0);
         int jib = p.Span(Plank, 8.8, -1.2, 7.4, 0.5, 1, mast);
         p.Creature(5.9, -1.2, jib); p.Creature(8, -1.2, jib);
@@ -322,7 +322,7 @@ public sealed class BlastLevel
         p.Creature(11.7, -1.2, hook);
 
         // Lighthouse of five narrowing storeys.
-        var lighthouse = p.Stories(i => i % 2 == 0 ? 0 : 4, i => StoneLintel,
+        var lighthouse = p.Stories(i => i % 2 == 0 ? StonePier : GlassPost, i => StoneLintel,
             16.5, 0.6, 5, 3.8, 3.8, 2.8, 0.3, 0.3, i => 0.6);
         p.Tnt(16.5, -0.1, -1, "LIGHTHOUSE");
         for (int k = 0; k < 3; k++) p.Creature(16.5, 0.6, lighthouse[k]);
@@ -332,41 +332,41 @@ public sealed class BlastLevel
     private static void SunkenSanctum(Plan p)
     {
         // Front colonnade topples as a domino run.
-        int[] outer = p.Dominoes(17, -9, -1.5, 1, 0, 7, 3.0, 2.9, -1, 0.9, 1.4);
+        int[] outer = p.Dominoes(StoneColumn, -9, -1.5, 1, 0, 7, 3.0, 2.9, -1, 0.9, 1.4);
         p.Aim(outer[0], "COLONNADE");
 
         int[] inner = new int[7];
-        for (int k = 0; k < 7; k++) inner[k] = p.Stand(17, -9 + k * 3, 2.7, 0.9, 2.9, 1.4);
+        for (int k = 0; k < 7; k++) inner[k] = p.Stand(StoneColumn, -9 + k * 3, 2.7, 0.9, 2.9, 1.4);
         var beams = new List<int>();
         for (int k = 0; k + 1 < 7; k++)
         {
             double a = -9 + k * 3 + 0.02;
             double b = -9 + (k + 1) * 3 - 0.02;
-            int beam = p.Span(28, (a + b) / 2, -1.5, b - a, 0.5, 1.6, outer[k], outer[k + 1]);
-            int oberlube = p.Span(28, (a + b) / 2, 2.7, b - a, 0.5, 1.6,
+            int beam = p.Span(StoneLintel, (a + b) / 2, -1.5, b - a, 0.5, 1.6, outer[k], outer[k + 1]);
+            int oberlube = p.Span(StoneLintel, (a + b) / 2, 2.7, b - a, 0.5, 1.6,
                 inner[k], inner[k + 1]);
-            beams.Add(p.Span(6, (a + b) / 2, (-1.5 + 2.7) / 2, b - a, 0.4, 5.6, beam, oberlube));
+            beams.Add(p.Span(StoneSlab, (a + b) / 2, (-1.5 + 2.7) / 2, b - a, 0.4, 5.6, beam, oberlube));
         }
         p.Tnt(-1.5, 0.6, -1, "TEMPLE DOOR");
 
         p.Creature(-7.5, 0.6); p.Creature(4.5, 0.6); p.Creature(1.5, 1.2);
-        int tier1 = p.Span(6, 0, 0.6, 15.6, 0.6, 3.6, beams.ToArray());
+        int tier1 = p.Span(StoneSlab, 0, 0.6, 15.6, 0.6, 3.6, beams.ToArray());
         p.Creature(-6.9, 0.6, tier1); p.Creature(6.9, 0.6, tier1);
 
         // Upper temple: two narrowing tiers on the step.
         double[] tx4 = { -4.5, -1.5, 1.5, 4.5 };
-        int[] top4 = tx4.Select(at => p.Stand(0, at, 0.6, 0.8, 2.2, 1.6, tier1)).ToArray();
-        int upper = p.Span(28, 0, 0.6, 10.2, 0.6, 3.0, top4);
+        int[] top4 = tx4.Select(at => p.Stand(StonePier, at, 0.6, 0.8, 2.2, 1.6, tier1)).ToArray();
+        int upper = p.Span(StoneLintel, 0, 0.6, 10.2, 0.6, 3.0, top4);
         p.Creature(-3, 0.6, tier1); p.Creature(3, 0.6, tier1);
         double[] tx2 = { -2.2, 2.2 };
-        int[] top2 = tx2.Select(at => p.Stand(4, at, 0.6, 0.6, 2.0, 1.4, upper)).ToArray();
-        int inmost = p.Span(6, 0, 0.6, 5.2, 0.5, 2.2, top2);
+        int[] top2 = tx2.Select(at => p.Stand(GlassPost, at, 0.6, 0.6, 2.0, 1.4, upper)).ToArray();
+        int inmost = p.Span(StoneSlab, 0, 0.6, 5.2, 0.5, 2.2, top2);
         p.Creature(-3.8, 0.6, upper); p.Creature(3.8, 0.6, upper);
         p.Creature(0, 0.6, inmost);
 
         // Standing stones: two arches whose inner columns topple toward each other.
-        var (_, ay, aTop) = p.Arch(17, 28, -18, 0.4, 3, 3.4, 1.0, 1.6);
-        var (sx, _, sTop) = p.Arch(17, 28, -13.2, 0.4, 3, 3.4, 1.0, 1.6);
+        var (_, ay, aTop) = p.Arch(StoneColumn, StoneLintel, -18, 0.4, 3, 3.4, 1.0, 1.6);
+        var (sx, _, sTop) = p.Arch(StoneColumn, StoneLintel, -13.2, 0.4, 3, 3.4, 1.0, 1.6);
         p.Topple(ay, 1, 0); p.Topple(sx, -1, 0);
         p.Creature(-18, 0.4, aTop); p.Creature(-13.2, 0.4, sTop);
         p.Creature(-18, 0.4); p.Creature(-13.2, 0.4);
@@ -376,7 +376,7 @@ public sealed class BlastLevel
 
         // Obelisk on a crate base, toppling toward the temple.
         int pedestal = p.Stand(Block, 16, -0.6, 2.4, 1, 2.4);
-        int obelisk = p.Stand(0, 16, -0.6, 1, 8.6, 1, pedestal);
+        int obelisk = p.Stand(StonePier, 16, -0.6, 1, 8.6, 1, pedestal);
         p.Topple(obelisk, -1, 0);
         p.Tnt(13.6, -1.2, -1, "OBELISK");
         p.Creature(13.6, 1.2);
@@ -399,18 +399,18 @@ public sealed class BlastLevel
                 // left clear so the creatures can sit on them.
                 if (p.Pieces[stone].HalfSize.X < 0.8 || guards.Contains(stone)) continue;
                 foreach (double dx in new[] { -0.5, 0.5 })
-                    p.Topple(p.Stand(0, p.X(stone) + dx, 0.3, 0.45, 1.1, 0.7, stone), side, 0);
+                    p.Topple(p.Stand(StonePier, p.X(stone) + dx, 0.3, 0.45, 1.1, 0.7, stone), side, 0);
             }
             foreach (int guard in guards) p.Creature(p.X(guard), 0, guard);
         }
 
         int gate = p.Arch(StoneColumn, StoneLintel, 0, 0, 4, 4, 1, 1.6).Item3;
-        int gatehouse = p.Frame(0, 6, 0, 0, 3.6, 2.4, 1.6, gate, 0.5);
+        int gatehouse = p.Frame(StonePier, StoneSlab, 0, 0, 3.6, 2.4, 1.6, gate, 0.5);
         p.Creature(0, 0, gate);
         p.Creature(0, 0, gatehouse);
 
         // Keep behind the gate.
-        var keep = p.Stories(i => i == 0 ? StoneColumn : 8, i => StoneLintel,
+        var keep = p.Stories(i => i == 0 ? StoneColumn : Post, i => StoneLintel,
             0, 6.5, 4, 6, 4.4, 3.2, 0.6, 0.3, i => i == 0 ? 0.9 : 0.65);
         p.Tnt(0, 5.1, -1, "KEEP THROUGH THE GATE");
         p.Creature(-1.6, 6.5);
@@ -419,7 +419,7 @@ public sealed class BlastLevel
 
         foreach (var (tx, name) in new[] { (-15.0, "WEST TOWER"), (15.0, "EAST TOWER") })
         {
-            var tower = p.Stories(i => 0, i => StoneLintel,
+            var tower = p.Stories(i => StonePier, i => StoneLintel,
                 tx, 1, 4, 4.2, 4, 3, 0.4, 0.4, i => 0.8);
             p.Tnt(tx, 0.2, -1, name);
             p.Creature(tx, 1, tower[0]); p.Creature(tx, 1, tower[1]); p.Creature(tx, 1, tower[3]);
@@ -429,26 +429,26 @@ public sealed class BlastLevel
     private static void AdmiralCitadel(Plan p)
     {
         int[] top = new[] { -6.6, -2.2, 2.2, 6.6 }
-            .Select(at => p.Stand(17, at, 2.4, 1.3, 3.2, 3.4)).ToArray();
-        int gate = p.Span(28, 0, 2.4, 14.6, 0.6, 4.2, top);
+            .Select(at => p.Stand(StoneColumn, at, 2.4, 1.3, 3.2, 3.4)).ToArray();
+        int gate = p.Span(StoneLintel, 0, 2.4, 14.6, 0.6, 4.2, top);
         p.Tnt(0, 1, -1, "CITADEL GATE");
         p.Creature(-4, 1.6); p.Creature(4, 1.6);
         p.Creature(-5.8, 2.4, gate); p.Creature(5.8, 2.4, gate);
 
         // Five narrowing halls stacked on the gate.
-        var halls = p.Stories(i => i % 2 == 0 ? 0 : 8, i => i % 2 == 0 ? 28 : 19,
+        var halls = p.Stories(i => i % 2 == 0 ? StonePier : Post, i => i % 2 == 0 ? StoneLintel : Plank,
             0, 2.4, 5, 6.4, 3.6, 3.2, 0.7, 0.15, i => i % 2 == 0 ? 0.8 : 0.6, gate);
         p.Creature(-1.2, 2.4, gate);
         for (int k = 0; k < 4; k++) p.Creature(k == 3 ? 0 : k % 2 == 0 ? 1 : -1, 2.4, halls[k]);
-        int[] stone = new[] { -1.0, 1.0 }.Select(at => p.Stand(4, at, 2.4, 0.6, 2.6, 1.4, halls[4])).ToArray();
-        int high = p.Span(6, 0, 2.4, 2.9, 0.5, 1.8, stone);
+        int[] stone = new[] { -1.0, 1.0 }.Select(at => p.Stand(GlassPost, at, 2.4, 0.6, 2.6, 1.4, halls[4])).ToArray();
+        int high = p.Span(StoneSlab, 0, 2.4, 2.9, 0.5, 1.8, stone);
         p.Creature(0, 2.4, high);
 
         // Spires on both sides, each bridged to the second hall.
         foreach (int w in new[] { -1, 1 })
         {
             double tx = w * 11;
-            var legs = p.Stories(i => i % 2 == 0 ? 0 : 4, i => 28,
+            var legs = p.Stories(i => i % 2 == 0 ? StonePier : GlassPost, i => StoneLintel,
                 tx, 2, 6, 3.6, 3.4, 3.2, 0.25, 0.15, i => 0.7);
             p.Tnt(tx, 1, -1, w < 0 ? "WEST SPIRE" : "EAST SPIRE");
             p.Creature(tx, 2.0, legs[0]); p.Creature(tx, 2.0, legs[1]); p.Creature(tx, 2.0, legs[5]);
@@ -457,11 +457,11 @@ public sealed class BlastLevel
             int west = legs[2], east = halls[1];
             BlastPiece a = p.Pieces[w < 0 ? west : east], bb = p.Pieces[w < 0 ? east : west];
             double lx = a.Center.X + a.HalfSize.X - 0.5, right = bb.Center.X - bb.HalfSize.X + 0.5;
-            int bridge = p.Span(19, (lx + right) / 2, 2, right - lx, 0.4, 0.9, west, east);
+            int bridge = p.Span(Plank, (lx + right) / 2, 2, right - lx, 0.4, 0.9, west, east);
             p.Creature((lx + right) / 2, 2.0, bridge);
         }
 
-        int[] ramp = p.Dominoes(8, -21.2, 0.4, 1, 0, 4, 2.0, 2.8, -1, 0.55, 1.8);
+        int[] ramp = p.Dominoes(Post, -21.2, 0.4, 1, 0, 4, 2.0, 2.8, -1, 0.55, 1.8);
         p.Aim(ramp[0], "CAUSEWAY");
         p.Creature(p.X(ramp[1]), 0.4, ramp[1]);
         int[][] top3 = p.Jenga(17.6, 2, 13, 3, 0.9, 6);
@@ -472,7 +472,7 @@ public sealed class BlastLevel
 
         // Obelisk on a crate base, toppling toward the citadel.
         int pier1 = p.Stand(Block, 24.4, 2, 2.2, 1, 2.2);
-        int col = p.Stand(0, 24.4, 2, 0.9, 8, 0.9, pier1);
+        int col = p.Stand(StonePier, 24.4, 2, 0.9, 8, 0.9, pier1);
         p.Topple(col, -1, 0);
         p.Tnt(24.4, -0.6, -1, "OBELISK");
     }
@@ -562,7 +562,7 @@ public sealed class BlastLevel
         public (List<int>, List<int>) Boardwalk(double[] posts, double z, double deck, double spacing,
             double height, double until)
         {
-            int[] stilts = posts.Select(at => Stand(8, at, z, 0.5, deck - 0.4, 0.5)).ToArray();
+            int[] stilts = posts.Select(at => Stand(Post, at, z, 0.5, deck - 0.4, 0.5)).ToArray();
             var decks = new List<int>();
             for (int k = 0; k + 1 < stilts.Length; k++)
             {
@@ -584,7 +584,7 @@ public sealed class BlastLevel
                 // is placed past the until position.
                 for (double at = Math.Max(next, left + 0.3); at + 0.3 <= right && at <= until; at += spacing)
                 {
-                    int domino = Stand(8, at, z, 0.55, height, 1.8, plank);
+                    int domino = Stand(Post, at, z, 0.55, height, 1.8, plank);
                     Topple(domino, 1, 0);
                     dominoes.Add(domino);
                     next = at + spacing;
