@@ -245,10 +245,10 @@ public sealed class BlastLevel
         }
         p.Creature(7.5, 2, jenga2[16][0]);
 
-        var (walks, qp) = p.Boardwalk(new[] { -12.0, -9.6, -4.0, 1.0, 5.0, 10.0 },
+        var (walks, dominoes) = p.Boardwalk(new[] { -12.0, -9.6, -4.0, 1.0, 5.0, 10.0 },
             -3, 2.0, 2.0, 2.6, 5.4);
         p.Tnt(-10.8, -3, -1, "BOARDWALK");
-        foreach (int w in new[] { 2, 5, 8 }) p.Creature(p.X(qp[w]), -3, qp[w]);
+        foreach (int w in new[] { 2, 5, 8 }) p.Creature(p.X(dominoes[w]), -3, dominoes[w]);
 
         // Stands on the last deck plank and tips in z, across the walkway rather than along it.
         int seed = p.Stand(Post, 7.5, -3, 1.8, 3.0, 0.55, walks[walks.Count - 1]); p.Topple(seed, 0, 1);
@@ -258,8 +258,8 @@ public sealed class BlastLevel
         for (int a = -1; a <= 1; a += 2)
             for (int b = -1; b <= 1; b += 2)
             {
-                int s1 = p.Stand(Post, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5);
-                legs.Add(p.Stand(Post, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5, s1));
+                int sill = p.Stand(Post, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5);
+                legs.Add(p.Stand(Post, 13.8 + a * 1.3, 1 + b * 1.3, 0.5, 2.8, 0.5, sill));
             }
         int deck = p.Span(Plank, 13.8, 1, 3.6, 0.5, 3.6, legs.ToArray());
         p.Tnt(13.8, 0.2, -1, "STILT HUT");
@@ -343,9 +343,9 @@ public sealed class BlastLevel
             double a = -9 + k * 3 + 0.02;
             double b = -9 + (k + 1) * 3 - 0.02;
             int beam = p.Span(StoneLintel, (a + b) / 2, -1.5, b - a, 0.5, 1.6, outer[k], outer[k + 1]);
-            int oberlube = p.Span(StoneLintel, (a + b) / 2, 2.7, b - a, 0.5, 1.6,
+            int innerBeam = p.Span(StoneLintel, (a + b) / 2, 2.7, b - a, 0.5, 1.6,
                 inner[k], inner[k + 1]);
-            beams.Add(p.Span(StoneSlab, (a + b) / 2, (-1.5 + 2.7) / 2, b - a, 0.4, 5.6, beam, oberlube));
+            beams.Add(p.Span(StoneSlab, (a + b) / 2, (-1.5 + 2.7) / 2, b - a, 0.4, 5.6, beam, innerBeam));
         }
         p.Tnt(-1.5, 0.6, -1, "TEMPLE DOOR");
 
