@@ -67,7 +67,7 @@ public sealed class BlastLevel
     /// exception in any island builder surfaces as a type initialisation failure.
     /// </summary>
     private static readonly BlastLevel[] Levels =
-        Enumerable.Range(0, 8).Select(Build).ToArray();
+        Enumerable.Range(0, Total).Select(Build).ToArray();
 
     /// <summary>
     /// Out-of-range indices are clamped instead of rejected: -3 gives the castle and 12 gives the
