@@ -146,9 +146,9 @@ namespace LannoRex.Core
             SideGameMark mark, DistanceUnit unit)
         {
             string player = (name ?? string.Empty).Trim().ToUpperInvariant();
-            string mear = game == SideGame.ClosestToPin && mark.Holed
+            string markText = game == SideGame.ClosestToPin && mark.Holed
                 ? "HOLE IN ONE" : Distance(game, mark, unit);
-            return player.Length > 0 ? player + " · " + mear : mear;
+            return player.Length > 0 ? player + " · " + markText : markText;
         }
 
         /// <summary>One game's standing over the played holes: empty when
@@ -196,9 +196,9 @@ namespace LannoRex.Core
             if (leaders == 1)
             {
                 SideGameMark mark = card.LeaderOn(game, holedAt).Value;
-                string mear = game == SideGame.ClosestToPin && mark.Holed
+                string markText = game == SideGame.ClosestToPin && mark.Holed
                     ? "HOLE IN ONE" : Distance(game, mark, unit);
-                return prefix + NameOf(mark.Player) + " · " + mear + " ON HOLE " +
+                return prefix + NameOf(mark.Player) + " · " + markText + " ON HOLE " +
                     (holedAt + 1).ToString(invariant);
             }
             var winners = new System.Collections.Generic.List<int>();
