@@ -406,7 +406,7 @@ namespace LannoRex.Core
             string Bias(double value, string positive, string negative) =>
                 UnitConversion.MetersTo(unit, Math.Abs(value / count64)).ToString("F1",
                     System.Globalization.CultureInfo.InvariantCulture) +
-                ((int)unit == (int)DistanceUnit.Yards ? " YD " : " M ") +
+                (unit == DistanceUnit.Yards ? " YD " : " M ") +
                 (value >= 0 ? positive : negative);
             int good = 0;
             // Only attempts that carry both directional errors count as samples. Plain Record
