@@ -399,12 +399,12 @@ namespace LannoRex.Core
                 mode = $"{hits}/{count}" + (Kind == SkillsGameKind.Gates ? " through the gate"
                      : Kind == SkillsGameKind.Windows ? " through the window" : " stingers");
             }
-            double long64 = 0, right64 = 0; int count64 = 0;
-            // This is only called after count64 > 0, so the division is safe. The sign picks the
-            // word and the magnitude is converted to the display unit. For example, long64 = -6
+            double longSum = 0, rightSum = 0; int samples = 0;
+            // This is only called after samples > 0, so the division is safe. The sign picks the
+            // word and the magnitude is converted to the display unit. For example, longSum = -6
             // over 3 samples reads "2.0 M short".
             string Bias(double value, string positive, string negative) =>
-                UnitConversion.MetersTo(unit, Math.Abs(value / count64)).ToString("F1",
+                UnitConversion.MetersTo(unit, Math.Abs(value / samples)).ToString("F1",
                     System.Globalization.CultureInfo.InvariantCulture) +
                 (unit == DistanceUnit.Yards ? " YD " : " M ") +
                 (value >= 0 ? positive : negative);
@@ -413,18 +413,18 @@ namespace LannoRex.Core
             // calls add none.
             foreach (var a in _attempts) if (a.Player == player && a.LongErrorMeters.HasValue && a.RightErrorMeters.HasValue)
             {
-                count64++; long64 += a.LongErrorMeters.Value; right64 += a.RightErrorMeters.Value;
+                samples++; longSum += a.LongErrorMeters.Value; rightSum += a.RightErrorMeters.Value;
                 // A "good" shot misses by at most 5% of its target distance. At 150 m that is 7.5
                 // m.
                 if (a.MissMeters <= a.TargetDistanceMeters * .05) good++;
             }
             // With no directional samples, the mode tally is shown alone, or a fixed message if
             // there is none.
-            if (count64 == 0) return mode ?? "No directional samples were recorded.";
+            if (samples == 0) return mode ?? "No directional samples were recorded.";
             return (mode == null ? "" : mode + "   ·   ")
-                + "Mean miss: " + Bias(long64, "long", "short") + " / "
-                + Bias(right64, "right", "left")
-                + $"   ·   {good}/{count64} inside 5% of target distance";
+                + "Mean miss: " + Bias(longSum, "long", "short") + " / "
+                + Bias(rightSum, "right", "left")
+                + $"   ·   {good}/{samples} inside 5% of target distance";
         }
 
         public SkillsAttempt Best(int player)
