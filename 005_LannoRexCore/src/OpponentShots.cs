@@ -180,9 +180,9 @@ namespace LannoRex.Core
 
         public static double JudgmentShareAt(double power)
         {
-            const double slowest = 0.4, podium = 0.3;
+            const double slowest = 0.4, ramp = 0.3;
             // The share is 0 at power 0.4 or below and rises linearly to 1 at power 0.7.
-            return Math.Max(0, Math.Min(1, (power - slowest) / podium));
+            return Math.Max(0, Math.Min(1, (power - slowest) / ramp));
         }
 
         // The share of the mishit rates that applies at a given power: half at
