@@ -554,13 +554,13 @@ namespace LannoRex.Core
                 // 22.
                 var gap = UnitConversion.MetersTo(DistanceUnit.Yards, GapToNextMeters.Value);
                 var woodish = Club.Category == ClubCategory.Driver || Club.Category == ClubCategory.Wood;
-                return gap < ParOdd || gap > (woodish ? ParEvenMax : ParEvenMin);
+                return gap < NarrowestGapYards || gap > (woodish ? WidestWoodGapYards : WidestGapYards);
             }
         }
 
-        private const double ParOdd = 6.0;  // a gap shorter than this is odd, in yards
-        private const double ParEvenMin = 22.0;
-        private const double ParEvenMax = 35.0;
+        private const double NarrowestGapYards = 6.0;  // a gap shorter than this is odd, in yards
+        private const double WidestGapYards = 22.0;
+        private const double WidestWoodGapYards = 35.0;
 
         public IReadOnlyList<ShotRecord> Shots { get; internal set; }
     }
