@@ -112,8 +112,7 @@ namespace LannoRex.Core
         /// <summary>The patch's grid back in metres, first row first.</summary>
         public float[,] ToHeights()
         {
-            float[,] grid = SurveyHeights.Unpack(heights, rows, columns, baseHeight, unit);
-        return grid;
+            return SurveyHeights.Unpack(heights, rows, columns, baseHeight, unit);
         }
 
 
