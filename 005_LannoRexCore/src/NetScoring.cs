@@ -121,8 +121,7 @@ namespace LannoRex.Core
                 double.IsNaN(magnitude) || double.IsInfinity(magnitude)) return false;
 
             // The parsed value is clamped, so "60" is accepted as 54 and "+7" as −5.
-            double value = Clamp(plus ? -magnitude : magnitude);
-            handicap = value;
+            handicap = Clamp(plus ? -magnitude : magnitude);
             return true;
         }
     }
