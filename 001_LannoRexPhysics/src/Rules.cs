@@ -177,8 +177,7 @@ namespace LannoRex.Physics
             // Playing it as it lies keeps the ball's ground spot and the cart path lie.
             options.Add(new DropOption(DropKind.AsItLies, where, 0, SurfaceType.CartPath));
             // Index 0, the free relief, is always recommended.
-            var offer = new ReliefOffer(ReliefSituation.Path, PenaltyAreaMarking.Red, where, (Vec3)reliefPoint, options, defaultIndex: 0);
-            return offer;
+            return new ReliefOffer(ReliefSituation.Path, PenaltyAreaMarking.Red, where, (Vec3)reliefPoint, options, defaultIndex: 0);
         }
 
         /// <summary>
