@@ -187,7 +187,7 @@ namespace LannoRex.Physics
         public static Vec3? NearestPointOfCompleteRelief(DropGround ground, Vec3 ball, Vec3 hole)
         {
             double toHole = Flat(ball, hole);
-            for (double radius = Grid; radius <= PathReach + 1e-6; radius += Grid)
+            for (double radius = Grid; radius <= PathReach + Slack; radius += Grid)
             {
                 // At least 16 samples, else about one per 0.2 m of circumference. At 0.2 m that
                 // would be 7, so 16 are used; at 25 m it is 786.
@@ -201,7 +201,7 @@ namespace LannoRex.Physics
                     double cz = ball.Z + Math.Cos(angle) * radius;
                     double was = FlatTo(cx, cz, hole);
                     // Spots level with the ball's own distance pass thanks to the 1e-6 slack.
-                    if (was + 1e-6 < toHole) continue;
+                    if (was + Slack < toHole) continue;
                     if (!Allowed(ground, cx, cz, hole, Place.OffThePath)) continue;
                     // On each ring the allowed spot nearest the hole wins, which is the one
                     // closest to the ball's own distance from the hole.
@@ -275,9 +275,9 @@ namespace LannoRex.Physics
                 {
                     double dx = k * Grid, dz = i * Grid;
                     double dist = Math.Sqrt(dx * dx + dz * dz);
-                    if (dist > radius + 1e-6) continue;
+                    if (dist > radius + Slack) continue;
                     double x = center.X + dx, z = center.Z + dz;
-                    if (FlatTo(x, z, hole) + 1e-6 < referenceToHole) continue;
+                    if (FlatTo(x, z, hole) + Slack < referenceToHole) continue;
                     if (!Allowed(ground, x, z, hole, place)) continue;
                     if (!DryRound(ground, x, z, margin)) continue;
                     var lay = ground.SurfaceAt(x, z);
@@ -318,7 +318,7 @@ namespace LannoRex.Physics
             Vec3? beyondFairway = null; // first spot on fairway or rough not under a crown
             Vec3? furthest = null;      // first usable spot at all
             double anchor = double.NaN; // distance of the first usable spot
-            for (double d = from; d <= reach + 1e-6; d += LineStep)
+            for (double d = from; d <= reach + Slack; d += LineStep)
             {
                 double x = reference.X + back.X * d, z = reference.Z + back.Z * d;
                 // Only the 1 m clearance is tried here; there is no second try with the smaller
@@ -473,7 +473,7 @@ namespace LannoRex.Physics
             // ofThisHole given, any hole's fairway counts.
             bool Fairway(double x, double z)
                 => (ground.SurfaceAt(x, z) is SurfaceType.Fairway or SurfaceType.Tee)
-                && FlatTo(x, z, hole) + 1e-6 >= fromHole // the reference point is no nearer the hole
+                && FlatTo(x, z, hole) + Slack >= fromHole // the reference point is no nearer the hole
                 && ground.InBounds(x, z)
                 && (ofThisHole == null || ofThisHole(x, z));
 
@@ -483,7 +483,7 @@ namespace LannoRex.Physics
             bool any = false;
             // Rings run from 1 m in 1 m steps up to 150 m and stop at the first ring with a hit.
             // On that ring the sample nearest the hole wins.
-            for (double radius = 1.0; radius <= FairwayReach + 1e-6 && !any; radius += FairwayStep)
+            for (double radius = 1.0; radius <= FairwayReach + Slack && !any; radius += FairwayStep)
             {
                 // About one sample per meter of circumference, at least 8: 7 at 1 m, so 8 are
                 // used; 943 at 150 m.
@@ -546,7 +546,7 @@ namespace LannoRex.Physics
                 Vec3? best = null;
                 double bestScore = double.MaxValue;
 
-                for (double depth = fromHole; depth <= fromHole + FairwayDropReach + 1e-6; depth += AreaStep)
+                for (double depth = fromHole; depth <= fromHole + FairwayDropReach + Slack; depth += AreaStep)
                 {
                     // Every spot at this depth lies exactly depth from the hole, so its first
                     // score term is depth − fromHole and every other term is zero or more. Once
@@ -674,7 +674,7 @@ namespace LannoRex.Physics
             if (Math.Sqrt(dx * dx + dz * dz) + Slack < FromHole) return false; // nothing closer to the hole
             double along = bx * dx + bz * dz;                           // along the ball's line
             double fromLine = (bx * dz - bz * dx) * side;               // off the ball's line, positive towards the fairway side
-            if (oneLine) return along >= 0 && Math.Abs(fromLine) <= Drops.TwoClubLengthsMeters + 1e-6;
+            if (oneLine) return along >= 0 && Math.Abs(fromLine) <= Drops.TwoClubLengthsMeters + Slack;
             double fairAlong = fx * dx + fz * dz;                       // along the fairway reference line
             double fromFairLine = (fx * dz - fz * dx) * side;           // off the fairway reference line, positive away from the ball's line
             // The wedge is bounded by the ball's line on one side and the fairway line on the
@@ -684,9 +684,9 @@ namespace LannoRex.Physics
             // along ≥ 0 keeps each flanking strip on the ball's half of its line, so a strip never
             // runs through the hole to the far side.
             bool ballsSide = along >= 0 && fromLine < 0
-                && fromLine >= -Drops.TwoClubLengthsMeters - 1e-6;       // two club lengths beyond the ball's line
+                && fromLine >= -Drops.TwoClubLengthsMeters - Slack;      // two club lengths beyond the ball's line
             bool fairwaysSide = fairAlong >= 0 && fromFairLine > 0
-                && fromFairLine <= Drops.TwoClubLengthsMeters + 1e-6;    // two club lengths beyond the fairway reference line
+                && fromFairLine <= Drops.TwoClubLengthsMeters + Slack;   // two club lengths beyond the fairway reference line
             return sector || ballsSide || fairwaysSide;
         }
     }
