@@ -312,7 +312,7 @@ namespace LannoRex.Core
             // mm); either beyond 3 reads as millimeters.
             double factor = millimetersPerUnit > 0.0
                 ? millimetersPerUnit
-                : Math.Abs(horizontal) <= 3.0 && Math.Abs(vertical) <= 3.0 ? 25.4 : 1.0;
+                : Math.Abs(horizontal) <= ImpactUnitGuess.MostInches && Math.Abs(vertical) <= ImpactUnitGuess.MostInches ? 25.4 : 1.0;
             // The clamps bound the result to the face range: 3 inches, 76.2 mm, is stored as 60.
             towardToeMm = Math.Max(-60.0, Math.Min(60.0, horizontal * factor));
             upMm = Math.Max(-40.0, Math.Min(40.0, vertical * factor));
