@@ -246,7 +246,7 @@ namespace LannoRex.Physics
         // bisection; outside the range the nearer end.
         private static double HandicapFor(Func<double, double> model, double measured)
         {
-            const double low = -5, high = 36;
+            const double low = OpponentSkill.BestHandicap, high = OpponentSkill.WorstHandicap;
             // A measured value at or below the best model, or NaN, reads as -5. A value at or
             // beyond the worst model reads as 36.
             if (!(measured > model(low))) return low;
@@ -263,6 +263,6 @@ namespace LannoRex.Physics
         }
 
         private static double Clamp(double speed) =>
-            double.IsNaN(speed) ? 1.0 : Math.Max(0.4, Math.Min(1.3, speed));
+            double.IsNaN(speed) ? 1.0 : Math.Max(OpponentSkill.SlowestSpeedFactor, Math.Min(OpponentSkill.FastestSpeedFactor, speed));
     }
 }
