@@ -1,4 +1,5 @@
 using System;
+using LannoRex.Core;
 
 namespace LannoRex.Physics
 {
@@ -24,7 +25,7 @@ namespace LannoRex.Physics
         /// gμ and the stimpmeter releasing the ball at 1.83 m/s.</summary>
         public static double RollingResistanceFromStimp(double stimpFeet, double gravity = FlightEnvironment.StandardGravity)
         {
-            double stimpMeters = Math.Max(0.3, stimpFeet) * 0.3048;
+            double stimpMeters = Math.Max(0.3, stimpFeet) * UnitConversion.MetersPerFoot;
             // A ball released at 1.83 m/s stops after v² / (2 g μ); a stimp of 10 feet, 3.048 m,
             // gives μ about 0.056.
             return 1.83 * 1.83 / (2.0 * stimpMeters) / gravity;
@@ -36,7 +37,7 @@ namespace LannoRex.Physics
             // Resistance is held at 1e-6 at least, so zero or negative values do not divide by
             // zero.
             double deceleration = Math.Max(1e-6, rollingResistance) * gravity;
-            return 1.83 * 1.83 / (2.0 * deceleration) / 0.3048;
+            return 1.83 * 1.83 / (2.0 * deceleration) / UnitConversion.MetersPerFoot;
         }
     }
 
