@@ -12,8 +12,8 @@ using System; using System.Collections.Generic; using LannoRex.Core; namespace L
  foreach(var s in shots){ var c=new RecordedShotComparison{Shot=s}; result.Add(c); if(c.Excluded) continue;
   // A fresh surface set is built for each shot, so one shot's green speed cannot carry over into
   // the next.
-  var surface=SurfaceSet.CreateDefault(); surface.green.rollingResistance=SurfaceProperties.RollingResistanceFromStimp(s.StimpFeet,9.80665);
-  var env=new FlightEnvironment(Atmosphere.FromWeather(s.AltitudeM,s.TemperatureC,s.HumidityPercent,s.SurfacePressureHpa),new Vec3(s.WindRightMps,0,s.WindForwardMps),9.80665);
+  var surface=SurfaceSet.CreateDefault(); surface.green.rollingResistance=SurfaceProperties.RollingResistanceFromStimp(s.StimpFeet,FlightEnvironment.StandardGravity);
+  var env=new FlightEnvironment(Atmosphere.FromWeather(s.AltitudeM,s.TemperatureC,s.HumidityPercent,s.SurfacePressureHpa),new Vec3(s.WindRightMps,0,s.WindForwardMps),FlightEnvironment.StandardGravity);
   var shot=new Shot(BallLaunch.FromLaunchMonitorUnits(s.BallSpeedMph,s.LaunchDeg,s.AzimuthDeg,s.SpinRpm,s.SpinAxisDeg),"Recorded validation");
   if(s.Mode=="putt") shot=shot.WithKind(ShotKind.Putt);
   var sim=new BallSimulator(surfaces:surface).Simulate(shot,ShotSetup.Default,env,new ReferencePlane(s));
