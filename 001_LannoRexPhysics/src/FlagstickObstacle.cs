@@ -46,7 +46,7 @@ public sealed class FlagstickObstacle : IObstacleField
         y = 0;
         // The stick's radius is grown by the ball's radius (0.021335 m), so the test runs on the
         // ball's centre line.
-        double R = radius + 0.021335;
+        double R = radius + GolfBall.Radius;
         double dx0 = previousPosition.X - @base.X, dz0 = previousPosition.Z - @base.Z;
         double dxA = state.Position.X - previousPosition.X, dzA = state.Position.Z - previousPosition.Z;
         // A segment that passes nowhere near the axis (almost all of them, the stick being slim) is
@@ -73,7 +73,7 @@ public sealed class FlagstickObstacle : IObstacleField
         y = previousPosition.Y + (state.Position.Y - previousPosition.Y) * param;
         // The ball may clip the base by up to its own radius, but it cannot strike above the top
         // of the stick.
-        if (y < @base.Y - 0.021335 || y > @base.Y + height) return -1;
+        if (y < @base.Y - GolfBall.Radius || y > @base.Y + height) return -1;
         Vec3 horizontalVelocity = state.Velocity.Horizontal;
         // A ball whose horizontal velocity points away from the axis is leaving the stick and does
         // not strike.
@@ -98,7 +98,7 @@ public sealed class FlagstickObstacle : IObstacleField
             return false;
         // Touch has already confirmed the ball is moving inward, so the bounce applies.
         SolidBounce.Apply(ref state, normal, restitution, tangentialKeep);
-        double R = radius + 0.021335;
+        double R = radius + GolfBall.Radius;
         // The ball is put exactly on the grown cylinder at the contact height, which keeps it out
         // of the stick.
         state.Position = new Vec3(@base.X + normal.X * R, y, @base.Z + normal.Z * R);

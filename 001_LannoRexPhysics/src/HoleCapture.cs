@@ -72,7 +72,7 @@ namespace LannoRex.Physics
                 double heightAtEntry = previous.Position.Y
                     + (current.Position.Y - previous.Position.Y) * fraction - cupPosition.Y;
                 // 0.04267 m is a ball diameter.
-                if (Math.Abs(heightAtEntry) > 0.04267)
+                if (Math.Abs(heightAtEntry) > GolfBall.Diameter)
                     continue;
                 double speedAtEntry = previous.Velocity.Magnitude
                     + (current.Velocity.Magnitude - previous.Velocity.Magnitude)

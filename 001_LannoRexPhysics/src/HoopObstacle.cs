@@ -46,7 +46,7 @@ public sealed class HoopObstacle : IObstacleField
         contact = default;
         // lift raises the stored position by the ball's radius to get the ball's centre, and it is
         // taken off again when the ball is placed back.
-        Vec3 lift = new Vec3(0, 0.021335, 0);
+        Vec3 lift = new Vec3(0, GolfBall.Radius, 0);
         Vec3 core = default, normal = default;
         bool touching = false;
         // Only four points per segment are tested, so a very fast ball can pass through the thin
@@ -66,7 +66,7 @@ public sealed class HoopObstacle : IObstacleField
         // is reported.
         if (!SolidBounce.Apply(ref state, normal, Restitution, TangentialKeep)) return false;
         // The ball is placed just touching the wire's surface along the normal.
-        state.Position = core + normal * (_tube + 0.021335) - lift;
+        state.Position = core + normal * (_tube + GolfBall.Radius) - lift;
         contact = new ObstacleContact(ObstacleKind.Solid, 0, state.Position, speed, false, false);
         return true;
     }
@@ -83,7 +83,7 @@ public sealed class HoopObstacle : IObstacleField
         core = r > 1e-9 ? _center + inPlane / r * CoreRadius : _center + new Vec3(0, CoreRadius, 0);
         Vec3 away = ballCenter - core;
         double distance = away.Magnitude;
-        depth = _tube + 0.021335 - distance;
+        depth = _tube + GolfBall.Radius - distance;
         normal = distance > 1e-9 ? away / distance : _facing * -1;
         return depth > 0;
     }
@@ -94,14 +94,14 @@ public sealed class HoopObstacle : IObstacleField
     {
         insideRing = false;
         if (!VerticalPlane.Crosses(previous, next, _center, _facing, out whereOnPlane)) return false;
-        Vec3 offset = whereOnPlane + new Vec3(0, 0.021335, 0) - _center;
+        Vec3 offset = whereOnPlane + new Vec3(0, GolfBall.Radius, 0) - _center;
         Vec3 inPlane = offset - _facing * Vec3.Dot(offset, _facing);
         // Clear passage needs the ball's whole radius inside the opening.
-        insideRing = inPlane.Magnitude < _innerRadius - 0.021335;
+        insideRing = inPlane.Magnitude < _innerRadius - GolfBall.Radius;
         return true;
     }
 
     /// <summary>True when a ball resting at a position touches the wire or lies within 5 cm of it.</summary>
     public bool Touches(Vec3 position)
-        => Nearest(position + new Vec3(0, 0.021335, 0), out _, out _, out double depth) || depth > -0.05;
+        => Nearest(position + new Vec3(0, GolfBall.Radius, 0), out _, out _, out double depth) || depth > -0.05;
 }
