@@ -173,16 +173,16 @@ namespace LannoRex.Game
                 _players.parent.Insert(0, periods);
             }
             BuildHistoryControls();
-            Bind(_venueRange, () => SetVenue(ShotVenue.Range));
-            Bind(_venueCourse, () => SetVenue(ShotVenue.Course));
-            Bind(_venueAll, () => SetVenue(null));
-            Bind(_reset, ResetSession);
+            Click(_venueRange, () => SetVenue(ShotVenue.Range));
+            Click(_venueCourse, () => SetVenue(ShotVenue.Course));
+            Click(_venueAll, () => SetVenue(null));
+            Click(_reset, ResetSession);
             _export = root.Q<Button>("stats-export");
-            Bind(_export, () => ExportCsv());
+            Click(_export, () => ExportCsv());
             _distances = root.Q<Button>("stats-distances");
-            Bind(_distances, () => SaveDistances());
+            Click(_distances, () => SaveDistances());
             _close = root.Q<Button>("stats-close");
-            Bind(_close, Close);
+            Click(_close, Close);
             if (_plot != null)
             {
                 _plot.generateVisualContent += DrawPlot;
@@ -1265,19 +1265,11 @@ namespace LannoRex.Game
 
         #region Shared
 
-        private static void Click(Button button, Action action)
+        private void Click(Button button, Action action)
         {
             if (button != null)
             {
                 button.clicked += action;
-            }
-        }
-
-        private void Bind(Button button, Action action)
-        {
-            Click(button, action);
-            if (button != null)
-            {
                 _bound.Add(new KeyValuePair<Button, Action>(button, action));
             }
         }
