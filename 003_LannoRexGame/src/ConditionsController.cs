@@ -65,13 +65,7 @@ namespace LannoRex.Game
             if (course != null) course.HoleBuilt += HandleHoleBuilt;
             if (wind != null) wind.Changed += HandleWindChanged;
             // Start runs only once: on a later enable the staging it set up is made again here.
-            if (_hadStart && !_started)
-            {
-                _look = new WeatherLook(sun, rainMaterial);
-                _started = true;
-                HandleHoleBuilt();
-                Refresh();
-            }
+            if (_hadStart) Start();
         }
 
         void OnDisable()
