@@ -375,9 +375,10 @@ namespace LannoRex.Game
             // ComputeLandingPosition sets _approachCup and _stageRadius, which everything below
             // reads, so it must run first. PlanTheFairway reads _cutsToLanding, and PlanTheFlight
             // reads _fairway and _landingCut, which fixes the order of the plans.
-            _landingPosition = result != null ? ComputeLandingPosition(result) : transform.position;
-            if (result == null)
+            if (result != null) _landingPosition = ComputeLandingPosition(result);
+            else
             {
+                _landingPosition = transform.position;
                 _approachCup = null;
                 _stageRadius = 0f;
             }
