@@ -115,7 +115,7 @@ namespace LannoRex.Game
             // Only shots whose source is this class's log category count as the machine's; Swing
             // relies on the caddie marking its shots that way.
             var mine = shot != null && shot.Source == LogCategory;
-            // The machine's own shots play back faster when hurried and slower at the slower pace; everyone else's play at normal speed.
+            // The machine's own shots play back faster when hurried and at the quick pace; everyone else's play at normal speed.
             if (_controller != null && _controller.Ball != null)
                 _controller.Ball.PlaybackSpeed = mine ? (_hurried ? 3f
                         : _app != null && _app.Settings != null && _app.Settings.computerPace == ComputerPace.Quick ? 2f : 1f) : 1f;
@@ -190,7 +190,7 @@ namespace LannoRex.Game
             }
         }
 
-        /// <summary>The pause for one step of the machine's turn: the normal one, the quick one at the slower pace setting,
+        /// <summary>The pause for one step of the machine's turn: the normal one, the quick one at the quick pace setting,
         /// and none at all once the player has hurried it.</summary>
         float Pause(float normal, float quick) => _hurried ? 0f
             : _app.Settings != null && _app.Settings.computerPace == ComputerPace.Quick ? quick : normal;
