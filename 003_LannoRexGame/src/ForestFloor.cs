@@ -67,7 +67,7 @@ namespace LannoRex.Game
         /// </summary>
         public static bool Wild(SurfaceType surface)
         {
-            return surface == SurfaceType.Bunker || surface == SurfaceType.Native;
+            return surface == SurfaceType.Rough || surface == SurfaceType.Native;
         }
 
         /// <summary>

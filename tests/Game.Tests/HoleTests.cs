@@ -50,6 +50,28 @@ public class HoleTests
     }
 
     [Fact]
+    public void LitterUnderATreeLiesOnRoughAndIsClearedFromABunker()
+    {
+        IHoleLayout layout = WaterHole();
+        int count = Mathf.FloorToInt(layout.TerrainSize / ForestFloor.Cell) + 1;
+        Vector2 Find(SurfaceType wanted)
+        {
+            for (int z = 0; z < count; z++)
+                for (int x = 0; x < count; x++)
+                    if (layout.SurfaceAt(x * ForestFloor.Cell, z * ForestFloor.Cell) == wanted && !layout.InBuilding(x * ForestFloor.Cell, z * ForestFloor.Cell))
+                        return new Vector2(x * ForestFloor.Cell, z * ForestFloor.Cell);
+            throw new InvalidOperationException(wanted + " not found");
+        }
+        foreach (var (surface, kept) in new[] { (SurfaceType.Rough, true), (SurfaceType.Bunker, false) })
+        {
+            Vector2 at = Find(surface);
+            var needles = new float[count * count];
+            ForestFloor.Covers(layout, new[] { new ForestFloor.Tree { At = at, Crown = 4f, Kind = ForestFloor.Kind.Needles } }, count, needles, new float[count * count]);
+            Assert.Equal(kept, needles[(int)(at.y / ForestFloor.Cell) * count + (int)(at.x / ForestFloor.Cell)] > 0f);
+        }
+    }
+
+    [Fact]
     public void EventPiecesKeepOffTheGreenAndStandInTheWayOnlyAcrossTheLine()
     {
         IHoleLayout layout = WaterHole();
