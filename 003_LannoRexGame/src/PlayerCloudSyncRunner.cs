@@ -140,13 +140,12 @@ namespace LannoRex.Game
                 return to.name + "'s stats here are kept with another account, so this account "
                        + "can't move to them.";       // decided before anything leaves the account
             PlayerSyncState fromState = StateFor(from.localId);
-            // Only a player whose state names this account has statistics on it to withdraw or
-            // remove locally.
-            bool heldHere = fromState.accountId == seat.AccountId;
+            // Only a player whose state names this account, on a plan that syncs, has statistics
+            // on it to withdraw or remove locally.
+            bool heldHere = fromState.accountId == seat.AccountId && seat.Allows(PlanFeature.ProfileSync);
 
-            // The first player's statistics come off the account first, where the seat's plan
-            // allows it.
-            if (heldHere && seat.Allows(PlanFeature.ProfileSync))
+            // The first player's statistics come off the account first.
+            if (heldHere)
             {
                 List<PlayerItem> taken =
                     PlayerCloudSync.Withdrawals(fromState, DateTime.UtcNow);
@@ -229,8 +228,8 @@ namespace LannoRex.Game
                 // local profile still counts as changed and is uploaded.
                 await SyncAsync(seat, into, takeProfile: false);
             }
-            return _lastProblem ?? ("Your account now belongs to " + to.name + ". "
-                                    + from.name + "'s stats were taken off it.");
+            return _lastProblem ?? ("Your account now belongs to " + to.name + "."
+                                    + (heldHere ? " " + from.name + "'s stats were taken off it." : ""));
         }
 
         /// <summary>Once per <see cref="Every"/> while a synchronisation isn't already running.</summary>

@@ -411,6 +411,31 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
+    public void AnAccountMovedOnAPlanThatNoLongerSyncsLeavesTheFirstPlayersStatsWhereTheyAre()
+    {
+        Start();
+        var app = UnityEngine.Object.FindFirstObjectByType<LannoRexApp>();
+        var settings = app.Settings.Clone();
+        settings.players.Add(new PlayerProfile { name = "Bob" });
+        app.ApplySettings(settings);
+        // With two players the account is picked on the players screen: the first player signs in there.
+        Do("click menu-account", "click SIGN IN", "click account-tab-create", "type account-email ann@example.test",
+            "type account-password " + Password, "click account-signin");
+        Until("account-code-confirm");
+        Do("type account-code " + CodeFor("ann@example.test"), "click account-code-confirm");
+        Until("Player 1 is signed in as Player 1.");
+        // Her stats were synced while her plan allowed it: her state names the account and a round came down from it.
+        PlayerProfile ann = app.Settings.players[0];
+        LocalPlayersStore.Book.Find(ann.localId).rounds.Add(new LocalRoundRecord { id = "down" });
+        File.WriteAllText(Path.Combine(UnityEngine.Application.persistentDataPath, "cloud-sync.json"),
+            "{\"" + ann.localId + "\":{\"accountId\":\"" + ann.accountId + "\",\"tracksOrigin\":true,\"received\":[\"round:down\"]}}");
+
+        Do("click account-move", "click PLAYER 2 · BOB");
+        Assert.DoesNotContain("taken off", Until("Your account now belongs to Bob."));
+        Assert.Contains(LocalPlayersStore.Book.Find(ann.localId).rounds, r => r.id == "down");
+    }
+
+    [Fact]
     public async Task ACloudCourseIsListedDownloadedPublishedAndDeleted()
     {
         Start();
