@@ -54,7 +54,7 @@ namespace LannoRex.Physics
 
             // A fresh Run per call keeps all per-shot state out of the simulator, so one simulator
             // can be reused across shots.
-            var run = new Run(this, shot, setup, environment, ground, obstacles, cupPosition);
+            var run = new Run(this, shot, setup ?? ShotSetup.Default, environment, ground, obstacles, cupPosition);
             return run.Execute();
         }
 

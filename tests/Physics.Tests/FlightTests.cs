@@ -92,6 +92,14 @@ public class FlightTests
     }
 
     [Fact]
+    public void SimulatorTakesANullSetupAsTheDefault()
+    {
+        Shot shot = Full(110, 17.5, 6900);
+        Assert.Equal(Simulator.Simulate(shot, ShotSetup.Default, Still, new FlatGround()).RestPosition,
+            Simulator.Simulate(shot, null, Still, new FlatGround()).RestPosition);
+    }
+
+    [Fact]
     public void BallLandingInWaterEndsThere()
     {
         var ground = new FlatGround().AddCircle(0, 130, 30, SurfaceType.Water);
