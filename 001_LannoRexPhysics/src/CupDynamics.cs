@@ -184,7 +184,6 @@ namespace LannoRex.Physics
                             angle = Math.Atan((position.Y - cup.Y) / b);
                             phi = velocity.Y / b;
                             theta = -Vec3.Dot(velocity, tangentNow) / b;
-                            omegaZ = incoming.Spin.Y;
                             onRim = true;
                             falling = false;
                             result.EnteredHole = true;

@@ -43,6 +43,19 @@ public class FlightTests
     }
 
     [Fact]
+    public void BallDroppingOffTheRimOntoTheWallKeepsTheRimsSpin()
+    {
+        // 4 cm off centre: the ball rolls on the rim's edge, falls off it and meets the wall.
+        var edge = new GroundState { Position = new Vec3(0.04, 0, -Math.Sqrt(CupDynamics.Radius * CupDynamics.Radius - 0.04 * 0.04)), Velocity = new Vec3(0, 0, 0.5) };
+        CupDynamics.Result lap = CupDynamics.Trace(edge, Vec3.Zero, FlightEnvironment.StandardGravity, 0.001, 0.01);
+        Assert.Equal(CupDynamics.Outcome.Holed, lap.ResultKind);
+        // The spin the rim gave it lasts through the fall and carries it further round the wall
+        // than its incoming spin would (that drops it near (-0.012, 0.030)).
+        Assert.Equal(-0.0225, lap.ExitState.Position.X, 0.001);
+        Assert.Equal(0.0237, lap.ExitState.Position.Z, 0.001);
+    }
+
+    [Fact]
     public void BallMeetsTreeFlagstickHoopAndBlocks()
     {
         var trees = new TreeField();
