@@ -51,9 +51,9 @@ public sealed class LinkProgramTests
         LinkShot shot = Read(await Next(link, l => l.Contains("\"t\":\"shot\""))).Shot;
 
         Assert.Equal(1, shot.Number);
-        // The raw text is the R10's own numbers; the spin axis is the one turned round.
-        Assert.Contains("ball=" + shot.BallSpeedMps.ToString("0.##") + "m/s", shot.Raw);
-        Assert.Contains("axis=" + (-shot.SpinAxisDeg).ToString("0.##") + " ", shot.Raw);
+        // The raw text is the R10's own numbers, written from its floats; the spin axis is the one turned round.
+        Assert.Contains("ball=" + ((float)shot.BallSpeedMps).ToString("0.##") + "m/s", shot.Raw);
+        Assert.Contains("axis=" + ((float)-shot.SpinAxisDeg).ToString("0.##") + " ", shot.Raw);
         Assert.NotNull(shot.Club);
         await StopsWithOff(link);
     }
