@@ -54,20 +54,23 @@ public class HoleTests
     {
         IHoleLayout layout = WaterHole();
         int count = Mathf.FloorToInt(layout.TerrainSize / ForestFloor.Cell) + 1;
-        Vector2 Find(SurfaceType wanted)
+        // A cell of the cover map, row by row, and where it stands.
+        Vector2 At(int cell) => new Vector2(cell % count * ForestFloor.Cell, cell / count * ForestFloor.Cell);
+        int Find(SurfaceType wanted)
         {
-            for (int z = 0; z < count; z++)
-                for (int x = 0; x < count; x++)
-                    if (layout.SurfaceAt(x * ForestFloor.Cell, z * ForestFloor.Cell) == wanted && !layout.InBuilding(x * ForestFloor.Cell, z * ForestFloor.Cell))
-                        return new Vector2(x * ForestFloor.Cell, z * ForestFloor.Cell);
+            for (int cell = 0; cell < count * count; cell++)
+            {
+                Vector2 at = At(cell);
+                if (layout.SurfaceAt(at.x, at.y) == wanted && !layout.InBuilding(at.x, at.y)) return cell;
+            }
             throw new InvalidOperationException(wanted + " not found");
         }
         foreach (var (surface, kept) in new[] { (SurfaceType.Rough, true), (SurfaceType.Bunker, false) })
         {
-            Vector2 at = Find(surface);
+            int cell = Find(surface);
             var needles = new float[count * count];
-            ForestFloor.Covers(layout, new[] { new ForestFloor.Tree { At = at, Crown = 4f, Kind = ForestFloor.Kind.Needles } }, count, needles, new float[count * count]);
-            Assert.Equal(kept, needles[(int)(at.y / ForestFloor.Cell) * count + (int)(at.x / ForestFloor.Cell)] > 0f);
+            ForestFloor.Covers(layout, new[] { new ForestFloor.Tree { At = At(cell), Crown = 4f, Kind = ForestFloor.Kind.Needles } }, count, needles, new float[count * count]);
+            Assert.Equal(kept, needles[cell] > 0f);
         }
     }
 
